@@ -1,0 +1,11 @@
+namespace ZenviVia.FinanceCore;
+
+/// <summary>
+/// Region used to choose poverty guideline figures.
+/// </summary>
+public enum PovertyGuidelineRegion
+{
+    Contiguous48,
+    Alaska,
+    Hawaii
+}

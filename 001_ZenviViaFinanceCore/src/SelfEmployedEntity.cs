@@ -1,0 +1,10 @@
+namespace ZenviVia.FinanceCore;
+
+/// <summary>
+/// Business form of a self-employed filer.
+/// </summary>
+public enum SelfEmployedEntity
+{
+    SoleProprietor,
+    SCorporation
+}

@@ -1,0 +1,8 @@
+using ZenviVia.Services;
+
+namespace ZenviVia.Pages;
+
+public class FindAdvisorModel : PageModel
+{
+    public void OnGet() { }
+}

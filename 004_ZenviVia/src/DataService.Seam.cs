@@ -1,0 +1,3 @@
+using ZenviVia.FinanceCore;
+using Microsoft.Data.Sqlite;
+using System.Text.RegularExpressions;

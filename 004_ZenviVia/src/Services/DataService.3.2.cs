@@ -1,0 +1,7 @@
+using ZenviVia.Core;
+
+namespace ZenviVia.Services;
+
+public partial class DataService
+{
+}

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace ZenviVia.Services;
+
+/// <summary>
+/// Source-generated JSON metadata for the types DataService serializes.
+/// </summary>
+[JsonSerializable(typeof(ZenviVia.Core.InvoiceStore))]
+[JsonSerializable(typeof(DataService.EncMarker))]
+[JsonSerializable(typeof(string))]
+[JsonSerializable(typeof(IReadOnlyCollection<DataService.InvoiceProfileParityDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoiceClient>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.Invoice>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoiceLine>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoicePayment>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoiceCredit>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoiceAttachment>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.RecurringInvoiceTemplate>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Business1099PaymentDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessAssetDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessMileageTripDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessMonthlyDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessSettingDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ScheduleCMappingDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Account>))]
+[JsonSerializable(typeof(IReadOnlyCollection<AccountBalance>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Category>))]
+[JsonSerializable(typeof(IReadOnlyCollection<LedgerTransaction>))]
+[JsonSerializable(typeof(IReadOnlyCollection<TransactionSplit>))]
+[JsonSerializable(typeof(IReadOnlyCollection<TransactionOverride>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Loan>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Holding>))]
+[JsonSerializable(typeof(IReadOnlyCollection<HoldingLot>))]
+[JsonSerializable(typeof(IReadOnlyCollection<SecurityPrice>))]
+[JsonSerializable(typeof(IReadOnlyCollection<PersonalKeyValueRow>))]
+[JsonSerializable(typeof(IReadOnlyCollection<EquityGrant>))]
+[JsonSerializable(typeof(IReadOnlyCollection<EquityVest>))]
+[JsonSerializable(typeof(IReadOnlyCollection<EquitySale>))]
+internal sealed partial class DataServiceDefaultJsonContext : JsonSerializerContext
+{
+}

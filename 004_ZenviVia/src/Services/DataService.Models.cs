@@ -1,0 +1,48 @@
+using ZenviVia.Core;
+using Microsoft.Data.Sqlite;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace ZenviVia.Services;
+
+// Source-generated System.Text.Json context: serialization through it only handles the types
+// listed here, so a new record shape written to or read from JSON needs its own attribute or it
+// fails at runtime instead of at compile time. Collections are registered as IReadOnlyCollection,
+// so callers must serialize with that declared type to pick up these entries. The string entry
+// lets plain text values go through the same context. Being partial with no body, its members come
+// from the source generator.
+[JsonSerializable(typeof(InvoiceStore))]
+[JsonSerializable(typeof(DataService.EncMarker))]
+[JsonSerializable(typeof(string))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoiceClient>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.Invoice>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoiceLine>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoicePayment>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoiceCredit>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.InvoiceAttachment>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ZenviVia.Core.RecurringInvoiceTemplate>))]
+[JsonSerializable(typeof(IReadOnlyCollection<DataService.InvoiceProfileParityDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Business1099PaymentDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessAssetDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessMileageTripDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessMonthlyDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessSettingDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ScheduleCMappingDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Account>))]
+[JsonSerializable(typeof(IReadOnlyCollection<AccountBalance>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Category>))]
+[JsonSerializable(typeof(IReadOnlyCollection<LedgerTransaction>))]
+[JsonSerializable(typeof(IReadOnlyCollection<TransactionSplit>))]
+[JsonSerializable(typeof(IReadOnlyCollection<TransactionOverride>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Loan>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Holding>))]
+[JsonSerializable(typeof(IReadOnlyCollection<HoldingLot>))]
+[JsonSerializable(typeof(IReadOnlyCollection<SecurityPrice>))]
+[JsonSerializable(typeof(IReadOnlyCollection<PersonalKeyValueRow>))]
+[JsonSerializable(typeof(IReadOnlyCollection<EquityGrant>))]
+[JsonSerializable(typeof(IReadOnlyCollection<EquityVest>))]
+[JsonSerializable(typeof(IReadOnlyCollection<EquitySale>))]
+internal sealed partial class DataServiceDefaultJsonContext : JsonSerializerContext;

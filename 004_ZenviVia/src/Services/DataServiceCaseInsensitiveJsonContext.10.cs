@@ -1,0 +1,23 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Data.Sqlite;
+using ZenviVia.Core;
+using Core = ZenviVia.Core;
+using ZenviVia.FinanceCore;
+
+namespace ZenviVia.Services;
+
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(List<ScheduleCContractorOrganizer>))]
+[JsonSerializable(typeof(List<ScheduleCVehicleOrganizer>))]
+[JsonSerializable(typeof(List<ScheduleCAssetOrganizer>))]
+[JsonSerializable(typeof(ScheduleCHomeOfficeOrganizer))]
+[JsonSerializable(typeof(ScheduleCCogsOrganizer))]
+[JsonSerializable(typeof(ScheduleCAccrualOrganizer))]
+[JsonSerializable(typeof(ScheduleCReturnHandoff))]
+[JsonSerializable(typeof(List<MoneyStateImportEvent>))]
+[JsonSerializable(typeof(List<PayeeHeuristicJson>))]
+internal sealed partial class DataServiceCaseInsensitiveJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using ZenviVia.Core;
+
+namespace ZenviVia.Services;
+
+// Case-insensitive companion to DataServiceJsonContext — used where tolerant
+// deserialization of lenient input is required.
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true)]
+[JsonSerializable(typeof(List<ScheduleCContractorOrganizer>))]
+[JsonSerializable(typeof(List<ScheduleCVehicleOrganizer>))]
+[JsonSerializable(typeof(List<ScheduleCAssetOrganizer>))]
+[JsonSerializable(typeof(ScheduleCHomeOfficeOrganizer))]
+[JsonSerializable(typeof(ScheduleCCogsOrganizer))]
+[JsonSerializable(typeof(ScheduleCAccrualOrganizer))]
+[JsonSerializable(typeof(ScheduleCReturnHandoff))]
+[JsonSerializable(typeof(List<MoneyStateImportEvent>))]
+[JsonSerializable(typeof(List<PayeeHeuristicJson>))]
+internal sealed partial class DataServiceCaseInsensitiveJsonContext : JsonSerializerContext;

@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Microsoft.Data.Sqlite;
+using SQLitePCL;
+using ZenviVia.Core;
+
+namespace ZenviVia.Services;
+
+/// <summary>
+/// Source-generated JSON context for the data transfer types used
+/// by <see cref="DataService"/>.
+/// </summary>
+// ── Encryption marker ──────────────────────────────────────────────
+[JsonSerializable(typeof(DataService.EncMarker))]
+[JsonSerializable(typeof(string))]
+// ── Invoicing and business ─────────────────────────────────────────
+[JsonSerializable(typeof(IReadOnlyCollection<DataService.InvoiceProfileParityDto>))]
+[JsonSerializable(typeof(InvoiceStore))]
+[JsonSerializable(typeof(IReadOnlyCollection<InvoiceClient>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Invoice>))]
+[JsonSerializable(typeof(IReadOnlyCollection<InvoiceLine>))]
+[JsonSerializable(typeof(IReadOnlyCollection<InvoicePayment>))]
+[JsonSerializable(typeof(IReadOnlyCollection<InvoiceCredit>))]
+[JsonSerializable(typeof(IReadOnlyCollection<InvoiceAttachment>))]
+[JsonSerializable(typeof(IReadOnlyCollection<RecurringInvoiceTemplate>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Business1099PaymentDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessAssetDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessMileageTripDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessMonthlyDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<BusinessSettingDto>))]
+[JsonSerializable(typeof(IReadOnlyCollection<ScheduleCMappingDto>))]
+// ── Finance tables ─────────────────────────────────────────────────
+[JsonSerializable(typeof(IReadOnlyCollection<Account>))]
+[JsonSerializable(typeof(IReadOnlyCollection<AccountBalance>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Category>))]
+[JsonSerializable(typeof(IReadOnlyCollection<LedgerTransaction>))]
+[JsonSerializable(typeof(IReadOnlyCollection<TransactionSplit>))]
+[JsonSerializable(typeof(IReadOnlyCollection<TransactionOverride>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Loan>))]
+[JsonSerializable(typeof(IReadOnlyCollection<Holding>))]
+[JsonSerializable(typeof(IReadOnlyCollection<HoldingLot>))]
+[JsonSerializable(typeof(IReadOnlyCollection<SecurityPrice>))]
+[JsonSerializable(typeof(IReadOnlyCollection<PersonalKeyValueRow>))]
+// ── Equity ──────────────────────────────────────────────────────────
+[JsonSerializable(typeof(IReadOnlyCollection<EquityGrant>))]
+[JsonSerializable(typeof(IReadOnlyCollection<EquityVest>))]
+[JsonSerializable(typeof(IReadOnlyCollection<EquitySale>))]
+internal sealed partial class DataServiceDefaultJsonContext : JsonSerializerContext;
