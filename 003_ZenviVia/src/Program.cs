@@ -1,0 +1,66 @@
+using ZenviVia.Core;
+using ZenviVia.Services;
+
+namespace ZenviVia;
+
+/// <summary>
+/// The host start: builds the local web app on loopback, with the data folder, services, gates and
+/// routes the rest of the code expects, and opens the browser when BrowserLaunchPolicy says so.
+/// </summary>
+public partial class Program
+{
+    public static void Main(string[] args) => BuildApp(args).Run();
+
+    public static WebApplication BuildApp(string[] args, Action<WebApplicationBuilder>? configure = null)
+    {
+        UsCulture.ApplyAsProcessDefault();
+        var builder = WebApplication.CreateBuilder(args);
+        configure?.Invoke(builder);
+        var config = builder.Configuration;
+        if (string.IsNullOrWhiteSpace(config["DataFolder"]))
+        {
+            config["DataFolder"] = DataFolderLocator.DefaultInstalled(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                OperatingSystem.IsWindows(),
+                !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(BrowserLaunchPolicy.ShellEnvironmentVariable)));
+        }
+        Directory.CreateDirectory(config["DataFolder"]!);
+
+        int port = StartupPort(config);
+        if (string.IsNullOrWhiteSpace(config["urls"]))
+            builder.WebHost.UseUrls(LocalEndpoint.LoopbackUrl(port));
+
+        builder.Services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
+
+        var app = builder.Build();
+        app.UseExceptionHandler("/Error");
+        app.UseStaticFiles();
+        app.UseRouting();
+        app.MapRazorPages();
+
+        app.Lifetime.ApplicationStarted.Register(() => OpenBrowserIfAsked(app, args, port));
+        return app;
+    }
+
+    /// <summary>The preferred port: ASPNETCORE_URLS when given, else the default.</summary>
+    private static int StartupPort(IConfiguration config)
+        => LocalEndpoint.StartupPortFromUrls(config["urls"] ?? "");
+
+    private static void OpenBrowserIfAsked(WebApplication app, string[] args, int port)
+    {
+        if (!BrowserLaunchPolicy.ShouldAutoOpenBrowser(app.Environment.EnvironmentName, args,
+                Environment.GetEnvironmentVariable, OperatingSystem.IsLinux()))
+            return;
+        string url = LocalEndpoint.LoopbackUrl(port) + BrowserLaunchPolicy.GetOpenPath(args);
+        try
+        {
+            System.Diagnostics.Process.Start(OperatingSystem.IsWindows()
+                ? new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }
+                : new System.Diagnostics.ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open", url));
+        }
+        catch (Exception ex)
+        {
+            app.Logger.LogWarning(ex, "Could not open the browser at {Url}", url);
+        }
+    }
+}
