@@ -14,6 +14,8 @@ public partial class Program
     public static WebApplication BuildApp(string[] args, Action<WebApplicationBuilder>? configure = null)
     {
         UsCulture.ApplyAsProcessDefault();
+        // QuestPDF asks the host to declare its licence once, before any document is generated.
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
         var builder = WebApplication.CreateBuilder(args);
         configure?.Invoke(builder);
         var config = builder.Configuration;
@@ -30,7 +32,13 @@ public partial class Program
         if (string.IsNullOrWhiteSpace(config["urls"]))
             builder.WebHost.UseUrls(LocalEndpoint.LoopbackUrl(port));
 
-        builder.Services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
+        var services = builder.Services;
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<InvoicePdfService>();
+        services.AddSingleton<ClientStatementPdfService>();
+        services.AddSingleton<SurvivorSheetPdfService>();
+
+        services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 
         var app = builder.Build();
         app.UseExceptionHandler("/Error");

@@ -1,4 +1,3 @@
-using ZenviVia.Data;
 
 namespace ZenviVia.Services;
 

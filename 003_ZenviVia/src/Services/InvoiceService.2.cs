@@ -1,5 +1,5 @@
 using System.Text.Json;
-using ZenviVia.Data;
+
 using ZenviVia.FinanceCore;
 
 namespace ZenviVia.Services;

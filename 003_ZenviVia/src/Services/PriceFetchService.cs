@@ -1,7 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZenviVia.Data.Models;
+
 
 namespace ZenviVia.Services;
 
