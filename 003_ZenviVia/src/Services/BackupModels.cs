@@ -1,0 +1,164 @@
+using ZenviVia.Core;
+
+namespace ZenviVia.Services;
+
+/// <summary>What a backup run wrote.</summary>
+public sealed class BackupResult
+{
+    public string Path { get; init; } = "";
+    public string FileName { get; init; } = "";
+    public DateTime CreatedAt { get; init; }
+    public long SizeBytes { get; init; }
+    public long UncompressedBytes { get; init; }
+    public int FileCount { get; init; }
+    public int FilesSkipped { get; init; }
+    public IReadOnlyList<string> SkippedFiles { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> NotStoredExactly { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string> LeftOutByName { get; init; } = Array.Empty<string>();
+    /// <summary>Every skipped file is named in SkippedFiles (none was left out of the list).</summary>
+    public bool SkippedFilesFullyNamed { get; init; } = true;
+    /// <summary>Links in the data folder that the backup did not follow.</summary>
+    public IReadOnlyList<string> LinksLeftOut { get; init; } = Array.Empty<string>();
+    public int DurationMs { get; init; }
+    public int OldBackupsPruned { get; set; }
+}
+
+/// <summary>One backup file on disk.</summary>
+public sealed class BackupInfo
+{
+    public string FileName { get; init; } = "";
+    public DateTime CreatedAt { get; init; }
+    public long SizeBytes { get; init; }
+    public string FullPath { get; init; } = "";
+    public bool IsSafetyBackup { get; init; }
+    public bool IsAutoBackup { get; init; }
+    /// <summary>The files the backup's own list says it skipped; null when it has no list.</summary>
+    public IReadOnlyList<string>? SkippedFiles { get; init; }
+    public bool SkippedFilesFullyNamed { get; init; } = true;
+    /// <summary>What the backup recorded about links it left out.</summary>
+    public LinksLeftOutRecord LinksLeftOutRecord { get; init; } = LinksLeftOutRecord.NoRecord;
+}
+
+/// <summary>The list of skipped files a backup carries, and whether it names every one.</summary>
+public sealed record SkippedFilesList(IReadOnlyList<string> Names, bool FullyNamed);
+
+/// <summary>Whether a backup recorded the links it left out, and which.</summary>
+public enum LinksLeftOutState { None, Recorded, Unreadable }
+
+/// <summary>A backup's record of the links it left out: none, a readable list, or a record that can't be read.</summary>
+public sealed record LinksLeftOutRecord(LinksLeftOutState State, IReadOnlyList<string> Links, int Count)
+{
+    public static LinksLeftOutRecord NoRecord { get; } = new(LinksLeftOutState.None, Array.Empty<string>(), 0);
+    public static LinksLeftOutRecord CannotBeRead { get; } = new(LinksLeftOutState.Unreadable, Array.Empty<string>(), 0);
+    public static LinksLeftOutRecord Of(IReadOnlyList<string> links) => new(LinksLeftOutState.Recorded, links, links.Count);
+}
+
+/// <summary>How far a data-folder switch (explore, clear, load) got, so a failure can say what was done.</summary>
+public sealed class DataFolderTransitionProgress
+{
+    public bool SafetyBackupAttempted { get; set; }
+    public BackupResult? SafetyBackup { get; set; }
+    public bool TransitionStarted { get; set; }
+}
+
+/// <summary>What a data-folder transition returned, and the safety backup taken before it (if one was kept).</summary>
+public sealed record DataFolderTransitionResult<T>(T Result, BackupResult? SafetyBackup);
+
+/// <summary>What a restore did.</summary>
+public sealed class RestoreResult
+{
+    public string RestoredFrom { get; init; } = "";
+    public int FilesRestored { get; init; }
+    public string SafetyBackupFileName { get; init; } = "";
+    public LinksLeftOutRecord SafetyBackupLinksLeftOut { get; init; } = LinksLeftOutRecord.NoRecord;
+    public LinksLeftOutRecord SourceLinksLeftOut { get; init; } = LinksLeftOutRecord.NoRecord;
+}
+
+/// <summary>A restore that stopped, with the safety backup it made first (if any).</summary>
+public sealed class RestoreFailedException : Exception
+{
+    public RestoreFailedException(string message, string safetyBackupFileName, LinksLeftOutRecord safetyBackupLinksLeftOut, Exception? inner = null)
+        : base(message, inner)
+    {
+        SafetyBackupFileName = safetyBackupFileName;
+        SafetyBackupLinksLeftOut = safetyBackupLinksLeftOut;
+    }
+
+    public string SafetyBackupFileName { get; }
+    public LinksLeftOutRecord SafetyBackupLinksLeftOut { get; }
+}
+
+/// <summary>A set-aside whose snapshot could not be made complete, so nothing was moved.</summary>
+public sealed class SetAsideSnapshotIncompleteException : IOException
+{
+    public SetAsideSnapshotIncompleteException(string message, BackupResult? snapshot = null) : base(message) => Snapshot = snapshot;
+    public BackupResult? Snapshot { get; }
+}
+
+/// <summary>Credentials bound to this machine that a restore keeps rather than overwrites.</summary>
+public enum MachineBoundCredentialKind { License, Activation, LegalAcceptance, Device, AppPassword, DataKey }
+
+/// <summary>How far a restore from a recovery-keyed backup got (its journal's phase).</summary>
+public enum KeyedRestorePhase { Untouched, Prepared, Replacing, Installing, Installed, Complete, Abandoning, Unreadable }
+
+/// <summary>What proved the restored folder's data.</summary>
+public enum KeyedRestoreFolderProof { None, Backup, Snapshot, Household }
+
+public enum KeyedRestoreOutcome
+{
+    Restored, RestoredSessionOnly, NothingToFinish, BackupChanged, RestoreIncomplete, NotAnAutomaticBackup,
+    NoRecoveryKey, KeyNotRecognized, NotThisBackupsKey, RecoveryInformationDamaged, SetUpByANewerBrimeMex, DataNotProven,
+}
+
+/// <summary>Why a typed recovery key can't open a backup's key wrap.</summary>
+public enum KeyedRestoreKeyRefusal
+{
+    None, NoRecoveryKey, KeyNotRecognized, NotThisBackupsKey, NotAnAutomaticBackup, RecoveryInformationDamaged, SetUpByANewerBrimeMex,
+}
+
+public enum KeyedRestoreCompleteOutcome { Completed, NothingToComplete, NotInstalled, NotVerified }
+
+public enum KeyedRestoreAbandonOutcome { Abandoned, NothingToAbandon, NeedsAcknowledgment }
+
+/// <summary>The ways out of an unfinished keyed restore.</summary>
+public enum KeyedRestoreExit { RollBack, CompleteInPlace, Finish, Abandon }
+
+/// <summary>The result of a keyed restore attempt.</summary>
+public sealed record KeyedRestoreResult(
+    KeyedRestoreOutcome Outcome,
+    KeyedRestoreFolderProof? Proof,
+    string SafetyBackupFileName,
+    int FilesRestored,
+    DataRecoveryKey.ParseStatus KeyParse);
+
+/// <summary>What an unfinished keyed restore left, and which exits it offers.</summary>
+public sealed record KeyedRestoreExits(
+    KeyedRestorePhase Phase,
+    string Archive,
+    string Snapshot,
+    bool ArchiveMatches,
+    bool SnapshotMatches,
+    bool CanFinish,
+    bool FinishNeedsNoRollbackPointAcknowledgment,
+    bool CanRollBack,
+    bool CanCompleteInPlace,
+    bool CanAbandon,
+    bool AbandonNeedsAcknowledgment,
+    bool ResumableButUnwitnessed,
+    bool FolderOpensHere,
+    KeyedRestoreExit Recommended,
+    bool FolderNotVerified,
+    KeyedRestoreFolderProof Proven,
+    bool KeepWasUnverified,
+    string? OmissionsRefusal)
+{
+    public string ArchiveSha256 { get; init; } = "";
+    public LinksLeftOutRecord? ArchiveLinksLeftOut { get; init; }
+    public LinksLeftOutRecord? SnapshotLinksLeftOut { get; init; }
+    public bool MayHoldTheSnapshot { get; init; }
+    public IReadOnlyList<string>? ArchiveOmittedFiles { get; init; }
+    public bool ArchiveOmissionsUnknown { get; init; }
+    /// <summary>The archive's omissions could not be confirmed.</summary>
+    public bool OmissionsUnconfirmed => ArchiveOmissionsUnknown;
+    public bool HoldsTheSnapshot => MayHoldTheSnapshot;
+}
