@@ -35,8 +35,11 @@ public sealed class BackupInfo
     /// <summary>The files the backup's own list says it skipped; null when it has no list.</summary>
     public IReadOnlyList<string>? SkippedFiles { get; init; }
     public bool SkippedFilesFullyNamed { get; init; } = true;
-    /// <summary>What the backup recorded about links it left out.</summary>
-    public LinksLeftOutRecord LinksLeftOutRecord { get; init; } = LinksLeftOutRecord.NoRecord;
+    /// <summary>What the backup recorded about links it left out (read from the archive's comment).</summary>
+    public LinksLeftOutRecord LinksLeftOutRecord => BackupService.ReadLinksLeftOut(FullPath);
+    /// <summary>The digest a restore without this backup's omitted files must be confirmed with; null when it omits nothing by name.</summary>
+    public string? OmissionToken => SkippedFilesFullyNamed && SkippedFiles is { Count: > 0 } skipped
+        ? BackupService.OmissionAcknowledgementToken(FileName, skipped) : null;
 }
 
 /// <summary>The list of skipped files a backup carries, and whether it names every one.</summary>
@@ -68,31 +71,35 @@ public sealed record DataFolderTransitionResult<T>(T Result, BackupResult? Safet
 public sealed class RestoreResult
 {
     public string RestoredFrom { get; init; } = "";
+    public RestoreMode Mode { get; init; }
     public int FilesRestored { get; init; }
     public string SafetyBackupFileName { get; init; } = "";
     public LinksLeftOutRecord SafetyBackupLinksLeftOut { get; init; } = LinksLeftOutRecord.NoRecord;
     public LinksLeftOutRecord SourceLinksLeftOut { get; init; } = LinksLeftOutRecord.NoRecord;
+    /// <summary>The files the backup lacks that the user agreed to restore without.</summary>
+    public IReadOnlyList<string> OmittedFiles { get; init; } = Array.Empty<string>();
+    /// <summary>The backup's own passphrase opened its data.</summary>
+    public bool UnlockedWithBackupPassphrase { get; init; }
 }
 
 /// <summary>A restore that stopped, with the safety backup it made first (if any).</summary>
 public sealed class RestoreFailedException : Exception
 {
-    public RestoreFailedException(string message, string safetyBackupFileName, LinksLeftOutRecord safetyBackupLinksLeftOut, Exception? inner = null)
-        : base(message, inner)
-    {
-        SafetyBackupFileName = safetyBackupFileName;
-        SafetyBackupLinksLeftOut = safetyBackupLinksLeftOut;
-    }
+    public RestoreFailedException(string message, string safetyBackupFileName, Exception? inner = null)
+        : base(message, inner) => SafetyBackupFileName = safetyBackupFileName;
 
     public string SafetyBackupFileName { get; }
-    public LinksLeftOutRecord SafetyBackupLinksLeftOut { get; }
+    public LinksLeftOutRecord SafetyBackupLinksLeftOut { get; init; } = LinksLeftOutRecord.NoRecord;
 }
 
 /// <summary>A set-aside whose snapshot could not be made complete, so nothing was moved.</summary>
 public sealed class SetAsideSnapshotIncompleteException : IOException
 {
-    public SetAsideSnapshotIncompleteException(string message, BackupResult? snapshot = null) : base(message) => Snapshot = snapshot;
-    public BackupResult? Snapshot { get; }
+    public SetAsideSnapshotIncompleteException(string message, Exception inner, string? blockingFile = null)
+        : base(message, inner) => BlockingFile = blockingFile;
+
+    /// <summary>The file (or unlisted folder, ending in /) that kept the snapshot from being complete, when known.</summary>
+    public string? BlockingFile { get; }
 }
 
 /// <summary>Credentials bound to this machine that a restore keeps rather than overwrites.</summary>
@@ -129,7 +136,12 @@ public sealed record KeyedRestoreResult(
     KeyedRestoreFolderProof? Proof,
     string SafetyBackupFileName,
     int FilesRestored,
-    DataRecoveryKey.ParseStatus KeyParse);
+    DataRecoveryKey.ParseStatus KeyParse)
+{
+    public LinksLeftOutRecord SafetyBackupLinksLeftOut { get; init; } = LinksLeftOutRecord.NoRecord;
+    public LinksLeftOutRecord SourceLinksLeftOut { get; init; } = LinksLeftOutRecord.NoRecord;
+    public IReadOnlyList<string> OmittedFiles { get; init; } = Array.Empty<string>();
+}
 
 /// <summary>What an unfinished keyed restore left, and which exits it offers.</summary>
 public sealed record KeyedRestoreExits(

@@ -181,7 +181,7 @@ public partial class BackupService
             linksLeftOut.Add(UnnamedLinkLeftOut);
         if (linksLeftOut.Count > 0)
             _log.LogWarning("Backup left out {Count} link(s) in the data folder, which it does not follow: {Links}", linksLeftOut.Count, string.Join(", ", linksLeftOut));
-        var comment = WriteLinksLeftOutComment(linksLeftOut);
+        var comment = LinksLeftOutComment(linksLeftOut);
 
         if (requireComplete && unlistableFolders.Count > 0)
             throw new UnauthorizedAccessException("BrimeMex couldn't list the folder " + unlistableFolders[0] + " in your data folder.");

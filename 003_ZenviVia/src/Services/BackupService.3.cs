@@ -214,7 +214,7 @@ public partial class BackupService
                     var safety = CreateBackupLocked("pre-restore-", true, false, true, out snapshotSha256);
                     snapshot = safety.FileName;
                     snapshotLinksLeftOut = LinksLeftOutRecord.Of(safety.LinksLeftOut);
-                    snapshotLinksComment = WriteLinksLeftOutComment(safety.LinksLeftOut);
+                    snapshotLinksComment = LinksLeftOutComment(safety.LinksLeftOut);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {

@@ -41,7 +41,7 @@ public partial class BackupService
             if (shouldCreateSafetyBackup())
             {
                 progress.SafetyBackupAttempted = true;
-                safety = CreateBackupLocked(safetyBackupPrefix, staged: true, metered: false);
+                safety = CreateBackupLocked(safetyBackupPrefix, requireComplete: true, prune: false);
                 progress.SafetyBackup = safety;
             }
             _data.RecordDataFolderReplacement();
@@ -296,7 +296,7 @@ public partial class BackupService
     public static (IReadOnlyList<string>, IReadOnlyList<string>) SplitByCause(IReadOnlyList<string> names) =>
         (names.Where(LeftOutByItsName).ToList(), names.Where(n => !LeftOutByItsName(n)).ToList());
 
-    public static (IReadOnlyList<string>, IReadOnlyList<string>, IReadOnlyList<string>) SplitByKind(IReadOnlyList<string> names)
+    public static (IReadOnlyList<string> byName, IReadOnlyList<string> folders, IReadOnlyList<string> files) SplitByKind(IReadOnlyList<string> names)
     {
         var (byName, other) = SplitByCause(names);
         return (byName, other.Where(IsUnlistedFolder).ToList(), other.Where(n => !IsUnlistedFolder(n)).ToList());
