@@ -23,25 +23,6 @@ public sealed class BackupResult
     public int OldBackupsPruned { get; set; }
 }
 
-/// <summary>One backup file on disk.</summary>
-public sealed class BackupInfo
-{
-    public string FileName { get; init; } = "";
-    public DateTime CreatedAt { get; init; }
-    public long SizeBytes { get; init; }
-    public string FullPath { get; init; } = "";
-    public bool IsSafetyBackup { get; init; }
-    public bool IsAutoBackup { get; init; }
-    /// <summary>The files the backup's own list says it skipped; null when it has no list.</summary>
-    public IReadOnlyList<string>? SkippedFiles { get; init; }
-    public bool SkippedFilesFullyNamed { get; init; } = true;
-    /// <summary>What the backup recorded about links it left out (read from the archive's comment).</summary>
-    public LinksLeftOutRecord LinksLeftOutRecord => BackupService.ReadLinksLeftOut(FullPath);
-    /// <summary>The digest a restore without this backup's omitted files must be confirmed with; null when it omits nothing by name.</summary>
-    public string? OmissionToken => SkippedFilesFullyNamed && SkippedFiles is { Count: > 0 } skipped
-        ? BackupService.OmissionAcknowledgementToken(FileName, skipped) : null;
-}
-
 /// <summary>The list of skipped files a backup carries, and whether it names every one.</summary>
 public sealed record SkippedFilesList(IReadOnlyList<string> Names, bool FullyNamed);
 
