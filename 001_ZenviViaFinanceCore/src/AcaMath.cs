@@ -156,7 +156,7 @@ public static class AcaMath
             decimal infFactor = (decimal)Math.Pow(1 + (double)infl, year);
             decimal pensionAnnual = (pAge >= i.PrimaryPensionStartAge && pAge <= i.PrimaryDeathAge) ? i.PrimaryPensionMonthly * 12m / infFactor : 0m;
             var hh = RetirementProjectionEngine.HouseholdSsMonthlyValidated(i, status, primaryPia, spousePia, ssOwnPrimaryPia, ssOwnSpousePia);
-            decimal pSsMo = hh.PrimaryMonthly, sSsMo = hh.SpouseMonthly;
+            decimal pSsMo = hh.Primary, sSsMo = hh.Spouse;
             decimal ssAnnual = (pSsMo + sSsMo) * 12m;
 
             decimal spending = status.PrimaryAlive && status.SpouseAlive ? i.AnnualSpendingToday : i.AnnualSpendingToday * (i.SoloSpendingRatio / 100m);

@@ -34,7 +34,7 @@ public static class ClaimAndStrategyScenarios
             c.PrimarySsClaimAge = age;
             var proj = RetirementProjectionEngine.ProjectRetirement(c, rsuByYear, currentYear);
             var mc = RetirementProjectionEngine.RunMonteCarlo(c, rsuByYear, currentYear);
-            var monthly = SocialSecurityMath.ResolveOwnBenefitValidated(c, female: false);
+            var monthly = SocialSecurityMath.ResolveOwnBenefitValidated(c, spouse: false);
             // Counts from the later of the claim age and the current age through the death age,
             // inclusive. Example: claim 62, already 65, death 90 gives 26 years. The result is 0
             // if the death age comes first.
@@ -103,7 +103,7 @@ public static class ClaimAndStrategyScenarios
             decimal AtAge(int age) => mc.Percentiles.FirstOrDefault(p => p.PrimaryAge == age)?.P50 ?? 0m;
             // Benefit at the claim age this scenario actually uses — not the caller
             // base plan's age.
-            var monthly = SocialSecurityMath.ResolveOwnBenefitValidated(c, female: false);
+            var monthly = SocialSecurityMath.ResolveOwnBenefitValidated(c, spouse: false);
             var survivorOutlook = SocialSecurityMath.ComputeSpousalSurvivor(c);
             decimal survivorMonthly = survivorOutlook.SpouseSurvivorBenefit;
             decimal postDeathEffective = Math.Max(survivorOutlook.SpouseOwnBenefit, survivorMonthly);

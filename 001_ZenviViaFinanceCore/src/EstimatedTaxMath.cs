@@ -2,14 +2,6 @@ using System;
 
 namespace ZenviVia.FinanceCore;
 
-/// <summary>Binding required-annual-payment path after the §6654(d) safe-harbor minimum.</summary>
-public enum EstimatedTaxBindingPath
-{
-    PriorYear,
-    CurrentYear,
-    None,
-}
-
 /// <summary>
 /// Quarterly estimated tax under IRC §6654 — a POSTURE (required-payment obligation), not a determination
 /// that an underpayment penalty applies. The safe-harbor "not less than" framing; the taxpayer may use the

@@ -113,7 +113,7 @@ public static class MarginalStackMath
         // With no SE profit, or profit below the §199A band, both readings give the same result,
         // so one context serves every segment. An unanswered question defaults to the
         // specified-service reading.
-        if (scheduleCNetProfit <= 0m || sstbContext.QbiPhase == QbiPhase.None)
+        if (scheduleCNetProfit <= 0m || sstbContext.QbiPhase == QbiPhase.BelowThreshold)
             return (sstbContext, sstbContext);
 
         // Both readings are rebuilt even when the question is answered, because the SE line's text
@@ -287,7 +287,7 @@ public static class MarginalStackMath
         var unknownGains = c.QbiGainsKnown ? ""
             : "; your bracket above is read before this deduction because net capital gains aren't known here";
 
-        if (c.QbiPhase != QbiPhase.None)
+        if (c.QbiPhase != QbiPhase.BelowThreshold)
         {
             AddQbiInOrAboveBand(components, c, QbiLabel, unknownGains);
             return;

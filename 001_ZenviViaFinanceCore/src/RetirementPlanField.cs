@@ -1,12 +1,5 @@
 namespace ZenviVia.FinanceCore;
 
-public enum RetirementPlanFieldUnit
-{
-    Age,
-    Percent,
-    Dollars,
-}
-
 public sealed class RetirementPlanField
 {
     private readonly Func<RetirementInputs, decimal> _read;
