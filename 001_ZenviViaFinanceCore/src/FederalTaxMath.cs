@@ -189,13 +189,14 @@ public static class FederalTaxMath
         if (measure(0m) >= limit) return 0m;
         if (measure(upper) <= limit) return Math.Floor(upper * 100m) / 100m;
         decimal lo = 0m, hi = upper;
-        while (hi - lo > 0.005m)
+        while (hi - lo > 0.0001m)
         {
             decimal mid = (lo + hi) / 2m;
             if (measure(mid) <= limit) lo = mid;
             else hi = mid;
         }
-        return Math.Floor(lo * 100m) / 100m;
+        decimal cents = Math.Floor(lo * 100m) / 100m;
+        return measure(cents + 0.01m) <= limit ? cents + 0.01m : cents;
     }
 
     private static decimal[] TopsOf(TaxYearData t, bool single) => single ? t.FedBracketTopsSingle : t.FedBracketTopsMfj;

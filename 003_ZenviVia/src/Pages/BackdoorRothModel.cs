@@ -163,7 +163,7 @@ public class BackdoorRothModel(DataService data) : PageModel
             var basis = accountant.Filing;
             // The full household income is priced as business income, with every retirement and
             // self-employment offset set to zero.
-            const MarginalIncomeType marginalIncomeType = MarginalIncomeType.Business;
+            const MarginalIncomeType marginalIncomeType = MarginalIncomeType.SelfEmployment;
             var marginalIncome = accountant.AnnualHouseholdIncome;
             var gross = accountant.AnnualHouseholdIncome;
             const decimal taxable401k = 0m, retirement = 0m;

@@ -117,7 +117,7 @@ public class HsaModel : PageModel
             // Income is passed as both total and the current stack position, asking for the rate
             // on the next ordinary dollar.
             var segment = MarginalStackMath.RateForNextDollar(
-                MarginalIncomeType.Ordinary,
+                MarginalIncomeType.OrdinaryPassive,
                 taxContext.AnnualHouseholdIncome,
                 taxContext.AnnualHouseholdIncome,
                 0m, 0m, 0m,

@@ -141,7 +141,7 @@ public class TaxLossHarvestModel : PageModel
                         // worth seeing as a replacement candidate; only its
                         // missing cost basis keeps it out of the loss math.
                         if (lot.Quantity > 0)
-                            purchases.Add(new TlhPurchase(holding.Symbol, lot.PurchaseDate, realOpenDate, TlhPurchaseAccountKind.Unknown));
+                            purchases.Add(new TlhPurchase(holding.Symbol, lot.PurchaseDate, realOpenDate, TlhPurchaseAccountKind.Taxable));
                         continue;
                     }
                     lots.Add(new TlhLot(holding.Symbol, lot.Quantity, lot.CostBasisTotal,
@@ -196,8 +196,8 @@ public class TaxLossHarvestModel : PageModel
         {
             // Both rate calls pass household income as both of the first two amounts and zero for
             // the next three, so each asks the rate on the next dollar at the current income.
-            r = MarginalStackMath.RateForNextDollar(MarginalIncomeType.Ordinary, accountant.AnnualHouseholdIncome, accountant.AnnualHouseholdIncome, 0m, 0m, 0m, filing, accountant.StateCode, TaxYear).TotalRatePct;
-            g = MarginalStackMath.RateForNextDollar(MarginalIncomeType.LongTermCap, accountant.AnnualHouseholdIncome, accountant.AnnualHouseholdIncome, 0m, 0m, 0m, filing, accountant.StateCode, TaxYear).TotalRatePct;
+            r = MarginalStackMath.RateForNextDollar(MarginalIncomeType.OrdinaryPassive, accountant.AnnualHouseholdIncome, accountant.AnnualHouseholdIncome, 0m, 0m, 0m, filing, accountant.StateCode, TaxYear).TotalRatePct;
+            g = MarginalStackMath.RateForNextDollar(MarginalIncomeType.LtcgQualifiedDividend, accountant.AnnualHouseholdIncome, accountant.AnnualHouseholdIncome, 0m, 0m, 0m, filing, accountant.StateCode, TaxYear).TotalRatePct;
             OrdinaryRatePct = r;
             LtcgRatePct = g;
         }
@@ -237,7 +237,7 @@ public class TaxLossHarvestModel : PageModel
         // An IRA label only counts when no employer-plan marker appears anywhere in the joined
         // label. A "401k IRA rollover" label therefore falls through to Taxable.
         if (padded.Contains(" ira ") && !employerPlan)
-            return TlhPurchaseAccountKind.Ira;
+            return TlhPurchaseAccountKind.IraOrRothIra;
 
         // a brokerage, an unmarked account, or an employer plan: its buys are
         // still purchases that can anchor a sold lot's window

@@ -111,7 +111,7 @@ public class InsuranceModel : PageModel
             // or S-corp income and no child credits, so the rate is an estimate for the next wage
             // dollar.
             MarginalRateResult rateResult = MarginalStackMath.RateForNextDollar(
-                MarginalIncomeType.W2,
+                MarginalIncomeType.OrdinaryEarned,
                 anchorGross: tax.AnnualHouseholdIncome,
                 wages: tax.AnnualHouseholdIncome,
                 selfEmploymentNet: 0m,

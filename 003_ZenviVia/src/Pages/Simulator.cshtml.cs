@@ -57,8 +57,8 @@ public class SimulatorModel : PageModel
         // One start date is shared by all three runs so their dates line up.
         StartDate = DateTime.Today;
 
-        Avalanche = _data.Simulate(Cards, budget, PayoffStrategy.HighestApr, StartDate);
-        Snowball = _data.Simulate(Cards, budget, PayoffStrategy.SmallestBalance, StartDate);
+        Avalanche = _data.Simulate(Cards, budget, PayoffStrategy.Avalanche, StartDate);
+        Snowball = _data.Simulate(Cards, budget, PayoffStrategy.Snowball, StartDate);
         PromoAware = _data.Simulate(Cards, budget, PayoffStrategy.PromoAware, StartDate);
     }
 }

@@ -130,7 +130,7 @@ public class Solo401kModel(DataService data, TimeProvider? clock = null) : PageM
             });
 
         IsSCorp = string.Equals(Entity, "scorp", StringComparison.OrdinalIgnoreCase);
-        var entity = IsSCorp ? SelfEmployedEntity.SCorp : SelfEmployedEntity.SoleProprietor;
+        var entity = IsSCorp ? SelfEmployedEntity.SCorporation : SelfEmployedEntity.SoleProprietor;
 
         // Nothing entered AND no Schedule C prefill → clearly an example figure, not a guess presented as truth.
         bool nothingEntered = CompInput == null && ExistingDeferral == 0m && Existing403bServiceCatchUp == 0m;

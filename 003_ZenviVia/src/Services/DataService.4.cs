@@ -62,7 +62,7 @@ public partial class DataService
         }
 
         // 4. Simulate payoff across the cards
-        var sim = DebtPayoffEngine.Simulate(simCards, monthlyBudget, PayoffStrategy.COD_Avalanche, today);
+        var sim = DebtPayoffEngine.Simulate(simCards, monthlyBudget, PayoffStrategy.Avalanche, today);
 
         // 5. Build rows
         var rows = new List<BtClearPlanRow>();

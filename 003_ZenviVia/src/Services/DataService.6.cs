@@ -569,7 +569,7 @@ public partial class DataService
         var returnHandoff = LoadScheduleCReturnHandoff(year);
         // Only two filing statuses come from the retirement inputs. Anything not single is treated
         // as married filing jointly.
-        var fs = retirement.IsSingle ? FilingStatus.Single : FilingStatus.MarriedFilingJointly;
+        var fs = retirement.IsSingle ? FilingStatus.Single : FilingStatus.Mfj;
         // Both conditions must hold. W-2 wages reported without attributing them to the taxpayer
         // or spouse are ignored, and SE tax is computed as if there were none.
         var ownerWagesCounted = returnHandoff.HasW2Wages == "yes"
@@ -601,7 +601,7 @@ public partial class DataService
         var depreciation = report.Depreciation!;
         var seSummary = GetSelfEmploymentTaxSummary(year);
         var retirement = LoadRetirementInputs();
-        var prefillFilingStatus = retirement.IsSingle ? FilingStatus.Single : FilingStatus.MarriedFilingJointly;
+        var prefillFilingStatus = retirement.IsSingle ? FilingStatus.Single : FilingStatus.Mfj;
         decimal? prefillMarginalRate = null;
         var prefillStateTax = false;
         // A marginal rate is only estimated when there is both household income and a profit.
@@ -609,7 +609,7 @@ public partial class DataService
         if (retirement.AnnualHouseholdIncome > 0m && report.NetProfit > 0m)
         {
             var prefillStack = MarginalStackMath.RateForNextDollar(
-                MarginalIncomeType.Business,
+                MarginalIncomeType.SelfEmployment,
                 retirement.AnnualHouseholdIncome,
                 retirement.AnnualHouseholdIncome,
                 0m,

@@ -230,7 +230,7 @@ public partial class DataService
         var sc = GetScheduleCReport(year);
         var netProfit = Math.Max(0m, sc.NetProfit);
         var retire = LoadRetirementInputs();
-        var filing = retire.IsSingle ? FilingStatus.Single : FilingStatus.Joint;
+        var filing = retire.IsSingle ? FilingStatus.Single : FilingStatus.Mfj;
         // Wages of 0 or less are passed on as 0, and W2WagesProvided is false in that case.
         var w2 = Math.Max(0m, w2OasdiWagesYtd);
         var breakdown = MarginalStackMath.AllSegments(

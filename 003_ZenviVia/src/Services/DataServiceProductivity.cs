@@ -107,7 +107,7 @@ public partial class DataService
             var expectedWithholding = usablePrior ? Math.Max(0m, ReadBusinessSetting("ExpectedWithholding", 0m)) : 0m;
 
             var rin = LoadRetirementInputs();
-            var filing = rin.IsSingle ? FilingStatus.Single : FilingStatus.MarriedFilingJointly;
+            var filing = rin.IsSingle ? FilingStatus.Single : FilingStatus.Mfj;
 
             var projPlanYear = (int)ReadBusinessSetting("ProjectionPlanYear", -1m);
             var projIncome = ReadBusinessSetting("ProjectedCurrentYearIncome", -1m);
@@ -126,7 +126,7 @@ public partial class DataService
             // Any filing value other than "joint", including a missing one, projects as Single.
             // This choice is separate from the retirement inputs' filing status, which is used for
             // the safe-harbor math.
-            var projectionKind = projJoint ? FilingStatus.MarriedFilingJointly : FilingStatus.Single;
+            var projectionKind = projJoint ? FilingStatus.Mfj : FilingStatus.Single;
             decimal? projectedCurrentYearTax = null;
             // When there is no projection, this stays at its default value, and that default is
             // what fills the projected tax fields of the plan.

@@ -597,7 +597,7 @@ public partial class DataService
                 var field = RetirementPlanFields.Find(key);
                 if (field is null)
                     continue;
-                int age = field.Unit == RetirementPlanFieldUnit.Years ? (int)field.Clamp(value.Value) : 0;
+                int age = field.Unit == RetirementPlanFieldUnit.Age ? (int)field.Clamp(value.Value) : 0;
                 if (field.Key == "PrimaryRetirementAge" && !RetirementClaimOptions.AllowsRetirement(inputs.PrimaryCurrentAge, inputs.PrimaryRetirementAge, age)
                     || field.Key == "SpouseRetirementAge" && !inputs.IsSingle && !RetirementClaimOptions.AllowsRetirement(inputs.SpouseCurrentAge, inputs.SpouseRetirementAge, age))
                     return RetirementPlanSaveResult.Fail("A saved plan cannot change retirement decisions in the past. Choose a remaining future retirement age, or clear the override to follow current inputs.");

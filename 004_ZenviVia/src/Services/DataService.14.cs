@@ -57,7 +57,7 @@ public partial class DataService
                 yearReturnHandoff,
                 year);
             var seg = MarginalStackMath.RateForNextDollar(
-                MarginalIncomeType.NET_SCHEDULE_C,
+                MarginalIncomeType.SelfEmployment,
                 nextDollarPosition.HouseholdIncome,
                 nextDollarPosition.Magi,
                 0m,

@@ -198,7 +198,7 @@ public partial class DataService
         // Same MFS precedence the "Step projection" card already uses — the saved
         // filing-status snapshot wins over LoadAccountantTaxContext's current
         // business setting; unknown/missing falls back to single.
-        var projectionFS = string.Equals((FindBusinessSettingValue(ReadBusinessSettingsRows(), "ProjectionFilingStatus") ?? "").Trim(), "joint", StringComparison.OrdinalIgnoreCase) ? FilingStatus.Joint : FilingStatus.Single;
+        var projectionFS = string.Equals((FindBusinessSettingValue(ReadBusinessSettingsRows(), "ProjectionFilingStatus") ?? "").Trim(), "joint", StringComparison.OrdinalIgnoreCase) ? FilingStatus.Mfj : FilingStatus.Single;
         var projectionW2 = ReadBusinessSetting("ProjectedCurrentYearW2Wages", -1m);
         var projectionInvestment = ReadBusinessSetting("ProjectedCurrentYearInvestmentIncome", -1m);
         decimal? projectedW2 = projectionAvailable && projectionW2 >= 0m ? projectionW2 : null;
@@ -224,7 +224,7 @@ public partial class DataService
             Year = year, HasInputs = values, InputsStale = springboardStale, SavedPlanYear = planYear,
             PriorYearTax = tax, PriorYearAgi = agi, PriorYearAgiProvided = agiProvided, ExpectedWithholding = withholding,
             Result = result, NextDeadline = next, NextDeadlineLabel = nextLabel, QuartersElapsed = quartersElapsed, DueToDate = result.PerInstallmentAmount * quartersElapsed,
-            HasProjection = projectionCurrent, ProjectionStale = projectionStale, ProjectionFilingJoint = projectionFS == FilingStatus.Joint, ProjectedCurrentYearIncome = projectionAvailable ? projectedIncome : 0m, ProjectedCurrentYearProfit = projectionAvailable ? Math.Max(0m, projectedProfit) : 0m,
+            HasProjection = projectionCurrent, ProjectionStale = projectionStale, ProjectionFilingJoint = projectionFS == FilingStatus.Mfj, ProjectedCurrentYearIncome = projectionAvailable ? projectedIncome : 0m, ProjectedCurrentYearProfit = projectionAvailable ? Math.Max(0m, projectedProfit) : 0m,
             ProjectedCurrentYearTotalTax = breakdown.ProjectedTotalTax,
             ProjectedIncomeTax = breakdown.OrdinaryIncomeTax,
             ProjectedSeTax = breakdown.SelfEmploymentTax,

@@ -379,7 +379,7 @@ public partial class DataService
             });
         }
 
-        var payoff = DebtPayoffEngine.Simulate(simCards, monthlyBudget, PayoffStrategy.PromoDeadline, today);
+        var payoff = DebtPayoffEngine.Simulate(simCards, monthlyBudget, PayoffStrategy.PromoAware, today);
 
         var rows = new List<BtClearPlanRow>();
         for (var i = 0; i < openBts.Count; i++)
