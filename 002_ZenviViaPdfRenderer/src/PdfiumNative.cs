@@ -8,6 +8,25 @@ internal static class PdfiumNative
     internal const int BitmapFormatBgrx = 3;
     internal const int RenderFlags = 513;
     internal const int RenderRotation = 0;
+    // FPDF_GetLastError codes (fpdfview.h FPDF_ERR_*).
+    internal const uint ErrorFile = 2;
+    internal const uint ErrorFormat = 3;
+    internal const uint ErrorPassword = 4;
+    internal const uint ErrorSecurity = 5;
+    internal const uint ErrorPage = 6;
+
+    /// <summary>FPDFBitmap_* pixel formats (fpdfview.h).</summary>
+    internal static class BitmapFormat
+    {
+        internal const int Bgrx = BitmapFormatBgrx;
+    }
+
+    /// <summary>FPDF_GetPageAAction types (fpdf_formfill.h FPDFPAGE_AACTION_*).</summary>
+    internal static class PageAdditionalActions
+    {
+        internal const int Open = 0;
+        internal const int Close = 1;
+    }
     private const string Library = "pdfium";
     private static string? _loadedNativeLibraryPath;
     private static nint _loadedNativeLibraryHandle;
