@@ -31,6 +31,7 @@ public partial class Program
             builder.WebHost.UseUrls(LocalEndpoint.LoopbackUrl(port));
 
         builder.Services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
+        builder.Services.AddSingleton<PdfStatementReader>();
 
         var app = builder.Build();
         app.UseExceptionHandler("/Error");

@@ -1,6 +1,3 @@
-using ZenviVia.Core.Models;
-using ZenviVia.Core.PdfParsing;
-
 namespace ZenviVia.Services;
 
 /// Snippet for the /bt Offer Inspector form.

@@ -20,8 +20,8 @@ public sealed record PdfTableResult(bool Found, string[] Headers, IReadOnlyList<
     /// A not-found result carries no headers, rows or notes and zero columns, so callers can read
     /// them without null checks.
     /// </summary>
-    public static PdfTableResult NotFound(string reason, bool noTextLayer = false)
+    public static PdfTableResult NotFound(string reason, bool noTextAtAll = false)
     {
-        return new PdfTableResult(false, [], [], 0, [], reason, noTextLayer);
+        return new PdfTableResult(false, [], [], 0, [], reason, noTextAtAll);
     }
 }

@@ -120,10 +120,10 @@ public static class PdfTableExtractor
 
         return new PdfTableResult(
             Found: true,
-            Header: header,
+            Headers: header,
             Rows: grid,
             ColumnCount: columns.Count,
-            Notes: notes);
+            Notes: notes, Reason: "", NoTextLayer: false);
     }
 
     // ---------------------------------------------------------------- whole document
