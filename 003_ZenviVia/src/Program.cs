@@ -9,7 +9,12 @@ namespace ZenviVia;
 /// </summary>
 public partial class Program
 {
-    public static void Main(string[] args) => BuildApp(args).Run();
+    public static void Main(string[] args)
+    {
+        // A confined PDF worker hop (GPM_PDF_SANDBOX_POLICY) becomes its target here, before anything else runs.
+        LinuxSandboxLauncher.ExecIfRequested();
+        BuildApp(args).Run();
+    }
 
     public static WebApplication BuildApp(string[] args, Action<WebApplicationBuilder>? configure = null)
     {
@@ -25,6 +30,7 @@ public partial class Program
                 !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(BrowserLaunchPolicy.ShellEnvironmentVariable)));
         }
         Directory.CreateDirectory(config["DataFolder"]!);
+        HouseholdDataLocations.Register(config["DataFolder"]!);
 
         int port = StartupPort(config);
         if (string.IsNullOrWhiteSpace(config["urls"]))
@@ -32,6 +38,7 @@ public partial class Program
 
         builder.Services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
         builder.Services.AddSingleton<PdfStatementReader>();
+        builder.Services.AddSingleton<PdfRendererWorkerClient>();
 
         var app = builder.Build();
         app.UseExceptionHandler("/Error");

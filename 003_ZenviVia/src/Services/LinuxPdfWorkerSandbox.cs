@@ -126,10 +126,10 @@ internal static class LinuxPdfWorkerSandbox
             Path.GetFullPath(assets.WorkingDirectory),
             Path.GetFullPath(assets.NativeLibraryPath)
         ];
-        if (assets.LaunchKind is PdfRendererLaunchKind.Executable)
+        if (assets.LaunchKind is PdfRendererLaunchKind.FrameworkDependentDotnet)
         {
-            // Only an executable launch needs the directory of its real image readable. Other
-            // launch kinds get just the working directory and native library.
+            // Only a launch through the dotnet host needs the directory of its real image (the
+            // dotnet root) readable. An apphost launch gets just the working directory and native library.
             readOnly.Add(Path.GetDirectoryName(launchImage)!);
         }
         readOnly.AddRange(ExistingSystemPaths());
