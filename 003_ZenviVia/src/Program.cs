@@ -39,6 +39,7 @@ public partial class Program
         builder.Services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
         builder.Services.AddSingleton<PdfStatementReader>();
         builder.Services.AddSingleton<PdfRendererWorkerClient>();
+        builder.Services.AddSingleton<StatementTransactionExportService>();
 
         var app = builder.Build();
         app.UseExceptionHandler("/Error");

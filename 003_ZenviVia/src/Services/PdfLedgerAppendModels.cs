@@ -1,5 +1,3 @@
-using ZenviVia.Core.Models;
-
 namespace ZenviVia.Services;
 
 /// <summary>

@@ -45,4 +45,20 @@ public class PdfStatementReaderTests
         Assert.Equal(new DateTime(2026, 1, 9), result.Transactions[1].Date);
         Assert.Equal("Grocery Market", result.Transactions[1].Description);
     }
+
+    [Fact]
+    public void WithoutAPlanRowsArePreviewOnlyAndExportWithoutADirection()
+    {
+        var reader = new PdfStatementReader();
+        var pdf = Statement();
+        var table = reader.TryExtractTable(pdf, PdfDateOrder.MonthFirst).Value;
+
+        var result = reader.ExtractTransactions(reader.TryExtractAllText(pdf).Value, null, [], table, null);
+
+        Assert.True(result.RequiresExplicitMoneyContract && result.SignConventionUnverified);
+        Assert.Equal(new[] { "date", "description", "amount" }, result.SuggestedGenericMapping);
+        Assert.Equal(PdfDateOrder.MonthFirst, result.SuggestedDateOrder);
+        var csv = System.Text.Encoding.UTF8.GetString(new StatementTransactionExportService().BuildCsv("s.pdf", result).Bytes);
+        Assert.Equal(3, csv.Split('\n').Count(line => line.Contains("Unverified")));
+    }
 }
