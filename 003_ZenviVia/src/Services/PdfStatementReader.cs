@@ -438,7 +438,7 @@ public sealed class PdfStatementReader
     private static readonly Regex NumericDate =
         new(@"^(\d{1,2})[/\-](\d{1,2})(?:[/\-](\d{4}|\d{2}))?$", RegexOptions.CultureInvariant);
     private static readonly Regex ClosingDateLabel =
-        new(@"(?:statement (?:closing )?date|closing date|statement period[^\n]*?-|billing period[^\n]*?-|period ending)\s*:?\s*" + DatePattern,
+        new(@"(?:statement (?:closing )?date|closing date(?:\s*:?\s*\S+\s*-)?|statement period[^\n]*?-|billing period[^\n]*?-|period ending)\s*:?\s*" + DatePattern,
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     private static readonly Regex BtKeyword =
         new(@"balance transfers?(?: fee)?|promotional (?:apr|rate)|introductory (?:apr|rate)|intro apr|transfer fee",
