@@ -1,8 +1,5 @@
 using Microsoft.Data.Sqlite;
 using Dapper;
-using ZenviVia.Data;
-using ZenviVia.FinanceCore.Ledger;
-using ZenviVia.FinanceCore.Household;
 
 namespace ZenviVia.Services;
 

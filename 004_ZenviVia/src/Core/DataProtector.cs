@@ -25,7 +25,10 @@ public static class DataProtector
         !s_noBackendSimulated.Value
             && (OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
                 || (OperatingSystem.IsLinux() && LinuxSecretProtector.IsAvailable)
-                || AndroidKeystoreProtector.IsAvailable);
+#if ANDROID
+                || AndroidKeystoreProtector.IsAvailable
+#endif
+                );
 
     /// <summary>
     /// Test seam: while the returned scope is alive, the current execution context
@@ -73,7 +76,11 @@ public static class DataProtector
         // Linux falls back to returning the input unchanged when Secret Service is absent. Bytes
         // must be unprotected under the same backend state as they were protected.
         if (OperatingSystem.IsLinux()) return LinuxSecretProtector.ProtectOrPassThrough(plaintext);
+#if ANDROID
         return AndroidKeystoreProtector.IsAvailable ? AndroidKeystoreProtector.Protect(plaintext) : plaintext;
+#else
+        return plaintext;
+#endif
     }
 
     public static byte[] Unprotect(byte[] ciphertext)
@@ -82,7 +89,11 @@ public static class DataProtector
         if (OperatingSystem.IsWindows()) return UnprotectWindows(ciphertext);
         if (OperatingSystem.IsMacOS()) return MacKeychainProtector.Unprotect(ciphertext);
         if (OperatingSystem.IsLinux()) return LinuxSecretProtector.UnprotectOrPassThrough(ciphertext);
+#if ANDROID
         return AndroidKeystoreProtector.IsAvailable ? AndroidKeystoreProtector.Unprotect(ciphertext) : ciphertext;
+#else
+        return ciphertext;
+#endif
     }
 
     /// <summary>Which backend is in use (never the key bytes). On
@@ -92,8 +103,10 @@ public static class DataProtector
         : OperatingSystem.IsWindows() ? "windows-dpapi"
         : OperatingSystem.IsMacOS() ? "macos-keychain"
         : OperatingSystem.IsLinux() && LinuxSecretProtector.IsAvailable ? "linux-secret-service"
+#if ANDROID
         : AndroidKeystoreProtector.IsAvailable
             ? $"android-keystore ({(AndroidKeystoreProtector.HardwareBacked is { } hb ? (hb ? "hardware-backed" : "software-backed") : "backing-unknown")})"
+#endif
         : "none (plaintext)";
 
     /// <summary>
@@ -102,11 +115,13 @@ public static class DataProtector
     /// </summary>
     public static bool EmitsSharedEnvelope => IsAvailable && !OperatingSystem.IsWindows();
 
+#if ANDROID
     /// <summary>True when the Android Keystore backend is available.</summary>
     public static bool AndroidBackendArmed => AndroidKeystoreProtector.IsAvailable;
 
     public static void RegisterAndroidRuntime(IntPtr javaVm) =>
         AndroidJni.Register(javaVm);
+#endif
 
     public static byte[] ProtectString(string plaintext) =>
         Protect(Encoding.UTF8.GetBytes(plaintext));

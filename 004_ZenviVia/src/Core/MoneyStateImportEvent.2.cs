@@ -1,6 +1,6 @@
 namespace ZenviVia.Core;
 
-public sealed class MoneyStateImportEvent
+public sealed partial class MoneyStateImportEvent
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid? ImportBatchId { get; set; }

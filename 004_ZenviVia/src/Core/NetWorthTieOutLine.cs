@@ -1,3 +1,5 @@
+using ZenviVia.Services;
+
 namespace ZenviVia.Core;
 
 /// <summary>

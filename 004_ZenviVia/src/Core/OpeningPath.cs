@@ -3,6 +3,7 @@ using System.Net;
 using System.Text;
 
 using ZenviVia.FinanceCore;
+using ZenviVia.Services;
 
 namespace ZenviVia.Core;
 

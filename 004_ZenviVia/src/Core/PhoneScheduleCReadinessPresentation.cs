@@ -1,5 +1,6 @@
 using System.IO;
 using ZenviVia.FinanceCore;
+using ZenviVia.Services;
 
 namespace ZenviVia.Core;
 

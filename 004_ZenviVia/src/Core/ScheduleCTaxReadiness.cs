@@ -1,3 +1,4 @@
+using ZenviVia.Services;
 using System.Globalization;
 
 namespace ZenviVia.Core;
@@ -576,19 +577,19 @@ public static class ScheduleCTaxReadiness
             PrepareReturnHandoff();
 
         // The rating checks in a fixed order: no source accounts, no mapped transactions and no
-        // unmapped categories gives NoSourceData; otherwise any Missing item gives InputNeeded;
+        // unmapped categories gives NotStarted; otherwise any Missing item gives NeedsWork;
         // otherwise a list holding only preparer reviews gives Ready; and an empty list gives
-        // ReconciliationRequired. So a run that finds nothing to flag is never rated Ready, which
+        // PreparerReview (reconciliation). So a run that finds nothing to flag is never rated Ready, which
         // keeps the class summary's promise not to certify a complete return.
         var status = sc.SourceAccounts.Count == 0 &&
                      sc.MappedTxCount == 0 &&
                      sc.Unmapped.Count == 0
-            ? ScheduleCTaxReadinessStatus.NoSourceData
+            ? ScheduleCTaxReadinessStatus.NotStarted
             : items.Any(item => item.Kind == ScheduleCTaxReadinessItemKind.Missing)
-                ? ScheduleCTaxReadinessStatus.InputNeeded
+                ? ScheduleCTaxReadinessStatus.NeedsWork
                 : items.Count > 0
                     ? ScheduleCTaxReadinessStatus.Ready
-                    : ScheduleCTaxReadinessStatus.ReconciliationRequired;
+                    : ScheduleCTaxReadinessStatus.PreparerReview;
 
         return new ScheduleCTaxReadinessReport
         {
@@ -597,7 +598,7 @@ public static class ScheduleCTaxReadiness
         };
 
         // Missing and PreparerReview are the only writers to items. The Kind they set is what
-        // drives the InputNeeded test in the status rating.
+        // drives the NeedsWork test in the status rating.
         void Missing(string key, string title, string detail, string href)
             => items.Add(new ScheduleCTaxReadinessItem(
                 key, ScheduleCTaxReadinessItemKind.Missing, title, detail, href));
