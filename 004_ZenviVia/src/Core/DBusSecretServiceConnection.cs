@@ -55,6 +55,9 @@ internal sealed class DBusSecretServiceConnection : ISecretServiceConnection
     /// <summary>A keyring that does not answer within this time counts as a failed call, never as absent.</summary>
     private static readonly TimeSpan CallTimeout = TimeSpan.FromSeconds(10);
 
+    /// <summary>MessageWriter is a struct: the arguments must be written through a reference to the one writer.</summary>
+    private delegate void ArgsWriter(ref MessageWriter writer);
+
     private readonly DBusConnection _bus;
     private readonly string _session;
 
@@ -76,7 +79,7 @@ internal sealed class DBusSecretServiceConnection : ISecretServiceConnection
             {
                 Wait(bus.ConnectAsync().AsTask());
             }
-            catch (DBusConnectionException ex)
+            catch (DBusConnectFailedException ex)
             {
                 throw new SecretServiceAbsentException("The D-Bus session bus does not accept connections.", ex);
             }
@@ -84,7 +87,7 @@ internal sealed class DBusSecretServiceConnection : ISecretServiceConnection
             try
             {
                 session = Call(bus, Destination, ServicePath, ServiceInterface, "OpenSession", "sv",
-                    w => { w.WriteString("plain"); w.WriteVariantString(""); },
+                    (ref MessageWriter w) => { w.WriteString("plain"); w.WriteVariantString(""); },
                     static (m, _) =>
                     {
                         var r = m.GetBodyReader();
@@ -108,7 +111,7 @@ internal sealed class DBusSecretServiceConnection : ISecretServiceConnection
 
     public (string[] Unlocked, string[] Locked) SearchItems(IReadOnlyDictionary<string, string> attributes) =>
         Call(ServicePath, ServiceInterface, "SearchItems", "a{ss}",
-            w => WriteAttributes(w, attributes),
+            (ref MessageWriter w) => WriteAttributes(ref w, attributes),
             static (m, _) =>
             {
                 var r = m.GetBodyReader();
@@ -122,7 +125,7 @@ internal sealed class DBusSecretServiceConnection : ISecretServiceConnection
 
     public byte[] GetSecret(string item) =>
         Call(item, ItemInterface, "GetSecret", "o",
-            w => w.WriteObjectPath(_session),
+            (ref MessageWriter w) => w.WriteObjectPath(_session),
             static (m, _) =>
             {
                 // Secret struct (oayays): session, parameters, value, content type.
@@ -139,7 +142,7 @@ internal sealed class DBusSecretServiceConnection : ISecretServiceConnection
         byte[] secret, string contentType)
     {
         var (item, prompt) = Call(collection, CollectionInterface, "CreateItem", "a{sv}(oayays)b",
-            w =>
+            (ref MessageWriter w) =>
             {
                 var properties = w.WriteDictionaryStart();
                 w.WriteDictionaryEntryStart();
@@ -171,7 +174,7 @@ internal sealed class DBusSecretServiceConnection : ISecretServiceConnection
     public string? ReadDefaultCollection()
     {
         string path = Call(ServicePath, ServiceInterface, "ReadAlias", "s",
-            w => w.WriteString("default"),
+            (ref MessageWriter w) => w.WriteString("default"),
             static (m, _) => m.GetBodyReader().ReadObjectPathAsString());
         return path == NoObject ? null : path;
     }
@@ -202,28 +205,33 @@ internal sealed class DBusSecretServiceConnection : ISecretServiceConnection
 
     private VariantValue GetProperty(string path, string @interface, string name) =>
         Call(path, PropertiesInterface, "Get", "ss",
-            w => { w.WriteString(@interface); w.WriteString(name); },
+            (ref MessageWriter w) => { w.WriteString(@interface); w.WriteString(name); },
             static (m, _) => m.GetBodyReader().ReadVariantValue());
 
     private T Call<T>(string path, string @interface, string member, string? signature,
-        Action<MessageWriter>? writeArgs, MessageValueReader<T> read) =>
+        ArgsWriter? writeArgs, MessageValueReader<T> read) =>
         Call(_bus, Destination, path, @interface, member, signature, writeArgs, read);
 
     private static T Call<T>(DBusConnection bus, string destination, string path, string @interface, string member,
-        string? signature, Action<MessageWriter>? writeArgs, MessageValueReader<T> read)
+        string? signature, ArgsWriter? writeArgs, MessageValueReader<T> read)
     {
         MessageBuffer message;
-        using (var writer = bus.GetMessageWriter())
+        var writer = bus.GetMessageWriter();
+        try
         {
             writer.WriteMethodCallHeader(destination: destination, path: path, @interface: @interface,
                 member: member, signature: signature);
-            writeArgs?.Invoke(writer);
+            writeArgs?.Invoke(ref writer);
             message = writer.CreateMessage();
+        }
+        finally
+        {
+            writer.Dispose();
         }
         return Wait(bus.CallMethodAsync(message, read));
     }
 
-    private static void WriteAttributes(MessageWriter writer, IReadOnlyDictionary<string, string> attributes)
+    private static void WriteAttributes(ref MessageWriter writer, IReadOnlyDictionary<string, string> attributes)
     {
         var dict = writer.WriteDictionaryStart();
         foreach (var (key, value) in attributes)
