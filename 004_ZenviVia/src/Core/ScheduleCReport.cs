@@ -98,6 +98,14 @@ public class ScheduleCReport
         ? $"the asset schedule also depreciates {string.Join(", ", StandardMileageDepreciatedVehicles)} in {Year}, and the standard rate already includes depreciation"
         : $"Tax Ready does not record the standard mileage method for every vehicle in {Year}";
 
+    /// <summary>The held-out amounts of one category, one per reason.</summary>
+    public IReadOnlyList<ScheduleCHeldOut> HeldOutFor(int categoryId) =>
+        HeldOut.Where(h => h.CategoryId == categoryId).ToList();
+
+    /// <summary>True when the category has held-out amounts and none of its transactions reached a line.</summary>
+    public bool IsWhollyHeldOut(int categoryId) =>
+        !MappedCategoryIds.Contains(categoryId) && HeldOut.Any(h => h.CategoryId == categoryId);
+
     /// <summary>Names the vehicles found only by their description; empty when there are none.</summary>
     public string StandardMileageDescriptionNote => StandardMileageVehiclesReadFromDescription.Count == 0
         ? ""
