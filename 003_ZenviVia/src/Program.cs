@@ -9,7 +9,12 @@ namespace ZenviVia;
 /// </summary>
 public partial class Program
 {
-    public static void Main(string[] args) => BuildApp(args).Run();
+    public static void Main(string[] args)
+    {
+        // A confined PDF worker hop (GPM_PDF_SANDBOX_POLICY) becomes its target here, before anything else runs.
+        LinuxSandboxLauncher.ExecIfRequested();
+        BuildApp(args).Run();
+    }
 
     public static WebApplication BuildApp(string[] args, Action<WebApplicationBuilder>? configure = null)
     {
@@ -27,6 +32,7 @@ public partial class Program
                 !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(BrowserLaunchPolicy.ShellEnvironmentVariable)));
         }
         Directory.CreateDirectory(config["DataFolder"]!);
+        HouseholdDataLocations.Register(config["DataFolder"]!);
 
         int port = StartupPort(config);
         if (string.IsNullOrWhiteSpace(config["urls"]))
@@ -37,6 +43,9 @@ public partial class Program
         services.AddSingleton<InvoicePdfService>();
         services.AddSingleton<ClientStatementPdfService>();
         services.AddSingleton<SurvivorSheetPdfService>();
+        services.AddSingleton<PdfStatementReader>();
+        services.AddSingleton<PdfRendererWorkerClient>();
+        services.AddSingleton<StatementTransactionExportService>();
 
         services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 
