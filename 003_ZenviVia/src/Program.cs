@@ -46,6 +46,11 @@ public partial class Program
         services.AddSingleton<PdfStatementReader>();
         services.AddSingleton<PdfRendererWorkerClient>();
         services.AddSingleton<StatementTransactionExportService>();
+        services.AddSingleton(RecoveryKeyFeature.AsShipped);
+        services.AddSingleton<FeatureCatalogService>();
+        services.AddSingleton(MobileSyncOptions.FromConfiguration(config));
+        services.AddSingleton<MobileSyncFeatureGate>();
+        services.AddSingleton<MobileSyncMutationGate>();
 
         services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 
