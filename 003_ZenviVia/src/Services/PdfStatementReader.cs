@@ -65,7 +65,7 @@ public sealed class PdfStatementReader
 
     /// <summary>
     /// The statement period found in the text completes year-less row dates; the date order
-    /// decides how an all-numeric closing date is read.
+    /// decides how an all-numeric closing date and those row dates are read.
     /// </summary>
     public PdfReadResult<PdfTableResult> TryExtractTable(byte[] pdf, PdfDateOrder dateOrder)
     {
@@ -76,7 +76,11 @@ public sealed class PdfStatementReader
         var text = string.Join("\n", pages.Value.SelectMany(GroupLines));
         var closing = FindLabelledDate(text, ClosingDateLabel, dateOrder);
         var period = closing is { } c ? new PdfStatementPeriod(c.Month, c.Year) : null;
-        return new PdfReadResult<PdfTableResult>(PdfReadStatus.Success, PdfTableExtractor.ExtractDocument(pages.Value, period));
+        // The extractor completes year-less dates month first; a day-first statement keeps them as
+        // printed, and they get their year when read under the plan's date order.
+        var table = PdfTableExtractor.ExtractDocument(pages.Value, dateOrder == PdfDateOrder.MonthFirst ? period : null);
+        if (dateOrder != PdfDateOrder.MonthFirst && table.Found) table = table with { StatementPeriod = period };
+        return new PdfReadResult<PdfTableResult>(PdfReadStatus.Success, table);
     }
 
     public BtContentCheckStatus CheckBtContent(byte[] pdf)

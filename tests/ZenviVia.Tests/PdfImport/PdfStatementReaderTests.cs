@@ -5,18 +5,13 @@ namespace ZenviVia.Tests;
 
 public class PdfStatementReaderTests
 {
-    private static byte[] Statement()
+    private static byte[] Statement(string closing = "01/31/2026", params (string, string, string)[] rows)
     {
-        var rows = new[]
-        {
-            ("Date", "Description", "Amount"),
-            ("01/03/2026", "Coffee Shop", "-4.50"),
-            ("01/09/2026", "Grocery Market", "-82.17"),
-            ("01/15/2026", "Payroll Deposit", "1,250.00"),
-        };
-        var content = new StringBuilder("BT /F1 10 Tf 1 0 0 1 72 740 Tm (Statement Closing Date: 01/31/2026) Tj ET\n");
+        if (rows.Length == 0)
+            rows = [("01/03/2026", "Coffee Shop", "-4.50"), ("01/09/2026", "Grocery Market", "-82.17"), ("01/15/2026", "Payroll Deposit", "1,250.00")];
+        var content = new StringBuilder($"BT /F1 10 Tf 1 0 0 1 72 740 Tm (Statement Closing Date: {closing}) Tj ET\n");
         var y = 700;
-        foreach (var (date, description, amount) in rows)
+        foreach (var (date, description, amount) in rows.Prepend(("Date", "Description", "Amount")))
         {
             content.Append($"BT /F1 10 Tf 1 0 0 1 72 {y} Tm ({date}) Tj ET\n");
             content.Append($"BT /F1 10 Tf 1 0 0 1 180 {y} Tm ({description}) Tj ET\n");
@@ -60,5 +55,19 @@ public class PdfStatementReaderTests
         Assert.Equal(PdfDateOrder.MonthFirst, result.SuggestedDateOrder);
         var csv = System.Text.Encoding.UTF8.GetString(new StatementTransactionExportService().BuildCsv("s.pdf", result).Bytes);
         Assert.Equal(3, csv.Split('\n').Count(line => line.Contains("Unverified")));
+    }
+
+    [Fact]
+    public void YearLessDayFirstDatesTakeTheirYearFromTheStatementPeriod()
+    {
+        var reader = new PdfStatementReader();
+        var pdf = Statement("31/01/2026", ("28/12", "Hardware Store", "-19.99"), ("12/01", "Bakery", "-6.25"), ("20/01", "Refund", "10.00"));
+        var table = reader.TryExtractTable(pdf, PdfDateOrder.DayFirst).Value;
+        PdfMoneyExtractionPlan.TryCreate(PdfMoneyContract.SignedAsPrinted, PdfDateOrder.DayFirst, ["date", "description", "amount"], out var plan, out _);
+
+        var result = reader.ExtractTransactions("", null, [], table, plan);
+
+        Assert.Equal(new[] { new DateTime(2025, 12, 28), new DateTime(2026, 1, 12), new DateTime(2026, 1, 20) },
+            result.Transactions.Select(t => t.Date));
     }
 }
