@@ -1,6 +1,4 @@
-using ZenviVia.Crypto;
 using ZenviVia.FinanceCore;
-using ZenviVia.FinancialImport;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services;

@@ -2,7 +2,6 @@ using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Data.Sqlite;
 using ZenviVia.Core;
-using ZenviVia.Models;
 
 namespace ZenviVia.Services;
 

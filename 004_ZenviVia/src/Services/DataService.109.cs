@@ -1,9 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using ZenviVia.Models;
-using ZenviVia.Relative.App.Contracts;
-using ZenviVia.FXB.Audit;
 
 namespace ZenviVia.Services;
 

@@ -8,9 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using ZenviVia.Core.IO;
-using ZenviVia.Core.Models;
-using ZenviVia.Core.LoanOptimizer;
 using ZenviVia.FinanceCore;
 using Microsoft.Data.Sqlite;
 

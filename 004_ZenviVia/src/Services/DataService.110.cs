@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ZenviVia.Core;
 using ZenviVia.FinanceCore;
-using ZenviVia.FinanceCore.Csv;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services;

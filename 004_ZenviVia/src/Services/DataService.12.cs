@@ -5,7 +5,6 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using ZenviVia.Core;
 using ZenviVia.FinanceCore;
-using static ZenviVia.FinanceCore.FinanceCoreFunctions;
 
 namespace ZenviVia.Services;
 

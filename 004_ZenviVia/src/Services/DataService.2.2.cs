@@ -1,5 +1,4 @@
 using System.Text;
-using ZenviVia.FinanceCore.Csv;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services;

@@ -1,10 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using ZenviVia.Csv;
-using ZenviVia.Finance;
-using ZenviVia.Import;
-using ZenviVia.Models;
 namespace ZenviVia.Services
 {
     public partial class DataService

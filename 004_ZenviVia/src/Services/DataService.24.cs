@@ -10,7 +10,6 @@ using Konscious.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using ZenviVia.FinanceCore;
 using ZenviVia.Core;
-using ZenviVia.Core.NetWorth;
 
 namespace ZenviVia.Services
 {

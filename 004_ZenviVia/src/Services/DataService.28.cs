@@ -1,4 +1,3 @@
-using ZenviVia.Finance;
 using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;

@@ -5,10 +5,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using ZenviVia;
-using ZenviVia.Resources;
-using ZenviVia.Security;
 using ZenviVia.FinanceCore;
-using ZenviVia.Models;
 #pragma warning disable CA1416
 using Microsoft.Data.Sqlite;
 using System.Security.Cryptography;

@@ -1,15 +1,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using ZenviVia.FinanceCore.Accounts;
-using ZenviVia.FinanceCore.Balances;
-using ZenviVia.FinanceCore.Categorization;
-using ZenviVia.FinanceCore.Csv;
-using ZenviVia.FinanceCore.Imports;
-using ZenviVia.FinanceCore.Monthly;
-using ZenviVia.FinanceCore.Rules;
-using ZenviVia.FinanceCore.Schemas;
-using ZenviVia.FinanceCore.Transactions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 

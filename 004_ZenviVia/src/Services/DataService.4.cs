@@ -5,12 +5,8 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZenviVia.Models;
 using Konscious.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using ZenviVia.Core.AccountListing;
-using ZenviVia.Core.StatementAggregate;
-using MoneyMath = ZenviVia.FinanceCore.MoneyMath;
 
 namespace ZenviVia.Services
 {

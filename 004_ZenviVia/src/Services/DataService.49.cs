@@ -7,8 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using ZenviVia.Core;
-using ZenviVia.Models;
-using ZenviVia.Security;
 
 namespace ZenviVia.Services
 {

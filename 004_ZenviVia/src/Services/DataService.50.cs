@@ -1,7 +1,5 @@
 using System.Globalization;
 using System.Security.Cryptography;
-using ZenviVia.Auth;
-using ZenviVia.Domain;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services;

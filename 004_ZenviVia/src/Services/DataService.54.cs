@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using ZenviVia.Analysis;
 using ZenviVia.FinanceCore;
 using Microsoft.Data.Sqlite;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ZenviVia.Models;
 using ZenviVia.FinanceCore;
 using Microsoft.Data.Sqlite;
 

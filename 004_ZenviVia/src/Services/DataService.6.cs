@@ -7,10 +7,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZenviVia.Security;
 using Konscious.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using ZenviVia.Portability;
 
 namespace ZenviVia.Services;
 

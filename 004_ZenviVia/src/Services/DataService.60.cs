@@ -4,10 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZenviVia.Models;
-using ZenviVia.Core.Accounting.Import;
-using ZenviVia.Core.Accounting.OfxSource;
-using ZenviVia.Core.ScheduleC;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services;

@@ -19,11 +19,8 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Runtime.Serialization.Json;
 using ZenviVia.FinanceCore;
-using ZenviVia.Domain;
 using ZenviVia.Services;
-using ZenviVia.ViewModels;
 using ZenviVia.Core;
-using ZenviVia.Models;
 
 namespace ZenviVia.Services;
 

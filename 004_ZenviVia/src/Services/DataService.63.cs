@@ -4,11 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZenviVia.FinanceCore.ContentDateAuthority;
-using IcsOutboxIdentityAuthority = ZenviVia.FinanceCore.IcsOutboxIdentityAuthority;
-using IcsOutboxIdentityTarget = ZenviVia.FinanceCore.IcsOutboxIdentityTarget;
-using ZenviVia.FinanceCore.SourceMutationResultAuthority;
-using ZenviVia.FinanceCore.SourceMutationTransactionAuthority;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services

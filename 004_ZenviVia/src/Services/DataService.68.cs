@@ -17,7 +17,7 @@ using ZenviVia.FinanceCore;
 
 namespace ZenviVia.Services
 {
-    public class DataService
+    public partial class DataService
     {
         // Business activity must never supply a recovery key paired with a
         // journal it did not freshly create. A partner/protect/enable journal

@@ -1,6 +1,4 @@
 using System.Data;
-using ZenviVia.Models;
-using ZenviVia.Services.Import;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services;

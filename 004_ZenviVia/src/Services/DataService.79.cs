@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using ZenviVia.Core;
 using ZenviVia.FinanceCore;
-using ZenviVia.Models;
 
 namespace ZenviVia.Services;
 

@@ -1,8 +1,6 @@
 using System.Text;
 using ZenviVia.Core;
-using ZenviVia.Data;
 using ZenviVia.FinanceCore;
-using ZenviVia.Models;
 
 namespace ZenviVia.Services;
 

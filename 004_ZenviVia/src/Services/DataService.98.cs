@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
-using ZenviVia.Models;
-using ZenviVia.Engine;
 using ZenviVia.FinanceCore;
 
 namespace ZenviVia.Services;

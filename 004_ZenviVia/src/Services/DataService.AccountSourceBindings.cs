@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZenviVia.Models;
 using Microsoft.Extensions.Logging;
 
 namespace ZenviVia.Services;

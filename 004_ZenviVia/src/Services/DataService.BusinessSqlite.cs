@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using ZenviVia.Accounting;
 using ZenviVia.Core;
 using ZenviVia.FinanceCore;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using ZenviVia.Accounting;
 using ZenviVia.Core;
 using ZenviVia.FinanceCore;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZenviVia.Models;
 
 namespace ZenviVia.Services;
 

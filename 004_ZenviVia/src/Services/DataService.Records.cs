@@ -1,4 +1,3 @@
-using ZenviVia.Models;
 
 namespace ZenviVia.Services;
 
