@@ -11,36 +11,6 @@ namespace ZenviVia.Services
     public partial class DataService
     {
         /// <summary>
-        /// Result of building a phone CSV import preview. A refusal is reported through
-        /// RefusalReason and RefusalMessage; a successful build passes null for both.
-        /// </summary>
-        private readonly struct PhoneCsvImportBuild
-        {
-            public PhoneCsvImportBuild(PhoneCsvImportRow[] rows, string? presetName, bool manualMapping, string? manualMappingDateFormat, bool requiresAccountAssignment, string[] unmatchedAccountNames, string[] notes, string? refusalReason, string? refusalMessage)
-            {
-                Rows = rows;
-                PresetName = presetName;
-                ManualMapping = manualMapping;
-                ManualMappingDateFormat = manualMappingDateFormat;
-                RequiresAccountAssignment = requiresAccountAssignment;
-                UnmatchedAccountNames = unmatchedAccountNames;
-                Notes = notes;
-                RefusalReason = refusalReason;
-                RefusalMessage = refusalMessage;
-            }
-
-            public PhoneCsvImportRow[] Rows { get; }
-            public string? PresetName { get; }
-            public bool ManualMapping { get; }
-            public string? ManualMappingDateFormat { get; }
-            public bool RequiresAccountAssignment { get; }
-            public string[] UnmatchedAccountNames { get; }
-            public string[] Notes { get; }
-            public string? RefusalReason { get; }
-            public string? RefusalMessage { get; }
-        }
-
-        /// <summary>
         /// Validates and maps one CSV file and classifies every row without writing anything.
         /// File-level problems return a refusal; row-level problems are kept on the row, so one bad
         /// row never refuses the whole file.

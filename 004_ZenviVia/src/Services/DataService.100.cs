@@ -9,33 +9,6 @@ namespace ZenviVia.Services;
 public partial class DataService
 {
     /// <summary>
-    /// Counts of rows tied to one account that deleting it would touch; UnreadableRecords counts
-    /// entries that could not be read while assessing.
-    /// </summary>
-    public sealed record AccountRemovalAssessment(
-        int AccountId,
-        string AccountName,
-        bool Exists,
-        bool Closed,
-        int CatalogRows,
-        int Transactions,
-        int BalanceRows,
-        int Holdings,
-        int EquityGrants,
-        int StatementPeriods,
-        bool HasLoanRow,
-        bool HasCreditCardRow,
-        int BalanceTransfers,
-        int LinkedGoals,
-        int BankMappings,
-        int SourceBindings,
-        int OfxBindings,
-        bool HasImportReservation,
-        int PendingPhoneProposals,
-        int PendingSourceMutations,
-        int UnreadableRecords);
-
-    /// <summary>
     /// Reason explains the outcome, and the assessment is returned whether or not the account was
     /// deleted.
     /// </summary>
@@ -121,7 +94,7 @@ public partial class DataService
     /// ExactSourceRowIdentities compares with ordinal rules, so identities that differ only in case
     /// or culture stay distinct.
     /// </summary>
-    private sealed record ImportReviewProvenanceEvidence(
+    private sealed partial record ImportReviewProvenanceEvidence(
         int ExpectedCount,
         IReadOnlyList<AccountSourceRowProvenanceRecord> Planned,
         HashSet<string> ExactSourceRowIdentities,

@@ -50,10 +50,5 @@ namespace ZenviVia.Services
         /// </summary>
         public record AutoResolveResult(int StubsResolved, int TransactionsRePointed, List<string> ResolvedNames);
 
-        public sealed partial record LedgerAppendReview(
-            int ImportedTransactionCount,
-            int LockedAttributionCount,
-            bool[] SelectedImportIndexes,
-            LedgerTransaction[][] ProposedTransactions);
     }
 }

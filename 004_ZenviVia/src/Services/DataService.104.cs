@@ -91,14 +91,4 @@ public partial class DataService
             new("inconsistent", Array.Empty<int>(), message);
     }
 
-    private sealed partial record CoordinatorCandidateRow(
-        string StagedSourceAccountRef,
-        string SourceRowKey,
-        string PackageSourceAccountRef,
-        string DestinationKey,
-        LedgerTransaction Ledger,
-        string SourceCategory,
-        string SourceCategoryResolution,
-        string ResolvedCategoryName,
-        string TransferAttentionCode);
 }

@@ -61,7 +61,7 @@ public partial class DataService
     /// UnreversibleRecords lists rows the rollback left in place; the removed counts cover only
     /// what was actually deleted.
     /// </summary>
-    private sealed record ImportReviewRollbackApplyOutcome(
+    private sealed partial record ImportReviewRollbackApplyOutcome(
         int TransactionsRemoved,
         int BalancesRemoved,
         int BindingsRemoved,

@@ -4,16 +4,6 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
-    private sealed record OfxSourceBinding(string BindingId, int AccountId, string SourceAccountKey, string InstitutionKey);
-
-    public record HeuristicCoverage(
-        int LibrarySize,
-        int Active,
-        int TotalMatches,
-        List<HeuristicCoverageRow> TopPatterns);
-
-    public record HeuristicCoverageRow(string Pattern, string CategoryHint, int Matches);
-
     private sealed record RecurringDocument(
         IReadOnlyList<string> Headers,
         List<Dictionary<string, string>> Rows,
@@ -53,7 +43,7 @@ public partial class DataService
         }
     }
 
-    private sealed record PhoneCsvImportBuild(
+    private sealed partial record PhoneCsvImportBuild(
         PhoneCsvImportRow[] Rows,
         string MatchedPresetName,
         bool ManualMappingUsed,

@@ -81,29 +81,6 @@ public partial class DataService
             => new(false, "attached", label, attachments);
     }
 
-    public sealed partial record CreditCardRemovalAssessment
-    {
-        public string CardName { get; init; }
-
-        public CreditCardRemovalAssessment(
-            string CardName,
-            string Last4,
-            bool Exists,
-            int TrackerRows,
-            int Perks,
-            int BalanceTransfers,
-            bool HasLinkedAccount)
-        {
-            this.CardName = CardName;
-            this.Last4 = Last4;
-            this.Exists = Exists;
-            this.TrackerRows = TrackerRows;
-            this.Perks = Perks;
-            this.BalanceTransfers = BalanceTransfers;
-            this.HasLinkedAccount = HasLinkedAccount;
-        }
-    }
-
 
     /// <summary>
     /// Start and End give where the cell lies in its row; KeyIndex and ValueIndex choose which

@@ -135,16 +135,6 @@ public partial class DataService
         return fields.ToArray();
     }
 
-    private static string CsvEscape(string? s)
-    {
-        if (string.IsNullOrEmpty(s)) return "";
-        // Quotes the value only when it holds a delimiter, quote or line break, doubling any inner
-        // quotes, so ParseCsvLine reads it back the same.
-        if (s.Contains(',') || s.Contains('"') || s.Contains('\n') || s.Contains('\r'))
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
-        return s;
-    }
-
     private static string ReadAllTextCsvSafe(string filePath)
     {
         var text = File.ReadAllText(filePath);

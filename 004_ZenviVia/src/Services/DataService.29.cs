@@ -10,7 +10,6 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
-    private const int CalendarUidSecretBytes = 32;
     public const string ContinuityInboxFile = "phone-continuity-inbox.json";
     private const int ContinuityInboxLimit = 500;
     private int _continuityStateMachineDepth;
@@ -20,7 +19,6 @@ public partial class DataService
         "BrimeMex can't read the phone balance review list, so it is holding desktop changes. Open Review a phone balance to set that list aside.";
     private const string SetAsideOperationSetAside = "set-aside";
     private bool _financialRestoreWitnessWrite;
-    private int _continuityInboxCapacity;
     public Action<string, string>? DataFileReadCheckpoint { get; set; }
 
     /// <summary>
@@ -540,7 +538,4 @@ public partial class DataService
     private static string ConnectedAuthorizationKey(AccountSourceBindingRecord binding) =>
         string.Join('\0', binding.ProviderKey, binding.InstitutionKey, binding.ConnectionKey);
 
-    private string _dataFolder { get; }
-    public bool EncryptionEnabled { get; }
-    public bool EncryptionLocked { get; }
 }

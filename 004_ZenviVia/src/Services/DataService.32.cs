@@ -13,7 +13,6 @@ public partial class DataService
     private readonly object _calendarUidSecretGate = new();
     private readonly FileBackedCache<List<Transaction>> _txCache = new();
     private int _continuityInboxCapacity = 500;
-    private readonly FileBackedCache<Dictionary<string, SimplifiMapping>> _mappingCache = new();
     private readonly object _encGate = new();
     private string _encMarkerFingerprint = "";
     private readonly object _exploreTransitionGate = new();

@@ -23,7 +23,6 @@ namespace ZenviVia.Services
         // journal it did not freshly create. A partner/protect/enable journal
         // may be resumed or discarded only when acknowledged key data matches;
         // otherwise stop while the journals and family data remain untouched.
-        public bool IsRequestScopedToPartner { get; }
 
         /// <summary>
         /// Called before any new encryption key exists. A missing recovery folder means nothing is

@@ -425,15 +425,3 @@ public partial class DataService
     }
 
 }
-
-/// <summary>One current snapshot per signal recurrence. A dismissed signal stays hidden;
-/// a snoozed one stays hidden until its snooze date.</summary>
-public class SignalDismissalRecord
-{
-    public string DismissalKey { get; set; } = "";
-    public string RecurrenceKey { get; set; } = "";
-    public string DismissalScope { get; set; } = "condition";
-    public string Status { get; set; } = "snoozed";
-    public DateTime DismissedAt { get; set; } = DateTime.Today;
-    public DateTime? SnoozeUntil { get; set; }
-}

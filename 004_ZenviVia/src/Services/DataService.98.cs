@@ -20,7 +20,6 @@ public partial class DataService
     /// by file.
     /// </summary>
     public static readonly string[] HolderAddedSubtrees = ["invoice-attachments", ReceiptAttachmentFolder];
-    public static readonly string[] BudgetGroups = ["Fixed", "Flexible", "Variable", "Other"];
 
     /// <summary>
     /// Keys are matched without case, so "credit card" also maps. Types not listed get no business

@@ -390,31 +390,6 @@ public partial class DataService
         });
     }
 
-    private static string[] ParseCsvLine(string line)
-    {
-        var fields = new List<string>();
-        var current = new StringBuilder();
-        bool inQuotes = false;
-        foreach (var character in line)
-        {
-            if (character == '"')
-            {
-                inQuotes = !inQuotes;
-                continue;
-            }
-            if (character == ',' && !inQuotes)
-            {
-                // Unlike the forecast splitter, this one trims each field.
-                fields.Add(current.ToString().Trim());
-                current.Clear();
-                continue;
-            }
-            current.Append(character);
-        }
-        fields.Add(current.ToString().Trim());
-        return fields.ToArray();
-    }
-
     /// <summary>Reads every Merrill performance export (ExportData*.csv) in the imports folder,
     /// sorted by account label.</summary>
     public List<MerrillAccountPerformance> LoadMerrillPerformance()
