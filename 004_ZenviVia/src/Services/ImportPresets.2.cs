@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZenviVia.Data;
 
 namespace ZenviVia.Services;
 

@@ -172,7 +172,7 @@ public static class ImportPresets
             [
                 new ImportRowFilter { Header = "Posting (Y/N)", Values = ["No"],
                     Label = "not posted (estimates, purchase orders)" },
-                new ImportRowFilter { Header = "Account type", Values = ["Bank", "Credit Card"], KeepOnlyListed = true, ValueLabels = new(StringComparer.OrdinalIgnoreCase)
+                new ImportRowFilter { Header = "Account type", Values = ["Bank", "Credit Card"], KeepOnlyListed = true, ValueLabels = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
                     ["Accounts receivable (A/R)"] = "invoices (Accounts receivable)", ["Accounts payable (A/P)"] = "bills (Accounts payable)",
                     ["Other Current Assets"] = "Other Current Assets (such as Undeposited Funds)", [""] = "entries with no account"

@@ -17,26 +17,6 @@ public sealed record ImportReviewRowDecision
 }
 public sealed record ImportReviewRemapIntent(string IntentId, string PlanId, string SourceRowIdentity, string RowDecision, string RemapAction);
 public sealed record ImportReviewRollbackIntent(string IntentId, string PlanId, string Operation, long BaseVersion, string Package) { public string? DestinationScope { get; init; } public string? DestinationDisplayName { get; init; } }
-public sealed record ImportReviewRollbackRecord
-{
-    public string EntityClass { get; set; } = "";
-    public string EntityId { get; set; } = "";
-    public string DisplayName { get; set; } = "";
-    public string Disposition { get; set; } = "";
-    public string Reason { get; set; } = "";
-}
-public sealed record ImportReviewRollbackTransactionIdentity
-{
-    public int TransactionId { get; set; }
-    public string ContentFingerprint { get; set; } = "";
-    public string SourceRowIdentity { get; set; } = "";
-    /// <summary>
-    /// When no original account is known, the property is left out of the JSON rather than written
-    /// as null.
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public int? OriginalAccountId { get; set; }
-}
 /// <summary>
 /// RollbackRecords, RollbackTransactions and TransactionOperations default to null, and the
 /// rollback package fills only RollbackRecords.

@@ -21,33 +21,6 @@ public sealed record ImportReviewCommittedMutation(
     string EntityKey,
     string? DestinationKey);
 
-/// <summary>
-/// An account created by a committed import, kept so that retiring the receipt can complete that
-/// account's reservation.
-/// </summary>
-public sealed record ImportReviewCommittedAccount(
-    string OperationId,
-    string AccountId,
-    string Name,
-    string Currency,
-    string AccountType);
-
-
-/// <summary>
-/// Counts shown before a scoped rollback; ChangedSinceCommitCount holds records edited after the
-/// commit, which a scoped rollback leaves in place.
-/// </summary>
-public sealed record ImportReviewRollbackPreview(
-    string PackageId,
-    string ReceiptHash,
-    string PlanHash,
-    int RemovableTransactionCount,
-    int RemovableBalanceCount,
-    int RemovableBindingCount,
-    int RemovableAccountCount,
-    int UnreversibleRecords,
-    int ChangedSinceCommitCount);
-
 public sealed record ImportReviewScopedRollbackResult(
     bool Changed,
     int RemovedTransactionCount,
@@ -59,16 +32,6 @@ public sealed record ImportReviewScopedRollbackResult(
     string RemovePreview,
     string DoNotImport,
     string UnrelatedData);
-
-/// <summary>
-/// Persisted while a rollback runs. CompletedResult stays null until the rollback finishes, and
-/// only a completed intent can be acknowledged and deleted.
-/// </summary>
-internal sealed record ImportReviewScopedRollbackIntent(
-    string PackageId,
-    string ReceiptHash,
-    string PlanHash,
-    ImportReviewScopedRollbackResult? CompletedResult = null);
 
 /// <summary>
 /// Preview for removing everything an import wrote, including records changed since the commit;
@@ -111,24 +74,6 @@ internal sealed record ImportReviewPackageSummaryLocator(
     DateTime CreatedAtUtc,
     string StagedSourceFingerprint);
 /// <summary>
-/// Pairs a loaded package with the connection it was read through; both are required and are never
-/// null.
-/// </summary>
-public sealed class ImportReviewPackageSnapshot
-{
-    public ImportReviewPackageSnapshot(
-        ImportReviewPackage package,
-        SqliteConnection connection)
-    {
-        Package = package ?? throw new ArgumentNullException(nameof(package));
-        Connection = connection ??
-            throw new ArgumentNullException(nameof(connection));
-    }
-
-    public ImportReviewPackage Package { get; }
-    public SqliteConnection Connection { get; }
-}
-/// <summary>
 /// Summary of one stored receipt. When IsReadable is false, only PackageId and StoredContentHash
 /// can be relied on.
 /// </summary>
@@ -150,16 +95,25 @@ public sealed record ImportReviewCommitReceiptSnapshot(
     ImportReviewCommitReceipt Receipt,
     string? StoredContentHash);
 
-/// <summary>
-/// Storage figures with their fixed limits. DamagedReceipts is sorted by package id.
-/// </summary>
-public sealed record ImportReviewCommitReceiptStorageStatus(
-    int ReceiptCount,
-    int ReceiptCountLimit,
-    long LiveReceiptBytes,
-    long ReceiptByteLimit,
-    int RetireBatchSize,
-    long AccountIndexRecordCount,
-    IReadOnlyList<ImportReviewCommitReceiptSummary> DamagedReceipts,
-    int RetirableReceiptCount);
+
+public sealed record ImportReviewRollbackRecord
+{
+    public string EntityClass { get; set; } = "";
+    public string EntityId { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+    public string Disposition { get; set; } = "";
+    public string Reason { get; set; } = "";
+}
+public sealed record ImportReviewRollbackTransactionIdentity
+{
+    public int TransactionId { get; set; }
+    public string ContentFingerprint { get; set; } = "";
+    public string SourceRowIdentity { get; set; } = "";
+    /// <summary>
+    /// When no original account is known, the property is left out of the JSON rather than written
+    /// as null.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public int? OriginalAccountId { get; set; }
+}
 }

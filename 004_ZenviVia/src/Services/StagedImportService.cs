@@ -1,10 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZenviVia.Database;
-using ZenviVia.Models;
-using ZenviVia.Services.Imports;
-using ZenviVia.Services.Imports.Adapters;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services;
