@@ -66,8 +66,10 @@ public class WeeklyDigestNotifier : BackgroundService
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("ZenviVia/desktop");
     }
 
-    private static readonly Uri NotifyUri = new("https://api.budget-relay.example/api/digest-notify");
-    private static readonly Uri BillsNotifyUri = new("https://api.budget-relay.example/api/bills-notify");
+    // Override via the ZENVIVIA_API_BASE environment variable, as for activation.
+    private static readonly string ApiBase = Environment.GetEnvironmentVariable("ZENVIVIA_API_BASE")?.TrimEnd('/') ?? "https://api.budget-relay.example";
+    private static readonly Uri NotifyUri = new(ApiBase + "/api/digest-notify");
+    private static readonly Uri BillsNotifyUri = new(ApiBase + "/api/bills-notify");
     private static readonly TimeSpan CheckEvery = TimeSpan.FromMinutes(60);
     private const string NetworkError = "network error";
 
