@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ZenviVia.FinanceCore;
-using ZenviVia.Models;
 
 namespace ZenviVia.Services;
 
@@ -80,29 +79,6 @@ public partial class DataService
             => new(false, "ambiguous", label, new[] { why });
         public static RecordRemovalResult Attached(string label, IReadOnlyList<string> attachments)
             => new(false, "attached", label, attachments);
-    }
-
-    public sealed partial record CreditCardRemovalAssessment
-    {
-        public string CardName { get; init; }
-
-        public CreditCardRemovalAssessment(
-            string CardName,
-            string Last4,
-            bool Exists,
-            int TrackerRows,
-            int Perks,
-            int BalanceTransfers,
-            bool HasLinkedAccount)
-        {
-            this.CardName = CardName;
-            this.Last4 = Last4;
-            this.Exists = Exists;
-            this.TrackerRows = TrackerRows;
-            this.Perks = Perks;
-            this.BalanceTransfers = BalanceTransfers;
-            this.HasLinkedAccount = HasLinkedAccount;
-        }
     }
 
 
