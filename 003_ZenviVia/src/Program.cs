@@ -51,6 +51,7 @@ public partial class Program
         services.AddSingleton(MobileSyncOptions.FromConfiguration(config));
         services.AddSingleton<MobileSyncFeatureGate>();
         services.AddSingleton<MobileSyncMutationGate>();
+        services.AddSingleton(sp => new RelayClient(new HttpClient(), sp.GetRequiredService<MobileSyncOptions>().RelayBaseUrl));
 
         services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 
