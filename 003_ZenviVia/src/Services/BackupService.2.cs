@@ -636,7 +636,7 @@ public partial class BackupService
                 var encMode = _data.EncryptionModeValue;
                 if (encMode == DataService.EncMode.Passphrase)
                     throw new InvalidOperationException("This data is locked with a passphrase and opens with it, so BrimeMex didn't replace it.");
-                if (encMode is not (DataService.EncMode.Dpapi or DataService.EncMode.OsKeyStore))
+                if (encMode != DataService.EncMode.Os)
                     throw new InvalidOperationException("This data is not locked in a way this restore is for, so BrimeMex didn't replace it.");
                 if (_data.UndeterminedEncryptionInformation is not null)
                     throw new InvalidOperationException("BrimeMex can't tell yet whether this data is encrypted, so it didn't replace it.");

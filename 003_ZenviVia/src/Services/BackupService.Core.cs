@@ -185,7 +185,7 @@ public partial class BackupService
                 var marker = ReadArchiveMarkerBytes(backup.FullPath);
                 if (marker is null)
                 {
-                    found.Add((backup, DataService.EncMode.Plain));
+                    found.Add((backup, DataService.EncMode.Off));
                     continue;
                 }
                 var mode = MarkerMode(marker);
@@ -439,9 +439,9 @@ public partial class BackupService
     {
         using var doc = JsonDocument.Parse(marker);
         if (doc.RootElement.TryGetProperty("enabled", out var enabled) && enabled.ValueKind == JsonValueKind.False)
-            return DataService.EncMode.Plain;
-        var mode = doc.RootElement.TryGetProperty("mode", out var m) ? m.GetString() : null;
-        return Enum.TryParse<DataService.EncMode>(mode, ignoreCase: true, out var parsed) ? parsed : DataService.EncMode.Keyed;
+            return DataService.EncMode.Off;
+        var mode = doc.RootElement.TryGetProperty("mode", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
+        return Enum.TryParse<DataService.EncMode>(mode, ignoreCase: true, out var parsed) ? parsed : DataService.EncMode.Error;
     }
 
     private KeyedRestoreJournal? ReadKeyedRestoreJournal()

@@ -172,10 +172,10 @@ public class DataUnlockGateMiddleware
             return;
         }
         // This lets the set-aside choice through when data is really locked, but never when the
-        // encryption mode is Declined.
+        // encryption mode is Error (the state could not be read).
         if (data.EncryptionLocked && !data.SetAsideUnfinished
             && HttpMethods.IsPost(ctx.Request.Method) && string.Equals(gatePath, "/SetAsideUnfinishedChange", StringComparison.OrdinalIgnoreCase)
-            && data.EncryptionModeValue != DataService.EncMode.Declined)
+            && data.EncryptionModeValue != DataService.EncMode.Error)
         {
             await _next(ctx);
             return;

@@ -933,3 +933,13 @@ public sealed class ExtensionStagingLockedException : InvalidOperationException
     public ExtensionStagingLockedException()
         : base("BrimeMex's data is locked, so this capture was not saved.") { }
 }
+
+/// <summary>
+/// A capture (or its metadata) is over the 10 MB staging cap, so it was refused before anything was
+/// written.
+/// </summary>
+public sealed class ExtensionCaptureTooLargeException : InvalidOperationException
+{
+    public ExtensionCaptureTooLargeException()
+        : base("This capture is larger than the 10 MB BrimeMex accepts from the browser extension, so it was not saved.") { }
+}

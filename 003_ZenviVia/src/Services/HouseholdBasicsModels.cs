@@ -22,6 +22,10 @@ public sealed class HouseholdBasicFact
     public DateTime? AsOf { get; set; }
     public DateTime? SnoozeUntil { get; set; }
     public DateTime? UpdatedAtUtc { get; set; }
+
+    /// <summary>Nothing is known yet for this fact.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsMissing => string.Equals(Confidence, HouseholdBasicsService.ConfidenceMissing, StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>The answers the user saved (household-basics.json).</summary>

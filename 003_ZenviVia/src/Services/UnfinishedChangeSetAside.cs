@@ -128,7 +128,7 @@ public sealed class UnfinishedChangeSetAside(DataService data, BackupService bac
             try
             {
                 // A plain folder is never locked, so the witness is left to the unlocked path.
-                if (_data.EncryptionModeValue == DataService.EncMode.Plain)
+                if (_data.EncryptionModeValue == DataService.EncMode.Off)
                 {
                     return false;
                 }
