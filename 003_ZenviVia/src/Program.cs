@@ -46,6 +46,12 @@ public partial class Program
         services.AddSingleton<PdfStatementReader>();
         services.AddSingleton<PdfRendererWorkerClient>();
         services.AddSingleton<StatementTransactionExportService>();
+        services.AddSingleton(RecoveryKeyFeature.AsShipped);
+        services.AddSingleton<FeatureCatalogService>();
+        services.AddSingleton(MobileSyncOptions.FromConfiguration(config));
+        services.AddSingleton<MobileSyncFeatureGate>();
+        services.AddSingleton<MobileSyncMutationGate>();
+        services.AddSingleton(sp => new RelayClient(new HttpClient(), sp.GetRequiredService<MobileSyncOptions>().RelayBaseUrl));
 
         services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 
