@@ -1,4 +1,3 @@
-using ZenviVia.Domain;
 
 namespace ZenviVia.Services;
 
