@@ -1,9 +1,7 @@
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using ZenviVia.Models;
 using ZenviVia.FinanceCore;
-using ZenviVia.Ledger;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -93,14 +91,4 @@ public partial class DataService
             new("inconsistent", Array.Empty<int>(), message);
     }
 
-    private sealed partial record CoordinatorCandidateRow(
-        string StagedSourceAccountRef,
-        string SourceRowKey,
-        string PackageSourceAccountRef,
-        string DestinationKey,
-        LedgerTransaction Ledger,
-        string SourceCategory,
-        string SourceCategoryResolution,
-        string ResolvedCategoryName,
-        string TransferAttentionCode);
 }

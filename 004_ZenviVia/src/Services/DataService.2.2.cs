@@ -1,5 +1,4 @@
 using System.Text;
-using ZenviVia.FinanceCore.Csv;
 using Microsoft.Data.Sqlite;
 
 namespace ZenviVia.Services;
@@ -134,16 +133,6 @@ public partial class DataService
         }
         fields.Add(sb.ToString());
         return fields.ToArray();
-    }
-
-    private static string CsvEscape(string? s)
-    {
-        if (string.IsNullOrEmpty(s)) return "";
-        // Quotes the value only when it holds a delimiter, quote or line break, doubling any inner
-        // quotes, so ParseCsvLine reads it back the same.
-        if (s.Contains(',') || s.Contains('"') || s.Contains('\n') || s.Contains('\r'))
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
-        return s;
     }
 
     private static string ReadAllTextCsvSafe(string filePath)

@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
-using ZenviVia.Models;
-using ZenviVia.Engine;
 using ZenviVia.FinanceCore;
 
 namespace ZenviVia.Services;
@@ -22,7 +20,6 @@ public partial class DataService
     /// by file.
     /// </summary>
     public static readonly string[] HolderAddedSubtrees = ["invoice-attachments", ReceiptAttachmentFolder];
-    public static readonly string[] BudgetGroups = ["Fixed", "Flexible", "Variable", "Other"];
 
     /// <summary>
     /// Keys are matched without case, so "credit card" also maps. Types not listed get no business
