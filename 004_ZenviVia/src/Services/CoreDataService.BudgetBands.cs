@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using ZenviVia.FinanceCore.Csv;
 
 namespace ZenviVia.Services;
 

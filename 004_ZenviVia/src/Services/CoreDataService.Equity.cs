@@ -1,6 +1,5 @@
 using ZenviVia.Core;
 using ZenviVia.FinanceCore;
-using ZenviVia.FinanceCore.Csv;
 
 namespace ZenviVia.Services;
 
