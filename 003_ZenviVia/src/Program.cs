@@ -9,11 +9,18 @@ namespace ZenviVia;
 /// </summary>
 public partial class Program
 {
-    public static void Main(string[] args) => BuildApp(args).Run();
+    public static void Main(string[] args)
+    {
+        // A confined PDF worker hop (GPM_PDF_SANDBOX_POLICY) becomes its target here, before anything else runs.
+        LinuxSandboxLauncher.ExecIfRequested();
+        BuildApp(args).Run();
+    }
 
     public static WebApplication BuildApp(string[] args, Action<WebApplicationBuilder>? configure = null)
     {
         UsCulture.ApplyAsProcessDefault();
+        // QuestPDF asks the host to declare its licence once, before any document is generated.
+        QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
         var builder = WebApplication.CreateBuilder(args);
         configure?.Invoke(builder);
         var config = builder.Configuration;
@@ -25,12 +32,22 @@ public partial class Program
                 !string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(BrowserLaunchPolicy.ShellEnvironmentVariable)));
         }
         Directory.CreateDirectory(config["DataFolder"]!);
+        HouseholdDataLocations.Register(config["DataFolder"]!);
 
         int port = StartupPort(config);
         if (string.IsNullOrWhiteSpace(config["urls"]))
             builder.WebHost.UseUrls(LocalEndpoint.LoopbackUrl(port));
 
-        builder.Services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
+        var services = builder.Services;
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<InvoicePdfService>();
+        services.AddSingleton<ClientStatementPdfService>();
+        services.AddSingleton<SurvivorSheetPdfService>();
+        services.AddSingleton<PdfStatementReader>();
+        services.AddSingleton<PdfRendererWorkerClient>();
+        services.AddSingleton<StatementTransactionExportService>();
+
+        services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 
         var app = builder.Build();
         app.UseExceptionHandler("/Error");
