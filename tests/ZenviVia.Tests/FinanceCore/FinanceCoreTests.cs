@@ -100,6 +100,16 @@ public class FinanceCoreTests
     }
 
     [Fact]
+    public void HsaRoomAddsTheOver55CatchUpAndValuesWhatIsLeft()
+    {
+        // Family 8,750 + 1,000 catch-up = 9,750; 7,750 left x 22% = 1,705; 9,750 x (1.1^2 - 1) / 0.1 = 20,475.
+        var r = HsaPlanningMath.Compute(HsaCoverage.Family, 56, 2026, 2_000m, 22m, 2, 10m);
+        Assert.Equal(7_750m, r.RemainingRoom);
+        Assert.Equal(1_705m, r.UpfrontTaxSaving);
+        Assert.Equal(20_475m, r.ProjectedTaxFreeValue);
+    }
+
+    [Fact]
     public void AClaimAgeSocialSecurityDoesNotAllowRefusesTheEstimate()
     {
         var i = Single(55, 61, 2_000m);
