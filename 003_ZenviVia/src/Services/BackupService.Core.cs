@@ -205,19 +205,15 @@ public partial class BackupService
     /// to go without one), then lets <paramref name="moveAside"/> move the records. Nothing moves when
     /// nothing is unfinished or the snapshot could not be made complete.
     /// </summary>
-    public SetAsideResult RunUnfinishedChangeSetAside(Func<bool> incomplete, Func<BackupResult, SetAsideResult> moveAside,
+    public SetAsideResult RunUnfinishedChangeSetAside(Func<bool> incomplete, Func<BackupResult?, SetAsideResult> moveAside,
         bool withoutSnapshot)
     {
         return RunWithDataFolderTransition(() =>
         {
             if (!incomplete())
                 return new SetAsideResult(null, "", "", Array.Empty<string>(), null);
-            BackupResult snapshot;
-            if (withoutSnapshot)
-            {
-                snapshot = null!;
-            }
-            else
+            BackupResult? snapshot = null;
+            if (!withoutSnapshot)
             {
                 try
                 {

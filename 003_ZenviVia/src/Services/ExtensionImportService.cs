@@ -351,7 +351,7 @@ public class ExtensionImportService
         string importSource,
         ImportMoneyParser? parseMoney = null)
     {
-        parseMoney ??= MoneyParsing.TryParseImportMoney;
+        parseMoney ??= ImportTextParsing.TryParseImportMoney;
         int FindIdx(string fieldType) => Array.IndexOf(mapping, fieldType);
 
         var dateIdx = FindIdx("Date");
@@ -402,7 +402,7 @@ public class ExtensionImportService
                 // An amount that parses as money but still fails here was rejected for precision.
                 // It is reported as not exact cents, so a value such as 12.345 is left out instead
                 // of rounded.
-                parseErrors.Add(MoneyParsing.TryParseImportMoney(amountError, out _)
+                parseErrors.Add(ImportTextParsing.TryParseImportMoney(amountError, out _)
                     ? $"Row {i + 2}: amount '{amountError}' is not exact cents, so it is left out rather than rounded"
                     : $"Row {i + 2}: bad amount '{amountError}'");
                 continue;
@@ -688,7 +688,7 @@ public class ExtensionImportService
     private static bool TryParseMoney(string raw, out decimal value, out string errorValue)
     {
         errorValue = raw?.Trim() ?? "";
-        return MoneyParsing.TryParseImportMoney(raw, out value);
+        return ImportTextParsing.TryParseImportMoney(raw, out value);
     }
 }
 

@@ -160,7 +160,7 @@ public class WeeklyDigestNotifier : BackgroundService
                 _log.LogWarning(ex, "Bill reminder: the calendar could not be read this pass");
                 // Dropping Bills from the plan means the reminder stays unrecorded and is tried
                 // again next pass.
-                plan.Bills = false;
+                plan = plan with { Bills = false };
                 if (!plan.Digest)
                 {
                     LastOutcome = "Bill reminder not sent this hour: the calendar couldn't be read. It will try again next hour.";
