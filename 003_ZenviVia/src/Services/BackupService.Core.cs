@@ -571,7 +571,7 @@ public partial class BackupService
         // A link's mode bits (S_IFLNK) mark an entry that would point outside the folder.
         if (((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) return RestoreEntryDisposition.Linked;
         if (string.Equals(segments[0], "backups", StringComparison.OrdinalIgnoreCase)) return RestoreEntryDisposition.BackupFolder;
-        if (segments[0].StartsWith("mobile-", StringComparison.OrdinalIgnoreCase) && segments[0].Contains("trust", StringComparison.OrdinalIgnoreCase))
+        if (segments.Length == 1 && IsMobileTrustEntry(segments[0]))
             return RestoreEntryDisposition.MobileTrust;
         return RestoreEntryDisposition.Restore;
     }
@@ -639,6 +639,22 @@ public partial class BackupService
             throw;
         }
     }
+
+    /// <summary>The machine-bound credential files, grouped by the credential they hold.</summary>
+    internal static IEnumerable<(MachineBoundCredentialKind, string[])> MachineBoundCredentialSetFiles =>
+        MachineBoundCredentialFiles.GroupBy(f => f.Kind).Select(g => (g.Key, g.Select(f => f.File).ToArray()));
+
+    /// <summary>
+    /// The phone-pairing trust this computer holds (mobile-*.dat: sync, vault and continuity keys,
+    /// freshness state): a restore never carries another computer's device trust in.
+    /// </summary>
+    internal static bool IsMobileTrustEntry(string rootFileName)
+        => rootFileName.StartsWith("mobile-", StringComparison.OrdinalIgnoreCase)
+            && rootFileName.EndsWith(".dat", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The record that a restore was started and not confirmed complete.</summary>
+    internal static bool IsRestoreWitnessEntry(string rootFileName)
+        => string.Equals(rootFileName, "account-source-restore-incomplete.json", StringComparison.OrdinalIgnoreCase);
 
     private static MachineBoundCredentialKind? MachineBoundKind(string rootFileName)
     {
