@@ -1,7 +1,3 @@
-using ZenviVia.Data;
-using ZenviVia.FinanceCore.Ledger;
-using ZenviVia.FinanceCore.Tax;
-using ZenviVia.FinanceCore.Time;
 using Dapper;
 
 namespace ZenviVia.Services;
@@ -17,6 +13,6 @@ public enum ReceiptCheckStatus
     Unreadable
 }
 
-public enum ProvenanceKind { Manual, Imported, Derived, Modeled, Estimated }
+public enum ProvenanceKind { Manual, Imported, Derived, Modeled, Estimated, Local, Computed }
 
 public enum EquityGrantType { Rsu, Espp, Iso, Nso, Other }
