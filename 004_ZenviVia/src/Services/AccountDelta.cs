@@ -27,14 +27,14 @@ namespace ZenviVia.Services
         /// Whole days only; zero when there is no prior date.
         /// </summary>
         public int DaysBetween => PriorAsOf is null ? 0 : (CurrentAsOf - PriorAsOf.Value).Days;
-        public bool IsLiability => Brimemex.Core.Account.IsLiabilityShape(AccountType, AccountSubtype);
+        public bool IsLiability => Account.IsLiabilityShape(AccountType, AccountSubtype);
         public bool IsTrackedCard { get; set; }
         /// <summary>
         /// Credit-card-shaped accounts count toward the move only when flagged as tracked, unless
         /// their reconstructed type already counts.
         /// </summary>
         public bool CountsTowardNetWorthMove => DataService.CountsTowardNetWorth(DataService.ReconstructLegacyType(AccountType, AccountSubtype))
-            || (Brimemex.Core.Account.IsCreditCardShape(AccountType) && IsTrackedCard);
+            || (Account.IsCreditCardShape(AccountType) && IsTrackedCard);
 
         /// <summary>
         /// Liability changes are negated, so paying a card down from 500 to 300 adds 200. Accounts

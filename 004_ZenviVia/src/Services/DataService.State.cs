@@ -30,6 +30,7 @@ public partial class DataService
     [ThreadStatic] private static DataService? t_buildingExplore;
 
     private readonly ILogger<DataService>? _log;
+    private readonly IDataKeyProtector _dataKeyProtector;
     private readonly string? _demoSourceRootOverride;
     private readonly bool _businessSqliteReadPathEnabled;
     private readonly bool _personalSqliteReadPathEnabled;
