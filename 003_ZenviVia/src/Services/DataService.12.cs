@@ -47,7 +47,6 @@ public partial class DataService
     ];
 
     public string BusinessSqlitePath { get; }
-    private BusinessSqliteReadSnapshotCache? _businessSqliteReadSnapshotCache;
     private readonly bool _businessSqliteReadPathEnabled;
     private readonly object _businessSqliteReadSnapshotGate = new();
 

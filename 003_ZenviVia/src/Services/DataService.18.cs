@@ -209,16 +209,6 @@ public TaxRulesVersion LoadTaxRulesVersion()
         return rows;
     }
 
-    public string ReadMarkdownAsHtml(string fileName)
-    {
-        if (!DataFileExists(fileName)) return "<p><em>File not found.</em></p>";
-        var md = ReadDataText(fileName);
-        // Raw HTML in the markdown is disabled, so file content cannot inject markup into the
-        // page.
-        var pipeline = new Markdig.MarkdownPipelineBuilder().UseAdvancedExtensions().DisableHtml().Build();
-        return Markdig.Markdown.ToHtml(md, pipeline);
-    }
-
     // ── Money/Percent Parsing ────────────────────────────────
     public decimal ParseMoney(string s)
     {

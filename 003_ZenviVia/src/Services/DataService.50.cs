@@ -46,33 +46,6 @@ public partial class DataService
         int TotalMatches,
         List<HeuristicCoverageRow> TopPatterns);
 
-    public record EquityImportResult(int GrantsAdded, int VestsAdded, int SalesAdded, int Skipped)
-    {
-        /// <summary>
-        /// Skipped rows are left out of the total; for example, 2 grants, 3 vests, 1 sale and 4
-        /// skipped give TotalAdded 6.
-        /// </summary>
-        public int TotalAdded => GrantsAdded + VestsAdded + SalesAdded;
-    }
-
-    /// <summary>
-    /// Vest/grant event imported from a per-vest CSV. This format has one row per VEST EVENT
-    /// and carries grant context (award code, grant date) alongside the vest-event fields.
-    /// </summary>
-    public class EquityVestImportRow
-    {
-        public string Ticker { get; set; } = "";
-        public string AwardCode { get; set; } = "";
-        public EquityGrantType GrantType { get; set; }
-        public DateTime GrantDate { get; set; }
-        public DateTime VestDate { get; set; }
-        public decimal Shares { get; set; }
-        /// <summary>FMV at vest event.</summary>
-        public decimal? FmvAtVest { get; set; }
-        /// <summary>Shares the broker sold at vest to cover taxes (or 0 if none).</summary>
-        public decimal SharesWithheld { get; set; }
-    }
-
     /// <summary>
     /// Encryption marker, serialized as JSON.
     /// </summary>

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 namespace ZenviVia.Services;
 
 public partial class DataService {
-    private const string ActionItemsFile = "action-items.csv";
 
     /// <summary>
     /// Milestone bands in days, widest first. BtMilestoneBand depends on this descending order: it
@@ -20,14 +19,12 @@ public partial class DataService {
         ["Income", "Debt Payments", "Home", "Family", "Savings", "Business", "Personal", "Uncategorized"];
 
     public const string OwnerDrawBufferKey = "OwnerDrawBufferAmount";
-    private const int MatchWindowPaidDays = 21;
     private const int MatchWindowIssueGraceDays = 7;
     private static readonly decimal[] Macrs5HalfYear = [0.2000m, 0.3200m, 0.1920m, 0.1152m, 0.1152m, 0.0576m];
     private static readonly decimal[] Macrs7HalfYear = [0.1429m, 0.2449m, 0.1749m, 0.1249m, 0.0893m, 0.0893m, 0.0892m, 0.0893m];
     private static readonly string[] VehicleWords = ["truck", "suv", "van", "pickup", "f150", "f250", "f350", "f450", "ram 1500", "ram 2500", "ram 3500"];
     private const string ExportDisclaimer = "BrimeMex Money prepared these figures automatically from the data you entered. It is software, not tax advice, and not a guarantee of accuracy or completeness — review with a qualified tax professional before you file.";
 
-    public const string BusinessSqliteFileName = "business.sqlite";
     private static readonly string[] BusinessSqliteFlatSourceFiles =
     [
         AppServices.BusinessExpenseFile,
@@ -41,25 +38,15 @@ public partial class DataService {
     ];
     private BusinessSqliteReadSnapshotCache _businessSqliteReadSnapshotCache;
 
-    public const string CardPerksFileName = "card-perks.csv";
-
-    public const string CardPerksHeader = "PerkId,Card Name,Last 4,Type,Title,Value,Spend Required,Spend So Far,Deadline,Frequency,Expected Post,Posted,Status,Source Note,Added";
-
     private static readonly string[] CardPerkTypes = ["signup_bonus", "travel_credit", "dining_credit", "fee_waiver", "annual_credit", "other"];
 
     private static readonly string[] CardPerkFrequencies = ["one_time", "monthly", "quarterly", "semi_annual", "annual"];
 
     private static readonly string[] CardPerkStatuses = ["open", "spend_progress", "awaiting_post", "posted", "forfeited", "ineligible", "dismissed"];
 
-    private const string CashFlowSettingsFile = "cash-flow-settings.csv";
-
-    private const string CashFlowReserveKey = "DebtPaydownReserve";
-
     private const string Last4Separator = "··";
 
     public static readonly decimal DefaultCashFlowReserveAmount = 300m;
-
-    private const string CashFlowCommitmentsFile = "cash-flow-commitments.csv";
 
     private static readonly HashSet<string> StopWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { "card", "credit", "the", "and", "of", "visa", "mastercard", "amex", "american", "express", "platinum", "gold", "bank", "na" };
@@ -151,8 +138,6 @@ public partial class DataService {
             "obligations.json"
         ];
 
-    private const string EncMarkerFile = "data-encryption.json";
-
     private static readonly string[] EncryptableGlobs = ["*.csv", "*.json"];
 
     private volatile bool _encInitialized;
@@ -216,35 +201,17 @@ public partial class DataService {
     ];
 
     private static readonly string[] GatewayOwnedSubtrees = ["E-Sign-Evidence", "credit-card-imports", "statement-imports"];
-    public const string K401HistoryHeader = "QuarterEnd,VestedBalance,LoanOutstanding,TotalPlanValue,Notes";
 
     private const string EquityGrantsHeader = "GrantId,AccountId,Ticker,GrantType,GrantDate,TotalShares,StrikePrice,FmvAtGrant,Employer,AwardCode,Notes";
 
-    private const string EquityVestsHeader = "VestId,GrantId,VestDate,Shares,FmvAtVest,SharesWithheld,Notes";
-
-    private const string EquitySalesHeader = "SaleId,GrantId,Ticker,SaleDate,Shares,PricePerShare,Notes";
-    private const string FinancialSitesFile = "financial-sites.csv";
     public const int FireDrillStaleBalanceDays = 60;
     private static readonly decimal FireDrillReviewGapMonths = 1m;
-
-    public const string AutoCarryForwardBalanceSource = "Auto carry-forward";
-
-    public const string FollowThroughRulesFileName = "follow-through-rules.csv";
-
-    public const string FollowThroughRulesHeader = "RuleId,Trigger,AnchorDate,Action,Status,CreatedAt,UpdatedAt";
-
-    private const string FollowThroughTriggerAfterNextImport = "AfterNextImport";
-
-    private const string FollowThroughTriggerAfterNextImportFireDrills = "AfterNextImport:FireDrills";
 
     private static readonly string[] FollowThroughStatuses = ["open", "done", "dismissed"];
 
     private const string HoldingsHeader = "HoldingId,AccountId,Symbol,Name,Quantity,CostBasisTotal,AsOfDate,Notes,AssetClass";
-    private const string PricesHeader = "Symbol,Price,LastUpdated,Source";
-    private const string HoldingLotsHeader = "LotId,HoldingId,Quantity,CostBasisTotal,PurchaseDate,Notes";
     public static readonly string[] AssetClasses = ["cash", "bond", "stock", "fund", "crypto", "other"];
     public const string ImportedSnapshotLotMarker = "imported-position-snapshot";
-    public const string MigratedHoldingLotMarker = "migrated-from-holding";
 
     private const string InsurancePoliciesFile = "insurance-policies.csv";
     private const string TaxDocumentsFile = "tax-documents.csv";
@@ -253,41 +220,23 @@ public partial class DataService {
 
     private static readonly decimal MobileIncomeDropFloor = 50m;
 
-    public const string MoneyStateClosesFile = "money-state-closes.csv";
-    public const string MoneyStateCloseLinesFile = "money-state-close-lines.csv";
-    private const string MoneyStateClosesHeader = "CloseDate,ArchivedAtLocal,PeriodLabel,SnapshotCount,DecisionStatus,DecisionNote,CloseNote,CloseMark,LocalFileText,LastImportText";
-    private const string MoneyStateCloseLinesHeader = "CloseDate,ArchivedAtLocal,Section,SortOrder,Label,Text,Href";
-    private const string ImportLogFile = "import-log.json";
     private static readonly decimal MoverNoiseFloor = 25m;
     private static readonly List<PayeeHeuristic> _heuristics;
-    private static List<PayeeHeuristic> _heuristicsSorted;
-    private static List<PayeeHeuristic> _extraHeuristics;
-    public const string PersonalSqliteFileName = "personal.sqlite";
     private static readonly string[] PersonalSqliteFlatSourceFiles;
     private static readonly HashSet<string> PersonalSqliteFlatSourceFileSet;
     private int _personalSqliteShadowDeferDepth;
     private int _personalSqliteShadowSyncDepth;
     private bool _personalSqliteShadowDirty;
-    private PersonalSqliteReadSnapshotCache _personalSqliteReadSnapshotCache;
     private long _personalSqliteReadSnapshotCacheGeneration;
     private static readonly IReadOnlyDictionary<int, decimal> EmptyRsuMap;
     private static readonly decimal NiitThresholdMfj = 250000m;
     private static readonly decimal NiitThresholdSingle = 200000m;
     public const int RmdAge = 75;
 
-    public const string SavedReportsFile = "saved-reports.json";
-
-    public const int SavedReportLimit = 24;
     private static readonly JsonSerializerOptions SavedReportJson;
     private static readonly JsonSerializerOptions TaxOrganizerJsonOptions;
 
-    private const string SignalDismissalsFile = "signal-dismissals.json";
-
     private static readonly JsonSerializerOptions SignalDismissalJsonOptions;
-
-    private const string TransactionAuditFile = "transaction-audit.csv";
-
-    private const string TransactionAuditHeader = "MutationId,TransactionId,Action,ChangedAtUtc,BeforeJson,AfterJson";
 
     private static readonly JsonSerializerOptions TransactionAuditJson;
 
