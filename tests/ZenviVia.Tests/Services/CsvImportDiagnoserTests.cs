@@ -32,4 +32,21 @@ public class CsvImportDiagnoserTests
             ImportTextParsing.TryParseImportTransactionMoney, out _, out var error));
         Assert.Equal("Pending", error);
     }
+
+    [Fact]
+    public void PresetMappingCombinesSplitInflowAndOutflow()
+    {
+        string[] headers = ["Account", "Flag", "Date", "Payee", "Category Group/Category", "Memo", "Outflow", "Inflow", "Cleared"];
+        var preset = ImportPresets.Match(headers);
+        Assert.Equal("YNAB", preset?.Name);
+        var mapping = preset!.BuildMapping(headers);
+
+        Assert.Equal(ImportAmountReadStatus.Ok, ImportAmountSigns.TryRead(mapping,
+            ["Checking", "", "01/05/2026", "Grocer", "Food", "", "$42.10", "", "Cleared"],
+            ImportTextParsing.TryParseImportTransactionMoney, out var spent, out _));
+        Assert.Equal(-42.10m, spent);
+        Assert.Equal(ImportAmountReadStatus.Missing, ImportAmountSigns.TryRead(mapping,
+            ["Checking", "", "01/06/2026", "Employer", "Income", "", "", "", "Cleared"],
+            ImportTextParsing.TryParseImportTransactionMoney, out _, out _));
+    }
 }
