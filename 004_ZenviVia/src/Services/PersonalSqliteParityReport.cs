@@ -1,8 +1,5 @@
 using Microsoft.Data.Sqlite;
 using ZenviVia.Core;
-using ZenviVia.Data;
-using static ZenviVia.Core.PersonalContract;
-using static ZenviVia.Data.DatabaseHelper;
 
 namespace ZenviVia.Services;
 
