@@ -128,7 +128,7 @@ public sealed class UnfinishedChangeSetAside(DataService data, BackupService bac
             try
             {
                 // A plain folder is never locked, so the witness is left to the unlocked path.
-                if (_data.EncryptionModeValue == DataService.EncMode.Plain)
+                if (_data.EncryptionModeValue == DataService.EncMode.Off)
                 {
                     return false;
                 }
@@ -478,13 +478,13 @@ public sealed class UnfinishedChangeSetAside(DataService data, BackupService bac
                     // "missing" one.
                     var missing = manifest.Snapshot is not null && !File.Exists(Path.Combine(backups, manifest.Snapshot));
                     listed.Add(new SetAsideRecord(
-                        Name: Path.GetFileName(folder),
+                        FolderName: Path.GetFileName(folder),
                         FolderPath: folder,
                         SetAsideAtUtc: atUtc,
-                        Snapshot: manifest.Snapshot,
+                        SnapshotFileName: manifest.Snapshot,
                         Kinds: records.Select(KindOf).Distinct().Order().ToList(),
-                        Records: records,
-                        WithoutSnapshot: manifest.WithoutSnapshot)
+                        Files: records,
+                        TakenWithoutSnapshot: manifest.WithoutSnapshot)
                     {
                         SnapshotMissing = missing,
                         SetAsideWhileLocked = manifest.WhileLocked,
@@ -784,7 +784,10 @@ public sealed class UnfinishedChangeSetAside(DataService data, BackupService bac
         // is recorded as "whileLocked".
         WriteManifest(folderPath, now, snapshot, recoverAccounts, accounts);
 
-        return new SetAsideResult(folderPath, moved, snapshot);
+        return new SetAsideResult(snapshot?.FileName, Path.GetFileName(folderPath), folderPath, moved, null)
+        {
+            SnapshotLinksLeftOut = snapshot?.LinksLeftOut ?? [],
+        };
     }
 
     /// <summary>BrimeMex's own record of one set-aside folder.</summary>
