@@ -111,7 +111,7 @@ public sealed class ReceiptCheckService
     {
         var settings = _data.LoadReceiptCheckSettings();
         if (string.IsNullOrWhiteSpace(settings.ReceiptsFolder))
-            return ReceiptCheckResult.ForStatus(ReceiptCheckStatus.NoFolderConfigured, "");
+            return ReceiptCheckResult.ForStatus(ReceiptCheckStatus.NotConfigured, "");
 
         var folder = settings.ReceiptsFolder;
         bool scanTruncated;
@@ -133,7 +133,7 @@ public sealed class ReceiptCheckService
         }
         catch (Exception ex) when (IsReadableFolderFailure(ex))
         {
-            return ReceiptCheckResult.ForStatus(ReceiptCheckStatus.FolderNotReadable, folder);
+            return ReceiptCheckResult.ForStatus(ReceiptCheckStatus.Unreadable, folder);
         }
 
         // Expenses are loaded only after the folder reads successfully, so a missing or unreadable

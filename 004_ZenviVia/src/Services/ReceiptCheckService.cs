@@ -1,5 +1,4 @@
 using ZenviVia;
-using ZenviVia.Database;
 using ZenviVia.Models;
 
 namespace ZenviVia.Services;
