@@ -26,21 +26,9 @@ public partial class DataService
         ["Full-Time Job B"] = "employment"
     };
     /// <summary>
-    /// Null, empty or whitespace-only input yields "", so callers can compare keys without null
-    /// checks.
-    /// </summary>
-    public static string NormalizeMerchant(string raw)
-    {
-        if (string.IsNullOrWhiteSpace(raw)) return "";
-        // Replace runs once, so a run of three or four spaces still leaves a double space; "A   B"
-        // becomes "A  B".
-        return raw.Trim().ToUpperInvariant().Replace("  ", " ");
-    }
-
-    /// <summary>
     /// Vehicle assets are recognized from the free-text Description only.
     /// </summary>
-    private static bool IsVehicleByDescriptionOnly(Asset a)
+    private static bool IsVehicleByDescriptionOnly(BusinessAsset a)
     {
         var d = a.Description;
         // Plain substring match, so any description containing "car" (such as "card" or "carpet")
@@ -95,39 +83,6 @@ public partial class DataService
         new() { Category = "Payroll Taxes:Self-Employment Tax:Vehicle", Amount = 525.00m, ShareIncome = 0, FixedAmount = true },
         new() { Category = "S Corp Match:W Match:RSU:Accural", Amount = -rsuOut, ShareIncome = 0 }};
 
-    private static bool IsHousingOrDebtPayment(string cat)
-    {
-        // Lowercased once so the prefix checks below can use lowercase literals;
-        // "Housing:Mortgage:Interest" matches.
-        var c = cat.Trim().ToLowerInvariant();
-        return c.StartsWith("housing:mortgage") || c.StartsWith("housing:hoa")
-            || c.StartsWith("loan:mortgage") || c.StartsWith("loan:heloc")
-            || c.Contains("property tax");
-    }
-
-    private static bool LooksLikeTransferNoise(string payee, string category, decimal absAmt)
-    {
-        // A null payee is treated as empty, so only the category rules below can flag it.
-        var p = (payee ?? "").Trim().ToLowerInvariant();
-        // Any payee containing "transfer" returns here, which also covers "book transfer".
-        if (p.Contains("transfer")) return true;
-        if (p.Contains("book transfer")) return true;
-        if (p.Contains("amex autopay")
-            || p.Contains("amex epayment")
-            || p == "amex autopay"
-            || p.Contains("epayment"))
-            return true;
-        // A null category is treated as empty and matches none of the category rules.
-        var cat = (category ?? "").Trim().ToLowerInvariant();
-        if (cat.StartsWith("transfers:")
-            && (cat.Contains("transfer") || cat.Contains("immediate") || cat.Contains("fallback")))
-            return true;
-        // Outside the transfers: prefix, a transfer-like category is flagged only above 500 in
-        // absolute value; exactly 500 is not.
-        if (absAmt > 500m && (cat.Contains("transfer") || cat.Contains("immediate") || cat.Contains("fallback")))
-            return true;
-        return false;
-    }
 }
 
 public partial class DataService
@@ -143,17 +98,6 @@ public partial class DataService
             CultureInfo.InvariantCulture);
 
     public static List<NoteEntry> ParseNotes(string notes) => MerchantNoteSyntax.Parse(notes);
-
-    public class TransactionAuditEntry
-    {
-        public int TransactionId { get; set; }
-        public string AccountId { get; set; } = "";
-        public string Field { get; set; } = "";
-        public string OldValue { get; set; } = "";
-        public string NewValue { get; set; } = "";
-        public string Actor { get; set; } = "";
-        public DateTime ChangedAt { get; set; }
-    }
 
     public sealed class BackupEntryInfo
     {

@@ -54,7 +54,7 @@ public partial class DataService
     private List<DetectedSubscription> DetectUntrackedSubscriptions(List<Subscription> tracked)
     {
         DateTime windowStart = DateTime.Today.AddMonths(-13);
-        HashSet<string> coveredPayees = tracked.Select(s => NormalizeMerchant(s.Payee))
+        HashSet<string> coveredPayees = tracked.Select(s => NormalizeMerchant(s.Merchant))
             .Where(n => n.Length > 0)
             .ToHashSet();
 

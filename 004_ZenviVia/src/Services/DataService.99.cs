@@ -51,10 +51,10 @@ namespace ZenviVia.Services
 			return Math.Round(a.Cost * pct / 100m, 2);
 		}
 
-		internal static string ReadinessLabel(ZenviVia.Core.ScheduleCTaxReadinessStatus s)
+		internal static string ReadinessLabel(ScheduleCTaxReadinessStatus s)
 		{
 			// Unrecognized statuses fall through to "NOT STARTED".
-			switch (s) { case ZenviVia.Core.ScheduleCTaxReadinessStatus.Ready: return "READY WITHIN SUPPORTED SCOPE"; case ZenviVia.Core.ScheduleCTaxReadinessStatus.PreparerReview: return "PREPARER REVIEW REQUIRED"; case ZenviVia.Core.ScheduleCTaxReadinessStatus.NeedsWork: return "OWNER INPUT REQUIRED"; default: return "NOT STARTED"; }
+			switch (s) { case ScheduleCTaxReadinessStatus.Ready: return "READY WITHIN SUPPORTED SCOPE"; case ScheduleCTaxReadinessStatus.PreparerReview: return "PREPARER REVIEW REQUIRED"; case ScheduleCTaxReadinessStatus.NeedsWork: return "OWNER INPUT REQUIRED"; default: return "NOT STARTED"; }
 		}
 
 		internal static void AppendMoneyRow(StringBuilder sb, string label, decimal value, bool total = false)
