@@ -185,7 +185,7 @@ public partial class BackupService
                 var marker = ReadArchiveMarkerBytes(backup.FullPath);
                 if (marker is null)
                 {
-                    found.Add((backup, DataService.EncMode.Plain));
+                    found.Add((backup, DataService.EncMode.Off));
                     continue;
                 }
                 var mode = MarkerMode(marker);
@@ -205,19 +205,15 @@ public partial class BackupService
     /// to go without one), then lets <paramref name="moveAside"/> move the records. Nothing moves when
     /// nothing is unfinished or the snapshot could not be made complete.
     /// </summary>
-    public SetAsideResult RunUnfinishedChangeSetAside(Func<bool> incomplete, Func<BackupResult, SetAsideResult> moveAside,
+    public SetAsideResult RunUnfinishedChangeSetAside(Func<bool> incomplete, Func<BackupResult?, SetAsideResult> moveAside,
         bool withoutSnapshot)
     {
         return RunWithDataFolderTransition(() =>
         {
             if (!incomplete())
                 return new SetAsideResult(null, "", "", Array.Empty<string>(), null);
-            BackupResult snapshot;
-            if (withoutSnapshot)
-            {
-                snapshot = null!;
-            }
-            else
+            BackupResult? snapshot = null;
+            if (!withoutSnapshot)
             {
                 try
                 {
@@ -439,9 +435,9 @@ public partial class BackupService
     {
         using var doc = JsonDocument.Parse(marker);
         if (doc.RootElement.TryGetProperty("enabled", out var enabled) && enabled.ValueKind == JsonValueKind.False)
-            return DataService.EncMode.Plain;
-        var mode = doc.RootElement.TryGetProperty("mode", out var m) ? m.GetString() : null;
-        return Enum.TryParse<DataService.EncMode>(mode, ignoreCase: true, out var parsed) ? parsed : DataService.EncMode.Keyed;
+            return DataService.EncMode.Off;
+        var mode = doc.RootElement.TryGetProperty("mode", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
+        return Enum.TryParse<DataService.EncMode>(mode, ignoreCase: true, out var parsed) ? parsed : DataService.EncMode.Error;
     }
 
     private KeyedRestoreJournal? ReadKeyedRestoreJournal()
@@ -575,7 +571,7 @@ public partial class BackupService
         // A link's mode bits (S_IFLNK) mark an entry that would point outside the folder.
         if (((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) return RestoreEntryDisposition.Linked;
         if (string.Equals(segments[0], "backups", StringComparison.OrdinalIgnoreCase)) return RestoreEntryDisposition.BackupFolder;
-        if (segments[0].StartsWith("mobile-", StringComparison.OrdinalIgnoreCase) && segments[0].Contains("trust", StringComparison.OrdinalIgnoreCase))
+        if (segments.Length == 1 && IsMobileTrustEntry(segments[0]))
             return RestoreEntryDisposition.MobileTrust;
         return RestoreEntryDisposition.Restore;
     }
@@ -643,6 +639,22 @@ public partial class BackupService
             throw;
         }
     }
+
+    /// <summary>The machine-bound credential files, grouped by the credential they hold.</summary>
+    internal static IEnumerable<(MachineBoundCredentialKind, string[])> MachineBoundCredentialSetFiles =>
+        MachineBoundCredentialFiles.GroupBy(f => f.Kind).Select(g => (g.Key, g.Select(f => f.File).ToArray()));
+
+    /// <summary>
+    /// The phone-pairing trust this computer holds (mobile-*.dat: sync, vault and continuity keys,
+    /// freshness state): a restore never carries another computer's device trust in.
+    /// </summary>
+    internal static bool IsMobileTrustEntry(string rootFileName)
+        => rootFileName.StartsWith("mobile-", StringComparison.OrdinalIgnoreCase)
+            && rootFileName.EndsWith(".dat", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The record that a restore was started and not confirmed complete.</summary>
+    internal static bool IsRestoreWitnessEntry(string rootFileName)
+        => string.Equals(rootFileName, "account-source-restore-incomplete.json", StringComparison.OrdinalIgnoreCase);
 
     private static MachineBoundCredentialKind? MachineBoundKind(string rootFileName)
     {
