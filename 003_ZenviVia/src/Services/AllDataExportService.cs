@@ -132,7 +132,7 @@ public sealed class AllDataExportService
                 var change = _data.DataFolderChangedSince(generation);
                 // An incomplete restore is never retried. Rebuilding would read the same
                 // half-restored folder again, so the export refuses at once.
-                if (change == DataFolderChange.IncompleteRestore)
+                if (change == DataFolderChange.RestoreDidNotFinish)
                 {
                     throw new IncompleteRestoreWriteRefusedException();
                 }

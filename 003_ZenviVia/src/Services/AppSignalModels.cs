@@ -116,6 +116,8 @@ public sealed class SignalDigestModel
     public HouseViewModel? House { get; init; }
     /// <summary>What the user snoozed or dismissed, attached by the page after the digest is built.</summary>
     public SignalDismissalSummary? HiddenSignals { get; set; }
+
+    public bool HasItems => Items.Count > 0;
 }
 
 /// <summary>How ready a room is, from its highest-ranked signal.</summary>
@@ -125,7 +127,15 @@ public sealed class RoomReadiness
     public string Tone { get; init; } = "";
     public string Title { get; init; } = "";
     public string NextActionHref { get; init; } = "";
+    public string NextActionLabel { get; init; } = "";
     public int SignalCount { get; init; }
+
+    public bool HasSignal => SignalCount > 0;
+
+    /// <summary>The top signal's title, with how many more signals touch the room.</summary>
+    public string StatusDetail => SignalCount > 1
+        ? $"{Title} (+{SignalCount - 1:N0} more)"
+        : Title;
 
     public static RoomReadiness FromSignal(AppSignal top, int count) => new()
     {
@@ -133,6 +143,7 @@ public sealed class RoomReadiness
         Tone = top.Severity,
         Title = top.Title,
         NextActionHref = top.NextActionHref,
+        NextActionLabel = top.NextActionLabel,
         SignalCount = count,
     };
 }

@@ -54,4 +54,10 @@ public sealed class HouseholdBasicsSnapshot
     public DateTime AsOf { get; set; } = DateTime.Today;
     public IReadOnlyList<HouseholdBasicFact> Facts { get; set; } = Array.Empty<HouseholdBasicFact>();
     public IReadOnlyList<HouseholdBasicFact> HiddenFacts { get; set; } = Array.Empty<HouseholdBasicFact>();
+
+    /// <summary>Facts the user confirmed.</summary>
+    public int ConfirmedCount => Facts.Count(f => string.Equals(f.Confidence, HouseholdBasicsService.ConfidenceConfirmed, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Facts still to confirm: inferred, missing or stale.</summary>
+    public int SuggestedCount => Facts.Count - ConfirmedCount;
 }

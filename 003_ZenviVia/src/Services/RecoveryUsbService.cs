@@ -275,10 +275,10 @@ public sealed class RecoveryUsbService
     {
         switch (_data.DataFolderChangedSince(generation))
         {
-            case DataFolderChange.GenerationChanged:
+            case DataFolderChange.Replaced:
                 throw new DataFolderChangedWhileWriting(
                     "Nothing was written to the Recovery USB. The files in BrimeMex's data folder were replaced while it was being written, by a restore or by example data being loaded or cleared. Try again once that has finished.");
-            case DataFolderChange.RestoreInProgress:
+            case DataFolderChange.RestoreDidNotFinish:
                 throw new DataFolderChangedWhileWriting(
                     "Nothing was written to the Recovery USB. A restore in BrimeMex's data folder did not finish. Open /RecoverAccounts to see what happened, then try again.");
         }
