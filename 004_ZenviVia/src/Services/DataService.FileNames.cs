@@ -1,0 +1,48 @@
+namespace ZenviVia.Services;
+
+/// <summary>
+/// The names of the data files and folders the DataService pieces read and write, relative to
+/// the active data folder.
+/// </summary>
+public partial class DataService
+{
+    private const string InvoiceStoreFileName = "invoices.json";
+    private const string PersonalRecurringFile = "recurring.csv";
+    // Key/Value rows ("Household Type", "Annual Household Income", "State", ...).
+    private const string PhoneTaxContextFile = "retirement-inputs.csv";
+    private const string RetirementPlansFile = "retirement-plans.csv";
+    private const string FinancialIntentFile = "financial-write-intent.json";
+    private const string AccountSourceRestoreIncompleteMarkerFile = "account-source-restore-incomplete.json";
+    private const string ExpenseReceiptStoreFile = "expense-receipts.json";
+    private const string ExpenseReceiptBindingFile = "expense-receipt-bindings.csv";
+    public const string ReceiptAttachmentFolder = "receipt-evidence";
+
+    private const string AccountSourceBindingsFile = "account-source-bindings.csv";
+    private const string AccountSourceRowProvenanceFile = "account-source-row-provenance.csv";
+    private const string AccountSourceTransactionStateFile = "account-source-transaction-state.json";
+    private const string AccountSourceMutationIntentsDirectory = "account-source-mutations";
+    private const string AccountStatementRegistryFile = "account-statements.json";
+    private const string OfxSourceBindingsFile = "ofx-source-bindings.csv";
+
+    private const string ImportReviewPackagesDirectory = "import-review/packages";
+    private const string ImportReviewCommitReceiptsDirectory = "import-review/receipts";
+
+    private const string AccountIdHighWaterFile = "account-id-high-water.txt";
+    private const string TransactionIdHighWaterFile = "transaction-id-high-water.txt";
+    private const string RecordIdHighWaterFile = "record-id-high-water.txt";
+
+    private const string BusinessCorrectionPendingFile = "business-correction-pending.json";
+    private const string CalendarUidSecretFile = "calendar-uid-secret.dat";
+
+    private const string CaptureJournalFile = "capture-journal.jsonl";
+    private const string LocalRecordJournalFile = "local-records.jsonl";
+    private const string LocalBudgetJournalFile = "local-budget.jsonl";
+    private const string LocalHouseholdFile = "local-household.json";
+
+    private const string CapturedPdfFolder = "captured-pdfs";
+    private const string ExtensionQuarantineFolder = "extension-quarantine";
+    private const string LegacyCaptureSubtree = "captures";
+
+    private const string MovedAsideCustodyFile = "moved-aside-custody.txt";
+    private const string SealAsIsRecordFile = "sealed-as-is.txt";
+}
