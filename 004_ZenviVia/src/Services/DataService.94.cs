@@ -37,8 +37,7 @@ public partial class DataService
         if (ids.Count == 0) return TransactionReviewResolutionResult.Failed("No transfer rows changed.");
         var update = BulkUpdateLedgerTransactions(ids, new TransactionBulkWorkbenchInput
         {
-            SetExcludedFromBudget = true,
-            ExcludedFromBudget = true
+            ExclusionChoice = "exclude"
         });
         if (!update.Success) return TransactionReviewResolutionResult.Failed(update.Message);
         return new TransactionReviewResolutionResult

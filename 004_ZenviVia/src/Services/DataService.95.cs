@@ -265,7 +265,7 @@ public partial class DataService
         {
             if (IsRequestScopedToPartner)
                 return TransactionMutationResult.Failed("The account holder manages household transactions.");
-            var validationError = ValidateTransactionWorkbenchInput(input, requireAccount: true);
+            var validationError = ValidateTransactionWorkbenchInput(input, creating: true);
             if (validationError != null)
                 return TransactionMutationResult.Failed(validationError);
 
@@ -313,7 +313,7 @@ public partial class DataService
                 return TransactionMutationResult.Failed("The account holder manages household transactions.");
             if (input.TransactionId <= 0)
                 return TransactionMutationResult.Failed("Choose a transaction to edit.");
-            var validationError = ValidateTransactionWorkbenchInput(input, requireAccount: false);
+            var validationError = ValidateTransactionWorkbenchInput(input, creating: false);
             if (validationError != null)
                 return TransactionMutationResult.Failed(validationError);
 
@@ -399,6 +399,17 @@ public partial class DataService
             _txCache.Invalidate();
             return TransactionMutationResult.Succeeded(mutationId, 1, $"Deleted {DisplayTransactionName(row)}. Undo restores the complete row and its splits.", InvoiceDepositLinkWarning(linkCheck));
         });
+
+    private string? ValidateTransactionBulkWorkbenchInput(IReadOnlyCollection<int> transactionIds, TransactionBulkWorkbenchInput input)
+    {
+        if (!transactionIds.Any(id => id > 0)) return "Select at least one transaction row.";
+        if (!input.HasChanges) return "Choose at least one field to apply to the selected rows.";
+        if (input.AccountId.HasValue && !LoadAccounts().Any(a => a.AccountId == input.AccountId.Value))
+            return "Choose an account that exists in this data folder.";
+        if (input.CategoryChoice == "set" && NormalizeCategoryId(input.CategoryId) is { } categoryId && LoadCategories().All(c => c.CategoryId != categoryId))
+            return "Choose a category that exists in this data folder.";
+        return null;
+    }
 
     public TransactionMutationResult BulkUpdateLedgerTransactions(IReadOnlyCollection<int> transactionIds, TransactionBulkWorkbenchInput input)
         => RunFinancialWrite(() =>

@@ -279,7 +279,7 @@ namespace ZenviVia.Services
 			if (last4.Success && a.byLast4.TryGetValue(last4.Value, out id)) {
 				return id;
 			}
-			int? match = ZenviVia.Core.AccountNameMatcher.TryFindUniqueMatch(simplifiName, a.nameCandidates);
+			int? match = AccountNameMatcher.TryFindUniqueMatch(simplifiName, a.nameCandidates);
 			if (match.HasValue) {
 				return match.Value;
 			}
@@ -382,5 +382,16 @@ namespace ZenviVia.Services
 				return $"{count:N0} {noun}{(count == 1 ? "" : "s")}";
 			}
 		}
+
+		// The captured state the ref-parameter helpers above read and write.
+		private struct RecordFields { public Dictionary<string, string> values; }
+		private struct ClientParityState { public Dictionary<string, ZenviVia.Core.InvoiceClient> clientsByKey; }
+		private struct SetAsideFolderEntry { public string name; public string dir; }
+		private struct MoveProof { public List<(string Entry, string Fingerprint)> proof; }
+		private struct TripPeriodCheck { public string closedThrough; public System.DateTime tripDate; }
+		private struct PhraseSeed { public int seed; }
+		private struct OptionSeed { public int seed; }
+		private struct SimplifiAccountIndex { public List<Account> accounts; public Dictionary<string, int> byNameExact; public Dictionary<string, int> byLast4; public List<(int Id, string RealName)> nameCandidates; }
+		private struct LengthPrefixedDigest { public System.Security.Cryptography.IncrementalHash digest; }
 	}
 }
