@@ -52,6 +52,13 @@ public partial class Program
         services.AddSingleton<MobileSyncFeatureGate>();
         services.AddSingleton<MobileSyncMutationGate>();
         services.AddSingleton(sp => new RelayClient(new HttpClient(), sp.GetRequiredService<MobileSyncOptions>().RelayBaseUrl));
+        // Mobile sync trust state lives in the home data folder (the configured DataFolder), never the explore folder.
+        string homeDataFolder = config["DataFolder"]!;
+        services.AddSingleton<MobilePairingService>();
+        services.AddSingleton<MobilePairingQrCodeService>();
+        services.AddSingleton<RecoveryKitService>();
+        services.AddSingleton(_ => new MobilePairedDeviceRegistry(homeDataFolder));
+        services.AddSingleton(_ => new MobileRelayOriginAuthorityStore(homeDataFolder));
 
         services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 

@@ -75,11 +75,11 @@ public sealed class MobileSyncWorkflow
             // Any pending local trust reset is finished before journals are read, while the gate
             // is already held.
             _localTrustReset.ResumeIfPendingAlreadyHeld();
-            var activation = _activation.CaptureMobileSyncActivation(mutationGateAlreadyHeld: true);
-            if (!string.IsNullOrWhiteSpace(activation.LicenseKey) &&
-                !string.IsNullOrWhiteSpace(activation.HouseholdId))
+            var current = _activation.CaptureMobileSyncActivation(mutationGateAlreadyHeld: true);
+            if (!string.IsNullOrWhiteSpace(current.LicenseKey) &&
+                !string.IsNullOrWhiteSpace(current.HouseholdId))
             {
-                RecoverReadyRevocationCommit(activation);
+                RecoverReadyRevocationCommit(current);
             }
         }
         finally
@@ -741,10 +741,10 @@ public sealed class MobileSyncWorkflow
         var target = FindJournalTarget(commit);
         return new MobileDeviceRevocationResult(
             commit.DeviceId,
-            RelayDenied: !target.RelayDenyPending,
+            RelayDenyConfirmed: !target.RelayDenyPending,
             commit.Rotation.Current.RotationEpoch,
             commit.Wraps.Count,
-            AlreadyRevoked: false);
+            RelayDenyRetryOnly: false);
     }
 
     private async Task<bool> TryRevokeAtRelayAsync(

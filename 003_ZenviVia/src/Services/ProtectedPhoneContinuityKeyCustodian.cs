@@ -182,6 +182,14 @@ public sealed partial class ProtectedPhoneContinuityKeyCustodian : IPhoneContinu
                 .ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n");
     }
 
+    /// <summary>
+    /// Raises the floor as far as it goes, for a key store whose epochs can no longer be read.
+    /// </summary>
+    private static void RaiseEpochFloor(string homeDataFolder)
+    {
+        WriteEpochFloor(homeDataFolder, ProtocolMaxDesktopEpoch);
+    }
+
     public static string Serialize<T>(T value)
     {
         return JsonSerializer.Serialize(value, Json);
