@@ -11,4 +11,23 @@ internal static class DataFolderWalk
     /// Whether <paramref name="entry"/> is a link (as <see cref="PathProbe"/> judges it).
     /// </summary>
     internal static bool IsLink(FileSystemInfo entry) => PathProbe.IsLink(entry);
+
+    /// <summary>
+    /// Every file under <paramref name="folder"/>, descending into real subfolders only: a link
+    /// (to a file or a folder) is neither listed nor followed.
+    /// </summary>
+    internal static IEnumerable<string> FilesNotFollowingLinks(string folder)
+    {
+        var pending = new Stack<DirectoryInfo>();
+        pending.Push(new DirectoryInfo(folder));
+        while (pending.Count > 0)
+        {
+            foreach (var entry in pending.Pop().EnumerateFileSystemInfos())
+            {
+                if (IsLink(entry)) continue;
+                if (entry is DirectoryInfo sub) pending.Push(sub);
+                else yield return entry.FullName;
+            }
+        }
+    }
 }
