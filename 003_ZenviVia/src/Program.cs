@@ -59,6 +59,7 @@ public partial class Program
         services.AddSingleton<RecoveryKitService>();
         services.AddSingleton(_ => new MobilePairedDeviceRegistry(homeDataFolder));
         services.AddSingleton(_ => new MobileRelayOriginAuthorityStore(homeDataFolder));
+        services.AddSingleton(_ => RecoveryAppSource.Detect());
 
         services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 
