@@ -139,10 +139,10 @@ public static class TrustPosture
                 "Locked");
         }
 
-        // The default arm treats every mode other than OsBound and Passphrase as encryption off.
+        // The default arm treats every mode other than Os and Passphrase as encryption off.
         return input.EncryptionMode switch
         {
-            DataService.EncMode.OsBound => new TrustPostureCard(
+            DataService.EncMode.Os => new TrustPostureCard(
                 "encryption",
                 "At-rest encryption",
                 "Encrypted with this computer's secure keystore",
@@ -248,9 +248,9 @@ public static class TrustPosture
                 : "Newest backup's record of linked folders can't be read";
         }
 
-        // Any non-null count adds the sentence and can lower the tone, including 0. Null means no
+        // Any non-null list adds the sentence and can lower the tone, even an empty one. Null means no
         // skipped-files report.
-        string firstSkippedFilesSentence = input.NewestBackupSkippedFiles is int skippedFiles
+        string firstSkippedFilesSentence = input.NewestBackupSkippedFiles is { } skippedFiles
             ? " " + BackupService.NewestBackupIncompleteSentence(skippedFiles, input.NewestBackupSkippedFilesFullyNamed)
             : "";
 
