@@ -10,31 +10,6 @@ public sealed record ExportFileSnapshot(string RelativePath, string Extension, b
     public bool IsCsv => string.Equals(Extension, ".csv", StringComparison.OrdinalIgnoreCase);
 }
 
-/// <summary>What the export says about one store: where it came from, its rows, and their checks.</summary>
-public sealed record ExportStoreManifest(
-    string StoreName,
-    string SourcePath,
-    string Kind,
-    IReadOnlyList<string> Headers,
-    IReadOnlyList<IReadOnlyDictionary<string, string>> Rows,
-    int RowCount,
-    long AmountCentsSum,
-    long SizeBytes,
-    string Sha256Hex);
-
-/// <summary>The data folder as the export read it: its files, a manifest per store, and what could not be read cleanly.</summary>
-public sealed record ExportSnapshot(
-    IReadOnlyList<ExportFileSnapshot> Files,
-    IReadOnlyList<ExportStoreManifest> StoreManifests,
-    IReadOnlyList<string> Warnings)
-{
-    /// <summary>Expense receipts that belong to the ledger being exported.</summary>
-    public IReadOnlySet<string> LinkedExpenseReceiptIds { get; init; } = new HashSet<string>(StringComparer.Ordinal);
-}
-
-/// <summary>A table for a workbook sheet: its headers and rows.</summary>
-public sealed record ExportTable(IReadOnlyList<string> Headers, IReadOnlyList<IReadOnlyDictionary<string, string>> Rows);
-
 /// <summary>A parsed CSV store: headers and the non-blank rows keyed by header.</summary>
 public sealed record CsvTable(IReadOnlyList<string> Headers, IReadOnlyList<IReadOnlyDictionary<string, string>> Rows);
 
