@@ -82,3 +82,11 @@ public sealed class BusinessReadinessVendor {
     public decimal YtdPaid { get; init; }
     public bool RequiresForm { get; init; }
 }
+
+/// <summary>How much a readiness item asks of the owner: a review to do, something to watch, or information.</summary>
+public enum BusinessReadinessTone
+{
+    Review,
+    Watch,
+    Info,
+}

@@ -225,3 +225,12 @@ public static class TransactionAvatars
         return For(merchant, flow, merchant);
     }
 }
+
+/// <summary>Which money flow a transaction belongs to, for its avatar's hue and label.</summary>
+public enum FlowType
+{
+    Flexible,
+    Income,
+    Bills,
+    Transfer,
+}
