@@ -844,3 +844,24 @@ public static class ResourceCatalog
     /// </summary>
     public static readonly string[] AllOrderedTopics = PageSections.SelectMany(s => s.Topics).ToArray();
 }
+
+/// <summary>One outside resource: title, address, publisher, why it helps, and where the app lists it.</summary>
+public sealed record ResourceLink(
+    string Title,
+    string Url,
+    string Source,
+    string Description,
+    string Topic,
+    string Category,
+    ResourceKind Kind,
+    string Page = "");
+
+/// <summary>The learn-more guide for a resource: what it is, how to use it, what to take from it, and the glossary terms it leans on.</summary>
+public sealed record ResourceGuide(
+    string Summary,
+    IReadOnlyList<string> HowToUse,
+    IReadOnlyList<string> KeyPoints,
+    IReadOnlyList<string>? Concepts = null);
+
+/// <summary>One glossary entry.</summary>
+public sealed record GlossaryTerm(string Key, string Term, string Definition);
