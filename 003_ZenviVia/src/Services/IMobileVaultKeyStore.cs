@@ -1,6 +1,6 @@
 namespace ZenviVia.Services;
 
-/// <summary>Holds the current mobile vault key of each household.</summary>
+/// <summary>Holds the current mobile vault key of each household (ProtectedMobileVaultKeyStore).</summary>
 public interface IMobileVaultKeyStore
 {
     MobileVaultKeyRecord? Load(string householdId);
