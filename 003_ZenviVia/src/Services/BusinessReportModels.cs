@@ -204,3 +204,37 @@ public sealed class PaymentDepositMatch
     public string AccountName { get; set; } = "";
     public decimal Amount { get; set; }
 }
+
+// One business line of the ledger for a report period: a business-account transaction, or the
+// business share of a personal-account transaction (one row per split leg), with where it lands on
+// Schedule C and whether it is held out of the operating figures.
+public sealed class BusinessLedgerRow
+{
+    public int TransactionId { get; init; }
+    public DateTime Date { get; init; }
+    public int AccountId { get; init; }
+    public string AccountName { get; init; } = "";
+    public string Payee { get; init; } = "";
+    public string Description { get; init; } = "";
+    public decimal Amount { get; init; }
+    public string Category { get; init; } = "";
+    public int? CategoryId { get; init; }
+    public string Subcategory { get; init; } = "";
+    public string ScheduleCLine { get; init; } = "";
+    public ZenviVia.FinanceCore.ScheduleCLineSection? ScheduleCSection { get; init; }
+    public string Source { get; init; } = "";
+    public string Notes { get; init; } = "";
+    public bool? ReportExclusionOverride { get; init; }
+    public OwnerEquityFlow OwnerEquity { get; init; }
+    /// <summary>Why the line is kept off Schedule C; null when it counts.</summary>
+    public ScheduleCHeldOutReason? HeldOutReason { get; init; }
+    public int SplitIndex { get; init; }
+    public int SplitTotal { get; init; }
+    public bool IsSplit => SplitTotal > 1;
+    public bool FromPersonalAccount { get; init; }
+
+    // Money in is income and money out an expense; owner draws/contributions and held-out lines are
+    // filtered out by the reports before these are summed.
+    public bool CountsAsIncome => Amount > 0m;
+    public bool CountsAsExpense => Amount < 0m;
+}
