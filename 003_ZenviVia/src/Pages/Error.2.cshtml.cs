@@ -1,3 +1,4 @@
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(ZenviVia.Pages.Pages_Error), "mvc.1.0.razor-page", "/src/Pages/Error.cshtml")]
 namespace ZenviVia.Pages
 {
     /// <summary>

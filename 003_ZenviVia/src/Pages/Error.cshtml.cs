@@ -50,8 +50,8 @@ public class ErrorModel : PageModel
 			// safety messages) are honest, safe messages the user can act on. Surface
 			// just these two into SafeErrorMessage verbatim; every other fault keeps
 			// the generic message.
-			if (ex.Message == PhoneBalanceLedger.AcceptancePendingMessage
-				|| ex.Message == PhoneBalanceLedger.ReviewParkedMessage)
+			if (ex.Message == DataService.ContinuityDecisionUnfinishedRefusal
+				|| ex.Message == DataService.ContinuityInboxUnreadableRefusal)
 			{
 				SafeErrorMessage = ex.Message;
 			}

@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(ZenviVia.Pages.Pages_Explore), "mvc.1.0.razor-page", "/src/Pages/Explore.cshtml")]
 namespace ZenviVia.Pages
 {
     #line hidden

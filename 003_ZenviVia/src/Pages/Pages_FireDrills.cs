@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(ZenviVia.Pages.Pages_FireDrills), "mvc.1.0.razor-page", "/src/Pages/FireDrills.cshtml")]
 namespace ZenviVia.Pages
 {
     #line hidden

@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(ZenviVia.Pages.Pages__ManualAccountInventory), "mvc.1.0.view", "/src/Pages/_ManualAccountInventory.cshtml")]
 namespace ZenviVia.Pages
 {
     using System;

@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItem(typeof(ZenviVia.Pages.Shared.Pages_Shared__MoneyLens), "mvc.1.0.view", "/src/Pages/Shared/_MoneyLens.cshtml")]
 namespace ZenviVia.Pages.Shared
 {
     #line default
