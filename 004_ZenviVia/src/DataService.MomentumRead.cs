@@ -153,6 +153,11 @@ public partial class DataService{
     /// would give -1.
     /// </summary>
     static int Mod(int x,int n)=>((x%n)+n)%n;
+    // The template pickers: slot offsets the seed so separate slots in one line land on different
+    // variants; Phrase words one signal for its slot.
+    static string Pick(int slot,string[] options,int seed)=>options[Mod(seed+slot,options.Length)];
+    static string PickPhrase(string[] options,int seed)=>options[Mod(seed,options.Length)];
+    static string Phrase(MomentumSignal s,int slot,int seed)=>PhraseFact(s,seed+slot);
     public MomentumRead ReadMomentum(DateTime? asOf=null,string partnerShortName=null){ var s=ComputeMomentumSignals(asOf,partnerShortName); var r=ClassifyRegister(s); return new MomentumRead{Register=r,Headline=ComposeMomentumHeadline(r,s,asOf,IsDemoData()),Signals=s}; }
     /// <summary>
     /// Rows that fail to parse become null and are dropped by OfType. The newest close date comes

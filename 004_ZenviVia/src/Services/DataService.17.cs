@@ -269,5 +269,11 @@ namespace ZenviVia.Services
                 : "# Signed category net total reconciles to Schedule C Line " + otherLine + "; the reported deduction is floored at zero and the net credit remains visible for preparer review.");
             return sb.ToString();
         }
+
+        // One Schedule C table row: the label and the amount in US dollars; a total
+        // row carries the total style.
+        private static void AppendLine(StringBuilder sb, string label, decimal amount, bool total = false) =>
+            sb.AppendLine($"<tr{(total ? " class=\"total\"" : "")}><td>{WebUtility.HtmlEncode(label)}</td>" +
+                $"<td class=\"num\">{amount.ToString("C2", CultureInfo.GetCultureInfo("en-US"))}</td></tr>");
     }
 }

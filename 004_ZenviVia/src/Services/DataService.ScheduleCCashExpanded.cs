@@ -464,4 +464,12 @@ public partial class DataService
             return [];
         }
     }
+
+    // A stored answer is kept only when it is one of the allowed values (case and surrounding
+    // space ignored); anything else reads as not answered, "".
+    private static string NormalizeAnswer(string? answer, params string[] allowed)
+    {
+        var value = (answer ?? "").Trim().ToLowerInvariant();
+        return allowed.Contains(value, StringComparer.Ordinal) ? value : "";
+    }
 }
