@@ -407,8 +407,18 @@ public partial class DataService
         return decimal.TryParse(numeric, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0m;
     }
 
+    // The flat key the office square footage was stored under before settings were kept per year.
+    private const string LegacyHomeOfficeSqftKey = "HomeOfficeSqft";
+
     private static string HomeOfficeKey(int year, string field) =>
         $"HomeOffice:{year.ToString(CultureInfo.InvariantCulture)}:{field}";
+
+    private static string? GetHomeOfficeSetting(int year, string field, List<Dictionary<string, string>> rows) =>
+        FindBusinessSettingValue(rows, HomeOfficeKey(year, field));
+
+    // A missing or unparseable setting reads as 0.
+    private static decimal ParseSettingDecimal(string? value) =>
+        decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0m;
 
     public ZenviVia.Core.HomeOfficeCalculation LoadHomeOffice(int year)
     {

@@ -174,6 +174,14 @@ public partial class DataService
     /// <summary>
     /// Only uppercase hex of exact SHA-256 length passes, so lowercase digests are rejected.
     /// </summary>
+    // A command's text field: present, with a length inside the bounds, else the command is refused.
+    private static void RequireDbString(string? value, int minLength, int maxLength)
+    {
+        if (value is null || value.Length < minLength || value.Length > maxLength)
+            throw new System.ArgumentException(
+                $"A text field must be {minLength} to {maxLength} characters.");
+    }
+
     private static bool IsLocalHash(string? value) =>
         value is { Length: Sha256HexLength } &&
         value.All(static c => c is >= '0' and <= '9' or >= 'A' and <= 'F');
