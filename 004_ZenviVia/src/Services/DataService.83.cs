@@ -289,21 +289,21 @@ public partial class DataService
         lock (_encGate)
         {
             if (!CanHoldRecoveryKeyLocked(out EncMarker marker))
-                return RecoveryKeySaveOutcome.NotAvailable;
+                return RecoveryKeySaveOutcome.Unavailable;
             // The binding is checked against the canonical folder path and a derived id of the
             // live DEK, so a binding taken for another folder or another key returns Stale and is
             // never applied here.
             byte[] dekId = DataRecoveryWrap.DeriveDekId(_dek!);
             if (!string.Equals(expected.DataFolder, CanonicalDataFolder, StringComparison.Ordinal)
                 || !CryptographicOperations.FixedTimeEquals(dekId, Convert.FromBase64String(expected.DataKeyId)))
-                return RecoveryKeySaveOutcome.Stale;
+                return RecoveryKeySaveOutcome.StaleWouldAmbiguous;
 
             // Marker bytes changed since we asked? Decided against the marker that is actually
             // there now, under the lock: the state the user asked for succeeds without being
             // re-asked, anything else is stale.
             if (!string.Equals(expected.MarkerFingerprint, EncMarkerFingerprint(), StringComparison.Ordinal))
                 return alreadyDone != null && alreadyDone(marker, _dek!)
-                    ? RecoveryKeySaveOutcome.Saved : RecoveryKeySaveOutcome.Stale;
+                    ? RecoveryKeySaveOutcome.Saved : RecoveryKeySaveOutcome.StaleWouldAmbiguous;
 
             string? wrote = change(marker, _dek!);
             // A null from the change means the marker's recovery slot could not be set or removed
