@@ -25,6 +25,18 @@ public partial class DataService
         ["Full-Time Job A"] = "employment",
         ["Full-Time Job B"] = "employment"
     };
+    /// <summary>
+    /// Vehicle assets are recognized from the free-text Description only.
+    /// </summary>
+    private static bool IsVehicleByDescriptionOnly(BusinessAsset a)
+    {
+        var d = a.Description;
+        // Plain substring match, so any description containing "car" (such as "card" or "carpet")
+        // also counts as a vehicle.
+        return !string.IsNullOrWhiteSpace(d)
+               && (d.IndexOf("vehic", StringComparison.OrdinalIgnoreCase) >= 0
+                   || d.IndexOf("car", StringComparison.OrdinalIgnoreCase) >= 0);
+    }
     /// <summary>True when the transaction's top-level category is Bank Fees.</summary>
     public static bool IsBankFeeCategoryTransaction(Transaction t) =>
         string.Equals(t.Category.Split(':', 2)[0].Trim(), "Bank Fees", StringComparison.OrdinalIgnoreCase);

@@ -61,13 +61,3 @@ public enum ScheduleCLineOutcome
     OwnerContribution,
     HeldOut
 }
-
-/// <summary>One line of a paycheck split: the category, its amount and the share of income it carries.</summary>
-public class SplitLine
-{
-    public string Category { get; set; } = "";
-    public decimal Amount { get; set; }
-    public decimal ShareIncome { get; set; }
-    /// <summary>A set amount that the split never scales.</summary>
-    public bool FixedAmount { get; set; }
-}
