@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZenviVia.Data;
-using static ZenviVia.Data.DatabaseHelper;
 
 namespace ZenviVia.Services;
 
