@@ -162,14 +162,6 @@ public class TransactionBulkWorkbenchInput
     public string TagsChoice { get; set; } = "keep";
     public string Tags { get; set; } = "";
     public string ExclusionChoice { get; set; } = "keep";
-    public bool SetSubcategory { get; set; }
-    public string Subcategory { get; set; } = "";
-    public bool SetNotes { get; set; }
-    public string Notes { get; set; } = "";
 
-    public bool SetCategory => CategoryChoice is "set" or "clear";
-    public bool SetTags => TagsChoice is "set" or "clear";
-    public bool SetExcludedFromBudget => ExclusionChoice is "include" or "exclude";
-    public bool ExcludedFromBudget => ExclusionChoice == "exclude";
-    public bool HasChanges => AccountId.HasValue || SetCategory || SetTags || SetExcludedFromBudget || SetSubcategory || SetNotes;
+    public bool HasChanges => AccountId.HasValue || CategoryChoice is "set" or "clear" || TagsChoice is "set" or "clear" || ExclusionChoice is "include" or "exclude";
 }
