@@ -9,7 +9,7 @@ public class HouseholdHandoffFact
     public string Href { get; set; } = "";
     /// <summary>"good" or "watch".</summary>
     public string Tone { get; set; } = "";
-    public ProvenanceBadge? Provenance { get; set; }
+    public ProvenanceInfo? Provenance { get; set; }
 }
 
 public class HouseholdHandoffReport
