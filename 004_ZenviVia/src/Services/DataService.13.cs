@@ -407,6 +407,13 @@ public partial class DataService
         return decimal.TryParse(numeric, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0m;
     }
 
+    // The duplicate key of one mileage trip: date, miles to one decimal, and the start, end and
+    // purpose trimmed and lower-cased, so a re-imported trip matches the row already stored.
+    private static string MileageTrip(string date, decimal miles, string? start, string? end, string? purpose) =>
+        string.Join('|', date, miles.ToString("0.0", CultureInfo.InvariantCulture),
+            (start ?? "").Trim().ToLowerInvariant(), (end ?? "").Trim().ToLowerInvariant(),
+            (purpose ?? "").Trim().ToLowerInvariant());
+
     // The flat key the office square footage was stored under before settings were kept per year.
     private const string LegacyHomeOfficeSqftKey = "HomeOfficeSqft";
 
