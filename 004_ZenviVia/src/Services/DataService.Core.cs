@@ -9,6 +9,11 @@ public partial class DataService
     private const string ImportAccountReservationsFile = "import-account-reservations.csv";
     public const int RetirementPlanLimit = 12;
     private const string TransactionsCsvHeader = "TransactionId,Date,AccountId,AccountName,Amount,Description,Payee,CategoryId,Subcategory,Tags,TransferGroupId,Source,Notes,ExcludedFromBudget,CategorySource,SourceRowIdentity,ReportExclusionOverride";
+    // The older layouts an append still accepts: without the report-exclusion column, without the
+    // source-row identity (the 003 ledger), and as the schema migration first wrote it.
+    private const string TransactionsCsvHeaderWithoutReportExclusionOverride = "TransactionId,Date,AccountId,AccountName,Amount,Description,Payee,CategoryId,Subcategory,Tags,TransferGroupId,Source,Notes,ExcludedFromBudget,CategorySource,SourceRowIdentity";
+    private const string TransactionsCsvHeaderWithoutSourceRowIdentity = "TransactionId,Date,AccountId,AccountName,Amount,Description,Payee,CategoryId,Subcategory,Tags,TransferGroupId,Source,Notes,ExcludedFromBudget,CategorySource";
+    private const string TransactionsCsvHeaderFromInitialMigration = "TransactionId,Date,AccountId,AccountName,Amount,Description,Payee,CategoryId,Subcategory,Tags,TransferGroupId,Source,Notes,ExcludedFromBudget";
 
     /// <summary>
     /// The token is a SHA-256 over the destination account and the current text of three data
