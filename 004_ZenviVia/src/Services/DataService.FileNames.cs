@@ -23,6 +23,11 @@ public partial class DataService
     private const string AccountSourceMutationIntentsDirectory = "account-source-mutations";
     private const string AccountStatementRegistryFile = "account-statements.json";
     private const string OfxSourceBindingsFile = "ofx-source-bindings.csv";
+    // The column order AccountSourceBindingsText and RewriteAccountSourceRowProvenance write.
+    private const string AccountSourceBindingsHeader =
+        "BindingId,AccountId,SourceKind,ProviderKey,InstitutionKey,ConnectionKey,SourceAccountKey,Mask," +
+        "OfficialName,AccountType,FirstSeenUtc,LastSeenUtc,LastSuccessUtc,Status,SourceIdentityVersion,NormalizationVersion";
+    private const string AccountSourceRowProvenanceHeader = "TransactionId,SourceRowIdentity,BindingId,ReviewedFingerprint";
 
     private const string ImportReviewPackagesDirectory = "import-review/packages";
     private const string ImportReviewCommitReceiptsDirectory = "import-review/receipts";
