@@ -15,6 +15,9 @@ public partial class DataService
     private const string AccountSourceRestoreIncompleteMarkerFile = "account-source-restore-incomplete.json";
     private const string ExpenseReceiptStoreFile = "expense-receipts.json";
     private const string ExpenseReceiptBindingFile = "expense-receipt-bindings.csv";
+    private const string ExpenseReceiptBindingHeader = "ReceiptId,TransactionId,TransactionRevision";
+    // equity-grants.csv, in the column order SaveEquityGrant writes.
+    private const string GrantGrantsHeader = "GrantId,AccountId,Ticker,GrantType,GrantDate,TotalShares,StrikePrice,FmvAtGrant,Employer,AwardCode,Notes";
     public const string ReceiptAttachmentFolder = "receipt-evidence";
 
     private const string AccountSourceBindingsFile = "account-source-bindings.csv";
@@ -23,6 +26,7 @@ public partial class DataService
     private const string AccountSourceMutationIntentsDirectory = "account-source-mutations";
     private const string AccountStatementRegistryFile = "account-statements.json";
     private const string OfxSourceBindingsFile = "ofx-source-bindings.csv";
+    private const string OfxSourceBindingsHeader = "BindingId,AccountId,SourceAccountKey,InstitutionKey";
     // The column order AccountSourceBindingsText and RewriteAccountSourceRowProvenance write.
     private const string AccountSourceBindingsHeader =
         "BindingId,AccountId,SourceKind,ProviderKey,InstitutionKey,ConnectionKey,SourceAccountKey,Mask," +
@@ -32,6 +36,10 @@ public partial class DataService
     private const string ImportReviewPackagesDirectory = "import-review/packages";
     private const string ImportReviewCommitReceiptsDirectory = "import-review/receipts";
 
+    // High-water files: a header line, then the highest id ever used (per store for records).
+    private const string AccountIdHighWaterHeader = "AccountIdHighWater";
+    private const string TransactionIdHighWaterHeader = "TransactionIdHighWater";
+    private const string RecordIdHighWaterHeader = "Store,HighWater";
     private const string AccountIdHighWaterFile = "account-id-high-water.txt";
     private const string TransactionIdHighWaterFile = "transaction-id-high-water.txt";
     private const string RecordIdHighWaterFile = "record-id-high-water.txt";
