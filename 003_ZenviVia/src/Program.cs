@@ -34,12 +34,18 @@ public partial class Program
         Directory.CreateDirectory(config["DataFolder"]!);
         HouseholdDataLocations.Register(config["DataFolder"]!);
 
-        int port = StartupPort(config);
+        var dataFolder = config["DataFolder"]!;
+        int port = StartupPort(config, dataFolder);
         if (string.IsNullOrWhiteSpace(config["urls"]))
             builder.WebHost.UseUrls(LocalEndpoint.LoopbackUrl(port));
+        var assetRoot = Environment.GetEnvironmentVariable("ZENVIVIA_ASSET_ROOT");
+        if (!string.IsNullOrWhiteSpace(assetRoot))
+            builder.Environment.WebRootPath = Path.Combine(DesktopAssetRoot.Normalize(assetRoot), "wwwroot");
 
         var services = builder.Services;
         services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<AppClock>();
+        services.AddSingleton<DesktopNotifier>();
         services.AddSingleton<InvoicePdfService>();
         services.AddSingleton<ClientStatementPdfService>();
         services.AddSingleton<SurvivorSheetPdfService>();
@@ -61,21 +67,64 @@ public partial class Program
         services.AddSingleton(_ => new MobileRelayOriginAuthorityStore(homeDataFolder));
         services.AddSingleton(_ => RecoveryAppSource.Detect());
 
+        AddHouseholdServices(builder, dataFolder);
+
         services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 
         var app = builder.Build();
+        PrepareHousehold(app);
+        ShellParentWatchdog.Start(app.Lifetime);
+
         app.UseExceptionHandler("/Error");
         app.UseStaticFiles();
         app.UseRouting();
+        UseHouseholdGates(app);
+        app.MapGet("/api/heartbeat", () => Results.Ok(new { ok = true })).RequireFirstPartyOrigin();
+        MapHouseholdApi(app);
         app.MapRazorPages();
 
         app.Lifetime.ApplicationStarted.Register(() => OpenBrowserIfAsked(app, args, port));
         return app;
     }
 
-    /// <summary>The preferred port: ASPNETCORE_URLS when given, else the default.</summary>
-    private static int StartupPort(IConfiguration config)
-        => LocalEndpoint.StartupPortFromUrls(config["urls"] ?? "");
+    // The half of the start that stands on DataService (Program.Household.cs); until that file
+    // builds, these calls are left out by the compiler.
+    static partial void PreferredPortFromPreferences(string dataFolder, ref int port);
+    static partial void AddHouseholdServices(WebApplicationBuilder builder, string dataFolder);
+    static partial void PrepareHousehold(WebApplication app);
+    static partial void UseHouseholdGates(WebApplication app);
+    static partial void MapHouseholdApi(WebApplication app);
+
+    /// <summary>
+    /// The port to listen on: the one in the URLs when given; otherwise the AppPort preference (default
+    /// 5000), or, when another program holds it, the next of the two ports above it that is free. The
+    /// Settings page shows when the running port fell back from the preferred one.
+    /// </summary>
+    private static int StartupPort(IConfiguration config, string dataFolder)
+    {
+        if (!string.IsNullOrWhiteSpace(config["urls"]))
+            return LocalEndpoint.StartupPortFromUrls(config["urls"]!);
+        var preferred = LocalEndpoint.DefaultPort;
+        PreferredPortFromPreferences(dataFolder, ref preferred);
+        for (var candidate = preferred; candidate <= preferred + 2; candidate++)
+            if (IsFreeOnLoopback(candidate)) return candidate;
+        return preferred;
+    }
+
+    private static bool IsFreeOnLoopback(int port)
+    {
+        try
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+            listener.Start();
+            listener.Stop();
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+            return false;
+        }
+    }
 
     private static void OpenBrowserIfAsked(WebApplication app, string[] args, int port)
     {
