@@ -99,7 +99,7 @@ public static class AutomaticBackupReachCopy
     /// <summary>Key id whose portable sheet may be named as restoring an Automatic backup, if the marker's key is still active.</summary>
     public static string? PortableKeyId(RecoveryKeyStatus status, RecoveryKeyFeature feature) =>
         feature.UserFacingEnabled &&
-        status.State == ZenviVia.Core.EncryptionMarkerRecovery.State.Present &&
+        status.State == ZenviVia.Core.EncryptionMarkerRecovery.State.Supported &&
         !string.IsNullOrEmpty(status.KeyId)
             ? status.KeyId
             : null;

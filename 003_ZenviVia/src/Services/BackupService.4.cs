@@ -742,7 +742,7 @@ public partial class BackupService
             }
 
             RecoveryKeyStatus status = _data.BackupRecoveryKeyInfo(marker);
-            if (status.State != EncryptionMarkerRecovery.State.Enabled || string.IsNullOrEmpty(status.KeyId))
+            if (status.State != EncryptionMarkerRecovery.State.Supported || string.IsNullOrEmpty(status.KeyId))
             {
                 return null;
             }
@@ -775,7 +775,7 @@ public partial class BackupService
                 }
 
                 RecoveryKeyStatus status = _data.BackupRecoveryKeyInfo(marker);
-                if (status.State == EncryptionMarkerRecovery.State.Enabled && !string.IsNullOrEmpty(status.KeyId))
+                if (status.State == EncryptionMarkerRecovery.State.Supported && !string.IsNullOrEmpty(status.KeyId))
                 {
                     found.Add((backup, status.KeyId));
                 }
