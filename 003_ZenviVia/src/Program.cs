@@ -54,6 +54,8 @@ public partial class Program
         services.AddSingleton<StatementTransactionExportService>();
         services.AddSingleton(RecoveryKeyFeature.AsShipped);
         services.AddSingleton<FeatureCatalogService>();
+        services.AddSingleton<FinancialInstitutionGuidanceRegistry>();
+        services.AddSingleton<PrivateRefreshIntentCoordinator>();
         services.AddSingleton(MobileSyncOptions.FromConfiguration(config));
         services.AddSingleton<MobileSyncFeatureGate>();
         services.AddSingleton<MobileSyncMutationGate>();

@@ -9,7 +9,11 @@ public sealed record WatcherToggleResult(bool Saved, bool Enabled, bool Armed, s
 
 /// <summary>A bank or card export that appeared in a watched folder and waits for review.</summary>
 public sealed record DetectedDownload(string Id, string FileName, string FullPath, string Folder, long SizeBytes,
-    DateTime ModifiedUtc, DateTime DetectedAtUtc);
+    DateTime ModifiedUtc, DateTime DetectedAtUtc)
+{
+    /// <summary>The Private Refresh this download arrived during, when one was running.</summary>
+    public PrivateRefreshDownloadAssociation? PrivateRefresh { get; init; }
+}
 
 /// <summary>
 /// Watches the Downloads folder (or the folder the user chose instead) and one additional import
@@ -28,15 +32,18 @@ public sealed class DownloadsWatcherService : IDisposable
 
     private readonly PreferencesService _prefs;
     private readonly ILogger<DownloadsWatcherService> _log;
+    private readonly PrivateRefreshIntentCoordinator? _privateRefresh;
     private readonly object _gate = new();
     private readonly List<FileSystemWatcher> _watchers = new();
     private readonly ConcurrentDictionary<string, DetectedDownload> _pending = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, byte> _reviewLeases = new(StringComparer.Ordinal);
 
-    public DownloadsWatcherService(PreferencesService prefs, ILogger<DownloadsWatcherService> log)
+    public DownloadsWatcherService(PreferencesService prefs, ILogger<DownloadsWatcherService> log,
+        PrivateRefreshIntentCoordinator? privateRefresh = null)
     {
         _prefs = prefs;
         _log = log;
+        _privateRefresh = privateRefresh;
         Rearm();
     }
 
@@ -125,7 +132,10 @@ public sealed class DownloadsWatcherService : IDisposable
             return WatcherReviewReadResult.Fail("unreadable", detected.FileName + " couldn't be read: " + ex.Message);
         }
         var preset = Path.GetExtension(detected.FileName).TrimStart('.').ToLowerInvariant();
-        return WatcherReviewReadResult.Success(detected.FileName, bytes, preset, false, true, Fingerprint(bytes), "", 0, "", "", "");
+        var refresh = detected.PrivateRefresh;
+        return WatcherReviewReadResult.Success(detected.FileName, bytes, preset, false, true, Fingerprint(bytes),
+            refresh?.IntentId ?? "", refresh?.FinancialSiteId ?? 0, refresh?.SiteName ?? "", refresh?.InstitutionId ?? "",
+            refresh?.CaptureEvidence ?? "");
     }
 
     /// <summary>Holds one review of a detected file at a time, so the same export is never staged twice.</summary>
@@ -193,7 +203,10 @@ public sealed class DownloadsWatcherService : IDisposable
             if (!info.Exists) return;
             var id = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(info.FullName)))[..16].ToLowerInvariant();
             _pending.AddOrUpdate(id,
-                _ => new DetectedDownload(id, info.Name, info.FullName, info.DirectoryName ?? "", info.Length, info.LastWriteTimeUtc, DateTime.UtcNow),
+                _ => new DetectedDownload(id, info.Name, info.FullName, info.DirectoryName ?? "", info.Length, info.LastWriteTimeUtc, DateTime.UtcNow)
+                {
+                    PrivateRefresh = _privateRefresh?.AssociateDownload(info.LastWriteTimeUtc, DateTime.UtcNow),
+                },
                 (_, seen) => seen with { SizeBytes = info.Length, ModifiedUtc = info.LastWriteTimeUtc });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
