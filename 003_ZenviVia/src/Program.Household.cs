@@ -82,6 +82,8 @@ public partial class Program
         services.AddSingleton<AllDataExportService>();
         services.AddSingleton<BiggestLeverService>();
         services.AddSingleton<BtPayoffSimulator>();
+        // The phone continuity key custodian and review inbox (PhoneContinuityRegistration).
+        services.AddPhoneContinuityUserFiles();
 
         // Background work.
         services.AddSingleton<WeeklyDigestNotifier>();
