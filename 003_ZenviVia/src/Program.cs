@@ -60,6 +60,11 @@ public partial class Program
         services.AddSingleton(_ => new MobilePairedDeviceRegistry(homeDataFolder));
         services.AddSingleton(_ => new MobileRelayOriginAuthorityStore(homeDataFolder));
         services.AddSingleton(_ => RecoveryAppSource.Detect());
+        services.AddSingleton<MobilePairingSessionStore>();
+        services.AddSingleton(_ => new MobileRevocationCommitJournal(homeDataFolder));
+        services.AddSingleton(_ => new MobileSnapshotStatusTracker(homeDataFolder));
+        services.AddSingleton(sp => new MobileSyncLocalTrustResetService(
+            homeDataFolder, sp.GetRequiredService<MobileSyncMutationGate>(), sp.GetRequiredService<MobilePairingSessionStore>()));
 
         services.AddRazorPages(o => o.RootDirectory = "/src/Pages");
 

@@ -6,19 +6,6 @@ using System.Text.Json.Serialization;
 namespace ZenviVia.Services;
 
 /// <summary>
-/// Stored records must have a 32-byte key, an epoch of at least 1 and a non-blank id, as
-/// StoredVaultKey.From enforces.
-/// </summary>
-public sealed record MobileVaultKeyRecord(
-    string VaultKeyId,
-    long RotationEpoch,
-    byte[] VaultKey);
-
-public sealed record MobileVaultKeyRotation(
-    MobileVaultKeyRecord Previous,
-    MobileVaultKeyRecord Current);
-
-/// <summary>
 /// Holds the shared mobile vault key for each household in a protected file.
 /// </summary>
 public sealed class ProtectedMobileVaultKeyStore : IMobileVaultKeyStore

@@ -1,4 +1,7 @@
+using System.Net;
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using ZenviVia.Core;
 using ZenviVia.Services;
 
@@ -16,6 +19,76 @@ public class MobileSyncTests
             using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             return _keys[(householdId, role)] = new(role, key.ExportPkcs8PrivateKey(), MobileCryptoBytes.ExportP256PublicKey(key));
         }
+    }
+
+    private sealed class MemoryVaultKeyStore : IMobileVaultKeyStore
+    {
+        private readonly Dictionary<string, MobileVaultKeyRecord> _keys = [];
+        public MobileVaultKeyRecord? Load(string householdId) => _keys.GetValueOrDefault(householdId);
+        public void Save(string householdId, MobileVaultKeyRecord record) => _keys[householdId] = record;
+    }
+
+    private sealed class Activation : IMobileSyncActivationContext
+    {
+        public MobileSyncActivationSnapshot CaptureMobileSyncActivation(bool mutationGateAlreadyHeld = false) => new("gp_live_test", "hh_1");
+    }
+
+    /// <summary>The relay routes as RelayClient calls them: PUT/POST store the body, GET answers it or 404, register mints a token.</summary>
+    private sealed class MemoryRelay : HttpMessageHandler
+    {
+        public readonly Dictionary<string, string> Store = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var path = request.RequestUri!.AbsolutePath;
+            if (path.EndsWith("/register", StringComparison.Ordinal))
+            {
+                var parts = path.Split('/');
+                return Json(JsonSerializer.Serialize(new MobileRelayDeviceRegistration(parts[5], parts[7], "token_" + parts[7])));
+            }
+            if (request.Method == HttpMethod.Get)
+                return Store.TryGetValue(path, out var body) ? Json(body) : new HttpResponseMessage(HttpStatusCode.NotFound);
+            Store[path] = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
+            return new HttpResponseMessage(HttpStatusCode.NoContent);
+        }
+
+        private static HttpResponseMessage Json(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+    }
+
+    [Fact]
+    public async Task PhoneIsLinkedOnlyWhenTheTypedCodeMatches()
+    {
+        using var plain = DataProtector.SimulateNoBackendForTests();
+        var folder = Directory.CreateTempSubdirectory("mob-pair").FullName;
+        var relay = new MemoryRelay();
+        var keys = new MemoryKeyStore();
+        var sessions = new MobilePairingSessionStore();
+        var gate = new MobileSyncMutationGate();
+        var workflow = new MobileSyncWorkflow(new MobileSyncFeatureGate(new MobileSyncOptions { Enabled = true, RelayBaseUrl = "https://relay.test" }),
+            new Activation(), keys, new MobileVaultKeyService(new MemoryVaultKeyStore()), new DeviceWrapService(keys), new RecoveryKitService(),
+            new MobilePairingService(), new MobilePairingQrCodeService(), sessions, new MobilePairedDeviceRegistry(folder),
+            new MobileRelayOriginAuthorityStore(folder), new MobileRevocationCommitJournal(folder), new RelayClient(new HttpClient(relay), "https://relay.test"),
+            new MobileDeviceRevocationSigner(keys), gate, new MobileSnapshotStatusTracker(folder), new MobileSyncLocalTrustResetService(folder, gate, sessions));
+
+        async Task<(string PairingId, string Sas)> PhoneReveals()
+        {
+            var view = await workflow.StartPairingAsync("Phone");
+            using var phone = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+            relay.Store[$"/api/sync/v1/household/hh_1/pairing/{view.PairingId}/reveal"] = JsonSerializer.Serialize(
+                new MobileRelayPairingReveal(view.PairingId, view.DeviceId, MobileCryptoBytes.ExportP256PublicKey(phone), RandomNumberGenerator.GetBytes(16)));
+            Assert.True((await workflow.PollPairingRevealAsync(view.PairingId))!.SasReady);
+            return (view.PairingId, sessions.Get(view.PairingId)!.PairingResult!.SasDecimal);
+        }
+
+        var wrong = await PhoneReveals();
+        Assert.True((await workflow.ConfirmSasAsync(wrong.PairingId, wrong.Sas == "000000" ? "111111" : "000000")).Burned);
+        Assert.Empty(workflow.Devices);
+
+        var right = await PhoneReveals();
+        Assert.True((await workflow.ConfirmSasAsync(right.PairingId, right.Sas)).Paired);
+        var device = Assert.Single(workflow.Devices);
+        Assert.False(device.RelayActivationPending);
+        Assert.Contains($"/api/sync/v1/household/hh_1/device/{device.DeviceId}/wrap", relay.Store.Keys);
     }
 
     [Fact]
