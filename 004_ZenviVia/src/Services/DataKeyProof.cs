@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using ZenviVia.Persistence;
 
 namespace ZenviVia.Services;
 

@@ -23,7 +23,7 @@ public partial class DataService
     private const string AccountSourceBindingsFile = "account-source-bindings.csv";
     private const string AccountSourceRowProvenanceFile = "account-source-row-provenance.csv";
     private const string AccountSourceTransactionStateFile = "account-source-transaction-state.json";
-    private const string AccountSourceMutationIntentsDirectory = "account-source-mutations";
+    private const string AccountSourceMutationIntentsDirectory = "account-source-mutation-intents";
     private const string AccountStatementRegistryFile = "account-statements.json";
     private const string OfxSourceBindingsFile = "ofx-source-bindings.csv";
     private const string OfxSourceBindingsHeader = "BindingId,AccountId,SourceAccountKey,InstitutionKey";
@@ -33,8 +33,8 @@ public partial class DataService
         "OfficialName,AccountType,FirstSeenUtc,LastSeenUtc,LastSuccessUtc,Status,SourceIdentityVersion,NormalizationVersion";
     private const string AccountSourceRowProvenanceHeader = "TransactionId,SourceRowIdentity,BindingId,ReviewedFingerprint";
 
-    private const string ImportReviewPackagesDirectory = "import-review/packages";
-    private const string ImportReviewCommitReceiptsDirectory = "import-review/receipts";
+    private const string ImportReviewPackagesDirectory = "import-review-packages";
+    private const string ImportReviewCommitReceiptsDirectory = "import-review-commit-receipts";
 
     // High-water files: a header line, then the highest id ever used (per store for records).
     private const string AccountIdHighWaterHeader = "AccountIdHighWater";

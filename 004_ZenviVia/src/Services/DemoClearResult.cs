@@ -1,4 +1,3 @@
-using ZenviVia.FinanceCore.Data;
 
 namespace ZenviVia.Services;
 

@@ -1,6 +1,5 @@
 namespace ZenviVia.Services;
 
-using ZenviVia.Data;
 
 /// <summary>
 /// Derived transaction/receipt revisions and request for one Generation-verified operation.

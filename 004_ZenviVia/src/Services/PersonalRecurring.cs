@@ -1,7 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Microsoft.Data.Sqlite;
-using ZenviVia.Data;
-using static ZenviVia.Data.DatabaseHelper;
 
 namespace ZenviVia.Services;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZenviVia.FinanceCore.Data;
-using ZenviVia.FinanceCore.Models;
 
 namespace ZenviVia.Services;
 
