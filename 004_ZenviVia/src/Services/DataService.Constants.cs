@@ -28,4 +28,42 @@ public partial class DataService
 
     // Invoice deposit-link reasons; the Invoices page matches on "the deposit's amount changed".
     private const string DepositAmountChangedReasonPrefix = "the deposit's amount changed";
+
+    // Names "Copy of <name> (n)" are tried up to this n; unparsable line numbers also sort here
+    // ("unknown-last", 999).
+    private const int MaxCopyNameAttempts = 999;
+
+    // A captured statement "x.pdf" keeps its record beside it as "x.pdf.meta.json".
+    private const string CapturedPdfSidecarSuffix = ".meta.json";
+
+    // Staged extension captures: the 10 MiB content cap plus the 29-byte sealing header
+    // (ExtensionImportStaging.CaptureFileCap); quarantined captures are the same files moved aside.
+    private const long ExtensionCaptureMaxStoredBytes = 10 * 1024 * 1024 + 29;
+    private const long ExtensionQuarantineMaxStoredBytes = ExtensionCaptureMaxStoredBytes;
+
+    // Staged import review: at most this many source accounts per batch (the phone takes 100
+    // accounts too); account references and names share it as their character cap.
+    private const int MaxStagedImportSourceAccounts = 100;
+
+    // Phone capture lists are paged 20 at a time; postal codes share the 20-character cap.
+    private const int LocalCapturePageSize = 20;
+
+    // account-statements.json: the same 8 MiB ceiling as the other record files.
+    private const int MaxAccountStatementRegistryUtf8Bytes = 8 * 1024 * 1024;
+
+    // Business setting keys "EstimatedTaxPaymentYear:<txId>" hold the tax year a late Q4 payment counts for.
+    private const string EstimatedTaxPaymentYearKeyPrefix = "EstimatedTaxPaymentYear:";
+
+    // Asset vehicle class the user set to "Not a vehicle" (Business page).
+    private const string DeclaredNotVehicleClass = "NotVehicle";
+
+    // Holding-lot note tags, in the "[gpm:...]" form WithLotIdentity writes.
+    private const string LotIdentityPattern = @"\[gpm:lot-identity:([^\]\s]+)\]";
+    private const string BasisUnconfirmedMarker = "[gpm:basis-unconfirmed]";
+    private const string AllocationUnconfirmedMarker = "[gpm:allocation-unconfirmed]";
+
+    // Record-id high-water stores (record-id-high-water.txt), one per record file.
+    private const string SubscriptionIdStore = "subscriptions";
+    private const string CardPerkIdStore = "card-perks";
+    private const string FollowThroughRuleIdStore = "follow-through-rules";
 }

@@ -1,0 +1,67 @@
+using System.Globalization;
+
+namespace ZenviVia.Services;
+
+public partial class DataService
+{
+    /// <summary>
+    /// Upserts one row of a CSV store keyed on its id column: an id of 0 takes the next id past
+    /// the highest in the file, an existing id's row is replaced in place, any other id is
+    /// appended. Values are written as given (callers escape text), and a missing file starts
+    /// with the header.
+    /// </summary>
+    private void SaveCsvRowById(string fileName, string header, string idColumn, object?[] values)
+    {
+        var lines = DataFileExists(fileName) ? ReadDataLines(fileName).ToList() : new List<string>();
+        int headerIndex = lines.FindIndex(line => !line.StartsWith("#", StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(line));
+        if (headerIndex < 0)
+        {
+            lines.Add(header);
+            headerIndex = lines.Count - 1;
+        }
+        int column = Array.FindIndex(lines[headerIndex].Split(','),
+            name => string.Equals(name.Trim().Trim('"'), idColumn, StringComparison.OrdinalIgnoreCase));
+        if (column < 0) column = 0;
+
+        int IdOf(string line)
+        {
+            var cells = line.Split(',');
+            return column < cells.Length && int.TryParse(cells[column].Trim().Trim('"'), NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out var id) ? id : 0;
+        }
+
+        int id = Convert.ToInt32(values[column], CultureInfo.InvariantCulture);
+        var rowIndexes = Enumerable.Range(headerIndex + 1, lines.Count - headerIndex - 1)
+            .Where(i => !lines[i].StartsWith("#", StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(lines[i]))
+            .ToList();
+        if (id <= 0)
+        {
+            id = rowIndexes.Select(i => IdOf(lines[i])).DefaultIfEmpty(0).Max() + 1;
+            values[column] = id;
+        }
+        string row = string.Join(",", values.Select(value => Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""));
+        int existing = rowIndexes.FirstOrDefault(i => IdOf(lines[i]) == id, -1);
+        if (existing >= 0) lines[existing] = row;
+        else lines.Add(row);
+        WriteDataLines(fileName, lines);
+    }
+
+    /// <summary>
+    /// The operation id of a binding mutation in an import review package: derived from the
+    /// package id, the mutation kind and the binding id, so a rebuild gives the same id, and cut
+    /// to CalendarUidSecretBytes lowercase hex characters like the other import operation ids.
+    /// </summary>
+    private static string ImportReviewOperationId(ImportReviewPackage package, string kind, string bindingId) =>
+        StableLowerHex("import-review-" + kind + "-v1", package.PackageId, bindingId)[..CalendarUidSecretBytes];
+
+    /// <summary>A household member's role, trimmed and lower-cased ("" when unset).</summary>
+    private static string NormalizedRole(Partner partner) =>
+        (partner.Role ?? "").Trim().ToLowerInvariant();
+
+    /// <summary>A tax organizer answer as stored: never null, trimmed, and at most maxLength characters.</summary>
+    private static string BoundedNonNull(string? value, int maxLength)
+    {
+        var text = (value ?? "").Trim();
+        return text.Length <= maxLength ? text : text[..maxLength];
+    }
+}
