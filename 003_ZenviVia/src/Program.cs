@@ -73,6 +73,7 @@ public partial class Program
         services.AddSingleton(_ => new MobileSnapshotStatusTracker(homeDataFolder));
         services.AddSingleton(sp => new MobileSyncLocalTrustResetService(
             homeDataFolder, sp.GetRequiredService<MobileSyncMutationGate>(), sp.GetRequiredService<MobilePairingSessionStore>()));
+        AddMobileServicesOnDataService(services, homeDataFolder);
 
         AddHouseholdServices(builder, dataFolder);
 
@@ -101,6 +102,8 @@ public partial class Program
     static partial void PrepareHousehold(WebApplication app);
     static partial void UseHouseholdGates(WebApplication app);
     static partial void MapHouseholdApi(WebApplication app);
+    // The mobile-sync, vault and recovery-USB services that stand on DataService (Program.MobileSync.cs).
+    static partial void AddMobileServicesOnDataService(IServiceCollection services, string homeDataFolder);
 
     /// <summary>
     /// The port to listen on: the one in the URLs when given; otherwise the AppPort preference (default
