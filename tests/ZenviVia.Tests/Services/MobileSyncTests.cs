@@ -55,40 +55,80 @@ public class MobileSyncTests
         private static HttpResponseMessage Json(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
     }
 
+    /// <summary>A desktop workflow over files in a temp folder, an in-memory relay, and a phone side that reveals through it.</summary>
+    private sealed class Desktop
+    {
+        public readonly MemoryRelay Relay = new();
+        public readonly MobilePairingSessionStore Sessions = new();
+        public readonly MemoryVaultKeyStore VaultKeys = new();
+        public readonly MobileRevocationCommitJournal Journal;
+        public readonly MobileSyncWorkflow Workflow;
+
+        public Desktop()
+        {
+            var folder = Directory.CreateTempSubdirectory("mob-pair").FullName;
+            var keys = new MemoryKeyStore();
+            var gate = new MobileSyncMutationGate();
+            Journal = new MobileRevocationCommitJournal(folder);
+            Workflow = new MobileSyncWorkflow(new MobileSyncFeatureGate(new MobileSyncOptions { Enabled = true, RelayBaseUrl = "https://relay.test" }),
+                new Activation(), keys, new MobileVaultKeyService(VaultKeys), new DeviceWrapService(keys), new RecoveryKitService(),
+                new MobilePairingService(), new MobilePairingQrCodeService(), Sessions, new MobilePairedDeviceRegistry(folder),
+                new MobileRelayOriginAuthorityStore(folder), Journal, new RelayClient(new HttpClient(Relay), "https://relay.test"),
+                new MobileDeviceRevocationSigner(keys), gate, new MobileSnapshotStatusTracker(folder), new MobileSyncLocalTrustResetService(folder, gate, Sessions));
+        }
+
+        /// <summary>Opens a pairing and has the phone reveal its key; returns the code the phone shows.</summary>
+        public async Task<(string PairingId, string Sas)> PhoneRevealsAsync()
+        {
+            var view = await Workflow.StartPairingAsync("Phone");
+            using var phone = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+            Relay.Store[$"/api/sync/v1/household/hh_1/pairing/{view.PairingId}/reveal"] = JsonSerializer.Serialize(
+                new MobileRelayPairingReveal(view.PairingId, view.DeviceId, MobileCryptoBytes.ExportP256PublicKey(phone), RandomNumberGenerator.GetBytes(16)));
+            Assert.True((await Workflow.PollPairingRevealAsync(view.PairingId))!.SasReady);
+            return (view.PairingId, Sessions.Get(view.PairingId)!.PairingResult!.SasDecimal);
+        }
+
+        public async Task PairAsync()
+        {
+            var (pairingId, sas) = await PhoneRevealsAsync();
+            Assert.True((await Workflow.ConfirmSasAsync(pairingId, sas)).Paired);
+        }
+    }
+
     [Fact]
     public async Task PhoneIsLinkedOnlyWhenTheTypedCodeMatches()
     {
         using var plain = DataProtector.SimulateNoBackendForTests();
-        var folder = Directory.CreateTempSubdirectory("mob-pair").FullName;
-        var relay = new MemoryRelay();
-        var keys = new MemoryKeyStore();
-        var sessions = new MobilePairingSessionStore();
-        var gate = new MobileSyncMutationGate();
-        var workflow = new MobileSyncWorkflow(new MobileSyncFeatureGate(new MobileSyncOptions { Enabled = true, RelayBaseUrl = "https://relay.test" }),
-            new Activation(), keys, new MobileVaultKeyService(new MemoryVaultKeyStore()), new DeviceWrapService(keys), new RecoveryKitService(),
-            new MobilePairingService(), new MobilePairingQrCodeService(), sessions, new MobilePairedDeviceRegistry(folder),
-            new MobileRelayOriginAuthorityStore(folder), new MobileRevocationCommitJournal(folder), new RelayClient(new HttpClient(relay), "https://relay.test"),
-            new MobileDeviceRevocationSigner(keys), gate, new MobileSnapshotStatusTracker(folder), new MobileSyncLocalTrustResetService(folder, gate, sessions));
+        var desktop = new Desktop();
 
-        async Task<(string PairingId, string Sas)> PhoneReveals()
-        {
-            var view = await workflow.StartPairingAsync("Phone");
-            using var phone = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-            relay.Store[$"/api/sync/v1/household/hh_1/pairing/{view.PairingId}/reveal"] = JsonSerializer.Serialize(
-                new MobileRelayPairingReveal(view.PairingId, view.DeviceId, MobileCryptoBytes.ExportP256PublicKey(phone), RandomNumberGenerator.GetBytes(16)));
-            Assert.True((await workflow.PollPairingRevealAsync(view.PairingId))!.SasReady);
-            return (view.PairingId, sessions.Get(view.PairingId)!.PairingResult!.SasDecimal);
-        }
+        var wrong = await desktop.PhoneRevealsAsync();
+        Assert.True((await desktop.Workflow.ConfirmSasAsync(wrong.PairingId, wrong.Sas == "000000" ? "111111" : "000000")).Burned);
+        Assert.Empty(desktop.Workflow.Devices);
 
-        var wrong = await PhoneReveals();
-        Assert.True((await workflow.ConfirmSasAsync(wrong.PairingId, wrong.Sas == "000000" ? "111111" : "000000")).Burned);
-        Assert.Empty(workflow.Devices);
-
-        var right = await PhoneReveals();
-        Assert.True((await workflow.ConfirmSasAsync(right.PairingId, right.Sas)).Paired);
-        var device = Assert.Single(workflow.Devices);
+        await desktop.PairAsync();
+        var device = Assert.Single(desktop.Workflow.Devices);
         Assert.False(device.RelayActivationPending);
-        Assert.Contains($"/api/sync/v1/household/hh_1/device/{device.DeviceId}/wrap", relay.Store.Keys);
+        Assert.Contains($"/api/sync/v1/household/hh_1/device/{device.DeviceId}/wrap", desktop.Relay.Store.Keys);
+    }
+
+    [Fact]
+    public async Task RevokingAPhoneRotatesTheVaultKeyAndRewrapsTheOtherPhone()
+    {
+        using var plain = DataProtector.SimulateNoBackendForTests();
+        var desktop = new Desktop();
+        await desktop.PairAsync();
+        await desktop.PairAsync();
+        var (revoked, kept) = (desktop.Workflow.Devices[0], desktop.Workflow.Devices[1]);
+
+        var result = await desktop.Workflow.RevokeDeviceAsync(revoked.DeviceId);
+
+        Assert.True(result.RelayDenyConfirmed);
+        Assert.Equal((2, 1), (result.RotationEpoch, result.RewrappedDeviceCount));
+        Assert.Equal(2, desktop.VaultKeys.Load("hh_1")!.RotationEpoch);
+        Assert.Null(desktop.Journal.Load("hh_1"));
+        Assert.True(desktop.Workflow.Devices.Single(d => d.DeviceId == revoked.DeviceId).IsRevoked);
+        Assert.Equal(2, desktop.Workflow.Devices.Single(d => d.DeviceId == kept.DeviceId).RotationEpoch);
+        Assert.Contains($"/api/sync/v1/household/hh_1/device/{revoked.DeviceId}/revoke", desktop.Relay.Store.Keys);
     }
 
     [Fact]
