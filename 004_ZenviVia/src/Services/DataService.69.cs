@@ -299,7 +299,7 @@ public partial class DataService
                 // Every series is kept, even when the name and Last4 lookups miss; the resolver
                 // decides the id.
                 var accountId = ResolveAccountForSimplifiHistory(accountHistory.Account, accountHistory.AccountType, accounts, byNameExact, byLast4, nameCandidates);
-                var normalizedType = NormalizeAccountType(accountHistory.AccountType);
+                var normalizedType = SimplifiTypeToAccountType(accountHistory.AccountType);
                 // Match Simplifi's sign convention: liabilities are stored positive, while assets keep their raw sign.
                 bool isLiabilityType = normalizedType.Equals("Credit Card", StringComparison.OrdinalIgnoreCase) || normalizedType.Equals("Loan", StringComparison.OrdinalIgnoreCase);
                 foreach (var (month, balance) in accountHistory.Balances)

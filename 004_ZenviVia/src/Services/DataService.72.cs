@@ -415,11 +415,11 @@ public partial class DataService
         string Names(IEnumerable<Partner> g) => string.Join(" and ", g.Select(NameOf));
 
         var notes = new List<string>();
-        var primaries = people.Where(p => NormalizedRole(p) == "primary").ToList();
+        var primaries = people.Where(p => RoleKey(p) == "primary").ToList();
         var spouses = people
             .Where(p =>
             {
-                var role = NormalizedRole(p);
+                var role = RoleKey(p);
                 return role == "spouse" || role == "partner";
             })
             .ToList();
@@ -428,7 +428,7 @@ public partial class DataService
         var otherRoled = people
             .Where(p =>
             {
-                var role = NormalizedRole(p);
+                var role = RoleKey(p);
                 return role != "primary" && role != "spouse" &&
                     role != "partner" && role != "dependent" &&
                     role != "other";
@@ -454,7 +454,7 @@ public partial class DataService
             {
                 // A household marked single is a single plan; no spouse fallback exists.
                 var unsure = people.Where(p =>
-                    NormalizedRole(p) == "other" &&
+                    RoleKey(p) == "other" &&
                     (p.BirthDate == default || p.CurrentAge >= 18)).ToList();
                 if (unsure.Count > 0)
                     notes.Add($"{Names(unsure)} {(unsure.Count == 1 ? "is" : "are")} marked other in " +

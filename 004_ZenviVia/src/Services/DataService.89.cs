@@ -44,10 +44,10 @@ namespace ZenviVia.Services
                 "c-corporation", "rental", "farm", "other", "unsure"));
             Save("DistinctBusinessScope", TaxOrganizerAnswer.Normalize(
                 organizer.DistinctBusinessScope, "one-business", "multiple-businesses", "unsure"));
-            Save("AddressLine1", BoundedNonNull(organizer.AddressLine1, 160));
-            Save("City", BoundedNonNull(organizer.City, 80));
-            Save("State", BoundedNonNull(organizer.State, 40));
-            Save("PostalCode", BoundedNonNull(organizer.PostalCode, 20));
+            Save("AddressLine1", ClipTrimmed(organizer.AddressLine1, 160));
+            Save("City", ClipTrimmed(organizer.City, 80));
+            Save("State", ClipTrimmed(organizer.State, 40));
+            Save("PostalCode", ClipTrimmed(organizer.PostalCode, 20));
             Save("EinHandling", TaxOrganizerAnswer.Normalize(
                 organizer.EinHandling, "not-needed", "supplied-separately", MarkerAbsentFingerprint));
             Save("MaterialParticipation", TaxOrganizerAnswer.Normalize(
@@ -83,7 +83,7 @@ namespace ZenviVia.Services
             Save("MealsPreparerDeductibleAmount", Amount(organizer.MealsPreparerDeductibleAmount));
             Save("MealsReviewedGrossAmount",
                 ExactAmount(organizer.MealsReviewedGrossAmount));
-            Save("MealsReviewedSourceFingerprint", BoundedNonNull(
+            Save("MealsReviewedSourceFingerprint", ClipTrimmed(
                 organizer.MealsReviewedSourceFingerprint, 128).ToLowerInvariant());
             Save("AtRiskStatus", TaxOrganizerAnswer.Normalize(
                 organizer.AtRiskStatus, "all", "some", "unsure"));
