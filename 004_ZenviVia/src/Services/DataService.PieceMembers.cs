@@ -36,6 +36,11 @@ public partial class DataService
         return sw.ToString();
     }
 
+    /// <summary>Appends balance snapshots that already carry their ids, under a write lock the caller holds; the text is
+    /// exactly what ProjectedImportReviewBalanceRevisionToken projects (a header only when the file is new).</summary>
+    private void AppendAccountBalancesCore(IReadOnlyList<AccountBalance> balances) =>
+        AppendDataText("account_balances.csv", AccountBalanceAppendText(balances, !DataFileExists("account_balances.csv")));
+
     /// <summary>A null visible set means every account is visible.</summary>
     private static bool IsAccountVisible(int accountId, HashSet<int>? visibleAccountIds) =>
         visibleAccountIds is null || visibleAccountIds.Contains(accountId);
@@ -55,5 +60,12 @@ public partial class DataService
     {
         var index = new SimplifiAccountIndex { accounts = accounts, byNameExact = byNameExact, byLast4 = byLast4, nameCandidates = nameCandidates };
         return ResolveSimplifiAccount(simplifiName, simplifiType, ref index);
+    }
+
+    /// <summary>Puts the encryption marker back byte for byte, atomically, as WriteEncMarker writes it.</summary>
+    private void WriteEncMarkerBytes(byte[] bytes)
+    {
+        Directory.CreateDirectory(_dataFolder);
+        DurableFile.WriteAllBytesAtomic(Path.Combine(_dataFolder, EncMarkerFile), bytes);
     }
 }
