@@ -1,0 +1,113 @@
+using ZenviVia.Core;
+
+namespace ZenviVia.Services;
+
+public sealed partial class DataService
+{
+    /// <summary>The backups folder inside the data folder, which holds the set-aside folders.</summary>
+    private const string SetAsideParentFolderName = "backups";
+
+    /// <summary>The move that puts a set-aside folder back as the data (the other operation is
+    /// <see cref="SetAsideOperationSetAside"/>).</summary>
+    private const string SetAsideOperationReopen = "reopen";
+
+    /// <summary>A move's first phase: the data goes into the stash folder.</summary>
+    private const string SetAsidePhaseStash = "stash";
+
+    /// <summary>A reopen's second phase: the chosen folder comes back as the data.</summary>
+    private const string SetAsidePhaseRestore = "restore";
+
+    /// <summary>Set-aside folders whose data was plain when it was set aside start with this.</summary>
+    private const string SetAsidePlainPrefix = "set-aside-";
+
+    /// <summary>Set-aside folders whose data was encrypted when it was set aside start with this.</summary>
+    private const string SetAsideEncryptedPrefix = "encrypted-set-aside-";
+
+    /// <summary>A set-aside folder's own record of what it holds. BrimeMex's other set-aside
+    /// bookkeeping names start with it, so none of them counts as household data.</summary>
+    private const string SetAsideManifestFileName = ".brimemex-set-aside";
+
+    /// <summary>The move record left inside a stash folder while data moves into or out of it.</summary>
+    private const string SetAsidePendingRecordFileName = ".brimemex-set-aside-moving";
+
+    /// <summary>The note in the backups folder that a move is under way, with its state line.</summary>
+    private const string SetAsideUnderWayFileName = ".brimemex-set-aside-under-way";
+
+    /// <summary>The list, in the backups folder, of set-aside folders no Finish offers again.</summary>
+    private const string SetAsideSupersededFileName = ".brimemex-set-aside-superseded";
+
+    /// <summary>The mark in a set-aside folder that is still being filled as it is.</summary>
+    internal const string SetAsideAsItIsFillingFileName = ".brimemex-set-aside-filling";
+
+    /// <summary>The journal name in the backups folder; a journal that can't be used is kept
+    /// beside it as ".set-aside-in-progress.&lt;why&gt;-&lt;stamp&gt;".</summary>
+    private const string SetAsideJournalFileName = ".set-aside-in-progress";
+
+    /// <summary>Recorded value: the folder held its encryption information (also the
+    /// "present" token of other records).</summary>
+    private const string SetAsideEncryptionInformationPresent = "present";
+
+    /// <summary>Recorded value: the folder held no encryption information (also the
+    /// "absent" token of other records).</summary>
+    private const string SetAsideEncryptionInformationAbsent = "absent";
+
+    /// <summary>The under-way record's finished state (also the "done" status of other records).</summary>
+    private const string SetAsideUnderWayDone = "done";
+
+    /// <summary>The backups folder, which holds the set-aside folders and the move records.</summary>
+    private string SetAsideParentPath => Path.Combine(_dataFolder, SetAsideParentFolderName);
+
+    /// <summary>The data folder's move journal, written before any file moves.</summary>
+    private string SetAsideJournalPath => Path.Combine(SetAsideParentPath, SetAsideJournalFileName);
+
+    /// <summary>True for a set-aside folder name that says its data was encrypted.</summary>
+    private static bool IsEncryptedSetAsideName(string? name)
+        => name != null && name.StartsWith(SetAsideEncryptedPrefix, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// What stays in the data folder when its data is set aside: this computer's own identity
+    /// and phone-pairing trust, the record of an unconfirmed restore, the record of moved-aside
+    /// copies, and the set-aside bookkeeping itself. The encryption information moves with the
+    /// data, because the set-aside files can't be read without it.
+    /// </summary>
+    private static bool StaysInPlaceWhenDataIsSetAside(string name, bool isDirectory)
+    {
+        if (isDirectory)
+        {
+            return string.Equals(name, SetAsideParentFolderName, StringComparison.OrdinalIgnoreCase);
+        }
+        return name.StartsWith(SetAsideManifestFileName, StringComparison.Ordinal)
+            || string.Equals(name, "device.json", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(name, MovedAsideCustodyFile, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(name, "account-source-restore-incomplete.json", StringComparison.OrdinalIgnoreCase)
+            || (name.StartsWith("mobile-", StringComparison.OrdinalIgnoreCase)
+                && name.EndsWith(".dat", StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// True when a move of the data in this data folder didn't finish: the data folder's
+    /// journal, the under-way note, or a set-aside folder's move record is still there. A
+    /// backups folder that can't be listed counts as unfinished, so nothing writes over a
+    /// move that may still be under way.
+    /// </summary>
+    public bool SetAsideUnfinished
+    {
+        get
+        {
+            if (PathProbe.MayBeOccupied(SetAsideJournalPath)
+                || PathProbe.MayBeOccupied(Path.Combine(SetAsideParentPath, SetAsideUnderWayFileName)))
+            {
+                return true;
+            }
+            try
+            {
+                var pending = FindPendingSetAsideRecords();
+                return pending.Records.Count > 0 || pending.Unreadable.Count > 0;
+            }
+            catch (SetAsideFolderUnlistableException)
+            {
+                return true;
+            }
+        }
+    }
+}
