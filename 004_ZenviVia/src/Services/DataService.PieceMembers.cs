@@ -41,6 +41,11 @@ public partial class DataService
     private void AppendAccountBalancesCore(IReadOnlyList<AccountBalance> balances) =>
         AppendDataText("account_balances.csv", AccountBalanceAppendText(balances, !DataFileExists("account_balances.csv")));
 
+    /// <summary>The operation id a reviewed import's commit gives one binding write: stable for the package, the kind of
+    /// binding write and the binding, in the lowercase-hex form of the other reviewed-import operation ids.</summary>
+    private static string ImportReviewOperationId(ImportReviewPackage package, string kind, string bindingId) =>
+        StableLowerHex($"import-review-{kind}-v1", package.PackageId, bindingId)[..CalendarUidSecretBytes];
+
     /// <summary>A null visible set means every account is visible.</summary>
     private static bool IsAccountVisible(int accountId, HashSet<int>? visibleAccountIds) =>
         visibleAccountIds is null || visibleAccountIds.Contains(accountId);
