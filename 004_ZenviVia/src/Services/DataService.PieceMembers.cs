@@ -6,12 +6,6 @@ namespace ZenviVia.Services;
 // Members the numbered pieces call that no piece defines, written from their callers.
 public partial class DataService
 {
-    // The import account reservation registry: one row a reservation, a reserved account id moving to
-    // "created" once Import has created the account.
-    private const string ImportAccountReservationsHeader = "OperationId,AccountId,State";
-    private const string ImportAccountReservedState = "reserved";
-    private const string ImportAccountCreatedState = "created";
-
     /// <summary>
     /// account_balances.csv text for the given snapshots, in the column order AppendAccountBalances writes,
     /// with the header row first when the text starts a file.
