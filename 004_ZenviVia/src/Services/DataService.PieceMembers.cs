@@ -6,12 +6,6 @@ namespace ZenviVia.Services;
 // Members the numbered pieces call that no piece defines, written from their callers.
 public partial class DataService
 {
-    // The import account reservation registry: one row a reservation, a reserved account id moving to
-    // "created" once Import has created the account.
-    private const string ImportAccountReservationsHeader = "OperationId,AccountId,State";
-    private const string ImportAccountReservedState = "reserved";
-    private const string ImportAccountCreatedState = "created";
-
     /// <summary>
     /// account_balances.csv text for the given snapshots, in the column order AppendAccountBalances writes,
     /// with the header row first when the text starts a file.
@@ -40,6 +34,11 @@ public partial class DataService
     /// exactly what ProjectedImportReviewBalanceRevisionToken projects (a header only when the file is new).</summary>
     private void AppendAccountBalancesCore(IReadOnlyList<AccountBalance> balances) =>
         AppendDataText("account_balances.csv", AccountBalanceAppendText(balances, !DataFileExists("account_balances.csv")));
+
+    /// <summary>The operation id a reviewed import's commit gives one binding write: stable for the package, the kind of
+    /// binding write and the binding, in the lowercase-hex form of the other reviewed-import operation ids.</summary>
+    private static string ImportReviewOperationId(ImportReviewPackage package, string kind, string bindingId) =>
+        StableLowerHex($"import-review-{kind}-v1", package.PackageId, bindingId)[..CalendarUidSecretBytes];
 
     /// <summary>A null visible set means every account is visible.</summary>
     private static bool IsAccountVisible(int accountId, HashSet<int>? visibleAccountIds) =>
