@@ -66,4 +66,21 @@ public partial class DataService
     private const string SubscriptionIdStore = "subscriptions";
     private const string CardPerkIdStore = "card-perks";
     private const string FollowThroughRuleIdStore = "follow-through-rules";
+
+    // Phone transaction exports come in chunks of at most 1000 bytes, header included.
+    private const int LocalTransactionCsvChunkBytes = 1000;
+
+    // The other invoice deposit-link reason that keeps its Line 1 activity (DataService.106).
+    private const string DepositSplitGoesOutReasonPrefix = "the deposit's split puts";
+
+    private const string NewestAccountStaysMessage =
+        "The newest account can't be removed: new account IDs count up from it. Set it aside instead, or remove another account.";
+    private const string NegativeContributionMessage =
+        "The annual contribution can't be negative. Enter 0 if nothing is contributed.";
+    private const string AccountSourceRecoveryExitBusyMessage =
+        "BrimeMex is finishing an account-source recovery in this data folder. Wait a moment and try again.";
+    private const string Section179BusinessUseMessage =
+        "Section 179 needs more than 50% business use in the year placed in service (IRS Pub. 946). Choose another method or correct the business-use percentage.";
+    private const string SavedReportsUnreadableMessage =
+        "BrimeMex could not read your saved reports, so this report was not saved and the file was left unchanged.";
 }

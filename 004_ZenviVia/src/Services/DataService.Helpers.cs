@@ -46,14 +46,6 @@ public partial class DataService
         WriteDataLines(fileName, lines);
     }
 
-    /// <summary>
-    /// The operation id of a binding mutation in an import review package: derived from the
-    /// package id, the mutation kind and the binding id, so a rebuild gives the same id, and cut
-    /// to CalendarUidSecretBytes lowercase hex characters like the other import operation ids.
-    /// </summary>
-    private static string ImportReviewOperationId(ImportReviewPackage package, string kind, string bindingId) =>
-        StableLowerHex("import-review-" + kind + "-v1", package.PackageId, bindingId)[..CalendarUidSecretBytes];
-
     /// <summary>A household member's role, trimmed and lower-cased ("" when unset).</summary>
     private static string NormalizedRole(Partner partner) =>
         (partner.Role ?? "").Trim().ToLowerInvariant();
@@ -64,4 +56,30 @@ public partial class DataService
         var text = (value ?? "").Trim();
         return text.Length <= maxLength ? text : text[..maxLength];
     }
+
+    /// <summary>
+    /// Free text as a business answer stores it: trimmed, control characters (line breaks
+    /// included) turned into spaces, and at most maxLength characters.
+    /// </summary>
+    private static string CleanPlainText(string? value, int maxLength)
+    {
+        var text = new string((value ?? "").Select(c => char.IsControl(c) ? ' ' : c).ToArray()).Trim();
+        return text.Length <= maxLength ? text : text[..maxLength].TrimEnd();
+    }
+
+    /// <summary>True when the path itself is a symbolic link or a junction (any reparse point).</summary>
+    private static bool IsJunctionOrSymbolicLink(string path)
+    {
+        var info = new FileInfo(path);
+        if (!info.Exists && !Directory.Exists(path)) return false;
+        return info.LinkTarget is not null || info.Attributes.HasFlag(FileAttributes.ReparsePoint);
+    }
+
+    /// <summary>The identity of an equity sale for duplicate checks: ticker, sale date, shares and price.</summary>
+    private static string SaleKey(string ticker, DateTime saleDate, decimal shares, decimal pricePerShare) =>
+        string.Join("|",
+            (ticker ?? "").Trim().ToUpperInvariant(),
+            saleDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            shares.ToString("0.######", CultureInfo.InvariantCulture),
+            pricePerShare.ToString("0.####", CultureInfo.InvariantCulture));
 }

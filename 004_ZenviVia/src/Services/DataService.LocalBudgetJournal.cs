@@ -80,15 +80,6 @@ public partial class DataService
         });
     }
 
-    private static DateTime ParseBudgetMonth(string value)
-    {
-        // Only exact yyyy-MM is accepted, with the year in the same 1900-2199 range as local dates.
-        if (!DateTime.TryParseExact(value, "yyyy-MM", CultureInfo.InvariantCulture,
-                DateTimeStyles.None, out var month) || month.Year is < 1900 or > 2199)
-            throw new ArgumentException("Use a budget month between 1900-01 and 2199-12.");
-        return month;
-    }
-
     private static void ValidateLocalBudgetCommand(LocalBudgetSaveCommand command)
     {
         if (command.HouseholdId == Guid.Empty || command.RequestId == Guid.Empty)

@@ -60,11 +60,4 @@ public partial class DataService
         var index = new SimplifiAccountIndex { accounts = accounts, byNameExact = byNameExact, byLast4 = byLast4, nameCandidates = nameCandidates };
         return ResolveSimplifiAccount(simplifiName, simplifiType, ref index);
     }
-
-    /// <summary>Puts the encryption marker back byte for byte, atomically, as WriteEncMarker writes it.</summary>
-    private void WriteEncMarkerBytes(byte[] bytes)
-    {
-        Directory.CreateDirectory(_dataFolder);
-        DurableFile.WriteAllBytesAtomic(Path.Combine(_dataFolder, EncMarkerFile), bytes);
-    }
 }
