@@ -396,7 +396,7 @@ public partial class DataService
             "Card Name,Owner,Issuer,Last 4,Statement Date,Current Balance,Credit Limit,Available Credit,Purchase APR,BT APR Current,BT Promo Ends,Post-Promo BT APR,Cash Advance APR,Min Payment,Payment Due Date,Autopay,YTD 2026 Interest,Annual Fee,Priority Tier,Notes / Action,Opened");
         // Available credit floors at 0 when over the limit.
         decimal available = Math.Max(0, creditLimit - currentBalance);
-        string apr = bko(purchaseApr);
+        string apr = NormalizeApr(purchaseApr);
         AppendCsvRow("credit-card-tracker.csv", new Dictionary<string, string>
         {
             ["Card Name"] = cardName.Trim(),

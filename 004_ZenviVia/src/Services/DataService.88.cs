@@ -349,13 +349,13 @@ public partial class DataService
     {
         return new ScheduleCContractorOrganizer
         {
-            VendorName = bni(item.VendorName, 160),
-            LegalName = bni(item.LegalName, 160),
-            BusinessName = bni(item.BusinessName, 160),
-            AddressLine1 = bni(item.AddressLine1, 160),
-            City = bni(item.City, 80),
-            State = bni(item.State, 40),
-            PostalCode = bni(item.PostalCode, 20),
+            VendorName = CleanOrganizerText(item.VendorName, 160),
+            LegalName = CleanOrganizerText(item.LegalName, 160),
+            BusinessName = CleanOrganizerText(item.BusinessName, 160),
+            AddressLine1 = CleanOrganizerText(item.AddressLine1, 160),
+            City = CleanOrganizerText(item.City, 80),
+            State = CleanOrganizerText(item.State, 40),
+            PostalCode = CleanOrganizerText(item.PostalCode, 20),
             W9Status = TaxOrganizerAnswer.Normalize(item.W9Status, "on-file", "requested", MarkerAbsentFingerprint, "not-applicable"),
             TaxClassification = TaxOrganizerAnswer.Normalize(item.TaxClassification, "individual", "c-corp", "s-corp", "partnership", "llc-c", "llc-s", "llc-p", "trust-estate", "other", "unsure"),
             ExemptPayeeStatus = TaxOrganizerAnswer.Normalize(item.ExemptPayeeStatus, "exempt", "not-exempt", "unsure"),
@@ -364,7 +364,7 @@ public partial class DataService
             BackupWithholdingAmount = Math.Round(Math.Max(0, item.BackupWithholdingAmount), 2),
             FilingRequirement = TaxOrganizerAnswer.Normalize(item.FilingRequirement, "required", "not-required", "preparer-review"),
             FilingStatus = TaxOrganizerAnswer.Normalize(item.FilingStatus, "filed", "will-file", "not-required", MarkerAbsentFingerprint),
-            Notes = bni(item.Notes, 600)
+            Notes = CleanOrganizerText(item.Notes, 600)
         };
     }
 
@@ -383,8 +383,8 @@ public partial class DataService
         }
         return new ScheduleCVehicleOrganizer
         {
-            Id = bnl(id, Sha256HexLength),
-            Description = bnl(item.Description, 160),
+            Id = BoundedNonNull(id, Sha256HexLength),
+            Description = BoundedNonNull(item.Description, 160),
             // A vehicle enters and ages by date; the displayed YYYY-MM-DD day is kept as typed.
             PlacedInServiceDate = item.PlacedInServiceDate?.Date,
             OwnershipType = TaxOrganizerAnswer.Normalize(item.OwnershipType, "owned", "leased", "unsure"),
@@ -414,7 +414,7 @@ public partial class DataService
             VehicleLoanInterest = Amount(item.VehicleLoanInterest),
             PersonalPropertyTax = Amount(item.PersonalPropertyTax),
             OtherActualExpenses = Amount(item.OtherActualExpenses),
-            Notes = bnl(item.Notes, 600)
+            Notes = BoundedNonNull(item.Notes, 600)
         };
     }
 

@@ -82,4 +82,16 @@ public partial class DataService
             saleDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             shares.ToString("0.######", CultureInfo.InvariantCulture),
             pricePerShare.ToString("0.####", CultureInfo.InvariantCulture));
+
+    /// <summary>
+    /// An APR as the card tracker stores it, "24.99%" (the form its "0.00%" promo rows use);
+    /// blank when the entry is not a non-negative number.
+    /// </summary>
+    private static string NormalizeApr(string? apr)
+    {
+        var text = (apr ?? "").Trim().TrimEnd('%').Trim();
+        return decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var rate) && rate >= 0m
+            ? rate.ToString("0.00", CultureInfo.InvariantCulture) + "%"
+            : "";
+    }
 }
