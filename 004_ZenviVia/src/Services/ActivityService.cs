@@ -146,7 +146,7 @@ public class EquityGrant
 
     public List<EquityVest> Vests { get; set; } = new();
 
-    public bool IsOption => GrantType is EquityGrantType.IncentiveStockOption or EquityGrantType.NonQualifiedStockOption;
+    public bool IsOption => GrantType is EquityGrantType.Iso or EquityGrantType.Nso;
 
     /// <summary>
     /// Sum of this grant's scheduled tranches, gross of withholding; it can fall short of

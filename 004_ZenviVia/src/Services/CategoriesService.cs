@@ -36,6 +36,9 @@ public class CategoryStats
 
 public class CategorySummary
 {
+    // The scope that spans every Business/Personal value (MonthsFor takes the union for it).
+    public const string AllScope = "All";
+
     // Numeric scope-month contributors for the currency display, so it does not have to
     // parse rendered text.
     public List<CategoryRow> UncategorizedInflows { get; set; } = new();

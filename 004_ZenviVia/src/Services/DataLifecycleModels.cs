@@ -312,12 +312,12 @@ public sealed record EncryptionMigrationStop(
             // so they share the InUse cause.
             case SharingViolation:
             case LockViolation:
-                return EncryptionMigrationStopCause.InUse;
+                return EncryptionMigrationStopCause.FileInUse;
             // Both disk-full codes map to one cause, so the caller shows a single remedy whichever
             // of the two the platform raised.
             case HandleDiskFull:
             case DiskFull:
-                return EncryptionMigrationStopCause.DiskFull;
+                return EncryptionMigrationStopCause.NoFreeSpace;
             // Any code not listed, including an HResult of zero, falls through to Other rather
             // than being guessed at.
             default:

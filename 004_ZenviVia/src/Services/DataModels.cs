@@ -346,10 +346,10 @@ public sealed class MomentumRead
 {
     public MomentumRegister Register { get; init; }
     /// <summary>
-    /// Any register other than NothingYet counts as a trajectory, even when the only signals behind
+    /// Any register other than GettingStarted counts as a trajectory, even when the only signals behind
     /// it are unavailable.
     /// </summary>
-    public bool HasTrajectory => Register != MomentumRegister.NothingYet;
+    public bool HasTrajectory => Register != MomentumRegister.GettingStarted;
     public string Headline { get; init; } = "";
     public IReadOnlyList<MomentumSignal> Signals { get; init; } = Array.Empty<MomentumSignal>();
 }
