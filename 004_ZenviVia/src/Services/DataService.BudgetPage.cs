@@ -302,7 +302,7 @@ public partial class DataService
     /// Q4 for a tax year falls in January of the following year. Each date is rolled past weekends
     /// and the listed holidays.
     /// </summary>
-    public static (string Label, DateTime Date)[] GetQuarterlyEstimatedTaxDeadlines(int year) =>
+    public static (string Quarter, DateTime Due)[] GetQuarterlyEstimatedTaxDeadlines(int year) =>
     [
         ("Q1", NextBusinessDay(new DateTime(year, 4, 15))),
         ("Q2", NextBusinessDay(new DateTime(year, 6, 15))),
@@ -316,11 +316,11 @@ public partial class DataService
         // that early-January dates find it before this year's Q1.
         var priorQ4 = GetQuarterlyEstimatedTaxDeadlines(today.Year - 1)[3];
         var pool = GetQuarterlyEstimatedTaxDeadlines(today.Year).Prepend(priorQ4);
-        foreach (var d in pool.OrderBy(d => d.Date))
+        foreach (var d in pool.OrderBy(d => d.Due))
         {
-            if (d.Date >= today)
+            if (d.Due >= today)
             {
-                return (d.Date, $"{d.Label} {d.Date:MMM d}");
+                return (d.Due, $"{d.Quarter} {d.Due:MMM d}");
             }
         }
 
@@ -335,16 +335,16 @@ public partial class DataService
     {
         foreach (var d in GetQuarterlyEstimatedTaxDeadlines(taxYear))
         {
-            if (d.Date.Date >= today.Date)
+            if (d.Due.Date >= today.Date)
             {
-                return (d.Date, $"{d.Label} {d.Date:MMM d}");
+                return (d.Due, $"{d.Quarter} {d.Due:MMM d}");
             }
         }
 
         // Once all four deadlines have passed, the method keeps returning Q4 instead of moving
         // into the next tax year.
         var q4 = GetQuarterlyEstimatedTaxDeadlines(taxYear)[3];
-        return (q4.Date, $"{q4.Label} {q4.Date:MMM d}");
+        return (q4.Due, $"{q4.Quarter} {q4.Due:MMM d}");
     }
 
     private static string? FindBusinessSettingValue(
