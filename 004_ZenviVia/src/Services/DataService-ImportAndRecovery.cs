@@ -300,7 +300,7 @@ namespace ZenviVia.Services
                     // gets the original row.
                     string[] trimmedRow = row.Select(value => value.Trim()).ToArray();
                     ImportAmountReadStatus readStatus = ImportAmountSigns.TryRead(mapping, trimmedRow, TryParsePhoneCsvImportMoney, out amount, out _);
-                    bool read = readStatus == ImportAmountReadStatus.Read;
+                    bool read = readStatus == ImportAmountReadStatus.Ok;
                     // The preset's direction header only adjusts the sign when the mapping has no
                     // explicit Direction column. This keeps the sign from being applied twice.
                     if (read && preset is not null && preset.AmountDirectionHeader.Length > 0
@@ -311,7 +311,7 @@ namespace ZenviVia.Services
 
                     // An unknown direction is checked before the read result, so it gets its own
                     // message rather than the generic unreadable-amount one.
-                    if (readStatus == ImportAmountReadStatus.UnknownDirection)
+                    if (readStatus == ImportAmountReadStatus.UnsupportedDirection)
                     {
                         error = "The direction column doesn't say Debit or Credit for this row, so BrimeMex can't tell whether it is money in or out. Change that value to Debit or Credit in the file and import it again.";
                     }

@@ -108,7 +108,7 @@ namespace ZenviVia.Services
             foreach (var p in payments)
             {
                 // The trailing comma leaves the Notes column empty so every row keeps five fields.
-                sb.AppendLine($"{p.Quarter},{p.DueDate:yyyy-MM-dd},{p.Federal:0.00},{p.State:0.00},");
+                sb.AppendLine($"{p.Quarter},{p.Due:yyyy-MM-dd},{p.Federal:0.00},{p.State:0.00},");
             }
             sb.AppendLine();
             // The empty fields line the federal total up under FederalPaid and the state total

@@ -36,14 +36,14 @@ public partial class DataService
         // entries is capped by its combined total. The comparer matches the case-insensitive
         // lookup used when saving an answer, so "abc" and "ABC" share one cap.
         var originalByTxId = standing
-            .Where(s => s.TxId.Length > 0)
+            .Where(s => s.TransactionId.Length > 0)
             .GroupBy(s => s.TxId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Sum(s => s.Amount), StringComparer.OrdinalIgnoreCase);
         return payments
-            .Where(p => p.IsFederal && p.Amount > 0 && p.TxId.Length > 0 &&
-                        !answers.ContainsKey(p.TxId) &&
-                        p.When.Date > q4Due && p.When.Date < nextQ1Due &&
-                        p.When.Date <= asOf.Date)
+            .Where(p => p.IsFederal && p.Amount > 0 && p.TransactionId.Length > 0 &&
+                        !answers.ContainsKey(p.TransactionId) &&
+                        p.Date.Date > q4Due && p.Date.Date < nextQ1Due &&
+                        p.Date.Date <= asOf.Date)
             .Select(p => (p.TxId,
                           p.When,
                           Unallocated: Math.Min(p.Amount, originalByTxId.GetValueOrDefault(p.TxId))))
@@ -131,10 +131,10 @@ public partial class DataService
             payments = payments.Where(p => p.IsFederal).ToList();
         // Only payments on or before today are bucketed. A reversal dated in the future therefore
         // cannot reduce today's paid total.
-        var paidToDate = payments.Where(p => p.When.Date <= today).ToList();
+        var paidToDate = payments.Where(p => p.Date.Date <= today).ToList();
         // Future-dated payments are summed separately as scheduled dollars and never count toward
         // paid-to-date. A net-negative future total is shown as 0.
-        var plannedTotal = Math.Max(0m, payments.Where(p => p.When.Date > today).Sum(p => p.Amount));
+        var plannedTotal = Math.Max(0m, payments.Where(p => p.Date.Date > today).Sum(p => p.Amount));
         var dueByQuarter = BucketEstimatedTaxByQuarter(year, paidToDate, out var unmatchedReversal);
         decimal paidTotal = dueByQuarter.Sum(b => b.Federal + b.State);
         // A negative target is treated as 0, so Remaining and EvenPaceToDate never go below zero
@@ -245,7 +245,7 @@ public partial class DataService
         // federal remaining amount.
         var remaining = GetEstimatedTaxPayments(plan.Year, true)
             .Where(p => p.IsFederal)
-            .Select(p => new EstimatedTaxPayment(p.When, p.Amount)).ToList();
+            .Select(p => new EstimatedTaxPayment(p.Date, p.Amount)).ToList();
         var dueDates = GetQuarterlyEstimatedTaxDeadlines(plan.Year).Select(d => d.Due).ToList();
         return EstimatedTaxInstallmentMath.Build(plan.Year, plan.Result.RequiredAnnualPayment, plan.Result.EstimatesRequired, dueDates, remaining, asOf);
     }

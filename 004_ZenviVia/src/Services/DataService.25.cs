@@ -505,7 +505,7 @@ public partial class DataService
             // A caller-supplied positive id is kept as it is; the high-water mark is raised either
             // way so a later new id goes past it.
             assigned = perk.PerkId > 0 ? perk.PerkId : NextCardPerkId();
-            RaiseRecordIdHighWater(CardPerkIdStore, assigned);
+            RaiseRecordIdHighWater(CardPerkIdStore, [assigned]);
             perk.PerkId = assigned;
             if (perk.Added == default) perk.Added = DateTime.Today;
             if (string.IsNullOrWhiteSpace(perk.Status)) perk.Status = "Active";
@@ -554,7 +554,7 @@ public partial class DataService
             var nextId = NextCardPerkId();
             // The new id is reserved before the file is rewritten, so an id is used up even when
             // the rewrite below returns null.
-            RaiseRecordIdHighWater(CardPerkIdStore, nextId);
+            RaiseRecordIdHighWater(CardPerkIdStore, [nextId]);
             var renewed = new CardPerk
             {
                 PerkId = nextId,

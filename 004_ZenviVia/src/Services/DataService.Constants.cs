@@ -83,4 +83,8 @@ public partial class DataService
         "Section 179 needs more than 50% business use in the year placed in service (IRS Pub. 946). Choose another method or correct the business-use percentage.";
     private const string SavedReportsUnreadableMessage =
         "BrimeMex could not read your saved reports, so this report was not saved and the file was left unchanged.";
+
+    // Transaction fingerprints name the account by id ("account:12"), or "legacy:" plus the
+    // account name when a row has no id.
+    private const string FingerprintPrefix = "account:";
 }

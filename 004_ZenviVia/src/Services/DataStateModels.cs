@@ -31,7 +31,11 @@ public enum CardUrgency
 }
 
 /// <summary>A card's urgency and the label that explains it.</summary>
-public sealed record CardPriority(CardUrgency Urgency, string Label);
+public sealed record CardPriority(CardUrgency Urgency, string Label)
+{
+    public bool IsUrgent => Urgency == CardUrgency.Urgent;
+    public bool NeedsAttention => Urgency == CardUrgency.Attention;
+}
 
 /// <summary>What a card's autopay note says: on, paid by hand, or not recorded.</summary>
 public enum AutopayState
