@@ -244,9 +244,9 @@ public partial class DataService
                         // built from them are compared by the meals treatment against the reviewed
                         // fingerprint.
                         mealsSourceRecords.Add(BuildMealsSourceRecord(
-                            tx, txDate, accountId, seamDollars, ownerMembershipCategoryId, mealsCategory, useChronologyNeutralTransactionDate: true));
+                            tx, txDate, accountId, seamDollars, ownerMembershipCategoryId, mealsCategory, includeDate: true));
                         chronologyNeutralMealsSourceRecords.Add(BuildMealsSourceRecord(
-                            tx, txDate, accountId, seamDollars, ownerMembershipCategoryId, mealsCategory, useChronologyNeutralTransactionDate: false));
+                            tx, txDate, accountId, seamDollars, ownerMembershipCategoryId, mealsCategory, includeDate: false));
                     }
                     // Other Expenses keep a breakdown per category.
                     if (line.concept == "other-expenses")

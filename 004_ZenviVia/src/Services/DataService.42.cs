@@ -15,7 +15,7 @@ public partial class DataService
         if (!DataFileExists(ExpenseReceiptStoreFile)) return;
         using var _ = AcquireDataWriteLease();
         RequireExpenseReceiptOwner();
-        var expenses = LoadReceiptCheckExpenses(BusinessReportPeriod.ForYear(year)).Expenses.ToDictionary(e => e.TransactionId);
+        var expenses = LoadReceiptCheckExpenses(BusinessReportPeriod.ForYear(year)).Transactions.ToDictionary(e => e.TransactionId);
         IReadOnlyList<ExpenseReceipt> all;
         // An unreadable register does not stop the export; the pack gets an explanatory note and
         // no receipts.

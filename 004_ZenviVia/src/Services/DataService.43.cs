@@ -279,7 +279,7 @@ public partial class DataService
             // The mutex keeps another window that is writing in this folder from having it deleted
             // underneath it. Safety and ownership are checked again after acquiring it, since the
             // wait can be long.
-            using var lease = AcquireFolderMutex("DataWrite", null, "Another BrimeMex Money window is still using the example household. Try again in a moment.", _exploreDataFolder);
+            using var lease = AcquireFolderMutex("DataWrite", null, "Another BrimeMex Money window is still using the example household. Try again in a moment.", _exploreDataFolder, null);
             if (!ExploreLocationStillSafe() || !ExploreFolderIsOwned()) return false;
             var ready = Path.Combine(_exploreDataFolder, ExploreReadyFileName);
             // The ready marker is removed before the recursive delete. If the delete fails
