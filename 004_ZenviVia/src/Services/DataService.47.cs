@@ -21,7 +21,7 @@ namespace ZenviVia.Services
             partnerShortName = EffectivePartner(partnerShortName);
             var items = new List<MomentumItem>();
 
-            foreach (var progress in ComputeGoalProgresses(forceReload: false, asOf: asOf, partnerShortName: partnerShortName))
+            foreach (var progress in ComputeGoalProgresses(includeArchived: false, asOf: asOf, partnerShortName: partnerShortName))
             {
                 if (!progress.IsMeasurable)
                 {
@@ -211,7 +211,7 @@ namespace ZenviVia.Services
             // Filters run before Take(4), so the four kept moves are the first qualifying ones in
             // the order GetAccountBalanceDeltas returns. A change of 99.99 in either direction is
             // ignored.
-            foreach (var delta in GetAccountBalanceDeltas(days: 7, partnerShortName: partnerShortName)
+            foreach (var delta in GetAccountBalanceDeltas(minDaysBack: 7, partnerShortName: partnerShortName)
                 .Where(d => d.DeltaAmount.HasValue && d.FavorableDirection > 0 && Math.Abs(d.DeltaAmount.Value) >= 100m)
                 .Where(d => d.IsLiability
                     || goalLinkedAccountIds.Contains(d.AccountId)

@@ -79,7 +79,7 @@ public partial class DataService
 
         return WithDataWriteLock(() =>
         {
-            var result = BuildImportReviewPackageCore(staged, routingChoices, confirmed: false);
+            var result = BuildImportReviewPackageCore(staged, routingChoices, finalizing: false);
             EnsureImportReviewPackageWithinByteLimit(result.Package);
 
             // Once the exact prerequisite-free plan is accepted, refresh its revisions and changeset before
@@ -104,7 +104,7 @@ public partial class DataService
                 // The result of this build is discarded; only the size check matters. The returned
                 // token still comes from the unconfirmed build.
                 EnsureImportReviewPackageWithinByteLimit(
-                    BuildImportReviewPackageCore(staged, accepted, confirmed: true).Package);
+                    BuildImportReviewPackageCore(staged, accepted, finalizing: true).Package);
             }
 
             return new ImportReviewPreview
@@ -134,7 +134,7 @@ public partial class DataService
         {
             // The plan is rebuilt under the write lock, so the token comparison and the save see
             // the same data.
-            var result = BuildImportReviewPackageCore(staged, choices, confirmed: true);
+            var result = BuildImportReviewPackageCore(staged, choices, finalizing: true);
             // A token mismatch means the staged input, routing, or ledger state has drifted since
             // the preview.
             if (!HashesEqual(choices.PreviewToken, result.PreviewToken))

@@ -340,7 +340,7 @@ public partial class DataService
         // Every removable id here is in ledgerById, because ids missing from it are only added
         // when allow-missing is on, and remove-all forbids that.
         var planHash = includeChanged
-            ? HashCanonical(["import-review-remove-all-plan-v1", stored.ReceiptHash,
+            ? HashCanonical(["import-review-remove-all-plan-v1", stored.StoredContentHash,
                 string.Join(",", removableTransactionIds.OrderBy(id => id)
                     .Select(id => id.ToString(CultureInfo.InvariantCulture) + ":"
                         + TransactionContentFingerprint(ledgerById[id],
@@ -353,7 +353,7 @@ public partial class DataService
                     item.ChangedFields, item.DisplayName))),
                 string.Join("\n", records.Select(record => string.Join("|",
                     record.EntityClass, record.EntityId, record.Disposition, record.DisplayName, record.Reason)))])
-            : HashCanonical(["import-review-rollback-plan-v1", stored.ReceiptHash,
+            : HashCanonical(["import-review-rollback-plan-v1", stored.StoredContentHash,
                 string.Join(",", removableTransactionIds.OrderBy(id => id)),
                 string.Join(",", removableBalanceIds.OrderBy(id => id)),
                 string.Join(",", removableBindingOperationIds.OrderBy(id => id, StringComparer.Ordinal)),
@@ -366,7 +366,7 @@ public partial class DataService
         return new DataService.RollbackEvaluation(
             new ImportReviewRollbackPreview(
                 receipt.PackageId,
-                stored.ReceiptHash,
+                stored.StoredContentHash,
                 planHash,
                 records.Count == 0,
                 firstBlocker,

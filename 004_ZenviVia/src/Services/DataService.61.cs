@@ -110,7 +110,7 @@ public partial class DataService
         return new ImportReviewScopedRollbackIntent
         {
             PackageId = stored.Receipt.PackageId,
-            ReceiptHash = stored.ReceiptHash,
+            ReceiptHash = stored.StoredContentHash,
             PlanHash = evaluation.Preview.PlanHash,
             PreparedAtUtc = UtcNowToSecond(),
             TransactionIds = evaluation.TransactionIds.OrderBy(id => id).ToList(),
