@@ -93,7 +93,7 @@ public partial class DataService
                 file = "transactions.csv"; content = WorkbenchLedgerCsvText(categorized);
                 break;
             case "transactions.setAside" or "balances.setAside" or "accounts.setAside":
-                var setAside = SetAsidePlanFor(command, before); file = setAside.Writes[0].File; content = setAside.Writes[0].Content; rest = setAside.Writes[1..];
+                var setAside = SetAsidePlanFor(command, before); file = setAside.Writes[0].Location; content = setAside.Writes[0].Json; rest = setAside.Writes[1..];
                 // The set-aside cutoff only ever moves later, and the ID floors only ever rise, so
                 // later creates stay clear of records moved out.
                 journal = journal with { TransactionsSetAsideThrough = setAside.ClosesThrough == null ? journal.TransactionsSetAsideThrough : LaterSetAsideThrough(journal.TransactionsSetAsideThrough, setAside.ClosesThrough), TransactionIdFloor = Math.Max(journal.TransactionIdFloor, setAside.TransactionIdFloor), BalanceIdFloor = Math.Max(journal.BalanceIdFloor, setAside.BalanceIdFloor) };

@@ -129,7 +129,7 @@ public partial class DataService
             build.RequiresAccountRouting,
             build.MissingAccounts,
             build.Rows,
-            build.Rows.Count(r => r.Status == PhoneCsvImportRowStatus.Importable),
+            build.Rows.Count(r => r.Status == PhoneCsvImportRowStatus.Ready),
             build.Rows.Count(r => r.Status == PhoneCsvImportRowStatus.Duplicate),
             build.Rows.Count(r => r.Status == PhoneCsvImportRowStatus.Unreadable),
             build.Rows.Count(r => r.Status == PhoneCsvImportRowStatus.AccountUnresolved),
@@ -235,7 +235,7 @@ public partial class DataService
             // Rows that became duplicates are skipped and counted instead of failing, so the rest
             // of the batch still commits.
             if (row.Status == PhoneCsvImportRowStatus.Duplicate) { skipped++; continue; }
-            if (row.Status != PhoneCsvImportRowStatus.Importable)
+            if (row.Status != PhoneCsvImportRowStatus.Ready)
                 throw new ArgumentException($"Row {i} is not importable ({row.Status}). Re-diagnose and only accept importable rows.");
             if (row.AccountId is not int destination || !accounts.TryGetValue(destination, out var account) || account.Closed)
                 throw new ArgumentException($"Row {i} has no open destination account.");

@@ -142,7 +142,7 @@ public partial class DataService
                         {
                             if (item is null || string.IsNullOrWhiteSpace(item.Id) || !identities.Add(item.Id.Trim())) throw new InvalidDataException("Recovery vehicle identity is missing or duplicated.");
                         }
-                        return items.Select(item => CleanVehicle(item)).ToList();
+                        return items.Select(item => CleanVehicle(item, generateId: false)).ToList();
                     });
                     break;
                 case "assetsjson":

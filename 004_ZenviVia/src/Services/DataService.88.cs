@@ -368,7 +368,7 @@ public partial class DataService
         };
     }
 
-    private static ScheduleCVehicleOrganizer CleanVehicle(ScheduleCVehicleOrganizer item, bool createId)
+    private static ScheduleCVehicleOrganizer CleanVehicle(ScheduleCVehicleOrganizer item, bool generateId)
     {
         decimal Amount(decimal value) => Math.Round(Math.Max(0, value), 2);
         // Mileage keeps one decimal place: 120.25 becomes 120.2 under banker's rounding, and
@@ -376,7 +376,7 @@ public partial class DataService
         decimal Miles(decimal value) => Math.Round(Math.Max(0, value), 1);
         var id = (item.Id ?? "").Trim();
         // A new id is minted only when the caller asks for it; otherwise a blank id stays blank.
-        if (createId && string.IsNullOrWhiteSpace(id))
+        if (generateId && string.IsNullOrWhiteSpace(id))
         {
             // The "N" format gives 32 hex digits without hyphens.
             id = Guid.NewGuid().ToString("N");
