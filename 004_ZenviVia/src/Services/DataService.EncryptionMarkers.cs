@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Microsoft.Extensions.Logging;
 using System.Text;
 using System.Text.Json;
 using ZenviVia.Core;
@@ -306,6 +307,101 @@ public sealed partial class DataService
                 return false;
             }
             throw new MarkerSafetyInspectionUnavailableException(current, ex);
+        }
+    }
+    /// <summary>
+    /// Finishes a change of encryption the marker says is under way, under the data key held
+    /// now, and marks the marker ready. "encrypting" seals every data file that doesn't open
+    /// under the key yet; "decrypting" (a turn-off that stopped part-way) seals again what
+    /// the turn-off already wrote back as plain, so the data ends encrypted as the marker still
+    /// says. A file that begins like an envelope but doesn't open is sealed only when the
+    /// seal-as-is record names its exact content; otherwise the change stops on it.
+    /// A stop is kept in _encMigrationStoppedOn and leaves the marker, and the files, as the
+    /// pass left them; on the first pass (the change just started) it is thrown to the caller.
+    /// </summary>
+    private void CompleteEncryptionMigration(EncMarker marker, bool firstPass)
+    {
+        if (!EncMarker.IsMigrating(marker.MigrationState))
+        {
+            _encMigrationPending = false;
+            _encMigrationStoppedOn = null;
+            return;
+        }
+        var dek = _dek ?? throw new InvalidOperationException("Unlock data encryption before finishing the file migration.");
+        _encMigrationPending = true;
+        _encMigrationStoppedOn = null;
+        try
+        {
+            var recorded = ReadSealAsIsRecord(dek);
+            if (string.Equals(marker.MigrationState, EncMarker.DecryptingState, StringComparison.Ordinal))
+            {
+                ResealRecordedMovedCopiesLocked(dek, recorded);
+                ResealRecordedClutterLocked(dek, recorded, true);
+            }
+            else
+            {
+                ResealOldFormatClutterLocked(dek, recorded, false);
+            }
+            SealContinuityAsideCopiesLocked(dek);
+            foreach (var file in EncryptableFiles())
+            {
+                var path = DataPath(file);
+                byte[] stored;
+                try
+                {
+                    if (!File.Exists(path))
+                    {
+                        continue;
+                    }
+                    stored = DurableFile.ReadAllBytesShared(path);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    _encMigrationStoppedOn = new EncryptionMigrationStop(file, EncryptionMigrationStop.Classify(ex), null, true);
+                    throw;
+                }
+                // A file that already opens was sealed before, so running the pass again
+                // converges instead of sealing a file twice.
+                if (OpensUnder(dek, stored))
+                {
+                    continue;
+                }
+                if (AesGcmEnvelope.BeginsWithVersionByte(stored) && !recorded.Contains(SealAsIsEntry(file, stored)))
+                {
+                    _encMigrationStoppedOn = new EncryptionMigrationStop(file, EncryptionMigrationStopCause.DoesNotOpen);
+                    throw new InvalidDataException("The encryption change cannot prove " + file
+                        + " was plaintext; restore a complete backup before retrying.");
+                }
+                // Sealing a quarantined file keeps its write time, which says when it was set aside.
+                var keptWriteTime = IsQuarantinePath(file) ? File.GetLastWriteTimeUtc(path) : default;
+                try
+                {
+                    WriteRawAtomic(file, AesGcmEnvelope.Encrypt(dek, stored), false);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    _encMigrationStoppedOn = new EncryptionMigrationStop(file, EncryptionMigrationStop.Classify(ex));
+                    throw;
+                }
+                if (IsQuarantinePath(file))
+                {
+                    KeepWriteTime(path, keptWriteTime);
+                }
+            }
+            // The marker says ready before the record goes, so an interruption in between leaves
+            // only a record nothing reads, never a migrating marker without its record.
+            marker.MigrationState = EncMarker.ReadyState;
+            WriteEncMarker(marker);
+            _encMarkerFingerprint = EncMarkerFingerprint();
+            DeleteSealAsIsRecord();
+            _encMigrationPending = false;
+            InvalidatePersonalSqliteReadSnapshotCache();
+        }
+        catch (Exception ex) when (!firstPass && ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            _encMigrationStoppedOn ??= new EncryptionMigrationStop(SealAsIsRecordFile, EncryptionMigrationStop.Classify(ex));
+            _log?.LogWarning(ex, "The encryption change stopped on {File}; it stays as it is until it is finished",
+                _encMigrationStoppedOn.FileName);
         }
     }
 }
