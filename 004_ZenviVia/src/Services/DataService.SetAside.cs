@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text;
 using ZenviVia.Core;
 
 namespace ZenviVia.Services;
@@ -108,6 +110,121 @@ public sealed partial class DataService
             {
                 return true;
             }
+        }
+    }
+    /// <summary>Test hook, called with the step a set-aside or reopen has just finished.</summary>
+    public Action<string>? SetAsideCheckpoint { get; set; }
+
+    /// <summary>The witness, in the data folder, that a move of this folder's data started; its
+    /// name starts with the manifest name, so it stays in place and never counts as data.</summary>
+    private string SetAsideWitnessPath => Path.Combine(_dataFolder, SetAsideManifestFileName + "-witness");
+
+    /// <summary>A move record read back with the state line written beside it.</summary>
+    private sealed record SetAsideNote(string? Purpose, SetAsideJournal? Journal);
+
+    /// <summary>The journal as key=value lines: operation, stash, source (when there is one),
+    /// phase, and markerless=true for a move of a folder without a marker.</summary>
+    private static string FormatSetAsideJournal(SetAsideJournal journal)
+    {
+        var text = new StringBuilder()
+            .Append("operation=").Append(journal.Operation).Append('\n')
+            .Append("stash=").Append(journal.Stash).Append('\n');
+        if (!string.IsNullOrEmpty(journal.Source))
+        {
+            text.Append("source=").Append(journal.Source).Append('\n');
+        }
+        text.Append("phase=").Append(journal.Phase).Append('\n');
+        if (journal.Markerless)
+        {
+            text.Append("markerless=true\n");
+        }
+        return text.ToString();
+    }
+
+    /// <summary>Reads a journal with its state line; a note that can't be read gives nulls.</summary>
+    private static SetAsideNote ReadSetAsideNote(string path)
+    {
+        var journal = TryReadSetAsideJournalAt(path, null);
+        if (journal is null)
+        {
+            return new SetAsideNote(null, null);
+        }
+        try
+        {
+            // The last state line wins, as for the journal's own keys.
+            var state = File.ReadAllLines(path)
+                .Where(line => line.StartsWith("state=", StringComparison.Ordinal))
+                .Select(line => line["state=".Length..])
+                .LastOrDefault();
+            return new SetAsideNote(state, journal);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            return new SetAsideNote(null, null);
+        }
+    }
+
+    /// <summary>The under-way note in the backups folder: the move and its state.</summary>
+    private SetAsideNote ReadSetAsideUnderWay()
+        => ReadSetAsideNote(Path.Combine(SetAsideParentPath, SetAsideUnderWayFileName));
+
+    /// <summary>The witness in the data folder: the move that started on this data, and its state.</summary>
+    private SetAsideNote ReadSetAsideWitness() => ReadSetAsideNote(SetAsideWitnessPath);
+
+    private void WriteSetAsideWitness(string state, SetAsideJournal journal)
+    {
+        try
+        {
+            DurableFile.WriteAllTextAtomic(SetAsideWitnessPath, UnderWayNoteText(journal, state));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            throw new SetAsideJournalIoException(ex);
+        }
+    }
+
+    /// <summary>
+    /// A new set-aside folder name: the prefix and the UTC time to the millisecond; a name
+    /// already in the backups folder gets -2, -3 and so on.
+    /// </summary>
+    private string NewSetAsideFolderName(string prefix)
+    {
+        var name = prefix + DateTime.UtcNow.ToString("yyyyMMdd-HHmmssfff", CultureInfo.InvariantCulture);
+        var candidate = name;
+        for (var suffix = 2; PathProbe.MayBeOccupied(Path.Combine(SetAsideParentPath, candidate)); suffix++)
+        {
+            candidate = name + "-" + suffix.ToString(CultureInfo.InvariantCulture);
+        }
+        return candidate;
+    }
+
+    /// <summary>
+    /// True while a set-aside of the data as it is hasn't finished: a set-aside folder still
+    /// carries its filling mark. A backups folder that can't be listed counts as under way.
+    /// </summary>
+    private bool AsItIsUnderWay()
+    {
+        try
+        {
+            return Directory.Exists(SetAsideParentPath)
+                && Directory.EnumerateDirectories(SetAsideParentPath)
+                    .Where(folder => IsSetAsideFolderName(Path.GetFileName(folder)))
+                    .Any(folder => PathProbe.MayBeOccupied(Path.Combine(folder, SetAsideAsItIsFillingFileName)));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            return true;
+        }
+    }
+
+    /// <summary>Refuses a write while a move of the data hasn't finished, so nothing is written
+    /// into a folder whose data may be half moved.</summary>
+    private void RefuseWritesOverAnUnfinishedSetAside()
+    {
+        if (SetAsideUnfinished)
+        {
+            throw new InvalidOperationException(
+                "A move of your data hasn't finished yet. Finish it first, from the unlock screen. Nothing was changed.");
         }
     }
 }
