@@ -93,7 +93,7 @@ public partial class DataService
         {
             WriteDataText("account_balances.csv", AccountBalanceAppendText(
                 balances.Where(balance => !exactBalanceIds.Contains(balance.BalanceId)).ToList(),
-                includeHeader: true));
+                header: true));
         }
         ImportReviewRollbackCheckpoint?.Invoke("after-rollback-balances");
 
@@ -326,7 +326,7 @@ public partial class DataService
         {
             WriteDataText("account_balances.csv", AccountBalanceAppendText(
                 balances.Where(balance => !evaluation.BalanceIds.Contains(balance.BalanceId)).ToList(),
-                includeHeader: true));
+                header: true));
         }
 
         // A receipt with null Bindings is treated as having none.
