@@ -404,4 +404,50 @@ public sealed partial class DataService
                 _encMigrationStoppedOn.FileName);
         }
     }
+    /// <summary>
+    /// The encryption mode a backup's marker records: Off for a disabled marker, Os or
+    /// Passphrase for an enabled one. A marker that can't be represented (malformed, null, or
+    /// of an unknown mode) throws InvalidDataException, so it is never read as plain.
+    /// </summary>
+    public static EncMode ValidateBackupEncryptionMarker(byte[] markerBytes)
+    {
+        ArgumentNullException.ThrowIfNull(markerBytes);
+        EncMarker? marker;
+        try
+        {
+            marker = ParseEncMarkerStrict(markerBytes);
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException)
+        {
+            throw new InvalidDataException("The backup's encryption information can't be read.", ex);
+        }
+        if (marker is null)
+        {
+            throw new InvalidDataException("The backup's encryption information can't be read.");
+        }
+        if (!marker.Enabled)
+        {
+            return EncMode.Off;
+        }
+        if (string.Equals(marker.Mode, "passphrase", StringComparison.OrdinalIgnoreCase))
+        {
+            return EncMode.Passphrase;
+        }
+        if (string.Equals(marker.Mode, "os", StringComparison.OrdinalIgnoreCase))
+        {
+            return EncMode.Os;
+        }
+        throw new InvalidDataException("The backup's encryption information names a mode this BrimeMex doesn't know.");
+    }
+
+    /// <summary>A text store BrimeMex itself writes (the financial text stores the marker-safety
+    /// check covers), so an empty read of it while locked can't be told from one with no content yet.</summary>
+    private static bool IsAppOwnedMarkerlessTextName(string fileName)
+        => IsMarkerSafetyTextName(fileName.Replace('\\', '/'));
+
+    /// <summary>Only files the household added itself (invoice attachments, receipt photos, the
+    /// invoice logo) may be moved aside; BrimeMex's own files never are.</summary>
+    private static bool MayBeMovedAside(string name)
+        => HolderAddedSubtrees.Any(subtree => name.StartsWith(subtree + "/", StringComparison.OrdinalIgnoreCase))
+            || (!name.Contains('/') && name.StartsWith("invoice-logo.", StringComparison.OrdinalIgnoreCase));
 }

@@ -56,6 +56,10 @@ public sealed partial class DataService
     /// <summary>The under-way record's finished state (also the "done" status of other records).</summary>
     private const string SetAsideUnderWayDone = "done";
 
+    /// <summary>What the user types to set aside the phone items this computer can't read, the
+    /// same words the other set-aside confirmations ask for.</summary>
+    private const string ContinuitySetAsidePhrase = "SET ASIDE";
+
     /// <summary>The backups folder, which holds the set-aside folders and the move records.</summary>
     private string SetAsideParentPath => Path.Combine(_dataFolder, SetAsideParentFolderName);
 
