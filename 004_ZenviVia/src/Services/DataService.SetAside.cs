@@ -231,4 +231,90 @@ public sealed partial class DataService
                 "A move of your data hasn't finished yet. Finish it first, from the unlock screen. Nothing was changed.");
         }
     }
+    /// <summary>
+    /// One set-aside folder as the list shows it, from what it holds and its own record of it
+    /// (<see cref="SetAsideManifestFileName"/>: key=value lines like the journal's, with
+    /// "encryption=present" or "encryption=absent" for its encryption information when it was
+    /// set aside, and one "involved=&lt;folder&gt;" line for each other set-aside folder that
+    /// holds part of the same move, handed back in <paramref name="involved"/>). A record or an
+    /// encryption information file that can't be read, or a move into the folder that never
+    /// finished, makes it CouldNotCheck. A superseded folder left with nothing in it is not listed.
+    /// </summary>
+    private SetAsideFolder? ReadSetAsideFolder(string name, string folder, bool superseded, out IReadOnlyList<string> involved)
+    {
+        involved = Array.Empty<string>();
+        if (PathProbe.Probe(folder) != PathKind.Directory)
+        {
+            return null;
+        }
+        if (superseded && CountHouseholdEntries(folder) == 0)
+        {
+            return null;
+        }
+        var couldNotCheck = false;
+        string? recordedInformation = null;
+        var manifest = Path.Combine(folder, SetAsideManifestFileName);
+        switch (PathProbe.Probe(manifest))
+        {
+            case PathKind.Absent:
+                break;
+            case PathKind.File:
+                try
+                {
+                    var names = new List<string>();
+                    foreach (var line in File.ReadAllLines(manifest))
+                    {
+                        var parts = line.Split('=', 2);
+                        if (parts.Length != 2)
+                        {
+                            continue;
+                        }
+                        if (parts[0] == "encryption")
+                        {
+                            recordedInformation = parts[1];
+                        }
+                        else if (parts[0] == "involved" && IsSetAsideFolderName(parts[1])
+                            && !string.Equals(parts[1], name, StringComparison.OrdinalIgnoreCase))
+                        {
+                            names.Add(parts[1]);
+                        }
+                    }
+                    involved = names;
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+                {
+                    couldNotCheck = true;
+                }
+                break;
+            default:
+                couldNotCheck = true;
+                break;
+        }
+        var encryptionInformation = PathProbe.Probe(Path.Combine(folder, EncMarkerFile));
+        var holdsEncryptionInformation = encryptionInformation == PathKind.File;
+        if (encryptionInformation is not (PathKind.Absent or PathKind.File)
+            || PathProbe.MayBeOccupied(Path.Combine(folder, SetAsidePendingRecordFileName)))
+        {
+            couldNotCheck = true;
+        }
+        DateTime created;
+        try
+        {
+            created = Directory.GetCreationTimeUtc(folder);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            // A folder whose creation time can't be read is still listed, last.
+            created = DateTime.MinValue;
+        }
+        return new SetAsideFolder(
+            name,
+            folder,
+            created,
+            holdsEncryptionInformation,
+            EncryptedWithoutInformation: !holdsEncryptionInformation && !couldNotCheck
+                && EncryptedWithoutInformation(name, folder, recordedInformation),
+            CouldNotCheck: couldNotCheck,
+            AsItIs: PathProbe.MayBeOccupied(Path.Combine(folder, SetAsideAsItIsFillingFileName)));
+    }
 }
