@@ -87,4 +87,10 @@ public partial class DataService
     // Transaction fingerprints name the account by id ("account:12"), or "legacy:" plus the
     // account name when a row has no id.
     private const string FingerprintPrefix = "account:";
+
+    // Seal-as-is record lines for gateway-subtree leftovers ("sealed-clutter:" then the
+    // SealAsIsEntry digest and base64 path, like "moved-copy:" lines); the version line marks a
+    // record set written in this form, so older sets go to the old-format pass.
+    private const string SealedClutterRecordPrefix = "sealed-clutter:";
+    private const string SealedClutterRecordVersion = "sealed-clutter-records-v1";
 }
