@@ -181,7 +181,7 @@ public partial class DataService
                 var goal = LoadGoals().FirstOrDefault(g => g.Id == goalId);
                 if (goal is null) return "No longer tracked";
                 if (goal.Archived) return "Goal archived";
-                var progress = SafeList(() => ComputeGoalProgresses(today: today)).FirstOrDefault(p => p.GoalId == goalId);
+                var progress = SafeList(() => ComputeGoalProgresses(asOf: today)).FirstOrDefault(p => p.GoalId == goalId);
                 if (progress?.IsComplete == true) return "Goal reached";
                 if (progress?.IsOnTrack == true) return "Back on pace";
                 return "Target updated";

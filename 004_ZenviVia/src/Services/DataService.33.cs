@@ -217,7 +217,7 @@ public partial class DataService
             accounts = accounts.Where(a => visibleIds.Contains(a.AccountId)).ToList();
         var balances = LoadAccountBalances();
         var byAccount = EffectiveAccountBalancesByDate(balances).GroupBy(b => b.AccountId)
-            .ToDictionary(g => g.Key, g => OrderAccountBalancesLatestFirst(g.ToList()));
+            .ToDictionary(g => g.Key, g => OrderAccountBalancesLatestFirst(g.ToList()).ToList());
 
         var trackerRows = GetCreditCardSummary(partnerShortName).Cards;
         // An account emits a delta only if some balance other than its latest is on or before the

@@ -473,8 +473,8 @@ public partial class DataService
                 new FireDrillFact("Paused income (2 months)", plan.MonthlyIncome * twoMonths),
                 new FireDrillFact("Liquid cushion", liquidCushion),
                 new FireDrillFact("Modeled need", modeledNeed),
-                new FireDrillFact("After drill", after, Emphasis: true),
-                new FireDrillFact("Runway at planned pace", runwayMonths, Kind: FireDrillFactKind.Months)
+                new FireDrillFact("After drill", after, signed: true),
+                new FireDrillFact("Runway at planned pace", runwayMonths, kind: FireDrillFactKind.Months)
             }
         };
     }
@@ -512,8 +512,8 @@ public partial class DataService
             {
                 new FireDrillFact("Modeled bill", billAmount),
                 new FireDrillFact("Protected floor", plan.FloorAmount),
-                new FireDrillFact("After bill and floor", after, Emphasis: true),
-                new FireDrillFact("Runway after bill", runwayMonths, Kind: FireDrillFactKind.Months)
+                new FireDrillFact("After bill and floor", after, signed: true),
+                new FireDrillFact("Runway after bill", runwayMonths, kind: FireDrillFactKind.Months)
             }
         };
     }
