@@ -251,7 +251,7 @@ public partial class DataService
         EnsureEncryptionInit(createIfMissing: false, setupMode: false, passphrase: null);
         lock (_encGate)
         {
-            if (_encMode is EncMode.Disabled or EncMode.Error) return false; // no data key to compare with
+            if (_encMode is EncMode.Off or EncMode.Error) return false; // no data key to compare with
             try
             {
                 // The archive marker is parsed strictly, while the current one comes from this
@@ -285,7 +285,7 @@ public partial class DataService
         {
             // Without an unwrapped data key in memory nothing can be proven, and the answer is
             // Unproven with zero counts.
-            if (_encMode is EncMode.Disabled or EncMode.Error || _dek is null)
+            if (_encMode is EncMode.Off or EncMode.Error || _dek is null)
                 return new DataKeyProof(DataKeyProofOutcome.Unproven, 0, 0,
                     "this household is not unlocked");
             return DataKeyProver.ProveEverySealed(_dek, managedEntries);

@@ -429,7 +429,7 @@ public partial class DataService
         using IDisposable _ = AcquireDataWriteLease();
         if (HasAccountSourceRestoreIncompleteMarker)
             return new RecoveryUnlockResult(
-                RecoveryUnlockOutcome.RestoreIncomplete, null, DataRecoveryKey.ParseStatus.Ok);
+                RecoveryUnlockOutcome.KeyedRestoreUnfinished, null, DataRecoveryKey.ParseStatus.Ok);
         EnsureEncryptionInit(false, false, null, false);
         lock (_encGate)
         {
@@ -438,19 +438,19 @@ public partial class DataService
             // reveal that a wrap existed here.
             if (_dek != null)
                 return new RecoveryUnlockResult(
-                    RecoveryUnlockOutcome.AlreadyUnlocked, null, DataRecoveryKey.ParseStatus.Ok);
+                    RecoveryUnlockOutcome.AlreadyOpen, null, DataRecoveryKey.ParseStatus.Ok);
 
             EncMarker? marker = ReadEncMarker();
             if (marker == null || !marker.Enabled
                 || !string.Equals(marker.Mode, "os", StringComparison.OrdinalIgnoreCase))
                 return new RecoveryUnlockResult(
-                    RecoveryUnlockOutcome.NotApplicable, null, DataRecoveryKey.ParseStatus.Ok);
+                    RecoveryUnlockOutcome.KeyedDataUnavailable, null, DataRecoveryKey.ParseStatus.Ok);
 
             DataRecoveryKey.ParseStatus parse =
                 DataRecoveryKey.TryParse(typedKey, out byte[] rk);
             if (parse != DataRecoveryKey.ParseStatus.Ok)
                 return new RecoveryUnlockResult(
-                    RecoveryUnlockOutcome.NotAKey, null, parse);
+                    RecoveryUnlockOutcome.NotACorrectKey, null, parse);
 
             byte[]? dek = null;
             try
@@ -459,20 +459,20 @@ public partial class DataService
                 {
                     case EncryptionMarkerRecovery.State.None:
                         return new RecoveryUnlockResult(
-                            RecoveryUnlockOutcome.NoRecoveryKey, null, DataRecoveryKey.ParseStatus.Ok);
+                            RecoveryUnlockOutcome.NoKeyConfigured, null, DataRecoveryKey.ParseStatus.Ok);
                     case EncryptionMarkerRecovery.State.Unsupported:
                         return new RecoveryUnlockResult(
-                            RecoveryUnlockOutcome.SetUpByANewerBrimeMex, null, DataRecoveryKey.ParseStatus.Ok);
+                            RecoveryUnlockOutcome.UnsupportedRecoveryFormat, null, DataRecoveryKey.ParseStatus.Ok);
                     case EncryptionMarkerRecovery.State.Malformed:
                         return new RecoveryUnlockResult(
-                            RecoveryUnlockOutcome.RecoveryInformationDamaged, null,
+                            RecoveryUnlockOutcome.InformationUnreadable, null,
                             DataRecoveryKey.ParseStatus.Ok);
                 }
 
                 DataRecoveryWrap.UnwrapResult candidate = wrap.Unwrap(rk);
                 if (candidate.Status != DataRecoveryWrap.UnwrapStatus.Unwrapped)
                     return new RecoveryUnlockResult(
-                        RecoveryUnlockOutcome.NotThisDatasKey, null, DataRecoveryKey.ParseStatus.Ok);
+                        RecoveryUnlockOutcome.DifferentDataFolder, null, DataRecoveryKey.ParseStatus.Ok);
                 dek = candidate.Dek!;
 
                 // Only the candidate that IS this folder's DEK opens it: the proof opens
@@ -480,12 +480,12 @@ public partial class DataService
                 DataKeyProof proof = ProveDataKeyAgainstLiveFolder(dek, null, false, null);
                 if (!proof.AuthorizesWrite)
                     return new RecoveryUnlockResult(
-                        RecoveryUnlockOutcome.DataNotProven, proof, DataRecoveryKey.ParseStatus.Ok);
+                        RecoveryUnlockOutcome.NotAProofOfThisData, proof, DataRecoveryKey.ParseStatus.Ok);
 
                 KeyringAdoption adoption = TryAdoptRecoveredKeyIntoKeyring(marker, dek);
                 if (adoption == KeyringAdoption.MarkerNotRestored)
                     return new RecoveryUnlockResult(
-                        RecoveryUnlockOutcome.MarkerNotRestored, proof, DataRecoveryKey.ParseStatus.Ok);
+                        RecoveryUnlockOutcome.BindingRefused, proof, DataRecoveryKey.ParseStatus.Ok);
                 bool persistent = adoption == KeyringAdoption.Adopted;
                 // A clone is kept because the local dek buffer is zeroed in the finally block
                 // below.
@@ -506,8 +506,8 @@ public partial class DataService
                         CompleteEncryptionMigration(adopted, false);
                 }
                 return new RecoveryUnlockResult(
-                    persistent ? RecoveryUnlockOutcome.UnlockedAndPersisted
-                               : RecoveryUnlockOutcome.UnlockedSessionOnly,
+                    persistent ? RecoveryUnlockOutcome.Opened
+                               : RecoveryUnlockOutcome.OpenedButKeyNotRemembered,
                     proof, DataRecoveryKey.ParseStatus.Ok);
             }
             finally
