@@ -101,7 +101,7 @@ namespace ZenviVia.Services
             // Missing data beats needs-attention; within each group the lower Priority number
             // wins. For example, household at 10 with NeedsAttention loses to net worth at 20 with
             // NeedsData. When every area is Ready, NextStep is null.
-            report.NextStep = report.Areas.Where(a => a.Status is ReadinessStatus.NeedsAttention or ReadinessStatus.NeedsData)
+            report.NextStep = report.Areas.Where(a => a.Status is ReadinessStatus.Partial or ReadinessStatus.NeedsData)
                 .OrderBy(a => a.Status == ReadinessStatus.NeedsData ? 0 : 1)
                 .ThenBy(a => a.Priority)
                 .FirstOrDefault();
@@ -274,7 +274,7 @@ namespace ZenviVia.Services
         {
             // Any completed required step moves the area from NeedsData to NeedsAttention, even
             // with zero partner records.
-            var status = setup.IsComplete ? ReadinessStatus.Ready : setup.RequiredDone > 0 ? ReadinessStatus.NeedsAttention : ReadinessStatus.NeedsData;
+            var status = setup.IsComplete ? ReadinessStatus.Strong : setup.RequiredDone > 0 ? ReadinessStatus.Partial : ReadinessStatus.NeedsData;
             return new ReadinessArea
             {
                 Key = "household",
@@ -360,9 +360,9 @@ namespace ZenviVia.Services
             // Ready also needs a liquid account. Retirement and debt accounts only add evidence
             // lines and suggestions, so lacking them never blocks Ready.
             var status = hasEvidence && hasLiquid && missingBalanceAccounts == 0 && staleAccounts == 0
-                ? ReadinessStatus.Ready
+                ? ReadinessStatus.Strong
                 : hasEvidence
-                    ? ReadinessStatus.NeedsAttention
+                    ? ReadinessStatus.Partial
                     : ReadinessStatus.NeedsData;
 
             return new ReadinessArea
@@ -371,7 +371,7 @@ namespace ZenviVia.Services
                 Name = "Net worth",
                 Question = "Can BrimeMex show my current financial picture?",
                 Status = status,
-                Answer = status == ReadinessStatus.Ready
+                Answer = status == ReadinessStatus.Strong
                     ? "Yes. Every open account has recent balance evidence: a recorded balance or fully priced holdings."
                     : hasEvidence ? "Partly. Accounts exist, but coverage or freshness is incomplete." : "Not yet. Add accounts and balances first.",
                 Summary = latestEvidenceDate.HasValue ? $"{accounts.Count} open account(s); latest balance evidence {latestEvidenceDate.Value:MMM d, yyyy}." : $"{accounts.Count} open account(s); no dated balance evidence as of {today:MMM d, yyyy}.",

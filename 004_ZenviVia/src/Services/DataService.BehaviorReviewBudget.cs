@@ -17,7 +17,7 @@ public partial class DataService
         // Strong needs all three at once: at least 25 rows, at least 2 months and a fresh latest
         // date. Any history that falls short is Partial, and only an empty list is Gap.
         ReadinessStatus status = transactions.Count >= 25 && months >= 2 && fresh ? ReadinessStatus.Strong
-            : transactions.Count > 0 ? ReadinessStatus.Partial : ReadinessStatus.Gap;
+            : transactions.Count > 0 ? ReadinessStatus.Partial : ReadinessStatus.NeedsData;
         return new ReadinessArea
         {
             Key = "transactions",
@@ -47,7 +47,7 @@ public partial class DataService
         bool hasSubscriptions = subscriptions.Active.Count > 0 || subscriptions.Detected.Count > 0;
         // Strong needs both cash flow and subscription signals. Either one alone is Partial.
         ReadinessStatus status = hasCashFlow && hasSubscriptions ? ReadinessStatus.Strong
-            : hasCashFlow || hasSubscriptions ? ReadinessStatus.Partial : ReadinessStatus.Gap;
+            : hasCashFlow || hasSubscriptions ? ReadinessStatus.Partial : ReadinessStatus.NeedsData;
         return new ReadinessArea
         {
             Key = "cash-flow",
@@ -85,7 +85,7 @@ public partial class DataService
             ? ReadinessStatus.Optional
             : explicitActive.Count > 0 && complete == explicitActive.Count && !derivedActive
                 ? ReadinessStatus.Strong
-                : explicitActive.Count > 0 || promoCards > 0 ? ReadinessStatus.Partial : ReadinessStatus.Gap;
+                : explicitActive.Count > 0 || promoCards > 0 ? ReadinessStatus.Partial : ReadinessStatus.NeedsData;
         return new ReadinessArea
         {
             Key = "balance-transfers",
@@ -124,7 +124,7 @@ public partial class DataService
         // Spending plus a balance base alone gives Partial, and anything less is Gap.
         ReadinessStatus status = hasSpending && hasBirthDates && socialSecurityConfirmed && hasBalanceBase
             ? ReadinessStatus.Strong
-            : hasSpending && hasBalanceBase ? ReadinessStatus.Partial : ReadinessStatus.Gap;
+            : hasSpending && hasBalanceBase ? ReadinessStatus.Partial : ReadinessStatus.NeedsData;
         return new ReadinessArea
         {
             Key = "retirement",
@@ -210,7 +210,7 @@ public partial class DataService
         int balanceMonths = snapshots.Where(s => s.SnapshotDate > DateTime.MinValue).Select(s => new DateTime(s.SnapshotDate.Year, s.SnapshotDate.Month, 1)).Distinct().Count();
         // Strong needs two balance months and some transactions. Accounts or transactions alone
         // give Partial.
-        ReadinessStatus status = balanceMonths >= 2 && transactionCount > 0 ? ReadinessStatus.Strong : accountCount > 0 || transactionCount > 0 ? ReadinessStatus.Partial : ReadinessStatus.Gap;
+        ReadinessStatus status = balanceMonths >= 2 && transactionCount > 0 ? ReadinessStatus.Strong : accountCount > 0 || transactionCount > 0 ? ReadinessStatus.Partial : ReadinessStatus.NeedsData;
         return new ReadinessArea
         {
             Key = "reports",
