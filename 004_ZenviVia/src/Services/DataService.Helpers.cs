@@ -4,6 +4,10 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
+    // The receipt-count bound a test has lowered (LimitImportReviewCommitReceiptCountForTests);
+    // null keeps the default of 1000.
+    private int? _importReviewCommitReceiptCountLimitForTests;
+
     /// <summary>
     /// Upserts one row of a CSV store keyed on its id column: an id of 0 takes the next id past
     /// the highest in the file, an existing id's row is replaced in place, any other id is
