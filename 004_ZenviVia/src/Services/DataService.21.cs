@@ -37,16 +37,16 @@ public partial class DataService
         // lookup used when saving an answer, so "abc" and "ABC" share one cap.
         var originalByTxId = standing
             .Where(s => s.TransactionId.Length > 0)
-            .GroupBy(s => s.TxId, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(s => s.TransactionId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Sum(s => s.Amount), StringComparer.OrdinalIgnoreCase);
         return payments
             .Where(p => p.IsFederal && p.Amount > 0 && p.TransactionId.Length > 0 &&
                         !answers.ContainsKey(p.TransactionId) &&
                         p.Date.Date > q4Due && p.Date.Date < nextQ1Due &&
                         p.Date.Date <= asOf.Date)
-            .Select(p => (p.TxId,
-                          p.When,
-                          Unallocated: Math.Min(p.Amount, originalByTxId.GetValueOrDefault(p.TxId))))
+            .Select(p => (p.TransactionId,
+                          p.Date,
+                          Unallocated: Math.Min(p.Amount, originalByTxId.GetValueOrDefault(p.TransactionId))))
             .Where(p => p.Unallocated > 0m)
             .OrderBy(p => p.When)
             .ToList();

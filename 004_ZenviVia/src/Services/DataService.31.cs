@@ -365,8 +365,8 @@ public partial class DataService
                         GetAccountsSummary(), GetCreditCardSummary(), ParseMoney).CardMapRows
                     .FirstOrDefault(r => r.AccountId == addId);
                 if (row is null || !row.CardAddOffered
-                    || !FinanceCore.Accounts.Account.CouldBeTheSameCard(row.Name, cardName)
-                    || FinanceCore.Accounts.Account.DigitsOnly(row.Last4) != FinanceCore.Accounts.Account.DigitsOnly(last4))
+                    || !Account.CouldBeTheSameCard(row.Name, cardName)
+                    || Account.DigitsOnly(row.Last4) != Account.DigitsOnly(last4))
                 {
                     return false;
                 }
@@ -374,7 +374,7 @@ public partial class DataService
             // This check repeats against the file under the lock, so a card already tracked by
             // name and last 4 is never appended twice.
             if (ReadCsv("credit-card-tracker.csv").Any(row =>
-                FinanceCore.Accounts.Account.SameCard(
+                Account.SameCard(
                     cardName, last4,
                     row.GetValueOrDefault("Card Name", ""), row.GetValueOrDefault("Last 4", ""))))
             {

@@ -69,7 +69,7 @@ public partial class DataService
             var progress = new GoalProgress { Goal = g };
             // Duplicate links are dropped so an account's balance is not summed twice.
             var linkedAccountIds = g.LinkedAccountIds.Distinct().ToList();
-            progress.LinkedAccountNames = linkedAccountIds.Select(id => accounts.GetValueOrDefault(id)?.Name ?? $"Account #{id}").ToList();
+            progress.LinkedAccountNames = linkedAccountIds.Select(id => accounts.GetValueOrDefault(id)?.AccountName ?? $"Account #{id}").ToList();
             decimal unavailable = 0;
             decimal paid;
             decimal monthlyPace;
@@ -118,7 +118,7 @@ public partial class DataService
                 else if (unmeasuredLinkedIds.Count > 0)
                 {
                     progress.IsMeasurable = false;
-                    var missingNames = unmeasuredLinkedIds.Select(id => accounts.GetValueOrDefault(id)?.Name ?? $"Account #{id}").ToList();
+                    var missingNames = unmeasuredLinkedIds.Select(id => accounts.GetValueOrDefault(id)?.AccountName ?? $"Account #{id}").ToList();
                     var joined = string.Join(", ", missingNames);
                     progress.UnmeasurableReason = missingNames.Count == 1
                         ? $"{joined} has no recorded balance yet, so the combined savings total isn't measured."
