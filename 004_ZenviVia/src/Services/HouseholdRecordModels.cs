@@ -79,6 +79,12 @@ public class TaxDocumentOrganizerReport
     public int TaxYear { get; set; }
     public List<TaxDocumentRecord> Records { get; set; } = new();
     public List<TaxDocumentChecklistItem> Checklist { get; set; } = new();
+
+    public int ChecklistCount => Checklist.Count;
+    // Manual records marked received or filed.
+    public int ReceivedCount => Records.Count(r => r.Status is "Received" or "Filed");
+    // Checklist areas still needed or only partially tracked.
+    public int MissingCount => Checklist.Count(i => i.Status is "Needed" or "Tracking");
 }
 
 /// <summary>One item of the household handoff: what a trusted helper needs to find and who to ask.</summary>
