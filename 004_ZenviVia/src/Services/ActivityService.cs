@@ -166,6 +166,8 @@ public class EquityVest
     public int VestId { get; set; }
     public int GrantId { get; set; }
     public DateTime VestDate { get; set; }
+    // A scheduled vest dated after today has not vested yet.
+    public bool IsVested => VestDate.Date <= DateTime.Today;
     public decimal Shares { get; set; }
     /// <summary>RSU: FMV at vest = ordinary income (shares × this). Options:
     /// FMV at exercise = AMT preference. Null = unknown/not on file.</summary>

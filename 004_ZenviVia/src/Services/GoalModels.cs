@@ -52,6 +52,7 @@ public class FollowThroughRule
     public DateTime? AnchorDate { get; set; }
     public string Action { get; set; } = "";
     public string Status { get; set; } = "Active";
+    public bool IsActive => string.Equals(Status, "Active", StringComparison.OrdinalIgnoreCase);
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
     /// <summary>Rank in the order of DataService.FollowThroughStatuses: Active first.</summary>
