@@ -20,6 +20,9 @@ public sealed record BusinessSqliteSnapshot(
 {
     public IReadOnlyList<ExpenseReceipt> ExpenseReceipts { get; init; } = [];
     public IReadOnlyList<ExpenseReceiptBinding> ExpenseReceiptBindings { get; init; } = [];
+
+    /// <summary>No business data: what a failed SQLite read hands back while callers read the flat files.</summary>
+    public static BusinessSqliteSnapshot Empty { get; } = new(new InvoiceStore(), [], [], [], [], [], []);
 }
 
 /// <summary>One payment to a contractor, the rows a 1099 is prepared from.</summary>

@@ -407,8 +407,8 @@ namespace ZenviVia.Services
             // joined by a single colon. Any other length, separator or case is rejected.
             if (payload.Length != (Sha256HexLength * 2) + 1
                 || payload[Sha256HexLength] != ':'
-                || !IsLowerHex(payload[..Sha256HexLength], Sha256HexLength)
-                || !IsLowerHex(payload[(Sha256HexLength + 1)..], Sha256HexLength))
+                || !IsLowerHex(payload[..Sha256HexLength].ToString(), Sha256HexLength)
+                || !IsLowerHex(payload[(Sha256HexLength + 1)..].ToString(), Sha256HexLength))
             {
                 return false;
             }
