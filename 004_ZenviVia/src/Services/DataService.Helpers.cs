@@ -98,4 +98,18 @@ public partial class DataService
             ? rate.ToString("0.00", CultureInfo.InvariantCulture) + "%"
             : "";
     }
+
+    /// <summary>
+    /// The vehicles one kind of Section 179 vehicle deferral applies to, by description, for the
+    /// accountant pack's notes (so the passenger-auto and low-business-use items each name only
+    /// their own vehicles).
+    /// </summary>
+    private static string VehicleDeferralLabel(ZenviVia.Core.AssetDepreciationReport dep, ZenviVia.Core.Section179VehicleDeferral kind)
+    {
+        var names = dep.Lines
+            .Where(l => l.VehicleDeferral == kind)
+            .Select(l => string.IsNullOrWhiteSpace(l.Asset.Description) ? "an unnamed vehicle" : l.Asset.Description.Trim())
+            .ToList();
+        return names.Count == 0 ? "no vehicle" : string.Join(", ", names);
+    }
 }
