@@ -27,10 +27,10 @@ public partial class DataService
         // Derived BTs are excluded. A BT counts here only if its identity's first match in the
         // tracker is this card's row, so a duplicate tracker row claims none.
         int bts = LoadBalanceTransfers("balance-transfers.csv", true).Where(bt => !bt.IsDerived).Count(bt =>
-            trackerIdentities.IndexOf(BtCardIdentity(bt.CardName, bt.Last4)) == thisRow);
+            trackerIdentities.IndexOf(BtCardIdentity(bt.ToCardName, bt.ToCardLast4)) == thisRow);
 
         // Blank digits never link an account, even to accounts with no card digits.
-        bool accountLinked = LoadAccounts().Any(a => Account.DigitsOnly(a.CardLast4) == digits && !string.IsNullOrWhiteSpace(digits));
+        bool accountLinked = LoadAccounts().Any(a => Account.DigitsOnly(a.Last4) == digits && !string.IsNullOrWhiteSpace(digits));
         return new CreditCardRemovalAssessment(name, digits, true, rows, perks, bts, accountLinked);
     }
 
