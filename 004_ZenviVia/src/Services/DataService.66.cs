@@ -213,8 +213,8 @@ public LocalMoneyStateView LoadLocalMoneyState(
             var array1 = LoadLedgerTransactions().Where(predicate1).ToArray();
             // A transaction needs review when its category is 0 or unknown, unless it has splits,
             // which carry their own categories.
-            var int32_1 = array1.Count(t => (t.CategoryId == 0 || !dictionary1.ContainsKey(t.CategoryId)) && !hashset.Contains(t.TransactionId));
-            var int32_2 = array1.Count(t => t.TransferAccountId != null || t.HasTransferPair);
+            var int32_1 = array1.Count(t => (t.CategoryId == 0 || !dictionary1.ContainsKey(t.CategoryId ?? 0)) && !hashset.Contains(t.TransactionId));
+            var int32_2 = array1.Count(t => t.TransferGroupId.Length > 0);
             // A balance counts as stale when its observation date is more than 30 days before the
             // as-of date. For an as-of date of day 31, a balance from day 1 is exactly 30 days old
             // and is not stale.
@@ -224,10 +224,12 @@ public LocalMoneyStateView LoadLocalMoneyState(
             var flag2 = count1 > 0 || int32_3 > 0 || localOverview.BalanceCoverage.HasMixedObservationDates || int32_1 > 0 || int32_2 > 0;
             // Action items with untrimmed, empty or over-long text fields, or created after the
             // as-of date, are dropped silently rather than failing the view.
-            var actionQueueSlice = SliceActionQueue(LoadActionItems().Where(a => a.ActionKey.Length <= 160 && a.ActionKey.Trim().Length > 0 && a.ActionKey == a.ActionKey.Trim() && a.ConditionKey.Length <= 80 && a.ConditionKey.Trim().Length > 0 && (a.ConditionKey == a.ConditionKey.Trim() && a.Title.Length <= 120) && (a.Title.Trim().Length > 0 && a.Title == a.Title.Trim() && a.Detail.Length <= 500) && (a.Detail.Trim().Length > 0 && a.Detail == a.Detail.Trim()) && a.SourceReferenceKey.Length <= 160 && (a.SourceReferenceKey.Trim().Length > 0 && a.SourceReferenceKey == a.SourceReferenceKey.Trim()) && a.ActionCreatedAt.Date <= ladatetime).ToArray(), ladatetime);
+            var actionQueueSlice = SliceActionQueue(LoadActionItems().Where(a => a.SourceId.Length <= 160 && a.SourceId.Trim().Length > 0 && a.SourceId == a.SourceId.Trim() && a.SourceType.Length <= 80 && a.SourceType.Trim().Length > 0 && (a.SourceType == a.SourceType.Trim() && a.ReasonLead.Length <= 120) && (a.ReasonLead.Trim().Length > 0 && a.ReasonLead == a.ReasonLead.Trim() && a.Reason.Length <= 500) && (a.Reason.Trim().Length > 0 && a.Reason == a.Reason.Trim()) && a.PrimaryActionHref.Length <= 160 && (a.PrimaryActionHref.Trim().Length > 0 && a.PrimaryActionHref == a.PrimaryActionHref.Trim()) && a.CreatedAt.Date <= ladatetime).ToArray(), ladatetime);
             // This takes the first close in the order ReadMoneyStateCloses returns that is dated
             // on or before the as-of date.
             var moneyStateClose1 = ReadMoneyStateCloses().FirstOrDefault(c => c.CloseDate.Date <= ladatetime);
+            var dataSanityReport1 = new DataSanityReport();
+            dataSanityReport1.Flags = flag2 ? new List<DataSanityFlag> { new() { Severity = "warn", Title = "Phone record coverage needs review" } } : new List<DataSanityFlag>();
             var moneyStateInputs = new MoneyStateInputs
             {
                 UsesActionQueue = true,
@@ -236,11 +238,9 @@ public LocalMoneyStateView LoadLocalMoneyState(
                 TransactionCount = array1.Length,
                 RecordedBalanceCount = localOverview.BalanceCoverage.ObservedAccountCount,
                 KnownNetWorth = 0M,
-                LatestClose = moneyStateClose1
+                LatestClose = moneyStateClose1,
+                Sanity = dataSanityReport1
             };
-            var dataSanityReport1 = new DataSanityReport();
-            dataSanityReport1.Flags = flag2 ? new List<DataSanityFlag> { new() { Severity = "warn", Title = "Phone record coverage needs review" } } : new List<DataSanityFlag>();
-            moneyStateInputs.Sanity = dataSanityReport1;
             var build = MoneyStatePresentation.Build(moneyStateInputs);
             var str4 = !flag1 ? "Start your Money State" : (flag2 ? build.StatusLabel : "Recorded facts ready");
             var cards = new List<LocalMoneyStateCard>();

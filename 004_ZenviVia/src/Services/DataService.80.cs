@@ -194,6 +194,62 @@ public partial class DataService
         }
     }
 
+    // Receipt attachments set aside in one run stay within the phone output limit that
+    // BoundedSetAsideStream enforces (64 MiB).
+    private const long PhoneSetAsideAttachmentBudget = 64L * 1024L * 1024L;
+
+    private PhoneSetAsidePlan PlanPhoneSetAside(Guid householdId, string kind, DateTime through, int accountId, string revision,
+        string file, string remaining, string export, int picked, int total, string[] attachments)
+        => PlanPhoneSetAside(householdId, kind, through, accountId, revision, new[] { (file, remaining) }, new[] { (file, export) }, picked, total - picked, attachments, true);
+
+    private PhoneSetAsidePlan PlanPhoneSetAside(Guid householdId, string kind, DateTime through, int accountId, string revision,
+        (string, string)[] writes, (string, string)[] exports, int picked, int remaining, string[] attachments, bool requireItems = true)
+    {
+        if (requireItems && picked == 0)
+            throw new PhoneExitRefusedException("Nothing dated on or before that day can be set aside.");
+        LengthPrefixedDigest state;
+        // Only the account kind writes more than one file, so only there do file names enter the digest.
+        var includeFileNames = kind == "account";
+        state.digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        try
+        {
+            AppendLengthPrefixed("phone-set-aside-v1", ref state);
+            AppendLengthPrefixed(householdId.ToString("D"), ref state);
+            AppendLengthPrefixed(kind, ref state);
+            AppendLengthPrefixed(through.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ref state);
+            AppendLengthPrefixed(accountId.ToString(CultureInfo.InvariantCulture), ref state);
+            AppendLengthPrefixed(revision, ref state);
+            foreach (var (exportFile, exportText) in exports)
+            {
+                if (includeFileNames) AppendLengthPrefixed(exportFile, ref state);
+                AppendLengthPrefixed(exportText, ref state);
+            }
+            foreach (var (writeFile, writeText) in writes)
+            {
+                if (includeFileNames) AppendLengthPrefixed(writeFile, ref state);
+                AppendLengthPrefixed(writeText, ref state);
+            }
+            foreach (var attachment in attachments)
+            {
+                var bytes = ReadDataBytes(attachment);
+                try
+                {
+                    AppendLengthPrefixed(attachment, ref state);
+                    AppendLengthPrefixed(Convert.ToHexString(SHA256.HashData(bytes)), ref state);
+                }
+                finally
+                {
+                    CryptographicOperations.ZeroMemory(bytes);
+                }
+            }
+            return new PhoneSetAsidePlan(writes, exports, picked, remaining, attachments, Convert.ToHexString(state.digest.GetHashAndReset()));
+        }
+        finally
+        {
+            state.digest?.Dispose();
+        }
+    }
+
     private static PhoneSetAsidePlan RefuseFutureClose(string kind, PhoneSetAsidePlan plan)
     {
         // A null close date means nothing closes and is allowed. Otherwise a close date after
