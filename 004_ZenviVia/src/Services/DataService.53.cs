@@ -466,7 +466,7 @@ public partial class DataService
                 throw new InvalidOperationException("Retry the committed import once to finish retiring its review package before undoing it.");
             }
 
-            RollbackEvaluation evaluation = EvaluateImportReviewRollback(evidence, requireWrites: false, strictIssueProof: false);
+            RollbackEvaluation evaluation = EvaluateImportReviewRollback(evidence, allowMissingAsRemoved: true);
             if (!evaluation.Preview.CanFullUndo)
             {
                 throw new InvalidOperationException(evaluation.Preview.FullUndoRefusal);
@@ -495,7 +495,7 @@ public partial class DataService
                 throw new InvalidOperationException("Retry the committed import once to finish retiring its review package before undoing it.");
             }
 
-            RollbackEvaluation evaluation = EvaluateImportReviewRollback(evidence, requireWrites: true, strictIssueProof: false);
+            RollbackEvaluation evaluation = EvaluateImportReviewRollback(evidence, allowMissingAsRemoved: false);
             if (!evaluation.Preview.CanFullUndo)
             {
                 throw new InvalidOperationException(evaluation.Preview.FullUndoRefusal);
@@ -563,9 +563,7 @@ public partial class DataService
             // mutations, and the ledger already holds every planned transaction. In every other
             // case the receipt is copied aside and deleted.
             UnreadableReceiptPackageState packageState = InspectUnreadableReceiptPackage(packageId).Item1;
-            bool packageAvailable =
-                packageState != UnreadableReceiptPackageState.Wrong &&
-                packageState != UnreadableReceiptPackageState.Broken;
+            bool packageAvailable = packageState != UnreadableReceiptPackageState.Damaged;
             if (packageAvailable)
             {
                 ImportReviewPackageSnapshot reviewed = LoadImportReviewPackageCore(packageId, null);
@@ -669,7 +667,7 @@ public partial class DataService
         // consume/remove lease.
         return state switch
         {
-            UnreadableReceiptPackageState.Wrong or UnreadableReceiptPackageState.Broken => false,
+            UnreadableReceiptPackageState.Damaged => false,
             UnreadableReceiptPackageState.Readable =>
                 HashesEqual(packageFingerprint, stagedFingerprint),
             _ => true

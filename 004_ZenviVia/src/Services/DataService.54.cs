@@ -68,7 +68,7 @@ namespace ZenviVia.Services
             try
             {
                 // A readable receipt counts its recorded reservation, not its current file size.
-                return LoadImportReviewCommitReceiptCore(packageId).Receipt.ReservedStoredBytes;
+                return LoadImportReviewCommitReceiptCore(packageId, null).Receipt.ReservedStoredBytes;
             }
             catch (Exception exception) when ((exception is InvalidDataException
                 || exception is CryptographicException) && UnreadableReceiptCannotResume(packageId))
@@ -144,12 +144,15 @@ namespace ZenviVia.Services
             var transactions = package.TransactionMutations.Select((mutation, index) => new ImportReviewCommittedTransaction
             {
                 OperationId = mutation.OperationId,
-                TransactionId = isCommitted ? transactionIds[index] : 0,
+                SourceRowIdentity = mutation.SourceRowIdentity,
+                DestinationKey = mutation.DestinationKey,
                 AccountId = destinationAccountIds[mutation.DestinationKey],
-                Date = mutation.Date, Type = mutation.Type, Description = mutation.Description, Amount = mutation.Amount,
-                CategoryId = mutation.CategoryId, Subcategory = mutation.Subcategory,
-                UserCategorized = mutation.UserCategorized, SyncStatement = mutation.SyncStatement,
-                Source = ImportReviewLedgerSource(package.PackageId)
+                TransactionId = isCommitted ? transactionIds[index] : 0,
+                ActualWriteCount = isCommitted ? 1 : 0,
+                Fields = ImportReviewCommittedTransactionFields(mutation, package.Destinations.Single(destination =>
+                    string.Equals(destination.Key, mutation.DestinationKey, StringComparison.Ordinal)).DisplayName),
+                TransferAttentionCode = mutation.TransferAttentionCode,
+                TransferEvidence = mutation.TransferAttentionCode != null ? mutation.SourceCategory : null
             }).ToList();
             var accounts = package.EntityMutations
                 .Where(mutation => mutation.EntityClass == "account")
@@ -157,24 +160,10 @@ namespace ZenviVia.Services
                 .Select(mutation => new ImportReviewCommittedAccount
                 {
                     OperationId = mutation.OperationId,
-                    AccountId = mutation.ExpectedAccountId!.Value,
-                    AccountNumber = mutation.AccountNumber,
-                    AccountName = mutation.AccountName,
-                    InitialBalance = mutation.InitialBalance,
-                    Type = mutation.CreateType,
-                    Source = mutation.StorageSource,
-                    ReconcileEnabled = mutation.ReconcileEnabled,
-                    LedgerDisplaySign = mutation.LedgerDisplaySign,
-                    RefreshActive = mutation.RefreshActive,
-                    SelectFromTransactions = mutation.SelectFromTransactions,
-                    ShowTransactions = mutation.ShowTransactions,
-                    Closed = mutation.Closed,
-                    VisualTheme = mutation.VisualTheme,
-                    AccentColor = mutation.AccentColor,
-                    LogoImageData = mutation.LogoImageData,
-                    LogoImageDataHash = mutation.LogoImageDataHash,
-                    ReviewedLogoCatalogStatus = mutation.ReviewedLogoCatalogStatus,
-                    ReviewedLogoCatalogDataHash = mutation.ReviewedLogoCatalogDataHash
+                    DestinationKey = mutation.DestinationKey,
+                    AccountId = destinationAccountIds[mutation.DestinationKey],
+                    ActualWriteCount = isCommitted ? 1 : 0,
+                    Fields = mutation.Fields.Select(field => new ImportReviewMutationField { Name = field.Name, Value = field.Value }).ToList()
                 }).ToList();
             // A binding already recorded in the prior receipt is reused as it stands, matched by
             // operation id, so its before and after balances are not worked out again.
@@ -197,61 +186,26 @@ namespace ZenviVia.Services
                 .OrderBy(mutation => mutation.OperationId, StringComparer.Ordinal)
                 .Select(mutation =>
                 {
-                    if (priorBindings.TryGetValue(mutation.OperationId, out var prior))
-                        return prior;
-
-                    // The starting balance is recorded only when the binding targets an existing
-                    // account. For a newly created account it stays null.
-                    var before = mutation.ExistingAccountId is not null
-                        ? Money.ParseStoredCents(mutation.ExistingBalance!, FinancialBoundaryRules.StrictStoredBalanceColumn)
-                        : (long?)null;
-                    // The caller supplies an explicit exact binding id after it
-                    // has decided that a new OFX message is a first registry
-                    // binding.  Every non-OFX provider remains generic.
-                    string operationId;
-                    string? sourceKey;
-                    // A binding that was present before the receipt was prepared, and that the
-                    // caller named explicitly, gets the "ofx-binding" operation id and keeps its
-                    // source key.
-                    if (bindingIdsPresentBeforeReceipt?.Contains(mutation.BindingId!) == true)
-                    {
-                        operationId = ImportReviewOperationId(package, "ofx-binding", mutation.BindingId!);
-                        sourceKey = mutation.BindingSourceKey;
-                    }
-                    else if (sourceAccountsByBinding.TryGetValue(mutation.BindingId!, out var sourceAccount) &&
-                             ProviderRegistry.DetermineMetadataMode(sourceAccount.OfxMessage, sourceAccount.LedgerHeaderFile) ==
-                                ProviderRegistry.MetadataMode.Generic &&
-                             currentGenericBindings.ContainsKey(mutation.BindingId!))
-                    {
-                        // `commit` can reconstruct a lost proof after a lock-file
-                        // or response failure. If this generic provider has already
-                        // reached its stable non-conflicting registry state, that
-                        // exact binding is the reconstructed independent creation;
-                        // naming the then-existing binding "linked" would have no
-                        // receipt authority to prove which mutation created it.
-                        operationId = ImportReviewOperationId(package, "generic-binding",
-                            mutation.BindingId!);
-                        sourceKey = mutation.BindingSourceKey;
-                    }
-                    else
-                    {
-                        // Every other binding gets the plain "binding" operation id and no source
-                        // key.
-                        operationId = ImportReviewOperationId(package, "binding", mutation.BindingId!);
-                        sourceKey = null;
-                    }
+                    // A binding recorded by an earlier receipt keeps its CreatedByReceipt flag, so
+                    // repeating a commit does not reclaim a binding this receipt did not create.
+                    // With no prior binding, the binding counts as created by this receipt unless
+                    // the pre-receipt id set is known and contains it.
+                    priorBindings.TryGetValue(mutation.OperationId, out var prior);
+                    bool createdByReceipt = prior?.CreatedByReceipt
+                        ?? bindingIdsPresentBeforeReceipt?.Contains(mutation.OperationId) != true;
                     return new ImportReviewCommittedBinding
                     {
-                        OperationId = operationId,
-                        BindingId = mutation.BindingId!,
-                        SourceKey = sourceKey,
-                        AccountId = mutation.ExpectedAccountId!.Value,
-                        StableIdentityKey = mutation.Decision!,
-                        SourceBalanceBefore = before,
-                        SourceBalanceAfter = Money.ParseStoredCents(mutation.NewBalance!, FinancialBoundaryRules.StrictStoredBalanceColumn),
-                        EffectiveDate = mutation.EffectiveDate!,
-                        TimezonePolicy = mutation.TimezonePolicy!,
-                        Currency = mutation.Currency!
+                        OperationId = mutation.OperationId,
+                        DestinationKey = mutation.DestinationKey,
+                        AccountId = destinationAccountIds[mutation.DestinationKey],
+                        ActualWriteCount = isCommitted ? 1 : 0,
+                        CreatedByReceipt = createdByReceipt,
+                        SourceKind = prior?.SourceKind ?? "file",
+                        SourceIdentityVersion = prior?.SourceIdentityVersion ?? "ofx-v1",
+                        NormalizationVersion = prior?.NormalizationVersion ?? package.NormalizationContractVersion,
+                        OfficialName = prior?.OfficialName ?? sourceAccountsByBinding.GetValueOrDefault(mutation.OperationId)?.DisplayName ?? "",
+                        FirstSeenUtc = prior?.FirstSeenUtc ?? currentGenericBindings.GetValueOrDefault(mutation.OperationId)?.FirstSeenUtc ?? package.CreatedAtUtc,
+                        Fields = mutation.Fields.Select(field => new ImportReviewMutationField { Name = field.Name, Value = field.Value }).ToList()
                     };
                 }).ToList();
             // Every balance operation id must be in balanceIds, or the dictionary lookup throws.
@@ -259,18 +213,11 @@ namespace ZenviVia.Services
                 .Select(mutation => new ImportReviewCommittedBalance
                 {
                     OperationId = mutation.OperationId,
+                    DestinationKey = mutation.DestinationKey,
+                    AccountId = destinationAccountIds[mutation.DestinationKey],
                     BalanceId = balanceIds[mutation.OperationId],
-                    AccountId = mutation.ExpectedAccountId!.Value,
-                    BalanceDate = mutation.BalanceDate!,
-                    Currency = mutation.Currency!,
-                    UnitAmount = mutation.UnitAmount!.Value,
-                    ReportedExponent = mutation.ReportedExponent!.Value,
-                    BalanceAmount = mutation.BalanceAmount,
-                    Sign = mutation.Sign!,
-                    Type = mutation.BalanceType!,
-                    MetadataKey = mutation.MetadataKey,
-                    MetadataValue = mutation.MetadataValue,
-                    VendorPreservation = mutation.VendorPreservation
+                    ActualWriteCount = isCommitted ? 1 : 0,
+                    Fields = mutation.Fields.Select(field => new ImportReviewMutationField { Name = field.Name, Value = field.Value }).ToList()
                 })
                 .ToList();
             // A repair has actual prepared evidence in both the legacy and stable

@@ -496,27 +496,27 @@ public partial class DataService
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
-            // The file hash could not be read, so both hashes are left empty.
+            // The file hash could not be read, so the stored hash is left empty.
             return new ImportReviewCommitReceiptSummary(
                 packageId,
-                "",
-                "",
+                false,
+                null,
                 null,
                 null,
                 0,
-                false);
+                "");
         }
         try
         {
             var snapshot = LoadImportReviewCommitReceiptCore(packageId, null);
             return new ImportReviewCommitReceiptSummary(
                 packageId,
-                snapshot.ReceiptHash,
-                fileHash,
+                true,
+                snapshot.Receipt.CommitState,
                 snapshot.Receipt.PreparedAtUtc,
                 snapshot.Receipt.CommittedAtUtc,
                 snapshot.Receipt.CommittedTransactionCount,
-                true);
+                fileHash);
         }
         catch (Exception error)
             when (error is InvalidDataException or IOException
@@ -526,12 +526,12 @@ public partial class DataService
             // is kept while the receipt hash stays empty.
             return new ImportReviewCommitReceiptSummary(
                 packageId,
-                "",
-                fileHash,
+                false,
+                null,
                 null,
                 null,
                 0,
-                false);
+                fileHash);
         }
     }
 

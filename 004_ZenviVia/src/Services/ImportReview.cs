@@ -31,7 +31,13 @@ public sealed record ImportReviewScopedRollbackResult(
     int ResidualCount,
     string RemovePreview,
     string DoNotImport,
-    string UnrelatedData);
+    string UnrelatedData)
+{
+    /// <summary>Records the rollback left in place, each with its reason.</summary>
+    public List<ImportReviewRollbackRecord> UnreversibleRecords { get; init; } = [];
+    /// <summary>Set exactly when the rollback intent carried changed transactions.</summary>
+    public List<ImportReviewChangedTransaction>? RemovedChangedTransactions { get; init; }
+}
 
 /// <summary>
 /// Preview for removing everything an import wrote, including records changed since the commit;

@@ -8,7 +8,7 @@ namespace ZenviVia.Services;
 /// <summary>
 /// One changed transaction in a review record; strict JSON rejects unknown properties.
 /// </summary>
-internal sealed class ImportReviewChangedTransaction
+public sealed class ImportReviewChangedTransaction
 {
     public int TransactionId { get; set; }
     public string DisplayName { get; set; } = string.Empty;
