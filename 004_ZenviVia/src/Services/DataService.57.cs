@@ -129,6 +129,53 @@ public partial class DataService
         });
     }
 
+    /// <summary>
+    /// Runs under the data write lock. The account-catalog token covers the catalog and the
+    /// reservations file; the dependencies token covers categories, balances, source bindings and
+    /// payee rules together. Targets are ordered by key so arrival order does not matter.
+    /// </summary>
+    private ImportReviewRevisionSnapshot ComputeImportReviewRevisionSnapshot(List<ImportReviewDestinationRef> refs)
+    {
+        var accounts = LoadAccountsFromFlatFile();
+        if (accounts.Select(account => account.AccountId).Distinct().Count() != accounts.Count)
+            throw new InvalidDataException("The account catalog contains duplicate account ids and cannot anchor an import review.");
+        var existingAccountsById = accounts.ToDictionary(account => account.AccountId);
+        var missing = refs.FirstOrDefault(destination => destination.Kind == "existing-account" &&
+            !existingAccountsById.ContainsKey(destination.ExistingAccountId!.Value));
+        if (missing != null)
+            throw new InvalidDataException("Import destination " + missing.Key + " is not in the current account catalog.");
+        var renamed = refs.FirstOrDefault(destination => destination.Kind == "existing-account" &&
+            !string.Equals(destination.DisplayName, existingAccountsById[destination.ExistingAccountId!.Value].AccountName, StringComparison.Ordinal));
+        if (renamed != null)
+            throw new InvalidDataException("Import destination " + renamed.Key + " does not use its canonical account name.");
+        return new ImportReviewRevisionSnapshot
+        {
+            LedgerRevisionToken = LedgerRevisionToken(),
+            AccountCatalogRevisionToken = HashCanonical("import-review-account-catalog-v1",
+                ReadDataTextOrBlank("accounts.csv"), ReadDataTextOrBlank(ImportAccountReservationsFile)),
+            ImportDependenciesRevisionToken = HashCanonical("import-review-dependencies-v1",
+                ReadDataTextOrBlank("categories.csv"), ReadDataTextOrBlank("account_balances.csv"),
+                ReadDataTextOrBlank(OfxSourceBindingsFile), ReadDataTextOrBlank("payee-rules.csv")),
+            Targets = refs.OrderBy(destination => destination.Key, StringComparer.Ordinal)
+                .Select(destination => new ImportReviewTargetRevision
+                {
+                    DestinationKey = destination.Key,
+                    // An existing account is pinned by its own transaction and balance tokens; a
+                    // destination still to be created by the files its creation would touch.
+                    RevisionToken = destination.Kind == "existing-account"
+                        ? HashCanonical("import-review-existing-target-v1",
+                            TransactionImportRevisionToken(destination.ExistingAccountId!.Value),
+                            BalanceImportRevisionToken(destination.ExistingAccountId!.Value))
+                        : HashCanonical("import-review-create-account-v1", destination.CreationOperationId,
+                            ReadDataTextOrBlank("accounts.csv"), ReadDataTextOrBlank(ImportAccountReservationsFile),
+                            ReadDataTextOrBlank("transactions.csv"), ReadDataTextOrBlank("account_balances.csv"),
+                            ReadDataTextOrBlank("categories.csv"), ReadDataTextOrBlank(OfxSourceBindingsFile),
+                            ReadDataTextOrBlank("payee-rules.csv"))
+                })
+                .ToList()
+        };
+    }
+
     public void EnsureStoredImportReviewPackageRevisionsCurrent(
         string packageId,
         string expectedHash)
