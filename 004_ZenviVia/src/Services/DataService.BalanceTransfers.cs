@@ -459,9 +459,9 @@ public partial class DataService
                 if (targetsCard.Count == 0) return;
                 var trackerRow = new List<Dictionary<string, string>> {
                     new(StringComparer.OrdinalIgnoreCase) {
-                        ["Card Name"] = cardName!, ["Last 4"] = cardLast4, ["Current Balance"] = FormatMoney(cardBalance),
-                        ["BT Promo Ends"] = FormatDateForCsv(targetsCard.Max(b => b.PromoEndDate)),
-                        ["BT Promo Monthly Minimum"] = FormatMoney(targetsCard.Min(b => b.Amount)),
+                        ["Card Name"] = cardName!, ["Last 4"] = cardLast4, ["Current Balance"] = MoneyText(cardBalance),
+                        ["BT Promo Ends"] = DateText(targetsCard.Max(b => b.PromoEndDate)),
+                        ["BT Promo Monthly Minimum"] = MoneyText(targetsCard.Min(b => b.Amount)),
                         ["Purchase APR"] = "0", ["Notes"] = BalanceTransferCardsImport.CreatedNote }
                 };
                 // The new tracker row takes the latest promo end and smallest booked amount among
