@@ -53,7 +53,7 @@ namespace ZenviVia.Services
             string[] sourceHeaders = headers;
             // Each row is rebuilt in header order, and a missing cell becomes an empty string, so
             // every column index taken from the mapping lines up with the headers.
-            List<string[]> rows = table.Rows.Select(row => sourceHeaders.Select(h => row[h] ?? "").ToArray()).ToList();
+            List<string[]> rows = table.Rows.Select(row => sourceHeaders.Select(h => row.GetField(h) ?? "").ToArray()).ToList();
             // When the first line looks like data, it is put back as row 0 and placeholder headers
             // take its place, so that line is imported rather than dropped.
             bool firstLineIsData = CsvImportDiagnoser.FirstLineIsData(headers);
@@ -664,7 +664,7 @@ namespace ZenviVia.Services
         /// </summary>
         public static PhoneRecoveryArchiveInspection InspectPhoneRecoveryArchive(ReadOnlySpan<byte> archive, ReadOnlySpan<byte> recoveryKey)
         {
-            using PhoneRecoveryArchiveContents contents = PhoneRecoveryArchive.Open(archive, recoveryKey);
+            using PhoneRecoveryArchiveContents contents = PhoneRecoveryArchive.Open(archive.ToArray(), recoveryKey);
             return new PhoneRecoveryArchiveInspection(contents.Metadata, ValidatePhoneRecoveryArchiveContents(contents));
         }
 

@@ -55,6 +55,11 @@ public partial class DataService
         return new AverageMonthBasis(asOf, first, periods);
     }
 
+    /// <summary>The average's scope a transaction files under: "Personal" when its usage says so in any
+    /// letter case, otherwise "Business" (the scopes the pages ask the basis about).</summary>
+    private static string AccountMonthKey(Transaction t) =>
+        string.Equals(t.Usage, "Personal", StringComparison.OrdinalIgnoreCase) ? "Personal" : "Business";
+
     private IReadOnlyList<AccountStatementPeriodRecord> TryLoadStatementPeriods()
     {
         // A missing, unreadable or denied registry yields no periods instead of failing the whole
@@ -89,7 +94,7 @@ public partial class DataService
                     window = baseId[(p + 1)..];
                     baseId = baseId[..p];
                 }
-                var bt = LoadBalanceTransfers().FirstOrDefault(b => string.Equals(b.BtKey, baseId, StringComparison.Ordinal));
+                var bt = LoadBalanceTransfers().FirstOrDefault(b => string.Equals(b.BTId.ToString(CultureInfo.InvariantCulture), baseId, StringComparison.Ordinal));
                 if (bt == null) return "No longer tracked";
                 if (window == "closed") return bt.IsDone ? "Promo window closed" : "Balance is back above zero";
                 if (window == "end") return "Statement-check window passed";
@@ -109,7 +114,7 @@ public partial class DataService
                 {
                     var monthEnd = monthStart.AddMonths(1);
                     bool recorded = LoadAccountBalances()
-                        .Any(b => b.SnapshotDate.Date >= monthStart && b.SnapshotDate.Date < monthEnd);
+                        .Any(b => b.AsOfDate.Date >= monthStart && b.AsOfDate.Date < monthEnd);
                     if (recorded) return $"{monthStart:MMMM} close completed";
                 }
                 return "Month ended";
@@ -122,7 +127,7 @@ public partial class DataService
                 // NumberStyles.None rejects signs and spaces.
                 if (cut >= 0) sid = sid[..cut];
                 var sub = int.TryParse(sid, NumberStyles.None, CultureInfo.InvariantCulture, out var subId)
-                    ? LoadSubscriptions().FirstOrDefault(s => s.Id == subId) : null;
+                    ? LoadSubscriptions().FirstOrDefault(s => s.SubscriptionId == subId) : null;
                 if (sub == null) return "No longer tracked";
                 if (string.Equals(sub.Status, "Cancelled", StringComparison.OrdinalIgnoreCase)) return "Cancelled";
                 // Time-placed expectations carry ":renewal:yyyy-MM-dd"; lifecycle rows don't.
@@ -178,10 +183,10 @@ public partial class DataService
                 var number = item.SourceId.StartsWith("goal:", StringComparison.Ordinal) ? item.SourceId["goal:".Length..] : "";
                 // An unparsable id becomes 0 and matches only a goal whose Id is 0.
                 var goalId = int.TryParse(number.Split(':')[0], out var idAq) ? idAq : 0;
-                var goal = LoadGoals().FirstOrDefault(g => g.Id == goalId);
+                var goal = LoadGoals().FirstOrDefault(g => g.GoalId == goalId);
                 if (goal is null) return "No longer tracked";
                 if (goal.Archived) return "Goal archived";
-                var progress = SafeList(() => ComputeGoalProgresses(asOf: today)).FirstOrDefault(p => p.GoalId == goalId);
+                var progress = SafeList(() => ComputeGoalProgresses(asOf: today)).FirstOrDefault(p => p.Goal.GoalId == goalId);
                 if (progress?.IsComplete == true) return "Goal reached";
                 if (progress?.IsOnTrack == true) return "Back on pace";
                 return "Target updated";
@@ -192,11 +197,11 @@ public partial class DataService
                 var number = item.SourceId.StartsWith("loan:", StringComparison.Ordinal) ? item.SourceId["loan:".Length..] : "";
                 // Unlike goal ids, anything after "loan:" must be a bare integer. With a ":..."
                 // suffix the parse fails and the row reads "No longer tracked".
-                var loan = int.TryParse(number, out var loanId) ? LoadLoans().FirstOrDefault(l => l.Id == loanId) : null;
+                var loan = int.TryParse(number, out var loanId) ? LoadLoans().FirstOrDefault(l => l.AccountId == loanId) : null;
                 if (loan is null) return "No longer tracked";
                 // The loan id is also used as the account id, so the loan and its account must
                 // share an id.
-                var account = LoadAccounts().FirstOrDefault(a => a.Id == loanId);
+                var account = LoadAccounts().FirstOrDefault(a => a.AccountId == loanId);
                 if (account is null) return "No longer tracked";
                 if (account.Closed) return "Account closed";
                 var balances = LoadAccountBalances().Where(b => b.AccountId == loanId).ToList();
@@ -230,9 +235,8 @@ public partial class DataService
             case "FollowThrough":
             {
                 // SourceId = followthrough:{ruleId}:check:{yyyy-MM-dd}.
-                string ruleText = FollowThroughRuleIdFromSourceId(item.SourceId);
-                var rule = LoadFollowThroughRules().FirstOrDefault(r => string.Equals(
-                    r.RuleId, ruleText, StringComparison.Ordinal));
+                int ruleText = FollowThroughRuleIdFromSourceId(item.SourceId);
+                var rule = LoadFollowThroughRules().FirstOrDefault(r => r.RuleId == ruleText);
                 if (rule is null) return "Rule removed";
                 if (!rule.IsActive) return "Rule closed";
                 return "Newer import changed the check window";
@@ -248,7 +252,7 @@ public partial class DataService
     {
         // Initialisation runs before the lock and never creates a marker or prompts for a
         // passphrase.
-        EnsureEncryptionInit(createIfMissing: false, setupMode: false, passphrase: null);
+        EnsureEncryptionInit(false, false, null, false);
         lock (_encGate)
         {
             if (_encMode is EncMode.Off or EncMode.Error) return false; // no data key to compare with
@@ -280,13 +284,13 @@ public partial class DataService
 
     public DataKeyProof ProveBackupEntriesSealedUnderCurrentKey(IReadOnlyList<DataKeyProofEntry> managedEntries)
     {
-        EnsureEncryptionInit(createIfMissing: false, setupMode: false, passphrase: null);
+        EnsureEncryptionInit(false, false, null, false);
         lock (_encGate)
         {
             // Without an unwrapped data key in memory nothing can be proven, and the answer is
             // Unproven with zero counts.
             if (_encMode is EncMode.Off or EncMode.Error || _dek is null)
-                return new DataKeyProof(DataKeyProofOutcome.Unproven, 0, 0,
+                return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0,
                     "this household is not unlocked");
             return DataKeyProver.ProveEverySealed(_dek, managedEntries);
         }

@@ -251,7 +251,7 @@ namespace ZenviVia.Services
             {
                 // A stub is merged only when the matcher returns a single real account. A stub
                 // with no match or several matches is left in place.
-                var realId = ZenviVia.Core.AccountNameMatcher.TryFindUniqueMatch(stub.AccountName, realAccounts);
+                var realId = AccountNameMatcher.TryFindUniqueMatch(stub.AccountName, realAccounts);
                 if (realId is { } target)
                 {
                     var moved = MergeAccounts(stub.AccountId, target);

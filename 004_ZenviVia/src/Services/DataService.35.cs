@@ -152,7 +152,7 @@ public partial class DataService
                 // as the offending path.
                 if (!DataKeyProver.IsRealDirectory(root))
                 {
-                    return new DataKeyProof(DataKeyProofOutcome.Unreadable, 0, 0, ".");
+                    return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0, ".");
                 }
 
                 var found = new List<string>();
@@ -170,7 +170,7 @@ public partial class DataService
                         // Unreadable instead of following it, and reports that name.
                         if ((File.GetAttributes(full) & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
                         {
-                            return new DataKeyProof(DataKeyProofOutcome.Unreadable, 0, 0, name);
+                            return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0, name);
                         }
                         found.Add(name);
                     }
@@ -183,7 +183,7 @@ public partial class DataService
                     string? refused = DataKeyProver.InventoryRefusingLinks(root, subtree, found);
                     if (refused != null)
                     {
-                        return new DataKeyProof(DataKeyProofOutcome.Unreadable, 0, 0, refused);
+                        return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0, refused);
                     }
                 }
 
@@ -635,7 +635,7 @@ public partial class DataService
             {
                 // Rows shorter than the header are padded with empty strings, so every rewritten
                 // row has exactly one value per header.
-                string value = row.GetField(index) ?? string.Empty;
+                string value = row.GetField(headers[index]) ?? string.Empty;
                 // Header names match date columns case-insensitively; values that fail to parse as
                 // dates stay as they were and are not counted.
                 if (dateSet.Contains(headers[index])

@@ -664,4 +664,87 @@ public partial class DataService
                "loading the example over " + (one ? "it" : "them") + " would keep no copy of what " + (one ? "it points" : "they point") + " to. " +
                "Move those files into the data folder, or remove the junction or symbolic link, then load the example again.";
     }
+
+    /// <summary>Data-folder entries a demo load would replace or remove that are junctions or symbolic
+    /// links (linked), and those whose kind could not be read (unchecked). Missing entries are fine.</summary>
+    private (List<string> Linked, List<string> Unchecked) EntriesADemoLoadMustNotReplace(string source)
+    {
+        var names = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var file in Directory.GetFiles(source))
+        {
+            var fileName = Path.GetFileName(file);
+            if (IsDemoCopyFileName(fileName) && !NeverDemoFileNames.Contains(fileName)) names.Add(fileName);
+        }
+        // The roster cleanup and the play residue sweep delete these too.
+        names.UnionWith(DemoCanonicalFileNames() ?? []);
+        names.UnionWith(ExplorePlayResidueFileNames);
+        var linked = new List<string>();
+        var unchecked_ = new List<string>();
+        foreach (var name in names)
+        {
+            try
+            {
+                if ((File.GetAttributes(Path.Combine(_dataFolder, name)) & FileAttributes.ReparsePoint) != 0)
+                    linked.Add(name);
+            }
+            catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { unchecked_.Add(name); }
+        }
+        return (linked, unchecked_);
+    }
+
+    /// <summary>Deletes the business correction history a prior example load left in the data folder.
+    /// Throws on an I/O or permission failure.</summary>
+    private void ClearDemoBusinessCorrectionHistory()
+    {
+        var history = Path.Combine(_dataFolder, BusinessCorrectionHistoryFolder);
+        if (Directory.Exists(history)) Directory.Delete(history, recursive: true);
+    }
+
+    /// <summary>The marker line naming the snapshot that holds the user's own files from before an
+    /// example replaced them. The example package's marker carries only its <c>id=</c> line.</summary>
+    private const string PreDemoBackupMarkerKey = "pre-demo-backup=";
+
+    /// <summary>Names the pre-demo safety snapshot in the demo marker, so a later load or clear can
+    /// still point at the account the example replaced. Without a marker nothing is recorded.</summary>
+    public void RecordPreDemoSafetyBackup(string backupFileName)
+    {
+        var markerFile = Path.Combine(_dataFolder, DemoHouseholds.MarkerFileName);
+        if (string.IsNullOrWhiteSpace(backupFileName) || !File.Exists(markerFile)) return;
+        // Any earlier snapshot line is replaced, so the marker names one snapshot only.
+        var lines = File.ReadLines(markerFile)
+            .Where(line => !line.Trim().StartsWith(PreDemoBackupMarkerKey, StringComparison.OrdinalIgnoreCase))
+            .Append(PreDemoBackupMarkerKey + backupFileName.Trim());
+        DurableFile.WriteAllBytesAtomic(markerFile, Encoding.UTF8.GetBytes(string.Join("\n", lines) + "\n"));
+    }
+
+    /// <summary>The pre-demo snapshot the demo marker names, or null when it names none or cannot be
+    /// read.</summary>
+    private string? ReadPreDemoBackupFromMarker()
+    {
+        try
+        {
+            var markerFile = Path.Combine(_dataFolder, DemoHouseholds.MarkerFileName);
+            if (!File.Exists(markerFile)) return null;
+            foreach (var rawLine in File.ReadLines(markerFile))
+            {
+                var line = rawLine.Trim();
+                if (!line.StartsWith(PreDemoBackupMarkerKey, StringComparison.OrdinalIgnoreCase)) continue;
+                var name = line[PreDemoBackupMarkerKey.Length..].Trim();
+                return name.Length > 0 ? name : null;
+            }
+            return null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+    }
+
+    /// <summary>Files an example package carries into the data folder: its records (.csv), notes
+    /// (.md, .txt, .json), images (.png) and the demo marker.</summary>
+    private static bool IsDemoCopyFileName(string fileName)
+        => Path.GetExtension(fileName).ToLowerInvariant() is ".csv" or ".md" or ".txt" or ".json" or ".png";
+
+    /// <summary>The example's own record files, the demo marker aside.</summary>
+    private static bool IsDemoRosterFileName(string fileName)
+        => IsDemoCopyFileName(fileName)
+           && !string.Equals(fileName, DemoHouseholds.MarkerFileName, StringComparison.OrdinalIgnoreCase);
 }

@@ -241,6 +241,9 @@ public partial class DataService
         finally { _financialInlineCompletion = false; }
         return result;
         });
+    // The exception Data key AccountSourceRecoveryGate reads to tell a file changed outside the app.
+    private const string FileChangedOutsideDataKey = "BrimeMex.FileChangedOutside";
+
     private static InvalidDataException FinancialFileChanged(string message)
     {
         return new InvalidDataException(message)

@@ -169,7 +169,7 @@ public partial class DataService
         RequirePhoneRecoveryFlatFileHost();
         // Opening with the key and validating happen before the lease or any directory check, so a
         // wrong key or bad archive touches nothing on disk.
-        using var contents = PhoneRecoveryArchive.Open(archive, recoveryKey);
+        using var contents = PhoneRecoveryArchive.Open(archive.ToArray(), recoveryKey);
         var household = ValidatePhoneRecoveryArchiveContents(contents);
         using var lease = AcquireDataWriteLease();
         using var journalStateMachine = EnterPhoneJournalStateMachine();
@@ -236,7 +236,7 @@ public partial class DataService
             throw new InvalidDataException("Staged records do not match the authenticated archive.");
         // Loading each store after the check surfaces parse failures before the caller uses the
         // staged result.
-        LocalRecordsSnapshot(household.HouseholdId);
+        LocalRecordsSnapshot(household.HouseholdId, 0);
         if (contents.SchemaVersion >= 2)
         {
             LoadLocalNotes(household.HouseholdId);
@@ -618,7 +618,7 @@ public partial class DataService
         }
         for (var index = 0; index < contents.AttachmentCount; index++)
         {
-            var owner = contents.AttachmentOwnerReceiptId(index);
+            var owner = contents.AttachmentReceiptId(index);
             var name = contents.AttachmentFileName(index);
             if (!referenced.TryGetValue((owner, name), out var current))
                 throw new InvalidDataException("Archive attachment has no owning receipt row.");

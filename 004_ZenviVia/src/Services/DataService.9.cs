@@ -195,7 +195,7 @@ public partial class DataService
                 && nextPlan.Result.EstimatesRequired)
             {
                 EstimatedTaxJar nextJar = GetEstimatedTaxJar(
-                    next.TaxYear, nextPlan.Result.RequiredAnnualPayment, requirementKnown: true);
+                    next.TaxYear, nextPlan.Result.RequiredAnnualPayment);
                 reason += $" You've set aside {Money0(nextJar.PaidToDate)} of your {Money0(nextJar.Target)} penalty-safe target so far.";
                 nextAmount = nextJar.Remaining;
             }

@@ -43,7 +43,7 @@ public partial class DataService
 
     // A missing shadow counts as diverged, not skipped, so callers see that a migration is needed.
     if (!File.Exists(BusinessSqlitePath))
-      return BusinessSqliteParityReport.Diverged("parity-check", ["business.sqlite is missing; run the flat-to-SQLite migration."]);
+      return BusinessSqliteParityReport.Diverged("parity-check", ["business.sqlite is missing; run the flat-to-SQLite migration."], []);
 
     try
     {
@@ -54,7 +54,7 @@ public partial class DataService
     }
     catch (Exception ex)
     {
-      return BusinessSqliteParityReport.Diverged("parity-check", ["parity check failed: " + ex.GetType().Name + ": " + ex.Message]);
+      return BusinessSqliteParityReport.Diverged("parity-check", ["parity check failed: " + ex.GetType().Name + ": " + ex.Message], []);
     }
   }
 
@@ -125,7 +125,7 @@ public partial class DataService
     }
     catch (Exception ex)
     {
-      return BusinessSqliteParityReport.Diverged(reason, ["sync failed: " + ex.GetType().Name + ": " + ex.Message]);
+      return BusinessSqliteParityReport.Diverged(reason, ["sync failed: " + ex.GetType().Name + ": " + ex.Message], []);
     }
     finally
     {
@@ -210,8 +210,8 @@ public partial class DataService
     if (!_businessSqliteReadPathEnabled || OwnsDataWriteLease)
     {
       status = new BusinessSqliteReadSourceStatus(
+        Enabled: false,
         UsingSqlite: false,
-        ParityClean: false,
         "business SQLite read path disabled by Storage:BusinessSqliteReadPath=false; using flat files.",
         []);
       return false;
@@ -220,8 +220,8 @@ public partial class DataService
     if (!TryUseBusinessSqlite(out var skipReason))
     {
       status = new BusinessSqliteReadSourceStatus(
-        UsingSqlite: true,
-        ParityClean: false,
+        Enabled: true,
+        UsingSqlite: false,
         skipReason + " Using flat files.",
         []);
       return false;
@@ -230,8 +230,8 @@ public partial class DataService
     if (!File.Exists(BusinessSqlitePath))
     {
       status = new BusinessSqliteReadSourceStatus(
-        UsingSqlite: true,
-        ParityClean: false,
+        Enabled: true,
+        UsingSqlite: false,
         "business.sqlite is missing; using flat files.",
         []);
       return false;
@@ -248,7 +248,7 @@ public partial class DataService
       {
         snapshot = _businessSqliteReadSnapshotCache.Snapshot;
         status = _businessSqliteReadSnapshotCache.Status;
-        return status.UsingSqlite && status.ParityClean;
+        return status.Enabled && status.UsingSqlite;
       }
 
       try
@@ -258,8 +258,8 @@ public partial class DataService
         if (parity.Skipped || !parity.IsMatch)
         {
           status = new BusinessSqliteReadSourceStatus(
-            UsingSqlite: true,
-            ParityClean: false,
+            Enabled: true,
+            UsingSqlite: false,
             parity.Skipped
               ? parity.Reason + " Using flat files."
               : "business.sqlite parity is not clean; using flat files. " + string.Join(" ", parity.Differences),
@@ -275,8 +275,8 @@ public partial class DataService
 
         snapshot = loaded;
         status = new BusinessSqliteReadSourceStatus(
+          Enabled: true,
           UsingSqlite: true,
-          ParityClean: true,
           "business.sqlite parity is clean; reading business stores from the keyed shadow.",
           parity.Metrics);
         _businessSqliteReadSnapshotCache = new BusinessSqliteReadSnapshotCache(
@@ -288,8 +288,8 @@ public partial class DataService
       catch (Exception ex)
       {
         status = new BusinessSqliteReadSourceStatus(
-          UsingSqlite: true,
-          ParityClean: false,
+          Enabled: true,
+          UsingSqlite: false,
           "business.sqlite could not be opened for reads (" + ex.GetType().Name + "); using flat files.",
           []);
         // Open or load exceptions are not memoized, so the next read tries again.
@@ -331,7 +331,7 @@ public partial class DataService
     }
     catch (Exception ex)
     {
-      return BusinessSqliteParityReport.Diverged("parity-check", ["parity check failed: " + ex.GetType().Name + ": " + ex.Message]);
+      return BusinessSqliteParityReport.Diverged("parity-check", ["parity check failed: " + ex.GetType().Name + ": " + ex.Message], []);
     }
   }
 
@@ -442,7 +442,7 @@ public partial class DataService
         DateValue(row.GetValueOrDefault("AcquiredDate", "")),
         row.GetValueOrDefault("Description", ""),
         RoundMoney(ParseMoney(row.GetValueOrDefault("Cost", ""))),
-        row.GetValueOrDefault("Method", nameof(BusinessAssetMethod.Section179)),
+        row.GetValueOrDefault("Method", "Section179"),
         NullableDateValue(row.GetValueOrDefault("DisposedDate", "")),
         row.GetValueOrDefault("Notes", ""),
         vc,

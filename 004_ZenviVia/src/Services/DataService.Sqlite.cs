@@ -107,7 +107,7 @@ public partial class DataService
             return PersonalSqliteParityReport.Diverged("parity-check", new[]
             {
                 "personal.sqlite is missing; run the personal flat-to-SQLite migration."
-            });
+            }, []);
         }
 
         try
@@ -122,7 +122,7 @@ public partial class DataService
         {
             return PersonalSqliteParityReport.Diverged(
                 "parity-check",
-                new[] { "parity check failed: " + e.GetType().Name + ": " + e.Message });
+                new[] { "parity check failed: " + e.GetType().Name + ": " + e.Message }, []);
         }
     }
 
@@ -201,8 +201,8 @@ public partial class DataService
                     // reflects what reads would actually get from the shadow.
                     warmedSnapshot = ReconstructPersonalSqliteSnapshotForRead(sqliteSnapshot);
                     warmedStatus = new PersonalSqliteReadSourceStatus(
+                        Enabled: true,
                         UsingSqlite: true,
-                        CanUseSqliteForReads: true,
                         Reason: "personal.sqlite parity is clean; personal read snapshot is available from the keyed shadow.",
                         Metrics: report.Metrics);
                 }
@@ -221,7 +221,7 @@ public partial class DataService
         {
             return PersonalSqliteParityReport.Diverged(
                 reason,
-                new[] { "sync failed: " + e.GetType().Name + ": " + e.Message });
+                new[] { "sync failed: " + e.GetType().Name + ": " + e.Message }, []);
         }
         finally
         {
@@ -429,7 +429,7 @@ public partial class DataService
         {
             return PersonalSqliteParityReport.Diverged(
                 "parity-check",
-                new[] { "parity check failed: " + e.GetType().Name + ": " + e.Message });
+                new[] { "parity check failed: " + e.GetType().Name + ": " + e.Message }, []);
         }
     }
 

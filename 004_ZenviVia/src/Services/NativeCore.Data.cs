@@ -558,11 +558,11 @@ public partial class DataService
                 evaluation.Preview.ReceiptHash,
                 evaluation.Preview.PlanHash,
                 evaluation.Preview.RemovableTransactionCount,
-                evaluation.Changed,
+                evaluation.Changed.Count,
                 evaluation.Preview.RemovableBalanceCount,
                 evaluation.Preview.RemovableBindingCount,
                 evaluation.Preview.RemovableAccountCount,
-                evaluation.Preview.UnreversibleRecords);
+                evaluation.Preview.UnreversibleRecords.Count);
         });
     }
 
