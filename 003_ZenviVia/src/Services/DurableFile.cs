@@ -9,7 +9,11 @@ namespace ZenviVia.Services;
 /// </summary>
 public static class DurableFile
 {
-    public static void WriteAllBytesAtomic(string path, byte[] bytes)
+    public static void WriteAllBytesAtomic(string path, byte[] bytes) => WriteAllBytesAtomic(path, bytes, null);
+
+    /// <summary><paramref name="beforeReplace"/> runs once the new bytes are flushed and before they move
+    /// over the target; when it throws, the existing file is kept.</summary>
+    public static void WriteAllBytesAtomic(string path, byte[] bytes, Action? beforeReplace)
     {
         var dir = Path.GetDirectoryName(Path.GetFullPath(path));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -21,6 +25,7 @@ public static class DurableFile
                 file.Write(bytes, 0, bytes.Length);
                 file.Flush(flushToDisk: true);
             }
+            beforeReplace?.Invoke();
             File.Move(temp, path, overwrite: true);
         }
         finally

@@ -385,7 +385,7 @@ public partial class DataService
         var othersUnfinished = FindPendingSetAsideRecords();
         var notPartOfThisMoveFolders = paired.Select(c => c.Reading.Stash)
             .Concat(othersUnfinished.Records.Select(v => v.Stash))
-            .Concat(othersUnfinished.LeftBehind)
+            .Concat(othersUnfinished.Unreadable)
             .Where(f => !string.Equals(f, journal.Stash, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
