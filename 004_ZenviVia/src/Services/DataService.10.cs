@@ -288,7 +288,7 @@ public partial class DataService
         lock (_encGate)
         {
             // Without an unwrapped data key in memory nothing can be proven, and the answer is
-            // Unproven with zero counts.
+            // Inconclusive with zero counts.
             if (_encMode is EncMode.Off or EncMode.Error || _dek is null)
                 return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0,
                     "this household is not unlocked");

@@ -167,7 +167,7 @@ public partial class DataService
                     if (DataKeyProver.Exists(full))
                     {
                         // A named candidate that is a directory or reparse point ends the proof as
-                        // Unreadable instead of following it, and reports that name.
+                        // Inconclusive instead of following it, and reports that name.
                         if ((File.GetAttributes(full) & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
                         {
                             return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0, name);
