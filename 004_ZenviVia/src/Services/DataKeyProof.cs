@@ -8,7 +8,7 @@ namespace ZenviVia.Services;
 /// plaintext <c>.json</c> files were seen.
 ///
 /// <para>
-/// This is the value <see cref="DataKeyProofReader.Prove"/> returns. A saver may
+/// This is the value <see cref="DataKeyProver"/> returns. A saver may
 /// rotate only on an outcome <see cref="AuthorizesWrite"/> admits — an inconclusive
 /// proof or a foreign-key-shaped file is not permission to overwrite.
 /// </para>
@@ -35,21 +35,19 @@ public readonly record struct DataKeyProof(
     /// <b>The authorization predicate</b> — the ONLY thing the save gate may consult.
     ///
     /// <para>
-    /// Authorizing outcomes are <see cref="DataKeyProofOutcome.None"/> (nothing
-    /// encrypted at this folder — that is what a first-run / plaintext folder NEEDS a
-    /// save to STOP being, so refusing it would strand the folder) and
-    /// <see cref="DataKeyProofOutcome.Passed"/> (a file authenticated).
+    /// Authorizing outcomes are <see cref="DataKeyProofOutcome.FolderHasNoData"/> (no data
+    /// at this folder yet — that is what a first-run folder NEEDS a save to STOP being, so
+    /// refusing it would strand the folder) and <see cref="DataKeyProofOutcome.Proven"/>
+    /// (the encrypted files authenticated).
     /// </para>
     ///
-    /// Refusing outcomes are everything else: <see cref="DataKeyProofOutcome.Mismatch"/>,
-    /// <see cref="DataKeyProofOutcome.Inconclusive"/>, and
-    /// <see cref="DataKeyProofOutcome.MidMigration"/>.
+    /// Refusing outcomes are everything else.
     /// </summary>
-    public bool AuthorizesWrite => Outcome is DataKeyProofOutcome.None or DataKeyProofOutcome.Passed;
+    public bool AuthorizesWrite => Outcome is DataKeyProofOutcome.FolderHasNoData or DataKeyProofOutcome.Proven;
 }
 
 /// <summary>
-/// One data file for <see cref="DataKeyProofReader.Prove"/>, as the reader sees it.
+/// One data file for <see cref="DataKeyProver.ProveEverySealed"/>, as the prover sees it.
 /// </summary>
 /// <param name="RelativePath">
 /// The file's name relative to the data folder, in its stored casing.
@@ -60,7 +58,7 @@ public readonly record struct DataKeyProof(
 /// <param name="DeclaredLength">
 /// A size the caller has ALREADY established, for example from a folder inventory
 /// taken before the first write. <b>Null</b> means the caller has no snapshot, and
-/// the reader sizes the file off an opened <see cref="Open"/> stream.
+/// the prover sizes the file off an opened <see cref="Open"/> stream.
 /// </param>
 public readonly record struct DataKeyProofEntry(
     string RelativePath,
@@ -68,8 +66,8 @@ public readonly record struct DataKeyProofEntry(
     long? DeclaredLength = null);
 
 /// <summary>
-/// The size bounds <see cref="DataKeyProofReader.Prove"/> holds a data folder to.
-/// Crossing any one yields <see cref="DataKeyProofOutcome.Inconclusive"/>.
+/// The size bounds <see cref="DataKeyProver"/> holds a data folder to.
+/// Crossing any one yields <see cref="DataKeyProofOutcome.TooLarge"/>.
 /// </summary>
 /// <param name="MaxFileBytes">
 /// The cap on any one file's size. A single encrypted save is a few KB, so this is
@@ -97,31 +95,35 @@ public sealed record DataKeyProofLimits(long MaxFileBytes, long MaxTotalBytes, i
 /// </summary>
 public enum DataKeyProofOutcome
 {
-    /// <summary>
-    /// <b>None</b> — nothing in the folder was encrypted: only plaintext files, or
-    /// nothing at all, as on a first run.
-    /// </summary>
-    None = 0,
+    /// <summary>No key was loaded, so nothing could be proven.</summary>
+    Unproven = 0,
 
-    /// <summary>A secret authenticated at least one encrypted file. The key is proven.</summary>
-    Passed,
+    /// <summary>Every encrypted file examined opened under the key, and at least one did.</summary>
+    Proven,
 
     /// <summary>
-    /// The folder holds an encrypted file and NO candidate authenticated it.
+    /// The folder holds no data at all, so there was nothing encrypted to check the key
+    /// against yet, as on a first run.
     /// </summary>
-    Mismatch,
+    FolderHasNoData,
+
+    /// <summary>The same state as <see cref="FolderHasNoData"/>, as the restore pages name it.</summary>
+    NoDataToProveAgainst = FolderHasNoData,
+
+    /// <summary>The folder holds data but no encrypted file to check the key against.</summary>
+    NothingEncrypted,
+
+    /// <summary>An encrypted file didn't open under the key.</summary>
+    KeyDoesNotFit,
+
+    /// <summary>A file couldn't be read, or a link or folder stood where a file belongs.</summary>
+    Unreadable,
 
     /// <summary>
-    /// No authenticated proof was found, but the folder also cannot confirm one was
-    /// impossible — for instance because reading it crossed one of the
-    /// <see cref="DataKeyProofLimits"/> bounds. An inconclusive proof releases nothing.
+    /// Reading the folder crossed one of the <see cref="DataKeyProofLimits"/> bounds.
     /// </summary>
-    Inconclusive,
+    TooLarge,
 
-    /// <summary>
-    /// The folder holds a v3 <i>header</i> this loader's store cannot complete — the
-    /// saver never proved the secret — alongside other content, the shape an
-    /// interrupted migration leaves. Releases nothing.
-    /// </summary>
-    MidMigration,
+    /// <summary>A file that must be encrypted isn't (<see cref="DataKeyProof.Detail"/> names it).</summary>
+    BadFile,
 }
