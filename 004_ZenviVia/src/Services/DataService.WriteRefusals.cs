@@ -94,7 +94,7 @@ public sealed partial class DataService
         {
             return FileProbe.Unreadable;
         }
-        catch (FileNotFoundException)
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException)
         {
             return FileProbe.Unreadable;
         }
