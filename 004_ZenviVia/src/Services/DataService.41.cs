@@ -119,13 +119,15 @@ public partial class DataService
         // own sales against the pool.
         report.TrueUpYear = when.Year;
         report.TrueUpYearTablesAvailable = ZenviVia.FinanceCore.TaxYearTables.IsSupportedYear(when.Year);
+        // Marginal federal rate on the next dollar of ordinary income in a given year; none without household income.
+        decimal? TaxMarginalRate(int year) => report.HasIncomeForTrueUp ? FinanceCore.FederalTaxMath.MarginalRateAt(Math.Max(0m, inputs.AnnualHouseholdIncome - FinanceCore.FederalTaxMath.StdDeduction(single)), single, year) : null;
         report.MarginalRate = TaxMarginalRate(when.Year) ?? 0m;
 
         // Index grants by id for lot data and by portfolio ticker for matching.
         var grantById = grants.ToDictionary(g => g.GrantId, g => g);
         var lotsByTicker = grants.GroupBy(g => (g.Ticker ?? "").ToUpperInvariant())
-            .ToDictionary(grp => grp.Key, grp => grp.Select(g => new FinanceCore.EquityRealizedGainMath.EquityTaxLot(
-                g.GrantId, g.GrantDate, g.CostBasisPerShare, g.AverageCost)).ToList());
+            .ToDictionary(grp => grp.Key, grp => grp.SelectMany(g => g.Vests.Select(v => new FinanceCore.EquityRealizedGainMath.EquityTaxLot(
+                v.VestDate, v.Shares, v.FmvAtVest ?? 0m, v.FmvAtVest.HasValue))).ToList());
 
         // Match per ticker — the account pool is shared by every grant of that ticker.
         // No sale-date filter: every sale draws the pool the same way.
@@ -223,7 +225,7 @@ public partial class DataService
                 stateRate: estimate?.Rate ?? 0m,
                 stateApprox: estimate?.Approx ?? false,
                 taxYear: taxYear,
-                priorYearHouseholdIncome: priorYearIncome);
+                ytdSupplementalWages: priorYearIncome);
             var gaugeRate = TaxMarginalRate(taxYear);
             var trueUp = gaugeRate is decimal rate
                 ? FinanceCore.EquityWithholdingMath.ComputeTrueUp(income, rate, withholding.FederalSupplementalRate)

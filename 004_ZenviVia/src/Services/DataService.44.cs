@@ -307,7 +307,7 @@ public partial class DataService
         bool changedBusinessSource = false;
         try
         {
-        EnsureEncryptionInit(requireMarker: true);
+        EnsureEncryptionInit();
         RefuseUndeterminedEncryptionWrite();
         using var json = System.Text.Json.JsonDocument.Parse(ReadDataText(FinancialIntentFile));
         if (json.RootElement.GetProperty("version").GetInt32() != 1)
@@ -374,6 +374,9 @@ public partial class DataService
     // Lets users test "what if income stops for 60 days" and "what if a
     // $2,000 bill lands" against the cash-flow plan, its protected floor and
     // the liquid cushion.
+    // Receipt source of the cash-flow plan when tracked debt minimums are added on top of it.
+    private const string FireDrillPlanWithDebtsSource = PersonalRecurringFile + " + tracked debt minimums";
+
     public FireDrillSet BuildFireDrills(DateTime? asOf = null)
     {
         var date = (asOf ?? DateTime.Today).Date;

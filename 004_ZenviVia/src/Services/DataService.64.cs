@@ -17,6 +17,25 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
+    public LocalNotesView LoadLocalNotes(Guid householdId, int offset = 0)
+    {
+        if (offset < 0) throw new ArgumentException("Invalid page offset.");
+        using var _ = AcquireDataWriteLease();
+        using var __ = EnterPhoneJournalStateMachine();
+        RequireLocalCaptureRecords(householdId);
+        RecoverLocalRecordIntent(ReadLocalRecordJournal(householdId));
+        RecoverLocalBudgetIntent(ReadLocalBudgetJournal(householdId));
+        RecoverCaptureJournalAndReconcileAttachments(householdId);
+        var notes = LoadNotesFromFlatFile()
+            .OrderByDescending(static n => n.Date)
+            .ThenByDescending(static n => n.Id)
+            .ToArray();
+        var page = notes.Skip(offset).Take(LocalCapturePageSize)
+            .Select(static n => new LocalNoteView(n.Id, n.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), n.Text)).ToArray();
+        var hasMore = (long)offset + page.Length < notes.Length;
+        return new(householdId, LocalCaptureClientRevision(householdId), page, hasMore, hasMore ? offset + page.Length : null);
+    }
+
     public LocalMileageTripsView LoadLocalMileage(Guid householdId, int offset = 0)
     {
         if (offset < 0) throw new ArgumentException("Invalid page offset.");

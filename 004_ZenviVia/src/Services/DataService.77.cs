@@ -497,6 +497,29 @@ public partial class DataService
         }
     }
 
+    /// <summary>The phone household identity (local-household.json), or null when none is stored.</summary>
+    private LocalHouseholdProfile? LoadLocalHousehold()
+    {
+        string text = ReadLocalRecordFile(LocalHouseholdFile);
+        return text.Length == 0 ? null : ParseLocalHouseholdProfile(Encoding.UTF8.GetBytes(text));
+    }
+
+    static LocalHouseholdProfile ParseLocalHouseholdProfile(byte[] identity)
+    {
+        LocalHouseholdProfile? household;
+        try
+        {
+            household = JsonSerializer.Deserialize(identity, LocalRecordStorageJsonContext.Default.LocalHouseholdProfile);
+        }
+        catch (JsonException ex)
+        {
+            throw new InvalidDataException("Household identity is damaged.", ex);
+        }
+        if (household is null || household.HouseholdId == Guid.Empty)
+            throw new InvalidDataException("Household identity is damaged.");
+        return household;
+    }
+
     static LocalHouseholdProfile ValidatePhoneRecoveryArchiveContents(
         PhoneRecoveryArchiveContents contents)
     {

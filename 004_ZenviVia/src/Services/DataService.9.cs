@@ -274,12 +274,11 @@ public partial class DataService
         // The window opens 60 days before the deadline and has no upper bound, so a payment made
         // after the deadline still counts toward it.
         DateTime windowStart = deadline.AddDays(-60).Date;
-        AttributeEstimatedTaxPaymentsToTaxYears(tolerateParseFailures: true, out var recognized, today);
+        AttributeEstimatedTaxPaymentsToTaxYears(false, out var recognized, today);
         return recognized.Any(p =>
-            p.IsRecognized
-            && p.Date.Date >= windowStart
+            p.Date.Date >= windowStart
             && p.Amount > 0m
-            && (!p.ExplicitTaxYear || p.TaxYear == deadlineTaxYear));
+            && (!p.GuaranteedApplication || p.YearIndex == deadlineTaxYear));
     }
 
     /// <summary>

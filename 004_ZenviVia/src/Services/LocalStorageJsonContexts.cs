@@ -7,6 +7,7 @@ namespace ZenviVia.Services;
 
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
 [JsonSerializable(typeof(LocalRecordJournal))]
+[JsonSerializable(typeof(LocalHouseholdProfile))]
 [JsonSerializable(typeof(LocalRecordCommand))]
 [JsonSerializable(typeof(string[]))]
 internal sealed partial class LocalRecordStorageJsonContext : JsonSerializerContext
