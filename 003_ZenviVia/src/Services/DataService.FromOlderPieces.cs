@@ -445,6 +445,24 @@ public partial class DataService
         }
         return (inCount, dupCount, flags);
     }
+
+    // Like PreviewLedgerAppend, plus for each row that is not an exact duplicate the unmarked ledger rows it may
+    // repeat from another source (what AppendLedgerTransactions refuses unless the overlaps were reviewed).
+    public LedgerAppendReview PreviewLedgerAppendForReview(IReadOnlyList<LedgerTransaction> candidates)
+    {
+        var ledger = LoadLedgerTransactions();
+        var existing = new HashSet<string>(TransactionHashesWithOccurrences(ledger));
+        var candidateHashes = TransactionHashesWithOccurrences(candidates).ToList();
+        var overlaps = PossibleCrossSourceOverlapMatches(ledger, candidates);
+        var flags = new bool[candidates.Count];
+        int inCount = 0, dupCount = 0;
+        for (int i = 0; i < candidates.Count; i++)
+        {
+            flags[i] = !existing.Add(candidateHashes[i]);
+            if (flags[i]) { dupCount++; overlaps[i] = Array.Empty<LedgerTransaction>(); } else inCount++;
+        }
+        return new LedgerAppendReview(inCount, dupCount, flags, overlaps);
+    }
     // ── Append account balance snapshots ────────────────────────────────────
 
     public void AppendAccountBalances(IEnumerable<AccountBalance> balances)

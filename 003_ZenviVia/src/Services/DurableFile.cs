@@ -9,7 +9,9 @@ namespace ZenviVia.Services;
 /// </summary>
 public static class DurableFile
 {
-    public static void WriteAllBytesAtomic(string path, byte[] bytes)
+    /// <summary>beforeReplace, when given, runs after the temp file is on disk and before it replaces the target;
+    /// throwing from it leaves the target untouched.</summary>
+    public static void WriteAllBytesAtomic(string path, byte[] bytes, Action? beforeReplace = null)
     {
         var dir = Path.GetDirectoryName(Path.GetFullPath(path));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -21,6 +23,7 @@ public static class DurableFile
                 file.Write(bytes, 0, bytes.Length);
                 file.Flush(flushToDisk: true);
             }
+            beforeReplace?.Invoke();
             File.Move(temp, path, overwrite: true);
         }
         finally

@@ -17,4 +17,5 @@ public class CalendarEvent
     public string Icon { get; set; } = "";
     public string SourceKey { get; set; } = "";
     public string RecurringType { get; set; } = "";
+    public bool IsEarlyReminder { get; set; }
 }

@@ -297,7 +297,7 @@ public partial class DataService
                             ? mapped.label
                             : categoryNames.GetValueOrDefault(key.Category, $"#{key.Category}"),
                     Amount = totals.Expense,
-                    Reimbursements = totals.Reimbursement,
+                    MoneyIn = totals.Reimbursement,
                     TxCount = totals.Tx,
                     Reason = key.Reason
                 };

@@ -227,7 +227,7 @@ public partial class DataService
             var categoryName = categoryNames.GetValueOrDefault(categoryId, "");
             if (TransactionRegisterFilter.IsTransferLike(categoryName, row.GetValueOrDefault("TransferGroupId", "")) ||
                 IsTransferCategory(categoryName) ||
-                ClassifyOwnerEquityCategory(categoryName) != OwnerEquityConvention.Kind.None ||
+                ClassifyOwnerEquityCategory(categoryName) != OwnerEquityFlow.None ||
                 accountTransferCategoryIds.Contains(categoryId))
             {
                 continue;

@@ -55,7 +55,8 @@ public partial class DataService
                 sc.NetProfit,
                 taxContext,
                 yearReturnHandoff,
-                year);
+                year,
+                null);
             var seg = MarginalStackMath.RateForNextDollar(
                 MarginalIncomeType.SelfEmployment,
                 nextDollarPosition.HouseholdIncome,
@@ -92,7 +93,7 @@ public partial class DataService
                     + "Preparer review remains required; see README.txt and ReviewItems-" + year + ".csv.\n");
             WriteTextEntry(zip, "README.txt",
                 BuildReadme(year, sc, dep, ho, filingStatus, taxContext.FilingStatusChosen,
-                    se.Result, marginalRatePct, marginalHasState, identity, organizer, yearReturnHandoff, readiness,
+                    se.Result ?? default, marginalRatePct, marginalHasState, identity, organizer, yearReturnHandoff, readiness,
                     receiptCheck, generatedAt));
             WriteTextEntry(zip, $"TaxAuthority-{year}.txt",
                 WithTextDisclaimer(BuildTaxAuthorityText(year), year));

@@ -26,8 +26,8 @@ public partial class DataService
         builder.AppendLine("PackStatus,ItemType,ItemId,Title,Detail,AppLocation");
         foreach (var item in readiness.Items)
         {
-            // Every kind except RequiredInput is grouped as preparer review or unsupported.
-            var itemType = item.Kind == ScheduleCTaxReadinessItemKind.RequiredInput
+            // Every kind except Missing is grouped as preparer review or unsupported.
+            var itemType = item.Kind == ScheduleCTaxReadinessItemKind.Missing
                 ? "Missing input" : "Preparer review / unsupported situation";
             builder.AppendLine(string.Join(",",
                 CsvEsc(packStatus), CsvEsc(itemType), CsvEsc(item.Id),

@@ -258,7 +258,7 @@ public partial class DataService
         sb.AppendLine(new string('-', 60));
 
         // Asset disposals this year (recapture isn't modeled).
-        var disposingAssets = dep.Lines.Where(l => l.IsDisposalYear)
+        var disposingAssets = dep.Lines.Where(l => l.Asset.DisposedDate?.Year == year)
             .Select(l => string.IsNullOrWhiteSpace(l.Asset.Description) ? "(unnamed asset)" : l.Asset.Description.Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (disposingAssets.Count > 0)

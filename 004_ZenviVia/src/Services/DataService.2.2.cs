@@ -221,6 +221,17 @@ public partial class DataService
         return null;
     }
 
+    /// <summary>The trimmed text of one "|" segment of a receipt meta line (the first segment for an empty
+    /// token, else the first "tok=" segment); null when it is absent or blank.</summary>
+    private static string? ParseReceiptMetaLineToken(string line, string tok)
+    {
+        var parts = line.Split('|');
+        if (tok == "") return parts.Length == 0 || string.IsNullOrWhiteSpace(parts[0]) ? null : parts[0].Trim();
+        var prefix = tok + "=";
+        var match = parts.FirstOrDefault(p => p.StartsWith(prefix, StringComparison.Ordinal));
+        return match == null || string.IsNullOrWhiteSpace(match[prefix.Length..]) ? null : match[prefix.Length..].Trim();
+    }
+
     private static bool? ParseReceiptMetaLineBool(string line, string tok)
     {
         var parts = line.Split('|');

@@ -48,7 +48,7 @@ public partial class DataService
                           p.Date,
                           Unallocated: Math.Min(p.Amount, originalByTxId.GetValueOrDefault(p.TransactionId))))
             .Where(p => p.Unallocated > 0m)
-            .OrderBy(p => p.When)
+            .OrderBy(p => p.Date)
             .ToList();
     }
 

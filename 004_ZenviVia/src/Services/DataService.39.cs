@@ -25,7 +25,7 @@ public partial class DataService
     public void StopWaitingForMovedAsideCopy(string name)
     {
         using var _lease = AcquireDataWriteLease();
-        EnsureEncryptionInit(checkWritable: false);
+        EnsureEncryptionInit();
 
         lock (_encGate)
         {
@@ -193,7 +193,7 @@ public partial class DataService
 
     private bool CleanRestoreWouldStrandMovedCopyKeyBytes(byte[]? replacementKey)
     {
-        EnsureEncryptionInit(checkWritable: false);
+        EnsureEncryptionInit();
         lock (_encGate)
         {
             if (_encMode == EncMode.Off) return false;

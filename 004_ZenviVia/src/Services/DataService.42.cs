@@ -246,7 +246,7 @@ public partial class DataService
         RequireExpenseReceiptOwner();
         // An intent is refused when it is expired, when its expiry is more than 16 minutes ahead,
         // or when the data folder changed since the intent was issued.
-        if (intent.RequestId == Guid.Empty || intent.TransactionId < 0 || intent.ExpiresAtUtc <= DateTimeOffset.UtcNow || intent.ExpiresAtUtc > DateTimeOffset.UtcNow.AddMinutes(16) || DataFolderChangedSince(intent.Generation) != DataFolderGenerationChange.Unchanged)
+        if (intent.RequestId == Guid.Empty || intent.TransactionId < 0 || intent.ExpiresAtUtc <= DateTimeOffset.UtcNow || intent.ExpiresAtUtc > DateTimeOffset.UtcNow.AddMinutes(16) || DataFolderChangedSince(intent.Generation) != DataFolderChange.None)
             throw new InvalidOperationException("The receipt form expired or the data folder changed. Reload before trying again.");
         if (requireTransactionRevision && intent.TransactionId > 0 && GetTransactionEditRevision(intent.TransactionId) != intent.TransactionRevision)
             throw new InvalidOperationException("The transaction changed. Reload before trying again.");

@@ -174,7 +174,7 @@ public partial class DataService
                         // the balances bound it; otherwise the cap is only noted as limiting.
                         // Example: flows give 500/month but the balances rose 300, so the pace
                         // becomes 300.
-                        capKind = span.BalanceDelta < goalPace ? SavingsPaceCap.BalancesBound : SavingsPaceCap.Limited;
+                        capKind = span.BalanceDelta < goalPace ? SavingsPaceCap.Limited : SavingsPaceCap.NotBinding;
                         goalPace = Math.Min(goalPace, span.BalanceDelta);
                     }
                     else

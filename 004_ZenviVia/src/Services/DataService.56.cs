@@ -279,9 +279,9 @@ public partial class DataService
                 ? null : accepted.Min(mutation => mutation.Date),
             LatestDate = accepted.Count == 0
                 ? null : accepted.Max(mutation => mutation.Date),
-            Inflow = money.Inflow,
-            Outflow = money.Outflow,
-            SignedNet = money.SignedNet,
+            Inflow = money.Additions,
+            Outflow = money.Removals,
+            SignedNet = money.Net,
             UnresolvedCategoryCount = accepted.Count(mutation =>
                 mutation.SourceCategoryResolution == "unresolved"),
             TransferAttentionCount = accepted.Count(

@@ -207,8 +207,8 @@ public partial class DataService
         var mappings = DataFileExists("schedule-c-mapping.csv") ? OwnedCsvReader.Parse(ReadLocalRecordFile("schedule-c-mapping.csv"), true).Rows : Array.Empty<OwnedCsvRow>();
         // I refuse anything still referenced: a ledger transaction, a split,
         // another category's parent, a tax mapping, or a budget month.
-        if (LoadLedgerTransactions().Any(t => t.TransactionType.Equals(name, StringComparison.OrdinalIgnoreCase)) ||
-            LoadAllSplits().Any(s => s.Category.Equals(name, StringComparison.OrdinalIgnoreCase)) ||
+        if (LoadLedgerTransactions().Any(t => t.CategoryId == command.CategoryId) ||
+            LoadAllSplits().Any(s => s.CategoryId == command.CategoryId) ||
             table.Rows.Any(row => row.GetField("ParentCategoryId") == idText) ||
             mappings.Any(row => row.GetField("CategoryId") == idText) ||
             budgetMonths.Any(row => row.GetField("Category").Equals(name, StringComparison.OrdinalIgnoreCase))) throw new PhoneExitRefusedException("Only a category that nothing uses can be removed.");

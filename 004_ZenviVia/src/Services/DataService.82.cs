@@ -80,7 +80,7 @@ namespace ZenviVia.Services
             AddArea(report, RetirementArea(retirement, hasRetirement));
 
             var goals = SafeList(() => LoadGoals()).Where(g => !g.Archived).ToList();
-            var goalProgress = SafeList(() => ComputeGoalProgresses(today: today));
+            var goalProgress = SafeList(() => ComputeGoalProgresses(asOf: today));
             AddArea(report, GoalsArea(goals, goalProgress));
 
             var business = Safe(() => GetBusinessSummary(), new BusinessSummary());

@@ -309,7 +309,8 @@ public partial class DataService
             // A null from the change means the marker's recovery slot could not be set or removed
             // as this code understands it. The marker is then left unwritten.
             if (wrote == null) return RecoveryKeySaveOutcome.SetUpByANewerBrimeMex;
-            string fingerprint = WriteEncMarker(marker);
+            WriteEncMarker(marker);
+            string fingerprint = EncMarkerFingerprint();
 
             // Read back until the engine reflects ours; retry on disagreement, never write
             // again.

@@ -356,8 +356,8 @@ namespace ZenviVia.Services
             var now = (asOf ?? DateTime.Today).Date;
             var byYear = new Dictionary<int, decimal>();
 
-            // includeRetired is true, so retired grants still add any unvested tranches they have.
-            var equity = GetEquitySummary(now, includeRetired: true);
+            // The summary lists retired grants too, so they still add any unvested tranches they have.
+            var equity = GetEquitySummary(now);
             foreach (var g in equity.Grants)
             {
                 // Grants with a non-positive per-share value add nothing. They still count toward

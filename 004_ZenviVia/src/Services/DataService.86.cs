@@ -229,7 +229,7 @@ public partial class DataService
             if (plan is null) return RetirementPlanSaveResult.Fail("That plan no longer exists.");
             foreach (var (key, value) in values)
             {
-                if (RetirementPlanFields.ByKey(key) is null) continue;
+                if (RetirementPlanFields.Find(key) is null) continue;
                 // A null value removes the override. Keys unknown to RetirementPlanFields are
                 // skipped silently. Values are stored unclamped here and are clamped by
                 // LoadRetirementPlans on the next read.

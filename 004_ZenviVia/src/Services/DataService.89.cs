@@ -289,8 +289,7 @@ namespace ZenviVia.Services
             try
             {
                 WriteRawAtomic(SealAsIsRecordFile,
-                    AesGcmEnvelope.Encrypt(dek, bytes),
-                    createBackup: false);
+                    AesGcmEnvelope.Encrypt(dek, bytes));
             }
             finally
             {

@@ -223,7 +223,7 @@ public partial class DataService
             leadingComments.Add(lines[di]);
             di++;
         }
-        var parsed = OwnedCsvReader.Parse(string.Join("\n", lines.Skip(di)), hasHeader: false);
+        var parsed = OwnedCsvReader.Parse(string.Join("\n", lines.Skip(di)));
         var headers = parsed.Headers.ToList();
         // A file with no header row is left as it is.
         if (headers.Count == 0) return;

@@ -466,11 +466,12 @@ public partial class DataService
                 return TransactionMutationResult.Failed("No selected transactions changed.");
             // Before! is non-null here because every bulk entry is built as an "edit" with a
             // before-snapshot.
-            var linkCheck = CheckInvoiceDepositLinksBefore(edits.Select(edit => edit.Before!.TransactionId).ToArray());
+            var linkCheck = CheckInvoiceDepositLinksBefore(edits.Select(edit => edit.Before!.Transaction.TransactionId).ToArray());
             var mutationId = NewTransactionMutationId();
             // Each entry was created with its own id, then all of them are restamped with one
             // shared mutation id so the whole bulk edit is grouped under a single id.
-            AppendTransactionAudit(edits.Select(edit => edit with { MutationId = mutationId }));
+            foreach (var edit in edits) edit.MutationId = mutationId;
+            AppendTransactionAudit(edits);
             WriteWorkbenchLedger(rows);
             return TransactionMutationResult.Succeeded(mutationId, edits.Count, $"Updated {edits.Count} transaction(s). The prior rows remain in the audit trail.", InvoiceDepositLinkWarning(linkCheck));
         });

@@ -107,7 +107,7 @@ public partial class DataService
         // to Loan also stores its balance as a positive magnitude.
         if (string.Equals(match.AccountType, "Loan", StringComparison.OrdinalIgnoreCase))
             balance = Math.Abs(balance);
-        AppendAccountBalances(new AccountBalance
+        AppendAccountBalances(new[] { new AccountBalance
         {
             AccountId = match.AccountId,
             AsOfDate = asOfDate,
@@ -116,7 +116,7 @@ public partial class DataService
             LoanOutstanding = loanOutstanding >= 0 && loanOutstanding != 0 ? loanOutstanding : null,
             Source = "/Accounts edit",
             Notes = ""
-        });
+        } });
         return true;
     }
 

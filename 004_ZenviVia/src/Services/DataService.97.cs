@@ -101,7 +101,7 @@ public partial class DataService {
         // checks read state that no peer can change until this write finishes.
         using var lease = AcquireDataWriteLease();
         RefuseWritesOverAnIncompleteRestore();
-        EnsureEncryptionInit(allowQuarantinedRestore: true);
+        EnsureEncryptionInit();
         RecoverFinancialWrite();
         RefusePendingPhoneJournalsBeforeUnrelatedWrite();
         lock(_writeGate)
@@ -132,7 +132,7 @@ public partial class DataService {
     {
         using var lease = AcquireDataWriteLease();
         RefuseWritesOverAnIncompleteRestore();
-        EnsureEncryptionInit(allowQuarantinedRestore: true);
+        EnsureEncryptionInit();
         RecoverFinancialWrite();
         RefusePendingPhoneJournalsBeforeUnrelatedWrite();
         lock(_writeGate)

@@ -427,7 +427,7 @@ public partial class DataService
         // initialised with a new ledger allowed, so recovery can also run on a fresh folder.
         using var _ = AcquireDataWriteLease();
         RefuseWritesOverAnIncompleteRestore();
-        EnsureEncryptionInit(allowNewLedger: true);
+        EnsureEncryptionInit();
         // A pending financial write must finish landing before the merge/split
         // replay compares the affected files.
         RecoverFinancialWrite();

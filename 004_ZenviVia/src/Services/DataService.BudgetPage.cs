@@ -582,9 +582,9 @@ public partial class DataService
 
         var breakdown = MarginalStackMath.AllSegments(
             householdIncome, magi, scheduleDIncome, medicareBasis,
-            decision: profit, filing, context.StateCode, year,
-            w2OasdiWages: backfill.W2OasdiWages,
-            sstbOverride: backfill.IsSstb);
+            scheduleCNetProfit: profit, filing, context.StateCode, year,
+            w2OasdiWagesYtd: backfill.W2OasdiWages,
+            isSstb: backfill.IsSstb);
 
         return new MarginalProfitCost
         {

@@ -73,7 +73,7 @@ public partial class DataService
     public CashFlowCommitmentTracker GetCashFlowCommitmentTracker(DateTime? asOf = null)
     {
         // Only the newest active plan is tracked; older active plans are ignored here.
-        var active = LoadCashFlowCommitments().FirstOrDefault(p => p.IsActive);
+        var active = LoadCashFlowCommitments().FirstOrDefault(p => p.Status == "Active");
         if (active is null)
         {
             return new CashFlowCommitmentTracker

@@ -84,6 +84,9 @@ public partial class DataService
     // THIS MODEL DOES NOT COMPUTE EITHER.
     // It produces the no-bonus half-year MACRS estimate and tells the taxpayer, on the asset's own line,
     // what was not modelled.
+    /// <summary>The part of an asset's cost that is business use (cost times the business-use percent).</summary>
+    private static decimal BusinessUseBasis(BusinessAsset asset) => asset.Cost * asset.BusinessUsePct / 100m;
+
     private static void DiscloseFirstYearMacrsConventions(IReadOnlyList<AssetDepreciationLine> lines, int year)
     {
         // Only MACRS assets placed in service this year count. An asset placed in service and
@@ -366,10 +369,10 @@ public partial class DataService
             filing,
             filing == ZenviVia.FinanceCore.FilingStatus.Single ? "a single filer" : "married filing jointly",
             ctx.FilingStatusChosen,
-            OwnerW2OffsetApplied: ownerOwnsQualifyingW2,
-            OwnerW2SocialSecurityWages: ownerW2SsWages,
-            OwnerW2MedicareWages: ownerW2MedicareWages,
-            HasW2WagesSource: handoff.HasW2Wages);
+            UsesW2Wages: ownerOwnsQualifyingW2,
+            W2SocialSecurityWages: ownerW2SsWages,
+            W2MedicareWages: ownerW2MedicareWages,
+            W2WagesAnswer: handoff.HasW2Wages);
     }
 
     public byte[] BuildAccountantPack(int year, ReceiptCheckResult? receiptCheck = null)

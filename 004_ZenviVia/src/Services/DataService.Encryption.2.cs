@@ -26,11 +26,7 @@ public partial class DataService
         /// creating a new key.</summary>
         private void ObserveEncryptionState()
         {
-                EnsureEncryptionInit(
-                        saveLastReceipt: false,
-                        createNewKeyIfMissing: false,
-                        initialMarkerlessFeatureContext: null,
-                        loadSecondaryState: true);
+                EnsureEncryptionInit(resumeMigration: false);
         }
         // Request-scope signature memo helpers.
         private MarkerlessSignatureMemo? CurrentSignatureMemo()
@@ -249,7 +245,7 @@ public partial class DataService
         public RawWriteFolderState ProveFolderStateForRawWrite()
         {
                 using var _ = AcquireDataWriteLease();
-                EnsureEncryptionInit(createNewKeyIfMissing: false);
+                EnsureEncryptionInit();
                 // In Off mode without a marker, the state is re-proved from content before the
                 // encryption mode is trusted.
                 if (_encMode == EncMode.Off)

@@ -136,7 +136,7 @@ public partial class DataService
                 // A Clear probe still counts as failing when the recorded stop names this file for
                 // a cause the probe cannot observe.
                 bool failingNow = probeOutcome == FileProbe.Failing
-                    || (probeOutcome == FileProbe.Clear && StoppedForACauseTheProbeCannotSee(fileName));
+                    || (probeOutcome == FileProbe.Healthy && StoppedForACauseTheProbeCannotSee(fileName));
                 // The last flag is set only when the file is failing now and nothing refuses
                 // moving it aside.
                 waiting.Add(new EncryptionMigrationWaitingFile(fileName, readOnly,

@@ -34,7 +34,7 @@ public partial class DataService
             {
                 client = new InvoiceClient
                 {
-                    Id = string.IsNullOrWhiteSpace(clientId) ? InvoiceNormalization.NewId() : clientId,
+                    Id = string.IsNullOrWhiteSpace(clientId) ? Guid.NewGuid().ToString("N") : clientId,
                     Name = string.IsNullOrWhiteSpace(cleanName) ? "Unspecified client" : cleanName,
                     Details = details ?? "",
                     Email = email ?? "",

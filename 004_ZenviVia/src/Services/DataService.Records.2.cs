@@ -60,7 +60,7 @@ public partial class DataService
         if (intent.File == PhoneTaxContextFile) ParsePhoneTaxContextText(intent.Content);
         if (intent.File == "categories.csv")
         {
-            ValidatePhoneCategoryCatalog(intent.Content, rejectUncataloguedUse: true);
+            ValidatePhoneCategoryCatalog(intent.Content, true);
             // Category changes are checked against the current transactions so a catalogue edit
             // cannot orphan categories those transactions already use.
             ValidatePhoneRecoveryCategoryReferences(

@@ -24,6 +24,36 @@ public partial class DataService
             && IsLowerHexRun(keys[(Sha256HexLength + 1)..]);
     }
 
+    /// <summary>Refuses an incoming row whose source-row identity the ledger already holds on a row with
+    /// other money, date or destination.</summary>
+    private static void ValidateSourceRowIdentities(IReadOnlyList<LedgerTransaction> existing, IReadOnlyList<LedgerTransaction> incoming)
+    {
+        var ledger = new Dictionary<string, LedgerTransaction>(StringComparer.Ordinal);
+        foreach (var row in existing)
+            if (row.SourceRowIdentity is { Length: > 0 } id) ledger.TryAdd(id, row);
+        for (var i = 0; i < incoming.Count; i++)
+        {
+            if (incoming[i].SourceRowIdentity is not { Length: > 0 } id || !ledger.TryGetValue(id, out var held)) continue;
+            if (held.Amount != incoming[i].Amount || held.Date.Date != incoming[i].Date.Date || held.AccountId != incoming[i].AccountId)
+                throw new SourceRowIdentityConflictException(i, id);
+        }
+    }
+
+    /// <summary>For each incoming row whose source-row identity is new to the ledger, the unmarked ledger rows
+    /// (no identity) with the same account, date and amount, at most MaxCrossSourceMatchesPerCandidate of
+    /// them; empty for every other row.</summary>
+    private static LedgerTransaction[][] PossibleCrossSourceOverlapMatches(IReadOnlyList<LedgerTransaction> existing, IReadOnlyList<LedgerTransaction> incoming)
+    {
+        var known = existing.Where(r => r.SourceRowIdentity is { Length: > 0 })
+            .Select(r => r.SourceRowIdentity!).ToHashSet(StringComparer.Ordinal);
+        var unmarked = existing.Where(r => r.SourceRowIdentity is not { Length: > 0 })
+            .ToLookup(r => (r.AccountId, r.Date.Date, r.Amount));
+        return incoming.Select(row => row.SourceRowIdentity is { Length: > 0 } id && !known.Contains(id)
+                ? unmarked[(row.AccountId, row.Date.Date, row.Amount)].Take(MaxCrossSourceMatchesPerCandidate).ToArray()
+                : Array.Empty<LedgerTransaction>())
+            .ToArray();
+    }
+
     private static bool IsLowerHexRun(ReadOnlySpan<char> run)
     {
         foreach (var c in run)

@@ -383,7 +383,7 @@ public partial class DataService
                 case EncryptionMarkerRecovery.State.Malformed: return KeyedRestoreKeyRefusal.RecoveryInformationDamaged;
             }
             var result = wrap!.Unwrap(keyBytes);
-            if (result.Status != DataRecoveryWrap.UnwrapStatus.Ok)
+            if (result.Status != DataRecoveryWrap.UnwrapStatus.Unwrapped)
                 return KeyedRestoreKeyRefusal.NotThisBackupsKey;
             key = new KeyedRestoreKey(result.Dek, wrap.KeyId, EncMarker.IsMigrating(marker.MigrationState));
             return KeyedRestoreKeyRefusal.None;

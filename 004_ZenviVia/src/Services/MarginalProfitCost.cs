@@ -73,10 +73,10 @@ public record MarginalProfitCost
     /// </summary>
     public bool FilingStatusChosen { get; init; }
     /// <summary>
-    /// The null! initializer only silences the nullability warning. A record built without setting
-    /// Breakdown holds null at runtime, so every construction must supply it.
+    /// A record built without setting Breakdown holds an empty breakdown, so every construction
+    /// must supply it.
     /// </summary>
-    public NextDollarBreakdown Breakdown { get; init; } = null!;
+    public NextDollarBreakdown Breakdown { get; init; }
 
     /// <summary>True when there is positive, mapped net profit AND known income to anchor to;
     /// false keeps the panel hidden (no profit, or unknown income).</summary>

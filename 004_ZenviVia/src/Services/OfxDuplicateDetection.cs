@@ -8,6 +8,12 @@ public sealed record AccountBalanceImportReview(
     int Skipped,
     IReadOnlyList<bool> IsDuplicate);
 
+/// <summary>Which cross-source review limit was reached.</summary>
+public enum CrossSourceReviewLimitKind
+{
+    Unspecified,
+}
+
 /// <summary>
 /// Stops a cross-source review that would go past one of its limits; the kind and the
 /// limit say which one was reached.

@@ -30,6 +30,9 @@ public sealed class OwnedCsvRow
 
     public int FieldCount => _fields.Count;
 
+    /// <summary>The field at the given column; null past the end of the row.</summary>
+    public string? GetField(int index) => index >= 0 && index < _fields.Count ? _fields[index] : null;
+
     /// <summary>The field under the named header (exact spelling first, then ignoring case); null when the
     /// header is absent or the row is shorter than the header.</summary>
     public string? GetField(string name)
