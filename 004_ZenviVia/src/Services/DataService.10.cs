@@ -288,9 +288,9 @@ public partial class DataService
         lock (_encGate)
         {
             // Without an unwrapped data key in memory nothing can be proven, and the answer is
-            // Inconclusive with zero counts.
+            // Unproven with zero counts.
             if (_encMode is EncMode.Off or EncMode.Error || _dek is null)
-                return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0,
+                return new DataKeyProof(DataKeyProofOutcome.Unproven, 0, 0,
                     "this household is not unlocked");
             return DataKeyProver.ProveEverySealed(_dek, managedEntries);
         }

@@ -152,7 +152,7 @@ public partial class DataService
                 // as the offending path.
                 if (!DataKeyProver.IsRealDirectory(root))
                 {
-                    return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0, ".");
+                    return new DataKeyProof(DataKeyProofOutcome.Unreadable, 0, 0, ".");
                 }
 
                 var found = new List<string>();
@@ -167,10 +167,10 @@ public partial class DataService
                     if (DataKeyProver.Exists(full))
                     {
                         // A named candidate that is a directory or reparse point ends the proof as
-                        // Inconclusive instead of following it, and reports that name.
+                        // Unreadable instead of following it, and reports that name.
                         if ((File.GetAttributes(full) & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
                         {
-                            return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0, name);
+                            return new DataKeyProof(DataKeyProofOutcome.Unreadable, 0, 0, name);
                         }
                         found.Add(name);
                     }
@@ -183,7 +183,7 @@ public partial class DataService
                     string? refused = DataKeyProver.InventoryRefusingLinks(root, subtree, found);
                     if (refused != null)
                     {
-                        return new DataKeyProof(DataKeyProofOutcome.Inconclusive, 0, 0, refused);
+                        return new DataKeyProof(DataKeyProofOutcome.Unreadable, 0, 0, refused);
                     }
                 }
 

@@ -566,34 +566,6 @@ public partial class DataService
         });
     }
 
-    public ImportReviewScopedRollbackResult ApplyScopedImportReviewCommitRollback(
-        string packageId,
-        string expectedReceiptHash,
-        string expectedPlanHash,
-        bool retainCompletionReceipt = false)
-    {
-        return ApplySealedImportReviewRollback(
-            packageId,
-            expectedReceiptHash,
-            expectedPlanHash,
-            retainCompletionReceipt,
-            false);
-    }
-
-    public ImportReviewScopedRollbackResult ApplyImportReviewRemoveAllIncludingChanges(
-        string packageId,
-        string expectedReceiptHash,
-        string expectedPlanHash,
-        bool retainCompletionReceipt = false)
-    {
-        return ApplySealedImportReviewRollback(
-            packageId,
-            expectedReceiptHash,
-            expectedPlanHash,
-            retainCompletionReceipt,
-            true);
-    }
-
     public void AcknowledgeScopedImportReviewRollback(string packageId, string expectedReceiptHash, string expectedPlanHash)
     {
         ValidatePackageId(packageId);
