@@ -589,6 +589,10 @@ namespace ZenviVia.Services
         public static string CapturedPdfHash(byte[] pdf)
             => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(pdf));
 
+        /// <summary>The sidecar record of a captured PDF; null when it is missing, behind a link, oversized or
+        /// not a readable record.</summary>
+        public JsonObject? TryReadCapturedPdfSidecar(string fileName) => ReadCapturedPdfSidecarCore(fileName, out _);
+
         /// <param name="exists">
         /// True when the sidecar path is taken.
         /// </param>

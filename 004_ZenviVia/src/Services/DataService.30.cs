@@ -80,6 +80,18 @@ public partial class DataService
         }
     }
 
+    /// <summary>True when the encryption information is missing and the continuity inbox (the phone list) is the
+    /// only sealed store holding the folder: a scan of every other candidate finds nothing sealed or unreadable.</summary>
+    public bool MissingEvidenceIsOnlyThePhoneList() {
+        EnsureEncryptionInit();
+        lock (_encGate) {
+            if (!string.Equals(_markerMissingEvidence, ContinuityInboxFile, StringComparison.Ordinal)) return false;
+            var rest = ScanMarkerlessFolder(MarkerlessCandidates()
+                .Where(name => !string.Equals(name, ContinuityInboxFile, StringComparison.Ordinal)));
+            return rest.SealedStore == null && rest.UnreadableStore == null;
+        }
+    }
+
     private void RequireContinuityDataOpen(bool allowWhenOnlyThePhoneListHolds = false) {
         if (SetAsideUnfinished) {
             // The recovery runs from the unlock screen's own flow, not from this

@@ -170,6 +170,78 @@ public partial class DataService
         AccountStatementRegistration registration)
         => WithDataWriteLock(() => RegisterAndReconcileUserStatementUnderLock(registration));
 
+    private AccountStatementVerification RegisterAndReconcileUserStatementUnderLock(
+        AccountStatementRegistration registration)
+    {
+        ArgumentNullException.ThrowIfNull(registration);
+        if (registration.Transactions == null || registration.Coverage == null)
+            throw new InvalidDataException("The statement registration evidence is incomplete.");
+        // Only statements whose source kind is exactly "user" (ordinal) are accepted here.
+        if (!string.Equals(registration.SourceKind, "user", StringComparison.Ordinal))
+            throw new InvalidOperationException("This Phase 3 path accepts only a user-supplied statement.");
+
+        var incoming = AccountStatementPeriodRecord.FromRegistration(registration);
+        ValidateAccountStatementPeriod(incoming);
+        VerifyStoredStatementFile(incoming);
+        var registry = LoadAccountStatementRegistry();
+        // Each period's overlap fingerprint is captured before the incoming period is inserted, so
+        // later periods whose overlap set changes can be found and re-evaluated.
+        var oldOverlap = registry.Periods.ToDictionary(
+            period => period.PeriodId,
+            period => AccountStatementOverlapFingerprint(period, registry.Periods),
+            StringComparer.Ordinal);
+        int index = registry.Periods.FindIndex(period => string.Equals(period.PeriodId, incoming.PeriodId, StringComparison.Ordinal));
+        if (index >= 0)
+        {
+            var existing = registry.Periods[index];
+            // A period id is bound to one account; reusing it for another account is refused.
+            if (existing.AccountId != incoming.AccountId)
+                throw new InvalidOperationException("That statement period id already belongs to a different account.");
+            // Repairs and the stored verdict carry over, so the comparison below looks only at
+            // statement content and a replacement keeps its repair history.
+            incoming.Repairs = existing.Repairs;
+            incoming.Verdict = existing.Verdict;
+            // Identical content changes nothing structural; the verdict is recomputed and saved only
+            // if the stored one is no longer current.
+            if (AccountStatementPeriodContentEquals(existing, incoming))
+            {
+                var current = CurrentAccountStatementVerification(existing, registry.Periods);
+                if (current.IsCurrent) return current;
+                var evaluated = EvaluateAccountStatement(existing, registry.Periods);
+                existing.Verdict = AccountStatementStoredVerdict.FromVerification(evaluated);
+                SaveAccountStatementRegistry(registry);
+                return evaluated;
+            }
+            registry.Periods[index] = incoming;
+        }
+        else
+        {
+            registry.Periods.Add(incoming);
+        }
+
+        // Sorted by account, end date, start date, then ordinal period id, so the saved file has a
+        // stable order whatever the insertion order.
+        registry.Periods = registry.Periods
+            .OrderBy(period => period.AccountId)
+            .ThenBy(period => period.PeriodEnd)
+            .ThenBy(period => period.PeriodStart)
+            .ThenBy(period => period.PeriodId, StringComparer.Ordinal)
+            .ToList();
+        // The incoming period is always re-evaluated; others only when their overlap fingerprint
+        // changed or they had none before.
+        foreach (var period in registry.Periods.Where(period =>
+                     string.Equals(period.PeriodId, incoming.PeriodId, StringComparison.Ordinal)
+                     || !oldOverlap.TryGetValue(period.PeriodId, out var before)
+                     || !HashesEqual(before, AccountStatementOverlapFingerprint(period, registry.Periods))).ToArray())
+        {
+            period.Verdict = AccountStatementStoredVerdict.FromVerification(EvaluateAccountStatement(period, registry.Periods));
+        }
+        SaveAccountStatementRegistry(registry);
+        // Looked up by period id after saving, because the incoming record may have been replaced
+        // in the list or re-sorted.
+        return VerificationForPeriod(incoming.PeriodId, registry.Periods);
+    }
+
     public AccountStatementVerification ReconcileAccountStatement(string periodId)
         => WithDataWriteLock(() =>
         {

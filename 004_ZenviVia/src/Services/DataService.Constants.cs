@@ -12,6 +12,8 @@ public partial class DataService
     // Listed property must be used over 50% for business (Section 179 and the vehicle rules test
     // "at or below" this); recurring-charge detection keeps this many of the largest.
     private const int MaxCrossSourceMatchesPerCandidate = 50;
+    // The phone response limit (128 KiB), as DataService.75 applies to the business preparation.
+    private const int PhoneTaxContextLimit = 128 * 1024;
 
     // Business correction receipts: business-record-changes/{32 hex}.json (BusinessCorrectionReceiptFile).
     private const string BusinessCorrectionHistoryFolder = "business-record-changes";

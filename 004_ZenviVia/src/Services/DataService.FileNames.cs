@@ -58,4 +58,5 @@ public partial class DataService
 
     private const string MovedAsideCustodyFile = "moved-aside-custody.txt";
     private const string SealAsIsRecordFile = "sealed-as-is.txt";
+    private const string DataFolderReplacementStampFile = "data-folder-replacement.stamp";
 }
