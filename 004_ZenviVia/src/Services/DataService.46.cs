@@ -187,7 +187,7 @@ public partial class DataService
                     }
                 }
                 var paceNotes = goalPaceRows.Select(r => r.Pace.PaceNote).ToList();
-                if (capKind == SavingsPaceCap.Limited && capSpan is { } capSpanNote)
+                if (capKind == SavingsPaceCap.NotBinding && capSpan is { } capSpanNote)
                     paceNotes.Add($"Because pace leaves out some of this goal's transactions (a transfer or an excluded transaction), it is limited to how much the accounts changed together from {PaceDay(capSpanNote.SpanStart)} to {PaceDay(capSpanNote.SpanEnd)}, spread over the trailing 3 months.");
                 progress.BalancePaceNote = string.Join(" ", paceNotes);
                 // Pace is floored at zero, so a shrinking balance yields no projection instead of

@@ -309,8 +309,8 @@ public partial class DataService
             // A null from the change means the marker's recovery slot could not be set or removed
             // as this code understands it. The marker is then left unwritten.
             if (wrote == null) return RecoveryKeySaveOutcome.SetUpByANewerBrimeMex;
-            WriteEncMarker(marker);
-            string fingerprint = EncMarkerFingerprint();
+            // The marker's bytes as WriteEncMarker writes them, so the fingerprint is of what was written.
+            string fingerprint = WriteEncMarkerBytes(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(marker));
 
             // Read back until the engine reflects ours; retry on disagreement, never write
             // again.
