@@ -9,9 +9,11 @@ namespace ZenviVia.Services;
 /// </summary>
 public static class DurableFile
 {
-    /// <summary>beforeReplace, when given, runs after the temp file is on disk and before it replaces the target;
-    /// throwing from it leaves the target untouched.</summary>
-    public static void WriteAllBytesAtomic(string path, byte[] bytes, Action? beforeReplace = null)
+    public static void WriteAllBytesAtomic(string path, byte[] bytes) => WriteAllBytesAtomic(path, bytes, null);
+
+    /// <summary><paramref name="beforeReplace"/> runs once the new bytes are flushed and before they move
+    /// over the target; when it throws, the existing file is kept.</summary>
+    public static void WriteAllBytesAtomic(string path, byte[] bytes, Action? beforeReplace)
     {
         var dir = Path.GetDirectoryName(Path.GetFullPath(path));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);

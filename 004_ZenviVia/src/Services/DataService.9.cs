@@ -195,7 +195,7 @@ public partial class DataService
                 && nextPlan.Result.EstimatesRequired)
             {
                 EstimatedTaxJar nextJar = GetEstimatedTaxJar(
-                    next.TaxYear, nextPlan.Result.RequiredAnnualPayment, requirementKnown: true);
+                    next.TaxYear, nextPlan.Result.RequiredAnnualPayment);
                 reason += $" You've set aside {Money0(nextJar.PaidToDate)} of your {Money0(nextJar.Target)} penalty-safe target so far.";
                 nextAmount = nextJar.Remaining;
             }
@@ -274,12 +274,11 @@ public partial class DataService
         // The window opens 60 days before the deadline and has no upper bound, so a payment made
         // after the deadline still counts toward it.
         DateTime windowStart = deadline.AddDays(-60).Date;
-        AttributeEstimatedTaxPaymentsToTaxYears(tolerateParseFailures: true, out var recognized, today);
+        AttributeEstimatedTaxPaymentsToTaxYears(false, out var recognized, today);
         return recognized.Any(p =>
-            p.IsRecognized
-            && p.Date.Date >= windowStart
+            p.Date.Date >= windowStart
             && p.Amount > 0m
-            && (!p.ExplicitTaxYear || p.TaxYear == deadlineTaxYear));
+            && (!p.GuaranteedApplication || p.YearIndex == deadlineTaxYear));
     }
 
     /// <summary>

@@ -133,7 +133,7 @@ public partial class DataService
                     continue;
                 }
                 var probeOutcome = ProbeForMoveAside(path);
-                // A Clear probe still counts as failing when the recorded stop names this file for
+                // A Healthy probe still counts as failing when the recorded stop names this file for
                 // a cause the probe cannot observe.
                 bool failingNow = probeOutcome == FileProbe.Failing
                     || (probeOutcome == FileProbe.Healthy && StoppedForACauseTheProbeCannotSee(fileName));
