@@ -9,6 +9,11 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
+    /// <summary>A partner sees the accounts they own and the joint ones (owner matched ignoring case).</summary>
+    private static bool AccountVisibleToPartner(Account account, string partnerShortName) =>
+        string.Equals(account.Owner, partnerShortName, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(account.Owner, "Joint", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// Computes per-goal progress: the amount saved or paid off, the monthly pace, what each month
     /// needs to reach the target date, and the projected completion date. Pace within each account
