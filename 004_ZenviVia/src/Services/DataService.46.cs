@@ -9,6 +9,11 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
+    /// <summary>A partner sees the accounts they own and the joint ones (owner matched ignoring case).</summary>
+    private static bool AccountVisibleToPartner(Account account, string partnerShortName) =>
+        string.Equals(account.Owner, partnerShortName, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(account.Owner, "Joint", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>
     /// Computes per-goal progress: the amount saved or paid off, the monthly pace, what each month
     /// needs to reach the target date, and the projected completion date. Pace within each account
@@ -187,7 +192,7 @@ public partial class DataService
                     }
                 }
                 var paceNotes = goalPaceRows.Select(r => r.Pace.PaceNote).ToList();
-                if (capKind == SavingsPaceCap.Limited && capSpan is { } capSpanNote)
+                if (capKind == SavingsPaceCap.NotBinding && capSpan is { } capSpanNote)
                     paceNotes.Add($"Because pace leaves out some of this goal's transactions (a transfer or an excluded transaction), it is limited to how much the accounts changed together from {PaceDay(capSpanNote.SpanStart)} to {PaceDay(capSpanNote.SpanEnd)}, spread over the trailing 3 months.");
                 progress.BalancePaceNote = string.Join(" ", paceNotes);
                 // Pace is floored at zero, so a shrinking balance yields no projection instead of
