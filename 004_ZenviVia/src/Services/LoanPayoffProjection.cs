@@ -1,4 +1,3 @@
-using FinanceCore;
 
 namespace ZenviVia.Services;
 
