@@ -1,7 +1,6 @@
 using System.Text.Json;
 using ZenviVia.FinanceCore;
 using ZenviVia.Services;
-using ZenviVia.Web;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 

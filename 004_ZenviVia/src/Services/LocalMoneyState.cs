@@ -15,28 +15,3 @@ public sealed record LocalTransactionCsvChunk(
     int Offset,
     int? NextOffset,
     string Csv);
-
-/// <summary>
-/// Summary of a household's local money state at one Revision, with counts and action cards.
-/// </summary>
-public sealed record LocalMoneyStateView(
-    int SchemaVersion,
-    Guid HouseholdId,
-    string Revision,
-    string AsOf,
-    string PeriodLabel,
-    string StatusLabel,
-    string SummaryLine,
-    string BoundaryLine,
-    int TransactionCount,
-    int CategoryReviewCount,
-    int TransferReviewCount,
-    int StaleBalanceCount,
-    LocalOverviewView Overview,
-    LocalMoneyStateCard[] Cards);
-
-public sealed record LocalMoneyStateCard(
-    string Id,
-    string Title,
-    string Body,
-    string Action);
