@@ -72,9 +72,9 @@ public class AdvisorPacketPdfService(DataService data)
         var bts = data.LoadBalanceTransfers().Where(b => b.CurrentBalance > 0 && b.Status != "paid-off").ToList();
 
         var retirement = data.LoadRetirementInputs();
-        // Education goals are excluded. Progress is computed as of the packet date, so a
+        // Archived goals are excluded. Progress is computed as of the packet date, so a
         // back-dated render uses that date.
-        var goals = data.ComputeGoalProgresses(includeEducation: false, asOf: today);
+        var goals = data.ComputeGoalProgresses(includeArchived: false, asOf: today);
 
         var document = Document.Create(container =>
         {

@@ -294,9 +294,9 @@ public sealed class AllDataExportService
             byte[] bytes;
             try
             {
-                // allowMissing lets a file that disappears between enumeration and read come back
-                // without throwing. Whatever it returns is exported as it stands.
-                bytes = _data.ReadDataBytes(relativePath, allowMissing: true);
+                // A file that disappears between enumeration and read comes back empty rather
+                // than throwing. Whatever it returns is exported as it stands.
+                bytes = _data.ReadDataBytes(relativePath);
             }
             catch (DataFileReadRefusedException)
             {

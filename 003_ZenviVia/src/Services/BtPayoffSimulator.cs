@@ -61,14 +61,14 @@ public class BtPayoffSimulator
         // The reported base probability comes from a 1,000-run pass; the delta comes from a matched
         // 500-run pair with the same seed, so both sides share one run count.
         var baseSuccessProbability = _data
-            .RunMonteCarlo(inputs, 1000, requestedSeed: 42, preCached: false).SuccessProbability;
+            .RunMonteCarlo(inputs, 1000, seed: 42).SuccessProbability;
         // Base and bumped runs share seed 42 and 500 runs, so the delta reflects the added balance
         // rather than sampling noise.
         var baselineSuccessProbability = _data
-            .RunMonteCarlo(inputs, 500, requestedSeed: 42, preCached: false).SuccessProbability;
+            .RunMonteCarlo(inputs, 500, seed: 42).SuccessProbability;
         var bumpedInputs = inputs.Clone();
         bumpedInputs.Primary401kBalance += btCurrentBalance;
-        var bumpedResult = _data.RunMonteCarlo(bumpedInputs, 500, requestedSeed: 42, preCached: false);
+        var bumpedResult = _data.RunMonteCarlo(bumpedInputs, 500, seed: 42);
         var bumped = bumpedResult.SuccessProbability;
         var delta = bumped - baselineSuccessProbability;
         // At least one year of growth is modeled; with 5% return over 20 years, 10,000 grows to

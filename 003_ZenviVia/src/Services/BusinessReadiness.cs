@@ -59,17 +59,15 @@ public static class BusinessReadiness
             return;
         }
 
-        // An unresolved deadline figure falls back to the set-aside budget with PaymentRequired
-        // false, so the Detail text takes the no-payment branch and never reads Amount there.
+        // An unresolved deadline figure falls back to the set-aside cushion with no amount, so
+        // PaymentRequired is false and the Detail text takes the no-payment branch.
         var figure = facts.DeadlineFigure.IsResolved
             ? facts.DeadlineFigure
             : new QuarterlyDeadlineFigure(
-                facts.QuarterlyTaxBudget,
+                null,
                 "your set-aside cushion",
-                FromCushion: false,
-                Label: "Current set-aside estimate",
-                ShowInQuarterlyCard: false,
-                PaymentRequired: false);
+                IsPenaltySafe: false,
+                Label: "Current set-aside estimate");
 
         items.Add(new BusinessReadinessItem
         {

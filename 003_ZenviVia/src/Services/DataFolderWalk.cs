@@ -14,9 +14,9 @@ internal static class DataFolderWalk
 
     /// <summary>
     /// Every file under <paramref name="folder"/>, descending into real subfolders only: a link
-    /// (to a file or a folder) is neither listed nor followed.
+    /// (to a file or a folder) is neither listed nor followed, only handed to <paramref name="onLink"/>.
     /// </summary>
-    internal static IEnumerable<string> FilesNotFollowingLinks(string folder)
+    internal static IEnumerable<string> FilesNotFollowingLinks(string folder, Action<FileSystemInfo>? onLink = null)
     {
         var pending = new Stack<DirectoryInfo>();
         pending.Push(new DirectoryInfo(folder));
@@ -24,7 +24,7 @@ internal static class DataFolderWalk
         {
             foreach (var entry in pending.Pop().EnumerateFileSystemInfos())
             {
-                if (IsLink(entry)) continue;
+                if (IsLink(entry)) { onLink?.Invoke(entry); continue; }
                 if (entry is DirectoryInfo sub) pending.Push(sub);
                 else yield return entry.FullName;
             }

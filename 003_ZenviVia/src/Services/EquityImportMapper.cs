@@ -1,4 +1,3 @@
-using ZenviVia.Data;
 using ZenviVia.Models;
 using System.Globalization;
 namespace ZenviVia.Services;

@@ -68,13 +68,13 @@ public class ExploreModeService
         // where they explored.
         if (!GateEnabled || activated)
         {
-            _data.SyncExploreFolder(setCurrent: false, preferExplore: activated && _data.ExploreFolderExists());
+            _data.SyncExploreFolder(exploreAllowed: false, discardWhenNotExploring: !(activated && _data.ExploreFolderExists()));
             return;
         }
         // The passed flag was false here, so the live license state decides: an activation that
         // landed since the caller checked stops the switch into the explore folder.
         bool activated2 = _license.IsActivated;
-        _data.SyncExploreFolder(setCurrent: !activated2, preferExplore: !activated2);
+        _data.SyncExploreFolder(exploreAllowed: !activated2, discardWhenNotExploring: activated2);
     }
 
     /// <summary>Whether this launch should come back into the trial: the

@@ -320,7 +320,7 @@ public class ExtensionImportService
         }
         // Rows that duplicate existing ledger entries are not errors. They come back as
         // skippedDups and are reported as Skipped.
-        var (appended, skippedDups) = _data.AppendLedgerTransactions(toAppend, overrideCrossSourceDuplicates: false);
+        var (appended, skippedDups) = _data.AppendLedgerTransactions(toAppend, possibleCrossSourceOverlapsReviewed: false);
 
         return new ExtensionImportResult
         {

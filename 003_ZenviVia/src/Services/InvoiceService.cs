@@ -732,7 +732,7 @@ public class InvoiceService
         if (!IsSafeAttachmentFileName(attachment.StoredFileName)) return null;
         try
         {
-            var bytes = _data.ReadDataBytes(attachment.StoredFileName, allowBackupFallback: true);
+            var bytes = _data.ReadDataBytes(attachment.StoredFileName);
             // An empty file is reported the same as a missing one.
             return bytes.Length > 0 ? bytes : null;
         }

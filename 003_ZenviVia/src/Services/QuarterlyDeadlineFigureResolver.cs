@@ -62,7 +62,7 @@ public static class QuarterlyDeadlineFigureResolver
             Amount: null,
             Basis: $"this deadline is {(isLastInstallment ? "the last" : "an")} installment of tax year "
                    + $"{deadlineTaxYear}, and no {deadlineTaxYear} safe-harbor figures are saved to compute it from",
-            Penalty: false,
+            IsPenaltySafe: false,
             Label: "Estimated payment",
             false,
             true);
@@ -98,7 +98,7 @@ public static class QuarterlyDeadlineFigureResolver
                     ? "your projected balance due is under $1,000, so no estimate is required (§6654(e)(1)) — this "
                       + "rests on your own current-year estimate, so earning more than you expect can change it"
                     : "your expected withholding already covers the safe harbor";
-            return new QuarterlyDeadlineFigure(null, basis, Penalty: true, Label: "No estimated payment due");
+            return new QuarterlyDeadlineFigure(null, basis, IsPenaltySafe: true, Label: "No estimated payment due");
         }
 
         // Last year's figure is the default; the current-year figure applies
@@ -111,7 +111,7 @@ public static class QuarterlyDeadlineFigureResolver
                 "divided by four — that came in below last year's ceiling, so the lower figure applies. Because " +
                 "it follows your estimate, earning more than you expect can under-cover; last year's figure is " +
                 "the one that stays penalty-safe whatever you earn",
-                Penalty: false,
+                IsPenaltySafe: false,
                 Label: "Estimated payment");
         }
 
@@ -125,10 +125,10 @@ public static class QuarterlyDeadlineFigureResolver
             harbor.PerInstallmentAmount,
             $"{harbor.SafeHarborMultiplierPct:0}% of last year's tax less expected withholding, " +
             $"divided by four{ageBasis}",
-            Penalty: true,
+            IsPenaltySafe: true,
             Label: "Penalty-safe payment");
     }
 
     static QuarterlyDeadlineFigure PaceFallback(decimal flatCushionQuarterly, string basis)
-        => new(flatCushionQuarterly, basis, Penalty: false, Label: "Quarterly budget");
+        => new(flatCushionQuarterly, basis, IsPenaltySafe: false, Label: "Quarterly budget");
 }

@@ -176,7 +176,7 @@ public class WeeklyDigestNotifier : BackgroundService
             var weekEnd = now.Date.ToString("MMM d", System.Globalization.CultureInfo.InvariantCulture);
             var weekStart = now.Date.AddDays(-7).ToString("MMM d", System.Globalization.CultureInfo.InvariantCulture);
 
-            var items = _data.ComputeMomentumItems(topN: 3);
+            var items = _data.ComputeMomentumItems(limit: 3);
 
             var payload = EmailNotificationPlanner.BuildDigestNotifyPayload(prefs, name, weekStart, weekEnd, items, billWeek);
 
@@ -257,7 +257,7 @@ public class WeeklyDigestNotifier : BackgroundService
 
         try
         {
-            var items = _data.ComputeMomentumItems(topN: 3);
+            var items = _data.ComputeMomentumItems(limit: 3);
             // Passes null for the bill week, so the test digest never carries bills.
             var payload = EmailNotificationPlanner.BuildDigestNotifyPayload(_prefs.Get(), name, weekStart, weekEnd, items, null);
 
