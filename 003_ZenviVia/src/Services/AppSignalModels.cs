@@ -137,6 +137,9 @@ public sealed class RoomReadiness
         ? $"{Title} (+{SignalCount - 1:N0} more)"
         : Title;
 
+    /// <summary>A room no signal touches: nothing to do there.</summary>
+    public static RoomReadiness Ready() => new();
+
     public static RoomReadiness FromSignal(AppSignal top, int count) => new()
     {
         Room = top.Room,
