@@ -1,4 +1,3 @@
-using ZenviVia.Data;
 using ZenviVia.Services;
 using Dapper;
 using Microsoft.AspNetCore.Mvc;

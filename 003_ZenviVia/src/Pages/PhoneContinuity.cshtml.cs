@@ -41,7 +41,7 @@ public sealed class PhoneContinuityModel(DataService data, IServiceProvider serv
     /// </summary>
     private string Household =>
         services.GetRequiredService<IMobileSyncActivationContext>()
-            .CaptureMobileSyncActivation(requireAdmin: false).HouseholdId;
+            .CaptureMobileSyncActivation().HouseholdId;
     public string? Error { get; private set; }
     public string? Message { get; private set; }
     public ContinuityEnrollmentOffer? Offer { get; private set; }
@@ -290,10 +290,9 @@ public sealed class PhoneContinuityModel(DataService data, IServiceProvider serv
     {
         RunExit(() =>
         {
-            // verifyAlreadyApplied false sets the decision aside without checking whether the
+            // No expected balance state: the decision is set aside without checking whether the
             // balance was already applied.
-            var set = data.SetAsideUnfinishedContinuityDecision(SetAsideConfirmation, HouseholdHash,
-                verifyAlreadyApplied: false);
+            var set = data.SetAsideUnfinishedContinuityDecision(SetAsideConfirmation, HouseholdHash);
             Message = "The unfinished decision was set aside, and " + Reopened + ". " +
                 "Setting it aside did not change your balance records. " +
                 $"A copy of the review list is in your data folder as {set.CopyName}.";
@@ -310,10 +309,10 @@ public sealed class PhoneContinuityModel(DataService data, IServiceProvider serv
         try
         {
             // Passes the literal acknowledgement itself, because this path is guarded by
-            // verifyAlreadyApplied and not by what the person typed.
+            // expectBalanceSaved and not by what the person typed.
             var set = data.SetAsideUnfinishedContinuityDecision(
                 "SET ASIDE", HouseholdHash,
-                verifyAlreadyApplied: true);
+                expectBalanceSaved: true);
             Message = "The balance was already in your records, so it is now recorded as accepted, and " +
                 Reopened + ". Your balance records were left as they were. " +
                 $"A copy of the review list is in your data folder as {set.CopyName}. " +

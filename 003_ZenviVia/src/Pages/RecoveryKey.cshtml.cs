@@ -113,7 +113,7 @@ public class RecoveryKeyModel : PageModel
     {
         if (String.IsNullOrEmpty(keyId)) return false;
         var row = _data.RecoveryKeyInfo();
-        return row.State == EncryptionMarkerRecovery.State.Ready
+        return row.State == EncryptionMarkerRecovery.State.Supported
                && String.Equals(row.KeyId, keyId, StringComparison.Ordinal);
     }
 
@@ -148,7 +148,7 @@ public class RecoveryKeyModel : PageModel
                 break;
             // Only the key id held before confirming counts here, not the posted one.
             case RecoveryKeySetupService.ConfirmOutcome.UnconfirmedNoLongerPending:
-                // Saved when the marker is Ready under the key id held before confirming. A keyId
+                // Saved when the marker is Supported under the key id held before confirming. A keyId
                 // posted from the form is not trusted for this case.
                 if (MarkerHolds(pendingKeyIdBeforeConfirm))
                     return ToDataSecurity(DataSecurityModel.RecoveryKeySavedReceipt(pendingKeyIdBeforeConfirm ?? ""));
@@ -180,7 +180,7 @@ public class RecoveryKeyModel : PageModel
         // Kept off the normal UI, but an already stored key may still be
         // retired from here.
         if (!_feature.UserFacingEnabled
-            && _data.RecoveryKeyInfo().State == EncryptionMarkerRecovery.State.Unset)
+            && _data.RecoveryKeyInfo().State == EncryptionMarkerRecovery.State.None)
             return Refused();
         RecoveryKeySaveOutcome outcome;
         try

@@ -159,8 +159,7 @@ public class UnlockModel : PageModel
             ErrorMessage = ErrorCopy.CouldntFinish(
                 "Setting your password",
                 "Your financial data wasn't touched, and the app isn't locked, so you won't be shut out.",
-                "Try again, or restart BrimeMex and set it up then.",
-                severe: true);
+                "Try again, or restart BrimeMex and set it up then.");
             return Page();
         }
 
