@@ -33,6 +33,69 @@ public static class ProvenanceBadge
     };
 
     /// <summary>
+    /// Provenance for a planning estimate. It is stale when its oldest primary input is more than
+    /// 45 days old; the caveats are the assumptions the estimate runs under.
+    /// </summary>
+    public static ProvenanceInfo ForEstimated(string detail, DateTime? oldestPrimaryInputAsOf = null,
+        DateTime today = default, bool isDemo = false, params string[] caveats)
+    {
+        var day = today == default ? DateTime.Today : today.Date;
+        var asOf = oldestPrimaryInputAsOf is { } a && a.Date > day ? day : oldestPrimaryInputAsOf?.Date;
+        return new()
+        {
+            Kind = ProvenanceKind.Estimated,
+            Detail = detail,
+            AsOf = asOf,
+            IsStale = asOf is { } oldest && (day - oldest).TotalDays > 45,
+            IsDemo = isDemo,
+            Assumptions = caveats ?? []
+        };
+    }
+
+    /// <summary>
+    /// Provenance for a total summed from account rows (the Accounts tracker) as of
+    /// <paramref name="asOf"/>. With <paramref name="reserves"/> each account is itemized with
+    /// its balance, so a bucket total can be checked row by row.
+    /// </summary>
+    public static ProvenanceInfo ForAccountRows(IEnumerable<Dictionary<string, string>> rows, DateTime asOf, bool isDemo,
+        string figure, string note, bool reserves = false)
+    {
+        var list = rows.ToList();
+        return new()
+        {
+            Kind = ProvenanceKind.Derived,
+            Detail = $"Sum of {list.Count} account{(list.Count == 1 ? "" : "s")} counted toward {figure}. {note}",
+            AsOf = asOf.Date,
+            IsDemo = isDemo,
+            Rows = reserves
+                ? list.Select(r => new ProvenanceRow { Label = r.GetValueOrDefault("Account Name", ""), Amount = MoneyIn(r.GetValueOrDefault("Balance")) }).ToList()
+                : []
+        };
+    }
+
+    /// <summary>Provenance for the card-balance total, one row a card from the card tracker on /Cards.</summary>
+    public static ProvenanceInfo ForCardRows(IEnumerable<Dictionary<string, string>> cards, DateTime asOf, bool isDemo)
+    {
+        var list = cards.ToList();
+        return new()
+        {
+            Kind = ProvenanceKind.Manual,
+            Detail = $"Sum of {list.Count} card balance{(list.Count == 1 ? "" : "s")} from the card tracker you keep on /Cards.",
+            AsOf = asOf.Date,
+            IsDemo = isDemo,
+            Rows = list.Select(c => new ProvenanceRow
+            {
+                Label = $"{c.GetValueOrDefault("Card Name", "")} ··{c.GetValueOrDefault("Last 4", "")}",
+                Amount = MoneyIn(c.GetValueOrDefault("Current Balance"))
+            }).ToList()
+        };
+    }
+
+    private static decimal MoneyIn(string? text) =>
+        decimal.TryParse((text ?? "").Replace("$", "").Replace(",", "").Trim(), System.Globalization.NumberStyles.Number,
+            System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount : 0m;
+
+    /// <summary>
     /// Classifies a saved balance entry's source text for the net-worth tie-out:
     /// "auto" (carried forward), "imported" (a file, extension or connection) or "manual".
     /// </summary>
