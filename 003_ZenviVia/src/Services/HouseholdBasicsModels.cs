@@ -60,4 +60,5 @@ public sealed class HouseholdBasicsSnapshot
 
     /// <summary>Facts still to confirm: inferred, missing or stale.</summary>
     public int SuggestedCount => Facts.Count - ConfirmedCount;
+    public bool HasSuggestions => SuggestedCount > 0;
 }
