@@ -284,7 +284,7 @@ public class ActivateModel : PageModel
         catch (BackupPathNotRepresentableException ex)
         {
             _log.LogWarning(ex, "Protected start-fresh snapshot refused a data-folder name");
-            FlashMessage = ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(ex);
+            FlashMessage = ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(ex, clearing: true);
             return RedirectToPage();
         }
         catch (Exception ex)

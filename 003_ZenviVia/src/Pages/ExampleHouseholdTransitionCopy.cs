@@ -18,7 +18,7 @@ public static class ExampleHouseholdTransitionCopy
     public static string SnapshotPathNotRepresentable(
         BackupPathNotRepresentableException reason,
         bool clearing) =>
-        $"BrimeMex couldn't save a complete safety snapshot because {reason.RelativeName} cannot be represented safely in a backup. " +
+        $"BrimeMex couldn't save a complete safety snapshot because {reason.DisplayName} cannot be represented safely in a backup. " +
         (clearing
             ? "The example household was not cleared, and none of its files were removed. "
             : "The example household was not loaded, and none of your files were replaced. ") +

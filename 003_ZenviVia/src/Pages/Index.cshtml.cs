@@ -57,11 +57,11 @@ public class IndexModel : PageModel
                 () => _data.HasUserData(),
                 () => _data.LoadDemoIntoDataFolder(household),
                 progress,
-                precheck: () => _data.RefuseDemoLoadOverLinks(household));
+                refuseBeforeSnapshot: () => _data.RefuseDemoLoadOverLinks(household));
         }
         catch (BackupPathNotRepresentableException exception)
         {
-            FlashMessage = ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(exception);
+            FlashMessage = ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(exception, clearing: false);
             return RedirectToPage();
         }
         catch
@@ -441,8 +441,8 @@ public class IndexModel : PageModel
             netWorthHistory,
             retirementProjection,
             NetWorthKnown,
-            now: today,
-            retirementBaselineAge: Retirement.PlanningAge > 0 ? Retirement.PlanningAge : null);
+            asOf: today,
+            planningAge: Retirement.PlanningAge > 0 ? Retirement.PlanningAge : null);
 
         var partners = _data.LoadPartners();
         var primaryPartner = partners.FirstOrDefault(p => string.Equals(p.Role, "primary", StringComparison.OrdinalIgnoreCase)) ?? partners.FirstOrDefault();
@@ -816,10 +816,10 @@ public class IndexModel : PageModel
         try
         {
             var path = Path.Combine(dataFolder, "import-log.json");
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
                 return null;
 
-            var entries = JsonSerializer.Deserialize<List<RecentImport>>(File.ReadAllText(path));
+            var entries = JsonSerializer.Deserialize<List<RecentImport>>(System.IO.File.ReadAllText(path));
             var newestUtc = entries?
                 .Where(receipt => receipt is not null &&
                                   string.Equals(receipt.CommitState, "committed", StringComparison.OrdinalIgnoreCase) &&
@@ -1726,10 +1726,10 @@ public class IndexModel : PageModel
             try
             {
                 var path = Path.Combine(_data.DataFolder, name);
-                if (!File.Exists(path)) continue;
+                if (!System.IO.File.Exists(path)) continue;
                 // Write times are compared as local dates only. Files that are missing or
                 // unreadable are skipped, and if none exist the result is null.
-                var modified = File.GetLastWriteTime(path).Date;
+                var modified = System.IO.File.GetLastWriteTime(path).Date;
                 if (oldest is null || modified < oldest.Value) oldest = modified;
             }
             catch { }
@@ -1760,7 +1760,7 @@ public class IndexModel : PageModel
             var last4 = c.GetValueOrDefault("Last 4", "");
             // Only a confirmed autopay replaces the minimum-payment line. An unknown or
             // unconfirmed setting still shows the minimum due.
-            var detail = $"{balance:C0} balance · {(DataService.ParseAutopay(autopay) is AutopayState.Confirmed ? "autopay on file" : $"min {minPay:C0} due")}";
+            var detail = $"{balance:C0} balance · {(DataService.ParseAutopay(autopay) is AutopayState.On ? "autopay on file" : $"min {minPay:C0} due")}";
             items.Add(new UpcomingItem
             {
                 Title = $"{label} ··{last4} payment due",
@@ -1771,7 +1771,7 @@ public class IndexModel : PageModel
                 Icon = "credit-card"
             });
         }
-        var quarterly = DataService.ComputeNextQuarterlyDeadline(today).Deadline;
+        var quarterly = DataService.ComputeNextQuarterlyDeadline(today).Date;
         if (_data.PaysQuarterlyEstimatedTaxes())
         {
             var daysUntilQ = (int)(quarterly - today).TotalDays;

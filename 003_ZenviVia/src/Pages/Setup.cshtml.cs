@@ -121,19 +121,19 @@ public class SetupModel : PageModel
         try
         {
             transition = _backup.RunDataFolderTransition(
-                prefixPrefix: "pre-demo-",
-                hasData: () => _data.HasUserData(includeExtensionImportStaging: false),
-                work: () => _data.LoadDemoIntoDataFolder(household),
+                safetyBackupPrefix: "pre-demo-",
+                shouldCreateSafetyBackup: () => _data.HasUserData(includeExtensionImportStaging: false),
+                transition: () => _data.LoadDemoIntoDataFolder(household),
                 progress: progress,
                 // Coordinate-driven, NOT exception-driven: the refusal must fire before the
                 // "preparing" wording is baked into the write gate, and before anything is
                 // captured or snapshotted.
-                preflightRefusal: () => _data.RefuseDemoLoadOverLinks(household));
+                refuseBeforeSnapshot: () => _data.RefuseDemoLoadOverLinks(household));
         }
         catch (BackupPathNotRepresentableException ex)
         {
             _log.LogWarning(ex, "Protected setup demo snapshot refused a data-folder name");
-            FlashMessage = "⚠ " + ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(ex, isDemo: false);
+            FlashMessage = "⚠ " + ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(ex, clearing: false);
             return RedirectToPage();
         }
         catch (Exception ex)
@@ -178,19 +178,19 @@ public class SetupModel : PageModel
         try
         {
             transition = _backup.RunDataFolderTransition(
-                prefixPrefix: "pre-clear-",
+                safetyBackupPrefix: "pre-clear-",
                 // Always treat the folder as holding data so the coordinator takes its safety
                 // snapshot, even if a manual edit removed a demo marker and the clear would
                 // touch real money.
-                hasData: () => true,
-                work: () => _data.ClearDemoData(),
+                shouldCreateSafetyBackup: () => true,
+                transition: () => _data.ClearDemoData(),
                 progress: progress,
-                preflightRefusal: () => _data.RefuseDemoClear());
+                refuseBeforeSnapshot: () => _data.RefuseDemoClear());
         }
         catch (BackupPathNotRepresentableException ex)
         {
             _log.LogWarning(ex, "Protected setup clear-demo snapshot refused a data-folder name");
-            FlashMessage = "⚠ " + ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(ex, isDemo: true);
+            FlashMessage = "⚠ " + ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(ex, clearing: true);
             return RedirectToPage();
         }
         catch (Exception ex)
