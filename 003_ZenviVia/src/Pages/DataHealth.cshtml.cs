@@ -210,7 +210,7 @@ public class DataHealthModel : PageModel
             500, 20, 15728640L,
             _data.IsRequestScopedToPartner, asOf,
             // 1.44 item D — what the newest backup left out, for the room read.
-            LastBackup?.LinksLeftOut.Count ?? 0,
+            LastBackup?.LinksLeftOutRecord.Count ?? 0,
             LastBackup?.LinksLeftOutRecord.State == LinksLeftOutState.Unreadable,
             // 1.46 — one file a backup missed is a trust obligation too.
             LastBackup?.SkippedFiles,

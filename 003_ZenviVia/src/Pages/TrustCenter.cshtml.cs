@@ -98,7 +98,7 @@ public class TrustCenterModel(
     LastBackupAt = backups.Count > 0 ? backups.Max(b => b.CreatedAt) : null;
     // The newest backup's gaps feed both trust snapshots.
     var newestBackup = backups.Count > 0 ? backups.MaxBy(b => b.CreatedAt) : null;
-    NewestBackupLinksLeftOut = newestBackup?.LinksLeftOut.Count ?? 0;
+    NewestBackupLinksLeftOut = newestBackup?.LinksLeftOutRecord.Count ?? 0;
     // With no backup this is null, which never equals Unreadable, so the flag reads false.
     NewestBackupLinksLeftOutUnreadable = newestBackup?.LinksLeftOutRecord.State == LinksLeftOutState.Unreadable;
     NewestBackupSkippedFiles = newestBackup?.SkippedFiles;
@@ -119,25 +119,25 @@ public class TrustCenterModel(
     RoomRead = LedgerRoomPresentation.BuildFoundationRead(OperationalTrust);
     Posture = TrustPosture.Build(new TrustPostureInput(
       DataFolder: DataFolder,
-      DataFolderError: DataHealth.FolderError,
+      FolderError: DataHealth.FolderError,
       EncryptionMode: EncryptionMode,
       EncryptionLocked: EncryptionLocked,
       EncryptionError: EncryptionError,
       LastBackupAt: LastBackupAt,
       BackupCount: BackupCount,
       AutoBackupOnStartup: AutoBackupOnStartup,
-      LockConfigured: _lock.IsConfigured,
-      LockMinutes: _lock.IdleMinutes,
-      Activation: ActivationState,
-      LicenseVerifiedAt: LicenseLastVerifiedAt,
+      AppLockConfigured: _lock.IsConfigured,
+      LockIdleMinutes: _lock.IdleMinutes,
+      ActivationState: ActivationState,
+      LicenseLastVerifiedAt: LicenseLastVerifiedAt,
       LicenseKeyMasked: LicenseKeyMasked,
       TaxRules: TaxRules,
-      TouchpointCount: Touchpoints.Count,
+      CloudTouchpointCount: Touchpoints.Count,
       AppVersion: AppVersion,
       IsDemo: IsDemo,
       IsExploring: IsExploring,
       IsPartnerScoped: IsPartnerScoped,
-      Today: DateTime.Today,
+      AsOf: DateTime.Today,
       NewestBackupLinksLeftOut: NewestBackupLinksLeftOut,
       NewestBackupLinksLeftOutUnreadable: NewestBackupLinksLeftOutUnreadable,
       NewestBackupSkippedFiles: NewestBackupSkippedFiles,
@@ -179,19 +179,19 @@ public class TrustCenterModel(
     // Only touchpoints keyed "glide" or "categorize" count as local.
     var localTouchpoints = Touchpoints.Count(t => t.Key is "glide" or "categorize");
     return Services.OperationalTrust.Build(new OperationalTrustInput(
-      Review: review,
+      TransactionReview: review,
       Sanity: sanity,
       LastBackupAt: LastBackupAt,
       BackupCount: BackupCount,
       AutoBackupOnStartup: AutoBackupOnStartup,
       InvoiceProof: invoiceProof,
-      TouchpointCount: Touchpoints.Count,
-      LocalTouchpointCount: localTouchpoints,
-      BackupFreshnessDays: 500,
-      AuditQuietDays: 20,
-      AuditActivityWarnBytes: 15728640L,
+      CloudTouchpointCount: Touchpoints.Count,
+      AiTouchpointCount: localTouchpoints,
+      PdfMaxPages: 500,
+      PdfTimeoutSeconds: 20,
+      InvoiceAttachmentMaxBytes: 15728640L,
       IsPartnerScoped: IsPartnerScoped,
-      Today: asOf,
+      AsOf: asOf,
       NewestBackupLinksLeftOut: NewestBackupLinksLeftOut,
       NewestBackupLinksLeftOutUnreadable: NewestBackupLinksLeftOutUnreadable,
       NewestBackupSkippedFiles: NewestBackupSkippedFiles,
@@ -220,7 +220,7 @@ public class TrustCenterModel(
       Href = string.IsNullOrWhiteSpace(href) ? "/TrustCenter#household-basics" : href!,
       Confidence = "confirmed",
       Status = "active",
-      ConfirmedAtUtc = DateTime.UtcNow
+      UpdatedAtUtc = DateTime.UtcNow
     });
     FlashMessage = saved
       ? "Household basic confirmed."
