@@ -114,7 +114,7 @@ public enum KeyedRestoreExit { RollBack, CompleteInPlace, Finish, Abandon }
 /// <summary>The result of a keyed restore attempt.</summary>
 public sealed record KeyedRestoreResult(
     KeyedRestoreOutcome Outcome,
-    KeyedRestoreFolderProof? Proof,
+    DataKeyProof? Proof,
     string SafetyBackupFileName,
     int FilesRestored,
     DataRecoveryKey.ParseStatus KeyParse)

@@ -160,7 +160,7 @@ public partial class BackupService
 
         KeyedRestoreKey key = default;
         DataRecoveryKey.ParseStatus parseStatus = default;
-        var refusal = _data.UnwrapBackupRecoveryKey(keyWrap, typedKey, ref key, ref parseStatus);
+        var refusal = _data.UnwrapBackupRecoveryKey(keyWrap, typedKey, out key, out parseStatus);
         if (refusal != KeyedRestoreKeyRefusal.None)
             return new KeyedRestoreResult(Map(refusal), null, "", 0, parseStatus);
         KeyedRestoreKeyIssued?.Invoke(key);

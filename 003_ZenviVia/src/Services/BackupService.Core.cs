@@ -656,6 +656,10 @@ public partial class BackupService
     internal static bool IsRestoreWitnessEntry(string rootFileName)
         => string.Equals(rootFileName, "account-source-restore-incomplete.json", StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>The record of moved-aside copies and the key they still need.</summary>
+    internal static bool IsMovedAsideCustodyEntry(string rootFileName)
+        => string.Equals(rootFileName, "moved-aside-custody.txt", StringComparison.OrdinalIgnoreCase);
+
     private static MachineBoundCredentialKind? MachineBoundKind(string rootFileName)
     {
         foreach (var (file, kind) in MachineBoundCredentialFiles)
