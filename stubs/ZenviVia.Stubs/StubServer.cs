@@ -1,5 +1,5 @@
 // Start of the stand-ins for the outside servers ZenviVia calls (licence, billing, legal acceptance,
-// prices, email notices, mobile sync relay). One loopback program: plain HTTP on one port and HTTPS
+// prices, email notices, mobile sync relay, AI service). One loopback program: plain HTTP on one port and HTTPS
 // (certificate made here at start, installed in the machine's trust store) on another.
 using System.Net;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -41,6 +41,7 @@ public static class StubServer
         PriceStub.Map(app, config["QuotesFile"] ?? Path.Combine(AppContext.BaseDirectory, "quotes.json"));
         NotifyStub.Map(app, dataFolder);
         RelayStub.Map(app);
+        AiStub.Map(app);
         app.Lifetime.ApplicationStarted.Register(() =>
             app.Logger.LogInformation("Stand-ins listening on {Urls}; data in {Folder}", string.Join(", ", app.Urls), dataFolder));
         return app;
