@@ -147,4 +147,35 @@ public class HouseholdStartTests
         Assert.Equal("not_activated", (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
         Assert.False(Directory.Exists(Path.Combine(app.DataFolder, "_extension-staging")));
     }
+
+    [Fact]
+    public async Task TheWeeklyDigestWithItsBillWeekReachesTheOutboxWhenDue()
+    {
+        using var app = new AppFactory();
+        var services = app.Services;
+        services.GetRequiredService<LicenseService>().SaveLicense("gp_live_digest12345", "buyer@example.com");
+        services.GetRequiredService<PreferencesService>().Update(p => { p.WeeklyDigestEmailEnabled = true; p.BillReminderEmailEnabled = true; });
+        var sundayMorning = new DateTime(2026, 3, 15, 10, 0, 0);
+        var notifier = new WeeklyDigestNotifier(services.GetRequiredService<DataService>(), services.GetRequiredService<LicenseService>(),
+            services.GetRequiredService<PreferencesService>(), services.GetRequiredService<AccountSourceRecoveryGate>(),
+            services.GetRequiredService<LegacyMigrationRecoveryGate>(),
+            services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<WeeklyDigestNotifier>>(),
+            new ToStandIn(_stubs.Http), () => sundayMorning);
+
+        await notifier.CheckAndFireAsync(CancellationToken.None);
+
+        var sent = File.ReadAllLines(Path.Combine(_stubs.DataFolder, "outbox.jsonl")).Select(l => JsonDocument.Parse(l).RootElement);
+        Assert.Contains(sent, n => n.GetProperty("kind").GetString() == "digest");
+        Assert.Equal("2026-03-15", services.GetRequiredService<PreferencesService>().GetFromDisk().LastWeeklyDigestSentDate);
+    }
+
+    /// <summary>Sends the notifier's requests to the notify stand-in's origin.</summary>
+    private sealed class ToStandIn(string origin) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            request.RequestUri = new Uri(origin + request.RequestUri!.PathAndQuery);
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
 }
