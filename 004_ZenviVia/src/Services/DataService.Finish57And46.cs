@@ -42,8 +42,10 @@ public static class ExcludedAutoCategoryService
 
 public partial class DataService
 {
-    // This version keeps no stored import balances or import rules (no data.json store exists),
-    // so the import-review guards see none.
+    // This version keeps no stored import balances or import rules with a destination scope: staged
+    // balances are committed straight onto an account (DataService.56, StagedImportService,
+    // ImportReviewCommitService), and category rules and import presets carry no institution,
+    // account, account-number or owner scope. Nothing writes such a store, so the guards see none.
     private List<StoredImportBalance> LoadDataJsonRawImportBalances() => [];
 
     private static List<StoredImportBalance> NormalizeImportBalances(IEnumerable<StoredImportBalance> balances) =>

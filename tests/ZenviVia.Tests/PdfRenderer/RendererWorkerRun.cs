@@ -12,7 +12,7 @@ namespace ZenviVia.Tests;
 internal static class RendererWorkerRun
 {
     internal static string NativeLibraryPath =>
-        Path.Combine(AppContext.BaseDirectory, "runtimes", "linux-x64", "native", "libpdfium.so");
+        Path.Combine(AppContext.BaseDirectory, "runtimes", System.Runtime.InteropServices.RuntimeInformation.RuntimeIdentifier, "native", "libpdfium.so");
 
     internal sealed record Outcome(uint Status, string Message, int PageWidth, int PageHeight, byte[]? Png);
 
