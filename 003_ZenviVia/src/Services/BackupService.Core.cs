@@ -404,7 +404,7 @@ public partial class BackupService
         return newest is null ? null : [newest.Name];
     }
 
-    private static string FormatBytes(long bytes) => bytes switch
+    internal static string FormatBytes(long bytes) => bytes switch
     {
         < 1024 => bytes.ToString(CultureInfo.InvariantCulture) + " B",
         < 1024 * 1024 => (bytes / 1024.0).ToString("0.#", CultureInfo.InvariantCulture) + " KB",
@@ -822,6 +822,12 @@ public sealed class BackupInfo
     public bool SkippedFilesFullyNamed { get; init; } = true;
     /// <summary>What the backup recorded about links it left out (read from the archive's comment).</summary>
     public LinksLeftOutRecord LinksLeftOutRecord => BackupService.ReadLinksLeftOut(FullPath);
+    public string SizeFormatted => BackupService.FormatBytes(SizeBytes);
+    /// <summary>The backup's own list says it lacks files, or can't name all it lacks.</summary>
+    public bool IsIncomplete => SkippedFiles is { Count: > 0 } || !SkippedFilesFullyNamed;
+    public string SkippedFilesNamed => BackupService.OmittedFilesNamed(SkippedFiles ?? []);
+    /// <summary>The backup recorded links it left out, or a record of them that can't be read.</summary>
+    public bool LinksLeftOutMarked => LinksLeftOutRecord.State != LinksLeftOutState.None;
     /// <summary>The digest a restore without this backup's omitted files must be confirmed with; null when it omits nothing by name.</summary>
     public string? OmissionToken => SkippedFilesFullyNamed && SkippedFiles is { Count: > 0 } skipped
         ? BackupService.OmissionAcknowledgementToken(FileName, skipped) : null;
