@@ -279,7 +279,7 @@ public class ActivateModel : PageModel
             // snapshot fails, RefuseDemoClear supplies the result instead of clearing.
             run = _backup.RunDataFolderTransition("pre-clear-", () => true,
                 () => _data.ClearDemoData(), transition,
-                refuseWhenSnapshotFailed: () => _data.RefuseDemoClear());
+                refuseBeforeSnapshot: () => _data.RefuseDemoClear());
         }
         catch (BackupPathNotRepresentableException ex)
         {

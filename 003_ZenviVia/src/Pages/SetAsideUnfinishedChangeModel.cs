@@ -134,7 +134,7 @@ public class SetAsideUnfinishedChangeModel(
                 // Nothing moves once the snapshot can't be completed.
                 log?.LogError(snapshotBlocked, "Could not take the safety snapshot before setting aside the unfinished change");
                 SetAsideMessage =
-                    UnfinishedChangeSetAside.SnapshotBlockedMessage(snapshotBlocked, exactRestoreWitness: false);
+                    UnfinishedChangeSetAside.SnapshotBlockedMessage(snapshotBlocked, lockedRestore: false);
                 // The kind beside the blocker names WHICH sentence the view renders (LOCKED-REMOVE-TOKEN-001).
                 SetAsideSnapshotBlockedBy = UnfinishedChangeSetAside.BlockedByForDisplay(snapshotBlocked.BlockingFile);
                 SetAsideSnapshotBlockedByKind = UnfinishedChangeSetAside.BlockedByKindOf(snapshotBlocked);
@@ -228,7 +228,7 @@ public class SetAsideUnfinishedChangeModel(
                 log?.LogError(snapshotBlocked,
                     "Could not take the safety snapshot before setting aside a locked restore witness");
                 SetAsideMessage = UnfinishedChangeSetAside.SnapshotBlockedMessage(
-                    snapshotBlocked, exactRestoreWitness: true);
+                    snapshotBlocked, lockedRestore: true);
                 SetAsideSnapshotBlockedBy = UnfinishedChangeSetAside.BlockedByForDisplay(snapshotBlocked.BlockingFile);
                 SetAsideSnapshotBlockedByKind = UnfinishedChangeSetAside.BlockedByKindOf(snapshotBlocked);
                 return Redirect("/RecoverAccounts#set-aside-exit");

@@ -122,7 +122,7 @@ public class SetupModel : PageModel
         {
             transition = _backup.RunDataFolderTransition(
                 safetyBackupPrefix: "pre-demo-",
-                shouldCreateSafetyBackup: () => _data.HasUserData(includeExtensionImportStaging: false),
+                shouldCreateSafetyBackup: () => _data.HasUserData(),
                 transition: () => _data.LoadDemoIntoDataFolder(household),
                 progress: progress,
                 // Coordinate-driven, NOT exception-driven: the refusal must fire before the
@@ -306,7 +306,7 @@ public class SetupModel : PageModel
             Href = "/Business",
             Status = "active",
             Confidence = "confirmed",
-            ConfirmedAtUtc = DateTime.UtcNow,
+            UpdatedAtUtc = DateTime.UtcNow,
         });
         if (!saved)
         {

@@ -41,7 +41,7 @@ public class TakeYourDataModel : PageModel
     /// <summary>
     /// Both encrypted modes count as encrypted on disk; any other mode does not.
     /// </summary>
-    public bool FilesEncryptedOnDisk => _data.EncryptionModeValue is DataService.EncMode.Encrypted or DataService.EncMode.BrinolorOnly;
+    public bool FilesEncryptedOnDisk => _data.EncryptionModeValue is DataService.EncMode.Os or DataService.EncMode.Passphrase;
 
     [TempData] public string? ErrorMessage { get; set; }
 
@@ -136,8 +136,7 @@ public class TakeYourDataModel : PageModel
             ErrorMessage = ErrorCopy.CouldntFinish(
                 "The copy of your data",
                 "Nothing in your data folder changed.",
-                "Close any of its files that are open in Excel or another app, then try again.",
-                isTech: true);
+                "Close any of its files that are open in Excel or another app, then try again.");
         }
         // Every failure path ends in a redirect, so the error reaches the next GET through
         // TempData.
