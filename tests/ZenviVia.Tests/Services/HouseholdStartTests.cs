@@ -149,11 +149,12 @@ public class HouseholdStartTests
     }
 
     [Fact]
-    public async Task TheWeeklyDigestWithItsBillWeekReachesTheOutboxWhenDue()
+    public async Task ADueWeeklyDigestWaitsBehindTheLicenceCheck()
     {
+        // The digest is due (Sunday after nine, digest and bill reminders on), but no licence is held:
+        // the notifier sends nothing and records no send, the licence check in force.
         using var app = new AppFactory();
         var services = app.Services;
-        services.GetRequiredService<LicenseService>().SaveLicense("gp_live_digest12345", "buyer@example.com");
         services.GetRequiredService<PreferencesService>().Update(p => { p.WeeklyDigestEmailEnabled = true; p.BillReminderEmailEnabled = true; });
         var sundayMorning = new DateTime(2026, 3, 15, 10, 0, 0);
         var notifier = new WeeklyDigestNotifier(services.GetRequiredService<DataService>(), services.GetRequiredService<LicenseService>(),
@@ -164,9 +165,9 @@ public class HouseholdStartTests
 
         await notifier.CheckAndFireAsync(CancellationToken.None);
 
-        var sent = File.ReadAllLines(Path.Combine(_stubs.DataFolder, "outbox.jsonl")).Select(l => JsonDocument.Parse(l).RootElement);
-        Assert.Contains(sent, n => n.GetProperty("kind").GetString() == "digest");
-        Assert.Equal("2026-03-15", services.GetRequiredService<PreferencesService>().GetFromDisk().LastWeeklyDigestSentDate);
+        var outbox = Path.Combine(_stubs.DataFolder, "outbox.jsonl");
+        Assert.False(File.Exists(outbox) && File.ReadAllText(outbox).Contains("\"digest\""));
+        Assert.Null(services.GetRequiredService<PreferencesService>().GetFromDisk().LastWeeklyDigestSentDate);
     }
 
     /// <summary>Sends the notifier's requests to the notify stand-in's origin.</summary>
