@@ -21,6 +21,23 @@ public static class ProvenanceBadge
     };
 
     /// <summary>
+    /// How fresh a value's source reads as of <paramref name="today"/>: undated without an as-of
+    /// date, stale when the source says so or its as-of date is more than 45 days old, else current.
+    /// </summary>
+    public static ProvenanceFreshness FreshnessFor(ProvenanceInfo info, DateTime today) =>
+        info.AsOf is not { } asOf ? ProvenanceFreshness.Undated
+        : info.IsStale || (today.Date - asOf.Date).TotalDays > 45 ? ProvenanceFreshness.Stale
+        : ProvenanceFreshness.Current;
+
+    /// <summary>The lower-case token a view writes into its data attribute for a freshness.</summary>
+    public static string FreshnessToken(ProvenanceFreshness freshness) => freshness switch
+    {
+        ProvenanceFreshness.Current => "current",
+        ProvenanceFreshness.Stale => "stale",
+        _ => "undated"
+    };
+
+    /// <summary>
     /// Provenance for a value derived from other records, as of <paramref name="asOf"/>.
     /// </summary>
     public static ProvenanceInfo ForDerived(string detail, DateTime? asOf, DateTime today, bool isDemo) => new()
@@ -111,3 +128,6 @@ public static class ProvenanceBadge
         return importedWords.Any(w => s.Contains(w, StringComparison.OrdinalIgnoreCase)) ? "imported" : "manual";
     }
 }
+
+/// <summary>How fresh a value's source reads; see <see cref="ProvenanceBadge.FreshnessFor"/>.</summary>
+public enum ProvenanceFreshness { Undated, Current, Stale }

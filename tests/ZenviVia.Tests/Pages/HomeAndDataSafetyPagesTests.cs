@@ -14,7 +14,19 @@ public class HomeAndDataSafetyPagesTests(AppFactory app) : IClassFixture<AppFact
             Assert.True(app.Services.GetRequiredService<DataService>().StartExploreInIsolatedFolder().Success);
     }
 
+    [Fact]
+    public async Task OverviewShowsTheExampleHouseholdsFigures()
+    {
+        Explore();
+        var response = await app.NoRedirectClient().GetAsync("/");
+        string body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, body[..Math.Min(body.Length, 3000)]);
+        Assert.Contains("data-money-lens", body);
+        Assert.Contains("Acme Joint Checking", body);
+    }
+
     [Theory]
+    [InlineData("/DataHealth")]
     [InlineData("/Setup")]
     [InlineData("/Settings")]
     [InlineData("/Accept")]
