@@ -62,6 +62,7 @@ public partial class Program
         services.AddSingleton<LockService>();
         services.AddSingleton<AccountSourceRecoveryGate>();
         services.AddSingleton<BackupService>();
+        services.AddSingleton<IBackupService>(sp => sp.GetRequiredService<BackupService>());
         services.AddSingleton<UnfinishedChangeSetAside>();
         services.AddSingleton<SchemaStateService>();
         services.AddSingleton<GlideKeyStore>();

@@ -22,14 +22,14 @@ namespace ZenviVia.Pages;
 public partial class BackupModel : BrimeMexPageModel
 {
     private readonly IBackupService _backupService;
-    private readonly AutoRoutingService _autoRoutingService;
-    private readonly RoomReadService _roomReads;
+    private readonly RecoveryUsbService _recoveryUsb;
+    private readonly AllDataExportService _allDataExports;
 
-    /// <summary>Every ledger tab's door opener plus the loading topology's status sentence.</summary>
-    public IReadOnlyList<PageHeaderModel> LedgerTabs { get; private set; } = [];
+    /// <summary>The Foundation floor's ledger tabs.</summary>
+    public LedgerTabsModel LedgerTabs { get; private set; } = LedgerRoomPresentation.TabsFor("foundation", "/Backup");
 
     /// <summary>The Foundation floor's read, shared by its ledger tabs.</summary>
-    public RoomRead RoomRead { get; private set; }
+    public LedgerRoomRead RoomRead { get; private set; } = LedgerRoomRead.Empty;
 
     public IReadOnlyList<BackupInfo> Backups { get; private set; } = new List<BackupInfo>();
     public IReadOnlyList<AllDataExportInfo> AllDataExports { get; private set; } = new List<AllDataExportInfo>();
@@ -95,8 +95,7 @@ public partial class BackupModel : BrimeMexPageModel
     /// renders a recovery card on connection already, so this page's own way of reading it has
     /// just this one property to add rather than a point of its own.
     /// </summary>
-    public RecoveryCard.UsbState RecoveryUsb { get; private set; }
-        = new(RecoveryCard.FolderMatch.Unverifiable, RecoveryCard.UsbStatus.Absent, new DateTime(0), true, false, false);
+    public RecoveryUsbStatus RecoveryUsb { get; private set; } = RecoveryUsbStatus.Empty;
     /// <summary>
     /// Whether user profiles are on for this computer's data: the one fork that decides which
     /// backup a profile's own data comes back from when the USB's vault is older than the backups
@@ -105,12 +104,18 @@ public partial class BackupModel : BrimeMexPageModel
     /// </summary>
     public bool ProfilesOn { get; set; }
 
-    public BackupModel(IBackupService backupService, AutoRoutingService autoRoutingService, RoomReadService roomReads)
+    public BackupModel(IBackupService backupService, RecoveryUsbService recoveryUsb, AllDataExportService allDataExports)
     {
         _backupService = backupService;
-        _autoRoutingService = autoRoutingService;
-        _roomReads = roomReads;
+        _recoveryUsb = recoveryUsb;
+        _allDataExports = allDataExports;
     }
+
+    /// <summary>The data folder the backups are made from.</summary>
+    public string DataFolder => _storageService.DataFolder;
+
+    /// <summary>Whether the named backup holds data locked with a passphrase, so Clean Restore asks for it.</summary>
+    public bool BackupUsesPassphrase(string fileName) => _backupService.BackupUsesPassphrase(fileName);
 
     public void OnGet()
     {
@@ -128,21 +133,6 @@ public partial class BackupModel : BrimeMexPageModel
         Load();
         LoadRecoveryUsb();
         LoadRecoveryKeyOffers();
-        var profile = ResolveProfileActivity();
-        var main = LedgerMainAt(profile?.ProfileId);
-        // Because of the && short-circuit, the legacy escrow check runs only when automatic
-        // encryption is on. Otherwise the entry records "unsealed".
-        Track.Enter(Manifest, "backup", new Dictionary<string, string?>
-        {
-            ["page"] = "backup",
-            ["automatic_encryption"] = AutomaticEncryptionOn ? "enabled" : "disabled",
-            ["legacy_automatic_recovery_escrow"] = AutomaticEncryptionOn
-                                                 && AutomaticEncryption.RecoveryEscrowLegacySealed(main)
-                                                    ? "sealed" : "unsealed",
-            ["recovery_usb_match"] = RecoveryUsb.Match.ToString(),
-            ["recovery_usb_status"] = RecoveryUsb.Status.ToString(),
-            ["post_profiles_primary"] = HouseholdProfiles.PostProfilesPrimaryEvidence(main).ToString(),
-        });
     }
 
     /// <summary>
@@ -152,21 +142,8 @@ public partial class BackupModel : BrimeMexPageModel
     /// </summary>
     private void LoadProfilesOn()
     {
-        var settings = Path.Combine(_storageService.DataFolder, "settings.json");
-        try
-        {
-            var exists = DataPrivacyService.FileExists(settings);
-            // This blocks on the async read because the handler is synchronous. A missing file
-            // that throws FileNotFoundException is an IOException and lands in the catch below.
-            var text = DataPrivacyService.ReadFileAsync(settings, CancellationToken.None).GetAwaiter().GetResult();
-            // On only when the file exists and Read returns exactly true. A null or false from
-            // Read counts as off.
-            ProfilesOn = exists && UserProfilePolicy.Read(text) == true;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            ProfilesOn = false;
-        }
+        // This version keeps one household ledger per data folder, with no user profiles.
+        ProfilesOn = false;
     }
 
     /// <summary>
@@ -176,8 +153,7 @@ public partial class BackupModel : BrimeMexPageModel
     /// </summary>
     private void LoadRecoveryUsb()
     {
-        Track.Prepare();
-        RecoveryUsb = RecoveryCard.ReadUsb(_storageService.DataFolder, Filters);
+        RecoveryUsb = _recoveryUsb.GetStatus();
     }
 
     /// <summary>
@@ -193,8 +169,8 @@ public partial class BackupModel : BrimeMexPageModel
         var offers = new Dictionary<string, BackupRecoveryKeyOffer>();
         try
         {
-            var storage = new StorageService(_storageService.DataFolder, _passphraseCache, FileFilters);
-            offers = AutomaticEncryption.RecoveryKeyOffers(Backups, storage);
+            foreach (var backup in Backups)
+                if (_backupService.RecoveryKeyOfferFor(backup.FileName) is { } offer) offers[backup.FileName] = offer;
         }
         catch (Exception)
         {
@@ -204,17 +180,18 @@ public partial class BackupModel : BrimeMexPageModel
         }
         RecoveryKeyOffers = offers;
         // Computed from the backups alone, so it can be true even when PortableKeyId ends up null.
-        RecoveryKeysOffered = AutomaticEncryption.AnyCarriesRecoveryEscrow(Backups);
+        var carrying = _backupService.BackupsWithARecoveryKey();
+        RecoveryKeysOffered = carrying.Count > 0;
         // Escrow offered after the newest backup leaves nothing here to compare against, so
         // the newest of those backups answers which code a fresh backup would be tied to.
-        var newest = Backups.OrderByDescending(b => b.CreatedAt).FirstOrDefault(b => b.CarriesRecoveryEscrow);
+        var newest = carrying.OrderByDescending(b => b.Item1.CreatedAt).Select(b => b.Item2).FirstOrDefault();
         // Null unless automatic encryption is on and at least one backup carries escrow. The
         // newest such backup by CreatedAt decides. The slice drops the first two characters of the
         // returned id, so that id must be at least two characters long. This runs outside the try
         // above, so a failure here is not absorbed the way the offers lookup is.
         PortableKeyId = newest is null || !AutomaticEncryptionOn
             ? null
-            : AutomaticEncryption.RecoveryEscrowKeyId(_passphraseCache.ReadEscrow(newest.FilePath, new StorageService(_storageService.DataFolder, _passphraseCache, FileFilters)))[2..];
+            : newest;
     }
 
     private void Load()
@@ -223,52 +200,23 @@ public partial class BackupModel : BrimeMexPageModel
         // lists as empty rather than failing.
         _backupService.EnsurePublicBackupFolders();
         Backups = _backupService.List();
-        var storage = new StorageService(_storageService.DataFolder, _passphraseCache, FileFilters);
-        var allDataExportService = new AllDataExportService(storage);
-        AllDataExports = allDataExportService.List();
+        AllDataExports = _allDataExports.ListExports();
         // Settings are copied onto the model here so the view does not call the services itself.
         AutoBackupOnStartup = _backupService.AutoBackupOnStartup;
         BackupDirectory = _backupService.BackupDirectory;
-        ExportDirectory = storage.DataFolder;
-        MaxKept = BackupService.MaxBackupsKept;
+        ExportDirectory = _allDataExports.ExportDirectory;
+        MaxKept = BackupService.MaxKept;
         // The cast truncates, so a 1.5-hour throttle would display as 1.
-        AutoBackupThrottleHours = (int)BackupService.AutoBackupThrottle.TotalHours;
-        var readRouting = MasterRouting();
-        var loadedProfile = AutoRoutingService.ExactManualProfileContext(readRouting);
-        var main = LedgerMainAt(loadedProfile.ProfileId);
-        // Reads as off whenever profiles are on and the loaded profile is a named one, even if the
-        // main ledger has automatic encryption on.
-        AutomaticEncryptionOn = AutomaticEncryption.IsOn(main) && !(ProfilesOn && loadedProfile.IsNamedProfile);
-        PassphraseMode = new EncryptionSettingsStore(storage).Load().Mode == DataEncryptionMode.Passphrase;
+        AutoBackupThrottleHours = (int)_backupService.AutoBackupThrottle.TotalHours;
+        // Automatic encryption is the one whose key this computer's key store keeps.
+        AutomaticEncryptionOn = _storageService.EncryptionModeValue == DataService.EncMode.Os;
+        PassphraseMode = _storageService.EncryptionModeValue == DataService.EncMode.Passphrase;
         // Keeps the note from the first backup, in the order List returns, whose LinksLeftOutOf
         // yields one. OfType drops the null results, and the whole value is null when no backup
         // has a note.
-        LinksLeftOutNote = Backups.Select(b => BackupService.LinksLeftOutOf(b.FilePath)).OfType<LinksLeftOutNote>().FirstOrDefault();
+        LinksLeftOutNote = Backups.Select(b => BackupService.LinksLeftOutOf(b.FullPath)).OfType<LinksLeftOutNote>().FirstOrDefault();
 
-        // The room openers for every ledger tab, plus the topology's status sentence, so
-        // the active station files settle and the rooms say where they stand.
-        LedgerTabs = PageHeaderModel.LedgerSet("Backups", HomeSpine.TabDoorSub["backup"]);
-        RoomRead = _roomReads.Loaded("foundation");
-    }
-
-    /// <summary>
-    /// Loads a window backup into the current vault as a temporary profile room.
-    /// The manual master predecessor remains the fixed Clean Restore repair path.
-    /// </summary>
-    public IActionResult OnPostLoadAsProfileSession(string fileName, string name, string passphrase = "")
-    {
-        OnThisComputer = IsRequestFromServerComputer();
-        // A remote request is redirected with no message and with the profile activity cleared,
-        // before any routing is read.
-        if (!OnThisComputer)
-            return RedirectToPage(new { activity = "" });
-
-        var routing = MasterRouting();
-        var result = _autoRoutingService.LoadBackupAsProfileSession(routing, fileName, name, passphrase);
-        TempData[result.Loaded ? "Backup_Success" : "Backup_Error"] = result.Message;
-        // On success the redirect opens the newly loaded profile. On failure the activity is
-        // cleared.
-        return RedirectToPage(new { activity = result.Loaded ? result.ProfileId : "" });
+        LedgerTabs = LedgerRoomPresentation.TabsFor("foundation", "/Backup", _storageService.IsRequestScopedToPartner);
     }
 
     /// <summary>Create a backup on demand. Throttle bypassed.</summary>
@@ -303,17 +251,10 @@ public partial class BackupModel : BrimeMexPageModel
     /// </summary>
     public IActionResult OnPostRefreshRecoveryUsb()
     {
-        var replace = RecoveryCard.RefreshReceiptOf(_storageService.DataFolder, Filters.EncryptionFilters);
-        // Null means no connected USB receipt belongs to this vault, as distinct from a refresh
-        // that ran and did not complete.
-        if (replace == null)
-        {
-            TempData["Backup_Error"] = "No connected Recovery USB receipt belongs to this vault. Plug in the disk you set up on the Household vault page.";
-            return RedirectToPage();
-        }
-        // A receipt that was found but not refreshed is reported as a warning, carrying the
-        // service's own message.
-        TempData[replace.Refreshed ? "Backup_Success" : "Backup_Warning"] = replace.Message;
+        var replace = _recoveryUsb.QuickRefresh();
+        // A refresh that did not complete is reported as a warning, carrying the service's own
+        // message.
+        TempData[replace.Success ? "Backup_Success" : "Backup_Warning"] = replace.Message;
         return RedirectToPage();
     }
 
@@ -332,9 +273,9 @@ public partial class BackupModel : BrimeMexPageModel
     {
         try
         {
-            var results = _backupService.ExportAllViews();
+            var results = _allDataExports.CreateExport();
             TempData["Backup_Success"] =
-                $"Re-exported {results.Count} view(s) to {ExportDirectory}/.";
+                $"Re-exported {results.StoreCount} view(s) to {results.ZipPath}.";
         }
         catch (Exception ex)
         {
@@ -354,10 +295,9 @@ public partial class BackupModel : BrimeMexPageModel
     {
         try
         {
-            var storage = new StorageService(_storageService.DataFolder, _passphraseCache, FileFilters);
-            var export = new AllDataExportService(storage).CreateFolderExport();
+            var export = _allDataExports.CreateExport();
             TempData["Backup_Success"] =
-                $"All data exported: {export.ZipPath} ({export.FileCount} files, {export.SheetCount} workbook sheets). The unencrypted exports/ copy is excluded from backups and left untouched by restore.";
+                $"All data exported: {export.ZipPath} ({export.FileCount} files, {export.StoreCount} stores). The unencrypted exports/ copy is excluded from backups and left untouched by restore.";
         }
         catch (Exception ex)
         {
@@ -384,9 +324,7 @@ public partial class BackupModel : BrimeMexPageModel
     /// <summary>Stream one all-data export zip to the browser.</summary>
     public IActionResult OnGetDownloadAllDataExport(string fileName)
     {
-        var storage = new StorageService(_storageService.DataFolder, _passphraseCache, FileFilters);
-        var service = new AllDataExportService(storage);
-        var bytes = service.ReadBytes(fileName);
+        var bytes = _allDataExports.ReadBytes(fileName);
         if (bytes is null)
         {
             TempData["Backup_Error"] = $"That ZIP '{fileName}' was not found. The export may not have been created yet, or the file was moved or deleted.";
@@ -420,7 +358,7 @@ public partial class BackupModel : BrimeMexPageModel
         // never reaches the key lookup.
         if (!IsRequestFromServerComputer())
         {
-            TempData["Backup_Error"] = RemoteActionLock.Message("Recovery-key restore", "Release.1.29 backups needs Recovery Code Sheet input on this computer");
+            TempData["Backup_Error"] = "Recovery-key restore needs the recovery key typed on this computer itself, not through a remote link.";
             return RedirectToPage();
         }
 
@@ -439,27 +377,33 @@ public partial class BackupModel : BrimeMexPageModel
             TempData["Backup_Error"] = "That backup does not carry a recovery key this computer can use.";
             return RedirectToPage();
         }
-        var looked = RecoveryKey.From(keyText);
-        // Any outcome other than Found is mapped to its own entry message, and nothing is
-        // restored.
-        if (looked.Outcome != RecoveryKey.LookOutcome.Found)
-        {
-            TempData["Backup_Error"] = RecoveryKeyEntryCopy.MessageFor(looked.Outcome);
-            return RedirectToPage();
-        }
-        // Only the one sheet location from this backup's offer is passed, tied to that backup's
-        // own key on this computer.
-        var curve = RecoveryKeyIntake.Assemble(looked.StationId, [offer.SheetLocation], offer.KeyForCurve);
-        // Stops before any restore is attempted when the assembled key cannot open this backup
-        // here.
-        if (curve.CannotOpenHere)
-        {
-            TempData["Backup_Error"] = RecoveryKeyEntryCopy.BackupCannotOpenMessage;
-            return RedirectToPage();
-        }
-
-        return ReportRestoreOutcome(_backupService.RestoreFromDecoded(fileName, curve.Decode, confirmation));
+        return ReportRestoreOutcome(_backupService.RestoreWithRecoveryKey(fileName, keyText, confirmation));
     }
+
+    /// <summary>
+    /// Replaces the data folder with exactly the contents of the selected backup, after a safety
+    /// snapshot. The typed CLEAN RESTORE confirms it; a backup that lacks files is restored only
+    /// with the acknowledgement of what it lacks.
+    /// </summary>
+    public IActionResult OnPostCleanRestore(string fileName, string confirmation = "", string? backupPassphrase = null, List<string>? acknowledgedOmissions = null)
+    {
+        if (!string.Equals(confirmation?.Trim(), "CLEAN RESTORE", StringComparison.Ordinal))
+        {
+            TempData["Backup_Error"] = "Type CLEAN RESTORE to confirm a clean restore.";
+            return RedirectToPage();
+        }
+        var listed = _backupService.List();
+        var chosen = listed.FirstOrDefault(b => string.Equals(b.FileName, fileName, StringComparison.Ordinal));
+        var acknowledged = chosen is null ? null : BackupService.AcknowledgementFor(chosen, listed, acknowledgedOmissions);
+        return ReportRestoreOutcome(_backupService.CleanRestoreFrom(fileName, backupPassphrase, acknowledged));
+    }
+
+    /// <summary>The warning about links the newest marked backup left out; on this page the list names each one.</summary>
+    public static string LinksLeftOutWarning(LinksLeftOutNote note, bool onBackupsPage) =>
+        note.NewestUnreadable
+            ? $"{note.NewestFileName} recorded links it left out, but that record can't be read."
+            : BackupService.LinksLeftOutSentence(note.NewestFileName, note.NewestLinks).Trim()
+              + (onBackupsPage ? "" : " Backups names them.");
 
     /// <summary>
     /// Tells the viewer what a restore actually did with an encrypted overlay backup,
@@ -471,13 +415,6 @@ public partial class BackupModel : BrimeMexPageModel
     /// </summary>
     private IActionResult ReportRestoreOutcome(RestoreResult outcome)
     {
-        // The cached credentials are dropped whenever the restore got past the point where risks
-        // would block it before a snapshot, unless the restore brought a credential back itself.
-        // This runs before the success check, so a restore that fails after that point also clears
-        // the cache.
-        if (!outcome.RisksBlockedBeforeSnapshot && !outcome.CredentialRestored)
-            CredentialLockService.ForgetCachedCredentials(fresh: true);
-
         // Only the first matching branch is reported, so the order sets priority. A failure hides
         // everything else, and skipped protected files outrank a restored credential,
         // recovery-code results, set-aside unlock files and imperfect files. The plain success
@@ -487,49 +424,10 @@ public partial class BackupModel : BrimeMexPageModel
             TempData["Backup_Error"] =
                 $"Restore failed: {outcome.ErrorMessage}";
         }
-        else if (outcome.SkippedProtectedFiles > 0)
-        {
-            TempData["Backup_Warning"] =
-                $"Restored {outcome.RestoredFiles} protected local safety file(s); later import/backup snapshots, automatic-recovery key material, and Mobile sync device trust stayed in place.";
-        }
-        else if (outcome.CredentialRestored)
-        {
-            TempData["Backup_Warning"] =
-                "Restored. This backup also restored the app-lock password saved when it was made, so also restored. "
-                + "An app-lock password, license activation or other setting saved on another computer or user account "
-                + "isn't on disk here to read back, so the one on this computer was kept; use whichever is correct.";
-        }
-        else if (outcome.GuaranteedViaRecoveryCode is { Count: > 0 } guaranteed)
-        {
-            TempData["Backup_Warning"] =
-                RestoreOutcomeWords.GuaranteedViaRecoveryCode("Restored now.", guaranteed);
-        }
-        else if (outcome.MissedReplacement is { Count: > 0 } missed)
-        {
-            TempData["Backup_Warning"] =
-                RestoreOutcomeWords.MissedReplacement("Restored.", missed);
-        }
-        else if (outcome.RefusedCodes is { Count: > 0 } refused)
-        {
-            TempData["Backup_Warning"] =
-                RestoreOutcomeWords.RefusedCode("Restored.", refused);
-        }
-        else if (outcome.IsCleanRestore && outcome.RefusedUnlockFiles.Count > 0)
-        {
-            TempData["Backup_Warning"] =
-                "Restored. Clean Restore set these local files aside without deleting them; BrimeMex can restore your settings, but these can only be read again with the backup, recovery resource, or company install that made them:\n• "
-                + RestoreOutcomeWords.LostToReplacedCodes(outcome.RefusedUnlockFiles);
-        }
-        else if (outcome.IsCleanRestore && outcome.SkippedUnlockFiles.Count > 0)
-        {
-            TempData["Backup_Warning"] =
-                "Restored. Clean Restore left these local files in place because they may hold the only readable copy of an encryption code:\n• "
-                + RestoreOutcomeWords.LostToReplacedCodes(outcome.SkippedUnlockFiles);
-        }
         else if (outcome.Imperfect is { Count: > 0 } imperfect)
         {
             TempData["Backup_Warning"] =
-                RestoreOutcomeWords.Imperfectly("Restored.", imperfect);
+                "Restored." + BackupService.OmittedFilesReceiptSentence(imperfect);
         }
         else
         {
@@ -539,65 +437,5 @@ public partial class BackupModel : BrimeMexPageModel
         // On success the activity route value is set to an empty string. On failure it is null,
         // which leaves it out of the redirect's route values entirely.
         return RedirectToPage(new { activity = outcome.Success ? "" : null });
-    }
-
-    /// <summary>Stream one settings-only descriptive export to the browser.</summary>
-    public IActionResult OnGetDownloadSettingsExport(string fileName)
-    {
-        var bytes = _backupService.ReadSettingsBytes(fileName);
-        // Unlike the other downloads, a missing settings export returns 404 instead of redirecting
-        // with a message.
-        if (bytes is null) return NotFound();
-        return File(bytes, "application/zip", fileName);
-    }
-
-    /// <summary>
-    /// Creates one timestamped settings-only export from the running settings and
-    /// legacy descriptive snapshot. This is not a restore path and ignores the
-    /// regular backup automatic-backup toggle.
-    /// </summary>
-    public IActionResult OnPostExportSettingsSnapshot()
-    {
-        var result = _backupService.ExportSettingsSnapshot();
-        switch (result.Outcome)
-        {
-            case BackupOutcome.Created:
-                TempData["Backup_Success"] =
-                    $"Settings export created: {result.Path}";
-                break;
-            case BackupOutcome.NothingToBack:
-                TempData["Backup_Error"] =
-                    "Nothing to export yet. Adjust a setting or set your income and expenses first.";
-                break;
-            case BackupOutcome.Failed:
-                TempData["Backup_Error"] =
-                    $"Settings export failed: {result.ErrorMessage}";
-                break;
-        }
-        return RedirectToPage();
-    }
-
-    /// <summary>
-    /// Restores the descriptive running snapshot from a settings-only export zip.
-    /// This repopulates the Settings page for cross-machine transfer, but it does
-    /// not replace the current settings.json restore path. Post-profile recovery
-    /// restores only the export's master room.
-    /// </summary>
-    public IActionResult OnPostRestoreSettingsSnapshot(string fileName)
-    {
-        var result = _backupService.RestoreSnapshotFrom(fileName);
-        if (!result.Success)
-        {
-            TempData["Backup_Error"] =
-                $"Descriptive restore failed: {result.ErrorMessage}";
-        }
-        else
-        {
-            // Success is reported as a warning, because settings.json is deliberately left
-            // unchanged.
-            TempData["Backup_Warning"] =
-                $"Restored descriptive snapshot into Settings. Current settings.json was not changed by this export restore.";
-        }
-        return RedirectToPage();
     }
 }

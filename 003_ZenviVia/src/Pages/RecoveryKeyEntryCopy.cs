@@ -487,7 +487,7 @@ public static class RecoveryKeyEntryCopy
     public static string KeyedRestoreRefusal(KeyedRestoreResult result, string keyId) => result.Outcome switch
     {
         KeyedRestoreOutcome.NotAnAutomaticBackup => NotAnAutomaticBackup,
-        KeyedRestoreOutcome.KeyNotRecognized => KeyText(result.KeyText),
+        KeyedRestoreOutcome.KeyNotRecognized => KeyText(result.KeyParse),
         KeyedRestoreOutcome.NoRecoveryKey => NoRecoveryKeyBackup,
         KeyedRestoreOutcome.SetUpByANewerBrimeMex => SetUpByANewerBrimeMex,
         KeyedRestoreOutcome.RecoveryInformationDamaged => RecoveryInformationDamagedBackup,
@@ -729,7 +729,7 @@ public static class RecoveryKeyEntryCopy
         EncryptionMarkerRecovery.State recovery) =>
         !folderOpensHere
             ? mode == DataService.EncMode.Passphrase ? FolderOpens.WithPassphrase
-              : recovery == EncryptionMarkerRecovery.State.Applied ? FolderOpens.WithRecoveryKey
+              : recovery == EncryptionMarkerRecovery.State.Supported ? FolderOpens.WithRecoveryKey
               : FolderOpens.NotHere
             : FolderOpens.Here;
 
@@ -1020,7 +1020,7 @@ public static class RecoveryKeyEntryCopy
         switch (result.Outcome)
         {
             case KeyedRestoreOutcome.KeyNotRecognized:
-                (sentence, next) = (KeyText(result.KeyText), RecoveryKeyEntryCopy.FinishThen.RightKey);
+                (sentence, next) = (KeyText(result.KeyParse), RecoveryKeyEntryCopy.FinishThen.RightKey);
                 break;
             case KeyedRestoreOutcome.NotThisBackupsKey:
                 (sentence, next) = (NotThisBackupsKey(null), RecoveryKeyEntryCopy.FinishThen.RightKey);
@@ -1158,9 +1158,9 @@ public static class RecoveryKeyEntryCopy
 
     public static string OpensWith(DataService.EncMode mode) => mode switch
     {
-        DataService.EncMode.Automatic => "opens with this computer's sign-in",
+        DataService.EncMode.Os => "opens with this computer's sign-in",
         DataService.EncMode.Passphrase => "opens with its passphrase",
-        DataService.EncMode.None => "not encrypted",
+        DataService.EncMode.Off => "not encrypted",
         _ => "its encryption information can't be read"
     };
 
@@ -1178,7 +1178,7 @@ public static class RecoveryKeyEntryCopy
         var savedFirst = SavedFirst(safetyBackup);
         var opensText = opens switch
         {
-            DataService.EncMode.Automatic => "BrimeMex now opens this data with your sign-in here.",
+            DataService.EncMode.Os => "BrimeMex now opens this data with your sign-in here.",
             DataService.EncMode.Passphrase => unlockedWithPassphrase.GetValueOrDefault()
                 ? "The restored data is unlocked with the passphrase you entered, which is its passphrase "
                   + "from now on."

@@ -24,4 +24,7 @@ public sealed record AllDataExportResult(string ZipPath, string FileName, DateTi
     int StoreCount, int FileCount, int WarningCount);
 
 /// <summary>One export on disk.</summary>
-public sealed record AllDataExportInfo(string FileName, string FullPath, DateTime CreatedAt, long SizeBytes);
+public sealed record AllDataExportInfo(string FileName, string FullPath, DateTime CreatedAt, long SizeBytes)
+{
+    public string SizeFormatted => BackupService.FormatBytes(SizeBytes);
+}

@@ -193,6 +193,14 @@ public sealed class AllDataExportService
             snapshot.Warnings.Count);
     }
 
+    /// <summary>The bytes of one export in the export folder; null when the name is no export's or the file is gone.</summary>
+    public byte[]? ReadBytes(string fileName)
+    {
+        if (!IsExportFileName(fileName)) return null;
+        var path = Path.Combine(ExportDirectory, fileName);
+        return File.Exists(path) ? File.ReadAllBytes(path) : null;
+    }
+
     public IReadOnlyList<AllDataExportInfo> ListExports()
     {
         if (!Directory.Exists(ExportDirectory))

@@ -5,6 +5,9 @@ namespace ZenviVia.Services;
 /// <summary>What a backup run wrote.</summary>
 public sealed class BackupResult
 {
+    /// <summary>Whether a backup was made; a backup that did not start or stopped carries an <see cref="ErrorMessage"/>.</summary>
+    public BackupOutcome Outcome { get; init; } = BackupOutcome.Created;
+    public string ErrorMessage { get; init; } = "";
     public string Path { get; init; } = "";
     public string FileName { get; init; } = "";
     public DateTime CreatedAt { get; init; }
@@ -61,6 +64,16 @@ public sealed class RestoreResult
     public IReadOnlyList<string> OmittedFiles { get; init; } = Array.Empty<string>();
     /// <summary>The backup's own passphrase opened its data.</summary>
     public bool UnlockedWithBackupPassphrase { get; init; }
+    /// <summary>False when the restore stopped; <see cref="ErrorMessage"/> says why.</summary>
+    public bool Success { get; init; } = true;
+    public string ErrorMessage { get; init; } = "";
+    public int RestoredFiles => FilesRestored;
+    public bool IsCleanRestore => Mode == RestoreMode.Clean;
+    /// <summary>The files the backup lacked that the restore went on without.</summary>
+    public IReadOnlyList<string> Imperfect => OmittedFiles;
+
+    public static RestoreResult Failed(string fileName, RestoreMode mode, string message) =>
+        new() { RestoredFrom = fileName, Mode = mode, Success = false, ErrorMessage = message };
 }
 
 /// <summary>A restore that stopped, with the safety backup it made first (if any).</summary>
@@ -155,3 +168,6 @@ public sealed record KeyedRestoreExits(
     public bool OmissionsUnconfirmed => ArchiveOmissionsUnknown;
     public bool HoldsTheSnapshot => MayHoldTheSnapshot;
 }
+
+/// <summary>Whether "back up now" made a backup, had nothing to back up, or failed.</summary>
+public enum BackupOutcome { Created, NothingToBack, Failed }

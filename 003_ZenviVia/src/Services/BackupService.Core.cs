@@ -126,6 +126,7 @@ public partial class BackupService
     private readonly ILogger<BackupService> _log;
     private readonly MobileSyncMutationGate _mobileSyncMutationGate;
     private readonly TimeProvider _clock;
+    private readonly PreferencesService? _preferences;
 
     /// <summary>Test seams: each is called at the step its name gives.</summary>
     internal Action? WaitingForDataFolderLease { get; set; }
@@ -135,8 +136,9 @@ public partial class BackupService
     internal Action<string>? ArchiveEvidenceHashed { get; set; }
 
     public BackupService(DataService data, ILogger<BackupService> log, MobileSyncMutationGate mobileSyncMutationGate,
-        TimeProvider? clock = null)
+        TimeProvider? clock = null, PreferencesService? preferences = null)
     {
+        _preferences = preferences;
         _data = data ?? throw new ArgumentNullException(nameof(data));
         _log = log ?? throw new ArgumentNullException(nameof(log));
         _mobileSyncMutationGate = mobileSyncMutationGate ?? throw new ArgumentNullException(nameof(mobileSyncMutationGate));
@@ -831,6 +833,8 @@ public sealed class BackupInfo
     /// <summary>The digest a restore without this backup's omitted files must be confirmed with; null when it omits nothing by name.</summary>
     public string? OmissionToken => SkippedFilesFullyNamed && SkippedFiles is { Count: > 0 } skipped
         ? BackupService.OmissionAcknowledgementToken(FileName, skipped) : null;
+    /// <summary>The backup can't name all it lacks, so no acknowledgement can cover it and Clean Restore refuses it.</summary>
+    public bool CleanRestoreRefusedOutright => !SkippedFilesFullyNamed;
 }
 
 /// <summary>The links-left-out record a backup carries in its archive comment.</summary>

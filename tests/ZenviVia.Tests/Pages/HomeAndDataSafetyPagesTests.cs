@@ -27,6 +27,7 @@ public class HomeAndDataSafetyPagesTests(AppFactory app) : IClassFixture<AppFact
 
     [Theory]
     [InlineData("/DataHealth")]
+    [InlineData("/Backup")]
     [InlineData("/Setup")]
     [InlineData("/Settings")]
     [InlineData("/Accept")]

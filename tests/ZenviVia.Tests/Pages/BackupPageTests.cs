@@ -1,0 +1,57 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>/Backup from the running app, exploring the example household: back up now, restore it, and a restore that can't.</summary>
+public class BackupPageTests(AppFactory app) : IClassFixture<AppFactory>
+{
+    private readonly HttpClient _client = app.NoRedirectClient();
+
+    private DataService Explore()
+    {
+        var data = app.Services.GetRequiredService<DataService>();
+        if (app.Services.GetRequiredService<ExploreModeService>().CanStartExploring)
+            Assert.True(data.StartExploreInIsolatedFolder().Success);
+        return data;
+    }
+
+    /// <summary>Posts a form of the page the way the browser does (with the page's antiforgery token) and opens where it sends the user.</summary>
+    private async Task<string> Post(string handler, params (string, string)[] fields)
+    {
+        string page = await _client.GetStringAsync("/Backup");
+        string token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var form = fields.Append(("__RequestVerificationToken", token)).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2));
+        var response = await _client.PostAsync("/Backup?handler=" + handler, new FormUrlEncodedContent(form));
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        return await _client.GetStringAsync(response.Headers.Location!.OriginalString);
+    }
+
+    [Fact]
+    public async Task BackupNowIsListedAndRestoringItBringsTheDataBack()
+    {
+        var data = Explore();
+        string page = await Post("BackupNow");
+        Assert.Contains("Backup created", page);
+        string fileName = Assert.Single(app.Services.GetRequiredService<BackupService>().ListBackups(), b => !b.IsSafetyBackup).FileName;
+        Assert.Contains(fileName, page);
+
+        string accounts = Path.Combine(data.DataFolder, "accounts.csv");
+        string before = File.ReadAllText(accounts);
+        File.WriteAllText(accounts, "AccountId,AccountName\n");
+        page = await Post("Restore", ("fileName", fileName));
+
+        Assert.Contains("Restored.", page);
+        Assert.Equal(before, File.ReadAllText(accounts));
+    }
+
+    [Fact]
+    public async Task RestoringFromAMissingFileSaysItFailed()
+    {
+        Explore();
+        string page = await Post("Restore", ("fileName", "brimemex-backup-20200101-000000.zip"));
+        Assert.Contains("Restore failed", page);
+    }
+}
