@@ -184,12 +184,12 @@ public class BackdoorRothModel(DataService data) : PageModel
             ContributionAfterYearEnd, rate);
         // Writes back what the math used, so the form shows it: in example mode Contribution
         // becomes the limit and ConversionAmount becomes the default conversion.
-        Contribution = Result.Contribution;
-        PriorBasis = Result.PriorBasis;
-        YearEndValue = Result.Line6YearEndValue;
-        OtherDistributions = Result.OtherDistributions;
-        ContributionAfterYearEnd = Result.ContributionAfterYearEnd;
-        ConversionAmount = Result.ConversionAmount;
+        Contribution = Result.Value.Contribution;
+        PriorBasis = Result.Value.PriorBasis;
+        YearEndValue = Result.Value.Line6YearEndValue;
+        OtherDistributions = Result.Value.OtherDistributions;
+        ContributionAfterYearEnd = Result.Value.ContributionAfterYearEnd;
+        ConversionAmount = Result.Value.ConversionAmount;
         // Compares the contribution actually used. In example mode that equals IraLimit, so the
         // worked example is never flagged.
         OverLimit = contribution > IraLimit;

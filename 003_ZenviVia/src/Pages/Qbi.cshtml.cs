@@ -79,7 +79,7 @@ public class QbiModel : PageModel
     public bool SstbFromTaxReady { get; private set; }
     public bool SstbUnsureInTaxReady { get; private set; }
     public bool TaxableIncomeIsExample { get; private set; }
-    public QbiDeductionResult Result { get; private set; } = null!;
+    public QbiDeductionResult Result { get; private set; }
 
     public bool TaxValueKnown { get; private set; }
     public QbiTaxValue? TaxValue { get; private set; }
@@ -181,7 +181,7 @@ public class QbiModel : PageModel
             PrefillLine31 = Math.Max(0m, _data.GetScheduleCReport(TaxYear).NetProfit);
             if (PrefillLine31 > 0m)
                 PrefillHalfSeDeduction = _data.GetSelfEmploymentTaxSummary(TaxYear)
-                    .Result.OneHalfDeduction;
+                    .Result?.OneHalfDeduction ?? 0m;
             prefillLine31 = Math.Max(0m, PrefillLine31 - PrefillHalfSeDeduction);
         }
 
@@ -280,8 +280,9 @@ public class QbiModel : PageModel
                 MidpointRounding.AwayFromZero);
             // The state estimate uses the repository's rate assumption, passed
             // as a percent; the state's conformity decides the number.
-            StateTaxValue = QbiTaxValueMath.Compute(
-                TaxValue.Value, (StateRateAssumption?.Rate ?? 0m) * 100m, StateTreatment);
+            StateTaxValue = StateTreatment is { } stateTreatment
+                ? QbiTaxValueMath.Compute(TaxValue.Value, (StateRateAssumption?.Rate ?? 0m) * 100m, stateTreatment)
+                : null;
         }
 
         // The resolved inputs are written back so the form shows the values that were actually

@@ -89,7 +89,7 @@ public class SCorpModel : PageModel
     /// </summary>
     public bool WageExceedsProfit => !NeedsWage && Result.PassThroughLoss > 0;
     public bool ShowBreakEven => !NeedsWage && Result.GrossAnnualBenefit > 0;
-    public SCorpComparisonResult Result { get; private set; } = null!;
+    public SCorpComparisonResult Result { get; private set; }
 
     public ProvenanceInfo Receipt { get; private set; } = null!;
 
@@ -104,7 +104,7 @@ public class SCorpModel : PageModel
             "Your sole-prop vs S-corp comparison, modeled against the year's law table: Schedule SE (SECA) on the whole profit vs FICA on the wage, the half-SE vs employer-FICA deduction, and the §199A/QBI deduction each structure earns.",
             TaxRules.Year.ToString(),
             CalcResult.LawVersionFor(TaxRules.Year),
-            isExample: _data.IsDemoData(),
+            isDemo: _data.IsDemoData(),
             "The CPA receipt cards below carry the full line-by-line trail.",
             new[]
             {
