@@ -92,7 +92,7 @@ public class ActionsModel(DataService data, AppClock? clock = null) : PageModel
         HasNarrative = _data.DataFileExists("actions-narrative.md");
         if (HasNarrative)
         {
-            NarrativeHtml = MarkdownRenderService.ReadMarkdownAsHtml(_data, "actions-narrative.md");
+            NarrativeHtml = _data.ReadMarkdownAsHtml("actions-narrative.md");
         }
     }
 

@@ -256,9 +256,9 @@ public class CashFlowModel : PageModel
                                        string.Equals(c.BusinessPersonal, Scope, StringComparison.OrdinalIgnoreCase);
 
         HasLedgerRows = _data.HasAnyTransactions();
-        ActualIncomeBreakdown   = _data.BuildSummaryFromTransactions(type: "Income",  monthsLookback: Months, referenceDate: DateTime.Today);
-        ActualSpendingBreakdown = _data.BuildSummaryFromTransactions(type: "Expense", monthsLookback: Months, referenceDate: DateTime.Today);
-        AverageBasis = _data.GetAverageMonthBasis(referenceDate: DateTime.Today);
+        ActualIncomeBreakdown   = _data.BuildSummaryFromTransactions(type: "Income",  monthsLookback: Months, asOf: DateTime.Today);
+        ActualSpendingBreakdown = _data.BuildSummaryFromTransactions(type: "Expense", monthsLookback: Months, asOf: DateTime.Today);
+        AverageBasis = _data.GetAverageMonthBasis(today: DateTime.Today);
 
         var incomeRows = ActualIncomeBreakdown.Rows.Where(InScope).ToList();
         var spendRows  = ActualSpendingBreakdown.Rows.Where(InScope).ToList();
@@ -329,11 +329,11 @@ public class CashFlowModel : PageModel
 
     private void LoadGapView()
     {
-        var actualSummary = _data.BuildSummaryFromTransactions(type: "Expense", monthsLookback: Months, referenceDate: DateTime.Today);
-        var incomeSummary = _data.BuildSummaryFromTransactions(type: "Income",  monthsLookback: Months, referenceDate: DateTime.Today);
+        var actualSummary = _data.BuildSummaryFromTransactions(type: "Expense", monthsLookback: Months, asOf: DateTime.Today);
+        var incomeSummary = _data.BuildSummaryFromTransactions(type: "Income",  monthsLookback: Months, asOf: DateTime.Today);
         Flags = _data.LoadGapFlags();
 
-        var averageBasis = _data.GetAverageMonthBasis(referenceDate: DateTime.Today);
+        var averageBasis = _data.GetAverageMonthBasis(today: DateTime.Today);
 
         var catsAll = actualSummary.Categories.Values
             .Where(c => string.Equals(c.BusinessPersonal, Scope, StringComparison.OrdinalIgnoreCase))
@@ -430,7 +430,7 @@ public class CashFlowModel : PageModel
             ? txAll.Where(t => string.Equals(t.Usage, "Personal", StringComparison.OrdinalIgnoreCase)).ToList()
             : txAll.Where(t => !string.Equals(t.Usage, "Personal", StringComparison.OrdinalIgnoreCase)).ToList();
 
-        var allRecurring = _data.DetectRecurring(filtered, minOccurrences: 3, amountTolerance: 0.15m);
+        var allRecurring = _data.DetectRecurring(filtered, minMonths: 3, amountTolerance: 0.15m);
         // Only tokens of four or more characters count, so short words do not hide a recurring
         // charge as already planned.
         var estKeywords = estimates
@@ -506,7 +506,7 @@ public class CashFlowModel : PageModel
             targetMonth = targetMonth.AddMonths(-1);
         }
 
-        var expenseSummary = _data.BuildSummaryFromTransactions(type: "Expense", monthsLookback: 15, referenceDate: DateTime.Today);
+        var expenseSummary = _data.BuildSummaryFromTransactions(type: "Expense", monthsLookback: 15, asOf: DateTime.Today);
         var rows = new List<CashFlowBandRow>();
         var shortHistoryCount = 0;
 
@@ -693,9 +693,9 @@ public class CashFlowModel : PageModel
 
     private CashFlowActualRun BuildRecentActualRun(int monthsLookback, DateTime today)
     {
-        var income = _data.BuildSummaryFromTransactions(type: "Income", monthsLookback: monthsLookback, referenceDate: today);
-        var spending = _data.BuildSummaryFromTransactions(type: "Expense", monthsLookback: monthsLookback, referenceDate: today);
-        var completeMonths = _data.GetAverageMonthBasis(referenceDate: today);
+        var income = _data.BuildSummaryFromTransactions(type: "Income", monthsLookback: monthsLookback, asOf: today);
+        var spending = _data.BuildSummaryFromTransactions(type: "Expense", monthsLookback: monthsLookback, asOf: today);
+        var completeMonths = _data.GetAverageMonthBasis(today: today);
 
         // Only whole months that carry income or spending rows in this scope enter the run, so a
         // part month cannot pull the averages down.
@@ -764,24 +764,24 @@ public class CashFlowModel : PageModel
         {
             "actual" => ProvenanceBadge.ForDerived(
                 $"Averages transactions over the selected {Months}-month window. Transfers are left out, and so are rows you excluded from budgets and reports; an older imported exclusion flag hides spending only, so income carrying one still counts.",
-                latestTransactionDate: latestVisible,
+                asOf: latestVisible,
                 today: today,
-                isDemoData: isDemoData,
-                inputs: ["category income flags decide what counts as income"]) with
+                isDemo: isDemoData,
+                caveats: ["category income flags decide what counts as income"]) with
             { StaleHint = staleHint },
             "gap" => ProvenanceBadge.ForEstimated(
                 $"Compares the hand-curated recurring plan in {EstFile} with actual transactions over the selected {Months}-month window.",
-                latestTransactionDate: Scope.Equals("All", StringComparison.OrdinalIgnoreCase) ? null : latestVisible,
+                asOf: Scope.Equals("All", StringComparison.OrdinalIgnoreCase) ? null : latestVisible,
                 today: today,
-                isDemoData: isDemoData,
-                inputs: new[] { "plan rows are estimates you maintain", "actuals come from transactions in the selected scope" }) with
+                isDemo: isDemoData,
+                caveats: new[] { "plan rows are estimates you maintain", "actuals come from transactions in the selected scope" }) with
             { StaleHint = staleHint },
             _ => ProvenanceBadge.ForEstimated(
                 $"Recurring totals come from active rows in {EstFile}. Room to direct also includes tracked debt minimums not covered by recognized plan entries, then subtracts money kept ready: the higher of upcoming dated obligations or the reserve from cash-flow-settings.csv (or its local default). Tracked debt sources: {string.Join("; ", CashAfterExpenses.DebtTargets.Where(t => t.MinimumPayment > 0).Select(t => t.ProvenanceSourceDescription).Distinct().DefaultIfEmpty("none recorded"))}.",
-                latestTransactionDate: null,
+                asOf: null,
                 today: today,
-                isDemoData: isDemoData,
-                inputs: new[] { "paused, cancelled, and excluded recurring rows do not count", "variable spending is a planning estimate, not a bank-sync feed", "A plan item's name must match a recognized payment label for exactly one tracked debt, such as the full debt name followed by 'payment'. Shortened or ambiguous names may not link, leaving the payment in both recurring expenses and the additional minimums. Review existing entries before adding another payment; linked payments count once." }),
+                isDemo: isDemoData,
+                caveats: new[] { "paused, cancelled, and excluded recurring rows do not count", "variable spending is a planning estimate, not a bank-sync feed", "A plan item's name must match a recognized payment label for exactly one tracked debt, such as the full debt name followed by 'payment'. Shortened or ambiguous names may not link, leaving the payment in both recurring expenses and the additional minimums. Review existing entries before adding another payment; linked payments count once." }),
         };
     }
 

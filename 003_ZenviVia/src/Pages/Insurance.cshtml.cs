@@ -110,19 +110,16 @@ public class InsuranceModel : PageModel
             // The household income is treated as W-2 wages only, with no self-employment, pension
             // or S-corp income and no child credits, so the rate is an estimate for the next wage
             // dollar.
-            MarginalRateResult rateResult = MarginalStackMath.RateForNextDollar(
+            SegmentRate rateResult = MarginalStackMath.RateForNextDollar(
                 MarginalIncomeType.OrdinaryEarned,
-                anchorGross: tax.AnnualHouseholdIncome,
-                wages: tax.AnnualHouseholdIncome,
-                selfEmploymentNet: 0m,
-                pensionTotal: 0m,
-                scorpTotal: 0m,
+                annualHouseholdIncome: tax.AnnualHouseholdIncome,
+                currentMagi: tax.AnnualHouseholdIncome,
+                netInvestmentIncome: 0m,
+                earnedIncomeYtd: tax.AnnualHouseholdIncome,
+                scheduleCNetProfit: 0m,
                 filing: filing,
                 stateCode: tax.StateCode,
-                year: DateTime.Today.Year,
-                dependentChildrenUnder17: 0,
-                deductionOverride: null,
-                itemize: null);
+                taxYear: DateTime.Today.Year);
             // The local copy feeds the disability gap; the property exposes the same value to the
             // page only when a rate was computed.
             gapMarginalRatePct = rateResult.TotalRatePct;

@@ -40,10 +40,10 @@ public class ReadinessModel : PageModel
     /// </summary>
     public static string StatusClass(ReadinessStatus status) => status switch
     {
-        ReadinessStatus.WorkflowPresent => "strong",
-        ReadinessStatus.PartialCoverage => "partial",
-        ReadinessStatus.NeedsSourceData => "needs",
-        ReadinessStatus.HouseholdChoice => "optional",
+        ReadinessStatus.Strong => "strong",
+        ReadinessStatus.Partial => "partial",
+        ReadinessStatus.NeedsData => "needs",
+        ReadinessStatus.Optional => "optional",
         _ => "partial",
     };
 

@@ -64,7 +64,7 @@ public class SpendingModel : PageModel
     public static bool IsSpendingSpike(CategoryStats category, DateTime month) => category.AtMonth(month) >= 200 && category.StdDev > 0 && (category.AtMonth(month) - category.Mean) / category.StdDev >= 2m;
 
     public LedgerTabsModel LedgerTabs { get; private set; } =
-        LedgerRoomPresentation.TabsFor("money", "/Spending", viewingPartnerSnapshot: false);
+        LedgerRoomPresentation.TabsFor("money", "/Spending", partnerScoped: false);
 
     public LedgerRoomRead RoomRead { get; private set; } = LedgerRoomRead.Empty;
     public OpeningPathViewModel RoomPath { get; private set; } = OpeningPathViewModel.Empty;
@@ -117,7 +117,7 @@ public class SpendingModel : PageModel
             ? scopeMonths
             : Summary.Months;
 
-        var scoped = CategorySummaryWholeMonths.WholeMonthSpendingStats(Summary, AverageBasis);
+        IEnumerable<CategoryStats> scoped = CategorySummaryWholeMonths.WholeMonthSpendingStats(Summary, AverageBasis);
         if (!string.Equals(Scope, "All", StringComparison.OrdinalIgnoreCase))
             scoped = scoped.Where(c => string.Equals(c.BusinessPersonal, Scope, StringComparison.OrdinalIgnoreCase));
         ScopedCategories = scoped.OrderByDescending(c => c.Total).ToList();
@@ -147,7 +147,7 @@ public class SpendingModel : PageModel
         if (averageMonthTotals.Count > 1) PreviousWholeMonth = averageMonthTotals[^2];
 
         var merchantSummary = _data.BuildMerchantSummary(Months);
-        var merchants = merchantSummary.Merchants;
+        IEnumerable<MerchantStat> merchants = merchantSummary.Merchants;
         if (!string.Equals(Scope, "All", StringComparison.OrdinalIgnoreCase))
             merchants = merchants.Where(m => string.Equals(m.BusinessPersonal, Scope, StringComparison.OrdinalIgnoreCase));
         else

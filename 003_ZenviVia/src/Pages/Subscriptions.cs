@@ -36,7 +36,7 @@ public class SubscriptionsModel : PageModel
             asOf: latestUnreviewed,
             today: DateTime.Today,
             isDemo: _data.IsDemoData(),
-            cadenceContrasts:
+            caveats:
             [
                 "Each bill is annualized at its own cadence — monthly ×12, quarterly ×4, yearly ×1 — never a blind monthly ×12.",
                 "Freshness is your longest-unreviewed active subscription — if any has never been reviewed, no date shows until you \"Mark reviewed\"."

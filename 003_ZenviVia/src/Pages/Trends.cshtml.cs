@@ -25,10 +25,10 @@ public class TrendsModel(DataService data) : PageModel
   public AverageMonthBasis AverageBasis { get; private set; } = new(DateTime.Today, null, null);
   /// <summary>Whole-month average of one stream on the current averaging basis.</summary>
   public decimal IncomeAverage(CategoryStats stream) =>
-    CategorySummaryWholeMonths.WholeMonthOwnAverage(stream, AverageBasis).Average;
+    CategorySummaryWholeMonths.WholeMonthOwnAverage(stream, AverageBasis).Monthly;
   /// <summary>How many months that average is based on, for the card footer.</summary>
   public int IncomeAverageMonths(CategoryStats stream) =>
-    CategorySummaryWholeMonths.WholeMonthOwnAverage(stream, AverageBasis).WholeMonths;
+    CategorySummaryWholeMonths.WholeMonthOwnAverage(stream, AverageBasis).Months;
   /// <summary>Short sentence about months left out of one scope, for an average's card footer; empty when none were.</summary>
   public string PartMonthsNote(string scope, IEnumerable<DateTime> months) => AverageBasis.LeftOutSentence(months, scope);
   /// <summary>The left-out-months note for the Personal and Business income averages, combined.</summary>

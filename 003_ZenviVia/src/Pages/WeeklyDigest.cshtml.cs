@@ -100,7 +100,7 @@ public class WeeklyDigestModel(DataService data) : PageModel
         if (householdSpending.Count > 0)
             NetProvenance = ProvenanceBadge.ForDerived(
                 "Money in minus money out for household transactions dated in the last 7 days, today included. Business money, transfers between your accounts, owner's draws, card payments and rows you've excluded are left out. Money in and money out net together, so they aren't broken out into source rows.",
-                housePeriod: householdSpending.Max(t => t.Date), now: DateTime.Today, demoData: _data.IsDemoData());
+                asOf: householdSpending.Max(t => t.Date), today: DateTime.Today, isDemo: _data.IsDemoData());
 
         // Only negative amounts count as spending. Categories group case-insensitively, so
         // differently cased names merge under the first spelling seen, and Spent is the positive
