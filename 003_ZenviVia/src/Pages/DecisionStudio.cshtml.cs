@@ -58,7 +58,7 @@ public class DecisionStudioModel(DataService data, BiggestLeverService lever) : 
         // The fixed seed gives every plan the same random draws, so the comparison repeats
         // exactly. The provenance text below quotes both 1000 and seed 42, so change them
         // together.
-        var monteCarlo = data.RunMonteCarlo(Inputs, iterations: 1000, seed: 42);
+        var monteCarlo = data.RunMonteCarlo(Inputs, trials: 1000, seed: 42);
         var valley = data.ComputeTaxValley(Inputs);
         var aca = data.ComputeAca(Inputs);
         var isDemo = data.IsDemoData();

@@ -49,7 +49,7 @@ public class StrategyModel : PageModel
         // Checking for the file first keeps a missing doc from ever reaching the renderer, so the
         // view gets "" and shows its empty state.
         if (!System.IO.File.Exists(System.IO.Path.Combine(_data.DataFolder, fileName))) return "";
-        var html = MarkdownRenderService.ReadMarkdownAsHtml(_data, fileName);
+        var html = _data.ReadMarkdownAsHtml(fileName);
         // Every h1 is demoted, not only the first, and its attributes are kept. Closing tags are
         // swapped in a separate pass because the opening pattern does not match them.
         return Regex.Replace(Regex.Replace(html, "<h1(?<attrs>[^>]*)>", "<h2${attrs}>", RegexOptions.IgnoreCase),
