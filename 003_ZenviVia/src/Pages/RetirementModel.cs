@@ -458,7 +458,7 @@ public class RetirementModel : PageModel
         }, "retirement-401k-history.csv");
         // Saving to an existing quarter-end date replaces that row, so the message names the date
         // rather than a total.
-        K401HistorySuccessMessage = outcome == DataService.K401QuarterSaveOutcome.Overwrite
+        K401HistorySuccessMessage = outcome == DataService.K401QuarterSaveOutcome.Replaced
             ? $"✓ Replaced existing row for {when}."
             : $"✓ Added new row for {when} ({total:C0} total).";
         return RedirectToPage();
@@ -528,8 +528,8 @@ public class RetirementModel : PageModel
         // upside. Otherwise both mirrors stay null.
         if (ShowRsuUpside && HasRsuUpside)
         {
-            ProjectionUpside = _data.ProjectRetirement(Inputs, rsuUpsideEnabled: true);
-            MonteCarloUpside = _data.RunMonteCarlo(Inputs, rsuUpsideEnabled: true);
+            ProjectionUpside = _data.ProjectRetirement(Inputs, includeRsuUpside: true);
+            MonteCarloUpside = _data.RunMonteCarlo(Inputs, includeRsuUpside: true);
         }
 
         PrimaryClaimScenarios = _data.RunClaimScenarios(Inputs, new[] { 62, 67, 70 });
@@ -606,6 +606,6 @@ public class RetirementModel : PageModel
         var today = accounts.LiquidTotal + accounts.RetirementTotal + accounts.RealEstateTotal
                   - accounts.LoanTotal - credit.TotalBalance;
         return OpeningPath.Build(_data.LoadNetWorthTrend(), MonteCarlo, today, DateTime.Today,
-            OpeningPathWindow.Probable, Inputs.PlanningAge);
+            OpeningPathWindow.Full, Inputs.PlanningAge);
     }
 }
