@@ -448,6 +448,9 @@ public static class AppSignalService
     private static void AddMoneySignals(List<AppSignal> signals, AppSignalContext context)
     {
         var review = context.TransactionReview;
+        // A context built without a transaction review (the Action Queue's own read) carries no
+        // money signals.
+        if (review is null) return;
         var transactionsHref = VisibleHref("/Import", context.PartnerScoped, "/WeeklyDigest");
         // With zero transactions this is the only Money signal. The early return skips the
         // staleness, uncategorized and budget checks, since all of them would read from an empty
