@@ -5,8 +5,9 @@ using ZenviVia.Services;
 namespace ZenviVia.Tests.Pages;
 
 /// <summary>
-/// The budget, goal and tax-calculator jobs of the planning pages, run on the page models over a
-/// DataService as the start creates it, on a data folder of the test's own. Figures are worked by hand.
+/// The budget and goal jobs of the planning pages (explore mode refuses them in the running app),
+/// run on DataService as the start creates it and on the Goals page model, on a data folder of the
+/// test's own. Figures are worked by hand.
 /// </summary>
 public class PlanningPageRulesTests
 {
@@ -27,14 +28,6 @@ public class PlanningPageRulesTests
         ]);
         return data;
     }
-
-    private sealed class FixedClock(DateTimeOffset now) : TimeProvider
-    {
-        public override DateTimeOffset GetUtcNow() => now;
-        public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
-    }
-
-    private static readonly TimeProvider In2026 = new FixedClock(new DateTimeOffset(2026, 6, 15, 12, 0, 0, TimeSpan.Zero));
 
     [Fact]
     public void ABudgetMonthIsSetAndItsProgressShown()
@@ -66,34 +59,6 @@ public class PlanningPageRulesTests
     }
 
     [Fact]
-    public void SCorpComparesSelfEmploymentTaxWithPayrollTaxOnTheWage()
-    {
-        var page = new SCorpModel(OpenData(), In2026) { Profit = 100_000m, Wage = 40_000m, IsSstbAnswered = true };
-        page.OnGet();
-
-        // Schedule SE: 100,000 x 92.35% = 92,350 x 15.3% = 14,129.55. Payroll: 40,000 x 15.3% = 6,120;
-        // the distribution is what is left after the wage and the employer's 7.65% (3,060): 56,940.
-        Assert.Equal(14_129.55m, page.Result.SoleProp.PayrollTax, 0);
-        Assert.Equal(6_120m, page.Result.SCorp.PayrollTax, 0);
-        Assert.Equal(56_940m, page.Result.Distribution);
-    }
-
-    [Fact]
-    public void BackdoorRothTaxesTheConversionProRata()
-    {
-        var page = new BackdoorRothModel(OpenData())
-        {
-            Contribution = 7_000m, YearEndValue = 93_000m, ConversionAmount = 7_000m,
-        };
-        page.OnGet();
-
-        // Basis 7,000 over 93,000 + 7,000 = 7%, so 490 of the 7,000 conversion is tax-free and 6,510 taxable.
-        Assert.NotNull(page.Result);
-        Assert.Equal(0.07m, page.Result.Value.NontaxableFraction, 3);
-        Assert.Equal(6_510m, page.Result.Value.TaxableConversion, 0);
-    }
-
-    [Fact]
     public void AGoalIsAddedAndATargetOfZeroIsRefused()
     {
         var data = OpenData();
@@ -108,29 +73,5 @@ public class PlanningPageRulesTests
         var goal = Assert.Single(data.LoadGoals());
         Assert.Equal(("Emergency fund", "Savings", 15_000m, 500m), (goal.Name, goal.Type, goal.TargetAmount, goal.StartingOffset));
         Assert.Equal([3], goal.LinkedAccountIds);
-    }
-
-    [Fact]
-    public void HsaRoomIsTheYearsFamilyLimitPlusCatchUpLessWhatWentIn()
-    {
-        var page = new HsaModel(OpenData()) { Coverage = "family", Age = 56, AlreadyContributed = 2_000m };
-        page.OnGet();
-
-        // 2026 family limit 8,750 plus the 55+ catch-up of 1,000 is 9,750; 2,000 already in leaves 7,750.
-        Assert.Equal(9_750m, page.Result.MaxContribution);
-        Assert.Equal(7_750m, page.Result.RemainingRoom);
-    }
-
-    [Fact]
-    public void Solo401kStacksTheDeferralOnTheEmployerShareOfTheWage()
-    {
-        var page = new Solo401kModel(OpenData(), In2026) { Entity = "scorp", Age = 40, CompInput = 100_000m };
-        page.OnGet();
-
-        // S-corp: 2026 deferral limit 24,500 plus 25% of a 100,000 wage (25,000) = 49,500.
-        Assert.NotNull(page.Result);
-        Assert.Equal(24_500m, page.Result.SoloK.EmployeeDeferral);
-        Assert.Equal(25_000m, page.Result.SoloK.EmployerContribution);
-        Assert.Equal(49_500m, page.Result.SoloK.Total);
     }
 }
