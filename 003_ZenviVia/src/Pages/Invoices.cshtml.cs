@@ -582,15 +582,15 @@ public class InvoicesModel : Microsoft.AspNetCore.Mvc.RazorPages.PageModel
         NeedsIncomeMatchCount = Invoices.Count(i => i.NeedsDepositMatch);
 
         RoomRead = LedgerRoomPresentation.BuildBusinessRead(new BusinessRoomMetrics(
-            HasOutputs: AllDocuments.Count > 0 || Clients.Count > 0 || RecurringTemplates.Count > 0,
-            OutstandingTotal: OutstandingTotal,
-            OutputsAwaitingMoney: SentCount + PartialCount,
-            OverdueOutputs: OverdueCount,
-            BlockedOutputs: 0,
-            HeldOutputs: 0,
-            RecurringDue: RecurringDueCount,
-            FaithfulnessQuestions: NeedsIncomeMatchCount,
-            ReadLimitedByReport: false));
+            HasAnyActivity: AllDocuments.Count > 0 || Clients.Count > 0 || RecurringTemplates.Count > 0,
+            OutstandingReceivables: OutstandingTotal,
+            OpenReceivableCount: SentCount + PartialCount,
+            OverdueInvoiceCount: OverdueCount,
+            ReadinessCount: -1,
+            AttentionCount: 0,
+            RecurringDraftsDue: RecurringDueCount,
+            PaidInvoicesNeedingDepositMatch: NeedsIncomeMatchCount,
+            ReadinessKnown: false));
 
         ActiveKind = InvoiceKind.Normalize(kind);
         // The filter is checked against the kind. A filter valid only for the other kind, such as

@@ -74,4 +74,19 @@ public class PlanningPageRulesTests
         Assert.Equal(("Emergency fund", "Savings", 15_000m, 500m), (goal.Name, goal.Type, goal.TargetAmount, goal.StartingOffset));
         Assert.Equal([3], goal.LinkedAccountIds);
     }
+
+    [Fact]
+    public void AMonthlyCloseSharesTheCardBalanceAcrossItsTransfersByAmount()
+    {
+        var data = OpenData();
+        data.SaveBalanceTransfer(new BalanceTransfer { ToCardLast4 = "4321", ToCardName = "Blue Card", Amount = 3_000m, TransferDate = new DateTime(2026, 1, 5), PromoEndDate = new DateTime(2027, 1, 5) });
+        data.SaveBalanceTransfer(new BalanceTransfer { ToCardLast4 = "4321", ToCardName = "Blue Card", Amount = 1_000m, TransferDate = new DateTime(2026, 2, 5), PromoEndDate = new DateTime(2027, 2, 5) });
+        data.SaveBalanceTransfer(new BalanceTransfer { ToCardLast4 = "9999", ToCardName = "Green Card", Amount = 500m, TransferDate = new DateTime(2026, 2, 5), PromoEndDate = new DateTime(2027, 2, 5) });
+
+        data.RefreshBalanceTransferBalancesForCard("4321", 2_000m, "balance-transfers.csv", "Blue Card");
+
+        // 2,000 shared 3:1 by amount: 1,500 and 500; the other card's transfer keeps its 500.
+        var balances = data.LoadBalanceTransfers(wholeHousehold: true).Where(b => b.BTId > 0).OrderBy(b => b.BTId).Select(b => b.CurrentBalance);
+        Assert.Equal([1_500m, 500m, 500m], balances);
+    }
 }
