@@ -212,7 +212,7 @@ public class ReportsModel : PageModel
         {
             BusinessReports = _businessReports.BuildAnnual(BusinessReportYear);
         }
-        BalanceTransfers = _data.LoadBalanceTransfers("balance-transfers.csv", activeOnly: false);
+        BalanceTransfers = _data.LoadBalanceTransfers("balance-transfers.csv");
         // Active means not done and still carrying a positive balance; BalanceTransfers keeps the
         // full list.
         ActiveBalanceTransfers = BalanceTransfers.Where(b => !b.IsDone && b.CurrentBalance > 0m).ToList();
@@ -224,7 +224,7 @@ public class ReportsModel : PageModel
             .FirstOrDefault();
         BalanceTransferProjectedAtCliff = ActiveBalanceTransfers.Sum(b => b.ProjectedBalanceAtPromoEnd);
         BalanceTransferFirstYearInterest = ActiveBalanceTransfers.Sum(b => b.CliffTwelveMonthInterest);
-        GoalProgresses = _data.ComputeGoalProgresses(activeOnly: false, partnerContext: _data.CurrentPartnerShortName);
+        GoalProgresses = _data.ComputeGoalProgresses(includeArchived: true, partnerShortName: _data.CurrentPartnerShortName);
         RetirementInputs = _data.LoadRetirementInputs();
 
         // Partner scope carries no tax context (the page itself never shows it).
@@ -269,7 +269,7 @@ public class ReportsModel : PageModel
         {
             // Month-to-date window: first of the AsOf month through AsOf itself.
             var monthStart = new DateTime(Change.AsOf.Year, Change.AsOf.Month, 1);
-            return SavedReportLinks.Transactions(from: monthStart, until: Change.AsOf, flow: "money-in");
+            return SavedReportLinks.Transactions(since: monthStart, until: Change.AsOf, flow: "money-in");
         }
     }
 
@@ -278,12 +278,12 @@ public class ReportsModel : PageModel
         get
         {
             var monthStart = new DateTime(Change.AsOf.Year, Change.AsOf.Month, 1);
-            return SavedReportLinks.Transactions(from: monthStart, until: Change.AsOf, flow: "money-out");
+            return SavedReportLinks.Transactions(since: monthStart, until: Change.AsOf, flow: "money-out");
         }
     }
 
     public string YearToDateEvidenceHref =>
-        SavedReportLinks.Transactions(from: new DateTime(CurrentYear, 1, 1), until: DateTime.Today,
+        SavedReportLinks.Transactions(since: new DateTime(CurrentYear, 1, 1), until: DateTime.Today,
             includeExcluded: true, excludeTransfers: true);
 
     public string MonthlySpendingEvidenceHref(string category, bool prior = false)
@@ -301,14 +301,14 @@ public class ReportsModel : PageModel
         var uncategorized = CategoryNameIdentity.IsUncategorized(category);
         // Uncategorized links show only money out, to match the monthly movers; named categories
         // show both directions.
-        return SavedReportLinks.Transactions(category: category, from: from, until: until,
+        return SavedReportLinks.Transactions(category: category, since: from, until: until,
             flow: uncategorized ? "money-out" : "all", excludeTransfers: true, categoryMatch: "literal");
     }
 
     public string CategoryEvidenceHref(string category) =>
         SavedReportLinks.Transactions(
             category: string.Equals(category, "Everything else", StringComparison.OrdinalIgnoreCase) ? null : category,
-            from: new DateTime(CurrentYear, 1, 1),
+            since: new DateTime(CurrentYear, 1, 1),
             until: DateTime.Today,
             flow: "money-out",
             excludeTransfers: true,
@@ -342,8 +342,8 @@ public class ReportsModel : PageModel
             var window = report.ResolveWindow(DateTime.Today);
             var matchCount = TransactionRegisterFilter.Apply(
                 transactions, ledgerRows,
-                query: report.Q, category: report.Category, account: report.Account, minAbs: report.MinAbs,
-                from: window.From, until: window.Until, flow: report.Flow,
+                q: report.Q, category: report.Category, account: report.Account, minAbs: report.MinAbs,
+                since: window.From, until: window.Until, flow: report.Flow,
                 includeExcluded: report.IncludeExcluded, excludeTransfers: report.ExcludeTransfers,
                 categoryMatch: report.CategoryMatch).Count();
             return new SavedReportCard(report, report.BuildTransactionsHref(DateTime.Today), matchCount);
@@ -358,17 +358,18 @@ public class ReportsModel : PageModel
 
         ChangeProvenance = ProvenanceBadge.ForDerived(
             "Month-over-month from your records: income and spending compare this month's stretch against the same number of days last month (never a half month vs a full one); the net-worth movement compares your latest balances to the prior recorded balance.",
+            asOf: latestTransactionDate,
             caveats: new[] { "spending movers under $25 are treated as noise and left out" },
             today: today, isDemo: isDemo);
 
         CashFlowProvenance = ProvenanceBadge.ForEstimated(
             "Recurring totals come from active recurring.csv rows. Room to direct also subtracts tracked debt minimums not covered by recognized plan entries and money kept ready: the higher of dated obligations or the saved reserve (or local default). Paused, cancelled, and excluded rows do not count.",
             caveats: new[] { "variable spending is a planning estimate, not a bank-sync feed", "A plan item's name must match a recognized payment label for exactly one tracked debt, such as the full debt name followed by 'payment'. Shortened or ambiguous names may not link, leaving the payment in both recurring expenses and the additional minimums. Review existing entries before adding another payment; linked payments count once." },
-            today: today, isDemo: isDemo);
+            asOf: null, today: today, isDemo: isDemo);
 
         DebtPaydownProvenance = ProvenanceBadge.ForEstimated(
             "Cards come from the card tracker; loans pair loan metadata with the latest loan account balance.",
-            oldestPrimaryInputAsOf: OldestDebtAsOf(),
+            asOf: OldestDebtAsOf(),
             caveats: new[]
             {
                 "credit-card timelines use the minimum payment, or a 2% fallback when blank",
@@ -379,9 +380,9 @@ public class ReportsModel : PageModel
 
         NetWorthProjectionProvenance = ProvenanceBadge.ForModeled(
             "Starts from current net worth and carries forward the current monthly cash-flow pace.",
-            explanation: "The panel's explainer lists the fixed-return and debt-paydown assumptions.",
-            assumptionVersion: null,
-            caveats: new[]
+            depthNote: "The panel's explainer lists the fixed-return and debt-paydown assumptions.",
+            taxYear: null, lawVersion: null,
+            assumptions: new[]
             {
                 "6% nominal annual return on retirement assets",
                 "current savings pace continues",
@@ -406,13 +407,13 @@ public class ReportsModel : PageModel
 
         BalanceTransferProvenance = ProvenanceBadge.ForEstimated(
             "Computed from active balance-transfer rows and derived card-tracker promos, using the same cliff math as Balance Transfers.",
-            oldestPrimaryInputAsOf: OldestBalanceTransferAnchor(),
+            asOf: OldestBalanceTransferAnchor(),
             caveats: new[] { "observed paydown pace continues", "post-promo interest assumes the card's recorded APR" },
             today: today, isDemo: isDemo);
 
         GoalsProvenance = ProvenanceBadge.ForDerived(
             "Goal progress comes from linked-account balances. Savings pace reads the trailing three months of deposits minus withdrawals (or, for an account with no transactions in those months, how its recorded balance moved, from balances at least a month apart with the later one inside those months); payoff pace reads how fast the balance itself has fallen, which counts principal and not the interest portion of a payment.",
-            oldestPrimaryInputAsOf: OldestGoalProgressAsOf(),
+            asOf: OldestGoalProgressAsOf(),
             today: today, isDemo: isDemo,
             caveats: new[] { "goals that span hidden partner accounts are left out of a scoped view" });
 
