@@ -5,9 +5,10 @@ using ZenviVia.Services;
 namespace ZenviVia.Tests.Pages;
 
 /// <summary>
-/// The budget and goal jobs of the planning pages (explore mode refuses them in the running app),
-/// run on DataService as the start creates it and on the Goals page model, on a data folder of the
-/// test's own. Figures are worked by hand.
+/// The jobs of the planning pages that need the household's own data (explore mode shows only the
+/// example household and refuses its writes): budget, goal, cash flow and the monthly close's
+/// balance-transfer refresh, run on DataService as the start creates it and on the page models, on
+/// a data folder of the test's own. Figures are worked by hand.
 /// </summary>
 public class PlanningPageRulesTests
 {
@@ -88,5 +89,32 @@ public class PlanningPageRulesTests
         // 2,000 shared 3:1 by amount: 1,500 and 500; the other card's transfer keeps its 500.
         var balances = data.LoadBalanceTransfers(wholeHousehold: true).Where(b => b.BTId > 0).OrderBy(b => b.BTId).Select(b => b.CurrentBalance);
         Assert.Equal([1_500m, 500m, 500m], balances);
+    }
+
+    [Fact]
+    public void CashFlowAveragesTheHouseholdsWholeMonths()
+    {
+        var data = OpenData();
+        File.WriteAllText(Path.Combine(data.DataFolder, "categories.csv"),
+            "CategoryId,Name,ParentCategoryId,IsIncome,Color,Icon,Notes\n1,Salary,,true,,,\n7,Groceries,,false,,,\n");
+        data.AppendLedgerTransactions([
+            new LedgerTransaction { Date = new DateTime(2026, 3, 1), AccountId = 1, Amount = 3_000m, Payee = "Payroll", CategoryId = 1 },
+            new LedgerTransaction { Date = new DateTime(2026, 3, 9), AccountId = 1, Amount = -1_000m, Payee = "Corner Grocery", CategoryId = 7 },
+            new LedgerTransaction { Date = new DateTime(2026, 4, 1), AccountId = 1, Amount = 3_000m, Payee = "Payroll", CategoryId = 1 },
+            new LedgerTransaction { Date = new DateTime(2026, 4, 9), AccountId = 1, Amount = -1_400m, Payee = "Corner Grocery", CategoryId = 7 },
+            new LedgerTransaction { Date = new DateTime(2026, 5, 1), AccountId = 1, Amount = 3_000m, Payee = "Payroll", CategoryId = 1 },
+            new LedgerTransaction { Date = new DateTime(2026, 5, 9), AccountId = 1, Amount = -1_300m, Payee = "Corner Grocery", CategoryId = 7 },
+        ]);
+
+        var page = new CashFlowModel(data) { View = "actual", Scope = "Personal", Months = 24 };
+        page.OnGet();
+
+        // Each month's income less spending, and the three whole months averaged:
+        // spending (1,000 + 1,400 + 1,300) / 3 = 1,233.33, net 3,000 - 1,233.33 = 1,766.67.
+        Assert.Equal([2_000m, 1_600m, 1_700m], page.MonthlyRows.Select(r => r.Net));
+        Assert.Equal(3, page.AverageMonthsCount);
+        Assert.Equal(3_000m, page.AvgIncome);
+        Assert.Equal(1_233.33m, page.AvgSpending, 2);
+        Assert.Equal(1_766.67m, page.AvgNet, 2);
     }
 }
