@@ -117,4 +117,26 @@ public class PlanningPageRulesTests
         Assert.Equal(1_233.33m, page.AvgSpending, 2);
         Assert.Equal(1_766.67m, page.AvgNet, 2);
     }
+
+    [Fact]
+    public void ARecurringPlanItemIsSavedAtItsMonthlyEquivalent()
+    {
+        var data = OpenData();
+        var form = new PersonalRecurringModel(data);
+        form.OnGet();
+
+        var page = new PersonalRecurringModel(data)
+        {
+            Version = form.Version,
+            Input = new PersonalRecurringInput { Item = "Gym", Amount = 120m, Frequency = "Quarterly", Category = "Health" },
+        };
+        page.OnPostSave();
+
+        // 120 a quarter is 40 a month.
+        Assert.Contains("Gym: ", page.Toast);
+        Assert.Contains("40.00 per month in your recurring plan.", page.Toast);
+        var reread = new PersonalRecurringModel(data);
+        reread.OnGet();
+        Assert.Equal(40m, Assert.Single(reread.Plan.Rows).Monthly);
+    }
 }
