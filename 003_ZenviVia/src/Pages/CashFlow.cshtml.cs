@@ -771,14 +771,14 @@ public class CashFlowModel : PageModel
             { StaleHint = staleHint },
             "gap" => ProvenanceBadge.ForEstimated(
                 $"Compares the hand-curated recurring plan in {EstFile} with actual transactions over the selected {Months}-month window.",
-                asOf: Scope.Equals("All", StringComparison.OrdinalIgnoreCase) ? null : latestVisible,
+                oldestPrimaryInputAsOf: Scope.Equals("All", StringComparison.OrdinalIgnoreCase) ? null : latestVisible,
                 today: today,
                 isDemo: isDemoData,
                 caveats: new[] { "plan rows are estimates you maintain", "actuals come from transactions in the selected scope" }) with
             { StaleHint = staleHint },
             _ => ProvenanceBadge.ForEstimated(
                 $"Recurring totals come from active rows in {EstFile}. Room to direct also includes tracked debt minimums not covered by recognized plan entries, then subtracts money kept ready: the higher of upcoming dated obligations or the reserve from cash-flow-settings.csv (or its local default). Tracked debt sources: {string.Join("; ", CashAfterExpenses.DebtTargets.Where(t => t.MinimumPayment > 0).Select(t => t.ProvenanceSourceDescription).Distinct().DefaultIfEmpty("none recorded"))}.",
-                asOf: null,
+                oldestPrimaryInputAsOf: null,
                 today: today,
                 isDemo: isDemoData,
                 caveats: new[] { "paused, cancelled, and excluded recurring rows do not count", "variable spending is a planning estimate, not a bank-sync feed", "A plan item's name must match a recognized payment label for exactly one tracked debt, such as the full debt name followed by 'payment'. Shortened or ambiguous names may not link, leaving the payment in both recurring expenses and the additional minimums. Review existing entries before adding another payment; linked payments count once." }),

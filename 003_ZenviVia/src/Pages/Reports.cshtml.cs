@@ -365,11 +365,11 @@ public class ReportsModel : PageModel
         CashFlowProvenance = ProvenanceBadge.ForEstimated(
             "Recurring totals come from active recurring.csv rows. Room to direct also subtracts tracked debt minimums not covered by recognized plan entries and money kept ready: the higher of dated obligations or the saved reserve (or local default). Paused, cancelled, and excluded rows do not count.",
             caveats: new[] { "variable spending is a planning estimate, not a bank-sync feed", "A plan item's name must match a recognized payment label for exactly one tracked debt, such as the full debt name followed by 'payment'. Shortened or ambiguous names may not link, leaving the payment in both recurring expenses and the additional minimums. Review existing entries before adding another payment; linked payments count once." },
-            asOf: null, today: today, isDemo: isDemo);
+            today: today, isDemo: isDemo);
 
         DebtPaydownProvenance = ProvenanceBadge.ForEstimated(
             "Cards come from the card tracker; loans pair loan metadata with the latest loan account balance.",
-            asOf: OldestDebtAsOf(),
+            oldestPrimaryInputAsOf: OldestDebtAsOf(),
             caveats: new[]
             {
                 "credit-card timelines use the minimum payment, or a 2% fallback when blank",
@@ -407,7 +407,7 @@ public class ReportsModel : PageModel
 
         BalanceTransferProvenance = ProvenanceBadge.ForEstimated(
             "Computed from active balance-transfer rows and derived card-tracker promos, using the same cliff math as Balance Transfers.",
-            asOf: OldestBalanceTransferAnchor(),
+            oldestPrimaryInputAsOf: OldestBalanceTransferAnchor(),
             caveats: new[] { "observed paydown pace continues", "post-promo interest assumes the card's recorded APR" },
             today: today, isDemo: isDemo);
 

@@ -35,12 +35,63 @@ public static class ProvenanceBadge
     };
 
     /// <summary>
-    /// Provenance for an estimate (a plan or a pace carried forward), as of the oldest input it
-    /// stands on, with the caveats it runs under.
+    /// Provenance for a planning estimate. It is stale when its oldest primary input is more than
+    /// 45 days old; the caveats are the assumptions the estimate runs under.
     /// </summary>
-    public static ProvenanceInfo ForEstimated(string detail, DateTime? asOf, DateTime today, bool isDemo,
-        IEnumerable<string>? caveats = null) =>
-        ForDerived(detail, asOf, today, isDemo, caveats) with { Kind = ProvenanceKind.Estimated };
+    public static ProvenanceInfo ForEstimated(string detail, DateTime? oldestPrimaryInputAsOf = null,
+        DateTime today = default, bool isDemo = false, params string[] caveats)
+    {
+        var day = today == default ? DateTime.Today : today.Date;
+        var asOf = oldestPrimaryInputAsOf is { } a && a.Date > day ? day : oldestPrimaryInputAsOf?.Date;
+        return new()
+        {
+            Kind = ProvenanceKind.Estimated,
+            Detail = detail,
+            AsOf = asOf,
+            IsStale = asOf is { } oldest && (day - oldest).TotalDays > 45,
+            IsDemo = isDemo,
+            Assumptions = caveats ?? []
+        };
+    }
+
+    /// <summary>
+    /// Provenance for a total summed from account rows (the Accounts tracker) as of
+    /// <paramref name="asOf"/>. With <paramref name="reserves"/> each account is itemized with
+    /// its balance, so a bucket total can be checked row by row.
+    /// </summary>
+    public static ProvenanceInfo ForAccountRows(IEnumerable<Dictionary<string, string>> rows, DateTime asOf, bool isDemo,
+        string figure, string note, bool reserves = false)
+    {
+        var list = rows.ToList();
+        return new()
+        {
+            Kind = ProvenanceKind.Derived,
+            Detail = $"Sum of {list.Count} account{(list.Count == 1 ? "" : "s")} counted toward {figure}. {note}",
+            AsOf = asOf.Date,
+            IsDemo = isDemo,
+            Rows = reserves
+                ? list.Select(r => new ProvenanceRow { Label = r.GetValueOrDefault("Account Name", ""), Amount = MoneyIn(r.GetValueOrDefault("Balance")) }).ToList()
+                : []
+        };
+    }
+
+    /// <summary>Provenance for the card-balance total, one row a card from the card tracker on /Cards.</summary>
+    public static ProvenanceInfo ForCardRows(IEnumerable<Dictionary<string, string>> cards, DateTime asOf, bool isDemo)
+    {
+        var list = cards.ToList();
+        return new()
+        {
+            Kind = ProvenanceKind.Manual,
+            Detail = $"Sum of {list.Count} card balance{(list.Count == 1 ? "" : "s")} from the card tracker you keep on /Cards.",
+            AsOf = asOf.Date,
+            IsDemo = isDemo,
+            Rows = list.Select(c => new ProvenanceRow
+            {
+                Label = $"{c.GetValueOrDefault("Card Name", "")} ··{c.GetValueOrDefault("Last 4", "")}",
+                Amount = MoneyIn(c.GetValueOrDefault("Current Balance"))
+            }).ToList()
+        };
+    }
 
     /// <summary>
     /// Provenance for a modeled figure (a calculator run against a tax year's law table): no
@@ -69,39 +120,16 @@ public static class ProvenanceBadge
                 : $"Valued from {pricedHoldings:N0} priced holding(s) at their latest saved price.",
             oldestPrice, today, isDemo);
 
-    /// <summary>
-    /// Provenance for a total of saved account balances: one itemized row per account, as of the
-    /// oldest statement date among them. <paramref name="reserves"/> marks a bucket of the
-    /// accounts (liquid reserves, retirement assets, loans) rather than every account counted.
-    /// </summary>
-    public static ProvenanceInfo ForAccountRows(IEnumerable<Dictionary<string, string>> rows, DateTime today,
-        bool isDemo, string subject, string note, bool reserves = false)
-    {
-        var list = rows.ToList();
-        var dates = list
-            .Select(r => DateTime.TryParse(r.GetValueOrDefault("Statement Date"), System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out var d) ? d : (DateTime?)null)
-            .Where(d => d.HasValue)
-            .ToList();
-        string scope = reserves ? $"only the accounts in {subject}" : $"every account that counts toward {subject}";
-        return ForDerived($"Totals the latest saved balance of {scope} ({list.Count:N0} account(s)). {note}",
-            dates.Count > 0 ? dates.Min() : null, today, isDemo) with
-        {
-            Rows = list.Select(r => new ProvenanceRow
-            {
-                Label = r.GetValueOrDefault("Account Name") ?? "",
-                Amount = decimal.TryParse(r.GetValueOrDefault("Balance"), System.Globalization.NumberStyles.Number,
-                    System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount : 0m
-            }).ToList()
-        };
-    }
-
     /// <summary>Provenance for credit utilization: card balances over the open credit limits on the card tracker.</summary>
     public static ProvenanceInfo ForCreditUtilization(CreditCardSummary cards, DateTime today, bool isDemo) =>
         ForDerived(cards.UtilizationAvailable
                 ? $"Card balances of {cards.TotalBalance:C0} over open credit limits of {cards.TotalCreditLimit:C0}, from the card tracker."
                 : cards.UtilizationNote,
             null, today, isDemo);
+
+    private static decimal MoneyIn(string? text) =>
+        decimal.TryParse((text ?? "").Replace("$", "").Replace(",", "").Trim(), System.Globalization.NumberStyles.Number,
+            System.Globalization.CultureInfo.InvariantCulture, out var amount) ? amount : 0m;
 
     /// <summary>
     /// Classifies a saved balance entry's source text for the net-worth tie-out:
