@@ -40,13 +40,15 @@ public static class ProvenanceBadge
     /// <summary>
     /// Provenance for a value derived from other records, as of <paramref name="asOf"/>.
     /// </summary>
-    public static ProvenanceInfo ForDerived(string detail, DateTime? asOf, DateTime today, bool isDemo) => new()
+    public static ProvenanceInfo ForDerived(string detail, DateTime? asOf, DateTime today, bool isDemo,
+        IEnumerable<string>? caveats = null) => new()
     {
         Kind = ProvenanceKind.Derived,
         Detail = detail,
         // A date after today cannot be a reading's as-of date, so it is clamped to today.
         AsOf = asOf is { } a && a.Date > today.Date ? today.Date : asOf,
-        IsDemo = isDemo
+        IsDemo = isDemo,
+        Assumptions = caveats?.ToList() ?? []
     };
 
     /// <summary>
@@ -107,6 +109,40 @@ public static class ProvenanceBadge
             }).ToList()
         };
     }
+
+    /// <summary>
+    /// Provenance for a modeled figure (a calculator run against a tax year's law table): no
+    /// as-of date, the law version it ran under, a depth note pointing at the deeper receipt and
+    /// the assumptions of the model.
+    /// </summary>
+    public static ProvenanceInfo ForModeled(string detail, string? taxYear, string? lawVersion, bool isDemo,
+        string? depthNote, params IEnumerable<string> assumptions) => new()
+    {
+        Kind = ProvenanceKind.Modeled,
+        Detail = detail,
+        TaxYearLaw = lawVersion ?? taxYear,
+        IsDemo = isDemo,
+        DepthNote = depthNote,
+        Assumptions = assumptions.ToList()
+    };
+
+    /// <summary>
+    /// Provenance for holdings values: how many holdings are priced and how many are not, as of
+    /// the oldest price used.
+    /// </summary>
+    public static ProvenanceInfo ForHoldings(int pricedHoldings, int unpricedHoldings, DateTime? oldestPrice,
+        DateTime today, bool isDemo) =>
+        ForDerived(unpricedHoldings > 0
+                ? $"Valued from {pricedHoldings:N0} priced holding(s); {unpricedHoldings:N0} holding(s) without a price are left out until a price is added."
+                : $"Valued from {pricedHoldings:N0} priced holding(s) at their latest saved price.",
+            oldestPrice, today, isDemo);
+
+    /// <summary>Provenance for credit utilization: card balances over the open credit limits on the card tracker.</summary>
+    public static ProvenanceInfo ForCreditUtilization(CreditCardSummary cards, DateTime today, bool isDemo) =>
+        ForDerived(cards.UtilizationAvailable
+                ? $"Card balances of {cards.TotalBalance:C0} over open credit limits of {cards.TotalCreditLimit:C0}, from the card tracker."
+                : cards.UtilizationNote,
+            null, today, isDemo);
 
     private static decimal MoneyIn(string? text) =>
         decimal.TryParse((text ?? "").Replace("$", "").Replace(",", "").Trim(), System.Globalization.NumberStyles.Number,

@@ -1,0 +1,142 @@
+using Microsoft.Extensions.Configuration;
+using ZenviVia.Pages;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>
+/// The jobs of the planning pages that need the household's own data (explore mode shows only the
+/// example household and refuses its writes): budget, goal, cash flow and the monthly close's
+/// balance-transfer refresh, run on DataService as the start creates it and on the page models, on
+/// a data folder of the test's own. Figures are worked by hand.
+/// </summary>
+public class PlanningPageRulesTests
+{
+    private static DataService OpenData() =>
+        new(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["DataFolder"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenvivia-pages-" + Guid.NewGuid().ToString("N"))).FullName
+        }).Build());
+
+    // A household with one grocery purchase of 120.50 in March 2026; the budget plan lists the
+    // categories the household spends in.
+    private static DataService WithGroceries(DataService data)
+    {
+        File.WriteAllText(Path.Combine(data.DataFolder, "categories.csv"),
+            "CategoryId,Name,ParentCategoryId,IsIncome,Color,Icon,Notes\n7,Groceries,,false,,,\n");
+        data.AppendLedgerTransactions([
+            new LedgerTransaction { Date = new DateTime(2026, 3, 5), AccountId = 1, Amount = -120.50m, Payee = "Corner Grocery", CategoryId = 7 },
+        ]);
+        return data;
+    }
+
+    [Fact]
+    public void ABudgetMonthIsSetAndItsProgressShown()
+    {
+        var data = WithGroceries(OpenData());
+        var month = new DateTime(2026, 3, 1);
+        var line = data.BuildMonthlyBudgetPlan(month, today: new DateTime(2026, 3, 20)).Lines.Single(l => l.Category == "Groceries");
+        var saved = data.SaveMonthlyBudgetPlan(month, [new MonthlyBudgetInput { Category = line.Category, Group = line.Group, Target = 400m }]);
+        Assert.True(saved.Success, saved.Message);
+
+        var planned = data.BuildMonthlyBudgetPlan(month, today: new DateTime(2026, 3, 20)).Lines.Single(l => l.Category == line.Category);
+        Assert.Equal(400m, planned.Target);
+        Assert.Equal(120.50m, planned.Actual);
+        Assert.Equal(279.50m, planned.Remaining);
+    }
+
+    [Fact]
+    public void ANegativeBudgetIsRefusedAndNothingIsSaved()
+    {
+        var data = WithGroceries(OpenData());
+        var month = new DateTime(2026, 3, 1);
+        var line = data.BuildMonthlyBudgetPlan(month).Lines.Single(l => l.Category == "Groceries");
+
+        var saved = data.SaveMonthlyBudgetPlan(month, [new MonthlyBudgetInput { Category = line.Category, Group = line.Group, Target = -5m }]);
+
+        Assert.False(saved.Success);
+        Assert.Contains("needs a target between $0", saved.Message);
+        Assert.False(data.BuildMonthlyBudgetPlan(month).HasExplicitPlan);
+    }
+
+    [Fact]
+    public void AGoalIsAddedAndATargetOfZeroIsRefused()
+    {
+        var data = OpenData();
+        var refused = new GoalsModel(data) { NewName = "Emergency fund", NewTargetAmount = 0m, NewAccountIds = [3] };
+        refused.OnPostAdd();
+        Assert.Equal("⚠ Target amount must be greater than zero.", refused.Toast);
+        Assert.Empty(data.LoadGoals());
+
+        var page = new GoalsModel(data) { NewName = " Emergency fund ", NewTargetAmount = 15_000m, NewAccountIds = [3, 3, 0], NewStartingOffset = 500m };
+        page.OnPostAdd();
+
+        var goal = Assert.Single(data.LoadGoals());
+        Assert.Equal(("Emergency fund", "Savings", 15_000m, 500m), (goal.Name, goal.Type, goal.TargetAmount, goal.StartingOffset));
+        Assert.Equal([3], goal.LinkedAccountIds);
+    }
+
+    [Fact]
+    public void AMonthlyCloseSharesTheCardBalanceAcrossItsTransfersByAmount()
+    {
+        var data = OpenData();
+        data.SaveBalanceTransfer(new BalanceTransfer { ToCardLast4 = "4321", ToCardName = "Blue Card", Amount = 3_000m, TransferDate = new DateTime(2026, 1, 5), PromoEndDate = new DateTime(2027, 1, 5) });
+        data.SaveBalanceTransfer(new BalanceTransfer { ToCardLast4 = "4321", ToCardName = "Blue Card", Amount = 1_000m, TransferDate = new DateTime(2026, 2, 5), PromoEndDate = new DateTime(2027, 2, 5) });
+        data.SaveBalanceTransfer(new BalanceTransfer { ToCardLast4 = "9999", ToCardName = "Green Card", Amount = 500m, TransferDate = new DateTime(2026, 2, 5), PromoEndDate = new DateTime(2027, 2, 5) });
+
+        data.RefreshBalanceTransferBalancesForCard("4321", 2_000m, "balance-transfers.csv", "Blue Card");
+
+        // 2,000 shared 3:1 by amount: 1,500 and 500; the other card's transfer keeps its 500.
+        var balances = data.LoadBalanceTransfers(wholeHousehold: true).Where(b => b.BTId > 0).OrderBy(b => b.BTId).Select(b => b.CurrentBalance);
+        Assert.Equal([1_500m, 500m, 500m], balances);
+    }
+
+    [Fact]
+    public void CashFlowAveragesTheHouseholdsWholeMonths()
+    {
+        var data = OpenData();
+        File.WriteAllText(Path.Combine(data.DataFolder, "categories.csv"),
+            "CategoryId,Name,ParentCategoryId,IsIncome,Color,Icon,Notes\n1,Salary,,true,,,\n7,Groceries,,false,,,\n");
+        data.AppendLedgerTransactions([
+            new LedgerTransaction { Date = new DateTime(2026, 3, 1), AccountId = 1, Amount = 3_000m, Payee = "Payroll", CategoryId = 1 },
+            new LedgerTransaction { Date = new DateTime(2026, 3, 9), AccountId = 1, Amount = -1_000m, Payee = "Corner Grocery", CategoryId = 7 },
+            new LedgerTransaction { Date = new DateTime(2026, 4, 1), AccountId = 1, Amount = 3_000m, Payee = "Payroll", CategoryId = 1 },
+            new LedgerTransaction { Date = new DateTime(2026, 4, 9), AccountId = 1, Amount = -1_400m, Payee = "Corner Grocery", CategoryId = 7 },
+            new LedgerTransaction { Date = new DateTime(2026, 5, 1), AccountId = 1, Amount = 3_000m, Payee = "Payroll", CategoryId = 1 },
+            new LedgerTransaction { Date = new DateTime(2026, 5, 9), AccountId = 1, Amount = -1_300m, Payee = "Corner Grocery", CategoryId = 7 },
+        ]);
+
+        var page = new CashFlowModel(data) { View = "actual", Scope = "Personal", Months = 24 };
+        page.OnGet();
+
+        // Each month's income less spending, and the three whole months averaged:
+        // spending (1,000 + 1,400 + 1,300) / 3 = 1,233.33, net 3,000 - 1,233.33 = 1,766.67.
+        Assert.Equal([2_000m, 1_600m, 1_700m], page.MonthlyRows.Select(r => r.Net));
+        Assert.Equal(3, page.AverageMonthsCount);
+        Assert.Equal(3_000m, page.AvgIncome);
+        Assert.Equal(1_233.33m, page.AvgSpending, 2);
+        Assert.Equal(1_766.67m, page.AvgNet, 2);
+    }
+
+    [Fact]
+    public void ARecurringPlanItemIsSavedAtItsMonthlyEquivalent()
+    {
+        var data = OpenData();
+        var form = new PersonalRecurringModel(data);
+        form.OnGet();
+
+        var page = new PersonalRecurringModel(data)
+        {
+            Version = form.Version,
+            Input = new PersonalRecurringInput { Item = "Gym", Amount = 120m, Frequency = "Quarterly", Category = "Health" },
+        };
+        page.OnPostSave();
+
+        // 120 a quarter is 40 a month.
+        Assert.Contains("Gym: ", page.Toast);
+        Assert.Contains("40.00 per month in your recurring plan.", page.Toast);
+        var reread = new PersonalRecurringModel(data);
+        reread.OnGet();
+        Assert.Equal(40m, Assert.Single(reread.Plan.Rows).Monthly);
+    }
+}
