@@ -41,7 +41,7 @@ public class DataSecurityModel : PageModel
 
     // Test convenience: shipped user-facing state, and no vault or recovery gate.
     public DataSecurityModel(DataService data, ILogger<DataSecurityModel> log)
-        : this(data, new BackupService(data, NullLogger<BackupService>.Instance), log,
+        : this(data, new BackupService(data, NullLogger<BackupService>.Instance, new MobileSyncMutationGate()), log,
             RecoveryKeyFeature.AsShipped)
     {
     }
@@ -258,8 +258,8 @@ public class DataSecurityModel : PageModel
     public static string StillLockedSuffix(DataService data, string setAsideFolderName) =>
         data.DescribeEncryptionLock() switch
         {
-            EncryptionLockReason.PassphraseRequired => " Unlock it below.",
-            EncryptionLockReason.KeystoreRefused when data.MissingEncryptionInformation is null &&
+            EncryptionLockReason.Passphrase => " Unlock it below.",
+            EncryptionLockReason.ComputerKeyUnavailable when data.MissingEncryptionInformation is null &&
                 data.UndeterminedEncryptionInformation is null
                 => " This computer still can't open it. To go back to the data you were using, set " +
                     $"this data aside again below, then open {setAsideFolderName} again from Data Security.",
@@ -478,7 +478,7 @@ public class DataSecurityModel : PageModel
         if (TempData[RecoveryKeyReceiptKey] is not string receipt) return;
         // A receipt is shown only while encryption is on in PortableKey mode. In any other state
         // it is dropped without a notice.
-        if (!Enabled || Mode != DataService.EncMode.PortableKey) return;
+        if (!Enabled || Mode != DataService.EncMode.Os) return;
 
         var current = _data.RecoveryKeyInfo();
         if (receipt.StartsWith(SavedReceiptPrefix, StringComparison.Ordinal))
@@ -487,7 +487,7 @@ public class DataSecurityModel : PageModel
             // An empty key id, or one that differs from the current key, shows nothing. A key
             // replaced since the action then never gets the older receipt.
             if (RecoveryKeysOffered &&
-                current.State == EncryptionMarkerRecovery.State.Issued &&
+                current.State == EncryptionMarkerRecovery.State.Supported &&
                 keyId.Length > 0 &&
                 string.Equals(current.KeyId, keyId, StringComparison.Ordinal))
             {
@@ -597,7 +597,7 @@ public class DataSecurityModel : PageModel
     /// The names the backup skipped because BrimeMex itself keeps them out.
     /// </summary>
     internal static IReadOnlyList<string> SkippedByReservedName(IReadOnlyList<string> skipped) =>
-        BackupService.SplitByCause(skipped).reserved.Distinct(StringComparer.Ordinal).ToList();
+        BackupService.SplitByCause(skipped).Item1.Distinct(StringComparer.Ordinal).ToList();
 
     public void OnGet(string? setAside = null, string? reopened = null)
     {
@@ -1021,7 +1021,7 @@ public class DataSecurityModel : PageModel
         var change = _data.DataFolderChangedSince(generation);
         // An unfinished restore is checked first. It is reported as an Error, and neither the
         // read-copy warning nor the receipt is shown for this change.
-        if (change == DataFolderChange.RestoreUnsettled)
+        if (change == DataFolderChange.RestoreDidNotFinish)
         {
             _log.LogWarning("Encryption change finished; a restore that started after it did not " +
                    "finish, so the SQLite read models were not rebuilt");

@@ -24,6 +24,14 @@ public sealed class BackupResult
     public IReadOnlyList<string> LinksLeftOut { get; init; } = Array.Empty<string>();
     public int DurationMs { get; init; }
     public int OldBackupsPruned { get; set; }
+    /// <summary>What an incomplete backup lacks, for a receipt: the files it doesn't hold, or that its list can't name them all.</summary>
+    public string IncompleteDetail => SkippedFiles.Count > 0
+        ? $"it doesn't hold {BackupService.OmittedFilesNamed(SkippedFiles)}.{SkippedFilesListSentence}"
+        : SkippedFilesListSentence.TrimStart();
+    /// <summary>A sentence for a receipt when the backup's list of what it skipped names only some of them; empty otherwise.</summary>
+    public string SkippedFilesListSentence => SkippedFilesFullyNamed
+        ? ""
+        : " Its list of the files it lacks names only some of them or can't be read in full.";
 }
 
 /// <summary>The list of skipped files a backup carries, and whether it names every one.</summary>

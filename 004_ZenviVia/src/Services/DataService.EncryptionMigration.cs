@@ -68,6 +68,27 @@ public partial class DataService
                 || stop.Cause == EncryptionMigrationStopCause.NetworkSyncStillReading)
             && string.Equals(stop.FileName, fileName, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// Moves one file an interrupted encryption change is waiting on, and can move aside, into a
+    /// set-aside folder of its own, so the change can finish without it. The file is kept there,
+    /// not deleted.
+    /// </summary>
+    public DataSetAsideResult SetAsideUnconvertedFile(string fileName)
+    {
+        var waiting = EncryptionMigrationFilesWaitingWithTotal(int.MaxValue).Files
+            .FirstOrDefault(f => string.Equals(f.FileName, fileName, StringComparison.Ordinal));
+        if (waiting is not { CanMoveAside: true })
+            throw new InvalidOperationException($"The encryption change isn't waiting on {fileName} in a way moving it aside would help, so nothing was moved.");
+        using var _ = AcquireDataWriteLease();
+        var name = NewSetAsideFolderName("unconverted-");
+        var folder = Path.Combine(SetAsideParentPath, name);
+        var target = Path.Combine(folder, fileName.Replace('/', Path.DirectorySeparatorChar));
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        File.Move(DataPath(fileName), target);
+        WriteSetAsideFolderRecord(folder, name, false);
+        return new DataSetAsideResult(name, folder, 1) { MovedFileName = fileName };
+    }
+
     public IReadOnlyList<EncryptionMigrationWaitingFile> EncryptionMigrationFilesWaiting(int max = 20)
         => EncryptionMigrationFilesWaitingWithTotal(max).Files;
 

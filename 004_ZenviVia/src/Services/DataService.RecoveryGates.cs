@@ -21,6 +21,18 @@ public sealed partial class DataService
         }
     }
 
+    /// <summary>The encryption information a folder is missing, with the sealed store that shows
+    /// it should exist, or null when none is missing.</summary>
+    public EncryptionInformationMissing? MissingEncryptionInformation
+    {
+        get
+        {
+            ObserveEncryptionState();
+            var evidence = _markerMissingEvidence;
+            return evidence == null ? null : new EncryptionInformationMissing(EncMarkerPath, evidence);
+        }
+    }
+
     /// <summary>Re-proves a folder without encryption information from what its stores hold.</summary>
     public void ReproveEncryptionStateByContent()
     {

@@ -28,6 +28,8 @@ public class HomeAndDataSafetyPagesTests(AppFactory app) : IClassFixture<AppFact
     [Theory]
     [InlineData("/DataHealth")]
     [InlineData("/Backup")]
+    [InlineData("/DataSecurity")]
+    [InlineData("/RecoveryKey")]
     [InlineData("/Setup")]
     [InlineData("/Settings")]
     [InlineData("/Accept")]
