@@ -398,6 +398,12 @@ public partial class BackupModel : BrimeMexPageModel
         return ReportRestoreOutcome(_backupService.CleanRestoreFrom(fileName, backupPassphrase, acknowledged));
     }
 
+    /// <summary>The sentence a restore receipt adds when the backup's own passphrase opened the restored data; empty otherwise.</summary>
+    public static string BackupPassphraseUnlockSentence(bool unlockedWithBackupPassphrase) =>
+        unlockedWithBackupPassphrase
+            ? " The restored data is unlocked with the passphrase you entered, which is its passphrase from now on."
+            : "";
+
     /// <summary>The warning about links the newest marked backup left out; on this page the list names each one.</summary>
     public static string LinksLeftOutWarning(LinksLeftOutNote note, bool onBackupsPage) =>
         note.NewestUnreadable

@@ -395,7 +395,7 @@ public class RecoverMigrationModel : PageModel
             {
                 // holdWriteLeaseForExit is false because the restore takes the write lease itself;
                 // credentials on this computer are kept.
-                var result = _backup.RestoreFromBackup(fileName, RestoreMode.Clean, overwriteExisting: true, keepLocalCredentials: true, backupPassphrase: backupPassphrase, acknowledgeOmitted: acknowledgeOmitted);
+                var result = _backup.RestoreFromBackup(fileName, RestoreMode.Clean, backupPassphrase: backupPassphrase, acknowledgedOmissions: acknowledgeOmitted);
 
                 // Once this folder's data is restored in place, a pending
                 // account-source removal must no longer prune it.
@@ -407,7 +407,6 @@ public class RecoverMigrationModel : PageModel
                                      ? ""
                                      : $" Before restoring, BrimeMex saved what was in the folder as {result.SafetyBackupFileName} in {BackupDirectory}.")
                                  + BackupService.LinksLeftOutSentence(result.SafetyBackupFileName, result.SafetyBackupLinksLeftOut)
-                                 + BackupModel.CredentialsKeptSentence(result.CredentialsKeptFromThisComputer)
                                  + BackupModel.BackupPassphraseUnlockSentence(result.UnlockedWithBackupPassphrase)
                                  + BackupService.OmittedFilesReceiptSentence(result.OmittedFiles);
             }, holdWriteLeaseForExit: false);
@@ -570,7 +569,7 @@ public class RecoverMigrationModel : PageModel
     private MigrationHoldExits.StartAgainPlan PlanNow => _planNow ??= MigrationHoldExits.PlanStartAgain(DataFolder, Options, DataKeyLoadedForHeldFolder);
 
     private MigrationHoldExits.StartAgainPlan? _planWithPassphrase;
-    private MigrationHoldExits.StartAgainPlan PlanWithPassphrase => _planWithPassphrase ??= MigrationHoldExits.PlanStartAgain(DataFolder, Options, dataKeyLoadedForHeldFolder: true);
+    private MigrationHoldExits.StartAgainPlan PlanWithPassphrase => _planWithPassphrase ??= MigrationHoldExits.PlanStartAgain(DataFolder, Options, dataKeyLoaded: true);
 
     /// <summary>Whether starting again would move the encryption information, as things stand now.</summary>
     public bool StartAgainMovesEncryption => PlanNow.MovesEncryption;

@@ -129,7 +129,7 @@ public class RestoreIncompleteModel(BackupService backup, DataService data,
         {
             var result = _backup.FinishKeyedRestore(RecoveryKeyInput.Read(Request.Form), confirmed);
             var outcome = result.Outcome;
-            if (outcome is KeyedRestoreOutcome.UsedThisSession or KeyedRestoreOutcome.RestoredForThisSession)
+            if (outcome is KeyedRestoreOutcome.Restored or KeyedRestoreOutcome.RestoredSessionOnly)
             {
                 // Runs before the message is built, so the running programs use the restored
                 // folder.
@@ -137,7 +137,7 @@ public class RestoreIncompleteModel(BackupService backup, DataService data,
                 DoneTitle = "Restore finished.";
                 DoneMessage = RecoveryKeyEntryCopy.Finished(
                         exits.Archive,
-                        result.Outcome == KeyedRestoreOutcome.RestoredForThisSession)
+                        result.Outcome == KeyedRestoreOutcome.RestoredSessionOnly)
                     + BackupService.RestoredFromLinksLeftOutSentence(
                         exits.Archive, result.SourceLinksLeftOut)
                     + (confirmed
@@ -241,7 +241,7 @@ public class RestoreIncompleteModel(BackupService backup, DataService data,
                     var done = RecoveryKeyEntryCopy.CompletedFor(
                         exits, ArchiveIsThere(exits), Opens);
                     DoneTitle = done.Title;
-                    DoneMessage = done.Message + BackupService.OmittedFilesReceiptSentence(omissions)
+                    DoneMessage = done.Text + BackupService.OmittedFilesReceiptSentence(omissions)
                         + ArchiveLinksLeftOutReceipt(exits);
                     Exits = null;
                     return Page();
@@ -292,7 +292,7 @@ public class RestoreIncompleteModel(BackupService backup, DataService data,
                     ReopenAfterRestore();
                     var quit = RecoveryKeyEntryCopy.AbandonedFor(exits, Opens, ArchiveIsThere(exits));
                     DoneTitle = quit.Title;
-                    DoneMessage = quit.Message;
+                    DoneMessage = quit.Text;
                     // An unreadable restore has no omissions or link records to report, and Load
                     // leaves them unset.
                     if (exits.Phase != KeyedRestorePhase.Unreadable)
@@ -388,7 +388,7 @@ public class RestoreIncompleteModel(BackupService backup, DataService data,
             // failing.
             try { mode = _data.EncryptionModeValue; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
-            { mode = DataService.EncMode.Unknown; }
+            { mode = DataService.EncMode.Error; }
             EncryptionMarkerRecovery.State recoveryState;
             try
             {
@@ -396,7 +396,7 @@ public class RestoreIncompleteModel(BackupService backup, DataService data,
                 recoveryState = info.State;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
-            { recoveryState = EncryptionMarkerRecovery.State.NoRecoveryKey; }
+            { recoveryState = EncryptionMarkerRecovery.State.None; }
             Opens = RecoveryKeyEntryCopy.FolderOpensFor(
                 Exits.FolderOpensHere, mode, recoveryState);
         }

@@ -51,7 +51,7 @@ public class RestoreLockedDataModel : PageModel
         // Any of these means the locked data belongs to the unlock flow rather than this page,
         // including when the encryption state could not be determined.
         if (feature.UserFacingEnabled == false
-            || data.EncryptionModeValue == DataService.EncMode.Keyed
+            || data.EncryptionModeValue == DataService.EncMode.Passphrase
             || data.HasAccountSourceRestoreIncompleteMarker
             || data.UndeterminedEncryptionInformation != null)
             return "/UnlockData";
@@ -66,7 +66,7 @@ public class RestoreLockedDataModel : PageModel
         return Page();
     }
 
-    public bool AsksForBackupPassphrase => Backups.Any(b => b.Mode == DataService.EncMode.Keyed);
+    public bool AsksForBackupPassphrase => Backups.Any(b => b.Mode == DataService.EncMode.Passphrase);
     public string? ContinueUrl { get; private set; }
 
     // Picking this backup and confirming the restore are one commitment: the picked backup
@@ -98,7 +98,7 @@ public class RestoreLockedDataModel : PageModel
             // The backup passphrase is passed only for keyed backups; for any other mode it is
             // dropped even if the form sent one.
             var result = _backup.CleanRestoreOverDataThatDoesNotOpen(
-                pick.Info.FileName, pick.Mode == DataService.EncMode.Keyed ? backupPassphrase : null, acknowledgement);
+                pick.Info.FileName, pick.Mode == DataService.EncMode.Passphrase ? backupPassphrase : null, acknowledgement);
             // The backup restored is one this computer opens: so take the ordinary path now,
             // opening what this computer's data became.
             _recoveryGate.ResetForRetry();

@@ -878,7 +878,16 @@ public sealed class RestorePreconditionFailedException(string message, Exception
 public sealed class RestoreArchiveUnreadableException(string message, Exception inner) : IOException(message, inner);
 
 /// <summary>The backup was refused as it stands (changed, incomplete without consent, or not this household's).</summary>
-public sealed class RestoreBackupValidationException(string message, Exception inner) : IOException(message, inner);
+public sealed class RestoreBackupValidationException(string message, Exception inner) : IOException(message, inner)
+{
+    /// <summary>What the chosen backup holds that conflicts with the one the unfinished restore began with; null when no conflict stopped it.</summary>
+    public string? ArchiveConflict { get; init; }
+    /// <summary>Why the backup's completeness could not be proven; null when that is not why it stopped.</summary>
+    public string? CompletenessUnproven { get; init; }
+}
 
 /// <summary>The safety snapshot a restore takes first could not be completed, so the restore did not start.</summary>
 public sealed class RestoreSafetyBackupFailedException(string message, Exception inner) : IOException(message, inner);
+
+/// <summary>A store the backup holds could not be readied for the restore, so it stopped before replacing data.</summary>
+public sealed class RestoreBackupStorePreconditionFailedException(string message, Exception inner) : IOException(message, inner);

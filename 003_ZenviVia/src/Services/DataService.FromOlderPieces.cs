@@ -175,6 +175,8 @@ public partial class DataService
         Directory.CreateDirectory(_dataFolder);
         string body = JsonSerializer.Serialize(m);
         DurableFile.WriteAllTextAtomic(Path.Combine(_dataFolder, EncMarkerFile), body);
+        // The marker this process wrote is the one its own writes check against (WriteRawAtomic).
+        _encMarkerFingerprint = EncMarkerFingerprint();
     }
     private void DeleteEncMarker()
     {

@@ -91,6 +91,16 @@ public partial class BackupService : IBackupService
         }
     }
 
+    /// <summary>The refusal for a backup that conflicts with what the folder's restore began with.</summary>
+    public static string ArchiveConflictRefusal(string conflict, bool forAnotherFolder) =>
+        $"That backup holds {conflict} so it wasn't restored"
+        + (forAnotherFolder ? " into the other data folder." : " here.");
+
+    /// <summary>The refusal for a backup whose completeness could not be proven.</summary>
+    public static string UnprovenArchiveRefusal(string unproven, bool forAnotherFolder) =>
+        $"BrimeMex couldn't prove that backup is complete ({unproven}), so it wasn't restored"
+        + (forAnotherFolder ? " into the other data folder." : " here.");
+
     /// <summary>
     /// The note about links a backup left out, from its archive comment; null when it recorded none.
     /// </summary>

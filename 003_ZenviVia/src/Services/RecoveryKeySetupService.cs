@@ -425,8 +425,9 @@ public sealed class RecoveryKeySetupService
             return false;
         }
 
-        // Example: typed "ab l-o9" becomes "AB109".
-        string normalized = new(typed
+        // Example: typed "ab l-o9" becomes "AB109". The printed group is folded the same way,
+        // because the key's own letters include I, L and O.
+        static string Fold(string text) => new(text
             .Where(c => c is not (' ' or '-'))
             .Select(c => char.ToUpperInvariant(c) switch
             {
@@ -435,6 +436,8 @@ public sealed class RecoveryKeySetupService
                 char folded => folded,
             })
             .ToArray());
+        string normalized = Fold(typed);
+        expected = Fold(expected);
 
         // The length check exits early and is not constant-time. Only the content comparison is.
         return normalized.Length == expected.Length

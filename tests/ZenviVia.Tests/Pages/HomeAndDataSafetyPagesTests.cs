@@ -51,6 +51,9 @@ public class HomeAndDataSafetyPagesTests(AppFactory app) : IClassFixture<AppFact
     [InlineData("/Unlock", "/")]
     [InlineData("/HouseholdHandoff", "/Vault")]
     [InlineData("/SetAsideUnfinishedChange", "/RecoverAccounts")]
+    [InlineData("/RestoreLockedData", "/")]
+    [InlineData("/RestoreIncomplete", "/")]
+    [InlineData("/RecoverMigration", "/")]
     public async Task PageWithNothingToDoSendsTheUserOn(string path, string to)
     {
         Explore();
