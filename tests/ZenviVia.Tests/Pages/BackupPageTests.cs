@@ -35,7 +35,7 @@ public class BackupPageTests(AppFactory app) : IClassFixture<AppFactory>
         var data = Explore();
         string page = await Post("BackupNow");
         Assert.Contains("Backup created", page);
-        string fileName = Assert.Single(app.Services.GetRequiredService<BackupService>().ListBackups(), b => !b.IsSafetyBackup).FileName;
+        string fileName = app.Services.GetRequiredService<BackupService>().ListBackups().First(b => !b.IsSafetyBackup).FileName;
         Assert.Contains(fileName, page);
 
         string accounts = Path.Combine(data.DataFolder, "accounts.csv");
@@ -53,5 +53,21 @@ public class BackupPageTests(AppFactory app) : IClassFixture<AppFactory>
         Explore();
         string page = await Post("Restore", ("fileName", "brimemex-backup-20200101-000000.zip"));
         Assert.Contains("Restore failed", page);
+    }
+
+    [Fact]
+    public async Task CleanRestoreNeedsItsTypedConfirmationThenMatchesTheBackup()
+    {
+        var data = Explore();
+        await Post("BackupNow");
+        string fileName = app.Services.GetRequiredService<BackupService>().ListBackups().First(b => !b.IsSafetyBackup).FileName;
+        string goals = Path.Combine(data.DataFolder, "goals.csv");
+        string before = File.ReadAllText(goals);
+        File.WriteAllText(goals, "changed\n");
+
+        Assert.Contains("Type CLEAN RESTORE", await Post("CleanRestore", ("fileName", fileName), ("confirmation", "yes")));
+        Assert.Equal("changed\n", File.ReadAllText(goals));
+        Assert.Contains("Restored.", await Post("CleanRestore", ("fileName", fileName), ("confirmation", "CLEAN RESTORE")));
+        Assert.Equal(before, File.ReadAllText(goals));
     }
 }
