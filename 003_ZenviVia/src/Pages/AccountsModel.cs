@@ -431,11 +431,13 @@ public class AccountsModel : PageModel
         // and the Accounts Balance column both light up immediately.
         _data.SaveAccountEdit(accountId,
             balance: NewLoan.CurrentBalance,
-            statementDate: NewLoan.BalanceAsOf == default ? DateTime.Today : NewLoan.BalanceAsOf,
+            asOfDate: NewLoan.BalanceAsOf == default ? DateTime.Today : NewLoan.BalanceAsOf,
             institution: NewLoan.Lender,
             type: "Loan - " + NewLoan.LoanType,
             owner: NewLoan.Owner,
-            notes: NewLoan.Notes);
+            notes: NewLoan.Notes,
+            vestedAmount: 0m,
+            loanOutstanding: 0m);
 
         SuccessMessage = $"✓ Created loan {NewLoan.AccountName} (id {accountId}) with outstanding balance {NewLoan.CurrentBalance:C2}.";
         return RedirectToPage();
@@ -512,11 +514,13 @@ public class AccountsModel : PageModel
         var balanceSaved = _data.SaveAccountEdit(
             accountId: accountId,
             balance: balance,
-            statementDate: asOf,
+            asOfDate: asOf,
             institution: NewAccount.Institution,
             type: null,
             owner: NewAccount.Owner,
-            notes: NewAccount.Notes);
+            notes: NewAccount.Notes,
+            vestedAmount: 0m,
+            loanOutstanding: 0m);
 
         // The card-shape test decides both the extra "not counted yet" sentence and the Cards link
         // below.

@@ -131,7 +131,7 @@ public class BalanceTransfersModel : PageModel
             // Candidates are loaded only for non-partner requests. Partners keep the empty list
             // and a tracked count of zero.
             StatementCandidates = _pdfQueue.LoadPendingBtCandidates(5);
-            TrackedStatementCount = _pdfQueue.Load(includeReviewed: true)
+            TrackedStatementCount = _pdfQueue.Load(includeParsed: true)
                 .Count(p => p.Parsed && p.ParsedBtId != null);
         }
 
@@ -304,13 +304,13 @@ public class BalanceTransfersModel : PageModel
         if (overdue != null)
             return new BtNextCheck(
                 Tone: "danger",
-                Eyebrow: "Interest is active",
+                Kicker: "Interest is active",
                 Title: "Past promo deadline",
-                Message: $"{overdue.ToCardName} ended its 0% window on {overdue.PromoEndDate:MMM d, yyyy}. The remaining balance is now modeled at {overdue.PostPromoAPR:0.##}% APR.",
+                Body: $"{overdue.ToCardName} ended its 0% window on {overdue.PromoEndDate:MMM d, yyyy}. The remaining balance is now modeled at {overdue.PostPromoAPR:0.##}% APR.",
                 Href: $"#bt-{overdue.BTId}",
-                Cta: "Open this card",
-                Value: overdue.CurrentBalance,
-                ValueLabel: "balance past the promo");
+                ActionLabel: "Open this card",
+                Amount: overdue.CurrentBalance,
+                AmountCaption: "balance past the promo");
 
         // Promo-aware framing: size the cliff risk to the projected balance at
         // the promo deadline, not the current balance. Only fires for BTs with

@@ -6,18 +6,8 @@ using ZenviVia.Services;
 namespace ZenviVia.Pages;
 
 /// <summary>Credit-card portfolio page showing cards, utilization, and projection settings.</summary>
-public class CardsModel : PageModel
+public partial class CardsModel : PageModel
 {
-    /// <summary>Dependency-injected data service used by this page.</summary>
-    private readonly DataService _data;
-
-    /// <summary>Initializes a new instance of the <see cref="CardsModel"/> class.</summary>
-    /// <param name="data">Data service used to read and save page data.</param>
-    public CardsModel(DataService data)
-    {
-        _data = data;
-    }
-
     /// <summary>Card summary assembled for this page.</summary>
     public CreditCardSummary Summary { get; private set; } = new();
     /// <summary>Perk summary assembled for this page.</summary>
@@ -33,19 +23,20 @@ public class CardsModel : PageModel
         // The focus key only picks which explanation to open; the full page data still loads, so
         // the dashboard stays visible.
         ProvenanceFocusKey = CardPanelLinks.RowFocusKey(cardRow);
-        return OnGetAsync(cancellationToken);
+        return OnGetAsync(null, cancellationToken);
     }
 
     /// <summary>Displays one compact card/rule metric's provenance.</summary>
     public Task OnGetProvenanceAsync(string field, string? card, CancellationToken cancellationToken = default)
     {
         ProvenanceFocusKey = CardPanelLinks.FocusKey(field, card);
-        return OnGetAsync(cancellationToken);
+        return OnGetAsync(null, cancellationToken);
     }
 
     /// <summary>Loads transient page data from the current HTTP request.</summary>
-    public async Task OnGetAsync(CancellationToken cancellationToken = default)
+    public async Task OnGetAsync(int? fromAccount = null, CancellationToken cancellationToken = default)
     {
+        LoadCardForm(fromAccount);
         await LoadDataAsync(cancellationToken);
     }
 

@@ -11,7 +11,7 @@ namespace ZenviVia.Pages;
 /// ExploreGuards and reports its outcome through TempData SuccessMessage and Anchor across a
 /// redirect.
 /// </summary>
-public class CardsModel : PageModel
+public partial class CardsModel : PageModel
 {
     private readonly DataService _data;
     public DataService Data => _data;
@@ -33,7 +33,7 @@ public class CardsModel : PageModel
 
     public string? DraftProblem { get; private set; }
 
-    public void OnGet(int? fromAccount = null)
+    private void LoadCardForm(int? fromAccount)
     {
         LoadOwnerSuggestions();
         // Prefill runs only for a positive id and never for a partner-scoped request; otherwise

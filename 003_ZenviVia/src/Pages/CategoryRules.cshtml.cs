@@ -326,12 +326,12 @@ public class CategoryRulesModel : PageModel
     /// touched that was not. [ref:SPEC-031] [ref:REQ-029]</summary>
     public static string OutcomeLabel(CategoryRuleRowOutcome outcome) => outcome switch
     {
-        CategoryRuleRowOutcome.Changed => "Would change",
+        CategoryRuleRowOutcome.WillChange => "Would change",
         CategoryRuleRowOutcome.AlreadyInCategory => "Already in this category",
-        CategoryRuleRowOutcome.KeptUserChoice => "Kept: you chose it yourself",
-        CategoryRuleRowOutcome.KeptNoSource => "Kept: category predates source tracking",
+        CategoryRuleRowOutcome.KeptManual => "Kept: you chose it yourself",
+        CategoryRuleRowOutcome.KeptUnknownOrigin => "Kept: category predates source tracking",
         CategoryRuleRowOutcome.KeptSplit => "Kept: split transaction",
-        CategoryRuleRowOutcome.BlockedEarlierRule => "Kept: an earlier rule matches first",
+        CategoryRuleRowOutcome.KeptEarlierRule => "Kept: an earlier rule matches first",
         _ => ""
     };
 }

@@ -178,7 +178,7 @@ public class EquityModel : PageModel
 		}
 		// Option grants are the one type that needs a strike; RSU/ESPP price at
 		// vest/purchase instead (FMV at grant is optional there).
-		bool isOption = Edit.GrantType is EquityGrantType.NonqualifiedOption or EquityGrantType.IncentiveOption;
+		bool isOption = Edit.GrantType is EquityGrantType.Nso or EquityGrantType.Iso;
 		if (isOption && (Edit.StrikePrice is null or <= 0))
 		{
 			ErrorMessage = "Stock options need a strike price (the price you can buy at).";

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text;
 using ZenviVia.FinanceCore;
 using ZenviVia.Services;
-using ZenviVia.Services.Providers;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 
 namespace ZenviVia.Pages;
 
-[RequestSizeLimit(110L * 1024 * 1024)]
 public partial class ImportModel : PageModel
 {
     public IActionResult OnPostPreview(

@@ -59,8 +59,8 @@ namespace ZenviVia.Pages
                     var signReview = SignAnswerForProfile(
                         staged, fieldMapping, LoadProfiles(),
                         rows.Select(row => row.AccountId).Where(accountId => accountId != 0).ToHashSet());
-                    mappingProfile.SignConventionAnswer = signReview.ProfileDefault;
-                    mappingProfile.SignConventionAnswerAccountIds = signReview.ExactAccountIds;
+                    mappingProfile.SignConventionAnswer = signReview.Answer;
+                    mappingProfile.SignConventionAnswerAccountIds = signReview.Destinations;
                 }
                 if (mappingProfile != null && chosenName)
                     mappingProfile.Name = ResolveInferredProfileName(mappingProfile);
@@ -88,7 +88,7 @@ namespace ZenviVia.Pages
                     "The staged review changed while its transaction facts were being prepared. Review its current bytes again.");
 
             var sourceBytes = PrivateFileSourceBytes(staged);
-            var batch = new StagedImportBatch
+            var batch = new ZenviVia.Services.StagedImportBatch
             {
                 SourceFingerprint = DataService.ComputeImportSourceFingerprint(sourceBytes),
                 StagedSourceFingerprint = DataService.ComputeImportSourceFingerprint(stagedBytes),
@@ -97,79 +97,27 @@ namespace ZenviVia.Pages
                 CurrencyCode = "USD",
                 SourceAccounts = sources.Select(source => new StagedImportSourceAccount
                 {
-                    Key = source.CanonicalIdentity,
-                    DisplayName = source.DisplayName,
-                    SourceIdentity = source.CanonicalIdentity,
-                    NativeIdentity = source.NativeIdentity
+                    SourceAccountRef = source.SourceAccountRef,
+                    DisplayName = source.DisplayNames[0]
                 }).ToList(),
-                Transactions = rows.Select((row, rowIndex) =>
-                {
-                    // acceptedRows must be parallel to rows, with the same count and order. The
-                    // evidence for a row is found only by its position.
-                    var evidence = acceptedRows[rowIndex];
-                    // When no per-field JSON was kept, the original row text becomes a single
-                    // "row" entry. If that text is null, the entry is filtered out and RawFields
-                    // ends up empty.
-                    var rawFields = string.IsNullOrWhiteSpace(evidence.OriginalSourceRowFieldsJson)
-                        ? new Dictionary<string, string?> { ["row"] = evidence.OriginalRowText }
-                            .Where(pair => pair.Value != null).ToDictionary(pair => pair.Key, pair => pair.Value!)
-                        : JsonSerializer.Deserialize<Dictionary<string, string>>(evidence.OriginalSourceRowFieldsJson)!;
-                    return new StagedImportTransaction
-                    {
-                    Key = evidence.SourceRowKey,
-                    SourceAccountRef = evidence.SourceAccountRef,
-                    SourceRowKey = evidence.SourceRowKey,
-                    InstitutionTransactionId = row.InstitutionId ?? "",
-                    TransactionTime = evidence.TransactionTime,
-                    TransactionTimeText = evidence.TransactionTimeText ?? "",
-                    EffectiveDate = row.Date,
-                    PostedDate = null,
-                    Description = row.Description,
-                    RawPayee = evidence.RawPayee,
-                    ExplicitPayees = evidence.ExplicitPayees,
-                    Memo = evidence.Memo,
-                    Sign = NormalizedTransactionSign(row.Amount),
-                    AmountMicros = (long)decimal.Round(decimal.Abs(row.Amount) * 1_000_000m,
-                        MidpointRounding.AwayFromZero),
-                    Category = evidence.Category,
-                    Reference = evidence.Reference,
-                    CheckNumber = evidence.CheckNumber,
-                    TransactionKind = evidence.TransactionKind,
-                    Status = evidence.Status,
-                    Symbol = evidence.Symbol,
-                    Quantity = evidence.Quantity?.ToString(CultureInfo.InvariantCulture),
-                    Price = evidence.Price?.ToString(CultureInfo.InvariantCulture),
-                    UnitPrice = evidence.UnitPrice?.ToString(CultureInfo.InvariantCulture),
-                    Fee = evidence.Fee?.ToString(CultureInfo.InvariantCulture),
-                    Commission = evidence.Commission?.ToString(CultureInfo.InvariantCulture),
-                    Tax = evidence.Tax?.ToString(CultureInfo.InvariantCulture),
-                    Balance = evidence.Balance?.ToString(CultureInfo.InvariantCulture),
-                    SecurityId = evidence.SecurityId,
-                    TransferReference = evidence.TransferReference,
-                    RawFields = rawFields
-                    };
-                }).ToList(),
+                // acceptedRows must be parallel to rows, with the same count and order. The
+                // evidence for a row is found only by its position.
+                Transactions = rows.Select((row, rowIndex) => ToCoreImportTransaction(row, acceptedRows[rowIndex])).ToList(),
                 UnreadableRows = unreadableRows.Select(row => new StagedImportUnreadableRow
                 {
-                    Key = row.SourceRowKey,
-                    SourceRowIdentity = row.SourceRowKey,
                     SourceAccountRef = row.SourceAccountRef,
                     SourceRowKey = row.SourceRowKey,
-                    OriginalOrder = row.OriginalOrder,
-                    OriginalRowText = row.OriginalRowText,
-                    Disposition = row.Disposition ?? "unreadable",
-                    Reason = row.Reason ?? "This row could not be represented safely."
+                    ReasonCode = "unreadable"
                 }).ToList()
             };
-            // Every source account is proposed as a new account with no destination key.
+            // Every source account goes to the one existing account it was reviewed into.
             var choices = new ImportReviewChoices
             {
                 SourceAccounts = sources.Select(source => new ImportReviewSourceAccountChoice
                 {
-                    SourceAccountRef = source.CanonicalIdentity,
-                    AttachmentMode = "new",
-                    DestinationKey = "",
-                    MatchReason = "account-id"
+                    SourceAccountRef = source.SourceAccountRef,
+                    InventoryAction = "match-existing",
+                    ExistingAccountId = source.DestinationAccountIds[0]
                 }).ToList()
             };
 
@@ -195,8 +143,13 @@ namespace ZenviVia.Pages
                 var rowIndexes = acceptedRows
                     .Select((evidence, index) => (evidence, index))
                     .ToDictionary(item => (item.evidence.SourceAccountRef, item.evidence.SourceRowKey), item => item.index);
-                var requirements = reviewPreview.RequiredOverlaps
-                    .ToDictionary(requirement => requirement.RequirementId, StringComparer.Ordinal);
+                // A requirement is keyed by the decision key of the row it stands for, the key the
+                // overlap review posts back.
+                var requirements = reviewPreview.RequiredOverlaps.ToDictionary(requirement =>
+                {
+                    var rowIndex = rowIndexes[(requirement.SourceAccountRef, requirement.SourceRowKey)];
+                    return CrossSourceDecisionKey(rows[rowIndex], rowIndex);
+                }, StringComparer.Ordinal);
                 // Every requirement id needs exactly one decision, compared ordinally. Anything
                 // else throws instead of silently defaulting.
                 if (!TryParseCrossSourceDecisions(crossSourceDecisions, requirements.Keys.ToHashSet(StringComparer.Ordinal),
@@ -205,8 +158,9 @@ namespace ZenviVia.Pages
                 // A requirement not listed as skipped is kept as the candidate.
                 selectedOverlaps.AddRange(requirements.Select(pair => new ImportReviewOverlapChoice
                 {
-                    RequirementId = pair.Key,
-                    Decision = skippedKeys.Contains(pair.Key) ? ImportReviewOverlapChoice.Skip : ImportReviewOverlapChoice.UseCandidate
+                    SourceAccountRef = pair.Value.SourceAccountRef,
+                    SourceRowKey = pair.Value.SourceRowKey,
+                    Decision = skippedKeys.Contains(pair.Key) ? "possible-overlap-rejected" : "possible-overlap-accepted"
                 }));
             }
 
@@ -357,7 +311,7 @@ namespace ZenviVia.Pages
                 CommitState = commitState,
                 ImportReviewPackageId = receipt.PackageId,
                 ImportReviewPackageHash = receipt.PackageHash,
-                ImportReviewReceiptHash = committed.ReceiptHash
+                ImportReviewReceiptHash = committed.StoredContentHash ?? ""
             };
         }
 

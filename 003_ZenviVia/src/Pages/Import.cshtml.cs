@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 
 namespace ZenviVia.Pages;
 
-[RequestSizeLimit(115_343_360)]
 public partial class ImportModel : PageModel
 {
     // Form actions that enter Business, carried from the dashboard's "Add a business" guidance. The

@@ -5,13 +5,12 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
-using ZenviVia.Data;
 
 namespace ZenviVia.Pages;
 
 internal class SimplifiSearchEntry
 {
-    public Services.AccountHistory Account { get; set; } = new();
+    public Core.AccountHistory Account { get; set; } = new();
     public string DisplayName { get; set; } = "";
     public HashSet<string> Tokens { get; set; } = new();
     public string Last4 { get; set; } = "";

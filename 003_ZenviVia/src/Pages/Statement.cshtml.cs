@@ -55,7 +55,6 @@ using ZenviVia.Services;
 #nullable disable
 #nullable restore
 #line (7,2)-(7,18) "/Imports.razor"
-using ZenviVia.Diagnostics;
 
 #line default
 #line hidden
@@ -131,7 +130,6 @@ using ZenviVia.Core;
 #nullable disable
 #nullable restore
 #line (7,2)-(7,18) "/Pages/_ViewImports.cshtml"
-using ZenviVia.Diagnostics;
 
 #line default
 #line hidden
@@ -296,7 +294,7 @@ __Microsoft_AspNetCore_Mvc_TagHelpers_AnchorTagHelper.Page = (string)__tagHelper
   // The chart markup from OpeningPath.Render is written as-is, not encoded. The print rules below
   // restyle its opening-path-svg__* classes inside .statement-path, so renaming those classes
   // breaks the printed colours.
-  Write(Html.Raw(OpeningPath.Render(Model.PathMasthead, "statement", OpeningPathDetail.Default)));
+  Write(Html.Raw(OpeningPath.Render(Model.PathMasthead, "statement", OpeningPathDetail.Full)));
 
 #line default
 #line hidden

@@ -18,7 +18,7 @@ public static class ErrorCopy
     /// reads the same whether the caller included it or not.
     /// </summary>
     public static string CouldntFinish(string whatFailed, string reassurance, string nextStep,
-        bool detailsLogged = true)
+        bool detailsLogged = true, bool offsiteBackupReminder = false)
     {
         // Trimming runs again after the full stop is removed, so "Saving the budget . " becomes
         // "Saving the budget". Empty or null falls back to "That didn't finish."
@@ -32,6 +32,9 @@ public static class ErrorCopy
         if (!string.IsNullOrEmpty(next)) sb.Append(' ').Append(next);
         // The note is on unless the caller opts out, so a banner that logged nothing must pass
         // false.
+        // Where a failure may have left part of the work written, the banner can point at the
+        // offsite backup as the way back.
+        if (offsiteBackupReminder) sb.Append(" If anything looks wrong afterward, your offsite backup still holds the data from before this.");
         if (detailsLogged) sb.Append(" (Details logged, not shown.)");
         return sb.ToString();
     }

@@ -5,7 +5,7 @@ namespace ZenviVia.Services;
 /// <see cref="ProvenanceKind"/>, derived-value provenance records, and the tie-out source class
 /// of a saved balance entry.
 /// </summary>
-public static class ProvenanceBadge
+public static partial class ProvenanceBadge
 {
     /// <summary>The canonical inline badge text for a kind of source.</summary>
     public static string LabelFor(ProvenanceKind kind) => kind switch

@@ -1,0 +1,130 @@
+using System.Globalization;
+
+namespace ZenviVia.Services;
+
+/// <summary>
+/// The provenance records the ledger pages (accounts, net worth, loans, holdings, equity and
+/// balance transfers) show next to their totals.
+/// </summary>
+public static partial class ProvenanceBadge
+{
+    /// <summary>A saved reading older than this many days is shown as stale.</summary>
+    private const int StaleAfterDays = 45;
+
+    private static bool IsOlderThanStaleWindow(DateTime? asOf, DateTime today) =>
+        asOf is { } a && (today.Date - a.Date).TotalDays > StaleAfterDays;
+
+    /// <summary>
+    /// Provenance for a value derived from other records, with the assumptions it ran under.
+    /// </summary>
+    public static ProvenanceInfo ForDerived(string detail, DateTime? asOf, DateTime today, bool isDemoData,
+        IReadOnlyList<string> assumptions) =>
+        ForDerived(detail, asOf, today, isDemoData) with { Assumptions = assumptions };
+
+    /// <summary>
+    /// Provenance for a modeled (tax or projection) value: the tax year and law version it ran
+    /// under, an optional depth note, and the caveats it carries.
+    /// </summary>
+    public static ProvenanceInfo ForModeled(string detail, string? taxYear, string? law, bool isDemo,
+        string? explanation, params string[] caveats) => new()
+    {
+        Kind = ProvenanceKind.Modeled,
+        Detail = detail,
+        TaxYearLaw = string.IsNullOrWhiteSpace(taxYear) ? law
+            : string.IsNullOrWhiteSpace(law) ? taxYear : taxYear + " · " + law,
+        DepthNote = explanation,
+        Assumptions = caveats,
+        IsDemo = isDemo
+    };
+
+    /// <summary>Provenance for the equity-compensation totals: recorded grants valued at the latest prices.</summary>
+    public static ProvenanceInfo ForEquityComp(EquitySummary summary, DateTime today, bool isDemo)
+    {
+        var missing = summary.SymbolsMissingPrices;
+        var detail = $"From {summary.Grants.Count} recorded grant{(summary.Grants.Count == 1 ? "" : "s")}, their vest schedules and sales, valued at the latest saved price per symbol.";
+        return new ProvenanceInfo
+        {
+            Kind = ProvenanceKind.Derived,
+            Detail = detail,
+            AsOf = summary.AsOf == default ? null : summary.AsOf.Date > today.Date ? today.Date : summary.AsOf,
+            IsDemo = isDemo,
+            IsStale = missing.Count > 0,
+            StaleHint = missing.Count > 0 ? "No saved price yet for " + string.Join(", ", missing) + "." : null,
+            Rows = summary.Grants.Select(g => new ProvenanceRow { Label = g.Grant.Ticker, Amount = g.TotalValue }).ToList()
+        };
+    }
+
+    /// <summary>
+    /// Provenance for the holdings total: how many holdings carry a price, how many do not, and
+    /// the date of the oldest price used.
+    /// </summary>
+    public static ProvenanceInfo ForHoldings(int pricedCount, int unpricedCount, DateTime? oldestPrice,
+        DateTime today, bool isDemo)
+    {
+        var detail = $"{pricedCount} holding{(pricedCount == 1 ? "" : "s")} valued at saved prices"
+            + (unpricedCount > 0 ? $"; {unpricedCount} without a price count at cost basis or not at all." : ".");
+        bool stale = IsOlderThanStaleWindow(oldestPrice, today);
+        return new ProvenanceInfo
+        {
+            Kind = ProvenanceKind.Derived,
+            Detail = detail,
+            AsOf = oldestPrice,
+            IsDemo = isDemo,
+            IsStale = stale,
+            StaleHint = stale ? $"The oldest price used is from {oldestPrice:MMM d, yyyy}; refresh prices to update it." : null
+        };
+    }
+
+    /// <summary>Provenance for the total outstanding across loans, from each loan's latest saved balance.</summary>
+    public static ProvenanceInfo ForLoanBalances(IReadOnlyList<AccountBalance> savedBalances, int loanCount,
+        DateTime today, bool isDemo)
+    {
+        DateTime? oldest = savedBalances.Count == 0 ? null : savedBalances.Min(b => b.AsOfDate);
+        bool stale = IsOlderThanStaleWindow(oldest, today);
+        return new ProvenanceInfo
+        {
+            Kind = ProvenanceKind.Derived,
+            Detail = $"Sum of the latest saved balance for {savedBalances.Count} of {loanCount} loan{(loanCount == 1 ? "" : "s")}.",
+            AsOf = oldest,
+            IsDemo = isDemo,
+            IsStale = stale,
+            StaleHint = stale ? $"The oldest balance used is from {oldest:MMM d, yyyy}." : null,
+            Rows = savedBalances.Select(b => new ProvenanceRow
+            {
+                Label = b.Notes.Length > 0 ? b.Notes : "Account " + b.AccountId.ToString(CultureInfo.InvariantCulture),
+                Amount = b.LoanOutstanding ?? b.Balance,
+                AsOf = b.AsOfDate
+            }).ToList()
+        };
+    }
+
+    /// <summary>
+    /// Provenance for a total built from account summary rows, one row per account, dated by the
+    /// oldest statement date among them.
+    /// </summary>
+    public static ProvenanceInfo ForAccountRows(IEnumerable<Dictionary<string, string>> rows, DateTime today,
+        bool isDemo, string totalName, string? depthNote = null)
+    {
+        var items = rows.Select(r => new ProvenanceRow
+        {
+            Label = r.GetValueOrDefault("Account Name", ""),
+            Amount = decimal.TryParse(r.GetValueOrDefault("Balance", ""), NumberStyles.Number | NumberStyles.AllowCurrencySymbol,
+                CultureInfo.InvariantCulture, out var amount) ? amount : 0m,
+            AsOf = DateTime.TryParse(r.GetValueOrDefault("Statement Date", ""), CultureInfo.InvariantCulture,
+                DateTimeStyles.None, out var asOf) ? asOf : null
+        }).ToList();
+        DateTime? oldest = items.Where(i => i.AsOf is not null).Select(i => i.AsOf).Min();
+        bool stale = IsOlderThanStaleWindow(oldest, today);
+        return new ProvenanceInfo
+        {
+            Kind = ProvenanceKind.Derived,
+            Detail = $"The {totalName} total adds the latest balance of {items.Count} account{(items.Count == 1 ? "" : "s")}.",
+            AsOf = oldest,
+            IsDemo = isDemo,
+            IsStale = stale,
+            StaleHint = stale ? $"The oldest balance used is from {oldest:MMM d, yyyy}." : null,
+            DepthNote = depthNote,
+            Rows = items
+        };
+    }
+}
