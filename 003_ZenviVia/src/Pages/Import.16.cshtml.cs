@@ -12,6 +12,24 @@ namespace ZenviVia.Pages;
 
 public partial class ImportModel : PageModel
 {
+    // Form actions that enter Business, carried from the dashboard's "Add a business" guidance. The
+    // quickStart flag opens the Quick-start card on arrival; the fragment scrolls to its Business start
+    // section. Create Business adds a real Business account and stays on the guided start.
+    public const string BusinessQuickStartReturn = "/Business?quickStart=true#business-snapshot";
+
+    /// <summary>
+    /// Only "/" and the business quick-start path are accepted as return targets; every other value
+    /// becomes null.
+    /// </summary>
+    public static string? NormalizeQuickStartReturn(string? returnTo)
+    {
+        return returnTo switch
+        {
+            "/" => "/",
+            BusinessQuickStartReturn => BusinessQuickStartReturn,
+            _ => null,
+        };
+    }
 }
 
 public sealed class StagedImportBatch

@@ -394,20 +394,6 @@ public partial class ImportModel : PageModel
             ImportLayoutShare.Load(_data) is { } offer && offer.ImportId == offerId;
     }
 
-    /// <summary>
-    /// Only "/" and the business quick-start path are accepted as return targets; every other value
-    /// becomes null.
-    /// </summary>
-    public static string? NormalizeQuickStartReturn(string? returnTo)
-    {
-        return returnTo switch
-        {
-            "/" => "/",
-            BusinessQuickStartReturn => BusinessQuickStartReturn,
-            _ => null,
-        };
-    }
-
     // The watched-folder state shown by the Downloads card, kept in one place so a post-action
     // redirect and a fresh GET both render the same picture.
     private void LoadWatcherState()

@@ -12,10 +12,6 @@ namespace ZenviVia.Pages;
 
 public partial class ImportModel : PageModel
 {
-    // Form actions that enter Business, carried from the dashboard's "Add a business" guidance. The
-    // quickStart flag opens the Quick-start card on arrival; the fragment scrolls to its Business start
-    // section. Create Business adds a real Business account and stays on the guided start.
-    public const string BusinessQuickStartReturn = "/Business?quickStart=true#business-snapshot";
     /// <summary>
     /// Negative on purpose. Destination lookups here only accept ids above zero, so this form value
     /// can never be mistaken for a real account.
