@@ -51,7 +51,7 @@ namespace ZenviVia.Pages
                     manualInventoryBatchId,
                     null,
                     null,
-                    manualInventory: true);
+                    editManualInventory: true);
                 ManualAccountInventoryRows = postedRows;
                 IsEditingManualAccountInventory = true;
                 ErrorMessage =
@@ -69,7 +69,7 @@ namespace ZenviVia.Pages
                     manualInventoryBatchId,
                     null,
                     null,
-                    manualInventory: true);
+                    editManualInventory: true);
                 ManualAccountInventoryRows = postedRows;
                 IsEditingManualAccountInventory = true;
                 ErrorMessage = error;

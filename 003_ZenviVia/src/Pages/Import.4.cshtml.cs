@@ -106,7 +106,7 @@ public partial class ImportModel : PageModel
             {
                 await SaveCapturedPdfAsync(
                     synthetic,
-                    captureOrigin: "downloads-watcher",
+                    capturedVia: "downloads-watcher",
                     privateRefreshIntentId: candidate.PrivateRefreshIntentId,
                     privateRefreshFinancialSiteId: candidate.PrivateRefreshFinancialSiteId,
                     privateRefreshSiteName: candidate.PrivateRefreshSiteName,
@@ -197,14 +197,14 @@ public partial class ImportModel : PageModel
             {
                 await SaveCapturedPdfAsync(
                     synthetic,
-                    captureOrigin: "extension-explicit-download",
+                    capturedVia: "extension-explicit-download",
                     privateRefreshIntentId: candidate.PrivateRefreshIntentId,
                     privateRefreshFinancialSiteId: candidate.PrivateRefreshFinancialSiteId,
                     privateRefreshSiteName: candidate.PrivateRefreshSiteName,
                     privateRefreshInstitutionId: candidate.PrivateRefreshInstitutionId,
                     privateRefreshCaptureEvidence: candidate.PrivateRefreshCaptureEvidence,
                     sourceUrl: candidate.SourceUrl,
-                    sourceHost: FinancialInstitutionGuidanceRegistry.Host(candidate.SourceUrl));
+                    bankHostname: FinancialInstitutionGuidanceRegistry.Host(candidate.SourceUrl));
                 _extensionStaging.CompleteReviewStaging(id ?? "", candidate.ContentFingerprint);
                 SuccessMessage = "Captured " + candidate.FileName + " for PDF review. Nothing was imported automatically.";
                 return RedirectToPage(null, null, null, "pdf-queue");
@@ -274,7 +274,7 @@ public partial class ImportModel : PageModel
             if (ext == ".pdf")
             {
                 await SaveCapturedPdfAsync(
-                    file, captureOrigin: "import-dropzone");
+                    file, capturedVia: "import-dropzone");
                 SuccessMessage = "✓ " + fileNameForUi + " captured. See Captured PDFs below.";
                 return RedirectToPage();
             }
@@ -381,7 +381,7 @@ public partial class ImportModel : PageModel
                 if (ext == ".pdf")
                 {
                     item.CapturedPdfFileName = await SaveCapturedPdfAsync(
-                        file, captureOrigin: "import-dropzone");
+                        file, capturedVia: "import-dropzone");
                     item.Status = "captured-pdf";
                 }
                 else
