@@ -312,10 +312,9 @@ public partial class ImportModel : PageModel
         // columns give a different fingerprint and no reused answer.
         var fingerprint = string.Join("|", staged.Headers);
         var known = profiles
-            .Where(p => p.SourceIdentity is null && p.ColumnFingerprint is not null &&
-                string.Equals(p.ColumnFingerprint, fingerprint, StringComparison.Ordinal))
-            .Select(static p => (Answer: ImportSignAnswer.Parse(p.SignConvention),
-                                 Destinations: p.AccountId is { } id ? new[] { id } : Array.Empty<int>()))
+            .Where(p => string.Equals(p.HeaderFingerprint, fingerprint, StringComparison.Ordinal))
+            .Select(static p => (Answer: ImportSignAnswer.Parse(p.SignConventionAnswer),
+                                 Destinations: p.SignConventionAnswerAccountIds ?? Array.Empty<int>()))
             .Where(static k => k.Answer is not null)
             .Where(k => destinations is not null && k.Destinations.Any(id => destinations.Contains(id)))
             .ToList();
@@ -326,10 +325,10 @@ public partial class ImportModel : PageModel
         // question again, even if the dissenting profile would later be filtered out.
         if (known.Select(static k => k.Answer!.Format()).Distinct(StringComparer.Ordinal).Count() > 1)
             return null;                                 // saved profiles already disagree — ask again
-        // Answers with no DestinationAccountId fit any destination. Answers tied to an account fit
-        // only when that account is one of the known destinations.
+        // Answers saved with no account fit any destination. Answers tied to accounts fit only when
+        // one of those accounts is one of the known destinations.
         var matching = known
-            .Where(k => k.Answer!.DestinationAccountId is not { } target || destinations!.Contains(target))
+            .Where(k => k.Destinations.Length == 0 || k.Destinations.Any(destinations!.Contains))
             .ToList();
         if (matching.Count == 0)
             return null;

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.Extensions.Logging;
 using ZenviVia.Services;
 
 namespace ZenviVia.Pages;
@@ -119,4 +120,35 @@ public partial class ImportModel : PageModel
         }
         ResumableImportBatches = batches.OrderByDescending(b => b.UploadedAtUtc).ToList();
     }
+
+    /// <summary>
+    /// The commit-receipt storage read for the receipt-storage card; null when it cannot be read
+    /// just now, so the page still opens.
+    /// </summary>
+    private ImportReviewCommitReceiptStorageStatus? TryInspectReceiptStorage()
+    {
+        try
+        {
+            return _data.InspectImportReviewCommitReceiptStorage();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            _log.LogWarning(ex, "Import receipt storage could not be inspected");
+            return null;
+        }
+    }
+
+    /// <summary>The stored commit receipt of a package whose receipt cannot be read, if one is listed.</summary>
+    private ImportReviewCommitReceiptSummary? FindUnreadableCommitReceipt(string packageId) =>
+        _data.ListImportReviewCommitReceipts()
+            .FirstOrDefault(summary => !summary.IsReadable
+                                       && string.Equals(summary.PackageId, packageId, StringComparison.Ordinal));
+
+    /// <summary>A value from the file, quoted for a sentence.</summary>
+    private static string QuoteValue(string value) => "\"" + value + "\"";
+
+    /// <summary>True when a saved profile is for these exact headers and maps them the same way.</summary>
+    private static bool ProfileMatches(ImportProfile profile, string[] fieldMapping, string[] headers) =>
+        string.Equals(profile.HeaderFingerprint, string.Join("|", headers), StringComparison.Ordinal)
+        && profile.FieldMapping.AsSpan().SequenceEqual(fieldMapping, StringComparer.Ordinal);
 }
