@@ -279,12 +279,12 @@ public class ActivateModel : PageModel
             // snapshot fails, RefuseDemoClear supplies the result instead of clearing.
             run = _backup.RunDataFolderTransition("pre-clear-", () => true,
                 () => _data.ClearDemoData(), transition,
-                refuseWhenSnapshotFailed: () => _data.RefuseDemoClear());
+                refuseBeforeSnapshot: () => _data.RefuseDemoClear());
         }
         catch (BackupPathNotRepresentableException ex)
         {
             _log.LogWarning(ex, "Protected start-fresh snapshot refused a data-folder name");
-            FlashMessage = ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(ex);
+            FlashMessage = ExampleHouseholdTransitionCopy.SnapshotPathNotRepresentable(ex, clearing: true);
             return RedirectToPage();
         }
         catch (Exception ex)

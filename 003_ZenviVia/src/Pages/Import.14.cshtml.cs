@@ -159,7 +159,9 @@ public partial class ImportModel : PageModel
         return value.Length > 30 ? value[..29] + "…" : value;
     }
 
-    private int DeleteTransactionsBySource(string source) => _data.DeleteTransactionsBySource(source);
+    private int DeleteTransactionsBySource(string source) =>
+        _data.LoadLedgerTransactions().Where(t => string.Equals(t.Source, source, StringComparison.Ordinal))
+            .Count(t => _data.DeleteLedgerTransaction(t.TransactionId).Success);
 
     private void NoteInterruptedUndo(RecentImport receipt, string reason)
     {

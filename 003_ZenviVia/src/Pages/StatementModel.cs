@@ -93,7 +93,7 @@ public class StatementModel : PageModel
             monteCarlo,
             netWorth,
             today,
-            retirementAge: retirement.PlanningAge > 0 ? retirement.PlanningAge : null);
+            planningAge: retirement.PlanningAge > 0 ? retirement.PlanningAge : null);
 
         // Household identity first, so the page names the household instead of a blank hero.
         HouseholdLabel = BuildHouseholdLabel();
@@ -115,9 +115,8 @@ public class StatementModel : PageModel
             RetirementAssets = accounts.RetirementTotal,
             HouseholdBasics = basics
         });
-        // showDismissed is true, so dismissed signals are passed on to the digest instead of being
-        // dropped at this step.
-        var signalDigest = AppSignalService.BuildNarratedSignalDigest(_data.ApplySignalDismissals(signals, today, showDismissed: true));
+        // Dismissed signals are left out of the digest, as on the Overview.
+        var signalDigest = AppSignalService.BuildNarratedSignalDigest(_data.ApplySignalDismissals(signals, today));
 
         // Next tool: newest ledger facts and net-worth movement.
         var latestTransactions = _data.GetLatestLedgerRows(6);
