@@ -30,11 +30,11 @@ public static class ErrorCopy
         if (!string.IsNullOrEmpty(says)) sb.Append(' ').Append(says);
         var next = nextStep?.Trim();
         if (!string.IsNullOrEmpty(next)) sb.Append(' ').Append(next);
-        // The note is on unless the caller opts out, so a banner that logged nothing must pass
-        // false.
         // Where a failure may have left part of the work written, the banner can point at the
         // offsite backup as the way back.
         if (offsiteBackupReminder) sb.Append(" If anything looks wrong afterward, your offsite backup still holds the data from before this.");
+        // The note is on unless the caller opts out, so a banner that logged nothing must pass
+        // false.
         if (detailsLogged) sb.Append(" (Details logged, not shown.)");
         return sb.ToString();
     }
