@@ -3,8 +3,8 @@ using System.Globalization;
 namespace ZenviVia.Services;
 
 /// <summary>
-/// The provenance records the ledger pages (accounts, net worth, loans, holdings, equity and
-/// balance transfers) show next to their totals.
+/// The provenance records the ledger pages (loans, holdings, equity, balance transfers and
+/// the equity tax estimate) show next to their totals.
 /// </summary>
 public static partial class ProvenanceBadge
 {
@@ -95,36 +95,6 @@ public static partial class ProvenanceBadge
                 Amount = b.LoanOutstanding ?? b.Balance,
                 AsOf = b.AsOfDate
             }).ToList()
-        };
-    }
-
-    /// <summary>
-    /// Provenance for a total built from account summary rows, one row per account, dated by the
-    /// oldest statement date among them.
-    /// </summary>
-    public static ProvenanceInfo ForAccountRows(IEnumerable<Dictionary<string, string>> rows, DateTime today,
-        bool isDemo, string totalName, string? depthNote = null)
-    {
-        var items = rows.Select(r => new ProvenanceRow
-        {
-            Label = r.GetValueOrDefault("Account Name", ""),
-            Amount = decimal.TryParse(r.GetValueOrDefault("Balance", ""), NumberStyles.Number | NumberStyles.AllowCurrencySymbol,
-                CultureInfo.InvariantCulture, out var amount) ? amount : 0m,
-            AsOf = DateTime.TryParse(r.GetValueOrDefault("Statement Date", ""), CultureInfo.InvariantCulture,
-                DateTimeStyles.None, out var asOf) ? asOf : null
-        }).ToList();
-        DateTime? oldest = items.Where(i => i.AsOf is not null).Select(i => i.AsOf).Min();
-        bool stale = IsOlderThanStaleWindow(oldest, today);
-        return new ProvenanceInfo
-        {
-            Kind = ProvenanceKind.Derived,
-            Detail = $"The {totalName} total adds the latest balance of {items.Count} account{(items.Count == 1 ? "" : "s")}.",
-            AsOf = oldest,
-            IsDemo = isDemo,
-            IsStale = stale,
-            StaleHint = stale ? $"The oldest balance used is from {oldest:MMM d, yyyy}." : null,
-            DepthNote = depthNote,
-            Rows = items
         };
     }
 }
