@@ -1,0 +1,117 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>
+/// The ledger pages (accounts, loans, holdings, transactions and their review) as an unactivated
+/// user finds them: exploring the example household, where adding their own records is sent to
+/// activation and the example rows can be worked.
+/// </summary>
+public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
+{
+    private void Explore()
+    {
+        if (app.Services.GetRequiredService<ExploreModeService>().CanStartExploring)
+            Assert.True(app.Services.GetRequiredService<DataService>().StartExploreInIsolatedFolder().Success);
+    }
+
+    [Theory]
+    [InlineData("/Transactions", "<h1>Transactions</h1>")]
+    [InlineData("/TransactionReview", "<h1>Transaction Review</h1>")]
+    [InlineData("/Uncategorized", "Uncategorized review")]
+    [InlineData("/CategoryRules", "<h1>Category Rules</h1>")]
+    [InlineData("/CategorizeAi", "hero__title")]
+    [InlineData("/PayeeRenames", "<h1>Payee Renames</h1>")]
+    [InlineData("/Accounts", "<h1>Accounts</h1>")]
+    [InlineData("/BalanceTransfers", "0% APR promo tracking")]
+    [InlineData("/Loans", "<h1>Loans</h1>")]
+    [InlineData("/Holdings", "<h1>Holdings</h1>")]
+    [InlineData("/Equity", "<h1>Equity</h1>")]
+    [InlineData("/NetWorth", "networth-statement-title")]
+    [InlineData("/ExpenseReceipts", "<h1>Expense receipts</h1>")]
+    [InlineData("/FinancialSites", "<h1>Financial Sites</h1>")]
+    [InlineData("/Statement", "statement-shell")]
+    public async Task PageOpens(string path, string expected)
+    {
+        Explore();
+        var response = await app.NoRedirectClient().GetAsync(path);
+        string body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{path}: {(int)response.StatusCode} {response.Headers.Location} {body[..Math.Min(body.Length, 1500)]}");
+        Assert.Contains(expected, body);
+    }
+
+    /// <summary>Old or idle routes send the user on: Reconcile to the Accounts hub, RecoverAccounts
+    /// home when nothing is waiting, and the file-import rooms (bringing one's own data, a locked
+    /// job) to activation.</summary>
+    [Theory]
+    [InlineData("/Reconcile", "/Accounts")]
+    [InlineData("/RecoverAccounts", "/")]
+    [InlineData("/Captured", "/Activate?boundary=bring-your-own-data")]
+    [InlineData("/AutoImport", "/Activate?boundary=bring-your-own-data")]
+    public async Task PageSendsTheUserOn(string path, string to)
+    {
+        Explore();
+        var response = await app.NoRedirectClient().GetAsync(path);
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.StartsWith(to, response.Headers.Location!.OriginalString);
+    }
+
+    /// <summary>Adding one's own account, loan, holding or transaction is a locked job: while
+    /// exploring it is sent to activation and nothing is added.</summary>
+    [Theory]
+    [InlineData("/Accounts", "CreateAccount", "add-account", "NewAccount.AccountName", "Everyday Checking")]
+    [InlineData("/Accounts", "CreateLoan", "add-loan", "NewLoan.AccountName", "Maple St Mortgage")]
+    [InlineData("/Holdings", "SaveHolding", "add-holding", "Edit.Symbol", "ZZTOP")]
+    [InlineData("/Transactions", "SaveTransaction", "add-transaction", "Edit.Payee", "Blue Heron Grocers")]
+    public async Task AddingOwnRecordsWhileExploringGoesToActivation(string page, string handler, string surface, string field, string value)
+    {
+        Explore();
+        var client = app.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var response = await Post(client, page, handler, new() { [field] = value });
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Equal("/Activate?boundary=" + surface, response.Headers.Location!.OriginalString);
+        Assert.DoesNotContain(value, await client.GetStringAsync(page));
+    }
+
+    [Fact]
+    public async Task AnUncategorizedRowIsListedUntilItGetsACategory()
+    {
+        Explore();
+        var client = app.CreateClient();
+        string transactions = await client.GetStringAsync("/Transactions");
+        // The first ledger row of the example household: its payee and its ledger transaction id.
+        var row = Regex.Match(transactions,
+            @"<tr><td>[^<]*</td><td>[^<]*</td><td>\d+</td><td>([^<]+)</td>(?:<td>[^<]*</td>){10}<td>(\d+)</td>");
+        string payee = row.Groups[1].Value, transactionId = row.Groups[2].Value;
+        int categoryId = int.Parse(Regex.Match(transactions, @"<tr><td>(\d+)</td><td>Groceries</td>").Groups[1].Value);
+        Assert.DoesNotContain(payee, await client.GetStringAsync("/Uncategorized"));
+
+        await Post(client, "/Transactions", "BulkEdit", new()
+        {
+            ["SelectedTransactionIds"] = transactionId,
+            ["BulkEdit.CategoryChoice"] = "clear",
+        });
+        Assert.Contains(payee, await client.GetStringAsync("/Uncategorized"));
+
+        await Post(client, "/Transactions", "BulkEdit", new()
+        {
+            ["SelectedTransactionIds"] = transactionId,
+            ["BulkEdit.CategoryChoice"] = "set",
+            ["BulkEdit.CategoryId"] = categoryId.ToString(),
+        });
+        Assert.DoesNotContain(payee, await client.GetStringAsync("/Uncategorized"));
+    }
+
+    /// <summary>Posts a form to a page handler the way the page's own form does, with its
+    /// anti-forgery token.</summary>
+    private static async Task<HttpResponseMessage> Post(HttpClient client, string path, string handler, Dictionary<string, string> fields)
+    {
+        string form = await client.GetStringAsync(path);
+        fields["__RequestVerificationToken"] = Regex.Match(form,
+            "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        return await client.PostAsync(path + "?handler=" + handler, new FormUrlEncodedContent(fields));
+    }
+}
