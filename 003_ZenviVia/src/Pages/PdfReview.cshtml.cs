@@ -341,8 +341,7 @@ namespace ZenviVia.Pages
                 ErrorMessage = ErrorCopy.CouldntFinish(
                     "Reading that PDF",
                     "Reading a statement only looks at the file — nothing was saved or changed, and your data is exactly as it was.",
-                    "Open the PDF to confirm it isn't password-protected or damaged, then reload it from the Import page.",
-                    showHelpLink: true);
+                    "Open the PDF to confirm it isn't password-protected or damaged, then reload it from the Import page.");
             }
 
             return Page();
@@ -735,8 +734,7 @@ namespace ZenviVia.Pages
                 OcrReviewMessage = ErrorCopy.CouldntFinish(
                     "Importing those verified OCR rows",
                     "Nothing was imported — your ledger is unchanged.",
-                    "Reload the statement, compare each OCR row again, and retry.",
-                    showHelpLink: true);
+                    "Reload the statement, compare each OCR row again, and retry.");
                 return Page();
             }
         }
@@ -882,7 +880,7 @@ namespace ZenviVia.Pages
                 ErrorMessage = ErrorCopy.CouldntFinish(
                     "Checking that PDF before import",
                     "Nothing was imported, so your ledger is unchanged.",
-                    "Reload the statement and review the rows again.", showHelpLink: true);
+                    "Reload the statement and review the rows again.");
                 return LoadPage(fileName, null);
             }
             // Validate the reviewed fingerprint before any reader or applied proof.
@@ -969,7 +967,7 @@ namespace ZenviVia.Pages
             catch (Exception ex)
             {
                 _log.LogWarning(ex, "PDF read for import failed");
-                ErrorMessage = ErrorCopy.CouldntFinish("Reading that PDF to import its transactions", "Nothing was imported — transactions are saved only after the whole statement is read, and that step didn't finish, so your ledger is unchanged.", "Open the PDF to confirm it isn't password-protected or damaged, then start the import again.", showHelpLink: true);
+                ErrorMessage = ErrorCopy.CouldntFinish("Reading that PDF to import its transactions", "Nothing was imported — transactions are saved only after the whole statement is read, and that step didn't finish, so your ledger is unchanged.", "Open the PDF to confirm it isn't password-protected or damaged, then start the import again.");
                 return LoadPage(fileName, selectedReviewState, statementFingerprint, expectedReviewedRowsDigest, requireReviewedRowsDigest: true);
             }
             var bankHostname = ReadBankHostname(fileName);
@@ -1004,7 +1002,7 @@ namespace ZenviVia.Pages
                 ErrorMessage = ErrorCopy.CouldntFinish(
                     "Checking that PDF after reading it",
                     "Nothing was imported, so your ledger is unchanged.",
-                    "Reload the statement and review the rows again.", showHelpLink: true);
+                    "Reload the statement and review the rows again.");
                 return LoadPage(fileName, null);
             }
             if (!string.Equals(statementFingerprint, importFingerprint, StringComparison.Ordinal))
@@ -1086,7 +1084,7 @@ namespace ZenviVia.Pages
                     // so the rows are marked as transfers. The category is patched in
                     // after the append.
                     if (isFidelity)
-                        AccountActivityClassifier.MarkAsAccountTransfer(row);
+                        AccountActivityClassifier.MarkAsAccountTransfer(row, null);
                     rows.Add(row);
                 }
             }
@@ -1136,7 +1134,7 @@ namespace ZenviVia.Pages
                     {
                         if (StatementReconciliation.RecordClosingBalance)
                         {
-                            _data.AppendAccountBalancesForImport(new[]
+                            _data.AppendAccountBalances(new[]
                             {
                                 new AccountBalance
                                 {
@@ -1273,10 +1271,8 @@ namespace ZenviVia.Pages
                     transaction.Date.Date,
                     DataService.LedgerAmountToStatementMinorUnits(account, transaction.Amount),
                     transaction.Description,
-                    // Rows the user confirmed as the complete statement list count as verified.
-                    Verified: true,
-                    Pending: false,
-                    Reference: "");
+                    // Rows the user confirmed as the complete statement list count as sign-resolved.
+                    SignResolved: true);
             }).ToList();
 
             registration = new AccountStatementRegistration

@@ -2,6 +2,7 @@ using ZenviVia.Services;
 
 namespace ZenviVia.Tests;
 
+[Collection("PDF worker launch host")]
 public class RendererLaunchTests
 {
     private static readonly byte[] Pdf = TestPdf.OnePage(612, 792, 0, "0 0 1 rg 72 600 300 100 re f");
