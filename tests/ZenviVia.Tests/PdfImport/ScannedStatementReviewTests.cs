@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.Services;
 
@@ -77,6 +78,29 @@ public class ScannedStatementReviewTests(AppFactory app) : IClassFixture<AppFact
 
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Equal("/Activate?boundary=bring-your-own-data", response.Headers.Location!.OriginalString);
+    }
+
+    /// <summary>A PDF's rows reach the ledger only when a later submission echoes the review of that same append.</summary>
+    [Fact]
+    public void TheLedgerAppendIsReviewedBeforeItIsWritten()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "zenvivia-append-" + Guid.NewGuid().ToString("N"));
+        var data = new DataService(new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["DataFolder"] = folder }).Build());
+        var appendReview = new PdfLedgerAppendReviewService(data, new EphemeralDataProtectionProvider());
+        var account = new Account { AccountId = 7, AccountName = "Everyday Checking" };
+        List<LedgerTransaction> Rows() => [new() { Date = new DateTime(2026, 1, 20), AccountId = 7, Amount = -900m, Payee = "Maple Street Rent", SourceRowIdentity = "pdf-ocr-v2:" + new string('a', 64) + ":" + new string('b', 64) }];
+
+        var first = appendReview.Execute(PdfLedgerAppendDirection.Ocr, "ab12", account, Rows(), null, null, null);
+        Assert.False(first.IsCommitted);
+        Assert.Equal(1, first.Presentation!.WouldAdd);
+        Assert.Empty(data.LoadLedgerTransactions());
+        Assert.False(appendReview.Execute(PdfLedgerAppendDirection.Ocr, "cd34", account, Rows(), first.Presentation.ReviewToken, null, null).IsCommitted);
+
+        var confirmed = appendReview.Execute(PdfLedgerAppendDirection.Ocr, "ab12", account, Rows(), first.Presentation.ReviewToken, null, null);
+
+        Assert.Equal((true, 1), (confirmed.IsCommitted, confirmed.Added));
+        Assert.Equal("Maple Street Rent", Assert.Single(data.LoadLedgerTransactions()).Payee);
     }
 
     /// <summary>The app's own entry is the sandbox hop, as in RendererLaunchTests.</summary>
