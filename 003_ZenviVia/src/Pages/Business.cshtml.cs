@@ -153,14 +153,14 @@ public class BusinessModel : PageModel
         get
         {
             var periods = TaxYearTables.MileageRatePeriodsForYear(ScheduleCYear);
-            if (periods.Count == 1) return $"{periods[0].Rate:C3}/mi for {ScheduleCYear}";
+            if (periods.Count == 1) return $"{periods[0].USDPerMile:C3}/mi for {ScheduleCYear}";
             return string.Join("; ", periods.Select((period, i) =>
             {
                 // Each rate period ends the day before the next one starts, and the last period
                 // ends on 31 December. For example, periods starting 1 Jan and 1 Jul read "Jan
                 // 1–Jun 30; Jul 1–Dec 31".
-                var end = i + 1 < periods.Count ? periods[i + 1].Start.AddDays(-1) : new DateTime(ScheduleCYear, 12, 31);
-                return $"{period.Rate:C3}/mi {period.Start:MMM d}–{end:MMM d}";
+                var end = i + 1 < periods.Count ? periods[i + 1].StartDate.AddDays(-1) : new DateTime(ScheduleCYear, 12, 31);
+                return $"{period.USDPerMile:C3}/mi {period.StartDate:MMM d}–{end:MMM d}";
             }));
         }
     }
@@ -184,7 +184,7 @@ public class BusinessModel : PageModel
     public decimal YtdTaxEstimate { get; private set; }
     // The YTD estimate divided by the quarters elapsed so far.
     public decimal QuarterlyTaxBudget { get; private set; }
-    public QuarterlyDeadlineFigure DeadlineFigure { get; private set; } = null!;
+    public QuarterlyDeadlineFigure DeadlineFigure { get; private set; }
     public bool HasTaxDeadlineObligation { get; private set; }
     public DateTime NextTaxDeadline { get; private set; }
     public decimal TaxSetAsideBase { get; private set; }
@@ -640,7 +640,7 @@ public class BusinessModel : PageModel
         string? datePrompt = BalanceAsOfDate.FutureDateProblem(AcctEdit.AccountName, AcctEdit.StatementDate, Today);
         if (datePrompt != null) { SuccessMessage = "⚠️ " + datePrompt; return RedirectToPage(); }
         bool success = _data.SaveAccountEdit(AcctEdit.AccountId, AcctEdit.Balance, AcctEdit.StatementDate,
-            AcctEdit.Institution, null, null, AcctEdit.Notes);
+            AcctEdit.Institution, null, null, AcctEdit.Notes, 0m, 0m);
         SuccessMessage = success
             ? $"✓ {AcctEdit.AccountName} updated to {AcctEdit.Balance:C0}."
             : $"⚠️ Couldn't find business account {AcctEdit.AccountName} — try /Accounts to create it first.";

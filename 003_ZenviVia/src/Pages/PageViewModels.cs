@@ -39,6 +39,8 @@ public sealed class BusinessRecurringEdit
     public string Frequency { get; set; } = "Monthly";
     public string Status { get; set; } = "Active";
     public string? Notes { get; set; }
+    public string? CustomerVendor { get; set; }
+    public string? AccountSource { get; set; }
 }
 
 /// <summary>The business mileage log form.</summary>
