@@ -2,11 +2,11 @@ using ZenviVia.FinanceCore;
 
 namespace ZenviVia.Tests.FinanceCore;
 
-/// <summary>The retirement plan replayed over the shipped 1928–1989 stock and bond returns.</summary>
+/// <summary>The retirement plan replayed over the shipped 1928–2024 stock and bond returns.</summary>
 public class HistoricalBacktestTests
 {
     // A single 60-year-old already retired with 100,000, no contributions, spending or benefits,
-    // planning to 61: two projection years, so every start year from 1928 to 1988 fits.
+    // planning to 61: two projection years, so every start year from 1928 to 2023 fits.
     private static RetirementInputs Quiet(int planningAge = 61) => new()
     {
         HouseholdType = "single", PrimaryCurrentAge = 60, PrimaryRetirementAge = 60, PlanningAge = planningAge,
@@ -19,7 +19,7 @@ public class HistoricalBacktestTests
     {
         var run = HistoricalBacktestEngine.Run(Quiet(), new BacktestAllocation(100m, 100m), new Dictionary<int, decimal>(), 2026);
 
-        Assert.Equal(61, run.Value.CohortCount);
+        Assert.Equal(96, run.Value.CohortCount);
         Assert.Equal(1m, run.Value.SuccessRate);
         // All stocks from 1928: 100,000 x 1.4381 x 0.9170 = 131,873.77.
         var first = run.Value.Cohorts[0];
@@ -35,7 +35,7 @@ public class HistoricalBacktestTests
     [Fact]
     public void APlanLongerThanTheHistoryReplaysNoStartYearAndSaysSo()
     {
-        var run = HistoricalBacktestEngine.Run(Quiet(planningAge: 130), BacktestAllocation.Default, new Dictionary<int, decimal>(), 2026);
+        var run = HistoricalBacktestEngine.Run(Quiet(planningAge: 160), BacktestAllocation.Default, new Dictionary<int, decimal>(), 2026);
 
         Assert.Empty(run.Value.Cohorts);
         Assert.Null(run.Value.SuccessRate);
