@@ -42,14 +42,16 @@ public partial class ImportModel : PageModel
         var currentBindings = _data.LoadOfxSourceBindings(staged.SourceAccountBindingKey);
         var ledgerRows = _data.LoadLedgerTransactions();
 
-        // A binding counts as live only if the account still holds a ledger row carrying one of
-        // its import fingerprints. Superseded rows without a TransferId are ignored. Superseded
-        // rows that are still part of a transfer keep the history live.
-        bool HasLiveLedgerRows(OfxSourceBindingInfo binding) => ledgerRows.Any(row =>
-            row.AccountId == binding.AccountId &&
-            !(row.SupersededAt.HasValue && string.IsNullOrWhiteSpace(row.TransferId)) &&
-            (binding.ImportFingerprints.Contains(row.ImportFingerprint) ||
-             row.ImportFingerprints.Any(fingerprint => binding.ImportFingerprints.Contains(fingerprint))));
+        // A binding counts as live only if the account still holds a ledger row whose source-row
+        // identity is one of this file's rows bound to that binding id (the overlap with its history).
+        bool HasLiveLedgerRows(OfxSourceBindingInfo binding)
+        {
+            var boundIdentities = staged.SourceRowIdentities
+                .Select(identity => BindSourceIdentityToDestinationAccount(identity, binding.BindingId))
+                .ToHashSet(StringComparer.Ordinal);
+            return ledgerRows.Any(row => row.AccountId == binding.AccountId
+                && row.SourceRowIdentity is { } identity && boundIdentities.Contains(identity));
+        }
 
         // Any live history of the same source in a different account blocks the import. This runs
         // before destination matching, so moving a source between accounts needs the earlier
@@ -68,8 +70,7 @@ public partial class ImportModel : PageModel
             return false;
         }
         var destinationBindings = currentBindings
-            .Where(binding => binding.AccountId == destinationAccountId
-                              && binding.SourceAccountVerified)
+            .Where(binding => binding.AccountId == destinationAccountId)
             .ToArray();
         // Without an institution key, the file can't be told apart from other verified sources
         // already in this account. Only an explicit true in confirmSourceHistory lets it join
@@ -127,8 +128,7 @@ public partial class ImportModel : PageModel
         }
         else
             candidateBindingIds = currentBindings
-                .Where(binding => binding.AccountId == destinationAccountId
-                                  && binding.SourceAccountVerified)
+                .Where(binding => binding.AccountId == destinationAccountId)
                 .Select(binding => binding.BindingId)
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
@@ -395,8 +395,8 @@ public partial class ImportModel : PageModel
     /// </summary>
     private static IEnumerable<string> HoldingsSnapshotWarnings(HoldingsImportResult result, bool preview)
     {
-        if (result.MultiLotPreserved > 0)
-            yield return $"{result.MultiLotPreserved} existing multi-lot position{(result.MultiLotPreserved == 1 ? "" : "s")} {(preview ? "will keep" : "kept")} its lot quantity and cost basis intact: {string.Join(", ", result.MultiLotPreservedSymbols)}. The snapshot can refresh name, class, and price; update lots on /Holdings to change those amounts.";
+        if (result.Skipped > 0)
+            yield return $"{result.Skipped} existing multi-lot position{(result.Skipped == 1 ? "" : "s")} {(preview ? "will keep" : "kept")} its lot quantity and cost basis intact: {string.Join(", ", result.SkippedSymbols)}. The snapshot can refresh name, class, and price; update lots on /Holdings to change those amounts.";
         if (result.BasisReplaced > 0)
             yield return $"{result.BasisReplaced} existing position{(result.BasisReplaced == 1 ? "" : "s")} {(preview ? "will have its total cost basis updated" : "had its total cost basis updated")} from this snapshot: {string.Join(", ", result.BasisReplacedSymbols)}. Positions without a cost basis in the file keep the basis you already entered.";
         if (result.UndatedSharesAddedSymbols.Length != 0)

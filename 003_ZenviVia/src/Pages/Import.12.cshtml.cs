@@ -319,7 +319,7 @@ public partial class ImportModel : PageModel
                     if (_data.CompletedImportReviewRollbackRestart(receipt.ImportReviewPackageId, receipt.ImportReviewReceiptHash) is
                         { } committed)
                     {
-                        ApplyRestartOutcome(receipt, committed);
+                        CompleteScopedRollbackReceipt(receipt, committed);
                         changed = true;
                         continue;
                     }

@@ -207,6 +207,14 @@ public partial class ImportModel : PageModel
         var receiptAccountIds = new List<int>();
         var committedAccountIds = new HashSet<int>();
         string? accountCreationOperationId = null;
+        // Creates (or reopens, on a retry) the confirmed new Business account under this file's
+        // account-creation operation id and returns the stored account.
+        Account ReserveConfirmedBusinessAccount(Account draft, out string operationId)
+        {
+            operationId = ImportAccountOperationId(staged!, targetType, draft);
+            var createdId = _data.CreateOrLoadImportAccount(operationId, draft.AccountName, draft.AccountSubtype, draft.Institution, "");
+            return _data.LoadAccounts().First(account => account.AccountId == createdId);
+        }
         // Reservations created by account routing, recorded in the committed-reservation journal.
         var committedReservations = new List<(string Operation, int AccountId)>();
         var foreignStatementNames = new List<string>();
@@ -665,7 +673,7 @@ public partial class ImportModel : PageModel
             written = holdings.Added;
             // Both updated positions and preserved multi-lot positions count as skipped. Only
             // newly added positions count as written.
-            skipped = holdings.Updated + holdings.MultiLotPreserved;
+            skipped = holdings.Updated + holdings.Skipped;
             foreignStatementNames.AddRange(HoldingsSnapshotWarnings(holdings, false));
         }
         else

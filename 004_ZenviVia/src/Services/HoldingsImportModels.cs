@@ -2,7 +2,7 @@ namespace ZenviVia.Services;
 
 /// <summary>One position from a brokerage holdings snapshot. CostBasisProvided says whether the
 /// file carried a basis column value, so a zero basis counts only when it was stated; Price is
-/// set when the file carried a price.</summary>
+/// set when the file carried a price, MarketValue when it carried a market value.</summary>
 public class HoldingImportRow
 {
     public string Symbol { get; set; } = "";
@@ -12,6 +12,7 @@ public class HoldingImportRow
     public decimal CostBasisTotal { get; set; }
     public bool CostBasisProvided { get; set; }
     public decimal? Price { get; set; }
+    public decimal? MarketValue { get; set; }
     public DateTime AsOfDate { get; set; }
     public string Notes { get; set; } = "";
 }
