@@ -1,0 +1,136 @@
+using System.Net;
+using System.Text;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using ZenviVia.Pages;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>
+/// The statement import job (bringing one's own data is locked while exploring, so it runs on a
+/// DataService and the Import page model over a data folder of the test's own): a CSV or OFX file
+/// is uploaded, previewed, mapped and committed into the ledger; a repeat is skipped; files the
+/// page cannot read are refused. /Cards opens while exploring; /Import is sent to activation.
+/// </summary>
+public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
+{
+    private const string Csv = "Date,Description,Amount\n2026-03-05,Corner Grocery,-120.50\n2026-03-07,Payroll,2000.00\n";
+
+    private (ImportModel Page, DataService Data, int AccountId) OpenImport()
+    {
+        var data = new DataService(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["DataFolder"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenvivia-import-" + Guid.NewGuid().ToString("N"))).FullName
+        }).Build());
+        var accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        return (Page(data), data, accountId);
+    }
+
+    private ImportModel Page(DataService data)
+    {
+        var http = new DefaultHttpContext { RequestServices = app.Services };
+        return new ImportModel(data, app.Services.GetRequiredService<PdfStatementReader>(), app.Services.GetRequiredService<DownloadsWatcherService>(),
+            app.Services.GetRequiredService<BackupService>(), NullLogger<ImportModel>.Instance)
+        {
+            PageContext = new PageContext { HttpContext = http },
+            TempData = app.Services.GetRequiredService<ITempDataDictionaryFactory>().GetTempData(http),
+        };
+    }
+
+    private static async Task<string?> Upload(ImportModel page, string fileName, string text)
+    {
+        var bytes = Encoding.UTF8.GetBytes(text);
+        var result = await page.OnPostUploadAsync(new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", fileName));
+        return (result as RedirectToPageResult)?.RouteValues?.GetValueOrDefault("s") as string;
+    }
+
+    // A preview seals a review package; its final confirmation commits it.
+    private static void Commit(ImportModel page, string stagingId, int accountId, string[] mapping, bool confirmSourceAccount = false)
+    {
+        page.OnPostPreview(stagingId, mapping, accountId, "yyyy-MM-dd", "transactions", false, "", confirmSourceAccount: confirmSourceAccount);
+        Assert.True(page.Preview is not null, page.ErrorMessage);
+        page.OnPostCommitReviewPackage(stagingId, page.Preview!.ImportReviewPackageId, page.Preview.ImportReviewPackageHash);
+        Assert.True(page.ErrorMessage is null, page.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task ACsvStatementIsPreviewedMappedAndCommittedAndARepeatIsSkipped()
+    {
+        var (page, data, accountId) = OpenImport();
+        string[] mapping = ["Date", "Description", "Amount (signed)"];
+        var stagingId = await Upload(page, "checking.csv", Csv);
+        Assert.True(stagingId is not null, page.ErrorMessage);
+        Commit(page, stagingId!, accountId, mapping);
+
+        var rows = data.LoadLedgerTransactions().Where(t => t.AccountId == accountId).OrderBy(t => t.Date).ToList();
+        Assert.Equal([-120.50m, 2000.00m], rows.Select(t => t.Amount));
+        Assert.Equal(new DateTime(2026, 3, 5), rows[0].Date);
+
+        var again = Page(data);
+        var repeatId = await Upload(again, "checking-again.csv", Csv);
+        Commit(again, repeatId!, accountId, mapping);
+        Assert.Equal(2, data.LoadLedgerTransactions().Count(t => t.AccountId == accountId));
+    }
+
+    [Fact]
+    public async Task AnOfxStatementIsCommittedIntoTheLedger()
+    {
+        var (page, data, accountId) = OpenImport();
+        const string ofx = "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>USD"
+            + "<BANKACCTFROM><BANKID>121000248<ACCTID>99887766<ACCTTYPE>CHECKING</BANKACCTFROM><BANKTRANLIST><DTSTART>20260301<DTEND>20260331"
+            + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260305<TRNAMT>-42.10<FITID>F1<NAME>Corner Grocery</STMTTRN>"
+            + "</BANKTRANLIST><LEDGERBAL><BALAMT>1000.00<DTASOF>20260331</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>\n";
+        var stagingId = await Upload(page, "checking.ofx", ofx);
+        Assert.True(stagingId is not null, page.ErrorMessage);
+        // The OFX reader locks the file's mapping (date, signed amount, payee, memo, identity) and
+        // the source account must be confirmed.
+        Commit(page, stagingId!, accountId, ["Date", "Amount (signed)", "Payee", "Notes", "(ignore)"], confirmSourceAccount: true);
+        Assert.Equal(-42.10m, Assert.Single(data.LoadLedgerTransactions(), t => t.AccountId == accountId).Amount);
+    }
+
+    [Theory]
+    [InlineData("empty.csv", "", "No file received.")]
+    [InlineData("notes.txt", "hello", null)]
+    public async Task AnUploadThePageCannotReadIsRefused(string fileName, string text, string? message)
+    {
+        var (page, _, _) = OpenImport();
+        Assert.Null(await Upload(page, fileName, text));
+        Assert.False(string.IsNullOrEmpty(page.ErrorMessage));
+        if (message is not null) Assert.Equal(message, page.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task ACsvWithNoDateColumnIsRefusedAndNothingIsWritten()
+    {
+        var (page, data, accountId) = OpenImport();
+        var stagingId = await Upload(page, "nodate.csv", "Description,Amount\nCorner Grocery,-120.50\n");
+        Assert.NotNull(stagingId);
+        page.OnPostPreview(stagingId!, ["Description", "Amount"], accountId, "yyyy-MM-dd", "transactions", false, "");
+        Assert.Null(page.Preview);
+        Assert.Contains("nothing was imported", page.ErrorMessage);
+        Assert.Empty(data.LoadLedgerTransactions());
+    }
+
+    /// <summary>Cards opens for the explorer; Import, where one's own files come in, is sent to activation.</summary>
+    [Theory]
+    [InlineData("/Cards", null)]
+    [InlineData("/Import", "/Activate?boundary=bring-your-own-data")]
+    public async Task PageOpensOrIsSentToActivationWhileExploring(string path, string? to)
+    {
+        if (app.Services.GetRequiredService<ExploreModeService>().CanStartExploring)
+            Assert.True(app.Services.GetRequiredService<DataService>().StartExploreInIsolatedFolder().Success);
+        var response = await app.NoRedirectClient().GetAsync(path);
+        var body = await response.Content.ReadAsStringAsync();
+        if (to is not null)
+            Assert.Equal(to, response.Headers.Location?.OriginalString);
+        else
+            Assert.True(response.StatusCode == HttpStatusCode.OK && body.Contains("<h1>Cards</h1>"), $"{path}: {(int)response.StatusCode} {body[..Math.Min(body.Length, 1500)]}");
+    }
+}
+
