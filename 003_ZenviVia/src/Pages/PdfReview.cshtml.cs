@@ -1134,7 +1134,7 @@ namespace ZenviVia.Pages
                     {
                         if (StatementReconciliation.RecordClosingBalance)
                         {
-                            _data.AppendAccountBalances(new[]
+                            _data.AppendAccountBalancesForImport(new[]
                             {
                                 new AccountBalance
                                 {
