@@ -51,7 +51,7 @@ namespace ZenviVia.Pages
                     manualInventoryBatchId,
                     null,
                     null,
-                    manualInventory: true);
+                    editManualInventory: true);
                 ManualAccountInventoryRows = postedRows;
                 IsEditingManualAccountInventory = true;
                 ErrorMessage =
@@ -69,7 +69,7 @@ namespace ZenviVia.Pages
                     manualInventoryBatchId,
                     null,
                     null,
-                    manualInventory: true);
+                    editManualInventory: true);
                 ManualAccountInventoryRows = postedRows;
                 IsEditingManualAccountInventory = true;
                 ErrorMessage = error;
@@ -518,12 +518,12 @@ namespace ZenviVia.Pages
                 .ToList();
             vm.WouldCreateAccounts = created.Count;
             vm.WouldAddBalances = balancesByDestination.Count;
-            // Each created account is paired with its balance through "balance:" plus its source
-            // key, the same form used when the review was built.
+            // Each created account is paired with its balance through the destination both were
+            // planned for, the same key used when the review was built.
             vm.ManualAccountInventory = created.Select(mutation => ManualAccountInventoryReviewRow(
-                mutation.Fields,
-                balancesByDestination.TryGetValue("balance:" + mutation.SourceKey, out var balance)
-                    ? balance.Fields : null)).ToList();
+                FieldMap(mutation.Fields),
+                balancesByDestination.TryGetValue(mutation.DestinationKey, out var balance)
+                    ? FieldMap(balance.Fields) : null)).ToList();
         }
 
         private static void ApplyManualAccountInventoryReceiptPreview(
@@ -534,10 +534,14 @@ namespace ZenviVia.Pages
             var balancesByDestination = (receipt.Balances ?? [])
                 .ToDictionary(balance => balance.DestinationKey, StringComparer.Ordinal);
             vm.ManualAccountInventory = receipt.Accounts.Select(account => ManualAccountInventoryReviewRow(
-                account.Fields,
-                balancesByDestination.TryGetValue($"balance:{account.SourceAccountRef}", out var balance)
-                    ? balance.Fields : null)).ToList();
+                FieldMap(account.Fields),
+                balancesByDestination.TryGetValue(account.DestinationKey, out var balance)
+                    ? FieldMap(balance.Fields) : null)).ToList();
         }
+
+        // The review's field list read by name.
+        private static IReadOnlyDictionary<string, string> FieldMap(IEnumerable<ImportReviewMutationField> fields) =>
+            fields.ToDictionary(field => field.Name, field => field.Value, StringComparer.Ordinal);
 
         private static ImportPreviewVm.ManualAccountInventoryReviewRow ManualAccountInventoryReviewRow(
             IReadOnlyDictionary<string, string> fields,

@@ -147,7 +147,7 @@ public class RecoverAccountsModel : PageModel
                 // Waits for the continuity lease for at most ContinuityHold.ChromeLeaseWait, so a
                 // busy record does not stall the page indefinitely.
                 held = _data.ReadContinuityHold(
-                    waitForLease: ContinuityHold.ChromeLeaseWait).HoldsWrites;
+                    leaseWait: ContinuityHold.ChromeLeaseWait).HoldsWrites;
             }
             catch (Exception)
             {
