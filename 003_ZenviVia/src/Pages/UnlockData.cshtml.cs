@@ -62,7 +62,7 @@ public partial class UnlockDataModel : PageModel
     public EncryptionLockReason LockReason => _data.DescribeEncryptionLock();
 
     /// <summary>True for Locked-mode data, where the data is opened by typing a passphrase.</summary>
-    public bool RequiresPassphrase => _data.EncryptionModeValue == DataService.EncMode.Locked;
+    public bool RequiresPassphrase => _data.EncryptionModeValue == DataService.EncMode.Passphrase;
 
     /// <summary>True when a move of the data in this data folder didn't finish.</summary>
     public bool SetAsideUnfinished => _data.SetAsideUnfinished;
@@ -114,14 +114,14 @@ public partial class UnlockDataModel : PageModel
     /// <summary>True when this build offers recovery keys to the user.</summary>
     public bool RecoveryKeysOffered => _recoveryKeyFeature.UserFacingEnabled;
     /// <summary>This data's recovery-key state.</summary>
-    public RecoveryKeyStatus RecoveryKey { get; private set; } = null!;
+    public RecoveryKeyStatus RecoveryKey { get; private set; }
     /// <summary>True when the request comes from this computer itself (real loopback proof), the
     /// only place a recovery key may be shown or used.</summary>
     public bool OnThisComputer { get; private set; }
     /// <summary>On this computer, with a recovery key ready and no ordinary restore unfinished:
     /// the recovery key form.</summary>
     public bool KeyFormShown =>
-        OnThisComputer && RecoveryKey.State == EncryptionMarkerRecovery.State.Ready
+        OnThisComputer && RecoveryKey.State == EncryptionMarkerRecovery.State.Supported
         && !OrdinaryRestoreUnfinished;
 
     /// <summary>
@@ -149,7 +149,7 @@ public partial class UnlockDataModel : PageModel
         if (!_data.EncryptionLocked && !_data.SetAsideUnfinished) return Redirect("/");
         Notice = TempData[NoticeKey] as string;
         // During an unfinished move the recovery-key state is not read, so RecoveryKey keeps its
-        // null! default; the page must not touch it in that state.
+        // empty default; the page must not touch it in that state.
         if (!_data.SetAsideUnfinished) LoadRecoveryKeyState();
         return Page();
     }
@@ -389,7 +389,7 @@ public partial class UnlockDataModel : PageModel
             if (MarkerUndetermined is not null) return "BrimeMex can't tell yet whether your data is encrypted";
             var off = EncryptionOff;
             if (off is not null) return EncryptionOffCopy.Title(off);
-            if (LockReason == EncryptionLockReason.EncryptionInformationUnreadable)
+            if (LockReason == EncryptionLockReason.EncryptionInformationDamaged)
                 return "Encryption information unreadable";
             if (RequiresPassphrase) return "Unlock your data";
             return "Encryption key unavailable";
@@ -488,7 +488,7 @@ public partial class UnlockDataModel : PageModel
             if (outcome.Outcome == KeyedRestoreOutcome.RestoreIncomplete)
                 return Redirect("/RestoreIncomplete");
             if (outcome.Outcome is not (KeyedRestoreOutcome.Restored
-                    or KeyedRestoreOutcome.RestoredForThisSession))
+                    or KeyedRestoreOutcome.RestoredSessionOnly))
             {
                 RecoveryRestoreMessage = RecoveryKeyEntryCopy.KeyedRestoreRefusal(outcome, chosen.Label);
                 return Page();
@@ -499,7 +499,7 @@ public partial class UnlockDataModel : PageModel
             gate?.EnsureRecovered(_data, _log);
             OpenedTitle = "Restore finished.";
             OpenedMessage = RecoveryKeyEntryCopy.RecoveryRestored(
-                    chosen.Backup.FileName, outcome.Outcome == KeyedRestoreOutcome.RestoredForThisSession)
+                    chosen.Backup.FileName, outcome.Outcome == KeyedRestoreOutcome.RestoredSessionOnly)
                 + BackupService.RestoredFromLinksLeftOutSentence(
                       chosen.Backup.FileName, outcome.SourceLinksLeftOut)
                 + (outcome.Proof is { Outcome: DataKeyProofOutcome.FolderHasNoData }
@@ -930,6 +930,39 @@ public partial class UnlockDataModel : PageModel
         };
     }
 
+    /// <summary>What follows opening the data: the one-time encryption of the files is finished
+    /// (unless the key is held for this session only, when it waits for the keyring), then the
+    /// captures the browser extension staged while the data was locked are promoted. An encryption
+    /// failure reaches the caller when <paramref name="migrationFailureIsFatal"/>; otherwise Data
+    /// security shows what is pending. Returns where to go when captures wait for review, else null.</summary>
+    private async Task<string?> AfterUnlockAsync(bool migrationFailureIsFatal)
+    {
+        try
+        {
+            if (_data.EncryptionMigrationPending && !_data.EncryptionKeyIsSessionOnly)
+                _data.ResumeEncryptionMigration();
+        }
+        catch (Exception ex) when (!migrationFailureIsFatal && ex is IOException or UnauthorizedAccessException
+            or InvalidOperationException or InvalidDataException)
+        {
+            _log?.LogWarning(ex, "Finishing the encryption of the data files did not complete after the unlock");
+        }
+        if (_staging is null || _importer is null || _staging.IsAcceptancePending || _data.IsMarkedDemoData())
+            return null;
+        try
+        {
+            var drain = await _staging.DrainAsync(_importer);
+            if (drain.NeedsReview > 0)
+                return $"/Import?extensionReviewCount={drain.NeedsReview}#downloads";
+        }
+        catch (Exception ex)
+        {
+            // Best-effort: the data is already open, and the captures stay staged for a later drain.
+            _log?.LogError(ex, "ExtensionImportStaging.DrainAsync threw after the unlock; staged captures remain for next try");
+        }
+        return null;
+    }
+
     /// <summary>Reads whether this request comes from this computer, this data's recovery-key
     /// state and the recovery-restore state.</summary>
     private void LoadRecoveryKeyState()
@@ -941,7 +974,7 @@ public partial class UnlockDataModel : PageModel
         // KeyFormShown false.
         RecoveryKey = _recoveryKeyFeature.UserFacingEnabled && !RequiresPassphrase
             ? _data.RecoveryKeyInfo()
-            : new RecoveryKeyStatus(EncryptionMarkerRecovery.State.None);
+            : new RecoveryKeyStatus(EncryptionMarkerRecovery.State.None, "", "");
         LoadRecoveryRestoreState();
     }
 }
