@@ -1,15 +1,18 @@
 // Stands in for the AI service behind BrimeMex's server (ZENVIVIA_API_BASE), which GlideService and
 // CategorizationService call with "Authorization: Bearer <licence key>": POST /api/glide/ask and
-// POST /api/categorize/suggest. A request without a bearer gets 401. No model runs: the ask answer
+// POST /api/categorize/suggest, GET /api/categorize/usage. A request without a bearer gets 401. No model runs: the ask answer
 // says it is a stand-in and repeats the last question and the page it came from; each suggestion is
-// the first of the sent categories whose name shares a word with the payee, else Uncategorized.
+// the first of the sent categories whose name shares a word with the payee, else Uncategorized. Usage counts
+// the transactions each bearer sent for suggestions this calendar month, against the AiMonthlyCap setting.
 using System.Text.Json.Nodes;
 
 namespace ZenviVia.Stubs;
 
 public static class AiStub
 {
-    public static void Map(WebApplication app)
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, int> UsedThisMonth = new();
+
+    public static void Map(WebApplication app, int monthlyCap)
     {
         app.MapPost("/api/glide/ask", (HttpRequest request, JsonObject body) =>
         {
@@ -33,9 +36,18 @@ public static class AiStub
                     .Any(word => payeeWords.Contains(word, StringComparer.OrdinalIgnoreCase)));
                 return new { id = tx?["id"]?.ToString(), category = category ?? "Uncategorized", confidence = category is null ? "low" : "medium" };
             }).ToList();
+            UsedThisMonth.AddOrUpdate(MonthKey(request), suggestions.Count, (_, used) => used + suggestions.Count);
             return Results.Json(new { ok = true, stand_in = true, suggestions });
         });
+        app.MapGet("/api/categorize/usage", (HttpRequest request) =>
+        {
+            if (!HasBearer(request)) return MissingBearer();
+            int used = UsedThisMonth.GetValueOrDefault(MonthKey(request));
+            return Results.Json(new { ok = true, stand_in = true, tx_used = used, tx_cap = monthlyCap, tx_remaining = monthlyCap - used });
+        });
     }
+
+    private static string MonthKey(HttpRequest request) => DateTime.UtcNow.ToString("yyyy-MM") + " " + request.Headers.Authorization;
 
     private static bool HasBearer(HttpRequest request)
     {

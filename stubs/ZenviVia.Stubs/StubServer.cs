@@ -41,7 +41,7 @@ public static class StubServer
         PriceStub.Map(app, config["QuotesFile"] ?? Path.Combine(AppContext.BaseDirectory, "quotes.json"));
         NotifyStub.Map(app, dataFolder);
         RelayStub.Map(app);
-        AiStub.Map(app);
+        AiStub.Map(app, config.GetValue("AiMonthlyCap", 500));
         app.Lifetime.ApplicationStarted.Register(() =>
             app.Logger.LogInformation("Stand-ins listening on {Urls}; data in {Folder}", string.Join(", ", app.Urls), dataFolder));
         return app;
