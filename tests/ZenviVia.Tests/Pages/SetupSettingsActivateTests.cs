@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.AspNetCore.Hosting;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.Services;
@@ -10,9 +11,14 @@ namespace ZenviVia.Tests.Pages;
 [Collection(StandInCollection.Name)]
 public class SetupSettingsActivateTests
 {
-    public SetupSettingsActivateTests(StandIns stubs) =>
+    private readonly StandIns _stubs;
+
+    public SetupSettingsActivateTests(StandIns stubs)
+    {
+        _stubs = stubs;
         // The licence caller reads its server from here when it is built.
         Environment.SetEnvironmentVariable("ZENVIVIA_API_BASE", stubs.Http);
+    }
 
     /// <summary>Posts a page's form with the page's antiforgery token and opens where it sends the user.</summary>
     private static async Task<(HttpResponseMessage Response, string Landed)> Post(HttpClient client, string page, string handler, params (string, string)[] fields)
@@ -61,6 +67,22 @@ public class SetupSettingsActivateTests
         var (_, page) = await Post(app.NoRedirectClient(), "/Activate", "ProvideKey", ("licenseKey", "gp_live_anykey12345"), ("email", "buyer@example.com"));
         Assert.Contains("<dt>State</dt><dd>LicenseNotFound</dd>", page);
         Assert.Contains("<dt>Is Activated</dt><dd>False</dd>", page);
+    }
+
+    [Fact]
+    public async Task ARenewalCheckoutReachesBillingAndGetsItsUnpaidAnswer()
+    {
+        // A key typed on /Activate is saved and refused, and the gate keeps /License shut; the licence
+        // page's renewal checkout, asked of the app's billing service, gets billing's unpaid answer.
+        using var app = new AppFactory().WithWebHostBuilder(b => b.UseSetting("ApiBaseUrl", _stubs.Http));
+        var client = app.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        await Post(client, "/Activate", "ProvideKey", ("licenseKey", "gp_live_anykey12345"), ("email", "buyer@example.com"));
+        Assert.Equal("/Activate", (await client.GetAsync("/License")).Headers.Location?.OriginalString);
+
+        var renewal = await app.Services.GetRequiredService<BillingService>().CreateMaintenanceRenewalSessionAsync();
+        Assert.False(renewal.Success);
+        Assert.Null(renewal.Url);
+        Assert.Contains("unpaid", renewal.Error, StringComparison.OrdinalIgnoreCase);
     }
 
     [Fact]
