@@ -209,6 +209,15 @@ WriteAttributeValue("", 3603, Url.Page("/Accounts"), 3603, 18, false);
             EndWriteAttribute();
             WriteLiteral(">Open accounts</a>\r\n            </div>\r\n        </div>\r\n");
 #nullable restore
+#line 63 "/Pages/FireDrills.cshtml"
+    }
+    else
+    {
+
+#line default
+#line hidden
+#nullable disable
+#nullable restore
 #line 64 "/Pages/FireDrills.cshtml"
         if (staleNotice is not null)
         {

@@ -72,8 +72,10 @@ public class TaxDocumentsModel : PageModel
             return Page();
         }
 
+        // The save gives a new document its id, so whether it was new is read before it.
+        bool added = Form.DocumentId <= 0;
         _data.SaveTaxDocument(Form);
-        FlashMessage = Form.DocumentId > 0 ? "Tax document updated." : "Tax document added.";
+        FlashMessage = added ? "Tax document added." : "Tax document updated.";
         // After saving, the redirect goes to the saved document's year so the new or updated row
         // is visible.
         return RedirectToPage(new { year = Form.TaxYear });

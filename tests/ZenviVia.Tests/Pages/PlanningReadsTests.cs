@@ -1,0 +1,131 @@
+using System.Net;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using ZenviVia.FinanceCore;
+using ZenviVia.Pages;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>
+/// The planning reads over the example household an unactivated user explores (credit health, fire
+/// drills, readiness, insurance), and the jobs that need the household's own data (a tax document,
+/// the retirement plan run, saved and compared) on the page models over a data folder of the
+/// test's own. Figures are worked by hand.
+/// </summary>
+public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
+{
+    private async Task<string> Explore(string path)
+    {
+        if (app.Services.GetRequiredService<ExploreModeService>().CanStartExploring)
+            Assert.True(app.Services.GetRequiredService<DataService>().StartExploreInIsolatedFolder().Success);
+        var response = await app.NoRedirectClient().GetAsync(path);
+        string body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{path}: {(int)response.StatusCode} {body}");
+        return body;
+    }
+
+    private static DataService OpenData() =>
+        new(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["DataFolder"] = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zenvivia-reads-" + Guid.NewGuid().ToString("N"))).FullName
+        }).Build());
+
+    [Fact]
+    public async Task CreditHealthShowsTheCardUtilization()
+    {
+        // The example card: 1,467.05 of a 15,000 limit = 9.78%, shown to one place.
+        var body = await Explore("/CreditHealth");
+        Assert.Contains("9.8%", body);
+    }
+
+    [Fact]
+    public async Task FireDrillsModelTheHouseholdsCushionAgainstItsPlan()
+    {
+        // Checking 14,920.59 + savings 22,899.08 = 37,820; income 2 x 2,480 + 2 x 1,860 = 8,680 a month.
+        // Two months of 4,965 planned out plus the 300 floor is 10,230, leaving 27,590 after the pause.
+        var body = (await Explore("/FireDrills")).Replace(",", "");
+        Assert.Contains("<strong class=\"stat-card__value\">$37820</strong>", body);
+        Assert.Contains("<strong class=\"stat-card__value\">$8680</strong>", body);
+        Assert.Contains("All planned income pauses for 60 days", body);
+        Assert.Contains("$10230", body);
+        Assert.Contains("$27590", body);
+    }
+
+    [Fact]
+    public async Task ReadinessScoresTheAreasThatCount()
+    {
+        // Six strong areas of the seven that are not optional: 6 / 7 = 86%.
+        var body = await Explore("/Readiness");
+        Assert.Contains("<dt>Strong Count</dt><dd>6</dd>", body);
+        Assert.Contains("<dt>Coverage Percent</dt><dd>86</dd>", body);
+    }
+
+    [Fact]
+    public async Task InsuranceShowsTheLifeCoverageGapForTheTypedNeeds()
+    {
+        // Need 80,000 x 10 + 50,000 debts + 20,000 goals = 870,000; resources 30,000 + 500,000 = 530,000.
+        var body = await Explore("/Insurance?GapIncome=80000&GapYears=10&GapDebts=50000&GapGoals=20000&GapAssets=30000&GapExistingLife=500000");
+        Assert.Contains("870,000", body);
+        Assert.Contains("340,000", body);
+    }
+
+    [Fact]
+    public void ATaxDocumentIsStoredAndListedAndOneWithoutANameIsRefused()
+    {
+        var data = OpenData();
+        var refused = new TaxDocumentsModel(data) { Form = new TaxDocumentRecord { TaxYear = 2025, Category = "Income", Name = " " } };
+        Assert.IsType<Microsoft.AspNetCore.Mvc.RazorPages.PageResult>(refused.OnPostSave());
+        Assert.Equal("Check the highlighted fields and try again.", refused.ErrorMessage);
+        Assert.Empty(data.GetTaxDocumentOrganizer(2025).Records);
+
+        var page = new TaxDocumentsModel(data)
+        {
+            Form = new TaxDocumentRecord { TaxYear = 2025, Category = "Income", Name = "W-2 Brightline Robotics", Status = "Received" },
+        };
+        page.OnPostSave();
+        Assert.Equal("Tax document added.", page.FlashMessage);
+
+        var listed = new TaxDocumentsModel(data);
+        listed.OnGet(year: 2025);
+        var document = Assert.Single(listed.Report.Records);
+        Assert.Equal(("W-2 Brightline Robotics", "Received"), (document.Name, document.Status));
+        Assert.Equal(1, listed.Report.ReceivedCount);
+    }
+
+    [Fact]
+    public void TheRetirementPlanRunsSavesAndComparesAndAnAgeOutOfRangeIsHeldToTheAllowedRange()
+    {
+        // A single 60-year-old already retired with 100,000, no contributions, spending or benefits,
+        // planning to 61: two projection years, so every start year from 1928 to 2023 replays.
+        var data = OpenData();
+        var inputs = new RetirementInputs
+        {
+            HouseholdType = "single", PrimaryBirthDate = DateTime.Today.AddYears(-60).AddDays(-30), PrimaryRetirementAge = 60,
+            PlanningAge = 61, Primary401kBalance = 100_000m, PrimaryAnnualContribution = 0m, AnnualSpendingToday = 0m,
+            PrimarySsMonthly = 0m, PrimarySsClaimAge = 67, PrimaryPensionMonthly = 0m, Inflation = 0m,
+        };
+        data.SaveRetirementInputs(inputs);
+
+        var run = new RetirementModel(data, new BiggestLeverService(data)) { BacktestStocksPct = 100m, BacktestStocksRetPct = 100m };
+        run.OnGet();
+        // Nothing is spent, so no trial runs out; all stocks from 1928: 100,000 x 1.4381 x 0.9170 = 131,873.77.
+        Assert.True(run.MonteCarlo.Trials > 0);
+        Assert.Equal(1m, run.MonteCarlo.SuccessProbability);
+        Assert.Equal(96, run.Backtest!.Value.CohortCount);
+        Assert.Equal(131_873.77m, run.Backtest.Value.Cohorts[0].FinalRealBalance, 2);
+
+        // Plans are compared once the household spends something.
+        inputs.AnnualSpendingToday = 40_000m;
+        data.SaveRetirementInputs(inputs);
+        new ComparePlansModel(data).OnPostSave("Retire at 62");
+        var plan = Assert.Single(data.LoadRetirementPlans());
+        new ComparePlansModel(data).OnPostUpdate(plan.Id, new Dictionary<string, string> { ["PrimaryRetirementAge"] = "95" });
+        // 95 is past the oldest retirement age a plan takes (80), so the plan holds 80.
+        Assert.Equal(80m, Assert.Single(data.LoadRetirementPlans()).Overrides["PrimaryRetirementAge"]);
+
+        var compare = new ComparePlansModel(data) { Selected = [ComparePlansModel.CurrentInputsId, plan.Id] };
+        compare.OnGet();
+        Assert.NotNull(compare.Comparison);
+    }
+}
