@@ -245,7 +245,7 @@ public partial class DataService
     {
         WithDataWriteLock(() =>
         {
-            SaveCsvRowById(fileName, GrantGrantsHeader, "GrantId", new object?[]
+            g.GrantId = SaveCsvRowById(fileName, GrantGrantsHeader, "GrantId", new object?[]
             {
                 g.GrantId, g.AccountId, g.Ticker.ToUpperInvariant(), g.GrantType,          // GrantType written as its enum-name string
                 g.GrantDate.ToString("yyyy-MM-dd"), g.TotalShares.ToString("0.######", CultureInfo.InvariantCulture),

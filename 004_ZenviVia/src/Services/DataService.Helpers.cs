@@ -14,7 +14,7 @@ public partial class DataService
     /// appended. Values are written as given (callers escape text), and a missing file starts
     /// with the header.
     /// </summary>
-    private void SaveCsvRowById(string fileName, string header, string idColumn, object?[] values)
+    private int SaveCsvRowById(string fileName, string header, string idColumn, object?[] values)
     {
         var lines = DataFileExists(fileName) ? ReadDataLines(fileName).ToList() : new List<string>();
         int headerIndex = lines.FindIndex(line => !line.StartsWith("#", StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(line));
@@ -48,6 +48,7 @@ public partial class DataService
         if (existing >= 0) lines[existing] = row;
         else lines.Add(row);
         WriteDataLines(fileName, lines);
+        return id;
     }
 
     /// <summary>A household member's role, trimmed and lower-cased ("" when unset).</summary>
