@@ -162,8 +162,10 @@ public class InsuranceModel : PageModel
             ErrorMessage = "Check the highlighted fields and try again.";
             return Page();
         }
+        // The save gives a new policy its id, so whether it was new is read before saving.
+        bool added = Form.PolicyId <= 0;
         _data.SaveInsurancePolicy(Form);
-        FlashMessage = Form.PolicyId > 0 ? "Insurance policy updated." : "Insurance policy added.";
+        FlashMessage = added ? "Insurance policy added." : "Insurance policy updated.";
         // Redirects after a successful save so a browser refresh does not post the form again;
         // TempData carries the flash across.
         return RedirectToPage();
