@@ -184,8 +184,10 @@ public class VaultModel : PageModel
             ErrorMessage = "Check the highlighted fields and try again.";
             return Page();
         }
+        // The save gives a new item its id, so whether it was new is read before saving.
+        bool added = Form.ItemId <= 0;
         _data.SaveHouseholdHandoffItem(Form);
-        FlashMessage = Form.ItemId > 0 ? "Checklist item updated." : "Checklist item added.";
+        FlashMessage = added ? "Checklist item added." : "Checklist item updated.";
         return RedirectToPage();
     }
 
