@@ -345,7 +345,7 @@ public partial class ImportModel : PageModel
         return PrivateRefreshBatchPlanner.Build(artifacts);
     }
 
-    private static bool TryParseMoney(string s, out decimal v) => MoneyParsing.TryParseImportMoney(s, out v);
+    private static bool TryParseMoney(string s, out decimal v) => ImportTextParsing.TryParseImportMoney(s, out v);
 
     private static int DecimalCommaAmountRows(StagedFile staged, string[] fieldMapping)
     {

@@ -34,12 +34,12 @@ public static class HoldingsImportMapper
             if (row == null || row.All(string.IsNullOrWhiteSpace)) continue;
             var symbol = Cell(row, symbolIdx).ToUpperInvariant();
             if (symbol.Length == 0
-                || !MoneyParsing.TryParseImportMoney(Cell(row, quantityIdx), out var quantity) || quantity <= 0m)
+                || !ImportTextParsing.TryParseImportMoney(Cell(row, quantityIdx), out var quantity) || quantity <= 0m)
             {
                 skipped++;
                 continue;
             }
-            var basisProvided = MoneyParsing.TryParseImportMoney(Cell(row, basisIdx), out var basis);
+            var basisProvided = ImportTextParsing.TryParseImportMoney(Cell(row, basisIdx), out var basis);
             // An as-of date that is missing or unreadable reads as today's snapshot.
             var asOf = asOfIdx >= 0 && ImportTextParsing.TryParseImportDate(Cell(row, asOfIdx), dateFormat, out var parsedDate)
                 ? parsedDate : today;
@@ -65,7 +65,7 @@ public static class HoldingsImportMapper
     {
         var text = Cell(row, idx);
         if (text.Length == 0) return null;
-        if (MoneyParsing.TryParseImportMoney(text, out var value)) return value;
+        if (ImportTextParsing.TryParseImportMoney(text, out var value)) return value;
         warnings.Add(string.Format(CultureInfo.InvariantCulture, "Data row {0} ({1}): {2} \"{3}\" is not a number and was left out.", rowNum, symbol, field, text));
         return null;
     }
