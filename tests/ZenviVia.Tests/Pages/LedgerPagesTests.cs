@@ -105,6 +105,26 @@ public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.DoesNotContain(payee, await client.GetStringAsync("/Uncategorized"));
     }
 
+    /// <summary>Closing the month posts the rows its form renders (the example household's card,
+    /// bank and retirement balances): the close is saved with a snapshot row each.</summary>
+    [Fact]
+    public async Task TheMonthlyCloseFormAsRenderedClosesTheMonth()
+    {
+        Explore();
+        var client = app.CreateClient();
+        string page = await client.GetStringAsync("/MonthlyClose");
+        var response = await client.PostAsync("/MonthlyClose", new FormUrlEncodedContent(Rendered(page, "name=\"CloseDate\"")));
+        Assert.Contains("Monthly close saved &#x2014; 5 snapshot rows written", await response.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>The fields the page's form holding <paramref name="marker"/> posts as rendered: each
+    /// input's value and each select's first option.</summary>
+    private static IEnumerable<KeyValuePair<string, string>> Rendered(string page, string marker) =>
+        Regex.Matches(Regex.Matches(page, "<form.*?</form>", RegexOptions.Singleline).First(f => f.Value.Contains(marker)).Value,
+                "<(?:input|select)[^>]*? name=\"([^\"]+)\"[^>]*?(?: value=\"([^\"]*)\"|>\\s*<option value=\"([^\"]*)\")")
+            .Select(m => new KeyValuePair<string, string>(WebUtility.HtmlDecode(m.Groups[1].Value),
+                WebUtility.HtmlDecode(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value)));
+
     /// <summary>Posts a form to a page handler the way the page's own form does, with its
     /// anti-forgery token.</summary>
     private static async Task<HttpResponseMessage> Post(HttpClient client, string path, string handler, Dictionary<string, string> fields)
