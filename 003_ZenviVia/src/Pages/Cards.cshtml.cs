@@ -33,7 +33,7 @@ public partial class CardsModel : PageModel
 
     public string? DraftProblem { get; private set; }
 
-    private void LoadCardForm(int? fromAccount)
+    public void OnGet(int? fromAccount = null)
     {
         LoadOwnerSuggestions();
         // Prefill runs only for a positive id and never for a partner-scoped request; otherwise

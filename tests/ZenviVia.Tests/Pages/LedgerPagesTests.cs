@@ -117,6 +117,18 @@ public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Contains("Monthly close saved &#x2014; 5 snapshot rows written", await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>A card account on Accounts opens /Cards with the new-card form filled from it.</summary>
+    [Fact]
+    public async Task ACardAccountFillsTheNewCardForm()
+    {
+        Explore();
+        int id = app.Services.GetRequiredService<DataService>().CreateAccount("Acme Travel Card", "Credit Card", "", "Northstar Card Services", "Alex", "5521", "");
+        string page = await app.CreateClient().GetStringAsync("/Cards?fromAccount=" + id);
+        Assert.Contains("Filled in from the Acme Travel Card account on Accounts.", page);
+        Assert.Contains("name=\"NewCard.CardName\" value=\"Acme Travel Card\"", page);
+        Assert.Contains("<dt>Owner Suggestions</dt><dd>Alex, Jordan</dd>", page);
+    }
+
     /// <summary>The fields the page's form holding <paramref name="marker"/> posts as rendered: each
     /// input's value and each select's first option.</summary>
     private static IEnumerable<KeyValuePair<string, string>> Rendered(string page, string marker) =>
