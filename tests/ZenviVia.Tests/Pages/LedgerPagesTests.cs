@@ -129,6 +129,20 @@ public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Contains("<dt>Owner Suggestions</dt><dd>Alex, Jordan</dd>", page);
     }
 
+    /// <summary>Deleting a balance transfer from its row's form removes it.</summary>
+    [Fact]
+    public async Task DeletingABalanceTransferFromItsFormRemovesIt()
+    {
+        Explore();
+        var data = app.Services.GetRequiredService<DataService>();
+        data.SaveBalanceTransfer(new BalanceTransfer { ToCardName = "Acme Rewards Visa", ToCardLast4 = "1198", Amount = 3000m, Fee = 90m, TransferDate = DateTime.Today.AddMonths(-2), PromoEndDate = DateTime.Today.AddMonths(10) });
+        var client = app.CreateClient();
+        string page = await client.GetStringAsync("/BalanceTransfers");
+        var response = await client.PostAsync("/BalanceTransfers?handler=Delete", new FormUrlEncodedContent(Rendered(page, "Delete BT #")));
+        Assert.Contains("Balance transfer 1 deleted.", await response.Content.ReadAsStringAsync());
+        Assert.Empty(data.LoadBalanceTransfers(wholeHousehold: true));
+    }
+
     /// <summary>The fields the page's form holding <paramref name="marker"/> posts as rendered: each
     /// input's value and each select's first option.</summary>
     private static IEnumerable<KeyValuePair<string, string>> Rendered(string page, string marker) =>
