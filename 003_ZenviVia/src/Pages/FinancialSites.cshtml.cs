@@ -71,8 +71,10 @@ public class FinancialSitesModel : PageModel
             return Page();
         }
 
+        // The save gives a new site its id, so whether it was new is read before saving.
+        bool added = Form.SiteId <= 0;
         _data.SaveFinancialSite(Form);
-        FlashMessage = Form.SiteId > 0 ? "Financial site updated." : "Financial site saved.";
+        FlashMessage = added ? "Financial site saved." : "Financial site updated.";
         return RedirectToPage();
     }
 
