@@ -195,7 +195,7 @@ public partial class ImportModel : PageModel
             // The redirect goes back to the batch only when that batch still loads and lists this
             // staging id. Otherwise it falls back to the plain import page.
             if (batch?.Items.Any(item => string.Equals(item.StagingId, stagingId, StringComparison.Ordinal)) == true)
-                return RedirectToPage(new { batchId });
+                return RedirectToPage(new { batch = batchId });
         }
         return RedirectToPage();
     }

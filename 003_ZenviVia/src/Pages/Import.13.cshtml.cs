@@ -98,7 +98,7 @@ namespace ZenviVia.Pages
                 {
                     ErrorMessage =
                         "That account inventory already has a locked review. Adjust or cancel that review before replacing its fields.";
-                    return RedirectToPage(new { batchId = batch.BatchId });
+                    return RedirectToPage(new { batch = batch.BatchId });
                 }
                 // The existing staging id is reused so the draft is overwritten in place rather
                 // than duplicated.
@@ -161,7 +161,7 @@ namespace ZenviVia.Pages
                 item.ImportReviewPackageId = package.Package.PackageId;
                 item.ImportReviewPackageHash = package.PackageHash;
                 SaveStagedBatch(batch);
-                return RedirectToPage(new { batchId = batch.BatchId });
+                return RedirectToPage(new { batch = batch.BatchId });
             }
             catch (Exception ex)
             {
@@ -184,7 +184,7 @@ namespace ZenviVia.Pages
                 _log.LogWarning(ex, "Could not prepare manual account inventory review");
                 ErrorMessage =
                     "BrimeMex could not prepare this account inventory for review. It kept the normalized local draft and created nothing; reopen the draft and try again.";
-                return RedirectToPage(new { batchId = batch.BatchId, edit = true });
+                return RedirectToPage(new { batch = batch.BatchId, editManualInventory = true });
             }
         }
 
@@ -198,14 +198,14 @@ namespace ZenviVia.Pages
                 || !string.Equals(item.ImportReviewPackageHash, packageHash, StringComparison.Ordinal))
             {
                 ErrorMessage = "That account-inventory review changed or is no longer available. Nothing was edited.";
-                return RedirectToPage(new { batchId });
+                return RedirectToPage(new { batch = batchId });
             }
             // A committed review cannot be unlocked. Editing it would let the same accounts be
             // entered again.
             if (ManualInventoryReviewIsCommitted(packageId, packageHash))
             {
                 ErrorMessage = ManualInventoryAlreadyCommittedMessage;
-                return RedirectToPage(new { batchId });
+                return RedirectToPage(new { batch = batchId });
             }
             try
             {
@@ -215,7 +215,7 @@ namespace ZenviVia.Pages
                 item.ImportReviewPackageId = "";
                 item.ImportReviewPackageHash = "";
                 SaveStagedBatch(batch);
-                return RedirectToPage(new { batchId, edit = true });
+                return RedirectToPage(new { batch = batchId, editManualInventory = true });
             }
             catch (Exception ex)
             {
@@ -226,7 +226,7 @@ namespace ZenviVia.Pages
                 ErrorMessage = ManualInventoryReviewIsCommitted(packageId, packageHash)
                     ? ManualInventoryAlreadyCommittedMessage
                     : "BrimeMex could not finish unlocking that review for editing. Check Accounts before you enter these accounts again: if the review was already committed, or stopped part-way, some or all of them are there. If an account is there without its balance, choose the Create button on this review to finish it; that doesn't add the account twice. If none are there, enter them under Add accounts without an export.";
-                return RedirectToPage(new { batchId });
+                return RedirectToPage(new { batch = batchId });
             }
         }
 

@@ -316,6 +316,7 @@ public partial class ImportModel : PageModel
         ManualBalances = BuildManualBalanceCoverage(Accounts, AccountBalances, DateTime.Today);
         HouseholdBasics = _basics?.GetSnapshot() ?? new HouseholdBasicsSnapshot();
         RecentImports = LoadRecentImports();
+        ImportLedger = ImportLedgerSummary.From(RecentImports);
         ReceiptStorage = TryInspectReceiptStorage();
 
         // Captured PDFs are surfaced IN this flow, not only on the Statements page: the reviewer who

@@ -161,7 +161,7 @@ public partial class ImportModel : PageModel
             {
                 SuccessMessage = $"Detected during your {candidate.PrivateRefreshSiteName} refresh. Review the staged mapping and destination; nothing was imported automatically.";
             }
-            return RedirectToPage(new { s = staged.StagingId, batch = watcherBatch.BatchId, intent = candidate.PrivateRefreshIntentId.Length > 0 ? "private-refresh" : null });
+            return RedirectToPage(new { staging = staged.StagingId, batch = watcherBatch.BatchId, intent = candidate.PrivateRefreshIntentId.Length > 0 ? "private-refresh" : null });
         }
         catch (Exception ex)
         {
@@ -221,7 +221,7 @@ public partial class ImportModel : PageModel
             // Completion only runs after SaveStaged returns, so a parse or save failure leaves the
             // capture listed for another attempt.
             _extensionStaging.CompleteReviewStaging(id ?? "", candidate.ContentFingerprint);
-            return RedirectToPage(new { s = staged.StagingId });
+            return RedirectToPage(new { staging = staged.StagingId });
         }
         catch (Exception ex)
         {
@@ -285,7 +285,7 @@ public partial class ImportModel : PageModel
             staged.FileName = fileNameForUi;
             StampPresetContracts(staged);
             SaveStaged(staged);
-            return RedirectToPage(new { s = staged.StagingId, intent, returnTo = NormalizeQuickStartReturn(returnTo) });
+            return RedirectToPage(new { staging = staged.StagingId, intent, returnTo = NormalizeQuickStartReturn(returnTo) });
         }
         catch (InvoiceHistoryReportException ex)
         {

@@ -47,7 +47,7 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
     {
         var bytes = Encoding.UTF8.GetBytes(text);
         var result = await page.OnPostUploadAsync(new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", fileName));
-        return (result as RedirectToPageResult)?.RouteValues?.GetValueOrDefault("s") as string;
+        return (result as RedirectToPageResult)?.RouteValues?.GetValueOrDefault("staging") as string;
     }
 
     // A preview seals a review package; its final confirmation commits it.
@@ -76,6 +76,24 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         var repeatId = await Upload(again, "checking-again.csv", Csv);
         Commit(again, repeatId!, accountId, mapping);
         Assert.Equal(2, data.LoadLedgerTransactions().Count(t => t.AccountId == accountId));
+    }
+
+    /// <summary>The upload's redirect lands on the staged review (OnGet bound from its route values), and after the
+    /// commit the Import Ledger panel counts the import.</summary>
+    [Fact]
+    public async Task TheUploadRedirectOpensTheStagedReviewAndTheLedgerCountsTheCommit()
+    {
+        var (page, data, accountId) = OpenImport();
+        var bytes = Encoding.UTF8.GetBytes(Csv);
+        var redirect = Assert.IsType<RedirectToPageResult>(await page.OnPostUploadAsync(new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", "checking.csv")));
+        var onGet = typeof(ImportModel).GetMethod(nameof(ImportModel.OnGet))!;
+        var landed = Page(data);
+        onGet.Invoke(landed, onGet.GetParameters().Select(p => redirect.RouteValues?.GetValueOrDefault(p.Name!) ?? p.DefaultValue).ToArray());
+        Assert.Equal("checking.csv", landed.Staged?.FileName);
+        Commit(landed, landed.Staged!.StagingId, accountId, ["Date", "Description", "Amount (signed)"]);
+        var after = Page(data);
+        after.OnGet();
+        Assert.Equal(1, after.ImportLedger.TotalImports);
     }
 
     [Fact]
