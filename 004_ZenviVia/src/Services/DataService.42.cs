@@ -106,7 +106,7 @@ public partial class DataService
     public ExpenseReceipt AttachExpenseReceipt(ExpenseReceiptIntent intent, string originalFileName, byte[] bytes, string replacesId = "")
     {
         replacesId ??= "";
-        var (contentType, safeName) = ValidateExpenseReceiptUpload(originalFileName, bytes);
+        var (safeName, contentType) = ValidateExpenseReceiptUpload(originalFileName, bytes);
         using var _ = AcquireDataWriteLease();
         ValidateExpenseReceiptIntent(intent);
         var transaction = ExpenseReceiptTransaction(intent.TransactionId);

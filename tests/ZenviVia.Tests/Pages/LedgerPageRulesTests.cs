@@ -69,6 +69,29 @@ public class LedgerPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(("Corner Grocery", "SQ *CORNER GROCERY 0423"), (row.Payee, row.RawPayee));
     }
 
+    /// <summary>A receipt posted with the intent the page rendered is attached to the purchase and stored.</summary>
+    [Fact]
+    public async Task AReceiptIsAttachedToAPurchase()
+    {
+        var data = WithGroceryPurchase(OpenData(), "Corner Grocery");
+        var id = Assert.Single(data.LoadLedgerTransactions()).TransactionId;
+        var protection = app.Services.GetRequiredService<Microsoft.AspNetCore.DataProtection.IDataProtectionProvider>();
+        var shown = On(new ExpenseReceiptsModel(data, protection) { TransactionId = id });
+        shown.OnGet();
+        var bytes = "%PDF-1.4 receipt"u8.ToArray();
+        var post = On(new ExpenseReceiptsModel(data, protection)
+        {
+            Intent = shown.Intent,
+            Document = new FormFile(new MemoryStream(bytes), 0, bytes.Length, "Document", "receipt.pdf"),
+        });
+        await post.OnPostAttachAsync();
+
+        Assert.Equal("Receipt attached.", post.Toast);
+        var receipt = Assert.Single(data.LoadExpenseReceipts());
+        Assert.Equal(("attached", "receipt.pdf", "application/pdf"), (receipt.State, receipt.OriginalFileName, receipt.ContentType));
+        Assert.True(data.ExpenseReceiptFileExists(receipt));
+    }
+
     [Fact]
     public void AnUncategorizedRowIsFiledByItsPayeeFromTheUncategorizedPage()
     {
