@@ -48,8 +48,16 @@ public sealed class CategorizationService
     /// <summary>An answer for the page: the HTTP status to give and the JSON body.</summary>
     public sealed record Answer(int Status, object Body);
 
+    /// <summary>Runs of four or more digits in each payee (card, account and reference numbers) are masked
+    /// before the request leaves, as the page and CloudTouchpoints tell the user.</summary>
     internal Task<Answer> SuggestAsync(CategorizeSuggestRequest request, CancellationToken ct)
-        => SendAsync(HttpMethod.Post, "/api/categorize/suggest", JsonContent.Create(request), ct);
+        => SendAsync(HttpMethod.Post, "/api/categorize/suggest", JsonContent.Create(request with
+        {
+            Transactions = request.Transactions?.Select(tx => tx with
+            {
+                Payee = tx.Payee is null ? null : System.Text.RegularExpressions.Regex.Replace(tx.Payee, @"\d{4,}", "****"),
+            }).ToList(),
+        }), ct);
 
     internal Task<Answer> UsageAsync(CancellationToken ct)
         => SendAsync(HttpMethod.Get, "/api/categorize/usage", null, ct);

@@ -137,6 +137,21 @@ public class HouseholdStartTests
         Assert.Equal("not_activated", (await ask.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
     }
 
+    /// <summary>Runs of four or more digits in a payee are masked before the suggestion request reaches the AI
+    /// stand-in (it files a row under the first sent category sharing a word with the payee it received). The
+    /// service runs behind the gate, with a key saved in the test's own data folder.</summary>
+    [Fact]
+    public async Task AnAiSuggestionRequestCarriesThePayeeWithItsLongDigitRunsMasked()
+    {
+        using var app = new AppFactory();
+        app.Services.GetRequiredService<LicenseService>().SaveLicense("gp_live_categorize1", "buyer@example.com");
+        var answer = await app.Services.GetRequiredService<CategorizationService>().SuggestAsync(new(["98765432", "****"],
+            [new CategorizeTx("1", "ACH 98765432 Rent", -1500m, "2026-03-01", "Checking")]), CancellationToken.None);
+
+        Assert.Equal(200, answer.Status);
+        Assert.Equal("****", ((JsonElement)answer.Body).GetProperty("suggestions")[0].GetProperty("category").GetString());
+    }
+
     [Fact]
     public async Task AnExtensionImportWithNoBodyIsRefusedAndNothingIsStaged()
     {
