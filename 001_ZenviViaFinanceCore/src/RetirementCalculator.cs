@@ -314,7 +314,7 @@ public class RetirementInputs : IJsonOnDeserializing, IJsonOnDeserialized
     /// </summary>
     [JsonIgnore]
     public bool HouseholdTypeChosen { get; set; } = true;
-    public string StateCode { get; set; } = "";
+    public string? StateCode { get; set; } = "";
     public decimal AcaBenchmarkAnnual { get; set; } = 18000m;
     public string AcaRule { get; set; } = "cliff";
     public decimal AcaFplBase { get; set; } = 21150m;

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.FinanceCore;
@@ -68,6 +69,27 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         var body = await Explore("/Insurance?GapIncome=80000&GapYears=10&GapDebts=50000&GapGoals=20000&GapAssets=30000&GapExistingLife=500000");
         Assert.Contains("870,000", body);
         Assert.Contains("340,000", body);
+    }
+
+    [Fact]
+    public async Task TheRetirementFormPostedAsRenderedSavesAPlanThatNamesNoState()
+    {
+        // The example household names no state; its plan form, posted as shown with spending of 60,000, saves.
+        using var own = new AppFactory();
+        var data = own.Services.GetRequiredService<DataService>();
+        Assert.True(data.StartExploreInIsolatedFolder().Success);
+        var client = own.NoRedirectClient();
+        string form = Regex.Match(await client.GetStringAsync("/Retirement"), "<form method=\"post\">(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
+        var fields = Regex.Matches(form, "<input (type=\"checkbox\" )?name=\"([^\"]+)\"(?: type=\"hidden\")? value=\"([^\"]*)\"( checked)?")
+            .Where(m => !m.Groups[1].Success || m.Groups[4].Success)
+            .Select(m => new KeyValuePair<string, string>(m.Groups[2].Value, m.Groups[2].Value == "Inputs.AnnualSpendingToday" ? "60000" : WebUtility.HtmlDecode(m.Groups[3].Value)))
+            .ToList();
+        Assert.Contains(fields, f => f.Key == "Inputs.StateCode" && f.Value == "");
+
+        var saved = await client.PostAsync("/Retirement", new FormUrlEncodedContent(fields));
+
+        Assert.Equal("/Retirement", saved.Headers.Location?.OriginalString);
+        Assert.Equal(60_000m, data.LoadRetirementInputs().AnnualSpendingToday);
     }
 
     [Fact]
