@@ -4,15 +4,16 @@ using ZenviVia.Services;
 
 namespace ZenviVia.Services;
 
-// Gates the business pages (/Business, /BusinessTaxReady, /Invoices) on the
-// license's business tier. Other routes pass through untouched.
+// Gates the business pages (/Business, /BusinessTaxReady, /Invoices) and the business
+// API (/api/business: the report export) on the license's business tier. Other routes pass
+// through untouched.
 // Unknown gets one bounded recheck before this decides anything.
 public sealed class BusinessTierGateMiddleware {
     private const string CorrectionExitItem = "BrimeMex.BusinessTierGate.CorrectionExitOnly";
     public const  string SetAsideCorrectionHandler = "SetAsideCorrection";
     public const string CorrectionFinishedMessage =
         "Your saved business correction is finished, so it no longer stops changes from saving.";
-    public static readonly string[] BusinessRoutes = ["/Business", "/BusinessTaxReady", "/Invoices"];
+    public static readonly string[] BusinessRoutes = ["/Business", "/BusinessTaxReady", "/Invoices", "/api/business"];
     public const string UpgradePath = "/License?from=business#upgrade";
     // License page section for a business tier that could not be confirmed yet.
     public const string UnconfirmedPath = "/License?from=business#business-check";

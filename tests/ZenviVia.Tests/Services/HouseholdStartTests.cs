@@ -116,13 +116,12 @@ public class HouseholdStartTests
     }
 
     [Fact]
-    public async Task ABusinessReportExportsAsCsvAndAnUnknownOneIsNotFound()
+    public async Task ABusinessReportExportWaitsBehindTheBusinessTierLikeTheBusinessPages()
     {
+        // An explorer has no business tier; the CSV itself is built behind the gate in BusinessPageRulesTests.
         using var app = Exploring();
-        var client = app.CreateClient();
-        var csv = await client.GetAsync("/api/business/reports/export?report=profit-loss&year=2026");
-        Assert.Equal("text/csv", csv.Content.Headers.ContentType?.MediaType);
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/business/reports/export?report=nothing")).StatusCode);
+        var export = await app.NoRedirectClient().GetAsync("/api/business/reports/export?report=profit-loss&year=2026");
+        Assert.Equal("/License?from=business#upgrade", export.Headers.Location?.OriginalString);
     }
 
     [Fact]
