@@ -245,6 +245,8 @@ public partial class DataService
                 var name = Path.GetFileName(file);
                 if (string.Equals(name, "demo-household.txt", StringComparison.OrdinalIgnoreCase)) continue;
                 if (ExploreFurnitureFileNames.Contains(name)) continue;
+                // The writer lease and the files named from it (activation attempt and denial, bill reminder) are the app's own bookkeeping.
+                if (name.StartsWith(Path.GetFileName(MobileSyncMutationGate.WriterLeasePathForDataFolder(_dataFolder)), StringComparison.OrdinalIgnoreCase)) continue;
                 if (Path.GetExtension(name).Equals(".csv", StringComparison.OrdinalIgnoreCase)
                     && !HasDataRows(name)) continue;
                 return false;

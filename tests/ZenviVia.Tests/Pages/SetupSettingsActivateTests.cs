@@ -70,6 +70,18 @@ public class SetupSettingsActivateTests
     }
 
     [Fact]
+    public async Task AfterARefusedKeyIsClearedExploringStarts()
+    {
+        using var app = new AppFactory();
+        var client = app.NoRedirectClient();
+        await Post(client, "/Activate", "ProvideKey", ("licenseKey", "gp_live_anykey12345"), ("email", "buyer@example.com"));
+        await Post(client, "/Activate", "ClearKey");
+        var (explored, _) = await Post(client, "/Activate", "Explore", ("household", ""));
+        Assert.Equal("/", explored.Headers.Location?.OriginalString);
+        Assert.True(app.Services.GetRequiredService<ExploreModeService>().IsExploring);
+    }
+
+    [Fact]
     public async Task ARenewalCheckoutReachesBillingAndGetsItsUnpaidAnswer()
     {
         // A key typed on /Activate is saved and refused, and the gate keeps /License shut; the licence
