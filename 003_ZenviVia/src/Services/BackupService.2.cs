@@ -636,7 +636,8 @@ public partial class BackupService
                 var encMode = _data.EncryptionModeValue;
                 if (encMode == DataService.EncMode.Passphrase)
                     throw new InvalidOperationException("This data is locked with a passphrase and opens with it, so BrimeMex didn't replace it.");
-                if (encMode != DataService.EncMode.Os)
+                // Locked by this computer's key store: Os while the store is away, Error while it lacks the data's key.
+                if (encMode is not (DataService.EncMode.Os or DataService.EncMode.Error))
                     throw new InvalidOperationException("This data is not locked in a way this restore is for, so BrimeMex didn't replace it.");
                 if (_data.UndeterminedEncryptionInformation is not null)
                     throw new InvalidOperationException("BrimeMex can't tell yet whether this data is encrypted, so it didn't replace it.");
