@@ -23,8 +23,8 @@ public class VaultModel : PageModel
 
     [BindProperty] public HouseholdHandoffItem Form { get; set; } = new();
     [BindProperty] public VaultEntry EntryForm { get; set; } = new();
-    [BindProperty] public string RecoveryLocation { get; set; } = "";
-    [BindProperty] public string RecoveryPassphrase { get; set; } = "";
+    [BindProperty] public string? RecoveryLocation { get; set; } = "";
+    [BindProperty] public string? RecoveryPassphrase { get; set; } = "";
 
     public VaultModel(DataService data, VaultService vault,
         RecoveryUsbService? recoveryUsb = null,

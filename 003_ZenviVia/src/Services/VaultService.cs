@@ -722,6 +722,7 @@ public sealed class VaultEntry
     public string Section { get; set; } = "Access";
     public string Title { get; set; } = "";
     public string Detail { get; set; } = "";
-    public string Notes { get; set; } = "";
+    // The checklist form's notes also bind here; a blank one stays "" rather than a missing required field.
+    [System.ComponentModel.DataAnnotations.DisplayFormat(ConvertEmptyStringToNull = false)] public string Notes { get; set; } = "";
     public DateTime UpdatedUtc { get; set; }
 }

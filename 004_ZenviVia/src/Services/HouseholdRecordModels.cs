@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations;
+
 namespace ZenviVia.Services;
 
 /// <summary>An insurance policy the household tracks, one row of the insurance inventory file.</summary>
@@ -94,9 +96,10 @@ public class HouseholdHandoffItem
     public string Section { get; set; } = "";
     public string Title { get; set; } = "";
     public string Status { get; set; } = "";
-    public string LocationHint { get; set; } = "";
-    public string ContactName { get; set; } = "";
-    public string Notes { get; set; } = "";
+    // Blank optional form fields stay "" when bound, so the checklist save does not refuse them as missing.
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string LocationHint { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string ContactName { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string Notes { get; set; } = "";
     public DateTime CreatedAtUtc { get; set; }
     public DateTime UpdatedAtUtc { get; set; }
 }

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.Services;
 
@@ -25,6 +27,24 @@ public class RenderedFormsTests
         data = app.Services.GetRequiredService<DataService>();
         Assert.True(data.StartExploreInIsolatedFolder().Success);
         return app;
+    }
+
+    /// <summary>Exploring, the vault's checklist is read-only for an unactivated copy outside
+    /// Development (the survivor's view); under Development the holder's edit form shows.</summary>
+    [Fact]
+    public async Task EditingAVaultChecklistItemSavesOverIt()
+    {
+        using var app = new AppFactory().WithWebHostBuilder(b => b.UseEnvironment("Development"));
+        var data = app.Services.GetRequiredService<DataService>();
+        Assert.True(data.StartExploreInIsolatedFolder().Success);
+        int id = data.SaveHouseholdHandoffItem(new HouseholdHandoffItem { Section = "Documents", Title = "Will" }).ItemId;
+        var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var form = await RenderedForm(client, $"/Vault?editId={id}", "/Vault?handler=Save");
+        form["title"] = "Will and testament";
+        var saved = await client.PostAsync("/Vault?handler=Save", new FormUrlEncodedContent(form));
+        Assert.Equal("/Vault", saved.Headers.Location?.OriginalString);
+        var item = Assert.Single(data.GetHouseholdHandoff().Items);
+        Assert.Equal((id, "Will and testament"), (item.ItemId, item.Title));
     }
 
     [Fact]
