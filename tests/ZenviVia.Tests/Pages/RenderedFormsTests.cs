@@ -1,8 +1,15 @@
 using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Primitives;
+using ZenviVia.Pages;
+using ZenviVia.Core;
 using ZenviVia.Services;
 
 namespace ZenviVia.Tests.Pages;
@@ -63,5 +70,47 @@ public class RenderedFormsTests
         Assert.Equal("/DataHealth#set-aside", setAside.Headers.Location?.OriginalString);
         Assert.False(data.HasAccountSourceRestoreIncompleteMarker);
         Assert.True(gate.AllowsOrdinaryRequests);
+    }
+
+    /// <summary>This computer's key store, kept in memory.</summary>
+    private sealed class KeyStore : IDataKeyProtector
+    {
+        public bool IsAvailable => true;
+        public byte[] Protect(byte[] plaintext) => plaintext.Select(b => (byte)(b ^ 0x5A)).ToArray();
+        public byte[] Unprotect(byte[] ciphertext) => Protect(ciphertext);
+    }
+
+    [Fact]
+    public void AnInterruptedRestoreIsFinishedWithTheRecoveryKeyTypedInItsForm()
+    {
+        using var app = new AppFactory().WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IDataKeyProtector>(new KeyStore())));
+        var data = app.Services.GetRequiredService<DataService>();
+        File.WriteAllText(Path.Combine(data.DataFolder, "accounts.csv"),
+            "AccountId,AccountName,Institution,AccountType,AccountSubtype,Owner,Last4,APY,OpenedDate,Notes,Closed,LinkedPartnerId\n1,Joint Checking,Bank,Liquid,Checking,Joint,4821,0.01%,2013-06-14,,false,\n");
+        data.EnableEncryption(usePassphrase: false);
+        var setup = new RecoveryKeySetupService();
+        setup.Create(data);
+        var pending = setup.Current(data)!;
+        string[] groups = setup.TakeSheetText(data)!.Split('-');
+        setup.Confirm(data, groups[pending.FirstGroup - 1], groups[pending.SecondGroup - 1]);
+        var backups = app.Services.GetRequiredService<BackupService>();
+        string archive = backups.CreateBackup().FileName;
+        // The restore with the key stops as it starts replacing the folder.
+        backups.KeyedRestoreStep = step => { if (step == "replacing") throw new IOException("stopped"); };
+        try { ((IBackupService)backups).RestoreWithRecoveryKey(archive, string.Join('-', groups), "CLEAN RESTORE"); } catch (RestoreFailedException) { }
+        backups.KeyedRestoreStep = null;
+        Assert.True(backups.DescribeKeyedRestoreExits()!.CanFinish);
+
+        // Behind the gate, through the page model, from this computer: the key typed into the Finish form's nine boxes.
+        var http = new DefaultHttpContext { RequestServices = app.Services };
+        http.Connection.RemoteIpAddress = IPAddress.Loopback;
+        http.Connection.LocalPort = 80;
+        http.Request.Host = new HostString("localhost");
+        http.Request.Form = new FormCollection(groups.Select((g, i) => ($"rk{i + 1}", g)).ToDictionary(f => f.Item1, f => new StringValues(f.Item2)));
+        var page = new RestoreIncompleteModel(backups, data, app.Services.GetRequiredService<AccountSourceRecoveryGate>(),
+            NullLogger<RestoreIncompleteModel>.Instance) { PageContext = new PageContext { HttpContext = http } };
+        page.OnPostFinish();
+        Assert.Equal("Restore finished.", page.DoneTitle);
+        Assert.Null(backups.DescribeKeyedRestoreExits());
     }
 }
