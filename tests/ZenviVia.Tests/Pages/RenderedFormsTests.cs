@@ -113,4 +113,35 @@ public class RenderedFormsTests
         Assert.Equal("Restore finished.", page.DoneTitle);
         Assert.Null(backups.DescribeKeyedRestoreExits());
     }
+
+    /// <summary>The licence's household, as an activated copy reports it to the phone pages.</summary>
+    private sealed class Household : IMobileSyncActivationContext
+    {
+        public MobileSyncActivationSnapshot CaptureMobileSyncActivation(bool mutationGateAlreadyHeld = false) => new("gp_live_test", "hh_1");
+    }
+
+    [Fact]
+    public void APhonesEnrollmentResponseIsInspectedFromThePickedFile()
+    {
+        using var app = new AppFactory().WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IMobileSyncActivationContext>(new Household())));
+        var data = app.Services.GetRequiredService<DataService>();
+        app.Services.GetRequiredService<MobilePairedDeviceRegistry>().Upsert(new MobilePairedDeviceRecord(
+            "hh_1", "phone_1", "Phone", "token", Convert.ToBase64String(new byte[32]), DateTimeOffset.UtcNow, null, "https://relay.test", "vk_1", 1, false));
+        // Behind the gate, through the page model: Begin makes the offer the phone answers.
+        var begun = new PhoneContinuityModel(data, app.Services) { DeviceId = "phone_1", SourceHouseholdId = Guid.NewGuid().ToString("D") };
+        begun.OnPostBegin();
+        Assert.Null(begun.Error);
+
+        using var phone = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        byte[] key = ContinuityFileV1.PublicKey(phone);
+        var unsigned = new ContinuityEnrollmentResponse(begun.Offer!, "phone-signing:" + ContinuityFileV1.Hash(key), Convert.ToBase64String(key), "");
+        var response = unsigned with { Signature = Convert.ToBase64String(phone.SignData(ProtectedPhoneContinuityKeyCustodian.ResponseBytes(unsigned),
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) };
+        byte[] file = System.Text.Encoding.UTF8.GetBytes(ProtectedPhoneContinuityKeyCustodian.Serialize(response));
+
+        var inspected = new PhoneContinuityModel(data, app.Services) { PickedFile = new FormFile(new MemoryStream(file), 0, file.Length, "PickedFile", "phone.gpmresponse") };
+        inspected.OnPostInspectEnrollment();
+        Assert.Null(inspected.Error);
+        Assert.Equal(response, inspected.EnrollmentResponse);
+    }
 }
