@@ -1,0 +1,147 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Primitives;
+using ZenviVia.Pages;
+using ZenviVia.Core;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>Forms of the data-safety and phone pages posted as the page renders them: each handler
+/// receives the fields it reads.</summary>
+public class RenderedFormsTests
+{
+    /// <summary>The inputs (unticked boxes left out) and text areas of the page's form that posts to <paramref name="action"/>, with their rendered values.</summary>
+    private static async Task<Dictionary<string, string>> RenderedForm(HttpClient client, string url, string action)
+    {
+        string page = await client.GetStringAsync(url);
+        string form = Regex.Match(page, $"<form[^>]*action=\"{Regex.Escape(action)}\"[^>]*>(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
+        return Regex.Matches(form, "<input(?![^>]*type=\"checkbox\")[^>]*name=\"([^\"]+)\"(?:[^>]*value=\"([^\"]*)\")?")
+            .Concat(Regex.Matches(form, "<textarea[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
+            .ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+    }
+
+    private static AppFactory Exploring(out DataService data)
+    {
+        var app = new AppFactory();
+        data = app.Services.GetRequiredService<DataService>();
+        Assert.True(data.StartExploreInIsolatedFolder().Success);
+        return app;
+    }
+
+    /// <summary>Exploring, the vault's checklist is read-only for an unactivated copy outside
+    /// Development (the survivor's view); under Development the holder's edit form shows.</summary>
+    [Fact]
+    public async Task EditingAVaultChecklistItemSavesOverIt()
+    {
+        using var app = new AppFactory().WithWebHostBuilder(b => b.UseEnvironment("Development"));
+        var data = app.Services.GetRequiredService<DataService>();
+        Assert.True(data.StartExploreInIsolatedFolder().Success);
+        int id = data.SaveHouseholdHandoffItem(new HouseholdHandoffItem { Section = "Documents", Title = "Will" }).ItemId;
+        var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var form = await RenderedForm(client, $"/Vault?editId={id}", "/Vault?handler=Save");
+        form["title"] = "Will and testament";
+        var saved = await client.PostAsync("/Vault?handler=Save", new FormUrlEncodedContent(form));
+        Assert.Equal("/Vault", saved.Headers.Location?.OriginalString);
+        var item = Assert.Single(data.GetHouseholdHandoff().Items);
+        Assert.Equal((id, "Will and testament"), (item.ItemId, item.Title));
+    }
+
+    [Fact]
+    public async Task AnUnfinishedRestoreIsSetAsideFromRecoverAccountsWithItsTypedConfirmation()
+    {
+        using var app = Exploring(out var data);
+        data.WriteAccountSourceRestoreIncompleteMarker("A restore was started and has not been confirmed complete.");
+        var gate = app.Services.GetRequiredService<AccountSourceRecoveryGate>();
+        gate.EnsureRecovered(data);
+        Assert.Equal(AccountSourceRecoveryState.Failed, gate.State);
+        var client = app.NoRedirectClient();
+
+        var form = await RenderedForm(client, "/RecoverAccounts", "/SetAsideUnfinishedChange");
+        form["confirmation"] = "SET ASIDE";
+        var setAside = await client.PostAsync("/SetAsideUnfinishedChange", new FormUrlEncodedContent(form));
+        Assert.Equal("/DataHealth#set-aside", setAside.Headers.Location?.OriginalString);
+        Assert.False(data.HasAccountSourceRestoreIncompleteMarker);
+        Assert.True(gate.AllowsOrdinaryRequests);
+    }
+
+    /// <summary>This computer's key store, kept in memory.</summary>
+    private sealed class KeyStore : IDataKeyProtector
+    {
+        public bool IsAvailable => true;
+        public byte[] Protect(byte[] plaintext) => plaintext.Select(b => (byte)(b ^ 0x5A)).ToArray();
+        public byte[] Unprotect(byte[] ciphertext) => Protect(ciphertext);
+    }
+
+    [Fact]
+    public void AnInterruptedRestoreIsFinishedWithTheRecoveryKeyTypedInItsForm()
+    {
+        using var app = new AppFactory().WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IDataKeyProtector>(new KeyStore())));
+        var data = app.Services.GetRequiredService<DataService>();
+        File.WriteAllText(Path.Combine(data.DataFolder, "accounts.csv"),
+            "AccountId,AccountName,Institution,AccountType,AccountSubtype,Owner,Last4,APY,OpenedDate,Notes,Closed,LinkedPartnerId\n1,Joint Checking,Bank,Liquid,Checking,Joint,4821,0.01%,2013-06-14,,false,\n");
+        data.EnableEncryption(usePassphrase: false);
+        var setup = new RecoveryKeySetupService();
+        setup.Create(data);
+        var pending = setup.Current(data)!;
+        string[] groups = setup.TakeSheetText(data)!.Split('-');
+        setup.Confirm(data, groups[pending.FirstGroup - 1], groups[pending.SecondGroup - 1]);
+        var backups = app.Services.GetRequiredService<BackupService>();
+        string archive = backups.CreateBackup().FileName;
+        // The restore with the key stops as it starts replacing the folder.
+        backups.KeyedRestoreStep = step => { if (step == "replacing") throw new IOException("stopped"); };
+        try { ((IBackupService)backups).RestoreWithRecoveryKey(archive, string.Join('-', groups), "CLEAN RESTORE"); } catch (RestoreFailedException) { }
+        backups.KeyedRestoreStep = null;
+        Assert.True(backups.DescribeKeyedRestoreExits()!.CanFinish);
+
+        // Behind the gate, through the page model, from this computer: the key typed into the Finish form's nine boxes.
+        var http = new DefaultHttpContext { RequestServices = app.Services };
+        http.Connection.RemoteIpAddress = IPAddress.Loopback;
+        http.Connection.LocalPort = 80;
+        http.Request.Host = new HostString("localhost");
+        http.Request.Form = new FormCollection(groups.Select((g, i) => ($"rk{i + 1}", g)).ToDictionary(f => f.Item1, f => new StringValues(f.Item2)));
+        var page = new RestoreIncompleteModel(backups, data, app.Services.GetRequiredService<AccountSourceRecoveryGate>(),
+            NullLogger<RestoreIncompleteModel>.Instance) { PageContext = new PageContext { HttpContext = http } };
+        page.OnPostFinish();
+        Assert.Equal("Restore finished.", page.DoneTitle);
+        Assert.Null(backups.DescribeKeyedRestoreExits());
+    }
+
+    /// <summary>The licence's household, as an activated copy reports it to the phone pages.</summary>
+    private sealed class Household : IMobileSyncActivationContext
+    {
+        public MobileSyncActivationSnapshot CaptureMobileSyncActivation(bool mutationGateAlreadyHeld = false) => new("gp_live_test", "hh_1");
+    }
+
+    [Fact]
+    public void APhonesEnrollmentResponseIsInspectedFromThePickedFile()
+    {
+        using var app = new AppFactory().WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<IMobileSyncActivationContext>(new Household())));
+        var data = app.Services.GetRequiredService<DataService>();
+        app.Services.GetRequiredService<MobilePairedDeviceRegistry>().Upsert(new MobilePairedDeviceRecord(
+            "hh_1", "phone_1", "Phone", "token", Convert.ToBase64String(new byte[32]), DateTimeOffset.UtcNow, null, "https://relay.test", "vk_1", 1, false));
+        // Behind the gate, through the page model: Begin makes the offer the phone answers.
+        var begun = new PhoneContinuityModel(data, app.Services) { DeviceId = "phone_1", SourceHouseholdId = Guid.NewGuid().ToString("D") };
+        begun.OnPostBegin();
+        Assert.Null(begun.Error);
+
+        using var phone = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        byte[] key = ContinuityFileV1.PublicKey(phone);
+        var unsigned = new ContinuityEnrollmentResponse(begun.Offer!, "phone-signing:" + ContinuityFileV1.Hash(key), Convert.ToBase64String(key), "");
+        var response = unsigned with { Signature = Convert.ToBase64String(phone.SignData(ProtectedPhoneContinuityKeyCustodian.ResponseBytes(unsigned),
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) };
+        byte[] file = System.Text.Encoding.UTF8.GetBytes(ProtectedPhoneContinuityKeyCustodian.Serialize(response));
+
+        var inspected = new PhoneContinuityModel(data, app.Services) { PickedFile = new FormFile(new MemoryStream(file), 0, file.Length, "PickedFile", "phone.gpmresponse") };
+        inspected.OnPostInspectEnrollment();
+        Assert.Null(inspected.Error);
+        Assert.Equal(response, inspected.EnrollmentResponse);
+    }
+}
