@@ -97,35 +97,15 @@ public class BusinessPageRulesTests
         return (context.Response.StatusCode, context.Response.Headers.SetCookie.ToArray()!, Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()));
     }
 
-    // The fields a browser posts from the form with this action: its inputs, textareas and selects as rendered.
-    private static List<KeyValuePair<string, string>> FormFields(string html, string action)
-    {
-        string form = Regex.Match(html, $"<form method=\"post\"[^>]* action=\"{Regex.Escape(action)}\">(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
-        string Attr(string tag, string name) => WebUtility.HtmlDecode(Regex.Match(tag, $" {name}=\"([^\"]*)\"").Groups[1].Value);
-        return Regex.Matches(form, "<input [^>]*>|<textarea [^>]*>[^<]*|<select [^>]*>.*?</select>", RegexOptions.Singleline)
-            .Select(m => m.Value)
-            .Select(tag => new KeyValuePair<string, string>(Attr(tag, "name"),
-                tag.StartsWith("<textarea") ? WebUtility.HtmlDecode(tag[(tag.IndexOf('>') + 1)..])
-                : tag.StartsWith("<select") ? Attr(Regex.Match(tag, "<option[^>]*selected[^>]*>").Value is { Length: > 0 } chosen ? chosen : Regex.Match(tag, "<option[^>]*>").Value, "value")
-                : Attr(tag, "value")))
-            .ToList();
-    }
-
     [Fact]
     public async Task AnInvoiceIsCreatedThroughTheRenderedFormAndListedOnTheInvoicesPage()
     {
         using var app = new AppFactory();
         var (status, cookies, page) = await RunPage(app, "/Invoices");
         Assert.Equal(200, status);
-        var fields = FormFields(page, "/Invoices?handler=SaveInvoice").Select(f => f.Key switch
-        {
-            "ClientName" => new KeyValuePair<string, string>(f.Key, "Acme Co"),
-            "LineName" => new(f.Key, "Design sprint"),
-            "LineQuantity" => new(f.Key, "2"),
-            "LineRate" => new(f.Key, "1500"),
-            _ => f,
-        }).ToList();
-        Assert.Contains(fields, f => f.Key == "__RequestVerificationToken");
+        var fields = RenderedForm.Fields(page, "action=\"/Invoices?handler=SaveInvoice\"");
+        (fields["ClientName"], fields["LineName"], fields["LineQuantity"], fields["LineRate"]) = ("Acme Co", "Design sprint", "2", "1500");
+        Assert.True(fields.ContainsKey("__RequestVerificationToken"));
 
         var (posted, _, _) = await RunPage(app, "/Invoices", "?handler=SaveInvoice", cookies, fields);
 

@@ -113,7 +113,7 @@ public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
         Explore();
         var client = app.CreateClient();
         string page = await client.GetStringAsync("/MonthlyClose");
-        var response = await client.PostAsync("/MonthlyClose", new FormUrlEncodedContent(Rendered(page, "name=\"CloseDate\"")));
+        var response = await client.PostAsync("/MonthlyClose", new FormUrlEncodedContent(RenderedForm.Fields(page, "name=\"CloseDate\"")));
         Assert.Contains("Monthly close saved &#x2014; 5 snapshot rows written", await response.Content.ReadAsStringAsync());
     }
 
@@ -138,18 +138,10 @@ public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
         data.SaveBalanceTransfer(new BalanceTransfer { ToCardName = "Acme Rewards Visa", ToCardLast4 = "1198", Amount = 3000m, Fee = 90m, TransferDate = DateTime.Today.AddMonths(-2), PromoEndDate = DateTime.Today.AddMonths(10) });
         var client = app.CreateClient();
         string page = await client.GetStringAsync("/BalanceTransfers");
-        var response = await client.PostAsync("/BalanceTransfers?handler=Delete", new FormUrlEncodedContent(Rendered(page, "Delete BT #")));
+        var response = await client.PostAsync("/BalanceTransfers?handler=Delete", new FormUrlEncodedContent(RenderedForm.Fields(page, "Delete BT #")));
         Assert.Contains("Balance transfer 1 deleted.", await response.Content.ReadAsStringAsync());
         Assert.Empty(data.LoadBalanceTransfers(wholeHousehold: true));
     }
-
-    /// <summary>The fields the page's form holding <paramref name="marker"/> posts as rendered: each
-    /// input's value and each select's first option.</summary>
-    private static IEnumerable<KeyValuePair<string, string>> Rendered(string page, string marker) =>
-        Regex.Matches(Regex.Matches(page, "<form.*?</form>", RegexOptions.Singleline).First(f => f.Value.Contains(marker)).Value,
-                "<(?:input|select)[^>]*? name=\"([^\"]+)\"[^>]*?(?: value=\"([^\"]*)\"|>\\s*<option value=\"([^\"]*)\")")
-            .Select(m => new KeyValuePair<string, string>(WebUtility.HtmlDecode(m.Groups[1].Value),
-                WebUtility.HtmlDecode(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value)));
 
     /// <summary>Posts a form to a page handler the way the page's own form does, with its
     /// anti-forgery token.</summary>

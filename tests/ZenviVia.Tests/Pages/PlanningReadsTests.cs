@@ -79,12 +79,9 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         var data = own.Services.GetRequiredService<DataService>();
         Assert.True(data.StartExploreInIsolatedFolder().Success);
         var client = own.NoRedirectClient();
-        string form = Regex.Match(await client.GetStringAsync("/Retirement"), "<form method=\"post\">(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
-        var fields = Regex.Matches(form, "<input (type=\"checkbox\" )?name=\"([^\"]+)\"(?: type=\"hidden\")? value=\"([^\"]*)\"( checked)?")
-            .Where(m => !m.Groups[1].Success || m.Groups[4].Success)
-            .Select(m => new KeyValuePair<string, string>(m.Groups[2].Value, m.Groups[2].Value == "Inputs.AnnualSpendingToday" ? "60000" : WebUtility.HtmlDecode(m.Groups[3].Value)))
-            .ToList();
-        Assert.Contains(fields, f => f.Key == "Inputs.StateCode" && f.Value == "");
+        var fields = RenderedForm.Fields(await client.GetStringAsync("/Retirement"), "name=\"Inputs.AnnualSpendingToday\"");
+        fields["Inputs.AnnualSpendingToday"] = "60000";
+        Assert.Equal("", fields["Inputs.StateCode"]);
 
         var saved = await client.PostAsync("/Retirement", new FormUrlEncodedContent(fields));
 

@@ -18,16 +18,6 @@ namespace ZenviVia.Tests.Pages;
 /// receives the fields it reads.</summary>
 public class RenderedFormsTests
 {
-    /// <summary>The inputs (unticked boxes left out) and text areas of the page's form that posts to <paramref name="action"/>, with their rendered values.</summary>
-    private static async Task<Dictionary<string, string>> RenderedForm(HttpClient client, string url, string action)
-    {
-        string page = await client.GetStringAsync(url);
-        string form = Regex.Match(page, $"<form[^>]*action=\"{Regex.Escape(action)}\"[^>]*>(.*?)</form>", RegexOptions.Singleline).Groups[1].Value;
-        return Regex.Matches(form, "<input(?![^>]*type=\"checkbox\")[^>]*name=\"([^\"]+)\"(?:[^>]*value=\"([^\"]*)\")?")
-            .Concat(Regex.Matches(form, "<textarea[^>]*name=\"([^\"]+)\"[^>]*>(.*?)</textarea>", RegexOptions.Singleline))
-            .ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
-    }
-
     private static AppFactory Exploring(out DataService data)
     {
         var app = new AppFactory();
@@ -46,7 +36,7 @@ public class RenderedFormsTests
         Assert.True(data.StartExploreInIsolatedFolder().Success);
         int id = data.SaveHouseholdHandoffItem(new HouseholdHandoffItem { Section = "Documents", Title = "Will" }).ItemId;
         var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        var form = await RenderedForm(client, $"/Vault?editId={id}", "/Vault?handler=Save");
+        var form = RenderedForm.Fields(await client.GetStringAsync($"/Vault?editId={id}"), "action=\"/Vault?handler=Save\"");
         form["title"] = "Will and testament";
         var saved = await client.PostAsync("/Vault?handler=Save", new FormUrlEncodedContent(form));
         Assert.Equal("/Vault", saved.Headers.Location?.OriginalString);
@@ -64,7 +54,7 @@ public class RenderedFormsTests
         Assert.Equal(AccountSourceRecoveryState.Failed, gate.State);
         var client = app.NoRedirectClient();
 
-        var form = await RenderedForm(client, "/RecoverAccounts", "/SetAsideUnfinishedChange");
+        var form = RenderedForm.Fields(await client.GetStringAsync("/RecoverAccounts"), "action=\"/SetAsideUnfinishedChange\"");
         form["confirmation"] = "SET ASIDE";
         var setAside = await client.PostAsync("/SetAsideUnfinishedChange", new FormUrlEncodedContent(form));
         Assert.Equal("/DataHealth#set-aside", setAside.Headers.Location?.OriginalString);
