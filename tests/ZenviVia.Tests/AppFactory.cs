@@ -1,5 +1,12 @@
+using System.Text;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.AspNetCore.Mvc.RazorPages.Infrastructure;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ZenviVia.Tests;
 
@@ -15,4 +22,34 @@ public sealed class AppFactory : WebApplicationFactory<Program>
     }
 
     public HttpClient NoRedirectClient() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    /// <summary>A page of the running app run as its endpoint (model binding, handler, view) on the app's own
+    /// services; the gates stand in front of the endpoint, so the request starts behind them. The cookies are
+    /// sent and the response's Set-Cookie values kept in them. Returns the status, the rendered page and the
+    /// redirect's target.</summary>
+    public async Task<(int Status, string Body, string? Location)> RunPage(string page, string query = "", Dictionary<string, string>? cookies = null, HttpContent? body = null)
+    {
+        using var scope = Services.CreateScope();
+        var descriptor = scope.ServiceProvider.GetRequiredService<IActionDescriptorCollectionProvider>().ActionDescriptors.Items
+            .OfType<PageActionDescriptor>().Single(d => d.ViewEnginePath == page);
+        var compiled = await scope.ServiceProvider.GetRequiredService<PageLoader>().LoadAsync(descriptor, EndpointMetadataCollection.Empty);
+        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        context.Request.Method = body is null ? "GET" : "POST";
+        context.Request.Path = page;
+        context.Request.QueryString = new QueryString(query);
+        context.Request.Headers.Cookie = string.Join("; ", (cookies ?? []).Select(c => c.Key + "=" + c.Value));
+        context.Request.RouteValues["page"] = page;
+        if (body is not null)
+        {
+            context.Request.ContentType = body.Headers.ContentType!.ToString();
+            context.Request.Body = new MemoryStream(await body.ReadAsByteArrayAsync());
+        }
+        context.Response.Body = new MemoryStream();
+        context.SetEndpoint(new Endpoint(null, EndpointMetadataCollection.Empty, page));
+        await scope.ServiceProvider.GetRequiredService<IActionInvokerFactory>()
+            .CreateInvoker(new Microsoft.AspNetCore.Mvc.ActionContext(context, new RouteData(context.Request.RouteValues), compiled))!.InvokeAsync();
+        foreach (var cookie in context.Response.Headers.SetCookie.Select(c => c!.Split(';')[0].Split('=', 2)))
+            if (cookies is not null) cookies[cookie[0]] = cookie[1];
+        return (context.Response.StatusCode, Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()), context.Response.Headers.Location);
+    }
 }

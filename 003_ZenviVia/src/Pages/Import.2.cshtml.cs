@@ -259,8 +259,12 @@ public partial class ImportModel : PageModel
     /// method returns early. Accounts, batches, watcher state and cards stay unloaded in that case.
     /// </summary>
     public void OnGet(string? staging = null, string? batch = null, string? intent = null,
-        string? returnTo = null, bool editManualInventory = false)
+        string? returnTo = null, bool editManualInventory = false,
+        string? stagingId = null, string? batchId = null, string? returnToBatchId = null)
     {
+        // The handlers' redirects name the review stagingId and its batch batchId or returnToBatchId.
+        staging ??= stagingId;
+        batch ??= batchId ?? returnToBatchId;
         _data.ReproveEncryptionStateForImportCancellation();
         if (_data.EncryptionLocked)
         {
@@ -624,7 +628,7 @@ public partial class ImportModel : PageModel
     /// <summary>
     /// Any unknown target, including "transactions", is worded as transactions.
     /// </summary>
-    private static string TargetRows(string target, int count) => target switch
+    internal static string TargetRows(string target, int count) => target switch
     {
         "balances" => count == 1 ? "balance row" : "balance rows",
         "equity" => count == 1 ? "equity row" : "equity rows",

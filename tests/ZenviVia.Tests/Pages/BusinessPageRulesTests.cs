@@ -1,11 +1,5 @@
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc.Infrastructure;
-using Microsoft.AspNetCore.Mvc.RazorPages;
-using Microsoft.AspNetCore.Mvc.RazorPages.Infrastructure;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -70,50 +64,24 @@ public class BusinessPageRulesTests
         Assert.Contains("about 6 months of cash", page.HealthGlance.Headline);
     }
 
-    // A page of the running app run as its endpoint (model binding, handler, view) on the app's own
-    // services; the business-tier gate stands in front of the endpoint, so a business user's request
-    // starts behind it. Returns the status, the Set-Cookie headers and the rendered page.
-    private static async Task<(int Status, string[] Cookies, string Body)> RunPage(AppFactory app, string page, string query = "", string[]? cookies = null, IEnumerable<KeyValuePair<string, string>>? form = null)
-    {
-        using var scope = app.Services.CreateScope();
-        var descriptor = scope.ServiceProvider.GetRequiredService<IActionDescriptorCollectionProvider>().ActionDescriptors.Items
-            .OfType<PageActionDescriptor>().Single(d => d.ViewEnginePath == page);
-        var compiled = await scope.ServiceProvider.GetRequiredService<PageLoader>().LoadAsync(descriptor, EndpointMetadataCollection.Empty);
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Request.Method = form is null ? "GET" : "POST";
-        context.Request.Path = page;
-        context.Request.QueryString = new QueryString(query);
-        context.Request.Headers.Cookie = string.Join("; ", (cookies ?? []).Select(c => c.Split(';')[0]));
-        context.Request.RouteValues["page"] = page;
-        if (form is not null)
-        {
-            context.Request.ContentType = "application/x-www-form-urlencoded";
-            context.Request.Body = new MemoryStream(await new FormUrlEncodedContent(form).ReadAsByteArrayAsync());
-        }
-        context.Response.Body = new MemoryStream();
-        context.SetEndpoint(new Endpoint(null, EndpointMetadataCollection.Empty, page));
-        await scope.ServiceProvider.GetRequiredService<IActionInvokerFactory>()
-            .CreateInvoker(new Microsoft.AspNetCore.Mvc.ActionContext(context, new RouteData(context.Request.RouteValues), compiled))!.InvokeAsync();
-        return (context.Response.StatusCode, context.Response.Headers.SetCookie.ToArray()!, Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()));
-    }
-
     [Fact]
     public async Task AnInvoiceIsCreatedThroughTheRenderedFormAndListedOnTheInvoicesPage()
     {
         using var app = new AppFactory();
-        var (status, cookies, page) = await RunPage(app, "/Invoices");
+        var cookies = new Dictionary<string, string>();
+        var (status, page, _) = await app.RunPage("/Invoices", cookies: cookies);
         Assert.Equal(200, status);
         var fields = RenderedForm.Fields(page, "action=\"/Invoices?handler=SaveInvoice\"");
         (fields["ClientName"], fields["LineName"], fields["LineQuantity"], fields["LineRate"]) = ("Acme Co", "Design sprint", "2", "1500");
         Assert.True(fields.ContainsKey("__RequestVerificationToken"));
 
-        var (posted, _, _) = await RunPage(app, "/Invoices", "?handler=SaveInvoice", cookies, fields);
+        var (posted, _, _) = await app.RunPage("/Invoices", "?handler=SaveInvoice", cookies, new FormUrlEncodedContent(fields));
 
         Assert.Equal(302, posted);
         var invoice = Assert.Single(app.Services.GetRequiredService<InvoiceService>().GetInvoices());
         // 2 x 1,500 = 3,000, billed to the client named on the form.
         Assert.Equal(("Acme Co", "Design sprint", 3_000m), (invoice.ClientName, invoice.Lines.Single().Name, invoice.Total));
-        var (_, _, listed) = await RunPage(app, "/Invoices");
+        var (_, listed, _) = await app.RunPage("/Invoices");
         Assert.Contains("<td>Acme Co</td>", listed);
         Assert.Contains("<td>3,000.00</td>", listed);
     }

@@ -96,6 +96,57 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(1, after.ImportLedger.TotalImports);
     }
 
+    /// <summary>/Import as the app runs it, behind the gate: the file is posted from the rendered upload form and
+    /// the upload's redirect opens its staged review.</summary>
+    private static async Task<string> UploadFromTheForm(AppFactory fresh, Dictionary<string, string> cookies, string fileName, string text)
+    {
+        var (_, page, _) = await fresh.RunPage("/Import", cookies: cookies);
+        var upload = new MultipartFormDataContent();
+        foreach (var (name, value) in RenderedForm.Fields(page, "handler=Upload\"")) upload.Add(new StringContent(value), name);
+        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(text)), "file", fileName);
+        var (_, _, location) = await fresh.RunPage("/Import", "?handler=Upload", cookies, upload);
+        return (await fresh.RunPage("/Import", location![location!.IndexOf('?')..], cookies)).Body;
+    }
+
+    /// <summary>A preview refused (no account picked) redirects with the review's stagingId, and the page it lands
+    /// on is that staged review again, with the refusal and the roles already chosen.</summary>
+    [Fact]
+    public async Task ARefusedPreviewComesBackToItsStagedReview()
+    {
+        using var fresh = new AppFactory();
+        fresh.Services.GetRequiredService<DataService>().CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        var cookies = new Dictionary<string, string>();
+        var preview = RenderedForm.Fields(await UploadFromTheForm(fresh, cookies, "checking.csv", Csv), "handler=Preview\"");
+        (preview["fieldMapping[0]"], preview["fieldMapping[1]"], preview["fieldMapping[2]"]) = ("Date", "Description", "Amount (signed)");
+
+        var (_, _, location) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+        var (_, back, _) = await fresh.RunPage("/Import", location![location!.IndexOf('?')..], cookies);
+
+        Assert.Contains("Pick an account before previewing.", back);
+        var again = RenderedForm.Fields(back, "handler=Preview\"");
+        Assert.Equal((preview["stagingId"], "Date", "Amount (signed)"), (again["stagingId"], again["fieldMapping[0]"], again["fieldMapping[2]"]));
+    }
+
+    /// <summary>Upload, staged review, preview and commit, each form posted as rendered with only the person's choices
+    /// (a role per column, the account) filled in.</summary>
+    [Fact]
+    public async Task ACsvIsImportedThroughTheRenderedForms()
+    {
+        using var fresh = new AppFactory();
+        var data = fresh.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        var cookies = new Dictionary<string, string>();
+        var preview = RenderedForm.Fields(await UploadFromTheForm(fresh, cookies, "checking.csv", Csv), "handler=Preview\"");
+        (preview["fieldMapping[0]"], preview["fieldMapping[1]"], preview["fieldMapping[2]"], preview["accountId"]) = ("Date", "Description", "Amount (signed)", accountId.ToString());
+
+        var (_, previewed, _) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+        var commit = RenderedForm.Fields(previewed, "handler=CommitReviewPackage\"");
+        var (status, _, _) = await fresh.RunPage("/Import", "?handler=CommitReviewPackage", cookies, new FormUrlEncodedContent(commit));
+
+        Assert.Equal(302, status);
+        Assert.Equal([-120.50m, 2000.00m], data.LoadLedgerTransactions().Where(t => t.AccountId == accountId).OrderBy(t => t.Date).Select(t => t.Amount));
+    }
+
     [Fact]
     public async Task AnOfxStatementIsCommittedIntoTheLedger()
     {
