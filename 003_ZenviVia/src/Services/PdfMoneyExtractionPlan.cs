@@ -13,7 +13,7 @@ public sealed class PdfMoneyExtractionPlan
     public const string Inflow = "inflow";
     public const string Ignore = "ignore";
 
-    private static readonly string[] Roles = [Date, Description, Amount, Outflow, Inflow, Ignore];
+    public static readonly string[] Roles = [Date, Description, Amount, Outflow, Inflow, Ignore];
 
     private PdfMoneyExtractionPlan(PdfMoneyContract contract, PdfDateOrder dateOrder, string[] mapping)
     {
