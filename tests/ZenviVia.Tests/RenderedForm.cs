@@ -8,11 +8,13 @@ public static class RenderedForm
 {
     /// <summary>The fields of the first form whose markup holds <paramref name="marker"/> (its action, a field, a label):
     /// each input's value (ticked boxes and radios only; no buttons or files), each text area's text and each
-    /// select's chosen (else first) option. A name posted twice keeps its first value, as the model binder does.</summary>
+    /// select's chosen (else first) option's value (else its text). A name posted twice keeps its first value, as the model binder does.</summary>
     public static Dictionary<string, string> Fields(string page, string marker)
     {
         string form = Regex.Matches(page, "<form.*?</form>", RegexOptions.Singleline).First(f => f.Value.Contains(marker)).Value;
         string Attr(string tag, string name) => WebUtility.HtmlDecode(Regex.Match(tag, $" {name}=\"([^\"]*)\"").Groups[1].Value);
+        // An option without a value posts its text.
+        string Option(string option) => option[..(option.IndexOf('>') + 1)].Contains(" value=\"") ? Attr(option, "value") : WebUtility.HtmlDecode(option[(option.IndexOf('>') + 1)..]).Trim();
         var fields = new Dictionary<string, string>();
         foreach (var tag in Regex.Matches(form, "<input [^>]*>|<textarea [^>]*>[^<]*|<select [^>]*>.*?</select>", RegexOptions.Singleline).Select(m => m.Value))
         {
@@ -20,7 +22,7 @@ public static class RenderedForm
             if (Attr(tag, "name") is not { Length: > 0 } name || type is "submit" or "button" or "file"
                 || (type is "checkbox" or "radio" && !tag.Contains(" checked"))) continue;
             fields.TryAdd(name, tag.StartsWith("<textarea") ? WebUtility.HtmlDecode(tag[(tag.IndexOf('>') + 1)..])
-                : tag.StartsWith("<select") ? Attr(Regex.Match(tag, "<option[^>]*selected[^>]*>").Value is { Length: > 0 } chosen ? chosen : Regex.Match(tag, "<option[^>]*>").Value, "value")
+                : tag.StartsWith("<select") ? Option(Regex.Match(tag, "<option[^>]*selected[^>]*>[^<]*").Value is { Length: > 0 } chosen ? chosen : Regex.Match(tag, "<option[^>]*>[^<]*").Value)
                 : Attr(tag, "value"));
         }
         return fields;
