@@ -143,6 +143,24 @@ public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Empty(data.LoadBalanceTransfers(wholeHousehold: true));
     }
 
+    /// <summary>Editing a transfer's notes from its edit form as rendered keeps its balance and status.</summary>
+    [Fact]
+    public async Task EditingABalanceTransfersNotesKeepsItsBalance()
+    {
+        using var own = new AppFactory();
+        var data = own.Services.GetRequiredService<DataService>();
+        Assert.True(data.StartExploreInIsolatedFolder().Success);
+        var transfer = new BalanceTransfer { ToCardName = "Acme Rewards Visa", ToCardLast4 = "1198", Amount = 3000m, Fee = 90m, FeePercent = 3m, CurrentBalance = 2_500m, TransferDate = DateTime.Today.AddMonths(-2), PromoEndDate = DateTime.Today.AddMonths(10) };
+        data.SaveBalanceTransfer(transfer);
+        var client = own.CreateClient();
+        var form = RenderedForm.Fields(await client.GetStringAsync($"/BalanceTransfers?edit={transfer.BTId}"), "id=\"bt-edit\"");
+        form["Edit.Notes"] = "Autopay set";
+        var response = await client.PostAsync("/BalanceTransfers?handler=Save", new FormUrlEncodedContent(form));
+        Assert.Contains($"Balance transfer {transfer.BTId} saved.", await response.Content.ReadAsStringAsync());
+        var saved = data.LoadBalanceTransfers(wholeHousehold: true).Single(b => b.BTId == transfer.BTId);
+        Assert.Equal((2_500m, "active", 3m, "Autopay set"), (saved.CurrentBalance, saved.Status, saved.FeePercent, saved.Notes));
+    }
+
     /// <summary>Posts a form to a page handler the way the page's own form does, with its
     /// anti-forgery token.</summary>
     private static async Task<HttpResponseMessage> Post(HttpClient client, string path, string handler, Dictionary<string, string> fields)
