@@ -90,6 +90,23 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
     }
 
     [Fact]
+    public async Task RenamingAGoalFromItsEditFormKeepsItsTargetDateAndNotes()
+    {
+        using var own = new AppFactory();
+        var data = own.Services.GetRequiredService<DataService>();
+        Assert.True(data.StartExploreInIsolatedFolder().Success);
+        var goal = data.LoadGoals().First(g => g.TargetDate is not null && g.Notes.Length > 0);
+        var client = own.NoRedirectClient();
+        var fields = RenderedForm.Fields(await client.GetStringAsync($"/Goals?edit={goal.GoalId}"), "action=\"/Goals?handler=Edit\"");
+        fields["EditName"] = "Rainy-day fund";
+
+        await client.PostAsync("/Goals?handler=Edit", new FormUrlEncodedContent(fields));
+
+        var saved = data.LoadGoals().Single(g => g.GoalId == goal.GoalId);
+        Assert.Equal(("Rainy-day fund", goal.TargetDate, goal.TargetAmount, goal.Notes), (saved.Name, saved.TargetDate, saved.TargetAmount, saved.Notes));
+    }
+
+    [Fact]
     public void ATaxDocumentIsStoredAndListedAndOneWithoutANameIsRefused()
     {
         var data = OpenData();
