@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.Pages;
 using ZenviVia.Services;
 
@@ -43,6 +44,24 @@ public class PlanningPageRulesTests
         Assert.Equal(400m, planned.Target);
         Assert.Equal(120.50m, planned.Actual);
         Assert.Equal(279.50m, planned.Remaining);
+    }
+
+    /// <summary>Behind the gate: the month's plan form, posted as rendered with one target typed, saves the month.</summary>
+    [Fact]
+    public async Task TheBudgetFormAsRenderedSavesTheMonth()
+    {
+        using var app = new AppFactory();
+        var data = WithGroceries(app.Services.GetRequiredService<DataService>());
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await app.RunPage("/Budgets", "?month=2026-03", cookies);
+        var fields = RenderedForm.Fields(page, "action=\"/Budgets?handler=Save\"");
+        string row = fields.Single(f => f.Value == "Groceries").Key.Replace(".Category", "");
+        fields[row + ".Target"] = "400";
+
+        var (status, _, _) = await app.RunPage("/Budgets", "?handler=Save", cookies, new FormUrlEncodedContent(fields));
+
+        Assert.Equal(302, status);
+        Assert.Equal(400m, data.BuildMonthlyBudgetPlan(new DateTime(2026, 3, 1)).Lines.Single(l => l.Category == "Groceries").Target);
     }
 
     [Fact]
