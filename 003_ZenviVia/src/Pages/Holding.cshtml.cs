@@ -401,12 +401,12 @@ public class HoldingsModel : PageModel
         public int HoldingId { get; set; }
         public int AccountId { get; set; }
         public string Symbol { get; set; } = "";
-        public string Name { get; set; } = "";
+        public string? Name { get; set; } = "";
         public decimal Quantity { get; set; }
         public decimal? CostBasisTotal { get; set; }
         public DateTime? AsOfDate { get; set; } = DateTime.Today;
-        public string Notes { get; set; } = "";
-        public string AssetClass { get; set; } = "Other";
+        public string? Notes { get; set; } = "";
+        public string? AssetClass { get; set; } = "Other";
     }
 
     public class PriceForm
@@ -428,6 +428,6 @@ public class HoldingsModel : PageModel
         public decimal Quantity { get; set; }
         public DateTime PurchaseDate { get; set; } = DateTime.Today;
         public decimal? CostBasisTotal { get; set; }
-        public string Notes { get; set; } = "";
+        public string? Notes { get; set; } = "";
     }
 }

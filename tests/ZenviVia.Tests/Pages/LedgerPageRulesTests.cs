@@ -132,20 +132,29 @@ public class LedgerPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(("Maple St Mortgage", 200_000m, 50_000m, 0.2m), (loan.Account.AccountName, loan.CurrentBalance, loan.PrincipalPaidToDate, loan.PercentPaidDown));
     }
 
+    /// <summary>Behind the gate, through the forms as rendered, name and notes left blank: a holding
+    /// is added and listed under its account, and a lot is added to it.</summary>
     [Fact]
-    public void AHoldingIsAddedAndListedUnderItsAccount()
+    public async Task AHoldingIsAddedAndListedUnderItsAccountAndALotAddedToIt()
     {
-        var data = OpenData();
-        int brokerage = AddAccount(data, "Taxable Brokerage", "Brokerage", 30_000m, new DateTime(2026, 11, 30));
-        var page = Holdings(data);
-        page.Edit = new HoldingsModel.HoldingForm { AccountId = brokerage, Symbol = " vti ", Quantity = 10m, CostBasisTotal = 2_000m };
-        page.OnPostSaveHolding();
-        Assert.Null(page.ErrorMessage);
+        using var own = new AppFactory();
+        var data = own.Services.GetRequiredService<DataService>();
+        int brokerage = data.CreateAccount("Taxable Brokerage", "Brokerage", "", "Test Bank", "", "", "");
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await own.RunPage("/Holdings", "", cookies);
+        var holding = RenderedForm.Fields(page, "action=\"/Holdings?handler=SaveHolding\"");
+        (holding["Edit.AccountId"], holding["Edit.Symbol"], holding["Edit.Quantity"], holding["Edit.CostBasisTotal"]) = (brokerage.ToString(), " vti ", "10", "2000");
+        await own.RunPage("/Holdings", "?handler=SaveHolding", cookies, new FormUrlEncodedContent(holding));
 
-        page = Holdings(data);
-        page.OnGet();
-        var holding = Assert.Single(page.Summary.Groups.SelectMany(g => g.Holdings));
-        Assert.Equal(("VTI", brokerage, 10m, 2_000m), (holding.Symbol, holding.AccountId, holding.Quantity, holding.CostBasisTotal));
+        var added = Assert.Single(data.GetHoldingsSummary().Groups.SelectMany(g => g.Holdings));
+        Assert.Equal(("VTI", brokerage, 10m, 2_000m), (added.Symbol, added.AccountId, added.Quantity, added.CostBasisTotal));
+        (_, page, _) = await own.RunPage("/Holdings", "", cookies);
+        Assert.Contains($"<tr><td>Taxable Brokerage</td><td>{added.HoldingId}</td><td>VTI</td>", page);
+
+        var lot = RenderedForm.Fields(page, "action=\"/Holdings?handler=AddLot\"");
+        (lot["Lot.HoldingId"], lot["Lot.Quantity"], lot["Lot.CostBasisTotal"]) = (added.HoldingId.ToString(), "5", "1100");
+        await own.RunPage("/Holdings", "?handler=AddLot", cookies, new FormUrlEncodedContent(lot));
+        Assert.Contains(data.GetHoldingsSummary().Groups.Single().Holdings.Single().Lots, l => l.Quantity == 5m && l.CostBasisTotal == 1_100m);
     }
 
     [Fact]
