@@ -7,17 +7,18 @@ public class InsurancePolicy
 {
     public int PolicyId { get; set; }
     public string PolicyType { get; set; } = "";
-    public string Provider { get; set; } = "";
-    public string PolicyName { get; set; } = "";
+    // Blank optional form fields stay "" when bound, so the policy save does not refuse them as missing.
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string Provider { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string PolicyName { get; set; } = "";
     public DateTime? RenewalDate { get; set; }
     public decimal PremiumAmount { get; set; }
     /// <summary>Monthly, Quarterly, Semiannual or Annual.</summary>
     public string PremiumCadence { get; set; } = "Annual";
     public decimal Deductible { get; set; }
-    public string CoverageSummary { get; set; } = "";
-    public string AgentOrContact { get; set; } = "";
-    public string DocumentLocation { get; set; } = "";
-    public string Notes { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string CoverageSummary { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string AgentOrContact { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string DocumentLocation { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string Notes { get; set; } = "";
     public DateTime CreatedAtUtc { get; set; }
     public DateTime UpdatedAtUtc { get; set; }
 
@@ -53,12 +54,13 @@ public class TaxDocumentRecord
     public string Category { get; set; } = "";
     public string Name { get; set; } = "";
     public string Status { get; set; } = "";
-    public string Source { get; set; } = "";
+    // Blank optional form fields stay "" when bound, so the document save does not refuse them as missing.
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string Source { get; set; } = "";
     public DateTime? ReceivedDate { get; set; }
     /// <summary>The received date as the form typed it, parsed into ReceivedDate by the page.</summary>
     public string ReceivedDateText { get; set; } = "";
-    public string DocumentLocation { get; set; } = "";
-    public string Notes { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string DocumentLocation { get; set; } = "";
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string Notes { get; set; } = "";
     public DateTime CreatedAtUtc { get; set; }
     public DateTime UpdatedAtUtc { get; set; }
 }

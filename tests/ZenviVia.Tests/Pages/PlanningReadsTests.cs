@@ -106,27 +106,40 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(("Rainy-day fund", goal.TargetDate, goal.TargetAmount, goal.Notes), (saved.Name, saved.TargetDate, saved.TargetAmount, saved.Notes));
     }
 
+    /// <summary>Behind the gate: a policy typed with only its provider, optional boxes left blank, is added.</summary>
     [Fact]
-    public void ATaxDocumentIsStoredAndListedAndOneWithoutANameIsRefused()
+    public async Task APolicyWithItsOptionalBoxesBlankIsAdded()
     {
-        var data = OpenData();
-        var refused = new TaxDocumentsModel(data) { Form = new TaxDocumentRecord { TaxYear = 2025, Category = "Income", Name = " " } };
-        Assert.IsType<Microsoft.AspNetCore.Mvc.RazorPages.PageResult>(refused.OnPostSave());
-        Assert.Equal("Check the highlighted fields and try again.", refused.ErrorMessage);
-        Assert.Empty(data.GetTaxDocumentOrganizer(2025).Records);
+        using var own = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await own.RunPage("/Insurance", "", cookies);
+        var fields = RenderedForm.Fields(page, "action=\"/Insurance?handler=Save\"");
+        fields["Form.Provider"] = "Harbor Mutual";
 
-        var page = new TaxDocumentsModel(data)
-        {
-            Form = new TaxDocumentRecord { TaxYear = 2025, Category = "Income", Name = "W-2 Brightline Robotics", Status = "Received" },
-        };
-        page.OnPostSave();
-        Assert.Equal("Tax document added.", page.FlashMessage);
+        var (status, _, _) = await own.RunPage("/Insurance", "?handler=Save", cookies, new FormUrlEncodedContent(fields));
 
-        var listed = new TaxDocumentsModel(data);
-        listed.OnGet(year: 2025);
-        var document = Assert.Single(listed.Report.Records);
-        Assert.Equal(("W-2 Brightline Robotics", "Received"), (document.Name, document.Status));
-        Assert.Equal(1, listed.Report.ReceivedCount);
+        Assert.Equal(302, status);
+        var policy = Assert.Single(own.Services.GetRequiredService<DataService>().GetInsuranceInventory().Policies);
+        Assert.Equal(("Harbor Mutual", ""), (policy.Provider, policy.Notes));
+    }
+
+    /// <summary>Behind the gate: a document without a name is refused; named, with its optional boxes blank, it is stored and listed.</summary>
+    [Fact]
+    public async Task ATaxDocumentIsStoredAndListedAndOneWithoutANameIsRefused()
+    {
+        using var own = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await own.RunPage("/TaxDocuments", "", cookies);
+        var fields = RenderedForm.Fields(page, "action=\"/TaxDocuments?handler=Save\"");
+        var (_, refused, _) = await own.RunPage("/TaxDocuments", "?handler=Save", cookies, new FormUrlEncodedContent(fields));
+        Assert.Contains("Check the highlighted fields and try again.", refused);
+
+        fields["Form.Name"] = "W-2 Brightline Robotics";
+        var (status, _, _) = await own.RunPage("/TaxDocuments", "?handler=Save", cookies, new FormUrlEncodedContent(fields));
+
+        Assert.Equal(302, status);
+        var (_, listed, _) = await own.RunPage("/TaxDocuments", $"?year={fields["Form.TaxYear"]}");
+        Assert.Contains("W-2 Brightline Robotics", listed);
     }
 
     [Fact]
