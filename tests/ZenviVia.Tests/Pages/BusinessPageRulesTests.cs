@@ -86,6 +86,28 @@ public class BusinessPageRulesTests
         Assert.Contains("<td>3,000.00</td>", listed);
     }
 
+    /// <summary>Behind the gate: the profile form as rendered, with only the business name typed, saves it
+    /// and keeps the next invoice number and the defaults.</summary>
+    [Fact]
+    public async Task TheBusinessProfileIsSavedThroughTheRenderedForm()
+    {
+        using var app = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await app.RunPage("/Invoices", cookies: cookies);
+        var fields = RenderedForm.Fields(page, "action=\"/Invoices?handler=SaveProfile\"");
+        fields["BizName"] = "Juniper Design Studio";
+        // The form is multipart (it carries the logo upload).
+        var multipart = new MultipartFormDataContent();
+        foreach (var (name, value) in fields) multipart.Add(new StringContent(value), name);
+
+        var (posted, _, _) = await app.RunPage("/Invoices", "?handler=SaveProfile", cookies, multipart);
+
+        Assert.Equal(302, posted);
+        var invoices = app.Services.GetRequiredService<InvoiceService>();
+        var profile = invoices.GetProfile();
+        Assert.Equal(("Juniper Design Studio", "$", "#b85225", "Letter", 1001), (profile.BusinessName, profile.CurrencySymbol, profile.AccentColor, profile.PageSize, invoices.GetNextInvoiceNumber()));
+    }
+
     [Fact]
     public void AnEmptyBusinessReadsCalmWithNoActivity()
     {
