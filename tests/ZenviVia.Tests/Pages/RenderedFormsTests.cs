@@ -27,21 +27,22 @@ public class RenderedFormsTests
     }
 
     /// <summary>Exploring, the vault's checklist is read-only for an unactivated copy outside
-    /// Development (the survivor's view); under Development the holder's edit form shows.</summary>
+    /// Development (the survivor's view); under Development the holder's edit form shows. A Ready
+    /// item edited there stays Ready.</summary>
     [Fact]
     public async Task EditingAVaultChecklistItemSavesOverIt()
     {
         using var app = new AppFactory().WithWebHostBuilder(b => b.UseEnvironment("Development"));
         var data = app.Services.GetRequiredService<DataService>();
         Assert.True(data.StartExploreInIsolatedFolder().Success);
-        int id = data.SaveHouseholdHandoffItem(new HouseholdHandoffItem { Section = "Documents", Title = "Will" }).ItemId;
+        int id = data.SaveHouseholdHandoffItem(new HouseholdHandoffItem { Section = "Documents", Title = "Will", Status = "Ready" }).ItemId;
         var client = app.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
         var form = RenderedForm.Fields(await client.GetStringAsync($"/Vault?editId={id}"), "action=\"/Vault?handler=Save\"");
         form["title"] = "Will and testament";
         var saved = await client.PostAsync("/Vault?handler=Save", new FormUrlEncodedContent(form));
         Assert.Equal("/Vault", saved.Headers.Location?.OriginalString);
         var item = Assert.Single(data.GetHouseholdHandoff().Items);
-        Assert.Equal((id, "Will and testament"), (item.ItemId, item.Title));
+        Assert.Equal((id, "Will and testament", "Ready"), (item.ItemId, item.Title, item.Status));
     }
 
     [Fact]
