@@ -6,19 +6,23 @@ using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.AspNetCore.Mvc.RazorPages.Infrastructure;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ZenviVia.Tests;
 
-/// <summary>The real start (Program.BuildApp) over a fresh data folder of the test's own.</summary>
+/// <summary>The real start (Program.BuildApp) over a fresh data folder of the test's own, with the test's own
+/// stand-ins for services where it gives them.</summary>
 public sealed class AppFactory : WebApplicationFactory<Program>
 {
+    public Action<IServiceCollection>? TestServices { get; init; }
     public string DataFolder { get; } = Path.Combine(Path.GetTempPath(), "zenvivia-test-" + Guid.NewGuid().ToString("N"), "data");
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment("Production");
         builder.UseSetting("DataFolder", DataFolder);
+        if (TestServices is not null) builder.ConfigureTestServices(TestServices);
     }
 
     public HttpClient NoRedirectClient() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });

@@ -135,4 +135,47 @@ public class RenderedFormsTests
         Assert.Null(inspected.Error);
         Assert.Equal(response, inspected.EnrollmentResponse);
     }
+
+    /// <summary>Behind the gate: a phone paired as the app pairs it seals a balance with ContinuityFileV1.Seal; the file
+    /// is imported from /PhoneContinuity's upload form as rendered and accepted from its accept form, and the
+    /// balance lands on the account.</summary>
+    [Fact]
+    public async Task APhonesSealedBalanceIsImportedAndAcceptedFromTheRenderedForms()
+    {
+        using var app = new AppFactory { TestServices = s => s.AddSingleton<IMobileSyncActivationContext>(new Household()).AddSingleton<IDataKeyProtector>(new KeyStore()) };
+        var data = app.Services.GetRequiredService<DataService>();
+        data.EnableEncryption(usePassphrase: false);
+        int accountId = data.CreateAccount("Joint Checking", "Liquid", "Checking", "Bank", "Joint", "4821", "");
+        app.Services.GetRequiredService<MobilePairedDeviceRegistry>().Upsert(new MobilePairedDeviceRecord(
+            "hh_1", "phone_1", "Phone", "token", Convert.ToBase64String(new byte[32]), DateTimeOffset.UtcNow, null, "https://relay.test", "vk_1", 1, false));
+        var keys = app.Services.GetRequiredService<ProtectedPhoneContinuityKeyCustodian>();
+        var offer = keys.Begin("hh_1", "phone_1", Guid.NewGuid().ToString("D"));
+        using var phone = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        byte[] phoneKey = ContinuityFileV1.PublicKey(phone);
+        var unsigned = new ContinuityEnrollmentResponse(offer, "phone-signing:" + ContinuityFileV1.Hash(phoneKey), Convert.ToBase64String(phoneKey), "");
+        var response = unsigned with { Signature = Convert.ToBase64String(phone.SignData(ProtectedPhoneContinuityKeyCustodian.ResponseBytes(unsigned),
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) };
+        keys.Confirm("hh_1", response, ProtectedPhoneContinuityKeyCustodian.ResponseFingerprint(response));
+
+        byte[] recipient = Convert.FromBase64String(offer.RecipientPublicKey);
+        var binding = new ContinuityBinding(offer.SourceHouseholdId, offer.TargetHouseholdHash, "phone_1", offer.PairingId,
+            ContinuityFileV1.Hash(phoneKey), ContinuityFileV1.Hash(recipient), Guid.NewGuid().ToString("D"), 1,
+            DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"), Guid.NewGuid().ToString("D"));
+        byte[] file = ContinuityFileV1.Seal(binding, new ContinuityBalanceProposal("balance_proposal_v1", accountId, "2026-03-31", "1234.56"), recipient, phone);
+
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await app.RunPage("/PhoneContinuity", cookies: cookies);
+        var upload = new MultipartFormDataContent();
+        foreach (var (name, value) in RenderedForm.Fields(page, "handler=Import\"")) upload.Add(new StringContent(value), name);
+        upload.Add(new ByteArrayContent(file), "PickedFile", binding.HandoffId + ContinuityFileV1.FileExtension);
+        var (_, _, location) = await app.RunPage("/PhoneContinuity", "?handler=Import", cookies, upload);
+        Assert.Equal($"/PhoneContinuity?handoffId={binding.HandoffId}", location);
+
+        (_, page, _) = await app.RunPage("/PhoneContinuity", location![location.IndexOf('?')..], cookies);
+        var (_, accepted, _) = await app.RunPage("/PhoneContinuity", "?handler=Accept", cookies,
+            new FormUrlEncodedContent(RenderedForm.Fields(page, "handler=Accept\"")));
+        Assert.Contains("The reviewed balance was accepted on this desktop.", accepted);
+        var balance = Assert.Single(data.LoadAccountBalances());
+        Assert.Equal((accountId, new DateTime(2026, 3, 31), 1234.56m), (balance.AccountId, balance.AsOfDate, balance.Balance));
+    }
 }
