@@ -33,6 +33,13 @@ public sealed class AppFactory : WebApplicationFactory<Program>
     /// redirect's target.</summary>
     public async Task<(int Status, string Body, string? Location)> RunPage(string page, string query = "", Dictionary<string, string>? cookies = null, HttpContent? body = null)
     {
+        var (status, bytes, location) = await RunPageBytes(page, query, cookies, body);
+        return (status, Encoding.UTF8.GetString(bytes), location);
+    }
+
+    /// <summary>RunPage, with the response's bytes as sent (a download).</summary>
+    public async Task<(int Status, byte[] Body, string? Location)> RunPageBytes(string page, string query = "", Dictionary<string, string>? cookies = null, HttpContent? body = null)
+    {
         using var scope = Services.CreateScope();
         var descriptor = scope.ServiceProvider.GetRequiredService<IActionDescriptorCollectionProvider>().ActionDescriptors.Items
             .OfType<PageActionDescriptor>().Single(d => d.ViewEnginePath == page);
@@ -54,6 +61,6 @@ public sealed class AppFactory : WebApplicationFactory<Program>
             .CreateInvoker(new Microsoft.AspNetCore.Mvc.ActionContext(context, new RouteData(context.Request.RouteValues), compiled))!.InvokeAsync();
         foreach (var cookie in context.Response.Headers.SetCookie.Select(c => c!.Split(';')[0].Split('=', 2)))
             if (cookies is not null) cookies[cookie[0]] = cookie[1];
-        return (context.Response.StatusCode, Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()), context.Response.Headers.Location);
+        return (context.Response.StatusCode, ((MemoryStream)context.Response.Body).ToArray(), context.Response.Headers.Location);
     }
 }
