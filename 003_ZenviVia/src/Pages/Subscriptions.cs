@@ -121,12 +121,10 @@ public class SubscriptionsModel : PageModel
 
     public IActionResult OnPostUpdateStatus(int id, string status)
     {
-        // Status rungs are intentionally free-form — the Trial→Active→Cancelled
-        // ladder reflects the user's actual lifecycle, not a forced state machine.
         // A partner-scoped POST must not change owner-scoped data.
         if (_data.IsRequestScopedToPartner) return RedirectToPage();
-        // The status is stored as given, with no check against a fixed list, and the message
-        // echoes it back.
+        // The status is one the form offers (Active, Watched or Cancelled), the only ones the save
+        // keeps, and the message echoes it back.
         _data.UpdateSubscriptionStatus(id, status);
         SuccessMessage = $"✓ Subscription marked {status}.";
         return RedirectToPage();
