@@ -45,6 +45,25 @@ public class RenderedFormsTests
         Assert.Equal((id, "Will and testament", "Ready"), (item.ItemId, item.Title, item.Status));
     }
 
+    /// <summary>Exploring: a room signal on /Actions is snoozed from its form as rendered (its keys carried, the
+    /// days left as offered), then listed as hidden, and shown again from the hidden signal's form.</summary>
+    [Fact]
+    public async Task ASignalIsSnoozedAndShownAgainFromTheActionsPage()
+    {
+        using var app = Exploring(out var data);
+        var client = app.NoRedirectClient();
+        var snooze = RenderedForm.Fields(await client.GetStringAsync("/Actions"), "action=\"/Actions?handler=SnoozeSignal\"");
+        var snoozed = await client.PostAsync("/Actions?handler=SnoozeSignal", new FormUrlEncodedContent(snooze));
+        Assert.Equal("/Actions#action-signal-bridge-title", snoozed.Headers.Location?.OriginalString);
+        var hidden = Assert.Single(data.LoadSignalDismissals());
+        Assert.Equal((snooze["dismissalKey"], snooze["recurrenceKey"], DateTime.Today.AddDays(7)), (hidden.DismissalKey, hidden.RecurrenceKey, hidden.SnoozeUntil));
+
+        var show = RenderedForm.Fields(await client.GetStringAsync("/Actions"), "action=\"/Actions?handler=ShowSignal\"");
+        var shown = await client.PostAsync("/Actions?handler=ShowSignal", new FormUrlEncodedContent(show));
+        Assert.Equal("/Actions#action-signal-bridge-title", shown.Headers.Location?.OriginalString);
+        Assert.Empty(data.LoadSignalDismissals());
+    }
+
     [Fact]
     public async Task AnUnfinishedRestoreIsSetAsideFromRecoverAccountsWithItsTypedConfirmation()
     {
