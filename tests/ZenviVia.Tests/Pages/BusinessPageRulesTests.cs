@@ -108,16 +108,17 @@ public class BusinessPageRulesTests
         Assert.Equal(("Juniper Design Studio", "$", "#b85225", "Letter", 1001), (profile.BusinessName, profile.CurrencySymbol, profile.AccentColor, profile.PageSize, invoices.GetNextInvoiceNumber()));
     }
 
-    /// <summary>Behind the gate: an invoice's PDF, fetched from the link its rendered detail carries, holds the
-    /// business name the profile saved.</summary>
+    /// <summary>Behind the gate: an invoice opened from its row in the rendered list, and its PDF fetched from the link
+    /// its rendered detail carries, holds the business name the profile saved.</summary>
     [Fact]
     public async Task AnInvoicesPdfOpensFromItsDetailWithTheBusinessName()
     {
         using var app = new AppFactory();
         var invoices = app.Services.GetRequiredService<InvoiceService>();
         invoices.SaveProfile(new InvoiceProfile { BusinessName = "Juniper Design Studio" });
-        var invoice = invoices.SaveInvoice(new Invoice { ClientName = "Acme Co", Lines = [new InvoiceLine { Name = "Design sprint", Quantity = 2, Rate = 1_500m }] });
-        var (_, detail, _) = await app.RunPage("/Invoices", $"?view={invoice.Id}");
+        invoices.SaveInvoice(new Invoice { ClientName = "Acme Co", Lines = [new InvoiceLine { Name = "Design sprint", Quantity = 2, Rate = 1_500m }] });
+        var (_, list, _) = await app.RunPage("/Invoices");
+        var (_, detail, _) = await app.RunPage("/Invoices", WebUtility.HtmlDecode(Regex.Match(list, "href=\"/Invoices(\\?view=[^\"]*)\"").Groups[1].Value));
         string link = WebUtility.HtmlDecode(Regex.Match(detail, "href=\"/Invoices(\\?[^\"]*handler=Pdf)\"").Groups[1].Value);
 
         var (status, pdf, _) = await app.RunPageBytes("/Invoices", link);
