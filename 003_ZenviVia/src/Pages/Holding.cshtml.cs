@@ -45,10 +45,12 @@ public class HoldingsModel : PageModel
     [TempData] public string? ErrorMessage { get; set; }
     [TempData] public string? Anchor { get; set; }
 
-    public void OnGet()
+    public void OnGet(int? edit = null)
     {
         Load();
-        Edit = new HoldingForm { AsOfDate = DateTime.Today };
+        Edit = Summary.Groups.SelectMany(g => g.Holdings).FirstOrDefault(h => h.HoldingId == edit) is { } h
+            ? new HoldingForm { HoldingId = h.HoldingId, AccountId = h.AccountId, Symbol = h.Symbol, Name = h.Name, Quantity = h.Quantity, CostBasisTotal = h.CostBasisTotal, AsOfDate = h.AsOfDate, Notes = h.Notes, AssetClass = h.AssetClass }
+            : new HoldingForm { AsOfDate = DateTime.Today };
     }
 
     private void Load()

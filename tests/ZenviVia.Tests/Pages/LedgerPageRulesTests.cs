@@ -149,12 +149,32 @@ public class LedgerPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         var added = Assert.Single(data.GetHoldingsSummary().Groups.SelectMany(g => g.Holdings));
         Assert.Equal(("VTI", brokerage, 10m, 2_000m), (added.Symbol, added.AccountId, added.Quantity, added.CostBasisTotal));
         (_, page, _) = await own.RunPage("/Holdings", "", cookies);
-        Assert.Contains($"<tr><td>Taxable Brokerage</td><td>{added.HoldingId}</td><td>VTI</td>", page);
+        Assert.Contains($"<tr><td>Taxable Brokerage</td><td><a href=\"?edit={added.HoldingId}\">{added.HoldingId}</a></td><td>VTI</td>", page);
 
         var lot = RenderedForm.Fields(page, "action=\"/Holdings?handler=AddLot\"");
         (lot["Lot.HoldingId"], lot["Lot.Quantity"], lot["Lot.CostBasisTotal"]) = (added.HoldingId.ToString(), "5", "1100");
         await own.RunPage("/Holdings", "?handler=AddLot", cookies, new FormUrlEncodedContent(lot));
         Assert.Contains(data.GetHoldingsSummary().Groups.Single().Holdings.Single().Lots, l => l.Quantity == 5m && l.CostBasisTotal == 1_100m);
+    }
+
+    /// <summary>Behind the gate, a lot imported without a statement basis is confirmed from its own
+    /// row's form as rendered, with only the broker's cost basis typed.</summary>
+    [Fact]
+    public async Task ALotsBasisIsConfirmedFromItsRowsForm()
+    {
+        using var own = new AppFactory();
+        var data = own.Services.GetRequiredService<DataService>();
+        int brokerage = data.CreateAccount("Taxable Brokerage", "Brokerage", "", "Test Bank", "", "", "");
+        data.ImportHoldingsSnapshot(brokerage, [new HoldingImportRow { Symbol = "VTI", Quantity = 10m }]);
+        Assert.True(data.GetHoldingsSummary().Groups.Single().Holdings.Single().Lots.Single().NeedsBasisConfirmation);
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await own.RunPage("/Holdings", "", cookies);
+        var confirm = RenderedForm.Fields(page, "action=\"/Holdings?handler=ConfirmLotBasis\"");
+        confirm["costBasisTotal"] = "2100";
+        await own.RunPage("/Holdings", "?handler=ConfirmLotBasis", cookies, new FormUrlEncodedContent(confirm));
+
+        var lot = data.GetHoldingsSummary().Groups.Single().Holdings.Single().Lots.Single();
+        Assert.Equal((10m, 2_100m, false), (lot.Quantity, lot.CostBasisTotal, lot.NeedsBasisConfirmation));
     }
 
     [Fact]
