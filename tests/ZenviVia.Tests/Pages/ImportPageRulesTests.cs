@@ -147,6 +147,37 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal([-120.50m, 2000.00m], data.LoadLedgerTransactions().Where(t => t.AccountId == accountId).OrderBy(t => t.Date).Select(t => t.Amount));
     }
 
+    /// <summary>A CSV whose Account column names two accounts: once that column is mapped, the staged review asks where
+    /// each name's rows go; with an account chosen for each from the rendered review, each row lands in its account.</summary>
+    [Fact]
+    public async Task ACsvNamingTwoAccountsIsRoutedFromTheStagedReview()
+    {
+        using var fresh = new AppFactory();
+        var data = fresh.Services.GetRequiredService<DataService>();
+        var ids = new Dictionary<string, int>
+        {
+            ["Everyday Checking"] = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", ""),
+            ["Joint Savings"] = data.CreateAccount("Joint Savings", "Savings", "Savings", "Test Bank", "Joint", "5678", ""),
+        };
+        var cookies = new Dictionary<string, string>();
+        const string csv = "Date,Account,Description,Amount\n2026-03-05,Everyday Checking,Corner Grocery,-120.50\n2026-03-07,Joint Savings,Interest,2.10\n";
+        var preview = RenderedForm.Fields(await UploadFromTheForm(fresh, cookies, "household.csv", csv), "handler=Preview\"");
+        (preview["fieldMapping[0]"], preview["fieldMapping[1]"], preview["fieldMapping[2]"], preview["fieldMapping[3]"]) = ("Date", "Account", "Description", "Amount (signed)");
+        var (_, _, location) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+        var (_, back, _) = await fresh.RunPage("/Import", location![location!.IndexOf('?')..], cookies);
+        Assert.Contains("Choose where &quot;Everyday Checking&quot; should go", back);
+
+        var routed = RenderedForm.Fields(back, "handler=Preview\"");
+        foreach (var name in routed.Keys.Where(k => k.StartsWith("routeNames[")).ToList())
+            routed[name.Replace("routeNames", "routeTargets")] = ids[routed[name]].ToString();
+        var (_, previewed, _) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(routed));
+        var (status, _, _) = await fresh.RunPage("/Import", "?handler=Import", cookies, new FormUrlEncodedContent(RenderedForm.Pairs(previewed, "handler=Import\"")));
+
+        Assert.Equal(302, status);
+        var landed = data.LoadLedgerTransactions().OrderBy(t => t.Date).Select(t => (t.AccountId, t.Amount));
+        Assert.Equal([(ids["Everyday Checking"], -120.50m), (ids["Joint Savings"], 2.10m)], landed);
+    }
+
     [Fact]
     public async Task AnOfxStatementIsCommittedIntoTheLedger()
     {
