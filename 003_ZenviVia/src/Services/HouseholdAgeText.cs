@@ -22,7 +22,8 @@ public static class HouseholdAgeText
             return singlePrefix + age;
         // The spouse is as many years older or younger in the depletion year as today.
         int spouseAge = age - inputs.PrimaryCurrentAge + inputs.SpouseCurrentAge;
-        string year = yearFundsDeplete is int y ? $" in {y}" : "";
+        // The projection counts its years from this one (year 0 is the current calendar year).
+        string year = yearFundsDeplete is int y ? $" in {DateTime.Today.Year + y}" : "";
         return $"{couplePrefix}{age} ({primaryLabel}) / {spouseAge} ({spouseLabel}){year}";
     }
 

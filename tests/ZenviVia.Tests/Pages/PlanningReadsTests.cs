@@ -143,6 +143,26 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
     }
 
     [Fact]
+    public void WhenACouplesFundsRunOutIsNamedByItsCalendarYear()
+    {
+        // A couple of 42 and 40 with 100,000, spending 80,000 a year from retirement at 60 and no income.
+        var data = OpenData();
+        data.SaveRetirementInputs(new RetirementInputs
+        {
+            PrimaryBirthDate = DateTime.Today.AddYears(-42).AddDays(-30), SpouseBirthDate = DateTime.Today.AddYears(-40).AddDays(-30),
+            PrimaryRetirementAge = 60, SpouseRetirementAge = 60, PlanningAge = 95, Primary401kBalance = 100_000m,
+            AnnualSpendingToday = 80_000m, PrimarySsMonthly = 0m, SpouseSsMonthly = 0m,
+        });
+        new ComparePlansModel(data).OnPostSave("As saved");
+        var compare = new ComparePlansModel(data) { Selected = [ComparePlansModel.CurrentInputsId, data.LoadRetirementPlans()[0].Id] };
+        compare.OnGet();
+
+        var outcome = compare.Comparison!.Value.Outcomes[0];
+        int age = outcome.DepletionAge!.Value;
+        Assert.Equal($"{age} (Primary) / {age - 2} (Spouse) in {DateTime.Today.Year + age - 42}", ComparePlansModel.DepletionText(outcome));
+    }
+
+    [Fact]
     public void TheRetirementPlanRunsSavesAndComparesAndAnAgeOutOfRangeIsHeldToTheAllowedRange()
     {
         // A single 60-year-old already retired with 100,000, no contributions, spending or benefits,
