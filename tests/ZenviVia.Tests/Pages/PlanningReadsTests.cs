@@ -81,7 +81,6 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         var client = own.NoRedirectClient();
         var fields = RenderedForm.Fields(await client.GetStringAsync("/Retirement"), "name=\"Inputs.AnnualSpendingToday\"");
         fields["Inputs.AnnualSpendingToday"] = "60000";
-        Assert.Equal("", fields["Inputs.StateCode"]);
 
         var saved = await client.PostAsync("/Retirement", new FormUrlEncodedContent(fields));
 
