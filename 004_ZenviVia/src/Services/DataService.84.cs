@@ -141,7 +141,7 @@ public partial class DataService
             AcaRule = dict.TryGetValue("ACA Rule", out var rule) ? rule : "cliff",
             AcaFplBase = D("ACA FPL Base (2-person)", 21150m),
             AcaCliffMultiple = D("ACA Cliff Multiple", 4m),
-            AcaCapRate = D("ACA Cap Rate", 0.0996m),
+            AcaCapRate = D("ACA Cap Rate", 9.96m),
         };
         // Partners are resolved after the flat keys so that their block figures can override them.
         var partners = LoadPartners("partners.csv");
