@@ -64,6 +64,22 @@ public class PlanningPageRulesTests
         Assert.Equal(400m, data.BuildMonthlyBudgetPlan(new DateTime(2026, 3, 1)).Lines.Single(l => l.Category == "Groceries").Target);
     }
 
+    /// <summary>Behind the gate: a row set to roll over stays so when the month is saved again from the form as rendered.</summary>
+    [Fact]
+    public async Task ABudgetRowsRolloverIsKeptWhenTheMonthIsSavedAgain()
+    {
+        using var app = new AppFactory();
+        var data = WithGroceries(app.Services.GetRequiredService<DataService>());
+        var month = new DateTime(2026, 3, 1);
+        data.SaveMonthlyBudgetPlan(month, [new MonthlyBudgetInput { Category = "Groceries", Group = data.BuildMonthlyBudgetPlan(month).Lines.Single(l => l.Category == "Groceries").Group, Target = 400m, Rollover = true }]);
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await app.RunPage("/Budgets", "?month=2026-03", cookies);
+
+        await app.RunPage("/Budgets", "?handler=Save", cookies, new FormUrlEncodedContent(RenderedForm.Fields(page, "action=\"/Budgets?handler=Save\"")));
+
+        Assert.True(data.BuildMonthlyBudgetPlan(month).Lines.Single(l => l.Category == "Groceries").Rollover);
+    }
+
     [Fact]
     public void ANegativeBudgetIsRefusedAndNothingIsSaved()
     {
