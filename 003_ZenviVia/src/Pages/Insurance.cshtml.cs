@@ -146,14 +146,14 @@ public class InsuranceModel : PageModel
         }
 
         if (string.IsNullOrWhiteSpace(Form.PolicyType))
-            ModelState.AddModelError(nameof(Form.PolicyType), "Choose a policy type.");
+            ModelState.AddModelError($"{nameof(Form)}.{nameof(Form.PolicyType)}", "Choose a policy type.");
         // Either a provider or a policy name is enough; only both blank is rejected.
         if (string.IsNullOrWhiteSpace(Form.Provider) && string.IsNullOrWhiteSpace(Form.PolicyName))
-            ModelState.AddModelError(nameof(Form.Provider), "Add a provider or a short policy name.");
+            ModelState.AddModelError($"{nameof(Form)}.{nameof(Form.Provider)}", "Add a provider or a short policy name.");
         if (Form.PremiumAmount < 0m)
-            ModelState.AddModelError(nameof(Form.PremiumAmount), "Premium cannot be negative.");
+            ModelState.AddModelError($"{nameof(Form)}.{nameof(Form.PremiumAmount)}", "Premium cannot be negative.");
         if (Form.Deductible < 0m)
-            ModelState.AddModelError(nameof(Form.Deductible), "Deductible cannot be negative.");
+            ModelState.AddModelError($"{nameof(Form)}.{nameof(Form.Deductible)}", "Deductible cannot be negative.");
         if (!ModelState.IsValid)
         {
             // Reloads the inventory for the page but keeps the posted Form, because Load only

@@ -50,17 +50,17 @@ public class TaxDocumentsModel : PageModel
         // Years from 2000 through next year pass; in 2025 the range is 2000 to 2026.
         if (Form.TaxYear < 2000 || Form.TaxYear > DateTime.Today.Year + 1)
         {
-            ModelState.AddModelError("TaxYear", "Use a reasonable tax year.");
+            ModelState.AddModelError("Form.TaxYear", "Use a reasonable tax year.");
         }
 
         if (string.IsNullOrWhiteSpace(Form.Category))
         {
-            ModelState.AddModelError("Category", "Choose a category.");
+            ModelState.AddModelError("Form.Category", "Choose a category.");
         }
 
         if (string.IsNullOrWhiteSpace(Form.Name))
         {
-            ModelState.AddModelError("Name", "Name the document.");
+            ModelState.AddModelError("Form.Name", "Name the document.");
         }
 
         if (!ModelState.IsValid)

@@ -174,8 +174,8 @@ public class VaultModel : PageModel
             // boundary.
             if (ExploreGuards.ExploreOwnDataBoundary(this, "add-household-handoff") is { } exploreAdd) return exploreAdd;
         }
-        if (string.IsNullOrWhiteSpace(Form.Section)) ModelState.AddModelError(nameof(Form.Section), "Choose a section.");
-        if (string.IsNullOrWhiteSpace(Form.Title)) ModelState.AddModelError(nameof(Form.Title), "Name the item.");
+        if (string.IsNullOrWhiteSpace(Form.Section)) ModelState.AddModelError($"{nameof(Form)}.{nameof(Form.Section)}", "Choose a section.");
+        if (string.IsNullOrWhiteSpace(Form.Title)) ModelState.AddModelError($"{nameof(Form)}.{nameof(Form.Title)}", "Name the item.");
         if (!ModelState.IsValid)
         {
             // The handoff form is reloaded so the page can re-render with the model errors instead

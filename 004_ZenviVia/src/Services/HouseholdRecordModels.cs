@@ -52,7 +52,8 @@ public class TaxDocumentRecord
     public int DocumentId { get; set; }
     public int TaxYear { get; set; }
     public string Category { get; set; } = "";
-    public string Name { get; set; } = "";
+    // A blank name stays "" too, so the save's own "Name the document." is the message shown, not the framework's.
+    [DisplayFormat(ConvertEmptyStringToNull = false)] public string Name { get; set; } = "";
     public string Status { get; set; } = "";
     // Blank optional form fields stay "" when bound, so the document save does not refuse them as missing.
     [DisplayFormat(ConvertEmptyStringToNull = false)] public string Source { get; set; } = "";
