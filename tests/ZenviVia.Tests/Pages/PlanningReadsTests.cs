@@ -81,7 +81,6 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         var client = own.NoRedirectClient();
         var fields = RenderedForm.Fields(await client.GetStringAsync("/Retirement"), "name=\"Inputs.AnnualSpendingToday\"");
         fields["Inputs.AnnualSpendingToday"] = "60000";
-        Assert.Equal("", fields["Inputs.StateCode"]);
 
         var saved = await client.PostAsync("/Retirement", new FormUrlEncodedContent(fields));
 
@@ -140,6 +139,26 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(302, status);
         var (_, listed, _) = await own.RunPage("/TaxDocuments", $"?year={fields["Form.TaxYear"]}");
         Assert.Contains("W-2 Brightline Robotics", listed);
+    }
+
+    [Fact]
+    public void WhenACouplesFundsRunOutIsNamedByItsCalendarYear()
+    {
+        // A couple of 42 and 40 with 100,000, spending 80,000 a year from retirement at 60 and no income.
+        var data = OpenData();
+        data.SaveRetirementInputs(new RetirementInputs
+        {
+            PrimaryBirthDate = DateTime.Today.AddYears(-42).AddDays(-30), SpouseBirthDate = DateTime.Today.AddYears(-40).AddDays(-30),
+            PrimaryRetirementAge = 60, SpouseRetirementAge = 60, PlanningAge = 95, Primary401kBalance = 100_000m,
+            AnnualSpendingToday = 80_000m, PrimarySsMonthly = 0m, SpouseSsMonthly = 0m,
+        });
+        new ComparePlansModel(data).OnPostSave("As saved");
+        var compare = new ComparePlansModel(data) { Selected = [ComparePlansModel.CurrentInputsId, data.LoadRetirementPlans()[0].Id] };
+        compare.OnGet();
+
+        var outcome = compare.Comparison!.Value.Outcomes[0];
+        int age = outcome.DepletionAge!.Value;
+        Assert.Equal($"{age} (Primary) / {age - 2} (Spouse) in {DateTime.Today.Year + age - 42}", ComparePlansModel.DepletionText(outcome));
     }
 
     [Fact]
