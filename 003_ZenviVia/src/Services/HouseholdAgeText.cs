@@ -20,11 +20,13 @@ public static class HouseholdAgeText
         if (ageFundsDeplete is not int age) return noneText;
         if (inputs.IsSingle || inputs.PrimaryCurrentAge == inputs.SpouseCurrentAge)
             return singlePrefix + age;
-        // The spouse is as many years older or younger in the depletion year as today.
-        int spouseAge = age - inputs.PrimaryCurrentAge + inputs.SpouseCurrentAge;
+        // The depletion age is the older (or surviving) partner's; the year, where known, gives the
+        // primary's. The spouse is as many years older or younger in the depletion year as today.
+        int primaryAge = yearFundsDeplete is int index ? inputs.PrimaryCurrentAge + index : age;
+        int spouseAge = primaryAge - inputs.PrimaryCurrentAge + inputs.SpouseCurrentAge;
         // The projection counts its years from this one (year 0 is the current calendar year).
         string year = yearFundsDeplete is int y ? $" in {DateTime.Today.Year + y}" : "";
-        return $"{couplePrefix}{age} ({primaryLabel}) / {spouseAge} ({spouseLabel}){year}";
+        return $"{couplePrefix}{primaryAge} ({primaryLabel}) / {spouseAge} ({spouseLabel}){year}";
     }
 
     /// <summary>Where a couple's plan ends: the planning age is the primary's.</summary>
