@@ -90,6 +90,10 @@ public partial class ImportModel : PageModel
     private void LoadManualAccountInventoryState(string? batch, bool editManualInventory)
     {
         IsEditingManualAccountInventory = editManualInventory;
+        // A draft reopened for editing (Adjust unlocks it) fills the form with its saved rows.
+        var draft = StagedBatch?.Items.FirstOrDefault(item => item.WorkflowKind == ManualAccountInventoryWorkflowKind && item.Status == "ready");
+        if (editManualInventory && draft is not null && LoadStaged(draft.StagingId) is { } staged)
+            ManualAccountInventoryRows = ParseManualAccountInventoryRows(staged);
     }
 
     /// <summary>

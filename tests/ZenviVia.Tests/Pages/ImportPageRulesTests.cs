@@ -108,6 +108,29 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         return (await fresh.RunPage("/Import", location![location!.IndexOf('?')..], cookies)).Body;
     }
 
+    /// <summary>Behind the gate: an account inventory typed into its rendered form and reviewed, then unlocked from the
+    /// batch's Adjust form, reopens with its saved rows, and saved again from that form replaces the draft in place.</summary>
+    [Fact]
+    public async Task AnAdjustedAccountInventoryReopensWithItsRows()
+    {
+        using var fresh = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        async Task<Dictionary<string, string>> Post(string handler, Dictionary<string, string> form, string marker)
+        {
+            var (_, _, location) = await fresh.RunPage("/Import", $"?handler={handler}", cookies, new FormUrlEncodedContent(form));
+            return RenderedForm.Fields((await fresh.RunPage("/Import", location![location.IndexOf('?')..], cookies)).Body, marker);
+        }
+        var inventory = RenderedForm.Fields((await fresh.RunPage("/Import", cookies: cookies)).Body, "data-manual-inventory-form");
+        (inventory["ManualAccountInventoryRows[0].AccountName"], inventory["ManualAccountInventoryRows[0].Institution"], inventory["ManualAccountInventoryRows[0].AccountType"],
+            inventory["ManualAccountInventoryRows[0].Balance"], inventory["ManualAccountInventoryRows[0].BalanceAsOf"]) = ("Rainy Day Savings", "Credit Union", "Savings", "1200", "2026-12-01");
+
+        var reopened = await Post("AdjustManualInventory", await Post("PreviewManualInventory", inventory, "handler=AdjustManualInventory"), "data-manual-inventory-form");
+        Assert.Equal(("Rainy Day Savings", "1200.00"), (reopened["ManualAccountInventoryRows[0].AccountName"], reopened["ManualAccountInventoryRows[0].Balance"]));
+        reopened["ManualAccountInventoryRows[0].Balance"] = "1500";
+        var again = await Post("AdjustManualInventory", await Post("PreviewManualInventory", reopened, "handler=AdjustManualInventory"), "data-manual-inventory-form");
+        Assert.Equal((reopened["manualInventoryStagingId"], "1500.00"), (again["manualInventoryStagingId"], again["ManualAccountInventoryRows[0].Balance"]));
+    }
+
     /// <summary>A preview refused (no account picked) redirects with the review's stagingId, and the page it lands
     /// on is that staged review again, with the refusal and the roles already chosen.</summary>
     [Fact]
