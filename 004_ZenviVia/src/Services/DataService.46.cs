@@ -147,11 +147,12 @@ public partial class DataService
                     !linkedAccount.IsLiability
                         ? goalNetFlowByAccount
                         : goalOutflowsByAccount;
-                // Only accounts with ledger rows in the window add flow. The others are paced from
-                // their balance series alone.
-                decimal outflowsInWindow = linkedAccountIds.Where(ledgerTrackedAccountIds.Contains).Sum(id => goalFlowByAccount.GetValueOrDefault(id));
-                var goalPaceRows = linkedAccountIds.Where(id => balanceSeriesByAccount.ContainsKey(id))
-                    .Select(id => (AccountId: id, Pace: SavingsPaceForAccount(id, balanceSeriesByAccount.GetValueOrDefault(id), threeMoAgo, today)))
+                // Only accounts with ledger rows in the window add flow, per month of the trailing
+                // three (900 over the window gives 300 a month). The others are paced from their
+                // balance series alone.
+                decimal outflowsInWindow = linkedAccountIds.Where(ledgerTrackedAccountIds.Contains).Sum(id => goalFlowByAccount.GetValueOrDefault(id)) / 3m;
+                var goalPaceRows = linkedAccountIds.Where(id => !ledgerTrackedAccountIds.Contains(id))
+                    .Select(id => (AccountId: id, Pace: SavingsBalanceMonthlyPace(balanceSeriesByAccount.GetValueOrDefault(id), threeMoAgo)))
                     .ToList();
                 var accountPaces = goalPaceRows.Select(r => r.Pace.MonthlyPace).ToList();
                 progress.PaceReadsTransactions = linkedAccountIds.Any(ledgerTrackedAccountIds.Contains);
@@ -191,7 +192,7 @@ public partial class DataService
                         goalPace = outflowsInWindow + accountPaces.Sum(p => Math.Min(0m, p));
                     }
                 }
-                var paceNotes = goalPaceRows.Select(r => r.Pace.PaceNote).ToList();
+                var paceNotes = goalPaceRows.Select(r => BalancePaceSentence(progress.LinkedAccountNames[linkedAccountIds.IndexOf(r.AccountId)], r.Pace, threeMoAgo, capKind)).ToList();
                 if (capKind == SavingsPaceCap.NotBinding && capSpan is { } capSpanNote)
                     paceNotes.Add($"Because pace leaves out some of this goal's transactions (a transfer or an excluded transaction), it is limited to how much the accounts changed together from {PaceDay(capSpanNote.SpanStart)} to {PaceDay(capSpanNote.SpanEnd)}, spread over the trailing 3 months.");
                 progress.BalancePaceNote = string.Join(" ", paceNotes);

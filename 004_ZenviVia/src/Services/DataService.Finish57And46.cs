@@ -16,9 +16,6 @@ public sealed record StoredImportRuleScope(
 public sealed record ExcludedAutoCategoryFlow(
     LedgerTransaction Row, EffectiveCategoryLine Line, bool Admitted, bool AdmittedForSoleAccount);
 
-/// <summary>One account's monthly balance pace and the sentence explaining it.</summary>
-public sealed record AccountSavingsPace(decimal MonthlyPace, string PaceNote);
-
 public static class ExcludedAutoCategoryService
 {
     /// <summary>
@@ -58,21 +55,5 @@ public partial class DataService
     {
         int set = new[] { institution, account, accountNumber, owner }.Count(s => !string.IsNullOrWhiteSpace(s));
         return set > 0 && set < 4;
-    }
-
-    /// <summary>
-    /// Monthly pace of one account's balance from the last reading before the window to the latest
-    /// reading up to today; zero without two readings.
-    /// </summary>
-    private static AccountSavingsPace SavingsPaceForAccount(int accountId, List<AccountBalance>? series, DateTime windowStart, DateTime today)
-    {
-        var rows = (series ?? []).Where(b => b.AccountId == accountId && b.AsOfDate.Date <= today.Date).OrderBy(b => b.AsOfDate).ToList();
-        if (rows.Count < 2) return new AccountSavingsPace(0m, "");
-        var start = rows.LastOrDefault(b => b.AsOfDate.Date <= windowStart.Date) ?? rows[0];
-        var end = rows[^1];
-        double months = (end.AsOfDate - start.AsOfDate).TotalDays / 30.4375;
-        decimal pace = months <= 0 ? 0m : (end.Balance - start.Balance) / (decimal)months;
-        return new AccountSavingsPace(pace,
-            $"Account {accountId} balance moved from {start.Balance:C} on {start.AsOfDate:MMM d, yyyy} to {end.Balance:C} on {end.AsOfDate:MMM d, yyyy}.");
     }
 }

@@ -112,6 +112,24 @@ public class PlanningPageRulesTests
     }
 
     [Fact]
+    public void AGoalsMonthlyPaceIsItsTrailingThreeMonthsOfDepositsPerMonth()
+    {
+        var data = OpenData();
+        File.WriteAllText(Path.Combine(data.DataFolder, "accounts.csv"),
+            "AccountId,AccountName,Institution,AccountType,AccountSubtype,Owner,Last4,APY,OpenedDate,Notes,Closed,LinkedPartnerId\n1,High-Yield Savings,Bank,Liquid,Savings,Joint,1234,4.00%,2020-01-01,,false,\n");
+        data.AppendAccountBalances(new[] { 1000m, 1300m, 1600m, 1900m }.Select((b, i) => new AccountBalance { AccountId = 1, AsOfDate = new DateTime(2026, 9 + i, 1), Balance = b }));
+        data.AppendLedgerTransactions(new[] { 10, 11, 12 }.Select(m => new LedgerTransaction { Date = new DateTime(2026, m, 1), AccountId = 1, Amount = 300m, Payee = "Transfer in" }));
+        data.SaveGoal(new Goal { Name = "House fund", LinkedAccountIds = [1], TargetAmount = 5_000m, TargetDate = new DateTime(2027, 6, 30), CreatedAt = new DateTime(2026, 1, 1) });
+
+        var goal = Assert.Single(data.ComputeGoalProgresses(asOf: new DateTime(2026, 12, 13)));
+        // 900 deposited over the trailing three months is 300 a month, the account counted once;
+        // 3,100 to go over six months needs 516.67, so the goal is behind.
+        Assert.Equal(300m, goal.MonthlyPace);
+        Assert.Equal(516.67m, Math.Round(goal.MonthlyRequired, 2));
+        Assert.False(goal.IsOnTrack);
+    }
+
+    [Fact]
     public void AMonthlyCloseSharesTheCardBalanceAcrossItsTransfersByAmount()
     {
         var data = OpenData();
