@@ -492,7 +492,7 @@ public class InvoiceService
                 return true;
             }
 
-            status = NormalizeStatus(status);
+            if (!TryNormalizeStatusForMutation(invoice.Kind, status, out status)) return false;
             if (status == "Paid")
             {
                 // Marking paid records a payment for the outstanding balance and
