@@ -29,7 +29,7 @@ public class Solo401kModel(DataService data, TimeProvider? clock = null) : PageM
 
     /// <summary>"soleprop" or "scorp" — kept as a string so it round-trips cleanly in the URL.</summary>
     [BindProperty(SupportsGet = true)]
-    public string Entity { get; set; } = "soleprop";
+    public string? Entity { get; set; } = "soleprop";
 
     /// <summary>The owner's age; drives the age catch-up.</summary>
     [BindProperty(SupportsGet = true)]
