@@ -36,7 +36,7 @@ public sealed class ImportLayoutOffer
 public static class ImportLayoutShare
 {
     private const string OfferFileName = "import-layout-offer.json";
-    private const string TurnedOffFileName = "import-layout-share-off";
+    private const string TurnedOffFileName = "import-layout-offer-off.txt";
 
     private static string OfferPath(DataService data) => Path.Combine(data.DataFolder, OfferFileName);
     private static string TurnedOffPath(DataService data) => Path.Combine(data.DataFolder, TurnedOffFileName);

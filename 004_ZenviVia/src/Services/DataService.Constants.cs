@@ -64,7 +64,7 @@ public partial class DataService
     private const string BasisUnconfirmedMarker = "[gpm:basis-unconfirmed]";
     private const string AllocationUnconfirmedMarker = "[gpm:allocation-unconfirmed]";
 
-    // Record-id high-water stores (record-id-high-water.txt), one per record file.
+    // Record-id high-water stores (record-id-high-water.csv), one per record file.
     private const string SubscriptionIdStore = "subscriptions";
     private const string CardPerkIdStore = "card-perks";
     private const string FollowThroughRuleIdStore = "follow-through-rules";

@@ -40,9 +40,9 @@ public partial class DataService
     private const string AccountIdHighWaterHeader = "AccountIdHighWater";
     private const string TransactionIdHighWaterHeader = "TransactionIdHighWater";
     private const string RecordIdHighWaterHeader = "Store,HighWater";
-    private const string AccountIdHighWaterFile = "account-id-high-water.txt";
-    private const string TransactionIdHighWaterFile = "transaction-id-high-water.txt";
-    private const string RecordIdHighWaterFile = "record-id-high-water.txt";
+    private const string AccountIdHighWaterFile = "account-id-high-water.csv";
+    private const string TransactionIdHighWaterFile = "transaction-id-high-water.csv";
+    private const string RecordIdHighWaterFile = "record-id-high-water.csv";
 
     private const string BusinessCorrectionPendingFile = "business-correction-pending.json";
     private const string CalendarUidSecretFile = "calendar-uid-secret.dat";
@@ -52,9 +52,9 @@ public partial class DataService
     private const string LocalBudgetJournalFile = "local-budget.jsonl";
     private const string LocalHouseholdFile = "local-household.json";
 
-    private const string CapturedPdfFolder = "captured-pdfs";
-    private const string ExtensionQuarantineFolder = "extension-quarantine";
-    private const string LegacyCaptureSubtree = "captures";
+    private const string CapturedPdfFolder = "imports/pdfs";
+    private const string ExtensionQuarantineFolder = ExtensionImportStaging.StagingSubfolder + "/quarantine";
+    private const string LegacyCaptureSubtree = ExtensionImportStaging.StagingSubfolder;
 
     private const string MovedAsideCustodyFile = "moved-aside-custody.txt";
     private const string SealAsIsRecordFile = "sealed-as-is.txt";
