@@ -64,4 +64,22 @@ public class FileNamesAndClientsTests
         Assert.Equal(("checked-user-statement", new DateTime(2026, 2, 28)), (verification.Status, verification.PeriodEnd));
         Assert.Contains("Statement verification:", (await app.RunPage("/Accounts", cookies: cookies)).Body);
     }
+
+    /// <summary>A client renamed from its row's Save on /Invoices keeps the bill-to details its statement prints.</summary>
+    [Fact]
+    public async Task AClientSavedFromItsInlineFormKeepsItsDetails()
+    {
+        using var app = new AppFactory();
+        var invoices = app.Services.GetRequiredService<InvoiceService>();
+        var client = invoices.SaveClient(null, "Acme Co", "100 Main St\nSpringfield", "ap@acme.example")!;
+        var cookies = new Dictionary<string, string>();
+        var form = RenderedForm.Fields((await app.RunPage("/Invoices", cookies: cookies)).Body, "invoice-client-form--inline");
+        form["ClientFormName"] = "Acme Company";
+
+        var (posted, _, _) = await app.RunPage("/Invoices", "?handler=SaveClient", cookies, new FormUrlEncodedContent(form));
+
+        Assert.Equal(302, posted);
+        var saved = Assert.Single(invoices.GetClients());
+        Assert.Equal((client.Id, "Acme Company", "100 Main St\nSpringfield", "ap@acme.example"), (saved.Id, saved.Name, saved.Details, saved.Email));
+    }
 }
