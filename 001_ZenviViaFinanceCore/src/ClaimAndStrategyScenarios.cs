@@ -33,7 +33,7 @@ public static class ClaimAndStrategyScenarios
             var c = baseInputs.Clone();
             c.PrimarySsClaimAge = age;
             var proj = RetirementProjectionEngine.ProjectRetirement(c, rsuByYear, currentYear);
-            var mc = RetirementProjectionEngine.RunMonteCarlo(c, rsuByYear, currentYear);
+            var mc = RetirementProjectionEngine.RunMonteCarlo(c, rsuByYear, currentYear, seed: 42);
             var monthly = SocialSecurityMath.ResolveOwnBenefitValidated(c, spouse: false);
             // Counts from the later of the claim age and the current age through the death age,
             // inclusive. Example: claim 62, already 65, death 90 gives 26 years. The result is 0
@@ -96,7 +96,7 @@ public static class ClaimAndStrategyScenarios
             c.SpouseRetirementAge = spec.SpouseRetire;
             c.PrimarySsClaimAge = spec.PrimaryClaim;
             var proj = RetirementProjectionEngine.ProjectRetirement(c, rsuByYear, currentYear);
-            var mc = RetirementProjectionEngine.RunMonteCarlo(c, rsuByYear, currentYear);
+            var mc = RetirementProjectionEngine.RunMonteCarlo(c, rsuByYear, currentYear, seed: 42);
             // Milestones surface visibly so the strategy card explains WHY the plan
             // survives (or doesn't): the portfolio at the start of retirement and at
             // the claim.
@@ -201,7 +201,7 @@ public static class ClaimAndStrategyScenarios
         // Ages are read from the modified inputs. Benefit, survivor and SameAsBasePlan fields are
         // left at their defaults because these levers don't change claiming.
         var proj = RetirementProjectionEngine.ProjectRetirement(mod, rsuByYear, currentYear);
-        var mc = RetirementProjectionEngine.RunMonteCarlo(mod, rsuByYear, currentYear);
+        var mc = RetirementProjectionEngine.RunMonteCarlo(mod, rsuByYear, currentYear, seed: 42);
         // Returns 0 when no percentile row exists for that age. The *Available flags below tell a
         // real zero balance apart from a missing row.
         decimal AtAge(int age) => mc.Percentiles.FirstOrDefault(p => p.PrimaryAge == age)?.P50 ?? 0m;
