@@ -103,6 +103,12 @@ public class PartnersModel : PageModel
             // Clearing the entry stops a missing Notes value from failing validation.
             ModelState.Remove("Edit.Notes");
         }
+        // A member without an email is excused the same way.
+        if (string.IsNullOrEmpty(Edit.Email))
+        {
+            Edit.Email = "";
+            ModelState.Remove("Edit.Email");
+        }
         if (string.IsNullOrWhiteSpace(Edit.Name) || string.IsNullOrWhiteSpace(Edit.ShortName))
             ModelState.AddModelError("Edit.Name", "Name and short label are required. Nothing was saved.");
         foreach (var issue in DataService.ValidatePartnerSocialSecurity(Edit).Errors)

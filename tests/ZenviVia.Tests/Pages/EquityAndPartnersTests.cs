@@ -1,0 +1,46 @@
+using Microsoft.Extensions.DependencyInjection;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>Equity grants and household members saved from their forms as /Equity and /Partners render them.</summary>
+public class EquityAndPartnersTests
+{
+    /// <summary>Behind the gate, an option grant is edited from its own filled form on /Equity with only
+    /// its share count typed: it keeps its type, date and strike.</summary>
+    [Fact]
+    public async Task AGrantEditedFromItsFilledFormKeepsItsTypeDateAndStrike()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var grant = new EquityGrant { Ticker = "ACME", GrantType = EquityGrantType.Iso, GrantDate = new DateTime(2023, 3, 15), TotalShares = 1_000m, StrikePrice = 12.5m };
+        data.SaveEquityGrant(grant);
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await app.RunPage("/Equity", "", cookies);
+        var form = RenderedForm.Fields(page, $"name=\"Edit.GrantId\" value=\"{grant.GrantId}\"");
+        form["Edit.TotalShares"] = "1200";
+        await app.RunPage("/Equity", "?handler=SaveGrant", cookies, new FormUrlEncodedContent(form));
+
+        var saved = Assert.Single(data.LoadEquityGrants());
+        Assert.Equal((grant.GrantId, EquityGrantType.Iso, new DateTime(2023, 3, 15), 1_200m, (decimal?)12.5m),
+            (saved.GrantId, saved.GrantType, saved.GrantDate, saved.TotalShares, saved.StrikePrice));
+    }
+
+    /// <summary>Behind the gate, a household member typed into /Partners' form as rendered, with no
+    /// email, is saved.</summary>
+    [Fact]
+    public async Task AHouseholdMemberWithoutAnEmailIsSavedFromTheRenderedForm()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await app.RunPage("/Partners", "", cookies);
+        var form = RenderedForm.Fields(page, "action=\"/Partners?handler=Save\"");
+        (form["Edit.Name"], form["Edit.ShortName"]) = ("Alex Rivera", "Alex");
+        var (status, body, location) = await app.RunPage("/Partners", "?handler=Save", cookies, new FormUrlEncodedContent(form));
+
+        Assert.True(location is not null, body);
+        var member = Assert.Single(data.LoadPartners());
+        Assert.Equal(("Alex Rivera", "Alex", ""), (member.Name, member.ShortName, member.Email));
+    }
+}
