@@ -159,6 +159,55 @@ public partial class ImportModel : PageModel
         return value.Length > 30 ? value[..29] + "…" : value;
     }
 
+    /// <summary>
+    /// Undoes one settled import from its Recent Imports row, named by its ledger source: a reviewed
+    /// import through its commit receipt, an older one by removing the rows tagged with its source.
+    /// The entry is marked undo-pending while the removal runs and leaves the log once it is done. A
+    /// refused undo changes nothing; one the data folder stopped keeps waiting, offered again.
+    /// </summary>
+    public IActionResult OnPostUndoImport(string importSource)
+    {
+        lock (ImportLogGate)
+        {
+            var imports = ReadImportLog();
+            var receipt = imports.FirstOrDefault(i => (i.CanUndo || i.IsUndoPending)
+                && string.Equals(i.ImportSource, importSource, StringComparison.Ordinal));
+            if (receipt is null)
+            {
+                ErrorMessage = "That import can no longer be undone.";
+                return RedirectToPage();
+            }
+            receipt.CommitState = RecentImport.UndoPendingState;
+            WriteImportLog(imports);
+            try
+            {
+                if (receipt.ImportReviewPackageId.Length > 0)
+                    _data.UndoImportReviewCommitReceipt(receipt.ImportReviewPackageId, receipt.ImportReviewReceiptHash);
+                else
+                    DeleteTransactionsBySource(receipt.ImportSource);
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or ArgumentException or FileNotFoundException)
+            {
+                // A refusal (a row changed since the import, a receipt gone) comes before anything is removed.
+                receipt.CommitState = RecentImport.CommittedState;
+                WriteImportLog(imports);
+                ErrorMessage = ex.Message;
+                return RedirectToPage();
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
+                                           or System.Security.Cryptography.CryptographicException)
+            {
+                _log.LogWarning(ex, "An import undo could not finish");
+                NoteInterruptedUndo(receipt, ex.Message);
+                return RedirectToPage();
+            }
+            imports.Remove(receipt);
+            WriteImportLog(imports);
+            SuccessMessage = $"Undid the import of {receipt.FileName}.";
+        }
+        return RedirectToPage();
+    }
+
     private int DeleteTransactionsBySource(string source) =>
         _data.LoadLedgerTransactions().Where(t => string.Equals(t.Source, source, StringComparison.Ordinal))
             .Count(t => _data.DeleteLedgerTransaction(t.TransactionId).Success);

@@ -232,7 +232,7 @@ public partial class ImportModel : PageModel
     /// A clear next step while an import mutation is blocked by durable import-cleanup recovery.
     /// It contains no account values, source copy, or row/PDF contents.
     /// </summary>
-    public string? UndoPendingNotice { get; private set; }
+    [TempData] public string? UndoPendingNotice { get; set; }
     public string? Intent { get; private set; }
     public string? ReturnTo { get; private set; }
     public bool IsBusinessQuickStart =>

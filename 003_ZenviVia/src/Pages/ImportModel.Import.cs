@@ -513,6 +513,7 @@ public partial class ImportModel : PageModel
                 {
                     ImportedAt = DateTime.UtcNow, FileName = staged.FileName,
                     RowsWritten = projectedRows, RowsSkipped = projectedSkipped + overlapSkipped, RowsUnreadable = unreadable,
+                    AccountsCreated = committedReservations.Count + (accountCreationOperationId is null ? 0 : 1),
                     TargetType = targetType,
                     // This reports the account that actually filed each part of
                     // the file — a statement routed across accounts must not

@@ -1,0 +1,40 @@
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>Undoing an import from its Recent Imports row and editing a ledger row from the filled Edit form,
+/// behind the gate, each form posted as the page renders it.</summary>
+public class ImportUndoAndLedgerEditTests
+{
+    /// <summary>A CSV committed through /Import's rendered forms is undone from its Recent Imports row: the ledger is
+    /// as it was before the import and the row no longer offers an undo.</summary>
+    [Fact]
+    public async Task ACommittedCsvImportIsUndoneFromItsRow()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        data.AppendLedgerTransactions([new LedgerTransaction { Date = new DateTime(2026, 2, 20), AccountId = accountId, Amount = -15.00m, Payee = "Bakery" }]);
+        var before = data.LoadLedgerTransactions().Select(t => (t.TransactionId, t.Amount)).ToList();
+        var cookies = new Dictionary<string, string>();
+
+        var (_, page, _) = await app.RunPage("/Import", cookies: cookies);
+        var upload = new MultipartFormDataContent();
+        foreach (var (name, value) in RenderedForm.Fields(page, "handler=Upload\"")) upload.Add(new StringContent(value), name);
+        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes("Date,Description,Amount\n2026-03-05,Corner Grocery,-120.50\n2026-03-07,Payroll,2000.00\n")), "file", "checking.csv");
+        var (_, _, location) = await app.RunPage("/Import", "?handler=Upload", cookies, upload);
+        var preview = RenderedForm.Fields((await app.RunPage("/Import", location![location.IndexOf('?')..], cookies)).Body, "handler=Preview\"");
+        (preview["fieldMapping[0]"], preview["fieldMapping[1]"], preview["fieldMapping[2]"], preview["accountId"]) = ("Date", "Description", "Amount (signed)", accountId.ToString());
+        var (_, previewed, _) = await app.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+        await app.RunPage("/Import", "?handler=CommitReviewPackage", cookies, new FormUrlEncodedContent(RenderedForm.Fields(previewed, "handler=CommitReviewPackage\"")));
+        Assert.Equal(3, data.LoadLedgerTransactions().Count);
+
+        (_, page, _) = await app.RunPage("/Import", cookies: cookies);
+        var (status, _, _) = await app.RunPage("/Import", "?handler=UndoImport", cookies, new FormUrlEncodedContent(RenderedForm.Fields(page, "handler=UndoImport\"")));
+        Assert.Equal(302, status);
+        Assert.Equal(before, data.LoadLedgerTransactions().Select(t => (t.TransactionId, t.Amount)));
+        Assert.DoesNotContain("handler=UndoImport\"", (await app.RunPage("/Import", cookies: cookies)).Body);
+    }
+}
