@@ -37,4 +37,30 @@ public class ImportUndoAndLedgerEditTests
         Assert.Equal(before, data.LoadLedgerTransactions().Select(t => (t.TransactionId, t.Amount)));
         Assert.DoesNotContain("handler=UndoImport\"", (await app.RunPage("/Import", cookies: cookies)).Body);
     }
+
+    /// <summary>A tagged row excluded from spending, opened from /Transactions in the Edit form and saved with only
+    /// its amount changed, keeps its tags and its exclusion.</summary>
+    [Fact]
+    public async Task ARowsAmountEditedFromTheFilledFormKeepsItsTagsAndExclusion()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        data.AppendLedgerTransactions([new LedgerTransaction
+        {
+            Date = new DateTime(2026, 3, 5), AccountId = accountId, Amount = -350.00m, Payee = "Airline",
+            Tags = "vacation", ExcludedFromBudget = true,
+        }]);
+        int id = Assert.Single(data.LoadLedgerTransactions()).TransactionId;
+        var cookies = new Dictionary<string, string>();
+
+        var (_, page, _) = await app.RunPage("/Transactions", $"?edit={id}", cookies);
+        var edit = RenderedForm.Fields(page, "handler=SaveTransaction\"");
+        edit["Edit.Amount"] = "-360.00";
+        var (status, _, _) = await app.RunPage("/Transactions", "?handler=SaveTransaction", cookies, new FormUrlEncodedContent(edit));
+
+        Assert.Equal(302, status);
+        var row = Assert.Single(data.LoadLedgerTransactions());
+        Assert.Equal((-360.00m, "vacation", true), (row.Amount, row.Tags, row.ExcludedFromBudget));
+    }
 }
