@@ -94,7 +94,7 @@ public class UncategorizedModel : PageModel
 
         // Top payee rollups by total dollar impact
         TopPayees = AllRows
-            .GroupBy(r => NormalizePayee(r.Tx.Payee))
+            .GroupBy(r => NormalizePayee(r.Tx.RawPayee))
             .Select(g => new PayeeRollup
             {
                 NormalizedPayee = g.Key,
@@ -114,7 +114,7 @@ public class UncategorizedModel : PageModel
         foreach (var p in TopPayees)
         {
             // Use a sample transaction (highest abs amount) for the payee so the matcher consults the right amount thresholds.
-            var sample = AllRows.Where(r => string.Equals(NormalizePayee(r.Tx.Payee), p.NormalizedPayee, StringComparison.OrdinalIgnoreCase))
+            var sample = AllRows.Where(r => string.Equals(NormalizePayee(r.Tx.RawPayee), p.NormalizedPayee, StringComparison.OrdinalIgnoreCase))
                                 .OrderByDescending(r => Math.Abs(r.Tx.Amount))
                                 .FirstOrDefault();
             // Every top payee comes from AllRows, so a sample should always exist. This guard only
