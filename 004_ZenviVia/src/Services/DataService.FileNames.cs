@@ -44,7 +44,7 @@ public partial class DataService
     private const string TransactionIdHighWaterFile = "transaction-id-high-water.txt";
     private const string RecordIdHighWaterFile = "record-id-high-water.txt";
 
-    private const string BusinessCorrectionPendingFile = "business-correction-pending.json";
+    private const string BusinessCorrectionPendingFile = "business-record-change.pending.json";
     private const string CalendarUidSecretFile = "calendar-uid-secret.dat";
 
     private const string CaptureJournalFile = "capture-journal.jsonl";
