@@ -240,7 +240,7 @@ public partial class DataService
             if (string.IsNullOrWhiteSpace(Required("Description"))) throw new InvalidDataException("Enter the asset description.");
             var method = Required("Method");
             if (method is not ("Section179" or "MACRS5" or "MACRS7")) throw new InvalidDataException("Choose a supported depreciation method.");
-            if (Required("DisposedDate").Length > 0 && Date("DisposedDate") < Date("AcquiredDate")) throw new InvalidDataException("The disposal date cannot precede acquisition.");
+            if (!string.IsNullOrWhiteSpace(values.GetValueOrDefault("DisposedDate")) && Date("DisposedDate") < Date("AcquiredDate")) throw new InvalidDataException("The disposal date cannot precede acquisition.");
             if (values.ContainsKey("BusinessUsePct") && Number("BusinessUsePct", 3, true) > 100) throw new InvalidDataException("Business use must be between 0 and 100 percent.");
             // Section 179 needs business use above 50 percent, so 50 itself is rejected.
             if (Required("Method") == "Section179" && values.ContainsKey("BusinessUsePct") && Number("BusinessUsePct", 3, true) <= 50) throw new InvalidDataException(Section179BusinessUseMessage);

@@ -1,0 +1,33 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.Extensions.DependencyInjection;
+using ZenviVia.Services;
+
+namespace ZenviVia.Tests.Pages;
+
+/// <summary>The business room's corrections and tax-ready forms posted as the pages render them, behind the gate.</summary>
+public class BusinessCorrectionsTests
+{
+    /// <summary>An asset added from the rendered form, with no disposal date, is opened from its Edit link in the
+    /// asset records and corrected from the rendered correction form: the new cost is saved.</summary>
+    [Fact]
+    public async Task AnAssetWithoutADisposalDateIsCorrectedFromItsForm()
+    {
+        using var app = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var add = RenderedForm.Fields((await app.RunPage("/Business", cookies: cookies)).Body, "handler=SaveAsset\"");
+        (add["AssetEdit.Description"], add["AssetEdit.Cost"], add["AssetEdit.AcquiredDate"], add["AssetEdit.BusinessUsePct"]) = ("Studio camera", "4000", "2026-02-10", "100");
+        Assert.Equal(302, (await app.RunPage("/Business", "?scYear=2026&handler=SaveAsset", cookies, new FormUrlEncodedContent(add))).Status);
+
+        var records = (await app.RunPage("/Business", "?records=asset&scYear=2026", cookies)).Body;
+        string edit = WebUtility.HtmlDecode(Regex.Match(records, "href=\"/Business(\\?records=asset&amp;record=0[^\"]*)\"").Groups[1].Value);
+        var correction = RenderedForm.Fields((await app.RunPage("/Business", edit, cookies)).Body, "handler=CorrectBusinessRecord");
+        Assert.Equal("", correction["RecordEdit.Values[DisposedDate]"]);
+        (correction["RecordEdit.Values[Cost]"], correction["RecordEdit.Reason"], correction["recordAction"]) = ("4200", "Shipping was left out", "save");
+
+        var (status, _, location) = await app.RunPage("/Business", "?handler=CorrectBusinessRecord&scYear=2026", cookies, new FormUrlEncodedContent(correction));
+        Assert.Equal((302, "/Business?records=asset&scYear=2026"), (status, location));
+        var asset = Assert.Single(app.Services.GetRequiredService<DataService>().ReadCsv("business-assets.csv"));
+        Assert.Equal(("4200", ""), (asset["Cost"], asset["DisposedDate"]));
+    }
+}
