@@ -30,4 +30,22 @@ public class BusinessCorrectionsTests
         var asset = Assert.Single(app.Services.GetRequiredService<DataService>().ReadCsv("business-assets.csv"));
         Assert.Equal(("4200", ""), (asset["Cost"], asset["DisposedDate"]));
     }
+
+    /// <summary>/BusinessTaxReady?year=2026: the Details form posted as rendered, a city typed and an entity chosen,
+    /// saves them to 2026's organizer and leaves 2024's blank.</summary>
+    [Fact]
+    public async Task TaxReadyDetailsAreSavedToTheYearShown()
+    {
+        using var app = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var details = RenderedForm.Fields((await app.RunPage("/BusinessTaxReady", "?year=2026", cookies)).Body, "handler=SaveDetails");
+        (details["Details.City"], details["Details.EntityTaxTreatment"]) = ("Springfield", "sole-proprietor");
+
+        var (status, _, location) = await app.RunPage("/BusinessTaxReady", "?handler=SaveDetails", cookies, new FormUrlEncodedContent(details));
+
+        Assert.Equal((302, "/BusinessTaxReady?year=2026#business-details"), (status, location));
+        var data = app.Services.GetRequiredService<DataService>();
+        Assert.Equal(("Springfield", "sole-proprietor"), (data.LoadScheduleCTaxOrganizer(2026).City, data.LoadScheduleCTaxOrganizer(2026).EntityTaxTreatment));
+        Assert.Equal("", data.LoadScheduleCTaxOrganizer(2024).City);
+    }
 }
