@@ -63,4 +63,22 @@ public class InvoiceEstimatesAndDepositsTests
         var deposit = Assert.Single(data.LoadLedgerTransactions());
         Assert.Equal(data.ResolveGrossReceiptsCategoryId(), deposit.CategoryId);
     }
+
+    /// <summary>An invoice issued six months ago, saved as recurring from its detail's rendered form, starts
+    /// the template no earlier than today: the page then makes no back-dated draft.</summary>
+    [Fact]
+    public async Task AnOldInvoiceSavedAsRecurringMakesNoBackDatedDraft()
+    {
+        using var app = new AppFactory();
+        var invoices = app.Services.GetRequiredService<InvoiceService>();
+        var source = invoices.SaveInvoice(new Invoice { ClientName = "Acme Co", IssueDate = DateTime.Today.AddMonths(-6), DueDate = DateTime.Today.AddMonths(-5), Lines = Sprint() });
+        var cookies = new Dictionary<string, string>();
+        var (_, detail, _) = await app.RunPage("/Invoices", "?view=" + source.Id, cookies);
+
+        var back = await Post(app, cookies, detail, "SaveRecurringTemplate");
+        await app.RunPage("/Invoices", back, cookies);
+
+        Assert.Single(invoices.GetRecurringTemplates());
+        Assert.DoesNotContain(invoices.GetInvoices(), i => i.Id != source.Id && i.IssueDate < DateTime.Today);
+    }
 }
