@@ -26,6 +26,27 @@ public class EquityAndPartnersTests
             (saved.GrantId, saved.GrantType, saved.GrantDate, saved.TotalShares, saved.StrikePrice));
     }
 
+    /// <summary>Behind the gate, an RSU added from /Equity's rendered form with "Generate Schedule" unticked
+    /// is saved with no vests.</summary>
+    [Fact]
+    public async Task AGrantAddedWithTheScheduleBoxUntickedHasNoVests()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await app.RunPage("/Equity", "", cookies);
+        var form = RenderedForm.Pairs(page, "name=\"Edit.GenerateSchedule\"");
+        // Unticked, the box itself posts nothing.
+        form.RemoveAll(f => f.Key == "Edit.GenerateSchedule" && f.Value == "true");
+        var typed = new Dictionary<string, string> { ["Edit.Ticker"] = "ACME", ["Edit.GrantType"] = "Rsu", ["Edit.TotalShares"] = "1200" };
+        form = form.Select(f => typed.TryGetValue(f.Key, out var value) ? new KeyValuePair<string, string>(f.Key, value) : f).ToList();
+        await app.RunPage("/Equity", "?handler=SaveGrant", cookies, new FormUrlEncodedContent(form));
+
+        var grant = Assert.Single(data.LoadEquityGrants());
+        Assert.Equal(("ACME", 1_200m), (grant.Ticker, grant.TotalShares));
+        Assert.Empty(grant.Vests);
+    }
+
     /// <summary>Behind the gate, a household member typed into /Partners' form as rendered, with no
     /// email, is saved.</summary>
     [Fact]
