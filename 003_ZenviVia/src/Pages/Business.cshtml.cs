@@ -1349,6 +1349,7 @@ public class BusinessModel : PageModel
         // A tab left open after the correction was already cleared lands back on the page and does
         // nothing.
         if (!RecordRecoveryPending) return RedirectToPage(); // stale tab, nothing pending
+        RecordWorkspace = true;
         // The confirmation phrase must match exactly after trimming, including case. Skipping the
         // snapshot requires the longer phrase.
         string required = withoutSnapshot ? "SET ASIDE WITHOUT SNAPSHOT" : "SET ASIDE";

@@ -31,6 +31,34 @@ public class BusinessCorrectionsTests
         Assert.Equal(("4200", ""), (asset["Cost"], asset["DisposedDate"]));
     }
 
+    /// <summary>A correction whose save keeps failing on disk stays pending; its set-aside form, posted as rendered
+    /// with "set aside" typed in lower case, shows the records page with what to type and keeps the correction.</summary>
+    [Fact]
+    public async Task AMistypedSetAsideShowsItsMessageAndKeepsTheCorrection()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var cookies = new Dictionary<string, string>();
+        var add = RenderedForm.Fields((await app.RunPage("/Business", cookies: cookies)).Body, "handler=SaveAsset\"");
+        (add["AssetEdit.Description"], add["AssetEdit.Cost"], add["AssetEdit.AcquiredDate"], add["AssetEdit.BusinessUsePct"]) = ("Studio camera", "4000", "2026-02-10", "100");
+        await app.RunPage("/Business", "?scYear=2026&handler=SaveAsset", cookies, new FormUrlEncodedContent(add));
+        var records = (await app.RunPage("/Business", "?records=asset&scYear=2026", cookies)).Body;
+        string edit = WebUtility.HtmlDecode(Regex.Match(records, "href=\"/Business(\\?records=asset&amp;record=0[^\"]*)\"").Groups[1].Value);
+        var correction = RenderedForm.Fields((await app.RunPage("/Business", edit, cookies)).Body, "handler=CorrectBusinessRecord");
+        (correction["RecordEdit.Values[Cost]"], correction["RecordEdit.Reason"], correction["recordAction"]) = ("4200", "Shipping was left out", "save");
+        data.BusinessCorrectionCheckpoint = _ => throw new IOException("The disk is full.");
+        await app.RunPage("/Business", "?handler=CorrectBusinessRecord&scYear=2026", cookies, new FormUrlEncodedContent(correction));
+
+        var pending = (await app.RunPage("/Business", "?records=asset&scYear=2026", cookies)).Body;
+        var setAside = RenderedForm.Fields(pending, "handler=SetAsideCorrection");
+        setAside["confirmation"] = "set aside";
+        var (status, body, _) = await app.RunPage("/Business", "?handler=SetAsideCorrection", cookies, new FormUrlEncodedContent(setAside));
+
+        Assert.Equal(200, status);
+        Assert.Contains("Nothing was set aside. Type SET ASIDE exactly to confirm.", body);
+        Assert.True(data.DataFileExists("business-record-change.pending.json"));
+    }
+
     /// <summary>/BusinessTaxReady?year=2026: the Details form posted as rendered, a city typed and an entity chosen,
     /// saves them to 2026's organizer and leaves 2024's blank.</summary>
     [Fact]
