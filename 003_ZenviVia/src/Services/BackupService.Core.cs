@@ -747,9 +747,6 @@ public partial class BackupService
         using var zip = OpenBackupForRestore(path, mode, false, out var marker, out var omitted, heldArchive, acknowledgedOmissions, false);
         var sourceLinksLeftOut = ParseLinksLeftOutComment(zip.Comment);
         bool unlockedWithPassphrase = false;
-        if (mode == RestoreMode.Clean && marker is not null && MarkerMode(marker) == DataService.EncMode.Passphrase
-            && !string.IsNullOrEmpty(backupPassphrase))
-            unlockedWithPassphrase = true;
 
         using var staged = StageCleanRestore(zip, fileName);
         if (staged.UnsafeEntriesBlocked > 0)
@@ -786,6 +783,9 @@ public partial class BackupService
             _data.DeletePersonalSqliteShadowIfExists();
             if (recordRestoreWitness)
                 DeleteRestoreWitnessRaw();
+            if (mode == RestoreMode.Clean && marker is not null && MarkerMode(marker) == DataService.EncMode.Passphrase
+                && !string.IsNullOrEmpty(backupPassphrase))
+                unlockedWithPassphrase = _data.UnlockData(backupPassphrase);
             _log.LogInformation("Restored {File} ({Mode}): {Installed} files, safety backup {Snapshot}",
                 fileName, mode, installed, safetyBackup == "" ? "(none)" : safetyBackup);
             return new RestoreResult
