@@ -26,6 +26,24 @@ public class EquityAndPartnersTests
             (saved.GrantId, saved.GrantType, saved.GrantDate, saved.TotalShares, saved.StrikePrice));
     }
 
+    /// <summary>Behind the gate, a stock option grant added from /Equity's add form as rendered (the option type
+    /// chosen where the form offers it, else typed) with its strike keeps its type and strike.</summary>
+    [Fact]
+    public async Task AnOptionGrantAddedFromTheRenderedFormKeepsItsTypeAndStrike()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await app.RunPage("/Equity", "", cookies);
+        var form = RenderedForm.Fields(page, "Grant Id <input name=\"Edit.GrantId\"");
+        (form["Edit.Ticker"], form["Edit.TotalShares"], form["Edit.StrikePrice"]) = ("OPTX", "1000", "15");
+        form["Edit.GrantType"] = page.Contains("<select name=\"Edit.GrantType\">") ? "Iso" : "Stock option";
+        await app.RunPage("/Equity", "?handler=SaveGrant", cookies, new FormUrlEncodedContent(form));
+
+        var saved = Assert.Single(data.LoadEquityGrants());
+        Assert.Equal(("OPTX", EquityGrantType.Iso, (decimal?)15m), (saved.Ticker, saved.GrantType, saved.StrikePrice));
+    }
+
     /// <summary>Behind the gate, a household member typed into /Partners' form as rendered, with no
     /// email, is saved.</summary>
     [Fact]
