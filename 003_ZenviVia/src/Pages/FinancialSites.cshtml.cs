@@ -67,7 +67,7 @@ public class FinancialSitesModel : PageModel
         if (!ModelState.IsValid)
         {
             Load(Form.SiteId > 0 ? Form.SiteId : null);
-            ErrorMessage = "Check the highlighted fields and try again.";
+            ModelState.AddModelError(string.Empty, "Check the highlighted fields and try again.");
             return Page();
         }
 
