@@ -105,6 +105,28 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(("Rainy-day fund", goal.TargetDate, goal.TargetAmount, goal.Notes), (saved.Name, saved.TargetDate, saved.TargetAmount, saved.Notes));
     }
 
+    /// <summary>Exploring, a saved report made from /Reports' rendered form for the paycheck category with the
+    /// year-to-date window (chosen where the form offers it) matches that year's paycheck rows, not this month's.</summary>
+    [Fact]
+    public async Task ASavedReportWithAYearWindowMatchesThatYearsRows()
+    {
+        using var own = new AppFactory();
+        var data = own.Services.GetRequiredService<DataService>();
+        Assert.True(data.StartExploreInIsolatedFolder().Success);
+        var client = own.NoRedirectClient();
+        string page = await client.GetStringAsync("/Reports");
+        var fields = RenderedForm.Fields(page, "action=\"/Reports?handler=SaveReport\"");
+        (fields["SavedReportInput.Name"], fields["SavedReportInput.Category"]) = ("Paychecks", "Personal Income:Paycheck");
+        if (page.Contains("<select name=\"SavedReportInput.DateRange\">")) fields["SavedReportInput.DateRange"] = "year-to-date";
+
+        await client.PostAsync("/Reports?handler=SaveReport", new FormUrlEncodedContent(fields));
+
+        var today = DateTime.Today;
+        int yearRows = data.LoadTransactions().Count(t => t.Category == "Personal Income:Paycheck" && t.Date.Year == today.Year && t.Date <= today);
+        var card = Regex.Match(await client.GetStringAsync("/Reports"), ">Paychecks</a></td>(?:<td>[^<]*</td>)*?<td>(\\d+)</td>");
+        Assert.Equal(yearRows.ToString(), card.Groups[1].Value);
+    }
+
     /// <summary>Behind the gate: a policy typed with only its provider, optional boxes left blank, is added.</summary>
     [Fact]
     public async Task APolicyWithItsOptionalBoxesBlankIsAdded()
