@@ -10,7 +10,7 @@ public partial class DataService
     // learned payee key.
     private const string UserRuleLegacyKeyPrefix = "user-rule:";
     // Audit action of a rule applied to existing rows; the rule id follows after a colon.
-    private const string CategoryRuleApplyAction = "category-rule-apply";
+    private const string CategoryRuleApplyAction = "rule-apply";
     // Applying a rule to more rows than this needs an explicit confirmation.
     internal const int CategoryRuleLargeApplyThreshold = 250;
 }

@@ -1,11 +1,12 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.Services;
 
 namespace ZenviVia.Tests.Pages;
 
-/// <summary>Undoing an import from its Recent Imports row and editing a ledger row from the filled Edit form,
-/// behind the gate, each form posted as the page renders it.</summary>
+/// <summary>Undoing an import from its Recent Imports row or a rule's apply from its Undo form, and editing a ledger
+/// row from the filled Edit form, behind the gate, each form posted as the page renders it.</summary>
 public class ImportUndoAndLedgerEditTests
 {
     /// <summary>A CSV committed through /Import's rendered forms is undone from its Recent Imports row: the ledger is
@@ -62,5 +63,35 @@ public class ImportUndoAndLedgerEditTests
         Assert.Equal(302, status);
         var row = Assert.Single(data.LoadLedgerTransactions());
         Assert.Equal((-360.00m, "vacation", true), (row.Amount, row.Tags, row.ExcludedFromBudget));
+    }
+
+    /// <summary>A rule saved from /CategoryRules' previewed form and applied to an existing row, then undone from the
+    /// Undo form with the apply's id, is listed under Recent Applies as undone.</summary>
+    [Fact]
+    public async Task ARuleApplyUndoneFromItsFormIsListedAsUndone()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        data.AppendLedgerTransactions([new LedgerTransaction { Date = new DateTime(2026, 3, 5), AccountId = accountId, Amount = -42.10m, Payee = "Corner Grocery" }]);
+        int groceries = data.AppendCategory("Groceries", false).CategoryId;
+        var cookies = new Dictionary<string, string>();
+
+        var preview = RenderedForm.Fields((await app.RunPage("/CategoryRules", cookies: cookies)).Body, "handler=Preview\"");
+        (preview["Input.Text"], preview["Input.CategoryId"]) = ("Corner Grocery", groceries.ToString());
+        var (_, previewed, _) = await app.RunPage("/CategoryRules", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+        var save = RenderedForm.Fields(previewed, "handler=Save\"");
+        save["ApplyToExisting"] = "true";
+        await app.RunPage("/CategoryRules", "?handler=Save", cookies, new FormUrlEncodedContent(save));
+        Assert.Equal(groceries, Assert.Single(data.LoadLedgerTransactions()).CategoryId);
+
+        // The id the user copies from the page's Recent Applies row.
+        var (_, page, _) = await app.RunPage("/CategoryRules", cookies: cookies);
+        var undo = RenderedForm.Fields(page, "handler=Undo\"");
+        undo["mutationId"] = Regex.Match(page, "<h2 id=\"applied\">.*?<tr><td>([^<]+)</td>", RegexOptions.Singleline).Groups[1].Value;
+        await app.RunPage("/CategoryRules", "?handler=Undo", cookies, new FormUrlEncodedContent(undo));
+
+        Assert.Null(Assert.Single(data.LoadLedgerTransactions()).CategoryId);
+        Assert.True(Assert.Single(data.LoadRecentCategoryRuleApplies()).Undone);
     }
 }
