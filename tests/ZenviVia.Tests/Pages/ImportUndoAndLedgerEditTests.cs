@@ -6,7 +6,7 @@ using ZenviVia.Services;
 namespace ZenviVia.Tests.Pages;
 
 /// <summary>Undoing an import from its Recent Imports row or a rule's apply from its Undo form, and editing a ledger
-/// row from the filled Edit form, behind the gate, each form posted as the page renders it.</summary>
+/// or account row from its filled form, behind the gate, each form posted as the page renders it.</summary>
 public class ImportUndoAndLedgerEditTests
 {
     /// <summary>A CSV committed through /Import's rendered forms is undone from its Recent Imports row: the ledger is
@@ -63,6 +63,28 @@ public class ImportUndoAndLedgerEditTests
         Assert.Equal(302, status);
         var row = Assert.Single(data.LoadLedgerTransactions());
         Assert.Equal((-360.00m, "vacation", true), (row.Amount, row.Tags, row.ExcludedFromBudget));
+    }
+
+    /// <summary>A savings account added from /Accounts' form, opened from its row and saved with a new balance and
+    /// date typed, keeps the savings type its form selects, so it stays in Liquid Total.</summary>
+    [Fact]
+    public async Task ASavingsRowSavedFromItsFilledFormStaysInLiquidTotal()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var cookies = new Dictionary<string, string>();
+        var create = RenderedForm.Fields((await app.RunPage("/Accounts", cookies: cookies)).Body, "handler=CreateAccount\"");
+        (create["NewAccount.AccountName"], create["NewAccount.AccountType"], create["NewAccount.CurrentBalance"], create["NewAccount.BalanceAsOf"])
+            = ("Rainy Day Savings", "Savings", "10000.00", DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd"));
+        await app.RunPage("/Accounts", "?handler=CreateAccount", cookies, new FormUrlEncodedContent(create));
+        int id = Assert.Single(data.LoadAccounts()).AccountId;
+
+        var row = RenderedForm.Fields((await app.RunPage("/Accounts", $"?edit={id}", cookies)).Body, "handler=SaveRow\"");
+        (row["RowEdit.Balance"], row["RowEdit.StatementDate"]) = ("10500.00", DateTime.Today.ToString("yyyy-MM-dd"));
+        var (status, _, _) = await app.RunPage("/Accounts", "?handler=SaveRow", cookies, new FormUrlEncodedContent(row));
+
+        Assert.Equal(302, status);
+        Assert.Equal(10_500.00m, data.GetAccountsSummary().LiquidTotal);
     }
 
     /// <summary>A rule saved from /CategoryRules' previewed form and applied to an existing row, then undone from the
