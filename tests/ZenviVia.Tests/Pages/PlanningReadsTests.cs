@@ -196,4 +196,33 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         compare.OnGet();
         Assert.NotNull(compare.Comparison);
     }
+
+    /// <summary>Behind the gate: a plan saved from the rendered form, then updated from its rendered Update form with
+    /// a retirement age already past typed (30 at 42), is refused and keeps its stored values.</summary>
+    [Fact]
+    public async Task APlanUpdatedWithAPastRetirementAgeIsRefusedAndKeepsItsValues()
+    {
+        using var own = new AppFactory();
+        var data = own.Services.GetRequiredService<DataService>();
+        data.SaveRetirementInputs(new RetirementInputs
+        {
+            HouseholdType = "single", PrimaryBirthDate = DateTime.Today.AddYears(-42).AddDays(-30), PrimaryRetirementAge = 65,
+            PlanningAge = 95, Primary401kBalance = 300_000m, AnnualSpendingToday = 60_000m,
+        });
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await own.RunPage("/ComparePlans", "", cookies);
+        var save = RenderedForm.Fields(page, "action=\"/ComparePlans?handler=Save\"");
+        save["name"] = "Retire early";
+        await own.RunPage("/ComparePlans", "?handler=Save", cookies, new FormUrlEncodedContent(save));
+        var stored = Assert.Single(data.LoadRetirementPlans()).Overrides.ToDictionary();
+        (_, page, _) = await own.RunPage("/ComparePlans", "", cookies);
+        var update = RenderedForm.Fields(page, "action=\"/ComparePlans?handler=Update\"");
+        update["fields[PrimaryRetirementAge]"] = "30";
+
+        await own.RunPage("/ComparePlans", "?handler=Update", cookies, new FormUrlEncodedContent(update));
+
+        (_, page, _) = await own.RunPage("/ComparePlans", "", cookies);
+        Assert.Contains("A saved plan cannot change retirement decisions in the past.", page);
+        Assert.Equal(stored, Assert.Single(data.LoadRetirementPlans()).Overrides.ToDictionary());
+    }
 }
