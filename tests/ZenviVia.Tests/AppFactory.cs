@@ -42,7 +42,7 @@ public sealed class AppFactory : WebApplicationFactory<Program>
     {
         using var scope = Services.CreateScope();
         var descriptor = scope.ServiceProvider.GetRequiredService<IActionDescriptorCollectionProvider>().ActionDescriptors.Items
-            .OfType<PageActionDescriptor>().Single(d => d.ViewEnginePath == page);
+            .OfType<PageActionDescriptor>().First(d => d.ViewEnginePath == page);
         var compiled = await scope.ServiceProvider.GetRequiredService<PageLoader>().LoadAsync(descriptor, EndpointMetadataCollection.Empty);
         var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
         context.Request.Method = body is null ? "GET" : "POST";

@@ -81,9 +81,10 @@ public class ActionsModel(DataService data, AppClock? clock = null) : PageModel
         });
         var bridgeSignals = AppSignalService.BuildActionQueueSignalBridgeSignals(digestSignals);
         // The hidden-signal summary is built from the full bridge list, before dismissals filter
-        // it, so the page can offer to show hidden ones again.
-        var hidden = _data.BuildSignalDismissalSummary(bridgeSignals, today);
-        var visibleBridge = _data.ApplySignalDismissals(bridgeSignals, today);
+        // it, so the page can offer to show hidden ones again. The bridge is only part of the
+        // signal set, so neither call prunes: a snooze made on the home page stays in force.
+        var hidden = _data.BuildSignalDismissalSummary(bridgeSignals, today, prune: false);
+        var visibleBridge = _data.ApplySignalDismissals(bridgeSignals, today, prune: false);
         SignalBridge = AppSignalService.BuildActionQueueSignalBridge(visibleBridge);
         // Assigned after BuildActionQueueSignalBridge, which would otherwise leave HiddenSignals
         // at whatever that call set.

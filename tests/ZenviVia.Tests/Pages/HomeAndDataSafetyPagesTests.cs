@@ -60,4 +60,22 @@ public class HomeAndDataSafetyPagesTests(AppFactory app) : IClassFixture<AppFact
         var response = await app.NoRedirectClient().GetAsync(path);
         Assert.Equal(to, response.Headers.Location?.OriginalString);
     }
+
+    /// <summary>Behind the gate, on a new data folder: the home page's "Needs transaction history" signal snoozed from
+    /// its rendered form stays hidden on the home page after /Actions is opened.</summary>
+    [Fact]
+    public async Task ASnoozeMadeOnTheHomePageStaysAfterActionsIsOpened()
+    {
+        using var own = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var (_, home, _) = await own.RunPage("/Index", "", cookies);
+        await own.RunPage("/Index", "?handler=SnoozeSignal", cookies,
+            new FormUrlEncodedContent(RenderedForm.Fields(home, "value=\"money:transactions:none\"")));
+
+        await own.RunPage("/Actions", "", cookies);
+
+        (_, home, _) = await own.RunPage("/Index", "", cookies);
+        Assert.Equal("money:transactions:none", RenderedForm.Fields(home, "?handler=ShowSignal")["dismissalKey"]);
+        Assert.DoesNotContain("?handler=SnoozeSignal", home);
+    }
 }
