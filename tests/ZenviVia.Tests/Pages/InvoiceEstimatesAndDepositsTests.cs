@@ -63,4 +63,34 @@ public class InvoiceEstimatesAndDepositsTests
         var deposit = Assert.Single(data.LoadLedgerTransactions());
         Assert.Equal(data.ResolveGrossReceiptsCategoryId(), deposit.CategoryId);
     }
+
+    /// <summary>An invoice moved to another client from its rendered Edit form (only the Client box retyped) leaves
+    /// both clients, and each client's statement holds its own invoices.</summary>
+    [Fact]
+    public async Task AnInvoiceMovedToAnotherClientFromItsEditFormKeepsBothClients()
+    {
+        using var app = new AppFactory();
+        var invoices = app.Services.GetRequiredService<InvoiceService>();
+        Invoice Sent(string client, decimal rate)
+        {
+            var saved = invoices.SaveInvoice(new Invoice { ClientName = client, Lines = [new InvoiceLine { Name = "Work", Quantity = 1, Rate = rate }] });
+            Assert.True(invoices.SetStatus(saved.Id, "Sent"));
+            return saved;
+        }
+        var moved = Sent("Acme Co", 600m);
+        Sent("Acme Co", 200m);
+        Sent("Birch & Bloom", 200m);
+        var cookies = new Dictionary<string, string>();
+        var (_, edit, _) = await app.RunPage("/Invoices", "?edit=" + moved.Id, cookies);
+
+        var form = RenderedForm.Pairs(edit, "action=\"/Invoices?handler=SaveInvoice\"");
+        form = form.Select(f => f.Key == "ClientName" ? new KeyValuePair<string, string>(f.Key, "Birch & Bloom") : f).ToList();
+        var (status, _, _) = await app.RunPage("/Invoices", "?handler=SaveInvoice", cookies, new FormUrlEncodedContent(form));
+
+        Assert.Equal(302, status);
+        var clients = invoices.GetClients();
+        Assert.Equal(["Acme Co", "Birch & Bloom"], clients.Select(c => c.Name));
+        // Birch: 600 moved + 200 = 800; Acme keeps its 200.
+        Assert.Equal((200m, 800m), (invoices.BuildClientStatement(clients[0].Id)!.TotalCharges, invoices.BuildClientStatement(clients[1].Id)!.TotalCharges));
+    }
 }
