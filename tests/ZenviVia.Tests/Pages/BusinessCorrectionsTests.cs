@@ -48,4 +48,28 @@ public class BusinessCorrectionsTests
         Assert.Equal(("Springfield", "sole-proprietor"), (data.LoadScheduleCTaxOrganizer(2026).City, data.LoadScheduleCTaxOrganizer(2026).EntityTaxTreatment));
         Assert.Equal("", data.LoadScheduleCTaxOrganizer(2024).City);
     }
+
+    /// <summary>A trip logged from /Business's mileage form, then a vehicle saved from /BusinessTaxReady's rendered
+    /// vehicle form with the standard mileage method chosen: the trip's standard-mileage deduction is on Line 9.</summary>
+    [Fact]
+    public async Task AVehicleSavedWithTheStandardMileageMethodPutsTheTripsOnLine9()
+    {
+        using var app = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var trip = RenderedForm.Fields((await app.RunPage("/Business", "?scYear=2026", cookies)).Body, "handler=SaveMileage");
+        (trip["MileageEdit.Date"], trip["MileageEdit.Purpose"], trip["MileageEdit.Miles"]) = ("2026-06-15", "Client visit", "100");
+        Assert.Equal(302, (await app.RunPage("/Business", "?scYear=2026&handler=SaveMileage", cookies, new FormUrlEncodedContent(trip))).Status);
+        var page = (await app.RunPage("/BusinessTaxReady", "?year=2026", cookies)).Body;
+        var vehicle = RenderedForm.Fields(page, "handler=SaveVehicle");
+        vehicle["Vehicle.Description"] = "Work van";
+        vehicle["Vehicle.DeductionMethod"] = Regex.Match(page, "name=\"Vehicle.DeductionMethod\">.*?<option value=\"([^\"]+)\"[^>]*>standard<").Groups[1].Value;
+
+        var (status, _, _) = await app.RunPage("/BusinessTaxReady", "?handler=SaveVehicle", cookies, new FormUrlEncodedContent(vehicle));
+
+        Assert.Equal(302, status);
+        var report = app.Services.GetRequiredService<DataService>().GetScheduleCReport(2026);
+        Assert.True(report.StandardMileageIncluded);
+        Assert.True(report.StandardMileageDeduction > 0);
+        Assert.Equal(report.StandardMileageDeduction, report.Expenses.Single(e => e.Line == "9").DeductibleAmount);
+    }
 }
