@@ -5,6 +5,7 @@ namespace ZenviVia.Pages;
 /// </summary>
 public class BusinessMonthEntry
 {
+    [System.ComponentModel.DataAnnotations.DisplayFormat(ConvertEmptyStringToNull = false)]
     public string Month { get; set; } = "";
     public decimal Revenue { get; set; }
     public decimal Expenses { get; set; }

@@ -117,6 +117,19 @@ public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Contains("Monthly close saved &#x2014; 5 snapshot rows written", await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>Closing the month from the rendered form with the suggested business month cleared (and no
+    /// business amounts typed) saves the close and its snapshot rows.</summary>
+    [Fact]
+    public async Task AMonthlyCloseWithABlankBusinessMonthSavesTheRest()
+    {
+        Explore();
+        var client = app.CreateClient();
+        var form = RenderedForm.Fields(await client.GetStringAsync("/MonthlyClose"), "name=\"CloseDate\"");
+        form["BusinessMonthly.Month"] = "";
+        var response = await client.PostAsync("/MonthlyClose", new FormUrlEncodedContent(form));
+        Assert.Contains("Monthly close saved &#x2014; 5 snapshot rows written", await response.Content.ReadAsStringAsync());
+    }
+
     /// <summary>A card account on Accounts opens /Cards with the new-card form filled from it.</summary>
     [Fact]
     public async Task ACardAccountFillsTheNewCardForm()
