@@ -43,11 +43,13 @@ public partial class ImportModel : PageModel
         var ledgerRows = _data.LoadLedgerTransactions();
 
         // A binding counts as live only if the account still holds a ledger row whose source-row
-        // identity is one of this file's rows bound to that binding id (the overlap with its history).
+        // identity is one of this file's rows bound to that binding id (the overlap with its history),
+        // as the import wrote it or as its reviewed package did (ofx-row: and the bound key).
         bool HasLiveLedgerRows(OfxSourceBindingInfo binding)
         {
             var boundIdentities = staged.SourceRowIdentities
                 .Select(identity => BindSourceIdentityToDestinationAccount(identity, binding.BindingId))
+                .SelectMany(identity => new[] { identity, DataService.OfxSourceRowIdentity(identity["ofx:v1:".Length..]) })
                 .ToHashSet(StringComparer.Ordinal);
             return ledgerRows.Any(row => row.AccountId == binding.AccountId
                 && row.SourceRowIdentity is { } identity && boundIdentities.Contains(identity));

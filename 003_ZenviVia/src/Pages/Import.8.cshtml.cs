@@ -98,7 +98,16 @@ namespace ZenviVia.Pages
                 SourceAccounts = sources.Select(source => new StagedImportSourceAccount
                 {
                     SourceAccountRef = source.SourceAccountRef,
-                    DisplayName = source.DisplayNames[0]
+                    DisplayName = source.DisplayNames[0],
+                    // A reviewed OFX/QFX source carries its account's identity, so its rows keep
+                    // their FITID identities from one statement to the next and its binding is saved.
+                    Binding = IsCoreReviewedOfx(staged) ? new StagedImportSourceBinding
+                    {
+                        BindingId = staged.SourceBindingId,
+                        SourceAccountKey = staged.SourceAccountBindingKey,
+                        InstitutionKey = staged.SourceInstitutionBindingKey,
+                        SourceRowIdentityScheme = "ofx-v1"
+                    } : null
                 }).ToList(),
                 // acceptedRows must be parallel to rows, with the same count and order. The
                 // evidence for a row is found only by its position.

@@ -3,6 +3,7 @@ namespace ZenviVia.Services;
 /// <summary>
 /// The prefixes that say where a ledger row's source-row identity came from, and the check for
 /// a canonical import-review identity: the prefix, a lowercase SHA-256 direction key, ":", and a
+/// lowercase SHA-256 row key; or a reviewed OFX row's (OfxSourceRowIdentity): its prefix and a
 /// lowercase SHA-256 row key.
 /// </summary>
 public partial class DataService
@@ -15,6 +16,8 @@ public partial class DataService
 
     private static bool IsCanonicalSourceRowIdentity(string? identity)
     {
+        if (identity is not null && identity.StartsWith(OfxSourceRowIdentityPrefix, StringComparison.Ordinal))
+            return identity.Length == OfxSourceRowIdentityPrefix.Length + Sha256HexLength && IsLowerHexRun(identity.AsSpan(OfxSourceRowIdentityPrefix.Length));
         if (identity is null || !identity.StartsWith(ImportReviewSourceRowIdentityPrefix, StringComparison.Ordinal))
             return false;
         var keys = identity.AsSpan(ImportReviewSourceRowIdentityPrefix.Length);

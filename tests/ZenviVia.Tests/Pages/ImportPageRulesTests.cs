@@ -217,6 +217,36 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(-42.10m, Assert.Single(data.LoadLedgerTransactions(), t => t.AccountId == accountId).Amount);
     }
 
+    /// <summary>Behind the gate: an OFX statement committed through the rendered forms (account picked, source account
+    /// confirmed), then a later statement from the same account repeating FITID A3 with one new row: only the new
+    /// row is added.</summary>
+    [Fact]
+    public async Task ASecondOfxStatementRepeatingAFitidAddsOnlyTheNewRow()
+    {
+        using var fresh = new AppFactory();
+        var data = fresh.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "4321", "");
+        var cookies = new Dictionary<string, string>();
+        static string Ofx(params string[] rows) => "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><SIGNONMSGSRSV1><SONRS><FI><ORG>Test Bank<FID>1001</FI></SONRS></SIGNONMSGSRSV1>"
+            + "<BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>121000248<ACCTID>87654321<ACCTTYPE>CHECKING</BANKACCTFROM><BANKTRANLIST><DTSTART>20260301<DTEND>20260331"
+            + string.Concat(rows) + "</BANKTRANLIST><LEDGERBAL><BALAMT>1000.00<DTASOF>20260331</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>\n";
+        const string electric = "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260320<TRNAMT>-120.00<FITID>A3<NAME>Electric Co</STMTTRN>";
+        async Task Import(string fileName, string text)
+        {
+            var preview = RenderedForm.Fields(await UploadFromTheForm(fresh, cookies, fileName, text), "handler=Preview\"");
+            (preview["accountId"], preview["confirmSourceAccount"]) = (accountId.ToString(), "true");
+            var (_, previewed, _) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+            await fresh.RunPage("/Import", "?handler=CommitReviewPackage", cookies, new FormUrlEncodedContent(RenderedForm.Fields(previewed, "handler=CommitReviewPackage\"")));
+        }
+
+        await Import("march.ofx", Ofx("<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260305<TRNAMT>-45.67<FITID>A1<NAME>Corner Grocery</STMTTRN>",
+            "<STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20260315<TRNAMT>2500.00<FITID>A2<NAME>Payroll</STMTTRN>", electric));
+        Assert.Equal(3, data.LoadLedgerTransactions().Count);
+        await Import("march-late.ofx", Ofx(electric, "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260328<TRNAMT>-60.00<FITID>A4<NAME>Water Co</STMTTRN>"));
+
+        Assert.Equal([-45.67m, 2500.00m, -120.00m, -60.00m], data.LoadLedgerTransactions().OrderBy(t => t.Date).Select(t => t.Amount));
+    }
+
     [Theory]
     [InlineData("empty.csv", "", "No file received.")]
     [InlineData("notes.txt", "hello", null)]
