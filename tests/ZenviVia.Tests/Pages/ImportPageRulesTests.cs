@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -245,6 +246,35 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         await Import("march-late.ofx", Ofx(electric, "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260328<TRNAMT>-60.00<FITID>A4<NAME>Water Co</STMTTRN>"));
 
         Assert.Equal([-45.67m, 2500.00m, -120.00m, -60.00m], data.LoadLedgerTransactions().OrderBy(t => t.Date).Select(t => t.Amount));
+    }
+
+    /// <summary>Behind the gate: Coffee -4.50 on 4/3 typed into /Transactions' rendered form, then april.csv holding
+    /// COFFEE SHOP -4.50 on 4/3 and a +1,500 paycheck: with Skip chosen for the possible overlap on the rendered
+    /// review, the file is brought in without the coffee row.</summary>
+    [Fact]
+    public async Task AFileOverlappingATypedRowIsBroughtInAfterSkip()
+    {
+        using var fresh = new AppFactory();
+        var data = fresh.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        var cookies = new Dictionary<string, string>();
+        var typed = RenderedForm.Fields((await fresh.RunPage("/Transactions", cookies: cookies)).Body, "handler=SaveTransaction\"");
+        (typed["Edit.AccountId"], typed["Edit.Date"], typed["Edit.Amount"], typed["Edit.Payee"]) = (accountId.ToString(), "2026-04-03", "-4.50", "Coffee");
+        await fresh.RunPage("/Transactions", "?handler=SaveTransaction", cookies, new FormUrlEncodedContent(typed));
+        Assert.Single(data.LoadLedgerTransactions());
+
+        var preview = RenderedForm.Fields(await UploadFromTheForm(fresh, cookies, "april.csv", "Date,Description,Amount\n2026-04-03,COFFEE SHOP,-4.50\n2026-04-15,Paycheck,1500.00\n"), "handler=Preview\"");
+        (preview["fieldMapping[0]"], preview["fieldMapping[1]"], preview["fieldMapping[2]"], preview["accountId"]) = ("Date", "Description", "Amount (signed)", accountId.ToString());
+        var (_, overlap, _) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+        // The Keep/Skip form, posted to its own action with Skip chosen for the overlap.
+        string form = Regex.Match(overlap, "<form[^>]*>(?:(?!</form>).)*?crossSourceDecisions", RegexOptions.Singleline).Value;
+        string action = WebUtility.HtmlDecode(Regex.Match(form, " action=\"([^\"]*)\"").Groups[1].Value);
+        var decisions = RenderedForm.Pairs(overlap, "name=\"crossSourceDecisions\"")
+            .Select(pair => pair.Key == "crossSourceDecisions" ? new(pair.Key, Regex.Match(overlap, "<option value=\"(skip\\|[^\"]+)\"").Groups[1].Value) : pair);
+        var (_, reviewed, _) = await fresh.RunPage("/Import", action[action.IndexOf('?')..], cookies, new FormUrlEncodedContent(decisions));
+        await fresh.RunPage("/Import", "?handler=CommitReviewPackage", cookies, new FormUrlEncodedContent(RenderedForm.Fields(reviewed, "handler=CommitReviewPackage\"")));
+
+        Assert.Equal([("Coffee", -4.50m), ("Paycheck", 1500.00m)], data.LoadLedgerTransactions().OrderBy(t => t.Date).Select(t => (t.Payee, t.Amount)));
     }
 
     [Theory]
