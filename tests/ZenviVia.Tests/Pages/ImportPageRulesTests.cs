@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -215,6 +216,65 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         // the source account must be confirmed.
         Commit(page, stagingId!, accountId, ["Date", "Amount (signed)", "Payee", "Notes", "(ignore)"], confirmSourceAccount: true);
         Assert.Equal(-42.10m, Assert.Single(data.LoadLedgerTransactions(), t => t.AccountId == accountId).Amount);
+    }
+
+    /// <summary>Behind the gate: an OFX statement committed through the rendered forms (account picked, source account
+    /// confirmed), then a later statement from the same account repeating FITID A3 with one new row: only the new
+    /// row is added.</summary>
+    [Fact]
+    public async Task ASecondOfxStatementRepeatingAFitidAddsOnlyTheNewRow()
+    {
+        using var fresh = new AppFactory();
+        var data = fresh.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "4321", "");
+        var cookies = new Dictionary<string, string>();
+        static string Ofx(params string[] rows) => "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><SIGNONMSGSRSV1><SONRS><FI><ORG>Test Bank<FID>1001</FI></SONRS></SIGNONMSGSRSV1>"
+            + "<BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>121000248<ACCTID>87654321<ACCTTYPE>CHECKING</BANKACCTFROM><BANKTRANLIST><DTSTART>20260301<DTEND>20260331"
+            + string.Concat(rows) + "</BANKTRANLIST><LEDGERBAL><BALAMT>1000.00<DTASOF>20260331</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>\n";
+        const string electric = "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260320<TRNAMT>-120.00<FITID>A3<NAME>Electric Co</STMTTRN>";
+        async Task Import(string fileName, string text)
+        {
+            var preview = RenderedForm.Fields(await UploadFromTheForm(fresh, cookies, fileName, text), "handler=Preview\"");
+            (preview["accountId"], preview["confirmSourceAccount"]) = (accountId.ToString(), "true");
+            var (_, previewed, _) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+            await fresh.RunPage("/Import", "?handler=CommitReviewPackage", cookies, new FormUrlEncodedContent(RenderedForm.Fields(previewed, "handler=CommitReviewPackage\"")));
+        }
+
+        await Import("march.ofx", Ofx("<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260305<TRNAMT>-45.67<FITID>A1<NAME>Corner Grocery</STMTTRN>",
+            "<STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20260315<TRNAMT>2500.00<FITID>A2<NAME>Payroll</STMTTRN>", electric));
+        Assert.Equal(3, data.LoadLedgerTransactions().Count);
+        await Import("march-late.ofx", Ofx(electric, "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260328<TRNAMT>-60.00<FITID>A4<NAME>Water Co</STMTTRN>"));
+
+        Assert.Equal([-45.67m, 2500.00m, -120.00m, -60.00m], data.LoadLedgerTransactions().OrderBy(t => t.Date).Select(t => t.Amount));
+    }
+
+    /// <summary>Behind the gate: Coffee -4.50 on 4/3 typed into /Transactions' rendered form, then april.csv holding
+    /// COFFEE SHOP -4.50 on 4/3 and a +1,500 paycheck: with Skip chosen for the possible overlap on the rendered
+    /// review, the file is brought in without the coffee row.</summary>
+    [Fact]
+    public async Task AFileOverlappingATypedRowIsBroughtInAfterSkip()
+    {
+        using var fresh = new AppFactory();
+        var data = fresh.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        var cookies = new Dictionary<string, string>();
+        var typed = RenderedForm.Fields((await fresh.RunPage("/Transactions", cookies: cookies)).Body, "handler=SaveTransaction\"");
+        (typed["Edit.AccountId"], typed["Edit.Date"], typed["Edit.Amount"], typed["Edit.Payee"]) = (accountId.ToString(), "2026-04-03", "-4.50", "Coffee");
+        await fresh.RunPage("/Transactions", "?handler=SaveTransaction", cookies, new FormUrlEncodedContent(typed));
+        Assert.Single(data.LoadLedgerTransactions());
+
+        var preview = RenderedForm.Fields(await UploadFromTheForm(fresh, cookies, "april.csv", "Date,Description,Amount\n2026-04-03,COFFEE SHOP,-4.50\n2026-04-15,Paycheck,1500.00\n"), "handler=Preview\"");
+        (preview["fieldMapping[0]"], preview["fieldMapping[1]"], preview["fieldMapping[2]"], preview["accountId"]) = ("Date", "Description", "Amount (signed)", accountId.ToString());
+        var (_, overlap, _) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+        // The Keep/Skip form, posted to its own action with Skip chosen for the overlap.
+        string form = Regex.Match(overlap, "<form[^>]*>(?:(?!</form>).)*?crossSourceDecisions", RegexOptions.Singleline).Value;
+        string action = WebUtility.HtmlDecode(Regex.Match(form, " action=\"([^\"]*)\"").Groups[1].Value);
+        var decisions = RenderedForm.Pairs(overlap, "name=\"crossSourceDecisions\"")
+            .Select(pair => pair.Key == "crossSourceDecisions" ? new(pair.Key, Regex.Match(overlap, "<option value=\"(skip\\|[^\"]+)\"").Groups[1].Value) : pair);
+        var (_, reviewed, _) = await fresh.RunPage("/Import", action[action.IndexOf('?')..], cookies, new FormUrlEncodedContent(decisions));
+        await fresh.RunPage("/Import", "?handler=CommitReviewPackage", cookies, new FormUrlEncodedContent(RenderedForm.Fields(reviewed, "handler=CommitReviewPackage\"")));
+
+        Assert.Equal([("Coffee", -4.50m), ("Paycheck", 1500.00m)], data.LoadLedgerTransactions().OrderBy(t => t.Date).Select(t => (t.Payee, t.Amount)));
     }
 
     [Theory]
