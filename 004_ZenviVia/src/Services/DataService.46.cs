@@ -54,9 +54,6 @@ public partial class DataService
         var effectiveFlows = ledger
             .SelectMany(t => ExcludedAutoCategoryService.EffectiveCategoryLines(t, splitsByTxId, categoryNames))
             .ToList();
-        // These are accounts with at least one transaction line left out of pace. They trigger the
-        // balance-based cap below.
-        var excludedFlowAccountIds = effectiveFlows.Where(flow => !flow.Admitted).Select(flow => flow.Row.AccountId).ToHashSet();
         // A one-account goal paces it with the full signed flow (a pre-window withdrawal stops the
         // goal counting; a liability goal's measure is the balance delta). A multi-account goal
         // subtracts only the trailing outflows: a withdrawal from one linked account would net away
@@ -142,11 +139,16 @@ public partial class DataService
                 if (paid < 0m) paid = 0m;
                 // Only a single non-liability account uses the full signed net flow. Multi-account
                 // goals and liability-linked goals use the admitted flows.
-                var goalFlowByAccount = linkedAccountIds.Count == 1 &&
+                bool soleAccount = linkedAccountIds.Count == 1 &&
                     accounts.TryGetValue(linkedAccountIds[0], out var linkedAccount) &&
-                    !linkedAccount.IsLiability
+                    !linkedAccount.IsLiability;
+                var goalFlowByAccount = soleAccount
                         ? goalNetFlowByAccount
                         : goalOutflowsByAccount;
+                // The goal's transaction lines its pace leaves out (for one account, those not in its
+                // full signed flow). They trigger the balance-based cap below.
+                var excludedDates = effectiveFlows.Where(flow => !(soleAccount ? flow.AdmittedForSoleAccount : flow.Admitted) && linkedAccountIds.Contains(flow.Row.AccountId))
+                    .Select(flow => flow.Row.Date.Date).ToList();
                 // Only accounts with ledger rows in the window add flow, per month of the trailing
                 // three (900 over the window gives 300 a month). The others are paced from their
                 // balance series alone.
@@ -167,10 +169,8 @@ public partial class DataService
                 // transactions were left out of pace.
                 if (linkedAccountIds.Any(ledgerTrackedAccountIds.Contains) &&
                     linkedAccountIds.Any(id => !accounts.TryGetValue(id, out var acct) || !acct.IsLiability) &&
-                    linkedAccountIds.Any(excludedFlowAccountIds.Contains))
+                    excludedDates.Count > 0)
                 {
-                    var excludedDates = effectiveFlows.Where(flow => !flow.Admitted && linkedAccountIds.Contains(flow.Row.AccountId))
-                        .Select(flow => flow.Row.Date.Date).ToList();
                     // The trailing three months are passed as the spreading divisor, matching the
                     // window used for flows.
                     capSpan = CombinedSavingsBalanceMonthlyPace(linkedAccountIds, balanceSeriesByAccount, threeMoAgo, today, excludedDates, 3m);

@@ -129,6 +129,31 @@ public class PlanningPageRulesTests
         Assert.False(goal.IsOnTrack);
     }
 
+    /// <summary>A goal on one savings account whose pace is three +300 transfers in reads 300 a month,
+    /// and its note does not say pace leaves out some of its transactions: a one-account goal counts
+    /// its transfers, so the balance cap is not engaged.</summary>
+    [Fact]
+    public void AOneAccountGoalPacedByTransfersInReadsThemWithNoCap()
+    {
+        var data = OpenData();
+        File.WriteAllText(Path.Combine(data.DataFolder, "accounts.csv"),
+            "AccountId,AccountName,Institution,AccountType,AccountSubtype,Owner,Last4,APY,OpenedDate,Notes,Closed,LinkedPartnerId\n1,High-Yield Savings,Bank,Liquid,Savings,Joint,1234,4.00%,2020-01-01,,false,\n");
+        File.WriteAllText(Path.Combine(data.DataFolder, "categories.csv"),
+            "CategoryId,Name,ParentCategoryId,IsIncome,Color,Icon,Notes\n9,Transfer,,false,,,\n");
+        data.AppendAccountBalances([
+            new AccountBalance { AccountId = 1, AsOfDate = new DateTime(2026, 9, 15), Balance = 1000m },
+            new AccountBalance { AccountId = 1, AsOfDate = new DateTime(2026, 12, 1), Balance = 1900m },
+        ]);
+        // The three transfers fall between the two balance readings, which rose by their 900.
+        data.AppendLedgerTransactions(new[] { new DateTime(2026, 10, 1), new DateTime(2026, 11, 1), new DateTime(2026, 11, 20) }
+            .Select(d => new LedgerTransaction { Date = d, AccountId = 1, Amount = 300m, Payee = "Transfer from checking", CategoryId = 9 }));
+        data.SaveGoal(new Goal { Name = "House fund", LinkedAccountIds = [1], TargetAmount = 5_000m, TargetDate = new DateTime(2027, 6, 30), CreatedAt = new DateTime(2026, 1, 1) });
+
+        var goal = Assert.Single(data.ComputeGoalProgresses(asOf: new DateTime(2026, 12, 13)));
+        Assert.Equal(300m, goal.MonthlyPace);
+        Assert.DoesNotContain("leaves out", goal.BalancePaceNote);
+    }
+
     [Fact]
     public void AMonthlyCloseSharesTheCardBalanceAcrossItsTransfersByAmount()
     {
