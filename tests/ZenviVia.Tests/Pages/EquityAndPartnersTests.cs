@@ -43,4 +43,37 @@ public class EquityAndPartnersTests
         var member = Assert.Single(data.LoadPartners());
         Assert.Equal(("Alex Rivera", "Alex", ""), (member.Name, member.ShortName, member.Email));
     }
+
+    /// <summary>Behind the gate, a household member saved from /Partners' rendered form as already receiving
+    /// Social Security (1,800 a month), then set back to not receiving with the current benefit cleared, is
+    /// saved as not receiving and gets its estimate (2,400 at full retirement age) back.</summary>
+    [Fact]
+    public async Task AMemberSetBackToNotReceivingGetsItsEstimateBack()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var cookies = new Dictionary<string, string>();
+        const string receiving = "Edit.SsAlreadyReceiving";
+        var (_, page, _) = await app.RunPage("/Partners", "", cookies);
+        var form = RenderedForm.Fields(page, "action=\"/Partners?handler=Save\"");
+        (form["Edit.Name"], form["Edit.ShortName"], form["Edit.SsMonthlyAtFra"]) = ("Alex Rivera", "Alex", "2400");
+        (form[receiving], form["Edit.CurrentSsMonthly"]) = ("true", "1800");
+        await app.RunPage("/Partners", "?handler=Save", cookies, new FormUrlEncodedContent(form));
+        var member = Assert.Single(data.LoadPartners());
+        Assert.True(member.SsAlreadyReceiving);
+
+        (_, page, _) = await app.RunPage("/Partners", $"?edit={member.PartnerId}", cookies);
+        form = RenderedForm.Fields(page, "action=\"/Partners?handler=Save\"");
+        // Unticked: the rendered control's "No" where it offers one; an unticked box posts nothing.
+        form.Remove(receiving);
+        if (page.Contains("<option value=\"false\">No</option>")) form[receiving] = "false";
+        form["Edit.CurrentSsMonthly"] = "";
+        var (_, body, location) = await app.RunPage("/Partners", "?handler=Save", cookies, new FormUrlEncodedContent(form));
+
+        Assert.True(location is not null, body);
+        member = Assert.Single(data.LoadPartners());
+        Assert.False(member.SsAlreadyReceiving);
+        Assert.True(DataService.ValidatePartnerSocialSecurity(member).CanEstimate);
+        Assert.Equal(2_400m, member.SsMonthlyAtFra);
+    }
 }
