@@ -300,12 +300,12 @@ public class IndexModel : PageModel
             : string.Empty;
 
         // Every estimated badge takes its age from the oldest existing source file. One untouched
-        // input is enough to mark the figure as stale, and the stale hint names the saved plan.
+        // input is enough to mark the figure as stale, and a stale figure's hint names the saved plan.
         ProvenanceInfo NewProvenance(string detail, IReadOnlyCollection<string> sources, params string[] assumptions) =>
-            ProvenanceBadge.ForEstimated(detail, OldestSourceWriteDate(sources.ToArray()), today, isDemo, assumptions) with
+            ProvenanceBadge.ForEstimated(detail, OldestSourceWriteDate(sources.ToArray()), today, isDemo, assumptions) is var info && info.IsStale ? info with
             {
                 StaleHint = "The saved plan supporting this figure has not changed in more than 45 days. It may still be valid; review it if your household has changed."
-            };
+            } : info;
 
         var moneyLensAssumptions = new List<string>
         {
