@@ -1350,6 +1350,7 @@ public class BusinessModel : PageModel
         // nothing.
         if (!RecordRecoveryPending) return RedirectToPage(); // stale tab, nothing pending
         RecordWorkspace = true;
+        ScheduleCYear = 2026; // the room's default year, for the workspace's link back to it
         // The confirmation phrase must match exactly after trimming, including case. Skipping the
         // snapshot requires the longer phrase.
         string required = withoutSnapshot ? "SET ASIDE WITHOUT SNAPSHOT" : "SET ASIDE";
