@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.Services;
 
@@ -58,7 +59,7 @@ public class EquityAndPartnersTests
         var (_, page, _) = await app.RunPage("/Equity", "", cookies);
         var form = RenderedForm.Fields(page, "Grant Id <input name=\"Edit.GrantId\"");
         (form["Edit.Ticker"], form["Edit.TotalShares"], form["Edit.StrikePrice"]) = ("OPTX", "1000", "15");
-        form["Edit.GrantType"] = "Iso";
+        form["Edit.GrantType"] = Regex.Match(page, "name=\"Edit.GrantType\">.*?<option value=\"([^\"]+)\"[^>]*>Iso<").Groups[1].Value;
         await app.RunPage("/Equity", "?handler=SaveGrant", cookies, new FormUrlEncodedContent(form));
 
         var saved = Assert.Single(data.LoadEquityGrants());
