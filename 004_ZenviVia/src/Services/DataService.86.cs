@@ -222,47 +222,9 @@ public partial class DataService
     {
         if (IsRequestScopedToPartner)
             return RetirementPlanSaveResult.Fail("Saved plans are managed from the household holder view.");
-        return WithDataWriteLock(() =>
-        {
-            var plans = LoadRetirementPlans().ToList();
-            var plan = plans.FirstOrDefault(p => SamePlanId(p.Id, id));
-            if (plan is null) return RetirementPlanSaveResult.Fail("That plan no longer exists.");
-            // A retirement or claim age already past is refused before anything is written.
-            var inputs = LoadRetirementInputs();
-            foreach (var (key, value) in values)
-            {
-                if (!value.HasValue) continue;
-                var field = RetirementPlanFields.Find(key);
-                if (field is null) continue;
-                int age = field.Unit == RetirementPlanFieldUnit.Age ? (int)field.Clamp(value.Value) : 0;
-                if (field.Key == "PrimaryRetirementAge" && !RetirementClaimOptions.AllowsRetirement(inputs.PrimaryCurrentAge, inputs.PrimaryRetirementAge, age)
-                    || field.Key == "SpouseRetirementAge" && !inputs.IsSingle && !RetirementClaimOptions.AllowsRetirement(inputs.SpouseCurrentAge, inputs.SpouseRetirementAge, age))
-                    return RetirementPlanSaveResult.Fail("A saved plan cannot change retirement decisions in the past. Choose a remaining future retirement age, or clear the override to follow current inputs.");
-                if (field.Key == "PrimarySsClaimAge" && !RetirementClaimOptions.AllowsPrimary(inputs, age)
-                    || field.Key == "SpouseSsClaimAge" && !RetirementClaimOptions.AllowsSpouse(inputs, age))
-                    return RetirementPlanSaveResult.Fail("A saved plan cannot change a recorded past Social Security claim. Choose a remaining future claim age, or clear the override to follow current inputs.");
-            }
-            // A null value removes the override; keys unknown to RetirementPlanFields are skipped.
-            // Each value is stored clamped, and every clamp is reported.
-            var notes = new List<string>();
-            foreach (var (key, value) in values)
-            {
-                var field = RetirementPlanFields.Find(key);
-                if (field is null) continue;
-                if (!value.HasValue)
-                {
-                    plan.Overrides.Remove(field.Key);
-                    continue;
-                }
-                decimal clamped = field.Clamp(value.Value);
-                if (clamped != value.Value)
-                    notes.Add($"{field.Label} set to {field.Format(clamped)} (entered {value.Value.ToString("0.##", CultureInfo.InvariantCulture)})");
-                plan.Overrides[field.Key] = clamped;
-            }
-            plan.UpdatedAtUtc = (nowUtc ?? DateTime.UtcNow).ToUniversalTime();
-            WriteRetirementPlans(plans);
-            return RetirementPlanSaveResult.Ok(plan, $"Updated “{plan.Name}”.", notes);
-        });
+        // A past retirement or claim age is refused before anything is written; each value is
+        // stored clamped, and every clamp is reported.
+        return WithDataWriteLock(() => new RetirementPlanOverrideUpdate { service = this, id = id, values = values, nowUtc = nowUtc }.SaveOverrides());
     }
 
     public bool DeleteRetirementPlan(string id)
