@@ -58,4 +58,20 @@ public class RetirementSocialSecurityFormTests
         Assert.Equal((63, 92, 2_680m, new DateTime(1986, 9, 3)),
             (inputs.SpouseRetirementAge, inputs.SpouseDeathAge, inputs.SpouseSsMonthly, inputs.SpouseBirthDate));
     }
+
+    /// <summary>The example household has no filing status saved; its plan saved from the rendered form with only
+    /// spending typed leaves the filing status unchosen.</summary>
+    [Fact]
+    public async Task APlanSavedWithOnlySpendingTypedLeavesTheFilingStatusUnchosen()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        Assert.True(data.StartExploreInIsolatedFolder().Success);
+        Assert.False(data.LoadAccountantTaxContext().FilingStatusChosen);
+
+        await SaveAsRendered(app.NoRedirectClient(), (_, f) => f["Inputs.AnnualSpendingToday"] = "60000");
+
+        Assert.Equal(60_000m, data.LoadRetirementInputs().AnnualSpendingToday);
+        Assert.False(data.LoadAccountantTaxContext().FilingStatusChosen);
+    }
 }
