@@ -70,7 +70,7 @@ public static class CategoryRuleDirections
     {
         In => "money in",
         Out => "money out",
-        _ => "money in or out",
+        _ => "either",
     };
 }
 
