@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.Services;
 
@@ -87,8 +86,8 @@ public class ImportUndoAndLedgerEditTests
         Assert.Equal(10_500.00m, data.GetAccountsSummary().LiquidTotal);
     }
 
-    /// <summary>A rule saved from /CategoryRules' previewed form and applied to an existing row, then undone from the
-    /// Undo form with the apply's id, is listed under Recent Applies as undone.</summary>
+    /// <summary>A rule saved from /CategoryRules' previewed form and applied to an existing row, then undone from its
+    /// Recent Applies row's Undo form, is listed under Recent Applies as undone.</summary>
     [Fact]
     public async Task ARuleApplyUndoneFromItsFormIsListedAsUndone()
     {
@@ -107,10 +106,8 @@ public class ImportUndoAndLedgerEditTests
         await app.RunPage("/CategoryRules", "?handler=Save", cookies, new FormUrlEncodedContent(save));
         Assert.Equal(groceries, Assert.Single(data.LoadLedgerTransactions()).CategoryId);
 
-        // The id the user copies from the page's Recent Applies row.
         var (_, page, _) = await app.RunPage("/CategoryRules", cookies: cookies);
         var undo = RenderedForm.Fields(page, "handler=Undo\"");
-        undo["mutationId"] = Regex.Match(page, "<h2 id=\"applied\">.*?<tr><td>([^<]+)</td>", RegexOptions.Singleline).Groups[1].Value;
         await app.RunPage("/CategoryRules", "?handler=Undo", cookies, new FormUrlEncodedContent(undo));
 
         Assert.Null(Assert.Single(data.LoadLedgerTransactions()).CategoryId);
