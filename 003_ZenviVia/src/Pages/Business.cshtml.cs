@@ -254,6 +254,7 @@ public class BusinessModel : PageModel
         catch (Exception ex) when (IsRecordCorrectionError(ex))
         {
             RecordWorkspace = true;
+            ScheduleCYear = scYear ?? 2026; // the room's year, for the workspace's link back to it
             RecordError = "A saved business correction needs attention before these records can be shown. " + ex.Message;
             return RecoveryPageOrGate();
         }

@@ -59,6 +59,34 @@ public class BusinessCorrectionsTests
         Assert.True(data.DataFileExists("business-record-change.pending.json"));
     }
 
+    /// <summary>/Business?scYear=2026 with a correction whose save failed on disk shows the records page with what
+    /// needs attention; once the disk is healed its 'Back to the business room' link opens the 2026 room.</summary>
+    [Fact]
+    public async Task AStoppedCorrectionLinksBackToTheRoomsYear()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var cookies = new Dictionary<string, string>();
+        var add = RenderedForm.Fields((await app.RunPage("/Business", cookies: cookies)).Body, "handler=SaveAsset\"");
+        (add["AssetEdit.Description"], add["AssetEdit.Cost"], add["AssetEdit.AcquiredDate"], add["AssetEdit.BusinessUsePct"]) = ("Studio camera", "4000", "2026-02-10", "100");
+        await app.RunPage("/Business", "?scYear=2026&handler=SaveAsset", cookies, new FormUrlEncodedContent(add));
+        var records = (await app.RunPage("/Business", "?records=asset&scYear=2026", cookies)).Body;
+        string edit = WebUtility.HtmlDecode(Regex.Match(records, "href=\"/Business(\\?records=asset&amp;record=0[^\"]*)\"").Groups[1].Value);
+        var correction = RenderedForm.Fields((await app.RunPage("/Business", edit, cookies)).Body, "handler=CorrectBusinessRecord");
+        (correction["RecordEdit.Values[Cost]"], correction["RecordEdit.Reason"], correction["recordAction"]) = ("4200", "Shipping was left out", "save");
+        data.BusinessCorrectionCheckpoint = _ => throw new IOException("The disk is full.");
+        await app.RunPage("/Business", "?handler=CorrectBusinessRecord&scYear=2026", cookies, new FormUrlEncodedContent(correction));
+
+        var stopped = (await app.RunPage("/Business", "?scYear=2026", cookies)).Body;
+        Assert.Contains("A saved business correction needs attention before these records can be shown. The disk is full.", stopped);
+        string back = WebUtility.HtmlDecode(Regex.Match(stopped, "href=\"/Business([^\"]*)\">Back to the business room").Groups[1].Value);
+        data.BusinessCorrectionCheckpoint = null;
+        var (status, room, _) = await app.RunPage("/Business", back, cookies);
+
+        Assert.Equal(200, status);
+        Assert.Contains("Schedule C 2026", room);
+    }
+
     /// <summary>/BusinessTaxReady?year=2026: the Details form posted as rendered, a city typed and an entity chosen,
     /// saves them to 2026's organizer and leaves 2024's blank.</summary>
     [Fact]
