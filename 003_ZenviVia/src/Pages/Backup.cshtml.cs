@@ -433,12 +433,12 @@ public partial class BackupModel : BrimeMexPageModel
         else if (outcome.Imperfect is { Count: > 0 } imperfect)
         {
             TempData["Backup_Warning"] =
-                "Restored." + BackupService.OmittedFilesReceiptSentence(imperfect);
+                "Restored." + BackupPassphraseUnlockSentence(outcome.UnlockedWithBackupPassphrase) + BackupService.OmittedFilesReceiptSentence(imperfect);
         }
         else
         {
             TempData["Backup_Success"] =
-                $"Restored. {outcome.RestoredFiles} file(s) replaced from backup.";
+                $"Restored. {outcome.RestoredFiles} file(s) replaced from backup." + BackupPassphraseUnlockSentence(outcome.UnlockedWithBackupPassphrase);
         }
         // On success the activity route value is set to an empty string. On failure it is null,
         // which leaves it out of the redirect's route values entirely.

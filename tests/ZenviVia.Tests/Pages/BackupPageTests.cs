@@ -70,4 +70,27 @@ public class BackupPageTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Contains("Restored.", await Post("CleanRestore", ("fileName", fileName), ("confirmation", "CLEAN RESTORE")));
         Assert.Equal(before, File.ReadAllText(goals));
     }
+
+    /// <summary>Behind the gate, over data locked with a passphrase: a Clean Restore of its backup, posted as rendered
+    /// with the backup's passphrase typed, says the restored data is unlocked with that passphrase.</summary>
+    [Fact]
+    public async Task CleanRestoreWithTheBackupsPassphraseSaysTheDataIsUnlockedWithIt()
+    {
+        using var own = new AppFactory();
+        Directory.CreateDirectory(own.DataFolder);
+        File.WriteAllText(Path.Combine(own.DataFolder, "accounts.csv"), "AccountId,AccountName\n1,Joint Checking\n");
+        own.Services.GetRequiredService<DataService>().EnableEncryption(usePassphrase: true, "a long household passphrase");
+        var cookies = new Dictionary<string, string>();
+        var (_, page, _) = await own.RunPage("/Backup", "", cookies);
+        await own.RunPage("/Backup", "?handler=BackupNow", cookies, new FormUrlEncodedContent(RenderedForm.Fields(page, "handler=BackupNow")));
+
+        (_, page, _) = await own.RunPage("/Backup", "", cookies);
+        var form = RenderedForm.Fields(page, "handler=CleanRestore");
+        form["backupPassphrase"] = "a long household passphrase";
+        form["confirmation"] = "CLEAN RESTORE";
+        await own.RunPage("/Backup", "?handler=CleanRestore", cookies, new FormUrlEncodedContent(form));
+
+        (_, page, _) = await own.RunPage("/Backup", "", cookies);
+        Assert.Contains("The restored data is unlocked with the passphrase you entered", page);
+    }
 }
