@@ -387,6 +387,9 @@ public sealed class BusinessTaxReadyModel : PageModel
         Accrual = _data.LoadScheduleCAccrualOrganizer(year);
         AccrualOrganizer = Accrual;
         ReturnHandoff = _data.LoadScheduleCReturnHandoff(year);
+        // A row's edit link (?editVehicle=<id>, ?editContractor=<vendor>) fills its form with the saved answers.
+        Vehicle = Vehicles.FirstOrDefault(item => Request.Query["editVehicle"] == item.Id) ?? new();
+        Contractor = ContractorReviews.FirstOrDefault(item => Request.Query["editContractor"] == item.VendorName)?.Organizer ?? new();
         // The inventory section appears when the user answered "yes" or when the ledger already
         // shows cost of goods sold. An "unsure" answer alone does not show it.
         ShowCogsOrganizer = organizer.HasInventory == "yes" || ScheduleC.CostOfGoodsSold > 0m;

@@ -128,4 +128,33 @@ public class BusinessCorrectionsTests
         Assert.True(report.StandardMileageDeduction > 0);
         Assert.Equal(report.StandardMileageDeduction, report.Expenses.Single(e => e.Line == "9").DeductibleAmount);
     }
+
+    /// <summary>A vehicle and a contractor saved from /BusinessTaxReady's rendered forms, each opened from its row's
+    /// link and saved again with only a note typed: the answers saved first are kept.</summary>
+    [Fact]
+    public async Task AVehicleOrContractorOpenedFromItsRowKeepsItsAnswersWhenANoteIsSaved()
+    {
+        using var app = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var page = (await app.RunPage("/BusinessTaxReady", "?year=2026", cookies)).Body;
+        var vehicle = RenderedForm.Fields(page, "handler=SaveVehicle");
+        (vehicle["Vehicle.Description"], vehicle["Vehicle.OwnershipType"], vehicle["Vehicle.BusinessMiles"]) = ("Work van", "owned", "1200");
+        var contractor = RenderedForm.Fields(page, "handler=SaveContractor");
+        (contractor["Contractor.VendorName"], contractor["Contractor.W9Status"]) = ("Jane Design", "on-file");
+        await app.RunPage("/BusinessTaxReady", "?handler=SaveVehicle", cookies, new FormUrlEncodedContent(vehicle));
+        await app.RunPage("/BusinessTaxReady", "?handler=SaveContractor", cookies, new FormUrlEncodedContent(contractor));
+
+        foreach (var (link, form) in new[] { ("editVehicle", "handler=SaveVehicle"), ("editContractor", "handler=SaveContractor") })
+        {
+            page = (await app.RunPage("/BusinessTaxReady", "?year=2026", cookies)).Body;
+            var fields = RenderedForm.Fields((await app.RunPage("/BusinessTaxReady", WebUtility.HtmlDecode(Regex.Match(page, "href=\"(\\?[^\"]*" + link + "=[^\"]*)\"").Groups[1].Value), cookies)).Body, form);
+            fields[form == "handler=SaveVehicle" ? "Vehicle.Notes" : "Contractor.Notes"] = "Checked with receipts";
+            await app.RunPage("/BusinessTaxReady", "?" + form, cookies, new FormUrlEncodedContent(fields));
+        }
+
+        var data = app.Services.GetRequiredService<DataService>();
+        var saved = data.LoadScheduleCVehicles(2026).Single();
+        Assert.Equal(("Work van", "owned", 1200m, "Checked with receipts"), (saved.Description, saved.OwnershipType, saved.BusinessMiles, saved.Notes));
+        Assert.Equal(("on-file", "Checked with receipts"), (data.LoadScheduleCContractors(2026).Single().W9Status, data.LoadScheduleCContractors(2026).Single().Notes));
+    }
 }
