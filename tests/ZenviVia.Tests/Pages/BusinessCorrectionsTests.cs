@@ -31,14 +31,10 @@ public class BusinessCorrectionsTests
         Assert.Equal(("4200", ""), (asset["Cost"], asset["DisposedDate"]));
     }
 
-    /// <summary>A correction whose save keeps failing on disk stays pending; its set-aside form, posted as rendered
-    /// with "set aside" typed in lower case, shows the records page with what to type and keeps the correction.</summary>
-    [Fact]
-    public async Task AMistypedSetAsideShowsItsMessageAndKeepsTheCorrection()
+    /// <summary>Adds an asset from /Business' rendered form, then posts its rendered correction while every save of
+    /// it fails on disk, so the correction stays pending.</summary>
+    private static async Task StopACorrectionOnAFullDisk(AppFactory app, DataService data, Dictionary<string, string> cookies)
     {
-        using var app = new AppFactory();
-        var data = app.Services.GetRequiredService<DataService>();
-        var cookies = new Dictionary<string, string>();
         var add = RenderedForm.Fields((await app.RunPage("/Business", cookies: cookies)).Body, "handler=SaveAsset\"");
         (add["AssetEdit.Description"], add["AssetEdit.Cost"], add["AssetEdit.AcquiredDate"], add["AssetEdit.BusinessUsePct"]) = ("Studio camera", "4000", "2026-02-10", "100");
         await app.RunPage("/Business", "?scYear=2026&handler=SaveAsset", cookies, new FormUrlEncodedContent(add));
@@ -48,6 +44,17 @@ public class BusinessCorrectionsTests
         (correction["RecordEdit.Values[Cost]"], correction["RecordEdit.Reason"], correction["recordAction"]) = ("4200", "Shipping was left out", "save");
         data.BusinessCorrectionCheckpoint = _ => throw new IOException("The disk is full.");
         await app.RunPage("/Business", "?handler=CorrectBusinessRecord&scYear=2026", cookies, new FormUrlEncodedContent(correction));
+    }
+
+    /// <summary>A correction whose save keeps failing on disk stays pending; its set-aside form, posted as rendered
+    /// with "set aside" typed in lower case, shows the records page with what to type and keeps the correction.</summary>
+    [Fact]
+    public async Task AMistypedSetAsideShowsItsMessageAndKeepsTheCorrection()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        var cookies = new Dictionary<string, string>();
+        await StopACorrectionOnAFullDisk(app, data, cookies);
 
         var pending = (await app.RunPage("/Business", "?records=asset&scYear=2026", cookies)).Body;
         var setAside = RenderedForm.Fields(pending, "handler=SetAsideCorrection");
@@ -67,15 +74,7 @@ public class BusinessCorrectionsTests
         using var app = new AppFactory();
         var data = app.Services.GetRequiredService<DataService>();
         var cookies = new Dictionary<string, string>();
-        var add = RenderedForm.Fields((await app.RunPage("/Business", cookies: cookies)).Body, "handler=SaveAsset\"");
-        (add["AssetEdit.Description"], add["AssetEdit.Cost"], add["AssetEdit.AcquiredDate"], add["AssetEdit.BusinessUsePct"]) = ("Studio camera", "4000", "2026-02-10", "100");
-        await app.RunPage("/Business", "?scYear=2026&handler=SaveAsset", cookies, new FormUrlEncodedContent(add));
-        var records = (await app.RunPage("/Business", "?records=asset&scYear=2026", cookies)).Body;
-        string edit = WebUtility.HtmlDecode(Regex.Match(records, "href=\"/Business(\\?records=asset&amp;record=0[^\"]*)\"").Groups[1].Value);
-        var correction = RenderedForm.Fields((await app.RunPage("/Business", edit, cookies)).Body, "handler=CorrectBusinessRecord");
-        (correction["RecordEdit.Values[Cost]"], correction["RecordEdit.Reason"], correction["recordAction"]) = ("4200", "Shipping was left out", "save");
-        data.BusinessCorrectionCheckpoint = _ => throw new IOException("The disk is full.");
-        await app.RunPage("/Business", "?handler=CorrectBusinessRecord&scYear=2026", cookies, new FormUrlEncodedContent(correction));
+        await StopACorrectionOnAFullDisk(app, data, cookies);
 
         var stopped = (await app.RunPage("/Business", "?scYear=2026", cookies)).Body;
         Assert.Contains("A saved business correction needs attention before these records can be shown. The disk is full.", stopped);
