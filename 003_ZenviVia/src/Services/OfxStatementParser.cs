@@ -54,6 +54,12 @@ public static class OfxStatementParser
         if (text.IndexOf("<OFX>", StringComparison.OrdinalIgnoreCase) < 0)
             throw new OfxStatementParseException("That file isn't an OFX or QFX statement. Download the statement again from your bank as OFX, QFX or CSV.");
 
+        // The import binds one file to one account, so a file holding several accounts' statements is refused
+        // rather than read as the first account's.
+        if (Regex.Matches(text, @"<(?:BANK|CC)ACCTFROM>.*?<ACCTID>\s*([^<\r\n]*)", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
+                .Select(m => m.Groups[1].Value.Trim()).Distinct().Count() > 1)
+            throw new OfxStatementParseException("This file holds statements for more than one account. Download each account's statement from your bank as its own file.");
+
         bool creditCard = text.IndexOf("<CCACCTFROM>", StringComparison.OrdinalIgnoreCase) >= 0;
         string bankId = Tag(text, "BANKID");
         string accountId = Tag(text, "ACCTID");

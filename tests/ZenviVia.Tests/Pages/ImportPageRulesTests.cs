@@ -248,6 +248,76 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal([-45.67m, 2500.00m, -120.00m, -60.00m], data.LoadLedgerTransactions().OrderBy(t => t.Date).Select(t => t.Amount));
     }
 
+    /// <summary>An OFX file of the given statements, as a bank writes it.</summary>
+    private static string Ofx(params string[] statements) => "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><SIGNONMSGSRSV1><SONRS><FI><ORG>Test Bank<FID>1001</FI></SONRS></SIGNONMSGSRSV1><BANKMSGSRSV1>"
+        + string.Concat(statements) + "</BANKMSGSRSV1></OFX>\n";
+
+    /// <summary>One account's statement holding one transaction of the given amount.</summary>
+    private static string Statement(string accountId, string type, string amount) => "<STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>121000248"
+        + $"<ACCTID>{accountId}<ACCTTYPE>{type}</BANKACCTFROM><BANKTRANLIST><DTSTART>20260301<DTEND>20260331"
+        + $"<STMTTRN><TRNTYPE>OTHER<DTPOSTED>20260315<TRNAMT>{amount}<FITID>{accountId}-1<NAME>Statement row</STMTTRN></BANKTRANLIST></STMTRS></STMTTRNRS>";
+
+    /// <summary>Behind the gate: checking.ofx (ending 4321) and savings.ofx (ending 5555) posted from the rendered Upload
+    /// Batch form, each identity given its account in the rendered Save Batch Destinations form; each file, opened from
+    /// the batch, previewed with its source account confirmed and committed, lands in its own account.</summary>
+    [Fact]
+    public async Task ABatchOfTwoAccountsOfxFilesLandsInTheDestinationsSavedFromTheForm()
+    {
+        using var fresh = new AppFactory();
+        var data = fresh.Services.GetRequiredService<DataService>();
+        var ids = new Dictionary<string, int>
+        {
+            ["checking"] = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "4321", ""),
+            ["savings"] = data.CreateAccount("Joint Savings", "Savings", "Savings", "Test Bank", "Joint", "5555", ""),
+        };
+        var cookies = new Dictionary<string, string>();
+        var upload = new MultipartFormDataContent();
+        foreach (var (name, value) in RenderedForm.Fields((await fresh.RunPage("/Import", cookies: cookies)).Body, "handler=UploadBatch\"")) upload.Add(new StringContent(value), name);
+        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("87654321", "CHECKING", "-45.67")))), "files", "checking.ofx");
+        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("11115555", "SAVINGS", "3.21")))), "files", "savings.ofx");
+        var (_, _, location) = await fresh.RunPage("/Import", "?handler=UploadBatch", cookies, upload);
+        var batch = (await fresh.RunPage("/Import", location![location.IndexOf('?')..], cookies)).Body;
+
+        // Each row's account is the one its label ("checking ending 4321") names.
+        var destinations = new List<KeyValuePair<string, string>>();
+        string kind = "";
+        foreach (var (name, value) in RenderedForm.Pairs(batch, "handler=SaveBatchDestinations\""))
+        {
+            if (name == "sourceAccountRefs") kind = Regex.Match(batch, $"value=\"{value}\" />\\s*<label>(\\w+)").Groups[1].Value;
+            destinations.Add(new(name, name == "destinationAccountIds" ? ids[kind].ToString() : value));
+        }
+        (_, _, location) = await fresh.RunPage("/Import", "?handler=SaveBatchDestinations", cookies, new FormUrlEncodedContent(destinations));
+        batch = (await fresh.RunPage("/Import", location![location.IndexOf('?')..], cookies)).Body;
+        foreach (Match file in Regex.Matches(batch, "href=\"(\\?staging=[^\"]+)\""))
+        {
+            var preview = RenderedForm.Fields((await fresh.RunPage("/Import", WebUtility.HtmlDecode(file.Groups[1].Value), cookies)).Body, "handler=Preview\"");
+            preview["confirmSourceAccount"] = "true";
+            var (_, previewed, _) = await fresh.RunPage("/Import", "?handler=Preview", cookies, new FormUrlEncodedContent(preview));
+            await fresh.RunPage("/Import", "?handler=CommitReviewPackage", cookies, new FormUrlEncodedContent(RenderedForm.Fields(previewed, "handler=CommitReviewPackage\"")));
+        }
+
+        Assert.Equal([(ids["checking"], -45.67m), (ids["savings"], 3.21m)], data.LoadLedgerTransactions().OrderBy(t => t.Amount).Select(t => (t.AccountId, t.Amount)));
+    }
+
+    /// <summary>Behind the gate: one OFX file holding a checking statement (ending 4321) and a savings one (ending 5555),
+    /// posted from the rendered upload form, is refused: nothing is staged, and no row lands in either account.</summary>
+    [Fact]
+    public async Task AnOfxFileHoldingTwoAccountsStatementsIsRefused()
+    {
+        using var fresh = new AppFactory();
+        var data = fresh.Services.GetRequiredService<DataService>();
+        data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "4321", "");
+        var cookies = new Dictionary<string, string>();
+        var upload = new MultipartFormDataContent();
+        foreach (var (name, value) in RenderedForm.Fields((await fresh.RunPage("/Import", cookies: cookies)).Body, "handler=Upload\"")) upload.Add(new StringContent(value), name);
+        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("87654321", "CHECKING", "-45.67"), Statement("11115555", "SAVINGS", "3.21")))), "file", "household.ofx");
+        var (_, _, location) = await fresh.RunPage("/Import", "?handler=Upload", cookies, upload);
+
+        Assert.DoesNotContain("staging=", location);
+        Assert.Contains("more than one account", (await fresh.RunPage("/Import", cookies: cookies)).Body);
+        Assert.Empty(data.LoadLedgerTransactions());
+    }
+
     /// <summary>Behind the gate: Coffee -4.50 on 4/3 typed into /Transactions' rendered form, then april.csv holding
     /// COFFEE SHOP -4.50 on 4/3 and a +1,500 paycheck: with Skip chosen for the possible overlap on the rendered
     /// review, the file is brought in without the coffee row.</summary>
