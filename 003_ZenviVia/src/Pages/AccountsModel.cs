@@ -186,15 +186,16 @@ public class AccountsModel : PageModel
         // Card update is offered only outside partner scope, only when some reconciliation
         // component advises a regular close, and only when the Monthly Close form can represent
         // every card, balance transfer and account identity.
+        bool closeFormCanSubmit = MonthlyCloseCardUpdateCapability.CanSubmit(cardsSummary.Cards,
+            _data.ReadCsv("balance-transfers.csv"), Summary, accounts);
         bool canSubmitCloseCards =
             !_data.IsRequestScopedToPartner &&
             BalanceOverview.CardReconciliation.Components.Any(c =>
                 c.Tokens.Contains(ZenviVia.Services.CardAdviceToken.RegularClose)) &&
-            MonthlyCloseCardUpdateCapability.CanSubmit(cardsSummary.Cards,
-                _data.ReadCsv("balance-transfers.csv"), Summary, accounts);
+            closeFormCanSubmit;
         // The limitation text appears only when the submit check is the reason for refusing. In
         // partner scope it stays null, because nothing can be submitted there anyway.
-        string? updateLimitation = !_data.IsRequestScopedToPartner && !canSubmitCloseCards
+        string? updateLimitation = !_data.IsRequestScopedToPartner && !closeFormCanSubmit
             ? "Monthly Close saves all card and account rows together. Some recorded identities cannot be submitted by its current form, so a card balance update cannot be offered here."
             : null;
         // Only card rows with tracker rows get guidance. ToDictionary throws if two such rows

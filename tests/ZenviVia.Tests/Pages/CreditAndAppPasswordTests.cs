@@ -4,7 +4,7 @@ using ZenviVia.Services;
 
 namespace ZenviVia.Tests.Pages;
 
-/// <summary>Credit utilization from the card tracker, and the app password set from /License.</summary>
+/// <summary>Credit utilization and /Accounts' card guidance from the card tracker, and the app password set from /License.</summary>
 public class CreditAndAppPasswordTests
 {
     /// <summary>Behind the gate: a tracked card's utilization is its balance over its limit, and closing an
@@ -28,6 +28,22 @@ public class CreditAndAppPasswordTests
         var card = Assert.Single(health.CardUtils);
         Assert.Equal((true, 25.0m, true, 25.0m), (card.UtilizationAvailable, card.Pct, health.UtilizationAvailable, health.OverallUtilizationPct));
         Assert.Contains("25.0%", (await app.RunPage("/CreditHealth", cookies: cookies)).Body);
+    }
+
+    /// <summary>Behind the gate: a tracked card not due a regular close, whose rows Monthly Close can submit, has its
+    /// /Accounts guidance row with no update limitation.</summary>
+    [Fact]
+    public async Task ACardNotDueARegularCloseWithSubmittableRowsShowsNoLimitation()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        File.WriteAllText(Path.Combine(data.DataFolder, "credit-card-tracker.csv"),
+            "Card Name,Owner,Last 4,Current Balance,Credit Limit\nTravel Rewards,Joint,1111,2500,10000\n");
+        int card = data.CreateAccount("Travel Rewards", "Credit Card", "", "Test Bank", "Joint", "1111", "");
+
+        var body = (await app.RunPage("/Accounts")).Body;
+
+        Assert.Contains($"<tr><td>{card}</td><td>Travel Rewards</td><td>False</td><td>False</td><td></td></tr>", body);
     }
 
     /// <summary>Behind the gate: the app password typed into /License's rendered form is set, and after a restart
