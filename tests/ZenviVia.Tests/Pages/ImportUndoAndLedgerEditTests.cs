@@ -64,6 +64,28 @@ public class ImportUndoAndLedgerEditTests
         Assert.Equal((-360.00m, "vacation", true), (row.Amount, row.Tags, row.ExcludedFromBudget));
     }
 
+    /// <summary>A row's amount changed from /Transactions' filled Edit form is put back from the Undo form the page then
+    /// renders.</summary>
+    [Fact]
+    public async Task AnEditOnTransactionsIsUndoneFromTheUndoForm()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        data.AppendLedgerTransactions([new LedgerTransaction { Date = new DateTime(2026, 3, 5), AccountId = accountId, Amount = -42.10m, Payee = "Corner Grocery" }]);
+        int id = Assert.Single(data.LoadLedgerTransactions()).TransactionId;
+        var cookies = new Dictionary<string, string>();
+        var edit = RenderedForm.Fields((await app.RunPage("/Transactions", $"?edit={id}", cookies)).Body, "handler=SaveTransaction\"");
+        edit["Edit.Amount"] = "-24.10";
+        await app.RunPage("/Transactions", "?handler=SaveTransaction", cookies, new FormUrlEncodedContent(edit));
+        Assert.Equal(-24.10m, Assert.Single(data.LoadLedgerTransactions()).Amount);
+
+        var undo = RenderedForm.Fields((await app.RunPage("/Transactions", cookies: cookies)).Body, "handler=UndoTransaction\"");
+        await app.RunPage("/Transactions", "?handler=UndoTransaction", cookies, new FormUrlEncodedContent(undo));
+
+        Assert.Equal(-42.10m, Assert.Single(data.LoadLedgerTransactions()).Amount);
+    }
+
     /// <summary>A savings account added from /Accounts' form, opened from its row and saved with a new balance and
     /// date typed, keeps the savings type its form selects, so it stays in Liquid Total.</summary>
     [Fact]
