@@ -2,6 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using ZenviVia.Core;
 using ZenviVia.Services;
 
@@ -129,6 +130,27 @@ public class MobileSyncTests
         Assert.True(desktop.Workflow.Devices.Single(d => d.DeviceId == revoked.DeviceId).IsRevoked);
         Assert.Equal(2, desktop.Workflow.Devices.Single(d => d.DeviceId == kept.DeviceId).RotationEpoch);
         Assert.Contains($"/api/sync/v1/household/hh_1/device/{revoked.DeviceId}/revoke", desktop.Relay.Store.Keys);
+    }
+
+    /// <summary>Behind the gate, on /MobileSync: a pairing started from its form is listed, and its Active Pairings
+    /// row's Cancel Pairing form, posted as rendered, stops it.</summary>
+    [Fact]
+    public async Task APairingStartedAndCancelledFromTheMobileSyncPageIsGone()
+    {
+        using var plain = DataProtector.SimulateNoBackendForTests();
+        using var app = new AppFactory { TestServices = s => s.AddSingleton(new MobileSyncOptions { Enabled = true, RelayBaseUrl = "https://relay.test" })
+            .AddSingleton<IMobileSyncActivationContext>(new Activation()).AddSingleton(new RelayClient(new HttpClient(new MemoryRelay()), "https://relay.test")) };
+        var workflow = app.Services.GetRequiredService<MobileSyncWorkflow>();
+        var cookies = new Dictionary<string, string>();
+        var start = RenderedForm.Fields((await app.RunPage("/MobileSync", cookies: cookies)).Body, "handler=StartPairing\"");
+        await app.RunPage("/MobileSync", "?handler=StartPairing", cookies, new FormUrlEncodedContent(start));
+        Assert.Single(workflow.ActivePairings);
+
+        var cancel = RenderedForm.Fields((await app.RunPage("/MobileSync", cookies: cookies)).Body, "handler=CancelPairing\"");
+        await app.RunPage("/MobileSync", "?handler=CancelPairing", cookies, new FormUrlEncodedContent(cancel));
+
+        Assert.Empty(workflow.ActivePairings);
+        Assert.Contains("<dt>Flash</dt><dd>Pairing stopped.</dd>", (await app.RunPage("/MobileSync", cookies: cookies)).Body);
     }
 
     [Fact]
