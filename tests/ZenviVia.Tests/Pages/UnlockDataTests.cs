@@ -70,4 +70,25 @@ public class UnlockDataTests
         Assert.True(folder.HoldsEncryptionInformation);
         Assert.True(File.Exists(Path.Combine(folder.FullPath, "accounts.csv")));
     }
+
+    /// <summary>Data set aside from /UnlockData is reopened from its Set Aside Folders row on /DataSecurity, its box
+    /// ticked: the sealed data is back in the data folder, to be unlocked, and the folder is no longer listed.</summary>
+    [Fact]
+    public async Task SetAsideDataReopenedFromItsRowIsBack()
+    {
+        using var app = LockedApp();
+        var data = app.Services.GetRequiredService<DataService>();
+        await Post(app.NoRedirectClient(), "SetAside", ("acknowledgment", "SET ASIDE"));
+        string folder = Assert.Single(data.ListSetAsideData()).Name;
+        var cookies = new Dictionary<string, string>();
+
+        var reopen = RenderedForm.Fields((await app.RunPage("/DataSecurity", cookies: cookies)).Body, "handler=Reopen\"");
+        reopen["confirmReopen"] = "true";
+        var (_, _, location) = await app.RunPage("/DataSecurity", "?handler=Reopen", cookies, new FormUrlEncodedContent(reopen));
+
+        Assert.Equal("/UnlockData", location);
+        Assert.True(data.EncryptionLocked);
+        Assert.True(File.Exists(Path.Combine(app.DataFolder, "accounts.csv")));
+        Assert.DoesNotContain(data.ListSetAsideData(), f => f.Name == folder);
+    }
 }
