@@ -32,7 +32,7 @@ public class ActivationGateMiddleware
         _next = next;
     }
 
-    public async Task InvokeAsync(HttpContext ctx, ActivationService activation, ExploreModeService explore)
+    public async Task InvokeAsync(HttpContext ctx, ActivationService activation, ExploreModeService explore, DataService data)
     {
         // The activation flag is read once so the folder sync and the pass-through decision use
         // the same value.
@@ -74,6 +74,14 @@ public class ActivationGateMiddleware
         // Take Your Data hands back what was put in. It is not a money read, so it
         // serves unactivated.
         if (GateRecoveryPaths.IsTakeYourDataAccess(ctx.Request))
+        {
+            await _next(ctx);
+            return;
+        }
+
+        // The data gates send every page, Take Your Data's included, to the page of their hold; it
+        // stays open while that hold is up.
+        if (GateRecoveryPaths.IsDataHoldAccess(ctx.Request, data))
         {
             await _next(ctx);
             return;

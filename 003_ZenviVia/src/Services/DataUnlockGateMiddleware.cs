@@ -20,11 +20,12 @@ public class DataUnlockGateMiddleware
         "/css/", "/js/", "/lib/"
     }).ToArray();
 
-    /// <summary>Icons and the gate's recovery pages stay reachable.</summary>
+    /// <summary>Icons and the gate's recovery pages stay reachable. /RecoverAccounts is this gate's
+    /// landing only while recovery is ready; locked data and a pending migration have pages of their own.</summary>
     private static readonly string[] AllowedExactPaths = new[]
     {
         "/favicon.ico", "/favicon.svg", "/apple-touch-icon.png"
-    }.Concat(GateRecoveryPaths.ExactPaths).ToArray();
+    }.Concat(GateRecoveryPaths.ExactPaths).Where(p => p != "/RecoverAccounts").ToArray();
 
     private readonly RequestDelegate _next;
 
@@ -156,8 +157,9 @@ public class DataUnlockGateMiddleware
             }
         }
         // Allow-listed paths pass here, including /UnlockData, which was excluded only from the
-        // re-check decision above.
-        if (IsAllowed(gatePath)) { await _next(ctx); return; }
+        // re-check decision above, and /RecoverAccounts when recovery is ready, as this gate sends there.
+        if (IsAllowed(gatePath) || (recoveryReady && string.Equals(gatePath, "/RecoverAccounts", StringComparison.OrdinalIgnoreCase)))
+        { await _next(ctx); return; }
         if (!setAsideUnfinished && data.EncryptionLocked
             && (GateRecoveryPaths.IsLockedDataRestoreAccess(ctx.Request)
                 || (recoveryReady && GateRecoveryPaths.IsLedgerRestoreAccess(ctx.Request))))

@@ -4,9 +4,9 @@ namespace ZenviVia.Services;
 
 /// <summary>
 /// The pages every gate must let through so that no gate can send the user somewhere another gate
-/// refuses: each gate's own landing page (/Activate, /Accept, /Unlock, /UnlockData) and the error
-/// page. The narrower recovery exits are tested per request by the Is...Access methods, each gate
-/// deciding when they apply.
+/// refuses: each gate's own landing page (/Activate, /Accept, /Unlock, /UnlockData, /RecoverMigration,
+/// /RecoverAccounts) and the error page. The narrower recovery exits are tested per request by the
+/// Is...Access methods, each gate deciding when they apply.
 /// </summary>
 public static class GateRecoveryPaths
 {
@@ -14,7 +14,7 @@ public static class GateRecoveryPaths
     public static readonly string[] Prefixes = ["/Error"];
 
     /// <summary>Matched whole, case-insensitively.</summary>
-    public static readonly string[] ExactPaths = ["/Activate", "/Accept", "/Unlock", "/UnlockData"];
+    public static readonly string[] ExactPaths = ["/Activate", "/Accept", "/Unlock", "/UnlockData", "/RecoverMigration", "/RecoverAccounts"];
 
     /// <summary>Reading the sealed vault (its page, unlocking it and confirming the survivor sheet): what a survivor needs without a licence.</summary>
     public static bool IsVaultSurvivorAccess(HttpRequest request)
@@ -27,6 +27,13 @@ public static class GateRecoveryPaths
     /// <summary>The unfinished keyed-restore page and its exits.</summary>
     public static bool IsKeyedRestoreRecoveryAccess(HttpRequest request)
         => IsPage(request, "/RestoreIncomplete");
+
+    /// <summary>The page of a hold the data gates send every page to, while that hold is up: /RestoreIncomplete for an
+    /// unfinished keyed restore, /DataSecurity for a pending encryption migration.</summary>
+    public static bool IsDataHoldAccess(HttpRequest request, DataService data)
+        => (IsKeyedRestoreRecoveryAccess(request) && BackupService.HasUnfinishedKeyedRestoreIn(data.DataFolder))
+            || (IsPage(request, "/DataSecurity") && data.EncryptionMigrationPending
+                && !data.HasAccountSourceRestoreIncompleteMarker && !data.EncryptionKeyIsSessionOnly);
 
     /// <summary>A restore of the ledger from a backup: the Backup page's restores and Unlock Data's recovery restore.</summary>
     public static bool IsLedgerRestoreAccess(HttpRequest request)

@@ -61,6 +61,51 @@ public class HomeAndDataSafetyPagesTests(AppFactory app) : IClassFixture<AppFact
         Assert.Equal(to, response.Headers.Location?.OriginalString);
     }
 
+    /// <summary>An unactivated user's first request, its redirects followed, ends on the hold's own page, opened: a
+    /// held migration (its record unreadable) from the home page, again with an app password set, and an interrupted
+    /// account merge from Take Your Data, which the activation gate lets through.</summary>
+    [Fact]
+    public async Task AHoldsOwnPageOpensForAnUnactivatedUser()
+    {
+        using var held = new AppFactory();
+        Directory.CreateDirectory(held.DataFolder);
+        File.WriteAllText(Path.Combine(held.DataFolder, "schema-v1-migration.json"), "not a record");
+        Assert.Equal("/RecoverMigration", await Landing(held.NoRedirectClient(), "/"));
+        var cookies = new Dictionary<string, string>();
+        var setup = RenderedForm.Fields((await held.RunPage("/License", cookies: cookies)).Body, "action=\"/Unlock?handler=Setup\"");
+        (setup["password"], setup["confirm"]) = ("correct horse", "correct horse");
+        await held.RunPage("/Unlock", "?handler=Setup", cookies, new FormUrlEncodedContent(setup));
+        using var locked = held.WithWebHostBuilder(_ => { });
+        Assert.True(locked.Services.GetRequiredService<LockService>() is { IsConfigured: true, IsLocked: true });
+        Assert.Equal("/RecoverMigration", await Landing(locked.CreateClient(new() { AllowAutoRedirect = false }), "/"));
+
+        using var merge = new AppFactory();
+        Directory.CreateDirectory(merge.DataFolder);
+        File.WriteAllText(Path.Combine(merge.DataFolder, "account-source-restore-incomplete.json"), "{\"reason\":\"A merge was interrupted.\"}");
+        var client = merge.NoRedirectClient();
+        var accept = RenderedForm.Fields(await client.GetStringAsync("/Accept"), "AgreedToAll");
+        accept["AgreedToAll"] = "true";
+        await client.PostAsync("/Accept", new FormUrlEncodedContent(accept));
+        Assert.Equal("/RecoverAccounts", await Landing(client, "/TakeYourData"));
+    }
+
+    /// <summary>Follows the redirects from <paramref name="path"/> as a browser does, failing on a loop; returns the
+    /// page they end on, which must open.</summary>
+    private static async Task<string> Landing(HttpClient client, string path)
+    {
+        var seen = new List<string>();
+        var response = await client.GetAsync(path);
+        while (response.Headers.Location is { } next)
+        {
+            seen.Add(path);
+            path = next.OriginalString;
+            Assert.DoesNotContain(path, seen);
+            response = await client.GetAsync(path);
+        }
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return path;
+    }
+
     /// <summary>Behind the gate, on a new data folder: the home page's "Needs transaction history" signal snoozed from
     /// its rendered form stays hidden on the home page after /Actions is opened.</summary>
     [Fact]
