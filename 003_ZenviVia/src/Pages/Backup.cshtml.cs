@@ -398,11 +398,14 @@ public partial class BackupModel : BrimeMexPageModel
         return ReportRestoreOutcome(_backupService.CleanRestoreFrom(fileName, backupPassphrase, acknowledged));
     }
 
-    /// <summary>The sentence a restore receipt adds when the backup's own passphrase opened the restored data; empty otherwise.</summary>
-    public static string BackupPassphraseUnlockSentence(bool unlockedWithBackupPassphrase) =>
-        unlockedWithBackupPassphrase
-            ? " The restored data is unlocked with the passphrase you entered, which is its passphrase from now on."
-            : "";
+    /// <summary>The sentence a restore receipt adds on what the passphrase typed for the backup did; empty when none was tried.</summary>
+    public static string BackupPassphraseUnlockSentence(bool? unlockedWithBackupPassphrase) =>
+        unlockedWithBackupPassphrase switch
+        {
+            true => " The restored data is unlocked with the passphrase you entered, which is its passphrase from now on.",
+            false => " The passphrase you entered did not unlock the restored data; unlock it with that backup's passphrase when BrimeMex asks for it.",
+            null => "",
+        };
 
     /// <summary>The warning about links the newest marked backup left out; on this page the list names each one.</summary>
     public static string LinksLeftOutWarning(LinksLeftOutNote note, bool onBackupsPage) =>

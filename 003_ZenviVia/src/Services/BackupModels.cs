@@ -70,8 +70,8 @@ public sealed class RestoreResult
     public LinksLeftOutRecord SourceLinksLeftOut { get; init; } = LinksLeftOutRecord.NoRecord;
     /// <summary>The files the backup lacks that the user agreed to restore without.</summary>
     public IReadOnlyList<string> OmittedFiles { get; init; } = Array.Empty<string>();
-    /// <summary>The backup's own passphrase opened its data.</summary>
-    public bool UnlockedWithBackupPassphrase { get; init; }
+    /// <summary>Whether the passphrase typed for the backup opened its data; null when none was tried.</summary>
+    public bool? UnlockedWithBackupPassphrase { get; init; }
     /// <summary>False when the restore stopped; <see cref="ErrorMessage"/> says why.</summary>
     public bool Success { get; init; } = true;
     public string ErrorMessage { get; init; } = "";

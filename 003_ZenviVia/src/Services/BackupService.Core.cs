@@ -746,7 +746,7 @@ public partial class BackupService
 
         using var zip = OpenBackupForRestore(path, mode, false, out var marker, out var omitted, heldArchive, acknowledgedOmissions, false);
         var sourceLinksLeftOut = ParseLinksLeftOutComment(zip.Comment);
-        bool unlockedWithPassphrase = false;
+        bool? unlockedWithPassphrase = null;
 
         using var staged = StageCleanRestore(zip, fileName);
         if (staged.UnsafeEntriesBlocked > 0)
@@ -785,7 +785,13 @@ public partial class BackupService
                 DeleteRestoreWitnessRaw();
             if (mode == RestoreMode.Clean && marker is not null && MarkerMode(marker) == DataService.EncMode.Passphrase
                 && !string.IsNullOrEmpty(backupPassphrase))
-                unlockedWithPassphrase = _data.UnlockData(backupPassphrase);
+            {
+                // UnlockData answers true whenever a key is already loaded, so the typed passphrase is
+                // first tried on the backup's own marker.
+                unlockedWithPassphrase = _data.UnwrapBackupDataKey(marker, backupPassphrase, out var typedKey) == BackupDataKeyRefusal.None
+                    && _data.UnlockData(backupPassphrase);
+                typedKey?.Dispose();
+            }
             _log.LogInformation("Restored {File} ({Mode}): {Installed} files, safety backup {Snapshot}",
                 fileName, mode, installed, safetyBackup == "" ? "(none)" : safetyBackup);
             return new RestoreResult

@@ -71,10 +71,10 @@ public class BackupPageTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(before, File.ReadAllText(goals));
     }
 
-    /// <summary>Behind the gate, over data locked with a passphrase: a Clean Restore of its backup, posted as rendered
-    /// with the backup's passphrase typed, says the restored data is unlocked with that passphrase.</summary>
+    /// <summary>Behind the gate, over data locked with a passphrase: a Clean Restore of its backup, posted as rendered,
+    /// says a wrong passphrase typed did not unlock the restored data, and that the backup's passphrase did.</summary>
     [Fact]
-    public async Task CleanRestoreWithTheBackupsPassphraseSaysTheDataIsUnlockedWithIt()
+    public async Task CleanRestoreSaysWhetherTheTypedPassphraseUnlockedTheData()
     {
         using var own = new AppFactory();
         Directory.CreateDirectory(own.DataFolder);
@@ -84,13 +84,15 @@ public class BackupPageTests(AppFactory app) : IClassFixture<AppFactory>
         var (_, page, _) = await own.RunPage("/Backup", "", cookies);
         await own.RunPage("/Backup", "?handler=BackupNow", cookies, new FormUrlEncodedContent(RenderedForm.Fields(page, "handler=BackupNow")));
 
-        (_, page, _) = await own.RunPage("/Backup", "", cookies);
-        var form = RenderedForm.Fields(page, "handler=CleanRestore");
-        form["backupPassphrase"] = "a long household passphrase";
-        form["confirmation"] = "CLEAN RESTORE";
-        await own.RunPage("/Backup", "?handler=CleanRestore", cookies, new FormUrlEncodedContent(form));
-
-        (_, page, _) = await own.RunPage("/Backup", "", cookies);
-        Assert.Contains("The restored data is unlocked with the passphrase you entered", page);
+        async Task<string> CleanRestore(string passphrase)
+        {
+            var form = RenderedForm.Fields((await own.RunPage("/Backup", "", cookies)).Body, "handler=CleanRestore");
+            form["backupPassphrase"] = passphrase;
+            form["confirmation"] = "CLEAN RESTORE";
+            await own.RunPage("/Backup", "?handler=CleanRestore", cookies, new FormUrlEncodedContent(form));
+            return (await own.RunPage("/Backup", "", cookies)).Body;
+        }
+        Assert.Contains("The passphrase you entered did not unlock the restored data", await CleanRestore("not the passphrase"));
+        Assert.Contains("The restored data is unlocked with the passphrase you entered", await CleanRestore("a long household passphrase"));
     }
 }
