@@ -56,7 +56,7 @@ public static class OfxStatementParser
 
         // The import binds one file to one account, so a file holding several accounts' statements is refused
         // rather than read as the first account's.
-        if (Regex.Matches(text, @"<(?:BANK|CC)ACCTFROM>.*?<ACCTID>\s*([^<\r\n]*)", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
+        if (Regex.Matches(text, @"<(?:BANK|CC|INV)ACCTFROM>.*?<ACCTID>\s*([^<\r\n]*)", RegexOptions.Singleline | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)
                 .Select(m => m.Groups[1].Value.Trim()).Distinct().Count() > 1)
             throw new OfxStatementParseException("This file holds statements for more than one account. Download each account's statement from your bank as its own file.");
 
