@@ -584,7 +584,7 @@ public class AccountSourceRecoveryGateMiddleware
     /// <summary>True while the continuity hold holds writes. An unreadable
     /// hold file cannot certify that a restore would own the exit bytes, so the
     /// continuity answer stays fail-closed.</summary>
-    private static bool ContinuityHoldIsUp(DataService data)
+    internal static bool ContinuityHoldIsUp(DataService data)
     {
         // Any exception reads as no hold, which keeps the continuity exit closed.
         try { return data.ReadContinuityHold(null, ContinuityHold.ChromeLeaseWait).HoldsWrites; }

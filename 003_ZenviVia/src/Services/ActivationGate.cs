@@ -32,7 +32,7 @@ public class ActivationGateMiddleware
         _next = next;
     }
 
-    public async Task InvokeAsync(HttpContext ctx, ActivationService activation, ExploreModeService explore, DataService data)
+    public async Task InvokeAsync(HttpContext ctx, ActivationService activation, ExploreModeService explore, DataService data, AccountSourceRecoveryGate accounts)
     {
         // The activation flag is read once so the folder sync and the pass-through decision use
         // the same value.
@@ -80,8 +80,8 @@ public class ActivationGateMiddleware
         }
 
         // The data gates send every page, Take Your Data's included, to the page of their hold; it
-        // stays open while that hold is up.
-        if (GateRecoveryPaths.IsDataHoldAccess(ctx.Request, data))
+        // and the exits it renders stay open while that hold is up.
+        if (GateRecoveryPaths.IsDataHoldAccess(ctx.Request, data, accounts))
         {
             await _next(ctx);
             return;

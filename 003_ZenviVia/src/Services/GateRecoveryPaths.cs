@@ -28,12 +28,18 @@ public static class GateRecoveryPaths
     public static bool IsKeyedRestoreRecoveryAccess(HttpRequest request)
         => IsPage(request, "/RestoreIncomplete");
 
-    /// <summary>The page of a hold the data gates send every page to, while that hold is up: /RestoreIncomplete for an
-    /// unfinished keyed restore, /DataSecurity for a pending encryption migration.</summary>
-    public static bool IsDataHoldAccess(HttpRequest request, DataService data)
+    /// <summary>The page of a hold the data gates send every page to, or an exit a hold page renders, while that hold is
+    /// up: /RestoreIncomplete for an unfinished keyed restore, /DataSecurity for a pending encryption migration,
+    /// /UnlockData's restore page for locked data, and /RecoverAccounts' Set Aside and phone-continuity exits while
+    /// account recovery holds, as the account-recovery gate lets them through.</summary>
+    public static bool IsDataHoldAccess(HttpRequest request, DataService data, AccountSourceRecoveryGate accounts)
         => (IsKeyedRestoreRecoveryAccess(request) && BackupService.HasUnfinishedKeyedRestoreIn(data.DataFolder))
             || (IsPage(request, "/DataSecurity") && data.EncryptionMigrationPending
-                && !data.HasAccountSourceRestoreIncompleteMarker && !data.EncryptionKeyIsSessionOnly);
+                && !data.HasAccountSourceRestoreIncompleteMarker && !data.EncryptionKeyIsSessionOnly)
+            || (IsLockedDataRestoreAccess(request) && data.EncryptionLocked)
+            || (!accounts.AllowsOrdinaryRequests && (IsPage(request, "/SetAsideUnfinishedChange")
+                || (IsContinuityHoldExitAccess(request) && !data.HasAccountSourceRestoreIncompleteMarker
+                    && AccountSourceRecoveryGateMiddleware.ContinuityHoldIsUp(data))));
 
     /// <summary>A restore of the ledger from a backup: the Backup page's restores and Unlock Data's recovery restore.</summary>
     public static bool IsLedgerRestoreAccess(HttpRequest request)

@@ -63,7 +63,8 @@ public class HomeAndDataSafetyPagesTests(AppFactory app) : IClassFixture<AppFact
 
     /// <summary>An unactivated user's first request, its redirects followed, ends on the hold's own page, opened: a
     /// held migration (its record unreadable) from the home page, again with an app password set, and an interrupted
-    /// account merge from Take Your Data, which the activation gate lets through.</summary>
+    /// account merge from Take Your Data, which the activation gate lets through; that page's Set Aside, posted as
+    /// rendered, is served and lifts the hold, while a money page still asks for activation.</summary>
     [Fact]
     public async Task AHoldsOwnPageOpensForAnUnactivatedUser()
     {
@@ -87,6 +88,12 @@ public class HomeAndDataSafetyPagesTests(AppFactory app) : IClassFixture<AppFact
         accept["AgreedToAll"] = "true";
         await client.PostAsync("/Accept", new FormUrlEncodedContent(accept));
         Assert.Equal("/RecoverAccounts", await Landing(client, "/TakeYourData"));
+        Assert.Equal("/Activate", (await client.GetAsync("/Transactions")).Headers.Location?.OriginalString);
+        var setAside = RenderedForm.Fields(await client.GetStringAsync("/RecoverAccounts"), "action=\"/SetAsideUnfinishedChange\"");
+        setAside["confirmation"] = "SET ASIDE";
+        var aside = await client.PostAsync("/SetAsideUnfinishedChange", new FormUrlEncodedContent(setAside));
+        Assert.Equal("/DataHealth#set-aside", aside.Headers.Location?.OriginalString);
+        Assert.True(merge.Services.GetRequiredService<AccountSourceRecoveryGate>().AllowsOrdinaryRequests);
     }
 
     /// <summary>Follows the redirects from <paramref name="path"/> as a browser does, failing on a loop; returns the
