@@ -228,9 +228,6 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         var data = fresh.Services.GetRequiredService<DataService>();
         int accountId = data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "4321", "");
         var cookies = new Dictionary<string, string>();
-        static string Ofx(params string[] rows) => "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><SIGNONMSGSRSV1><SONRS><FI><ORG>Test Bank<FID>1001</FI></SONRS></SIGNONMSGSRSV1>"
-            + "<BANKMSGSRSV1><STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>121000248<ACCTID>87654321<ACCTTYPE>CHECKING</BANKACCTFROM><BANKTRANLIST><DTSTART>20260301<DTEND>20260331"
-            + string.Concat(rows) + "</BANKTRANLIST><LEDGERBAL><BALAMT>1000.00<DTASOF>20260331</LEDGERBAL></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>\n";
         const string electric = "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260320<TRNAMT>-120.00<FITID>A3<NAME>Electric Co</STMTTRN>";
         async Task Import(string fileName, string text)
         {
@@ -240,10 +237,10 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
             await fresh.RunPage("/Import", "?handler=CommitReviewPackage", cookies, new FormUrlEncodedContent(RenderedForm.Fields(previewed, "handler=CommitReviewPackage\"")));
         }
 
-        await Import("march.ofx", Ofx("<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260305<TRNAMT>-45.67<FITID>A1<NAME>Corner Grocery</STMTTRN>",
-            "<STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20260315<TRNAMT>2500.00<FITID>A2<NAME>Payroll</STMTTRN>", electric));
+        await Import("march.ofx", Ofx(Statement("87654321", "CHECKING", "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260305<TRNAMT>-45.67<FITID>A1<NAME>Corner Grocery</STMTTRN>",
+            "<STMTTRN><TRNTYPE>CREDIT<DTPOSTED>20260315<TRNAMT>2500.00<FITID>A2<NAME>Payroll</STMTTRN>", electric)));
         Assert.Equal(3, data.LoadLedgerTransactions().Count);
-        await Import("march-late.ofx", Ofx(electric, "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260328<TRNAMT>-60.00<FITID>A4<NAME>Water Co</STMTTRN>"));
+        await Import("march-late.ofx", Ofx(Statement("87654321", "CHECKING", electric, "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260328<TRNAMT>-60.00<FITID>A4<NAME>Water Co</STMTTRN>")));
 
         Assert.Equal([-45.67m, 2500.00m, -120.00m, -60.00m], data.LoadLedgerTransactions().OrderBy(t => t.Date).Select(t => t.Amount));
     }
@@ -252,10 +249,13 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
     private static string Ofx(params string[] statements) => "OFXHEADER:100\nDATA:OFXSGML\nVERSION:102\n\n<OFX><SIGNONMSGSRSV1><SONRS><FI><ORG>Test Bank<FID>1001</FI></SONRS></SIGNONMSGSRSV1><BANKMSGSRSV1>"
         + string.Concat(statements) + "</BANKMSGSRSV1></OFX>\n";
 
-    /// <summary>One account's statement holding one transaction of the given amount.</summary>
-    private static string Statement(string accountId, string type, string amount) => "<STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>121000248"
+    /// <summary>One account's statement holding the given transactions, with its ledger balance.</summary>
+    private static string Statement(string accountId, string type, params string[] rows) => "<STMTTRNRS><STMTRS><CURDEF>USD<BANKACCTFROM><BANKID>121000248"
         + $"<ACCTID>{accountId}<ACCTTYPE>{type}</BANKACCTFROM><BANKTRANLIST><DTSTART>20260301<DTEND>20260331"
-        + $"<STMTTRN><TRNTYPE>OTHER<DTPOSTED>20260315<TRNAMT>{amount}<FITID>{accountId}-1<NAME>Statement row</STMTTRN></BANKTRANLIST></STMTRS></STMTTRNRS>";
+        + string.Concat(rows) + "</BANKTRANLIST><LEDGERBAL><BALAMT>1000.00<DTASOF>20260331</LEDGERBAL></STMTRS></STMTTRNRS>";
+
+    /// <summary>One transaction of the given amount on 3/15.</summary>
+    private static string Row(string fitId, string amount) => $"<STMTTRN><TRNTYPE>OTHER<DTPOSTED>20260315<TRNAMT>{amount}<FITID>{fitId}<NAME>Statement row</STMTTRN>";
 
     /// <summary>Behind the gate: checking.ofx (ending 4321) and savings.ofx (ending 5555) posted from the rendered Upload
     /// Batch form, each identity given its account in the rendered Save Batch Destinations form; each file, opened from
@@ -273,8 +273,8 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         var cookies = new Dictionary<string, string>();
         var upload = new MultipartFormDataContent();
         foreach (var (name, value) in RenderedForm.Fields((await fresh.RunPage("/Import", cookies: cookies)).Body, "handler=UploadBatch\"")) upload.Add(new StringContent(value), name);
-        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("87654321", "CHECKING", "-45.67")))), "files", "checking.ofx");
-        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("11115555", "SAVINGS", "3.21")))), "files", "savings.ofx");
+        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("87654321", "CHECKING", Row("C1", "-45.67"))))), "files", "checking.ofx");
+        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("11115555", "SAVINGS", Row("S1", "3.21"))))), "files", "savings.ofx");
         var (_, _, location) = await fresh.RunPage("/Import", "?handler=UploadBatch", cookies, upload);
         var batch = (await fresh.RunPage("/Import", location![location.IndexOf('?')..], cookies)).Body;
 
@@ -310,7 +310,7 @@ public class ImportPageRulesTests(AppFactory app) : IClassFixture<AppFactory>
         var cookies = new Dictionary<string, string>();
         var upload = new MultipartFormDataContent();
         foreach (var (name, value) in RenderedForm.Fields((await fresh.RunPage("/Import", cookies: cookies)).Body, "handler=Upload\"")) upload.Add(new StringContent(value), name);
-        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("87654321", "CHECKING", "-45.67"), Statement("11115555", "SAVINGS", "3.21")))), "file", "household.ofx");
+        upload.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(Ofx(Statement("87654321", "CHECKING", Row("C1", "-45.67")), Statement("11115555", "SAVINGS", Row("S1", "3.21"))))), "file", "household.ofx");
         var (_, _, location) = await fresh.RunPage("/Import", "?handler=Upload", cookies, upload);
 
         Assert.DoesNotContain("staging=", location);
