@@ -53,7 +53,7 @@ public static class GateRecoveryPaths
     /// <summary>The phone-continuity page and the handlers that lift its hold.</summary>
     public static bool IsContinuityHoldExitAccess(HttpRequest request)
         => IsPage(request, "/PhoneContinuity")
-            && (IsRead(request) || IsPostTo(request, "Recover", "SetAsideDecision", "SetAsideInbox", "SetAsideUnpaired"));
+            && (IsRead(request) || IsPostTo(request, "SetAsideDecision", "RecordAccepted", "SetAsideInbox"));
 
     private static bool IsPage(HttpRequest request, string page)
         => string.Equals((request.Path.Value ?? "/").TrimEnd('/'), page, StringComparison.OrdinalIgnoreCase);

@@ -165,6 +165,59 @@ public class RenderedFormsTests
         var data = app.Services.GetRequiredService<DataService>();
         data.EnableEncryption(usePassphrase: false);
         int accountId = data.CreateAccount("Joint Checking", "Liquid", "Checking", "Bank", "Joint", "4821", "");
+        var cookies = new Dictionary<string, string>();
+        string location = await ImportASealedBalance(app, accountId, cookies);
+
+        var (_, page, _) = await app.RunPage("/PhoneContinuity", location[location.IndexOf('?')..], cookies);
+        var (_, accepted, _) = await app.RunPage("/PhoneContinuity", "?handler=Accept", cookies,
+            new FormUrlEncodedContent(RenderedForm.Fields(page, "handler=Accept\"")));
+        Assert.Contains("The reviewed balance was accepted on this desktop.", accepted);
+        var balance = Assert.Single(data.LoadAccountBalances());
+        Assert.Equal((accountId, new DateTime(2026, 3, 31), 1234.56m), (balance.AccountId, balance.AsOfDate, balance.Balance));
+    }
+
+    /// <summary>An account merge stopped after its intent was written, then a phone balance's Accept posted as rendered
+    /// stopped after the balance was saved. Started again, the merge waits on the phone hold; Record Accepted, posted
+    /// from /PhoneContinuity's rendered form through the gates by an unactivated user, records the decision as
+    /// accepted and lifts the hold.</summary>
+    [Fact]
+    public async Task ASavedBalanceHeldByAnUnfinishedMergeIsRecordedAsAcceptedThroughTheGates()
+    {
+        using var app = new AppFactory { TestServices = s => s.AddSingleton<IMobileSyncActivationContext>(new Household()).AddSingleton<IDataKeyProtector>(new KeyStore()) };
+        var data = app.Services.GetRequiredService<DataService>();
+        data.EnableEncryption(usePassphrase: false);
+        int accountId = data.CreateAccount("Joint Checking", "Liquid", "Checking", "Bank", "Joint", "4821", "");
+        int oldId = data.CreateAccount("Old Checking", "Liquid", "Checking", "Bank", "Joint", "1357", "");
+        var cookies = new Dictionary<string, string>();
+        string location = await ImportASealedBalance(app, accountId, cookies);
+        data.AccountSourceMutationCheckpoint = step => { if (step == "after-intent-write") throw new IOException("stopped"); };
+        string plan = data.PreviewCanonicalAccountMerge(oldId, accountId, "USD", "v1").PlanHash;
+        Assert.Throws<IOException>(() => data.ApplyCanonicalAccountMerge(oldId, accountId, "USD", "v1", plan));
+        bool balanceSaved = false;
+        data.DataFileMutationCheckpoint = (_, file) =>
+        {
+            if (balanceSaved && file == DataService.ContinuityInboxFile) throw new IOException("stopped");
+            balanceSaved |= file == "account_balances.csv";
+        };
+        var (_, page, _) = await app.RunPage("/PhoneContinuity", location[location.IndexOf('?')..], cookies);
+        await app.RunPage("/PhoneContinuity", "?handler=Accept", cookies, new FormUrlEncodedContent(RenderedForm.Fields(page, "handler=Accept\"")));
+
+        using var restarted = app.WithWebHostBuilder(_ => { });
+        var client = restarted.CreateClient(new() { AllowAutoRedirect = false });
+        var accept = RenderedForm.Fields(await client.GetStringAsync("/Accept"), "AgreedToAll");
+        accept["AgreedToAll"] = "true";
+        await client.PostAsync("/Accept", new FormUrlEncodedContent(accept));
+        var form = RenderedForm.Fields(await client.GetStringAsync("/PhoneContinuity"), "handler=RecordAccepted\"");
+        var recorded = await client.PostAsync("/PhoneContinuity?handler=RecordAccepted", new FormUrlEncodedContent(form));
+        Assert.Contains("it is now recorded as accepted, and the phone balance hold is cleared", await recorded.Content.ReadAsStringAsync());
+        Assert.Equal(ContinuityHold.None, restarted.Services.GetRequiredService<DataService>().ReadContinuityHold());
+    }
+
+    /// <summary>A phone paired as the app pairs it seals a balance of 1234.56 on 2026-03-31 for the account with
+    /// ContinuityFileV1.Seal, and the file is imported from /PhoneContinuity's upload form as rendered; returns where
+    /// the import sends the user, the balance's review.</summary>
+    private static async Task<string> ImportASealedBalance(AppFactory app, int accountId, Dictionary<string, string> cookies)
+    {
         app.Services.GetRequiredService<MobilePairedDeviceRegistry>().Upsert(new MobilePairedDeviceRecord(
             "hh_1", "phone_1", "Phone", "token", Convert.ToBase64String(new byte[32]), DateTimeOffset.UtcNow, null, "https://relay.test", "vk_1", 1, false));
         var keys = app.Services.GetRequiredService<ProtectedPhoneContinuityKeyCustodian>();
@@ -182,19 +235,12 @@ public class RenderedFormsTests
             DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"), Guid.NewGuid().ToString("D"));
         byte[] file = ContinuityFileV1.Seal(binding, new ContinuityBalanceProposal("balance_proposal_v1", accountId, "2026-03-31", "1234.56"), recipient, phone);
 
-        var cookies = new Dictionary<string, string>();
         var (_, page, _) = await app.RunPage("/PhoneContinuity", cookies: cookies);
         var upload = new MultipartFormDataContent();
         foreach (var (name, value) in RenderedForm.Fields(page, "handler=Import\"")) upload.Add(new StringContent(value), name);
         upload.Add(new ByteArrayContent(file), "PickedFile", binding.HandoffId + ContinuityFileV1.FileExtension);
         var (_, _, location) = await app.RunPage("/PhoneContinuity", "?handler=Import", cookies, upload);
         Assert.Equal($"/PhoneContinuity?handoffId={binding.HandoffId}", location);
-
-        (_, page, _) = await app.RunPage("/PhoneContinuity", location![location.IndexOf('?')..], cookies);
-        var (_, accepted, _) = await app.RunPage("/PhoneContinuity", "?handler=Accept", cookies,
-            new FormUrlEncodedContent(RenderedForm.Fields(page, "handler=Accept\"")));
-        Assert.Contains("The reviewed balance was accepted on this desktop.", accepted);
-        var balance = Assert.Single(data.LoadAccountBalances());
-        Assert.Equal((accountId, new DateTime(2026, 3, 31), 1234.56m), (balance.AccountId, balance.AsOfDate, balance.Balance));
+        return location!;
     }
 }
