@@ -748,13 +748,19 @@ internal static class PdfiumDocumentRenderer
                 }
                 continue;
             }
-            // Besides wrong types, this rejects a 21st page before its boxes are read, and a page
-            // with no own or inherited MediaBox.
+            // Besides wrong types, this rejects a page with no own or inherited MediaBox; a 21st
+            // page is then rejected as over the page limit before its boxes are read.
             if (!string.Equals(type.Data, "Page", StringComparison.Ordinal) ||
-                declaredPageGeometry.Count >= MaxPages ||
                 mediaBox is null)
             {
                 throw InvalidPageContent();
+            }
+            if (declaredPageGeometry.Count >= MaxPages)
+            {
+                throw new WorkerFailure(
+                    WorkerStatus.ResourceLimitExceeded,
+                    $"The PDF exceeded the {MaxPages}-page local renderer limit.",
+                    0);
             }
             // PDFium and PdfPig must describe the same one-to-one page tree;
             // otherwise the native raster could be OCRed with another page's
