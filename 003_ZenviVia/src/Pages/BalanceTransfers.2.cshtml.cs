@@ -219,7 +219,6 @@ public partial class BalanceTransfersModel : PageModel
             .Select(capture => capture.CaptureId).ToHashSet(StringComparer.Ordinal);
         var statementCards = csv.CardsSorted
             .Where(card => card.CardKind == CreditCard.CardKinds.PromoBalanceTransferStatement
-                && confirmedIds.Contains(card.BtDisclosureCaptureId ?? "")
                 && !card.BalanceTransferStatementConverted)
             .ToList();
         if (ContributionCaptureErrorPresenter.Load(Data.Workspace.ContributionCaptureStore.LoadCatalog()) is { Error: null } fixedCatalog)
