@@ -55,12 +55,9 @@ public partial class CardsModel : PageModel
             DateTime baseDate = DateTime.TryParseExact(current, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var exactDate)
                 ? exactDate
                 : DateTime.Today.AddDays(-config.FinalReviewDaysBeforeDeadline);
-            if (!target.Equals("statement", StringComparison.OrdinalIgnoreCase))
-            {
-                // Saved in the same yyyy-MM-dd form the parse above accepts, so the next
-                // adjustment starts from this date.
-                await _data.UpdateCardFieldAsync(cardRow, fieldName, baseDate.AddDays(days).ToString("yyyy-MM-dd"), cancellationToken);
-            }
+            // Saved in the same yyyy-MM-dd form the parse above accepts, so the next
+            // adjustment starts from this date.
+            await _data.UpdateCardFieldAsync(cardRow, fieldName, baseDate.AddDays(days).ToString("yyyy-MM-dd"), cancellationToken);
         }
         // The fragment returns the browser to the edited card's row.
         return Redirect($"/Cards#credit-card-{cardRow}");
