@@ -155,7 +155,7 @@ public class FinancialSitesModel : PageModel
         {
             Form = Sites.FirstOrDefault(s => s.SiteId == editId.Value) ?? new FinancialSite();
         }
-        else if (Form.SiteId == 0)
+        else if (Form is null)
         {
             Form = new FinancialSite();
         }
