@@ -553,10 +553,10 @@ namespace ZenviVia.Pages
                 AccountSubtype = fields.GetValueOrDefault("AccountSubtype", ""),
                 Owner = fields.GetValueOrDefault("Owner", ""),
                 Closed = string.Equals(fields.GetValueOrDefault("Closed"), "true", StringComparison.Ordinal),
-                Balance = decimal.TryParse(balanceFields.GetValueOrDefault("Balance"), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedBalance)
+                Balance = decimal.TryParse(balanceFields?.GetValueOrDefault("Balance"), NumberStyles.Number, CultureInfo.InvariantCulture, out var parsedBalance)
                     ? parsedBalance : null,
                 BalanceAsOf = DateTime.TryParseExact(
-                    balanceFields.GetValueOrDefault("AsOfDate"),
+                    balanceFields?.GetValueOrDefault("AsOfDate"),
                     "yyyy-MM-dd",
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.None,
