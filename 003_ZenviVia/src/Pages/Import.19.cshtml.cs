@@ -238,6 +238,8 @@ public partial class ImportModel : ZenviVia.Pages.BasePortalPage
                     if (resumeValidation.Error is not null || resumeValidation.Context is null)
                         return DuplicateContinuationFailure(resumeValidation.Error ?? "Review session missing",
                             resumeValidation.Context);
+                    if (resumeValidation.Context.LedgerUser != (CurrentUser() ?? "dev"))
+                        return DuplicateContinuationFailure("Review session missing", null);
                     var resumeContext = resumeValidation.Context;
                     var resumed = HistoricalImportService.ResumeDuplicateReview(
                         resumeContext.StagingId, resumeContext.BatchId,
@@ -686,9 +688,8 @@ public partial class ImportModel : ZenviVia.Pages.BasePortalPage
                             Message = $"{setupProcessingError} Setup is still waiting; no account or ledger row was saved."
                         });
 
-                    // The raw FieldMapping is passed here, whereas other commits pass the
-                    // normalized mapping.
-                    var result = commit(AccountId ?? "", ParsedTargetType(), DateFormat ?? "MDY", mode, 0, 0, 0, SaveProfile, FieldMapping);
+                    // The normalized mapping is passed here, as in the other commits.
+                    var result = commit(AccountId ?? "", ParsedTargetType(), DateFormat ?? "MDY", mode, 0, 0, 0, SaveProfile, NormalizeFieldMapping(FieldMapping));
                     if (result == null || !result.Success)
                         return ImportFailure(ActiveImportWorkflow.Historical, Prepend(result, "Import failed after setup/decisions. If a profile was created, it will be reused on retry; no ledger change was saved."));
 
