@@ -156,9 +156,11 @@ public class InsuranceModel : PageModel
             ModelState.AddModelError($"{nameof(Form)}.{nameof(Form.Deductible)}", "Deductible cannot be negative.");
         if (!ModelState.IsValid)
         {
-            // Reloads the inventory for the page but keeps the posted Form, because Load only
-            // replaces Form when an edit id is given or the id is 0.
+            // Reloads the inventory for the page, then restores the posted Form, which Load
+            // replaces when an edit id is given or the id is 0.
+            InsurancePolicy posted = Form;
             Load(Form.PolicyId > 0 ? Form.PolicyId : null);
+            Form = posted;
             ErrorMessage = "Check the highlighted fields and try again.";
             return Page();
         }
