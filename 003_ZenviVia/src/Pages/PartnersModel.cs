@@ -155,9 +155,11 @@ public class PartnersModel : PageModel
 
     public IActionResult OnPostDelete(int id)
     {
-        // Deleting posts no boundary check and shows success whatever DeletePartner did.
+        // Success is shown only when the member existed and is gone.
+        var existed = _data.LoadPartners().Any(p => p.PartnerId == id);
         _data.DeletePartner(id);
-        SuccessMessage = "✓ Household member removed.";
+        if (existed && !_data.LoadPartners().Any(p => p.PartnerId == id))
+            SuccessMessage = "✓ Household member removed.";
         return RedirectToPage(null, null, "edit-form");
     }
 }
