@@ -933,9 +933,10 @@ namespace ZenviVia.Pages
                 return page;
             }
 
-            // Accounts are looked up from the full list here, unlike the OCR path, which only uses
-            // open, visible accounts.
-            var account = _data.LoadAccounts().FirstOrDefault(a => a.AccountId == accountId);
+            // Accounts are looked up from the open, visible accounts only, as in the OCR path.
+            var importVisIds = _data.CurrentVisibleAccountIds();
+            var account = _data.LoadAccounts().FirstOrDefault(a => a.AccountId == accountId
+                && !a.Closed && (importVisIds is null || importVisIds.Contains(a.AccountId)));
             if (account is null)
             {
                 ErrorMessage = "Choose an account to import these transactions into.";
