@@ -158,6 +158,12 @@ public class PersonalRecurringModel : PageModel
             CanSave = false;
             ModelState.AddModelError("", ex.Message);
         }
+        catch (IOException)
+        {
+            CanSave = false;
+            ModelState.AddModelError("", "The plan could not be read. " +
+                "Try again once the data folder is available.");
+        }
     }
 
     // One place for the frequency labels.
