@@ -469,8 +469,10 @@ public class RecoverMigrationModel : PageModel
             ErrorMessage = (_unlockFinishedEncryptionChange ? "Nothing was restored." + UnlockChangeNote : "Nothing was restored, and nothing changed.")
                 + " BrimeMex needs to read the whole backup, save a copy of the current files first, and have the data folder to itself. Close other programs using your data folder, check that the drive has space, and try again, or choose a different backup.";
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is FolderBusyException or DataFolderBusyException)
         {
+            // The page's leases surface as FolderBusyException; the restore takes the write lease
+            // itself, and a busy one surfaces as DataFolderBusyException before any file is touched.
             _log.LogWarning(ex, "Held-folder restore could not take the data folder's lease");
             ErrorMessage = _unlockFinishedEncryptionChange
                 ? "Another BrimeMex Money window is working in this data folder, so nothing was restored." + UnlockChangeNote + " Close the other window, then try again."
