@@ -77,6 +77,7 @@ public partial class ReportsModel : PageModel
             To,
             Account,
             Category,
+            Merchant,
             TagId,
             Search
         );
@@ -89,6 +90,7 @@ public partial class ReportsModel : PageModel
             To,
             Account,
             Category,
+            Merchant,
             TagId,
             Search
         );
