@@ -32,7 +32,7 @@ using ZenviVia.Services;
 #nullable disable
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Pages/Transactions.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]
-    internal sealed class Pages_Transactions : global::Microsoft.AspNetCore.Mvc.RazorPages.Page
+    internal sealed partial class Pages_Transactions : global::Microsoft.AspNetCore.Mvc.RazorPages.Page
     {
         #pragma warning disable 1998
         /// <summary>
