@@ -355,6 +355,11 @@ public partial class UnlockDataModel : PageModel
                 + "this page.";
             return Page();
         }
+        if (AppLockRefusal() is { } blocked)
+        {
+            PhoneListMessage = blocked;
+            return Page();
+        }
         try
         {
             // The inbox service checks the acknowledgment itself and refuses with a reason.
