@@ -882,11 +882,12 @@ VALUES (1, @business_name, @details, @payment_instructions, @currency_symbol, @l
         }
 
         // INSERT OR IGNORE skips a second client with the same normalized name key, which the
-        // unique index would otherwise reject. The first client by name wins, even if an invoice's
-        // client_id points at the one that was skipped.
+        // unique index would otherwise reject. The first client by name wins, and a reference to
+        // the one that was skipped is pointed at the kept client instead.
+        var keptClientIdBySkipped = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var client in clientsById.Values.OrderBy(c => c.Name, StringComparer.OrdinalIgnoreCase))
         {
-            connection.Execute("""
+            var insertedClients = connection.Execute("""
 INSERT OR IGNORE INTO clients (id, name, name_key, details, email, imported_notes, created_at_utc, updated_at_utc)
 VALUES (@id, @name, @name_key, @details, @email, @imported_notes, @created_at_utc, @updated_at_utc);
 """, new
@@ -900,6 +901,12 @@ VALUES (@id, @name, @name_key, @details, @email, @imported_notes, @created_at_ut
                 created_at_utc = ToIsoDateTime(client.CreatedAtUtc == default ? now : client.CreatedAtUtc),
                 updated_at_utc = ToIsoDateTime(client.UpdatedAtUtc == default ? now : client.UpdatedAtUtc)
             }, tx);
+            if (insertedClients == 0)
+            {
+                var keptId = connection.ExecuteScalar<string>("SELECT id FROM clients WHERE name_key = @name_key;",
+                    new { name_key = InvoiceService.NormalizeClientKey(client.Name) }, tx);
+                if (keptId != null) keptClientIdBySkipped[CleanId(client.Id)] = keptId;
+            }
         }
 
         var insertedTemplateIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -965,7 +972,7 @@ VALUES (
                 next_issue_date = ToIsoDate(template.NextIssueDate),
                 due_in_days = Math.Clamp(template.DueInDays, 0, 365),
                 is_paused = template.IsPaused ? 1 : 0,
-                client_id = EmptyToNull(templateClientIdByTemplate.GetValueOrDefault(template, "")),
+                client_id = EmptyToNull(keptClientIdBySkipped.GetValueOrDefault(templateClientIdByTemplate.GetValueOrDefault(template, ""), templateClientIdByTemplate.GetValueOrDefault(template, ""))),
                 client_name_snapshot = template.ClientName ?? "",
                 client_details_snapshot = template.ClientDetails ?? "",
                 tax_label = string.IsNullOrWhiteSpace(template.TaxLabel) ? "Tax" : template.TaxLabel,
@@ -1015,7 +1022,7 @@ VALUES (
                 id,
                 kind,
                 number = invoice.Number,
-                client_id = invoiceClientIdByInvoice.GetValueOrDefault(invoice, ""),
+                client_id = keptClientIdBySkipped.GetValueOrDefault(invoiceClientIdByInvoice.GetValueOrDefault(invoice, ""), invoiceClientIdByInvoice.GetValueOrDefault(invoice, "")),
                 client_name_snapshot = invoice.ClientName ?? "",
                 client_details_snapshot = invoice.ClientDetails ?? "",
                 issue_date = ToIsoDate(invoice.IssueDate),
