@@ -440,9 +440,9 @@ public static class CsvImportDiagnoser
         {
             // A column counts as categories when it has at most max(8, NonEmpty/5) distinct values
             // and 10 or more filled cells. For example, 100 filled cells allow up to 20 distinct
-            // values. Distinct stops growing at 64, so larger columns are judged on that capped
-            // count.
-            var repeated = textLeft.Where(i => stats[i].Distinct.Count <= Math.Max(8, stats[i].NonEmpty / 5) && stats[i].NonEmpty >= 10).ToList();
+            // values. Distinct stops growing at 64, so a column that reaches that cap is not
+            // counted as categories.
+            var repeated = textLeft.Where(i => stats[i].Distinct.Count <= Math.Max(8, stats[i].NonEmpty / 5) && stats[i].Distinct.Count < 64 && stats[i].NonEmpty >= 10).ToList();
             foreach (var i in repeated)
             {
                 Set(i, "Category", DiagnosisConfidence.Medium,
