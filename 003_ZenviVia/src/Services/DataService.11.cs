@@ -175,12 +175,12 @@ public partial class DataService
         var payments = GetEstimatedTaxPayments(year);
         // Quarter rows come from the bucketing helper in the order it returns them.
         foreach (var (label, dueDate, paid, state) in BucketEstimatedTaxByQuarter(year, payments))
-            sb.AppendLine($"{label},{dueDate:yyyy-MM-dd},{paid:0.00},{state:0.00},");
+            sb.AppendLine(FormattableString.Invariant($"{label},{dueDate:yyyy-MM-dd},{paid:0.00},{state:0.00},"));
         sb.AppendLine();
         // The totals come straight from the payment list, not from the quarter rows above. The
         // empty fields keep each total under its own column in the five-column layout.
-        sb.AppendLine($"Total federal,,{payments.Where(p => p.isFederal).Sum(p => p.amount):0.00},,");
-        sb.AppendLine($"Total state,,,{payments.Where(p => !p.isFederal).Sum(p => p.amount):0.00},");
+        sb.AppendLine(FormattableString.Invariant($"Total federal,,{payments.Where(p => p.isFederal).Sum(p => p.amount):0.00},,"));
+        sb.AppendLine(FormattableString.Invariant($"Total state,,,{payments.Where(p => !p.isFederal).Sum(p => p.amount):0.00},"));
         return sb.ToString();
     }
 
