@@ -385,7 +385,6 @@ public partial class DataService
         var words = s.Split(' ')
             .Where(w => w.Length >= 3 && !StopWords.Contains(w))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .OrderBy(w => w, StringComparer.Ordinal)
             .Take(3);
         return string.Join(" ", words);
     }
