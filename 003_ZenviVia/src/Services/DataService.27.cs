@@ -237,10 +237,10 @@ public partial class DataService
         decimal outflow = 0, credits = 0;
         foreach (var t in txns)
         {
-            // Only transactions from January 1 of the given year up to today count, so a past year
-            // is cut at today's date in a later year only if today falls inside it; future-dated
+            // Only transactions dated within the given year and no later than today count, so a
+            // past year covers its whole year and the current year is cut at today; future-dated
             // rows are always left out.
-            if (t.Date < start || t.Date > today) continue;
+            if (t.Date < start || t.Date > today || t.Date.Year != year) continue;
             // Any usage other than "Personal", blank included, is treated as Business for scope
             // filtering.
             var txScope = string.Equals(t.Usage, "Personal", StringComparison.OrdinalIgnoreCase) ? "Personal" : "Business";
