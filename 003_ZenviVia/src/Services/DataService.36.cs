@@ -250,14 +250,16 @@ public partial class DataService
         // them.
         WithDataWriteLock(() =>
         {
-        // Age fields are not written. On reload they come from the birth dates, or default to 40
-        // when no date is saved.
+        // Current ages are written too. On reload a saved birth date takes priority over them, and
+        // they default to 40 when neither is saved.
         var rows = new (string, string, string)[]
         {
             ("Household Type", i.HouseholdType ?? "joint", "'joint' (MFJ + spouse) or 'single' (no spouse) — drives tax brackets, deduction, SS thresholds, ACA FPL"),
             ("State", (i.StateCode ?? "").ToUpperInvariant(), "Two-letter state of residence (e.g. IL) — drives the equity supplemental-withholding estimate on /Equity"),
             ("Primary Birth Date",  i.PrimaryBirthDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", "Primary partner DOB (current age derived from this)"),
             ("Spouse Birth Date",   i.SpouseBirthDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "", "Spouse DOB (current age derived from this)"),
+            ("Primary Current Age", i.PrimaryCurrentAge.ToString(CultureInfo.InvariantCulture), "Primary current age (used when no birth date is set)"),
+            ("Spouse Current Age",  i.SpouseCurrentAge.ToString(CultureInfo.InvariantCulture), "Spouse current age (used when no birth date is set)"),
             ("Primary Retirement Age", i.PrimaryRetirementAge.ToString(CultureInfo.InvariantCulture), "Age primary plans to stop working"),
             ("Spouse Retirement Age",  i.SpouseRetirementAge.ToString(CultureInfo.InvariantCulture), "Age spouse plans to stop working"),
             ("Planning Age", i.PlanningAge.ToString(CultureInfo.InvariantCulture), "Money must last until both reach this age"),
