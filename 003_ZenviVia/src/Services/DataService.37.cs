@@ -247,13 +247,21 @@ public partial class DataService
             return SavedReportSaveResult.Fail("The report start date must be on or before the end date.");
         }
 
+        if (!SavedReportsReadable())
+        {
+            return SavedReportSaveResult.Fail("Saved reports could not be read. Try again in a moment.");
+        }
         // The list arrives newest first, so if several reports match, FindIndex picks the most
         // recently updated one.
         var reports = LoadSavedReports().ToList();
         // An existing report is matched by id, or else by name.
-        var index = reports.FindIndex(report =>
-            (!string.IsNullOrWhiteSpace(normalized.Id) && string.Equals(report.Id, normalized.Id, StringComparison.OrdinalIgnoreCase))
-            || string.Equals(report.Name, normalized.Name, StringComparison.OrdinalIgnoreCase));
+        var index = !string.IsNullOrWhiteSpace(normalized.Id)
+            ? reports.FindIndex(report => string.Equals(report.Id, normalized.Id, StringComparison.OrdinalIgnoreCase))
+            : -1;
+        if (index < 0)
+        {
+            index = reports.FindIndex(report => string.Equals(report.Name, normalized.Name, StringComparison.OrdinalIgnoreCase));
+        }
         // The limit only blocks additions. Updating a matched report is still allowed when the
         // store is already full.
         if (index < 0 && reports.Count >= SavedReportLimit)
@@ -299,6 +307,10 @@ public partial class DataService
 
     private bool DeleteSavedReportCore(string id)
     {
+        if (!SavedReportsReadable())
+        {
+            return false;
+        }
         var reports = LoadSavedReports().ToList();
         // The argument is trimmed and compared without regard to case, the same way ids are
         // grouped on load. Nothing is written when no report matched.
@@ -309,6 +321,23 @@ public partial class DataService
 
         WriteSavedReports(reports);
         return true;
+    }
+
+    private bool SavedReportsReadable()
+    {
+        try
+        {
+            if (DataFileExists(SavedReportsFile))
+            {
+                var store = JsonSerializer.Deserialize<SavedReportStore>(ReadDataText(SavedReportsFile), SavedReportJson) ?? new SavedReportStore();
+                _ = store.Reports.Select(SavedReportDefinition.NormalizeStored).ToList();
+            }
+            return true;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
     private void WriteSavedReports(IEnumerable<SavedReportDefinition> reports)
