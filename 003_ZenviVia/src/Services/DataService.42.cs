@@ -169,6 +169,11 @@ public partial class DataService
                 continue;
             }
 
+            if (d.Date > today.Date)
+            {
+                continue; // dated after the reference date
+            }
+
             if (visible is not null)
             {
                 // When the id fails to parse, acct is 0, and the row is kept only if 0 is a
