@@ -147,46 +147,46 @@ public partial class DataService
             sb.AppendLine($"Form status,,,,{CsvEsc("IRS early-release Schedule C draft; do not file the draft form; reverify the final form before filing")}");
         foreach (var (amountLine, label, value) in ScheduleCHeaderLines(identity, organizer, year))
             sb.AppendLine($"Header,{amountLine},{CsvEsc(label)},,{CsvEsc(value)}");
-        sb.AppendLine($"Income,1,Gross receipts or sales,{sc.GrossReceipts:0.00},");
-        sb.AppendLine($"Income,2,Returns and allowances,{sc.Returns:0.00},");
-        sb.AppendLine($"Income,3,Net receipts,{sc.NetReceipts:0.00},Line 1 minus Line 2");
-        sb.AppendLine($"Income,4,Cost of goods sold,{sc.CostOfGoodsSold:0.00},");
-        sb.AppendLine($"Income,5,Gross profit,{sc.GrossProfit:0.00},Line 3 minus Line 4");
-        sb.AppendLine($"Income,7,Gross income,{sc.GrossIncome:0.00},");
+        sb.AppendLine(FormattableString.Invariant($"Income,1,Gross receipts or sales,{sc.GrossReceipts:0.00},"));
+        sb.AppendLine(FormattableString.Invariant($"Income,2,Returns and allowances,{sc.Returns:0.00},"));
+        sb.AppendLine(FormattableString.Invariant($"Income,3,Net receipts,{sc.NetReceipts:0.00},Line 1 minus Line 2"));
+        sb.AppendLine(FormattableString.Invariant($"Income,4,Cost of goods sold,{sc.CostOfGoodsSold:0.00},"));
+        sb.AppendLine(FormattableString.Invariant($"Income,5,Gross profit,{sc.GrossProfit:0.00},Line 3 minus Line 4"));
+        sb.AppendLine(FormattableString.Invariant($"Income,7,Gross income,{sc.GrossIncome:0.00},"));
         foreach (var line in sc.Expenses)
         {
             var notes = line.IsMealsHalved
-                ? $"50% deduction on {line.GrossAmount:0.00} gross"
+                ? FormattableString.Invariant($"50% deduction on {line.GrossAmount:0.00} gross")
                 : line.TxCount > 0 ? $"{line.TxCount} transactions" : "";
-            sb.AppendLine($"Expense,{line.Line},{CsvEsc(line.Label)},{line.DeductibleAmount:0.00},{CsvEsc(notes)}");
+            sb.AppendLine(FormattableString.Invariant($"Expense,{line.Line},{CsvEsc(line.Label)},{line.DeductibleAmount:0.00},{CsvEsc(notes)}"));
         }
         // Part V Other Expenses — itemized with the suggested label so the
         // user can paste the schedule into their tax prep doc.
         var otherLine = ScheduleCLineCatalog.ForYear(year).Single(item => item.Concept == "other-expenses").Line;
         var other = sc.Expenses.FirstOrDefault(item => item.Line == otherLine)?.DeductibleAmount ?? 0m;
         foreach (var i in sc.OtherExpenses)
-            sb.AppendLine($"Part V,48,{CsvSpreadsheetSafe(i.Type)},{i.Amount:0.00},{CsvEsc($"{i.TxCount} transactions; reconciled to Line {otherLine}")}");
+            sb.AppendLine(FormattableString.Invariant($"Part V,48,{CsvSpreadsheetSafe(i.Type)},{i.Amount:0.00},{CsvEsc($"{i.TxCount} transactions; reconciled to Line {otherLine}")}"));
         if (sc.OtherExpenses.Count > 0)
         {
-            sb.AppendLine($"Part V,48,Signed category net total,{sc.OtherExpensesTotal:0.00},{CsvEsc("Source detail for Line " + otherLine)}");
+            sb.AppendLine(FormattableString.Invariant($"Part V,48,Signed category net total,{sc.OtherExpensesTotal:0.00},{CsvEsc("Source detail for Line " + otherLine)}"));
             // The note says whether Line 48's reported amount ties to the signed total or was
             // floored at zero, with the net credit kept in the rows above.
-            sb.AppendLine($"Part V,48,Reported Schedule C amount,{other:0.00},{CsvEsc(other == sc.OtherExpensesTotal ? "Ties to Line " + otherLine : "Line " + otherLine + " is floored at zero; net credits retained above")}");
+            sb.AppendLine(FormattableString.Invariant($"Part V,48,Reported Schedule C amount,{other:0.00},{CsvEsc(other == sc.OtherExpensesTotal ? "Ties to Line " + otherLine : "Line " + otherLine + " is floored at zero; net credits retained above")}"));
         }
-        sb.AppendLine($"Expense,28,Total expenses,{sc.TotalExpenses:0.00},Sum of expense lines");
-        sb.AppendLine($"Profit,29,Tentative profit,{sc.TentativeProfit:0.00},");
+        sb.AppendLine(FormattableString.Invariant($"Expense,28,Total expenses,{sc.TotalExpenses:0.00},Sum of expense lines"));
+        sb.AppendLine(FormattableString.Invariant($"Profit,29,Tentative profit,{sc.TentativeProfit:0.00},"));
         // The Notes column records which home office method produced Line 30, or "Not configured".
-        sb.AppendLine($"Profit,30,Home office deduction,{sc.HomeOfficeDeduction:0.00},{CsvEsc(home.IsConfigured ? home.ChosenMethodLabel : "Not configured")}");
+        sb.AppendLine(FormattableString.Invariant($"Profit,30,Home office deduction,{sc.HomeOfficeDeduction:0.00},{CsvEsc(home.IsConfigured ? home.ChosenMethodLabel : "Not configured")}"));
         if (IsScheduleCLine31Pending(sc, organizer))
         {
-            sb.AppendLine($"Handoff,,Pre-limitation Schedule C loss,{sc.NetProfit:0.00},{CsvEsc("Book-derived working amount; not the filing Line 31")}");
+            sb.AppendLine(FormattableString.Invariant($"Handoff,,Pre-limitation Schedule C loss,{sc.NetProfit:0.00},{CsvEsc("Book-derived working amount; not the filing Line 31")}"));
             // The Line 31 amount field is left empty while pending, so no number can be picked up
             // as the filed amount.
             sb.AppendLine($"Profit,31,Allowed filing loss,,{CsvEsc("Pending: resolve Lines 32 and G, then apply Form 6198 and/or Form 8582 when required; do not file the preliminary amount")}");
         }
         else
         {
-            sb.AppendLine($"Profit,31,Net profit or loss,{sc.NetProfit:0.00},Flows to Form 1040");
+            sb.AppendLine(FormattableString.Invariant($"Profit,31,Net profit or loss,{sc.NetProfit:0.00},Flows to Form 1040"));
         }
         if (sc.NetProfit < 0)
             sb.AppendLine($"Profit,32,At-risk treatment,,{CsvEsc(AtRiskAnswerLabel(organizer.AtRiskStatus))}");
@@ -323,17 +323,17 @@ public partial class DataService
         }
         // The gross total includes Section 179 as elected. The "Deductible this year" row below is
         // the figure for Line 13, and it can be lower after the limits listed in between.
-        sb.AppendLine($",,,,Total (gross),{dep.TotalDeduction:0.00},,,,Section 179 elected + MACRS");
+        sb.AppendLine(FormattableString.Invariant($",,,,Total (gross),{dep.TotalDeduction:0.00},,,,Section 179 elected + MACRS"));
         // An income-limited Section 179 amount carries forward. The dollar-cap and vehicle-cap
         // excesses below do not; their basis stays in MACRS. These amounts are kept as separate
         // rows so they are not merged.
         if (dep.Section179Carryforward > 0)
-            sb.AppendLine($",,,,Section 179 carryforward,{dep.Section179Carryforward:0.00},,,,Income-limited — carries forward to a future year (Form 4562)");
+            sb.AppendLine(FormattableString.Invariant($",,,,Section 179 carryforward,{dep.Section179Carryforward:0.00},,,,Income-limited — carries forward to a future year (Form 4562)"));
         if (dep.Section179DollarDisallowed > 0)
-            sb.AppendLine($",,,,Section 179 over dollar cap,{dep.Section179DollarDisallowed:0.00},,,,Not a Section 179 carryover — depreciate via MACRS instead");
+            sb.AppendLine(FormattableString.Invariant($",,,,Section 179 over dollar cap,{dep.Section179DollarDisallowed:0.00},,,,Not a Section 179 carryover — depreciate via MACRS instead"));
         if (dep.Section179VehicleCapExcess > 0)
-            sb.AppendLine($",,,,Section 179 heavy-vehicle cap excess,{dep.Section179VehicleCapExcess:0.00},,,,Limited per IRC 179(b)(5) — remaining basis depreciates via MACRS/bonus; confirm GVWR + business-use % with your CPA");
-        sb.AppendLine($",,,,Deductible this year,{dep.DeductibleThisYear:0.00},,,,Schedule C Line 13");
+            sb.AppendLine(FormattableString.Invariant($",,,,Section 179 heavy-vehicle cap excess,{dep.Section179VehicleCapExcess:0.00},,,,Limited per IRC 179(b)(5) — remaining basis depreciates via MACRS/bonus; confirm GVWR + business-use % with your CPA"));
+        sb.AppendLine(FormattableString.Invariant($",,,,Deductible this year,{dep.DeductibleThisYear:0.00},,,,Schedule C Line 13"));
         return sb.ToString();
     }
 
@@ -366,8 +366,8 @@ public partial class DataService
         // of 0.70 gives 700.00. This is an alternative to actual car expenses and is not added to
         // any Schedule C line here.
         var estimated = totalMiles * rate;
-        sb.AppendLine($",,,Total miles,{totalMiles:0.0},");
-        sb.AppendLine($",,,Standard rate deduction at ${rate.ToString("0.00#", CultureInfo.InvariantCulture)}/mi,{estimated:0.00},Alternative to actual car-and-truck expenses on Line 9 — uses the IRS rate for tax year {year}");
+        sb.AppendLine(FormattableString.Invariant($",,,Total miles,{totalMiles:0.0},"));
+        sb.AppendLine(FormattableString.Invariant($",,,Standard rate deduction at ${rate.ToString("0.00#", CultureInfo.InvariantCulture)}/mi,{estimated:0.00},Alternative to actual car-and-truck expenses on Line 9 — uses the IRS rate for tax year {year}"));
         return sb.ToString();
     }
 }
