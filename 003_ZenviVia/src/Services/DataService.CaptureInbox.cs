@@ -118,7 +118,7 @@ public partial class DataService
         if (batchTimes.Count > 0) lastCapture = batchTimes.Max();
         if (pdfs.Count > 0)
         {
-            var pdfMax = pdfs.Max(p => p.CapturedAt);
+            var pdfMax = pdfs.Max(p => p.CapturedAt.ToUniversalTime());
             if (!lastCapture.HasValue || pdfMax > lastCapture.Value) lastCapture = pdfMax;
         }
 
