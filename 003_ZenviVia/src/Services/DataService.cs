@@ -8,7 +8,7 @@ public partial class DataService {
 
     /// <summary>
     /// Milestone bands in days, widest first. BtMilestoneBand depends on this descending order: it
-    /// returns the first band that is at least the day count, so reordering the array changes every
+    /// returns the last band that is at least the day count, so reordering the array changes every
     /// band it returns.
     /// </summary>
     private static readonly int[] BtMilestoneBands = { 270, 180, 90, 45, 30, 14 };
@@ -21,7 +21,7 @@ public partial class DataService {
     public const string OwnerDrawBufferKey = "OwnerDrawBufferAmount";
     private const int MatchWindowIssueGraceDays = 7;
     private static readonly decimal[] Macrs5HalfYear = [0.2000m, 0.3200m, 0.1920m, 0.1152m, 0.1152m, 0.0576m];
-    private static readonly decimal[] Macrs7HalfYear = [0.1429m, 0.2449m, 0.1749m, 0.1249m, 0.0893m, 0.0893m, 0.0892m, 0.0893m];
+    private static readonly decimal[] Macrs7HalfYear = [0.1429m, 0.2449m, 0.1749m, 0.1249m, 0.0893m, 0.0893m, 0.0892m, 0.0446m];
     private static readonly string[] VehicleWords = ["truck", "suv", "van", "pickup", "f150", "f250", "f350", "f450", "ram 1500", "ram 2500", "ram 3500"];
     private const string ExportDisclaimer = "BrimeMex Money prepared these figures automatically from the data you entered. It is software, not tax advice, and not a guarantee of accuracy or completeness — review with a qualified tax professional before you file.";
 
@@ -478,9 +478,10 @@ public partial class DataService {
     /// the widest band, 270.
     /// </summary>
     private static int? BtMilestoneBand(int days) {
+        int? best = null;
         foreach (var band in BtMilestoneBands)
-            if (days <= band) return band;
-        return null;
+            if (days <= band) best = band;
+        return best;
     }
 
     /// <summary>
