@@ -143,8 +143,8 @@ public partial class DataService
                 status: filing,
                 expectedWithholding: expectedWithholding,
                 projectedCurrentYearTax: projectedCurrentYearTax,
-                hasPriorYear: true,
-                hasUsablePriorYearInputs: true,
+                hasPriorYear: hasPrior,
+                hasUsablePriorYearInputs: usablePrior,
                 priorYearAgiProvided: hasAgi);
 
             // The next deadline is computed as of today, so the same year can report a different
