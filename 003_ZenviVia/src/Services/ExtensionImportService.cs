@@ -572,7 +572,7 @@ public class ExtensionImportService
             var row = new string[maxCols];
             for (int c = 1; c <= maxCols; c++)
             {
-                var cell = xlsWs.Cell(r, c);
+                var cell = xlsRange.Cell(r, c);
                 // Numeric cells go through XlsxNumberText with their displayed text, so the number
                 // is turned into text in one controlled place instead of relying only on the
                 // cell's display formatting.
