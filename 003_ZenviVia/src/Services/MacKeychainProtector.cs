@@ -83,14 +83,37 @@ internal static class MacKeychainProtector
     private static void WriteKey(byte[] key)
     {
         var base64 = Convert.ToBase64String(key);
-        // -U updates an existing item instead of failing when one already exists.
-        var (exitCode, stdout, stderr) = RunSecurity(
-            "add-generic-password", "-U", "-s", KeychainService, "-a", KeychainAccount, "-w", base64);
+        // -U updates an existing item instead of failing when one already exists. The command is
+        // sent on security's standard input so the key never appears in its argument list.
+        var (exitCode, stdout, stderr) = RunSecurityInteractive(
+            $"add-generic-password -U -s \"{KeychainService}\" -a \"{KeychainAccount}\" -w \"{base64}\"");
 
-        if (exitCode != 0)
+        if (exitCode != 0 || stderr.Trim().Length != 0)
         {
             throw new CryptographicException($"Keychain write failed (exit {exitCode}): {stderr.Trim()}");
         }
+    }
+
+    private static (int ExitCode, string Stdout, string Stderr) RunSecurityInteractive(string command)
+    {
+        var startInfo = new ProcessStartInfo("/usr/bin/security")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        startInfo.ArgumentList.Add("-i");
+
+        using var process = Process.Start(startInfo)
+            ?? throw new CryptographicException("could not start /usr/bin/security");
+        process.StandardInput.WriteLine(command);
+        process.StandardInput.Close();
+        var stdout = process.StandardOutput.ReadToEnd();
+        var stderr = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, stdout, stderr);
     }
 
     private static (int ExitCode, string Stdout, string Stderr) RunSecurity(params string[] args)
