@@ -83,7 +83,17 @@ public static class PdfTableExtractor
 
         // A continuation page repeats the column headers only rarely and often not at all,
         // so the layout is carried over from the page that had one.
-        var columns = inherited ?? FindColumns(tableRows.Where(LooksLikeDataRow).ToList());
+        var dataRows = tableRows.Where(LooksLikeDataRow).ToList();
+        var columns = inherited ?? FindColumns(dataRows);
+
+        // A page with enough rows of its own shows its own layout, so a different column count
+        // is reported rather than cut to the carried-over columns.
+        if (inherited is not null && dataRows.Count >= MinDataRows)
+        {
+            var own = FindColumns(dataRows);
+            if (own.Count >= MinColumns && own.Count <= MaxColumns && own.Count != inherited.Count)
+                columns = own;
+        }
 
         if (columns.Count < 2)
             return PdfTableResult.NotFound(
