@@ -50,6 +50,7 @@ private sealed class StoredVaultKey
 }
 
 private readonly string _path;
+    private static readonly object SaveGate = new();
     public ProtectedMobileVaultKeyStore(DataService data) : this(data.HomeDataFolder)
     {
     }
@@ -105,6 +106,8 @@ public void Save(string householdId, MobileVaultKeyRecord record)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(householdId);
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+        lock (SaveGate)
+        {
         StoredVaultKeyFile file;
         if (File.Exists(_path))
         {
@@ -133,6 +136,7 @@ public void Save(string householdId, MobileVaultKeyRecord record)
 
         var json = JsonSerializer.Serialize(file);
         DurableFile.WriteAllBytesAtomic(_path, DataProtector.ProtectString(json));
+        }
     }
 
     private static void ValidateFile(StoredVaultKeyFile file)
