@@ -284,7 +284,7 @@ public sealed partial class ProtectedPhoneContinuityKeyCustodian : IPhoneContinu
             device,
             Guid.NewGuid().ToString("D"),
             epoch,
-            DateTimeOffset.UtcNow.AddMinutes(15).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+            DateTimeOffset.UtcNow.AddMinutes(15).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
             "desktop-recipient:" + ContinuityFileV1.Hash(recipientPublic),
             Convert.ToBase64String(recipientPublic),
             "desktop-receipt:" + ContinuityFileV1.Hash(receiptPublic),
