@@ -456,13 +456,19 @@ public partial class SchemaMigration
         if (last4Match.Success)
         {
             var suf = last4Match.Value;
+            int found = 0;
             foreach (var kv in nameAndLast4ToId)
             {
                 if (kv.Key.EndsWith("|" + suf, StringComparison.OrdinalIgnoreCase))
                 {
-                    nameToId[accountName] = kv.Value;
-                    return kv.Value;
+                    if (found != 0 && found != kv.Value) { found = -1; break; }
+                    found = kv.Value;
                 }
+            }
+            if (found > 0)
+            {
+                nameToId[accountName] = found;
+                return found;
             }
         }
 
