@@ -503,6 +503,10 @@ public class Account
     private static bool IsBusinessAssetHeadAt(IReadOnlyList<string> words, int wordIndex)
     {
         if (IsBusinessAssetHead(words[wordIndex])) return true;
+        // "Credit union" names a depository institution, so its head is an asset.
+        if (words[wordIndex].Equals("union", StringComparison.Ordinal)
+            && wordIndex >= 1
+            && words[wordIndex - 1].Equals("credit", StringComparison.Ordinal)) return true;
         // "Payable on death" is an asset label, and it is handled here so that "payable" is not
         // read as debt.
         return words[wordIndex].Equals("death", StringComparison.Ordinal)
