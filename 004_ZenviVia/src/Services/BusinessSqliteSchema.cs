@@ -403,6 +403,7 @@ CREATE TABLE IF NOT EXISTS schedule_c_mapping (
     notes TEXT NOT NULL DEFAULT ''
 );
 
+DROP VIEW IF EXISTS invoice_amounts;
 CREATE VIEW IF NOT EXISTS invoice_amounts AS
 WITH line_totals AS (
     SELECT
@@ -419,6 +420,11 @@ payments AS (
     SELECT invoice_id, COALESCE(SUM(amount_cents), 0) AS paid_cents
     FROM invoice_payments
     GROUP BY invoice_id
+),
+credits AS (
+    SELECT invoice_id, COALESCE(SUM(amount_cents), 0) AS credit_cents
+    FROM invoice_credits
+    GROUP BY invoice_id
 )
 SELECT
     i.id AS invoice_id,
@@ -432,9 +438,11 @@ SELECT
         COALESCE(s.subtotal_cents, 0)
         + CAST(ROUND(COALESCE(s.subtotal_cents, 0) * CAST(i.tax_rate_pct AS REAL) / 100.0) AS INTEGER)
         - COALESCE(p.paid_cents, 0)
+        - COALESCE(c.credit_cents, 0)
     ) AS balance_cents
 FROM invoices i
 LEFT JOIN subtotal s ON s.invoice_id = i.id
-LEFT JOIN payments p ON p.invoice_id = i.id;
+LEFT JOIN payments p ON p.invoice_id = i.id
+LEFT JOIN credits c ON c.invoice_id = i.id;
 """;
 }
