@@ -92,7 +92,7 @@ public class CategorySummary
                 {
                     // Negate the outflow-negative convention so a category whose
                     // only activity is a refund reads negative instead of positive spend.
-                    stats.Amounts[row.Month] = -row.Amount;
+                    stats.Amounts[row.Month] = stats.AtMonth(row.Month) - row.Amount;
                 }
 
                 // Months where the category had no row count as zero, so the mean and StdDev
