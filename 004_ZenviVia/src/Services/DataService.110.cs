@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using ZenviVia.Core;
 using ZenviVia.FinanceCore;
 using Microsoft.Data.Sqlite;
@@ -31,11 +32,11 @@ public partial class DataService
     private static bool IsVehicleByDescriptionOnly(BusinessAsset a)
     {
         var d = a.Description;
-        // Plain substring match, so any description containing "car" (such as "card" or "carpet")
-        // also counts as a vehicle.
+        // "car" must stand as a whole word (or "cars"), so words such as "card" or "carpet"
+        // do not count as a vehicle.
         return !string.IsNullOrWhiteSpace(d)
                && (d.IndexOf("vehic", StringComparison.OrdinalIgnoreCase) >= 0
-                   || d.IndexOf("car", StringComparison.OrdinalIgnoreCase) >= 0);
+                   || Regex.IsMatch(d, @"\bcars?\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant));
     }
     /// <summary>True when the transaction's top-level category is Bank Fees.</summary>
     public static bool IsBankFeeCategoryTransaction(Transaction t) =>
