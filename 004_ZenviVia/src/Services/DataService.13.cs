@@ -451,9 +451,9 @@ public partial class DataService
                 MonthsUsed = Math.Clamp(
                     from == year && int.TryParse(monthsText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var months)
                         ? months
-                        : RetirementPlanLimit,
+                        : 12,
                     0,
-                    RetirementPlanLimit),
+                    12),
                 SettingsYear = from
             };
         }
@@ -529,7 +529,7 @@ public partial class DataService
         // Months used, capped at a full year.
         UpsertBusinessSetting(
             HomeOfficeKey(year, "MonthsUsed"),
-            Math.Clamp(monthsUsed, 0, RetirementPlanLimit).ToString(CultureInfo.InvariantCulture));
+            Math.Clamp(monthsUsed, 0, 12).ToString(CultureInfo.InvariantCulture));
         // The office square footage must be written last. HomeOfficeSettingYears finds a year only
         // through this key, so a write that stops earlier leaves the year unseen rather than
         // half-read.
