@@ -174,50 +174,51 @@ namespace ZenviVia.Services
                 sb.AppendLine($"Form status,,,,{CsvEsc("IRS early-release Schedule C draft; do not file the draft form; reverify the final form before filing")}");
             foreach (var (hLine, hDesc, hVal) in ScheduleCHeaderLines(identity, organizer, year))
                 sb.AppendLine($"Header,{hLine},{CsvEsc(hDesc)},,{CsvEsc(hVal)}");
-            sb.AppendLine($"Income,1,Gross receipts or sales,{sc.GrossReceipts:0.00},");
-            sb.AppendLine($"Income,2,Returns and allowances,{sc.Returns:0.00},");
-            sb.AppendLine($"Income,3,Net receipts,{sc.NetReceipts:0.00},Line 1 minus Line 2");
-            sb.AppendLine($"Income,4,Cost of goods sold,{sc.CostOfGoodsSold:0.00},");
-            sb.AppendLine($"Income,5,Gross profit,{sc.GrossProfit:0.00},Line 3 minus Line 4");
-            sb.AppendLine($"Income,7,Gross income,{sc.GrossIncome:0.00},");
+            sb.AppendLine(FormattableString.Invariant($"Income,1,Gross receipts or sales,{sc.GrossReceipts:0.00},"));
+            sb.AppendLine(FormattableString.Invariant($"Income,2,Returns and allowances,{sc.Returns:0.00},"));
+            sb.AppendLine(FormattableString.Invariant($"Income,3,Net receipts,{sc.NetReceipts:0.00},Line 1 minus Line 2"));
+            sb.AppendLine(FormattableString.Invariant($"Income,4,Cost of goods sold,{sc.CostOfGoodsSold:0.00},"));
+            sb.AppendLine(FormattableString.Invariant($"Income,5,Gross profit,{sc.GrossProfit:0.00},Line 3 minus Line 4"));
+            if (sc.OtherIncome > 0) sb.AppendLine(FormattableString.Invariant($"Income,6,Other income,{sc.OtherIncome:0.00},"));
+            sb.AppendLine(FormattableString.Invariant($"Income,7,Gross income,{sc.GrossIncome:0.00},"));
             foreach (var line in sc.Expenses)
             {
                 // The mileage notes format amounts and miles with the invariant culture, so the
                 // decimal separator stays '.' whatever the machine locale is. The meals note and
-                // the other amount columns use the current culture through interpolation.
+                // the other amount columns are formatted with the invariant culture as well.
                 var notes = !line.IsMealsLine
                     ? (line.StandardMileageAmount > 0
                         ? $"{line.TransactionAmount.ToString("0.00", CultureInfo.InvariantCulture)} from {line.TxCount} transactions + {line.StandardMileageAmount.ToString("0.00", CultureInfo.InvariantCulture)} standard mileage ({sc.StandardMileageMiles.ToString("0.0", CultureInfo.InvariantCulture)} mi; see Mileage-{year}.csv)"
                         : line.TxCount > 0 ? $"{line.TxCount} transactions" : "")
-                    : $"{line.DeductionTreatmentLabel} on {line.GrossAmount:0.00} gross{(line.DeductionTreatmentConfirmed ? "" : "; not confirmed in Tax Ready")}";
-                sb.AppendLine($"Expense,{line.Line},{CsvEsc(line.Label)},{line.DeductibleAmount:0.00},{CsvEsc(notes)}");
+                    : FormattableString.Invariant($"{line.DeductionTreatmentLabel} on {line.GrossAmount:0.00} gross{(line.DeductionTreatmentConfirmed ? "" : "; not confirmed in Tax Ready")}");
+                sb.AppendLine(FormattableString.Invariant($"Expense,{line.Line},{CsvEsc(line.Label)},{line.DeductibleAmount:0.00},{CsvEsc(notes)}"));
             }
             var otherLine = ScheduleCLineCatalog.ForYear(year).Single(item => item.Concept == "other-expenses").Line;
             var reportedOtherAmount = sc.Expenses.FirstOrDefault(item => item.Line == otherLine)?.DeductibleAmount ?? 0;
             foreach (var o in sc.OtherExpenses)
-                sb.AppendLine($"Part V,48,{CsvEsc(o.Type)},{o.Amount:0.00},{CsvEsc(($"{o.TxCount} transactions; reconciled to Line {otherLine}"))}");
+                sb.AppendLine(FormattableString.Invariant($"Part V,48,{CsvEsc(o.Type)},{o.Amount:0.00},{CsvEsc(($"{o.TxCount} transactions; reconciled to Line {otherLine}"))}"));
             // The summary rows are written only when categories exist. The per-year Other Expenses
             // CSV, by contrast, always writes them, even with zero categories.
             if (sc.OtherExpenses.Count > 0)
             {
-                sb.AppendLine($"Part V,48,Signed category net total,{sc.OtherExpensesTotal:0.00},{CsvEsc("Source detail for Line " + otherLine)}");
-                sb.AppendLine($"Part V,48,Reported Schedule C amount,{reportedOtherAmount:0.00},{CsvEsc(reportedOtherAmount == sc.OtherExpensesTotal ? "Ties to Line " + otherLine : "Line " + otherLine + " is floored at zero; net credits retained above")}");
+                sb.AppendLine(FormattableString.Invariant($"Part V,48,Signed category net total,{sc.OtherExpensesTotal:0.00},{CsvEsc("Source detail for Line " + otherLine)}"));
+                sb.AppendLine(FormattableString.Invariant($"Part V,48,Reported Schedule C amount,{reportedOtherAmount:0.00},{CsvEsc(reportedOtherAmount == sc.OtherExpensesTotal ? "Ties to Line " + otherLine : "Line " + otherLine + " is floored at zero; net credits retained above")}"));
             }
-            sb.AppendLine($"Expense,28,Total expenses,{sc.TotalExpenses:0.00},Sum of expense lines");
-            sb.AppendLine($"Profit,29,Tentative profit,{sc.TentativeProfit:0.00},");
-            sb.AppendLine($"Profit,30,Home office deduction,{sc.HomeOfficeDeduction:0.00},{CsvEsc(home.IsConfigured ? home.ChosenMethodLabel : "Not configured")}");
+            sb.AppendLine(FormattableString.Invariant($"Expense,28,Total expenses,{sc.TotalExpenses:0.00},Sum of expense lines"));
+            sb.AppendLine(FormattableString.Invariant($"Profit,29,Tentative profit,{sc.TentativeProfit:0.00},"));
+            sb.AppendLine(FormattableString.Invariant($"Profit,30,Home office deduction,{sc.HomeOfficeDeduction:0.00},{CsvEsc(home.IsConfigured ? home.ChosenMethodLabel : "Not configured")}"));
             // Three cases for Line 31. If pending, the amount is left blank and the book loss
             // moves to a Handoff row. Otherwise the amount is filed as computed, with a note when
             // mileage was left out.
             if (IsScheduleCLine31Pending(sc, organizer))
             {
-                sb.AppendLine($"Handoff,,Pre-limitation Schedule C loss,{sc.NetProfit:0.00},{CsvEsc("Book-derived working amount; not the filing Line 31")}");
+                sb.AppendLine(FormattableString.Invariant($"Handoff,,Pre-limitation Schedule C loss,{sc.NetProfit:0.00},{CsvEsc("Book-derived working amount; not the filing Line 31")}"));
                 sb.AppendLine($"Profit,31,Allowed filing loss,,{CsvEsc("Pending: resolve Lines 32 and G, then apply Form 6198 and/or Form 8582 when required; do not file the preliminary amount")}");
             }
             else if (sc.StandardMileageLeftOut > 0)
-                sb.AppendLine($"Profit,31,Net profit or loss,{sc.NetProfit:0.00},{CsvEsc($"Leaves out {sc.StandardMileageLeftOut.ToString("0.00", CultureInfo.InvariantCulture)} of logged standard mileage (see Mileage-{year}.csv and README item 1)")}");
+                sb.AppendLine(FormattableString.Invariant($"Profit,31,Net profit or loss,{sc.NetProfit:0.00},{CsvEsc($"Leaves out {sc.StandardMileageLeftOut.ToString("0.00", CultureInfo.InvariantCulture)} of logged standard mileage (see Mileage-{year}.csv and README item 1)")}"));
             else
-                sb.AppendLine($"Profit,31,Net profit or loss,{sc.NetProfit:0.00},Flows to Form 1040");
+                sb.AppendLine(FormattableString.Invariant($"Profit,31,Net profit or loss,{sc.NetProfit:0.00},Flows to Form 1040"));
             if (sc.NetProfit < 0)
                 sb.AppendLine($"Profit,32,At-risk treatment,,{CsvEsc(AtRiskAnswerLabel(organizer.AtRiskStatus))}");
 
