@@ -112,30 +112,30 @@ public partial class DataService
         // The gross total can exceed what is deductible this year; the conditional rows below
         // explain the gap, and only the "Deductible this year" row is the Schedule C Line 13
         // figure.
-        sb.AppendLine($",,,,Total (gross),{dep.TotalDeduction:0.00},,,,Section 179 elected + MACRS");
+        sb.AppendLine($",,,,Total (gross),{dep.TotalDeduction.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)},,,,Section 179 elected + MACRS");
         if (dep.Section179Carryforward > 0m)
         {
-            sb.AppendLine($",,,,Section 179 carryforward,{dep.Section179Carryforward:0.00},,,,Income-limited — carries forward to a future year (Form 4562)");
+            sb.AppendLine($",,,,Section 179 carryforward,{dep.Section179Carryforward.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)},,,,Income-limited — carries forward to a future year (Form 4562)");
         }
         if (dep.Section179DollarDisallowed > 0m)
         {
             // A dollar-cap excess is kept apart from the income-limited carryforward because only
             // the latter carries forward as Section 179.
-            sb.AppendLine($",,,,Section 179 over dollar cap,{dep.Section179DollarDisallowed:0.00},,,,Not a Section 179 carryover — depreciate via MACRS instead");
+            sb.AppendLine($",,,,Section 179 over dollar cap,{dep.Section179DollarDisallowed.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)},,,,Not a Section 179 carryover — depreciate via MACRS instead");
         }
         if (dep.Section179VehicleCapExcess > 0m)
         {
-            sb.AppendLine($",,,,Section 179 heavy-vehicle cap excess,{dep.Section179VehicleCapExcess:0.00},,,,Limited per IRC 179(b)(5) — remaining basis depreciates via MACRS/bonus; confirm GVWR + business-use % with your CPA");
+            sb.AppendLine($",,,,Section 179 heavy-vehicle cap excess,{dep.Section179VehicleCapExcess.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)},,,,Limited per IRC 179(b)(5) — remaining basis depreciates via MACRS/bonus; confirm GVWR + business-use % with your CPA");
         }
         if (dep.PassengerAutoPreparerBasis > 0m)
         {
-            sb.AppendLine($",,,,Passenger auto basis for the preparer (Section 280F),{dep.PassengerAutoPreparerBasis:0.00},,,,Not expensed here — the Section 280F first-year limit governs and depends on the bonus election; your preparer sets the deduction");
+            sb.AppendLine($",,,,Passenger auto basis for the preparer (Section 280F),{dep.PassengerAutoPreparerBasis.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)},,,,Not expensed here — the Section 280F first-year limit governs and depends on the bonus election; your preparer sets the deduction");
         }
         if (dep.LowBusinessUseVehicleBasis > 0m)
         {
-            sb.AppendLine($",,,,Vehicle basis at 50% or less business use (straight-line ADS),{dep.LowBusinessUseVehicleBasis:0.00},,,,Section 179 and accelerated MACRS disallowed (IRC 280F(b)(1)); your preparer computes the straight-line ADS deduction; passenger autos still have Section 280F dollar limits");
+            sb.AppendLine($",,,,Vehicle basis at 50% or less business use (straight-line ADS),{dep.LowBusinessUseVehicleBasis.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)},,,,Section 179 and accelerated MACRS disallowed (IRC 280F(b)(1)); your preparer computes the straight-line ADS deduction; passenger autos still have Section 280F dollar limits");
         }
-        sb.AppendLine($",,,,Deductible this year,{dep.DeductibleThisYear:0.00},,,,Schedule C Line 13");
+        sb.AppendLine($",,,,Deductible this year,{dep.DeductibleThisYear.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)},,,,Schedule C Line 13");
         return sb.ToString();
     }
 
