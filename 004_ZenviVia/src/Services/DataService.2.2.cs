@@ -9,13 +9,20 @@ public partial class DataService
     /// <summary>Cuts the text at the first "in " and then at the first "on ".</summary>
     private static string StripInOnPrefix(string s)
     {
-        // Cuts at the first "in " anywhere, including inside words, so "Main St" becomes "Ma"; the
+        // Cuts at the first whole word "in ", so "Main St" stays intact; the
         // "on " cut then runs on what is left.
-        var inOn = s.IndexOf("in ", StringComparison.Ordinal);
+        var inOn = IndexOfWordStart(s, "in ");
         if (inOn >= 0) s = s[..inOn].TrimEnd();
-        var onIdx = s.IndexOf("on ", StringComparison.Ordinal);
+        var onIdx = IndexOfWordStart(s, "on ");
         if (onIdx >= 0) s = s[..onIdx].TrimEnd();
         return s;
+    }
+
+    private static int IndexOfWordStart(string s, string word)
+    {
+        for (var i = s.IndexOf(word, StringComparison.Ordinal); i >= 0; i = s.IndexOf(word, i + 1, StringComparison.Ordinal))
+            if (i == 0 || s[i - 1] == ' ') return i;
+        return -1;
     }
 
     private static string[] SplitCsvLine(string line)
@@ -180,8 +187,8 @@ public partial class DataService
         if (idx < 0) return null;
         var start = idx + marker.Length;
         while (start < content.Length && content[start] != '>') start++;
-        // Skips the ">" itself; if no ">" exists, start goes past the end and the search below
-        // finds no "</a>" and returns null.
+        if (start >= content.Length) return null;
+        // Skips the ">" itself; if no ">" exists, null is returned above.
         start++;
         // Extract anchor text up to </a>
         var end = content.IndexOf("</a>", start, StringComparison.Ordinal);
