@@ -242,10 +242,10 @@ namespace ZenviVia.Services
 
         private static int WholeMonthsBetween(DateTime start, DateTime end)
         {
-            // Converts the year difference into months using RetirementPlanLimit, and the rest of
-            // the sum depends on that value. A partial final month is dropped when end's day is
+            // Converts the year difference into months at twelve months per year, then adds the
+            // month difference. A partial final month is dropped when end's day is
             // earlier than start's day, and a negative result is clamped to 0.
-            var months = (end.Year - start.Year) * RetirementPlanLimit + end.Month - start.Month;
+            var months = (end.Year - start.Year) * 12 + end.Month - start.Month;
             if (end.Day < start.Day)
                 months--;
             return Math.Max(0, months);
