@@ -184,7 +184,7 @@ public partial class DataService
             if (string.IsNullOrWhiteSpace(name)) continue;
             map[name] = new SimplifiMapping {
                 SimplifiName = name,
-                DisplayName = row.GetValueOrDefault("Display Name", name),
+                DisplayName = row.GetValueOrDefault("Display Name") is { } dn && !string.IsNullOrWhiteSpace(dn) ? dn : name,
                 Owner = row.GetValueOrDefault("Owner", ""),
                 Group = row.GetValueOrDefault("Group", ""),
                 Notes = row.GetValueOrDefault("Notes", "")
