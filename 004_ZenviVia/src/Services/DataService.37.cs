@@ -262,7 +262,7 @@ public partial class DataService
             {
                 // A folder without a marker is only offered while the data folder is empty,
                 // or where a sealed store was found for it.
-                if (!journal.Markerless || (CountHouseholdEntries(_dataFolder) != 0
+                if (journal.Markerless && (CountHouseholdEntries(_dataFolder) != 0
                     && ScanMarkerlessFolder(null).SealedStore == null))
                 {
                     return true;
