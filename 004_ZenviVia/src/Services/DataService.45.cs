@@ -504,9 +504,8 @@ public partial class DataService
             });
         }
 
-        // The list published here is also returned to the caller, and the save methods change it
-        // before writing. Each of them calls Invalidate after writing, so a cached copy that was
-        // changed is never served again.
+        // The list published here is also returned to the caller, so SaveGoal and DeleteGoal
+        // change a copy of it. ArchiveGoal changes a goal in it and calls Invalidate after writing.
         _goalsCache.Publish(loadGeneration, goals, lastWrite);
         return goals;
     }
@@ -515,7 +514,7 @@ public partial class DataService
     {
         return this.WithDataWriteLock(() =>
         {
-            var goals = LoadGoals();
+            var goals = LoadGoals().ToList();
             if (goal.GoalId <= 0)
             {
                 // Ids are one above the highest surviving id. With no goals the first id is 1.
