@@ -384,13 +384,14 @@ namespace ZenviVia.Services
             IReadOnlyList<DateTime> flowDates,
             decimal measurementMonths)
         {
-            // ToDictionary throws if one account has two non-carry-forward readings on the same
-            // calendar date.
+            // When one account has two non-carry-forward readings on the same calendar date, the
+            // latest of them is used.
             var sets = accountIds.Select(id =>
                 seriesByAccount.TryGetValue(id, out var series)
                     ? series
                         .Where(b => b.AsOfDate.Date <= windowEnd.Date && !IsAutoCarryForwardBalance(b))
-                        .ToDictionary(b => b.AsOfDate.Date, b => b.Balance)
+                        .GroupBy(b => b.AsOfDate.Date)
+                        .ToDictionary(g => g.Key, g => g.OrderBy(b => b.AsOfDate).Last().Balance)
                     : null).ToList();
             // Every account needs at least two readings; a single missing or sparse account voids
             // the combined pace.
