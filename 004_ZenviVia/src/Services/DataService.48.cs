@@ -101,7 +101,7 @@ namespace ZenviVia.Services
                         ["Name"] = h.Name ?? "",
                         ["Quantity"] = h.Quantity.ToString("0.######", CultureInfo.InvariantCulture),
                         ["CostBasisTotal"] = h.CostBasisTotal.ToString("0.00", CultureInfo.InvariantCulture),
-                        ["AsOfDate"] = h.AsOfDate.ToString("yyyy-MM-dd"),
+                        ["AsOfDate"] = h.AsOfDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                         ["Notes"] = h.Notes ?? "",
                         ["AssetClass"] = h.AssetClass ?? "",
                     };
@@ -120,7 +120,7 @@ namespace ZenviVia.Services
                         row["Name"] = h.Name ?? "";
                         row["Quantity"] = h.Quantity.ToString("0.######", CultureInfo.InvariantCulture);
                         row["CostBasisTotal"] = h.CostBasisTotal.ToString("0.00", CultureInfo.InvariantCulture);
-                        row["AsOfDate"] = h.AsOfDate.ToString("yyyy-MM-dd");
+                        row["AsOfDate"] = h.AsOfDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                         row["Notes"] = h.Notes ?? "";
                         row["AssetClass"] = h.AssetClass ?? "";
                     });
