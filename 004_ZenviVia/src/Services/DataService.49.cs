@@ -66,9 +66,9 @@ namespace ZenviVia.Services
                 }
 
                 // This runs after the row is written, because the totals are re-read from the lots
-                // file. Moving a lot to another HoldingId resyncs only the new holding here, so
-                // the old holding's header keeps its previous totals.
+                // file. Moving a lot to another HoldingId resyncs both the new and the old holding.
                 SyncHoldingTotalsFromLots(lot.HoldingId);
+                if (!isNew && existing!.HoldingId != lot.HoldingId) SyncHoldingTotalsFromLots(existing.HoldingId);
             });
         }
 
@@ -390,7 +390,7 @@ namespace ZenviVia.Services
             string probe = " " + string.Join(" ", normalized.Split(' ', StringSplitOptions.RemoveEmptyEntries)) + " ";
             string[] markers = new[]
             {
-                " ira ", "roth",
+                " ira ", " roth ",
                 " 401 k ", "401k",
                 " 403 b ", "403b",
                 " 457 ",
