@@ -16,7 +16,7 @@ public partial class DataService
     private void EnsureReviewedBalancesUndoable(ImportReviewCommitReceipt receipt)
     {
         var balances = receipt.Balances ?? [];
-        if (balances.Count == 0)
+        if (balances.Count == 0 && !receipt.Transactions.Any())
             return;
         // All checks run before any write. This lets a refusal leave every file unchanged, as the
         // messages state.
