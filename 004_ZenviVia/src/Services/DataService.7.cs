@@ -118,7 +118,7 @@ public partial class DataService
         // Overlap needs another period for the same account sharing dates and no matching
         // difference in the interior outside those shared dates; checks are not material and so
         // block both outcomes.
-        if (materialDifferences.Length == 0 && overlapWindows.Count > 0 && !has_interior_matching)
+        if (materialDifferences.Length == 0 && matchingDifferences.Length > 0 && overlapWindows.Count > 0 && !has_interior_matching)
             return NotEligibleVerification(period, input, "overlap", differences);
         // Any difference left over, material or matching, makes the period fail.
         if (differences.Count > 0)
