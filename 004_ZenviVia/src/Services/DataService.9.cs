@@ -287,8 +287,8 @@ public partial class DataService
     /// </summary>
     private int EstimatedTaxYearOfDeadline(DateTime due) =>
         GetQuarterlyEstimatedTaxDeadlines(due.Year - 1).Any(d => d.Due.Date == due.Date)
-            ? due.Year
-            : due.Year - 1;
+            ? due.Year - 1
+            : due.Year;
 
     private List<ActionQueueItem> GenerateImportFreshnessCandidates(DateTime today)
     {
