@@ -319,7 +319,7 @@ public partial class DataService
         foreach (var a in accounts)
         {
             WriteCsvRow(sb, a.AccountId.ToString(CultureInfo.InvariantCulture), a.AccountName, a.Institution, a.AccountType, a.AccountSubtype, a.Owner, a.Last4, a.Apy,
-                a.OpenedDate?.ToString("yyyy-MM-dd") ?? "",
+                a.OpenedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "",
                 a.Notes, a.Closed ? "true" : "false",
                 a.LinkedPartnerId?.ToString(CultureInfo.InvariantCulture) ?? "");
         }
