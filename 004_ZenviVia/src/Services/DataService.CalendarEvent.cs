@@ -297,7 +297,7 @@ public partial class DataService
                 decimal amt = ParseMoney(row.GetValueOrDefault("Amount"));
                 string freq = row.GetValueOrDefault("Frequency", "");
                 if (amt <= 0)
-                    amt = ParseMoney(row.GetValueOrDefault("Monthly Equivalent")) * RetirementPlanLimit / RecurrenceFrequency.PerYear(freq);
+                    amt = ParseMoney(row.GetValueOrDefault("Monthly Equivalent")) * 12 / RecurrenceFrequency.PerYear(freq);
                 // A positive amount below one cent shows as "< $0.01" instead of rounding to
                 // $0.00.
                 string amtText = amt > 0 && amt < 0.01M
