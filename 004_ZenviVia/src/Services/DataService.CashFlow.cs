@@ -115,8 +115,9 @@ public partial class DataService
         // The tolerance is 5% of the plan amount with a floor of 2; a 500 plan accepts 475 to 525,
         // a 20 plan accepts 18 to 22.
         decimal tolerance = Math.Max(2m, plan.Amount * 0.05m);
-        // The provider tokens are computed here but never used to filter candidates, so a match
-        // rests only on date, sign and amount.
+        // The provider tokens filter candidates, so a match also needs a payee naming the
+        // destination's provider; when the destination names none, only a payee made of nothing
+        // but payment words (such as ONLINE TRANSFER) matches.
         var provider = CommitmentProvider(plan.Destination);
 
         List<Transaction> ledger = LoadTransactions();
@@ -139,7 +140,9 @@ public partial class DataService
         // Among charges that pass the eligibility grouping, the latest one within tolerance wins;
         // the match payee falls back to the raw payee when the cleaned one is blank.
         return EligibleChargeTransactions(EligibleChargeGroups(candidates).SelectMany(g => g).ToList())
-            .Where(t => Math.Abs(Math.Abs(t.Amount) - plan.Amount) <= tolerance)
+            .Where(t => Math.Abs(Math.Abs(t.Amount) - plan.Amount) <= tolerance
+                && (CommitmentPayeeNamesProvider(t.Payee ?? "", provider)
+                    || CommitmentPayeeNamesProvider(t.RawPayee ?? "", provider)))
             .OrderByDescending(t => t.Date)
             .Select(t => new CashFlowCommitmentMatch
             {
