@@ -433,7 +433,7 @@ public partial class DataService
 
                 WriteCsvRow(sw,
                     tx.TransactionId.ToString(CultureInfo.InvariantCulture),
-                    tx.Date.ToString("yyyy-MM-dd"),
+                    tx.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                     tx.AccountId.ToString(CultureInfo.InvariantCulture),
                     tx.AccountName,
                     tx.Amount.ToString("0.00", CultureInfo.InvariantCulture),
