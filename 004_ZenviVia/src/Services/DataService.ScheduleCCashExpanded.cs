@@ -227,7 +227,8 @@ public partial class DataService
                 rules, onOpenBusinessAccount: false, line,
                 pairedTransfer: !string.IsNullOrWhiteSpace(parent.TransferGroupId),
                 excludedFromReports: parent.ExcludedFromBudget is true)
-            .Outcome != ScheduleCLineOutcome.NotBusiness;
+            .Counts
+            && rules.Mapped.IsMapped(parent.Date.Year, line.CategoryId);
 
     public ScheduleCReturnHandoff LoadScheduleCReturnHandoff(int year)
     {
