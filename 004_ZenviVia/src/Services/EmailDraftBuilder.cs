@@ -46,7 +46,7 @@ public static class EmailDraftBuilder
         var mimeBoundary = string.IsNullOrWhiteSpace(boundary) ? NewBoundary() : boundary!;
 
         var sb = new StringBuilder();
-        AppendHeader(sb, "To", EncodeHeaderValue(request.To));
+        AppendHeader(sb, "To", EncodeAddressHeaderValue(request.To));
         AppendHeader(sb, "Subject", EncodeHeaderValue(request.Subject));
         AppendHeader(sb, "Date", Rfc5322Date(request.Date));
         sb.Append("MIME-Version: 1.0").Append(Crlf);
@@ -162,6 +162,21 @@ public static class EmailDraftBuilder
 
     private static string EncodeWord(string value)
         => "=?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes(value)) + "?=";
+
+    /// <summary>
+    /// Encodes a "Name &lt;address&gt;" value so only the display name becomes encoded-words and
+    /// the angle-bracketed address stays literal.
+    /// </summary>
+    private static string EncodeAddressHeaderValue(string? value)
+    {
+        var sanitized = SanitizeHeaderValue(value);
+        if (sanitized.All(c => c < 128)) return sanitized;
+        var lt = sanitized.LastIndexOf('<');
+        if (lt <= 0 || !sanitized.EndsWith('>')) return EncodeHeaderValue(sanitized);
+        // Encoded-words are not decoded inside a quoted string, so the quotes are dropped.
+        var name = sanitized[..lt].Trim().Trim('"');
+        return EncodeHeaderValue(name) + " " + sanitized[lt..];
+    }
 
     /// <summary>Wraps a base64 block at 76 characters per line, as RFC 2045 expects for transport.</summary>
     private static string WrapBase64(string base64)
