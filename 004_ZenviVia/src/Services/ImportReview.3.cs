@@ -132,8 +132,8 @@ public sealed class ImportReviewBackfillService
     }
     public void ApplySourceMove(ImportReviewPlanService plans, string planId, string remappedPackage, string destinationScopeHash, string destinationDisplayName, long baseVersion)
     {
-        if (plans.RemapIntents.FirstOrDefault(x => x.PlanId == planId) is not { RemapAction: "source-move" } intent) throw new DbTransactionException("missing-remap-intent");
-        _ = new ImportReviewRollbackIntent($"{intent.IntentId}:destination", planId, "source-move", baseVersion, remappedPackage) { DestinationScope = destinationScopeHash, DestinationDisplayName = DisplayNamePolicy.Canonicalize(destinationDisplayName, nameof(destinationDisplayName)) };
+        if (plans.RemapIntents.FirstOrDefault(x => x.PlanId == planId && x.RemapAction == "source-move") is not { } intent) throw new DbTransactionException("missing-remap-intent");
+        plans.AddRollbackIntent(new ImportReviewRollbackIntent($"{intent.IntentId}:destination", planId, "source-move", baseVersion, remappedPackage) { DestinationScope = destinationScopeHash, DestinationDisplayName = DisplayNamePolicy.Canonicalize(destinationDisplayName, nameof(destinationDisplayName)) });
     }
     public void StageScopedRollback(ImportReviewPlan? plan, ImportReviewCommitReceipt receipt, string originProfileId, string realmId, long baseVersion, IReadOnlyList<ImportReviewRowDecision> currentRows)
     {
