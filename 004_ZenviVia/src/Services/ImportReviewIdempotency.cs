@@ -121,7 +121,12 @@ public sealed record ImportReviewCommitReceipt(
     IReadOnlyList<string> ChangedResourceKeys,
     string? DependsOnReviewIntentHash)
 {
-    public void RequirePostedRecordIds() => ImportReviewPackage.RequirePostedRecords(PreviewRecords, SourceTransaction);
+    public void RequirePostedRecordIds()
+    {
+        foreach (var record in PreviewRecords)
+            _ = record.RequirePostedId("matched-transfer preview records verified before write");
+        _ = SourceTransaction.RequirePostedId("matched-transfer source transaction verified before write");
+    }
 }
 
 public sealed record ImportReviewCommitReceiptEnvelope(
