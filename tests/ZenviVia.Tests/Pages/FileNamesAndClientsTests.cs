@@ -65,6 +65,34 @@ public class FileNamesAndClientsTests
         Assert.Contains("Statement verification:", (await app.RunPage("/Accounts", cookies: cookies)).Body);
     }
 
+    /// <summary>Rows posted on /PdfReview for a closed account, which its account list leaves out, are refused and
+    /// nothing is filed there.</summary>
+    [Fact]
+    public async Task AStatementIsNotImportedIntoAClosedAccount()
+    {
+        using var app = new AppFactory();
+        var data = app.Services.GetRequiredService<DataService>();
+        data.CreateAccount("Everyday Checking", "Checking", "Checking", "Test Bank", "Joint", "1234", "");
+        int closedId = data.CreateAccount("Old Checking", "Checking", "Checking", "Test Bank", "Joint", "5678", "");
+        data.SetAccountClosed(closedId, true);
+        var cookies = new Dictionary<string, string>();
+        var upload = new MultipartFormDataContent();
+        foreach (var (name, value) in RenderedForm.Fields((await app.RunPage("/Import", cookies: cookies)).Body, "handler=Upload\"")) upload.Add(new StringContent(value), name);
+        upload.Add(new ByteArrayContent(FebruaryStatement()), "file", "february.pdf");
+        await app.RunPage("/Import", "?handler=Upload", cookies, upload);
+        var review = Regex.Match((await app.RunPage("/Import", cookies: cookies)).Body, "href=\"/PdfReview(\\?file=[^\"]+)\"").Groups[1].Value;
+        var mapping = RenderedForm.Fields((await app.RunPage("/PdfReview", System.Net.WebUtility.HtmlDecode(review), cookies)).Body, "handler=ApplyMapping");
+        mapping["moneyContract"] = "SignedAsPrinted";
+        var form = RenderedForm.Pairs((await app.RunPage("/PdfReview", "?handler=ApplyMapping", cookies, new FormUrlEncodedContent(mapping))).Body, "handler=ImportTransactions");
+        form.RemoveAll(field => field.Key == "accountId");
+        form.AddRange([new("accountId", closedId.ToString()), new("include", "0"), new("include", "1"), new("include", "2")]);
+
+        var (_, body, _) = await app.RunPage("/PdfReview", "?handler=ImportTransactions", cookies, new FormUrlEncodedContent(form));
+
+        Assert.Contains("Choose an account to import these transactions into.", body);
+        Assert.DoesNotContain(data.LoadTransactions(), t => t.AccountId == closedId);
+    }
+
     /// <summary>A client renamed from its row's Save on /Invoices keeps the bill-to details its statement prints.</summary>
     [Fact]
     public async Task AClientSavedFromItsInlineFormKeepsItsDetails()
