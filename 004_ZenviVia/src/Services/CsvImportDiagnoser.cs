@@ -922,8 +922,9 @@ public static class CsvImportDiagnoser
         if (textCats.Count > 0)
         {
             // A column needs at least 10 values and a distinct count of at most max(8, NonEmpty/5)
-            // to count as a category. For 100 values that limit is 20.
-            foreach (var i in textCats.Where(i => stats[i].Distinct.Count <= Math.Max(8, stats[i].NonEmpty / 5) && stats[i].NonEmpty >= 10).ToList())
+            // to count as a category. For 100 values that limit is 20. A column whose distinct count
+            // reached the cap of 64 is not counted as categories.
+            foreach (var i in textCats.Where(i => stats[i].Distinct.Count <= Math.Max(8, stats[i].NonEmpty / 5) && stats[i].Distinct.Count < 64 && stats[i].NonEmpty >= 10).ToList())
             {
                 Refuse(i, "Category", DiagnosisConfidence.Medium, $"A small set of repeated labels ({stats[i].Distinct.Count} distinct) — looks like categories.");
                 textCats.Remove(i);
