@@ -187,13 +187,13 @@ public partial class DataService
         n = Regex.Replace(n, @"[^a-z\s]", " ");
         n = Regex.Replace(n, @"\s+", " ").Trim();
 
-        // Unlike NormalizePayee, stop words and duplicates are removed and the words are sorted,
-        // so reordered descriptors of one merchant share a key.
+        // Unlike NormalizePayee, stop words and duplicates are removed and the first three words
+        // are sorted, so reordered descriptors of one merchant share a key.
         var words = n.Split(' ')
             .Where(w => w.Length >= 3 && !StopWords.Contains(w))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .OrderBy(w => w, StringComparer.Ordinal)
             .Take(3)
+            .OrderBy(w => w, StringComparer.Ordinal)
             .ToList();
 
         return string.Join(" ", words);
