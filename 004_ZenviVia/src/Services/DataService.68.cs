@@ -212,9 +212,9 @@ namespace ZenviVia.Services
             decimal spent = 0, earned = 0;
             foreach (var t in txs)
             {
-                // Only rows from Jan 1 through today count. Future-dated rows in the year are left
-                // out.
-                if (t.Date < jan1 || t.Date > today) continue;
+                // Only rows dated within the year and no later than today count. Future-dated rows
+                // in the year are left out.
+                if (t.Date < jan1 || t.Date > today || t.Date.Year != year) continue;
                 if (IsTransferLike(t)) continue;
                 var biz = string.Equals(t.Usage, "Personal", StringComparison.OrdinalIgnoreCase)
                     ? "Personal" : "Business";
