@@ -47,13 +47,13 @@ public partial class DataService
             _log?.LogWarning(error, "Saved report not saved: the saved reports file could not be read and was left unchanged");
             return SavedReportSaveResult.Fail(SavedReportsUnreadableMessage);
         }
-        // A match on id or on name (both case-insensitive) replaces that report, so saving a new
-        // draft under an existing report's name overwrites it rather than creating a duplicate. A
-        // blank id matches by name only.
-        var existingIndex = reports.FindIndex(report =>
-            (!string.IsNullOrWhiteSpace(normalized.Id)
-                && string.Equals(report.Id, normalized.Id, StringComparison.OrdinalIgnoreCase))
-            || string.Equals(report.Name, normalized.Name, StringComparison.OrdinalIgnoreCase));
+        // A match on id, or else on name (both case-insensitive), replaces that report, so saving a
+        // new draft under an existing report's name overwrites it rather than creating a duplicate.
+        // A blank id matches by name only.
+        var existingIndex = string.IsNullOrWhiteSpace(normalized.Id) ? -1
+            : reports.FindIndex(report => string.Equals(report.Id, normalized.Id, StringComparison.OrdinalIgnoreCase));
+        if (existingIndex < 0)
+            existingIndex = reports.FindIndex(report => string.Equals(report.Name, normalized.Name, StringComparison.OrdinalIgnoreCase));
         // The cap only blocks new entries; replacing an existing report is always allowed even
         // when the list is full.
         if (existingIndex < 0 && reports.Count >= SavedReportLimit)
