@@ -199,7 +199,9 @@ public partial class DataService
         // This counts every visible row this month, before the personal and money-out filters.
         pulse.MtdLedgerRowCount = lines.Count(t => t.Date.Date >= monthStart && t.Date.Date <= today);
 
+        // Rows dated after the reference date are left out of every tally below.
         var filtered = lines
+            .Where(t => t.Date.Date <= today)
             .Where(t => !householdOnly || TransactionRegisterFilter.IsPersonal(t))
             .Where(TransactionRegisterFilter.CountsAsMoneyOut)
             .ToList();
@@ -213,8 +215,7 @@ public partial class DataService
         {
             var date = t.Date.Date;
             decimal outAmt = -t.Amount;
-            // Month-to-date uses the whole calendar month, so rows dated after today in this month
-            // still count.
+            // Month-to-date runs from the first of the month through today.
             if (date >= monthStart && date < nextMonthStart)
             {
                 pulse.MtdSpending += outAmt;
