@@ -383,9 +383,9 @@ namespace ZenviVia.Services
             if (extensionWhens.Count > 0) last = extensionWhens.Max();
             if (pdfs.Count > 0)
             {
-                var newestPdf = pdfs.Max(p => p.CapturedAt);
                 // Import batch times are UTC, while PDF times come from ToLocalTime or sidecar
-                // text, so the newest value wins on raw ticks across the two sources.
+                // text, so PDF times are converted to UTC before the newest value is picked.
+                var newestPdf = pdfs.Max(p => p.CapturedAt.ToUniversalTime());
                 if (last is null || newestPdf > last.Value) last = newestPdf;
             }
 
