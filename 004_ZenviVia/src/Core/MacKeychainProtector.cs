@@ -24,12 +24,14 @@ internal static class MacKeychainProtector
         Store.Unprotect(ciphertext);
 
     /// <summary>Invokes the Security CLI without entering a shell.
-    /// Exit 44 means the item is truly absent.</summary>
+    /// Exit 44 means the item is truly absent. Input, when given, is
+    /// written to its standard input.</summary>
     private static (int ExitCode, string Output, string StandardError) RunSecurity(
-        params string[] args)
+        string[] args, string? input)
     {
         var info = new ProcessStartInfo("/usr/bin/security")
         {
+            RedirectStandardInput = input is not null,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
@@ -40,6 +42,11 @@ internal static class MacKeychainProtector
 
         using var process = Process.Start(info)
             ?? throw new CryptographicException("could not start /usr/bin/security");
+        if (input is not null)
+        {
+            process.StandardInput.WriteLine(input);
+            process.StandardInput.Close();
+        }
         string output = process.StandardOutput.ReadToEnd();
         string standardError = process.StandardError.ReadToEnd();
         process.WaitForExit();
@@ -57,7 +64,7 @@ internal sealed class MacKeychainStore
     /// <summary>Returns the exit code and output of one security
     /// invocation; does not throw for non-zero exits — interpreting them is
     /// the caller's job.</summary>
-    private readonly Func<string[], (int ExitCode, string Output, string StandardError)> _runSecurity;
+    private readonly Func<string[], string?, (int ExitCode, string Output, string StandardError)> _runSecurity;
     private const string KeychainService = "com.minovo.zenvivia.master-key";
     private const string KeychainAccount = "ZenviVia";
     /// <summary>The key once read or created; later calls reuse it.</summary>
@@ -67,7 +74,7 @@ internal sealed class MacKeychainStore
     /// <param name="runSecurity">Runs one security invocation; exit 44
     /// means the item is absent.</param>
     internal MacKeychainStore(
-        Func<string[], (int ExitCode, string Output, string StandardError)> runSecurity)
+        Func<string[], string?, (int ExitCode, string Output, string StandardError)> runSecurity)
     {
         _runSecurity = runSecurity;
     }
@@ -112,7 +119,7 @@ internal sealed class MacKeychainStore
     private byte[]? TryReadKey()
     {
         (int exitCode, string output, _) = _runSecurity(
-            ["find-generic-password", "-s", KeychainService, "-a", KeychainAccount, "-w"]);
+            ["find-generic-password", "-s", KeychainService, "-a", KeychainAccount, "-w"], null);
         // Exit 44: no such item.
         if (exitCode == 44)
             return null;
@@ -140,9 +147,10 @@ internal sealed class MacKeychainStore
     private void WriteKey(byte[] key)
     {
         string encoded = Convert.ToBase64String(key);
-        int exitCode = _runSecurity(
-            ["add-generic-password", "-s", KeychainService, "-a", KeychainAccount,
-            "-w", encoded]).ExitCode;
+        // The command goes to security's standard input (-i), so the key never appears in its
+        // argument list. A failure -i does not report in its exit code is caught by the read-back.
+        int exitCode = _runSecurity(["-i"],
+            $"add-generic-password -s \"{KeychainService}\" -a \"{KeychainAccount}\" -w \"{encoded}\"").ExitCode;
         // 45 means an item already exists; nothing is overwritten and the read-back afterwards
         // returns whichever key is stored.
         if (exitCode is 0 or 45) return;
