@@ -127,6 +127,21 @@ public class PlanningReadsTests(AppFactory app) : IClassFixture<AppFactory>
         Assert.Equal(yearRows.ToString(), card.Groups[1].Value);
     }
 
+    /// <summary>A saved report edited by its id under the name of a newer report is the one updated; the newer report stays.</summary>
+    [Fact]
+    public void ASavedReportEditedByIdUnderANewerReportsNameUpdatesItself()
+    {
+        var data = OpenData();
+        var first = data.SaveReport(new SavedReportDraft { Name = "Groceries", Q = "market" }, new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Report!;
+        var second = data.SaveReport(new SavedReportDraft { Name = "Dining", Q = "cafe" }, new DateTime(2026, 1, 2, 0, 0, 0, DateTimeKind.Utc)).Report!;
+
+        Assert.True(data.SaveReport(new SavedReportDraft { Id = first.Id, Name = "Dining", Q = "bistro" }, new DateTime(2026, 1, 3, 0, 0, 0, DateTimeKind.Utc)).Success);
+
+        var reports = data.LoadSavedReports();
+        Assert.Equal("bistro", reports.Single(r => r.Id == first.Id).Q);
+        Assert.Equal("cafe", reports.Single(r => r.Id == second.Id).Q);
+    }
+
     /// <summary>Behind the gate: a policy typed with only its provider, optional boxes left blank, is added.</summary>
     [Fact]
     public async Task APolicyWithItsOptionalBoxesBlankIsAdded()
