@@ -402,8 +402,9 @@ namespace ZenviVia.Services
                 var stats = new CategoryStats { BusinessPersonal = g.Key.BusinessPersonal, Category = g.Key.Category };
                 foreach (var row in g)
                 {
-                    // Amounts may be signed either way; statistics use magnitudes.
-                    stats.Amounts[row.Month] = Math.Abs(row.Amount);
+                    // Amounts may be signed either way; statistics use magnitudes, and rows of
+                    // the same month add up.
+                    stats.Amounts[row.Month] = stats.AtMonth(row.Month) + Math.Abs(row.Amount);
                 }
 
                 // Zero months are left out, so the mean, spread and count describe only the months
