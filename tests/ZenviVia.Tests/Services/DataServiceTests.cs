@@ -62,4 +62,16 @@ public class DataServiceTests
         var refused = Assert.Throws<SqliteException>(() => BusinessSqliteConnectionFactory.OpenKeyedDatabase(path, RandomNumberGenerator.GetBytes(32)));
         Assert.Equal(26, refused.SqliteErrorCode); // SQLITE_NOTADB: the other key does not open it
     }
+
+    [Fact]
+    public void ABusinessCreditUnionAccountCountsAsCashInTheBusinessSummary()
+    {
+        var data = Open(NewFolder());
+        File.WriteAllText(Path.Combine(data.DataFolder, "accounts.csv"),
+            "AccountId,AccountName,Institution,AccountType,AccountSubtype,Owner,Last4,APY,OpenedDate,Notes,Closed,LinkedPartnerId\n1,Shop Account,Local CU,Business,Credit Union,Joint,4821,,2020-01-01,,false,\n");
+        data.AppendAccountBalances([new AccountBalance { AccountId = 1, AsOfDate = new DateTime(2026, 12, 1), Balance = 2500m }]);
+
+        var summary = data.GetBusinessSummary();
+        Assert.Equal((2500m, 0m), (summary.CashAssets, summary.Liabilities));
+    }
 }
