@@ -505,7 +505,7 @@ public partial class DataService
         }
 
         // The list published here is also returned to the caller, so SaveGoal and DeleteGoal
-        // change a copy of it. ArchiveGoal changes a goal in it and calls Invalidate after writing.
+        // change a copy of it. ArchiveGoal changes a goal in it and calls Invalidate even when its write fails.
         _goalsCache.Publish(loadGeneration, goals, lastWrite);
         return goals;
     }
@@ -568,8 +568,14 @@ public partial class DataService
             }
 
             goal.Archived = archived;
-            WriteGoals(goals);
-            _goalsCache.Invalidate();
+            try
+            {
+                WriteGoals(goals);
+            }
+            finally
+            {
+                _goalsCache.Invalidate();
+            }
             return true;
         });
     }
