@@ -216,9 +216,8 @@ public partial class DataService
             TotalCount = recurring.Count,
             MonthlyTotal = recurring.Sum(r => r.MedianMonthly)
         };
-        // The annual figure is the monthly sum times RetirementPlanLimit, the same constant that
-        // caps the transfer penalty in the quality score.
-        result.AnnualTotal = result.MonthlyTotal * RetirementPlanLimit;
+        // The annual figure is the monthly sum times twelve months.
+        result.AnnualTotal = result.MonthlyTotal * 12;
         foreach (var item in recurring.OrderByDescending(r => r.MedianMonthly))
         {
             var staleDays = Math.Max(0, (today.Date - item.LastDate.Date).Days);
