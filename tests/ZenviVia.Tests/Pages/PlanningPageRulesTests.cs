@@ -197,6 +197,26 @@ public class PlanningPageRulesTests
     }
 
     [Fact]
+    public void AnInstalledCommitmentLandsOnlyOnAChargeToItsProvider()
+    {
+        var data = OpenData();
+        data.InstallCashFlowCommitment(500m, "Vanguard", "", new DateTime(2026, 3, 1));
+        data.AppendLedgerTransactions([
+            new LedgerTransaction { Date = new DateTime(2026, 3, 3), AccountId = 1, Amount = -500m, Payee = "Oak Street Rentals" },
+        ]);
+
+        // Rent of the same amount is no evidence that the transfer to Vanguard landed.
+        Assert.Null(data.GetCashFlowCommitmentTracker(new DateTime(2026, 3, 31)).Match);
+
+        data.AppendLedgerTransactions([
+            new LedgerTransaction { Date = new DateTime(2026, 3, 10), AccountId = 1, Amount = -500m, Payee = "VANGUARD ACH" },
+        ]);
+        var match = data.GetCashFlowCommitmentTracker(new DateTime(2026, 3, 31)).Match;
+        Assert.NotNull(match);
+        Assert.Equal(new DateTime(2026, 3, 10), match.Date);
+    }
+
+    [Fact]
     public void ARecurringPlanItemIsSavedAtItsMonthlyEquivalent()
     {
         var data = OpenData();
