@@ -183,4 +183,19 @@ public class LedgerPagesTests(AppFactory app) : IClassFixture<AppFactory>
             "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
         return await client.PostAsync(path + "?handler=" + handler, new FormUrlEncodedContent(fields));
     }
+
+    /// <summary>Behind the gate: a new financial site posted without a name comes back with the typed login URL kept.</summary>
+    [Fact]
+    public async Task ANewFinancialSiteRefusedForItsNameKeepsTheTypedUrl()
+    {
+        using var own = new AppFactory();
+        var cookies = new Dictionary<string, string>();
+        var fields = RenderedForm.Fields((await own.RunPage("/FinancialSites", "", cookies)).Body, "action=\"/FinancialSites?handler=Save\"");
+        fields["Form.LoginUrl"] = "https://bank.example/login";
+
+        var (status, page, _) = await own.RunPage("/FinancialSites", "?handler=Save", cookies, new FormUrlEncodedContent(fields));
+
+        Assert.Equal(200, status);
+        Assert.Contains("name=\"Form.LoginUrl\" value=\"https://bank.example/login\"", page);
+    }
 }
