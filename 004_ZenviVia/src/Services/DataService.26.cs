@@ -242,10 +242,10 @@ namespace ZenviVia.Services
 
         private static int WholeMonthsBetween(DateTime start, DateTime end)
         {
-            // Converts the year difference into months using RetirementPlanLimit, and the rest of
-            // the sum depends on that value. A partial final month is dropped when end's day is
+            // Converts the year difference into months at twelve months per year, then adds the
+            // month difference. A partial final month is dropped when end's day is
             // earlier than start's day, and a negative result is clamped to 0.
-            var months = (end.Year - start.Year) * RetirementPlanLimit + end.Month - start.Month;
+            var months = (end.Year - start.Year) * 12 + end.Month - start.Month;
             if (end.Day < start.Day)
                 months--;
             return Math.Max(0, months);
@@ -402,8 +402,9 @@ namespace ZenviVia.Services
                 var stats = new CategoryStats { BusinessPersonal = g.Key.BusinessPersonal, Category = g.Key.Category };
                 foreach (var row in g)
                 {
-                    // Amounts may be signed either way; statistics use magnitudes.
-                    stats.Amounts[row.Month] = Math.Abs(row.Amount);
+                    // Amounts may be signed either way; statistics use magnitudes, and rows of
+                    // the same month add up.
+                    stats.Amounts[row.Month] = stats.AtMonth(row.Month) + Math.Abs(row.Amount);
                 }
 
                 // Zero months are left out, so the mean, spread and count describe only the months
