@@ -20,10 +20,10 @@ public partial class DataService
     private static List<PayeeHeuristic> _extraHeuristics;
     private PersonalSqliteReadSnapshotCache _personalSqliteReadSnapshotCache;
 
-    // From the 003 piece DataService.12.cs.
+    // From the 003 piece DataService.BusinessSqlite.Older.cs.
     private BusinessSqliteReadSnapshotCache? _businessSqliteReadSnapshotCache;
 
-    // From the 003 piece DataService.18.cs.
+    // From the 003 piece DataService.CashFlowSummary.Older.cs.
     public string ReadMarkdownAsHtml(string fileName)
     {
         if (!DataFileExists(fileName)) return "<p><em>File not found.</em></p>";
@@ -34,7 +34,7 @@ public partial class DataService
         return Markdig.Markdown.ToHtml(md, pipeline);
     }
 
-    // From the 003 piece DataService.20.cs.
+    // From the 003 piece DataService.DemoDataLoad.Older.cs.
     /// <summary>
     /// Removes the example data (payload basenames, explore residue and the marker) from a folder that
     /// carries the example-data marker. Never-in-demo files are never touched.
@@ -187,7 +187,7 @@ public partial class DataService
         }
     }
 
-    // From the 003 piece DataService.21.cs.
+    // From the 003 piece DataService.RetirementAccountHistory.Older.cs.
     public VestedRsuLedger LoadVestedRsuLedger()
     {
         static string[] Split(string line)
@@ -420,7 +420,7 @@ public partial class DataService
         return file is null ? null : "imports/" + Path.GetFileName(file);
     }
 
-    // From the 003 piece DataService.4.cs.
+    // From the 003 piece DataService.BalanceTransferPlans.Older.cs.
     private static string NormalizeDescription(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return "";
@@ -530,7 +530,7 @@ public partial class DataService
     }
     public static IReadOnlyList<string> MonthlyBudgetGroups => BudgetGroups;
 
-    // From the 003 piece DataService.50.cs.
+    // From the 003 piece DataService.EncMarkerModel.Older.cs.
     public record EquityImportResult(int GrantsAdded, int VestsAdded, int SalesAdded, int Skipped)
     {
         /// <summary>

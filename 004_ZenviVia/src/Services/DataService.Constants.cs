@@ -12,7 +12,7 @@ public partial class DataService
     // Listed property must be used over 50% for business (Section 179 and the vehicle rules test
     // "at or below" this); recurring-charge detection keeps this many of the largest.
     private const int MaxCrossSourceMatchesPerCandidate = 50;
-    // The phone response limit (128 KiB), as DataService.75 applies to the business preparation.
+    // The phone response limit (128 KiB), as DataService.PhoneBusinessPreparation applies to the business preparation.
     private const int PhoneTaxContextLimit = 128 * 1024;
 
     // Business correction receipts: business-record-changes/{32 hex}.json (BusinessCorrectionReceiptFile).
@@ -72,7 +72,7 @@ public partial class DataService
     // Phone transaction exports come in chunks of at most 1000 bytes, header included.
     private const int LocalTransactionCsvChunkBytes = 1000;
 
-    // The other invoice deposit-link reason that keeps its Line 1 activity (DataService.106).
+    // The other invoice deposit-link reason that keeps its Line 1 activity (DataService.InvoiceDepositLinking).
     private const string DepositSplitGoesOutReasonPrefix = "the deposit's split puts";
 
     private const string NewestAccountStaysMessage =

@@ -2,7 +2,7 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
-    // The stored values behind ConnectedDisposition's explicit properties (DataService.103),
+    // The stored values behind ConnectedDisposition's explicit properties (DataService.EncMarkerModel),
     // taken from its positional parameters (DataService.Connections).
     private sealed partial record ConnectedDisposition
     {
@@ -12,7 +12,7 @@ public partial class DataService
         private readonly AccountSourceBindingRecord? enx = Replaced;
     }
 
-    // The one value DatedLotRefresh carries (equality and Deconstruct in DataService.104):
+    // The one value DatedLotRefresh carries (equality and Deconstruct in DataService.ImportReviewEvidence):
     // whether a statement refresh replaced a positive cost basis.
     private readonly partial struct DatedLotRefresh
     {

@@ -40,7 +40,7 @@ public static class ExcludedAutoCategoryService
 public partial class DataService
 {
     // This version keeps no stored import balances or import rules with a destination scope: staged
-    // balances are committed straight onto an account (DataService.56, StagedImportService,
+    // balances are committed straight onto an account (DataService.ImportReviewCoordinator, StagedImportService,
     // ImportReviewCommitService), and category rules and import presets carry no institution,
     // account, account-number or owner scope. Nothing writes such a store, so the guards see none.
     private List<StoredImportBalance> LoadDataJsonRawImportBalances() => [];

@@ -73,6 +73,12 @@ public partial class DataService
     /// </summary>
     private static readonly long CapturedPdfDoorFileMaxBytes = DataKeyProofLimits.Default.MaxFileBytes - 29;
 
+    // A captured statement is stored sealed: the on-disk cap is CapturedPdfDoorFileMaxBytes and
+    // the opened PDF is that less the AES-GCM envelope (version byte, nonce, tag). Both stand after
+    // CapturedPdfDoorFileMaxBytes in this file, as the other files' static initializers may run first.
+    private static readonly long CapturedPdfMaxStoredBytes = CapturedPdfDoorFileMaxBytes;
+    private static readonly long CapturedPdfMaxBytes = CapturedPdfDoorFileMaxBytes - ZenviVia.Core.AesGcmEnvelope.Overhead;
+
     /// <summary>
     /// There are two accepted shapes: "~" followed directly by 32 hex characters, or any non-empty
     /// prefix ending in a dot followed by the 32 hex characters. Both must end in ".tmp".

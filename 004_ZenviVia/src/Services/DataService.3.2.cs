@@ -1,7 +1,0 @@
-using ZenviVia.Core;
-
-namespace ZenviVia.Services;
-
-public partial class DataService
-{
-}
