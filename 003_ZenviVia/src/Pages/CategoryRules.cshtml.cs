@@ -11,8 +11,7 @@ namespace ZenviVia.Pages;
 /// The rule-writing surface. A row in this table is a written instruction that
 /// the app follows with no confirmation step, which is why the preview is
 /// mandatory: whatever a rule would do to the existing history is put in front
-/// of the person choosing the category, before the rule exists. [ref:DD-009]
-/// [ref:REQ-029]
+/// of the person choosing the category, before the rule exists.
 /// </summary>
 public class CategoryRulesModel : PageModel
 {
@@ -27,18 +26,18 @@ public class CategoryRulesModel : PageModel
     public bool ApplyToExisting { get; set; }
 
     /// <summary>Set once a rule matches a large share of history; re-submitting
-    /// with it proves the person saw that figure. [ref:REQ-029]</summary>
+    /// with it proves the person saw that figure.</summary>
     [BindProperty]
     public bool ConfirmLarge { get; set; }
 
     /// <summary>The preview being confirmed, echoed back so save cannot act on
     /// a different set than the one shown. Presented but checked server-side.
-    /// [ref:SPEC-031]</summary>
+    /// </summary>
     [BindProperty]
     public string? PreviewToken { get; set; }
 
     /// <summary>The rule definition being saved, echoed back for the same reason
-    /// and for the staleness check. [ref:SPEC-031][ref:REQ-029]</summary>
+    /// and for the staleness check.</summary>
     [BindProperty]
     public string? PreviewDefinition { get; set; }
 
@@ -46,7 +45,7 @@ public class CategoryRulesModel : PageModel
     public string? Toast { get; set; }
 
     /// <summary>The apply this screen just made, so the undo control for it is
-    /// the one on this screen. [ref:REQ-020]</summary>
+    /// the one on this screen.</summary>
     [TempData]
     public string? LastMutationId { get; set; }
 
@@ -65,7 +64,7 @@ public class CategoryRulesModel : PageModel
     public CategoryRulePreview? Preview { get; private set; }
 
     /// <summary>A rejection that happened before any preview was possible, shown
-    /// inline without consulting anyone. [ref:REQ-029]</summary>
+    /// inline without consulting anyone.</summary>
     public string? FormError { get; private set; }
 
     public bool IsEditing => !string.IsNullOrWhiteSpace(Input.RuleId);
@@ -85,7 +84,7 @@ public class CategoryRulesModel : PageModel
         }
     }
 
-    /// <summary>Preview only. Nothing is written. [ref:DD-009] [ref:REQ-029]</summary>
+    /// <summary>Preview only. Nothing is written.</summary>
     public IActionResult OnPostPreview()
     {
         Load();
@@ -101,7 +100,7 @@ public class CategoryRulesModel : PageModel
     /// <summary>
     /// Saves only the definition just previewed. An apply decision against a
     /// stale preview, a changed set behind a carried token, or a pre-selection
-    /// is refused rather than applied. [ref:REQ-029] [ref:SPEC-031]
+    /// is refused rather than applied.
     /// </summary>
     public IActionResult OnPostSave()
     {
@@ -167,7 +166,7 @@ public class CategoryRulesModel : PageModel
     }
 
     /// <summary>Turns a learned payee rule off or back on. Off means it stays
-    /// listed and stops applying, at import and on a later apply. [ref:REQ-045]</summary>
+    /// listed and stops applying, at import and on a later apply.</summary>
     public IActionResult OnPostLearnedToggle(string pattern, bool enabled)
     {
         Toast = _data.SetLearnedRuleEnabled(pattern, enabled)
@@ -177,7 +176,7 @@ public class CategoryRulesModel : PageModel
     }
 
     /// <summary>Changes where a learned payee sends its category. It applies to
-    /// new imports; it never rewrites a transaction already saved. [ref:REQ-045]</summary>
+    /// new imports; it never rewrites a transaction already saved.</summary>
     public IActionResult OnPostLearnedCategory(string pattern, int categoryId)
     {
         Toast = _data.SetLearnedRuleCategory(pattern, categoryId)
@@ -187,7 +186,7 @@ public class CategoryRulesModel : PageModel
     }
 
     /// <summary>Removes a learned payee rule. Transactions it already categorized
-    /// keep their category. [ref:REQ-045]</summary>
+    /// keep their category.</summary>
     public IActionResult OnPostLearnedDelete(string pattern)
     {
         Toast = _data.DeleteLearnedRule(pattern)
@@ -197,7 +196,7 @@ public class CategoryRulesModel : PageModel
     }
 
     /// <summary>Undoes a past apply as one unit, unless a row it touched has
-    /// changed since. [ref:REQ-020] [ref:SPEC-028]</summary>
+    /// changed since.</summary>
     public IActionResult OnPostUndo(string mutationId)
     {
         var result = _data.UndoCategoryRuleApply(mutationId);
@@ -253,7 +252,7 @@ public class CategoryRulesModel : PageModel
     /// <summary>
     /// What the preview was produced for. The save button carries it, so the
     /// save acts on the exact set that was shown and refuses if the form
-    /// changed underneath it. [ref:SPEC-031]
+    /// changed underneath it.
     /// </summary>
     public static string DefinitionHash(PayeeRule rule)
     {
@@ -280,10 +279,10 @@ public class CategoryRulesModel : PageModel
     }
 
     /// <summary>A rule's category name, or empty when that category is gone.
-    /// [ref:REQ-045]</summary>
+    /// </summary>
     public string CategoryName(int id) => CategoryNames.TryGetValue(id, out var name) ? name : "";
 
-    /// <summary>The conditions of a rule as one sentence-like line. [ref:REQ-029]</summary>
+    /// <summary>The conditions of a rule as one sentence-like line.</summary>
     public string DescribeConditions(PayeeRule rule)
     {
         var parts = new List<string> { $"payee or description {CategoryRuleOperators.Label(rule.Operator)} “{rule.PayeePattern}”" };
@@ -323,7 +322,7 @@ public class CategoryRulesModel : PageModel
 
     /// <summary>What one preview row says will happen to it. A row that is not
     /// changing is named with its reason, so nothing shows as having been
-    /// touched that was not. [ref:SPEC-031] [ref:REQ-029]</summary>
+    /// touched that was not.</summary>
     public static string OutcomeLabel(CategoryRuleRowOutcome outcome) => outcome switch
     {
         CategoryRuleRowOutcome.WillChange => "Would change",
