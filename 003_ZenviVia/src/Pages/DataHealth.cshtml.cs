@@ -30,22 +30,22 @@ public class DataHealthModel : PageModel
     public BackupInfo? LastBackup { get; private set; }
     public int BackupCount { get; private set; }
 
-    // 1.41 — when the most recent financial save was interrupted mid-write.
+    // When the most recent financial save was interrupted mid-write.
     public DateTime? InterruptedSaveFinishedAtLocal { get; private set; }
 
-    // 1.43 — the operational read failed.
+    // The operational read failed.
     public bool AssessmentUnavailable { get; private set; }
     public bool UseDiagnosticLayout => Report.HasUnreadableCounts || AssessmentUnavailable;
 
-    // 1.44 — the rest of the books' room read, read-only on Data Health.
+    // The rest of the books' room read, read-only on Data Health.
     public LedgerRoomRead RoomRead { get; private set; } = LedgerRoomRead.Empty;
 
-    // 1.46 — set-asides, and the books' account names for the note.
+    // Set-asides, and the books' account names for the note.
     public IReadOnlyList<SetAsideRecord> SetAsides { get; private set; } = Array.Empty<SetAsideRecord>();
     public IReadOnlyDictionary<int, string> SetAsideAccountNames { get; private set; } =
         new Dictionary<int, string>();
 
-    /// <summary>1.46 — the same whole-account note Money carries on its index line.</summary>
+    /// <summary>The same whole-account note Money carries on its index line.</summary>
     public string SetAsideWhatToCheck(SetAsideRecord record, SetAsideKind kind)
     {
         // Only ids found in the loaded names are used; when any are missing, the third argument
@@ -73,7 +73,7 @@ public class DataHealthModel : PageModel
         // Only FolderError is logged here; unreadable counts and a failed assessment surface on
         // the page through UseDiagnosticLayout rather than as warnings.
         Report = _data.GetDataHealth();                                             // always works; never throws
-        // 1.25 — the model is the logging site. No-issue/no-seed-data is "no
+        // The model is the logging site. No-issue/no-seed-data is "no
         // rows"; "this folder cannot be used" is a failure that says so.
         if (!string.IsNullOrWhiteSpace(Report.FolderError))
             _log.LogWarning(
@@ -115,7 +115,7 @@ public class DataHealthModel : PageModel
             }
         }
 
-        // 1.41 — read what the engine recorded about the last interrupted save.
+        // Read what the engine recorded about the last interrupted save.
         // The moment is kept as what was written (UTC); the page converts it
         // to the server's local time before showing it.
         InterruptedSaveFinishedAtLocal =
@@ -125,7 +125,7 @@ public class DataHealthModel : PageModel
         // Self-healing is a write the moment it reads the file, and a trouble
         // page only diagnoses — the page is also what reports the problem.
 
-        // 1.43 — the operational read. When a ledger file holds bytes but no
+        // The operational read. When a ledger file holds bytes but no
         // rows the assessment itself cannot be trusted, and Health says so
         // instead of showing the "all clear" summary.
         if (Report.HasUnreadableCounts) return;
@@ -147,7 +147,7 @@ public class DataHealthModel : PageModel
     }
 
     /// <summary>
-    /// 1.29 — every settings file that holds bytes but would not read, so the
+    /// Every settings file that holds bytes but would not read, so the
     /// page can name them and point at the support bundle instead of offering
     /// a reset that was never there.
     /// </summary>
@@ -173,11 +173,11 @@ public class DataHealthModel : PageModel
         return files;
     }
 
-    /// <summary>1.41 — the request path the layout draws the tabs from.</summary>
+    /// <summary>The request path the layout draws the tabs from.</summary>
     private string CurrentPathOr(string fallback) =>
         PageContext?.HttpContext?.Request.Path.Value ?? fallback;
 
-    // 1.43 — one operational read, built from processes that already exist:
+    // One operational read, built from processes that already exist:
     // the gate report, the data-sanity scan, the last-backup record, the
     // invoice proof summary, the cloud-tool settings store, and the
     // provider-call history the tools log through. Nothing is created;
@@ -188,12 +188,12 @@ public class DataHealthModel : PageModel
         var sanity = _data.GetDataSanityCheck();
         var prefs = _prefs.Get();
 
-        // 1.16 — proof is budgeting-only and a partner has no books of its
+        // Proof is budgeting-only and a partner has no books of its
         // own, so a partner request does not open the invoice ledger.
         var proof = _data.IsRequestScopedToPartner
             ? InvoiceProofSummary.Empty : _invoices.GetProofSummary();
 
-        // 1.43 — what the Check-before-sharing panel counts from the
+        // What the Check-before-sharing panel counts from the
         // cloud-tool settings store and the provider-call history.
         var activeTouches = CloudTouchpoints.All;
         var activeCount = activeTouches.Count;
@@ -209,16 +209,16 @@ public class DataHealthModel : PageModel
             activeCount, providerTouches,
             500, 20, 15728640L,
             _data.IsRequestScopedToPartner, asOf,
-            // 1.44 item D — what the newest backup left out, for the room read.
+            // What the newest backup left out, for the room read.
             LastBackup?.LinksLeftOutRecord.Count ?? 0,
             LastBackup?.LinksLeftOutRecord.State == LinksLeftOutState.Unreadable,
-            // 1.46 — one file a backup missed is a trust obligation too.
+            // One file a backup missed is a trust obligation too.
             LastBackup?.SkippedFiles,
             LastBackup?.SkippedFilesFullyNamed ?? true));
     }
 
 
-    /// <summary>1.29 — the copy-ready report (issue #37): text only, no
+    /// <summary>The copy-ready report: text only, no
     /// account names, amounts, notes, or bank details.</summary>
     public IActionResult OnGetSupportBundle()
     {
