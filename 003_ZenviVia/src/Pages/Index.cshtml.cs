@@ -253,11 +253,11 @@ public class IndexModel : PageModel
         var isDemo = _data.IsDemoData();
         IsDemo = isDemo;
         // Use the configured app clock — DateTime.Today would read the server's
-        // local clock, which sits on a different day across a UTC boundary (#380).
+        // local clock, which sits on a different day across a UTC boundary.
         var today = Today;
         var asOf = today;
 
-        // Per-source receipts (#664): the page reads these tracker files but
+        // Per-source receipts: the page reads these tracker files but
         // previously named none of them — only the totals carried freshness.
         var hasShortfall = CashAfterExpenses.DebtMinimumShortfall > 0m;
         var hasPlanReserve = _data.HasSavedCashFlowReserveAmount();
@@ -347,7 +347,7 @@ public class IndexModel : PageModel
         NetWorthProvenance = ProvenanceBadge.ForAccountRows(
             Accounts.Rows.Where(r => DataService.CountsTowardNetWorth(r.GetValueOrDefault("Type"))), asOf, isDemo,
             "net worth", "Card balances come from the tracker you keep on /Cards.");
-        // Named by type. Before #664 this badge read "Savings, not reserves"
+        // Named by type. Previously this badge read "Savings, not reserves"
         // on a page that sums every Liquid* ⊇ Reserve* account — naming the
         // excluded type on the total's badge turned the disclaimer into a lie.
         LiquidProvenance = ProvenanceBadge.ForAccountRows(
@@ -467,7 +467,7 @@ public class IndexModel : PageModel
             Accounts.RetirementTotal);
 
         // Household Basics is household-wide context. Scoped views never see it
-        // or its fact-backed room map (#435 / #486).
+        // or its fact-backed room map.
         HouseholdBasics = !_data.IsRequestScopedToPartner
             ? _basics?.GetSnapshot(today) ?? new HouseholdBasicsSnapshot()
             : new HouseholdBasicsSnapshot();
@@ -530,7 +530,7 @@ public class IndexModel : PageModel
             SignalDigest.HasItems ? 0 : Signals.Count,
             reentryRecap);
 
-        // The whole happy path in one read (#1412), composed from what this page already loaded.
+        // The whole happy path in one read, composed from what this page already loaded.
         var latestClose = _data.GetLatestMoneyStateClose();
         MoneyState = MoneyStatePresentation.Build(new MoneyStateInputs
         {
@@ -628,7 +628,7 @@ public class IndexModel : PageModel
         row.TryGetValue("Type", out var type) ? type ?? "" : "";
 
     /// <summary>
-    /// Morning carryover (#1273): returning after a real absence, the digest asks
+    /// Morning carryover: returning after a real absence, the digest asks
     /// "here is what changed while you were away" instead of "nothing new".
     /// <c>priorOpenedUtc</c> is the value before this visit stamped the preference.
     /// </summary>
@@ -1148,7 +1148,7 @@ public class IndexModel : PageModel
     /// <summary>
     /// Attach a read-only, per-room explanation and Trust Center path to
     /// rooms that lost prompt-level guidance because a captured fact retires
-    /// that prompt (#787). Rooms with active prompts keep their compact cue.
+    /// that prompt. Rooms with active prompts keep their compact cue.
     /// </summary>
     private static void ApplyRoomQuieting(
         IReadOnlyList<RoomGuideItem> rooms,
@@ -1816,7 +1816,7 @@ public class IndexModel : PageModel
     {
         var items = new List<RhythmItem>();
 
-        // Categorize what came in (#761): the bank export brings dates and
+        // Categorize what came in: the bank export brings dates and
         // amounts, not what anything was. Every uncategorized row is kept from
         // budgets, spending shares, the auto-categorize learning loop, and the
         // recurring detector — so the fix is a queue, filed once and learned
