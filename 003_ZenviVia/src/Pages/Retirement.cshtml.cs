@@ -22,7 +22,7 @@ public partial class RetirementModel(
     public async Task OnGetAsync() { if (await RequireAccountsAsync()) return; await LoadAsync(); }
     public async Task OnPostAsync() { if (await RequireAccountsAsync()) return; await LoadAsync(); }
 
-    // ── Lever committers (A1) — commit a suggested Tune-lever value to an
+    // ── Lever committers — commit a suggested Tune-lever value to an
     //    input and recompute. Mirrors OnPostActSurpriseAsync's load-apply-
     //    LoadAsync loop. The sorted-Plates invariant is taken care of by
     //    LoadAsync's hh.ApplyTo(res), exactly as every other action handler.
@@ -43,7 +43,7 @@ public partial class RetirementModel(
         using var _ = await hh.BeginChangeAsync(EditScope.Profile);
         var res = hh.ApplyTo();
         var y = hh.RetirementStartYear;
-        // v1.4.2 (G5): the same Schedule 1-A / senior-floor per-year roll
+        // The same Schedule 1-A / senior-floor per-year roll
         // UserPreferences.Apply(res) performs — without it a Pinned year's
         // Standard column reprices WITHOUT the No-tax-on deductions that re-run
         // now includes, inverting "no change reads neutral".
@@ -114,7 +114,7 @@ public partial class RetirementModel(
             BakedPriorAnchor: bakedPriorAnchor,
             latestRoll.ScheduleProvenance, latestTaxError);
         await LoadAsync();
-        // v1.13.0 (K-E): this is the one retirement handler that re-projects with
+        // This is the one retirement handler that re-projects with
         // the Save lane's single-pass DepthPasses cap. Any pass SKIPPED above is
         // warned deterministically (it does not depend on W's history, so on a
         // young W the deviation would be silent without this). Suppressed when
@@ -123,7 +123,7 @@ public partial class RetirementModel(
     }
 
     // Side-by-side plan comparison.
-    // v1.18.4 (E-B): the map travels across THREE requests as [BindProperty]s.
+    // The map travels across THREE requests as [BindProperty]s.
     // GET posts it in HIDDEN fields; a JS-off MIXED re-solve (one form)
     // round-trips exactly that, so the stamp there is still true. The
     // /RetirementCompare page posts it as BINDINGS PLUS PlanMapFingerprint —
@@ -145,7 +145,7 @@ public partial class RetirementModel(
             Col.PlanMapFingerprint = $"pcmp:{Col.PlanMapFingerprint}";
         using var _ = await hh.BeginChangeAsync(EditScope.Input);
         await LoadAsync();
-        // v1.13.0 (K-E, G3): PlanComparer re-projects once
+        // PlanComparer re-projects once
         // per plan per depth — comparing a SAVED plan (which carries depth 1)
         // against an unsaved one is what shows a lax flip. Read the depth
         // straight off the builds; W is the binding history, probed through the
@@ -183,9 +183,9 @@ public partial class RetirementModel(
         return Page();
     }
 
-    // v1.1.5 (T-07, G8): sensitivity-sweep picker write. The chosen metric is
+    // Sensitivity-sweep picker write. The chosen metric is
     // OVERLAY DATA — it dies with the tab, never touches the shared household
-    // or the saved plan's input snapshot (the T-01 precedent). Validated
+    // or the saved plan's input snapshot. Validated
     // against the whitelist; anything else drops the override and the next
     // render falls back to the input matrix's own default.
     public async Task<IActionResult> OnPostSweepMetricAsync(string? plotMetric)
@@ -231,7 +231,7 @@ public partial class RetirementModel(
         return Page();
     }
 
-    // Inline retry for the chart's transient sampling-error state (v1.1.1) —
+    // Inline retry for the chart's transient sampling-error state —
     // re-run the SNAPSHOT sampling with a fresh roll. The snapshot's inputs are
     // in hand and unchanged; this is pure RNG, not a new computation path.
     public async Task<IActionResult> OnPostRetrySamplingAsync()
@@ -268,8 +268,8 @@ public partial class RetirementModel(
         return Page();
     }
 
-    // v1.8.8 hot-fix (E3-03 / E3-R2): the OnPost twin of the one LoadAsync
-    // inline. PR #193 widened the snapshot fork to two schedules (tax AND
+    // The OnPost twin of the one LoadAsync
+    // inline. An earlier change widened the snapshot fork to two schedules (tax AND
     // account-limit freeze) and added an account-path constituent reject;
     // this leg was missed, so single-schedule edit posts and the response of
     // a mixed-history re-solve suppressed the already-computed notes. Both
