@@ -9,13 +9,13 @@ namespace ZenviVia.Services;
 /// handler then renders and is otherwise self-contained.</summary>
 public static partial class InlineActions
 {
-    // v1.11.0 (NEW-C): mutating inline handlers persist — the sandbox is now
+    // Mutating inline handlers persist — the sandbox is now
     // durable, so an act/quarter/shock/sweep action changes what the household
     // profile holds. The caller owns the EditScope-typed caveat in ModelState.
     public static void Persist(HouseholdState hh, IScenarioRepository scenarios) =>
         scenarios.SaveHousehold(hh.ToHouseholdProfile(scenarios.LoadSettings()));
 
-    // v1.1.4 (NEW-16): remove the last `n` entries from the session sandbox.
+    // Remove the last `n` entries from the session sandbox.
     public static int Undo(HouseholdState hh, int n)
     {
         // The returned count can be smaller than n when the history holds fewer entries.
@@ -23,13 +23,13 @@ public static partial class InlineActions
         return removed;
     }
 
-    /// <summary>v1.17.0 (A-01, DA3) — undo the most recent UNDOABLE
+    /// <summary>Undo the most recent UNDOABLE
     /// transaction, skipping belief entries on top. The Act flow's
     /// single-action undo "undoes the action" — and one action can land a
     /// bought-shares entry beside the sale, so a plain top-→−1 pop removed
     /// the BUY and silently broke the replace-semantics Shares pane of a
-    /// still-present sale; surfacing the buy as its own undo entry (the DU1
-    /// outcome) also loses to keyboard paths (the form submit picks the
+    /// still-present sale; surfacing the buy as its own undo entry
+    /// also loses to keyboard paths (the form submit picks the
     /// first button IN DOM ORDER, not the default-attributed one). Now the
     /// undo pops everything down to the first undoable entry — under the
     /// "when there's one too", the buy goes with the sale as one action,
@@ -46,7 +46,7 @@ public static partial class InlineActions
         if (kind == TransactionHistory.UndoTargetKind.Empty)
             return 0;
         // The classification already found everything UndoCommit peels —
-        // no second history re-walk (B-2 review: the peel-scan IS this scan).
+        // no second history re-walk (the peel-scan IS this scan).
         var f = hh.History.UndoCommit();
         // Removes exactly what the peel found: the commit, its lead buy and the belief entries
         // above it.
@@ -56,7 +56,7 @@ public static partial class InlineActions
         return kind == TransactionHistory.UndoTargetKind.NoBoundary ? -removed : removed;
     }
 
-    /// <summary>v1.17.2 (B-02, C2) — undo a just-COMMITTED multi-action
+    /// <summary>Undo a just-COMMITTED multi-action
     /// action (shock Pinned): peel the most recent trailing multi-action
     /// commit unit plus the belief entries above it. Returns -1 when there
     /// is no such unit — re-poking a shock re-runs the prior sandbox entry in
@@ -80,7 +80,7 @@ public static partial class InlineActions
         // unit; a retired SponsorMatch coin entry can't build and just
         // reorders. This is the single enforcement point (the rule reads
         // the shared history, so single-household = global). No token
-        // semantics moved: the token never reads the prose (NEW-17 path
+        // semantics moved: the token never reads the prose (path
         // exclusion), so the peel's persists land fingerprint-identical.
         int count = f.Commit.Length + f.LeadBuy.Length + f.Belief.Length;
         // An entry can rebuild a phantom unit if it has an undo unit, unless it is a SponsorMatch
@@ -102,7 +102,7 @@ public static partial class InlineActions
         return skippedBelief.Length > 0 ? -removed : removed;
     }
 
-    /// <summary>v1.15.2 — the guarded reads of the serialized `tx.Endorsement`
+    /// <summary>The guarded reads of the serialized `tx.Endorsement`
     /// block. Extracted PURE so the per-field malformed-shape contract is pinned
     /// in isolation: every field reads the shape it needs with a sound fallback
     /// and never throws (an exception here would 500 the page). Malformed shapes
