@@ -25,7 +25,7 @@ public sealed record BusinessRoomMetrics(
     /// <summary>
     /// True once the room's readiness pass (<c>ComputeReadinessAsync</c>) has
     /// produced a real <see cref="ReadinessCount"/>/<see cref="AttentionCount"/>.
-    /// gjhh-adversarial-4 pin 4: <see cref="BusinessController.BuildViewModel"/>
+    /// <see cref="BusinessController.BuildViewModel"/>
     /// honors the cache-or-empty contract and defaults <see cref="ReadinessCount"/>
     /// to -1 and <see cref="AttentionCount"/> to 0 "unless a caller has a cached
     /// readiness value to show" — so every real production render carries
@@ -44,7 +44,7 @@ public sealed record BusinessRoomMetrics(
 /// <summary>
 /// The business room's under-light boundary: the exact copy the roomy surface
 /// shows unprompted when a revealed box is structurally empty, and the single
-/// classifier that picks between them. Extracted so the rec-20 pin
+/// classifier that picks between them. Extracted so the pin
 /// (<c>LedgerUnderLightBusinessTest</c>) drives the real decision path instead
 /// of duplicating it; <see cref="BusinessController.BuildViewModel"/> is the
 /// only caller, and the card builders pick their (title, href) accord off
@@ -126,9 +126,9 @@ public static class LedgerUnderLightPresentation
     };
 
     /// <summary>
-    /// WL#41 (x1C.5) sweep of strings created by the S2b commit. Pin:
+    /// New UI strings, swept for reader language. Pin:
     /// <c>Onboarding_BaselineImport_VisiblePages_AreNotFrowned_Tests.cs</c>
-    /// (the x1C.7 home of the reader-language sweep).
+    /// (the home of the reader-language sweep).
     /// </summary>
     public static readonly string[] S2bNewUiStrings =
     {
@@ -139,9 +139,9 @@ public static class LedgerUnderLightPresentation
     };
 
     /// <summary>
-    /// WL#41 (x1C.5) sweep of strings created by the S2c commit. Pin:
+    /// New UI strings, swept for reader language. Pin:
     /// <c>Onboarding_BaselineImport_VisiblePages_AreNotFrowned_Tests.cs</c>
-    /// (the x1C.7 home of the reader-language sweep).
+    /// (the home of the reader-language sweep).
     /// </summary>
     public static readonly string[] S2cNewUiStrings =
     {
@@ -155,7 +155,7 @@ public static class LedgerUnderLightPresentation
     };
 
     /// <summary>
-    /// WL#41 (x1C.5) sweep of strings created by the R1 commit (Retirement
+    /// New UI strings, swept for reader language (Retirement
     /// room completion). Verb keeps the distinctive business-model lead.
     /// </summary>
     public static readonly string[] R1NewUiStrings =
@@ -169,7 +169,7 @@ public static class LedgerUnderLightPresentation
     };
 
     /// <summary>
-    /// WL#41 (x1C.5) sweep of strings created by the R2 commit (money rooms
+    /// New UI strings, swept for reader language (money rooms
     /// satisfy the signal-language charter).
     /// </summary>
     public static readonly string[] R2NewUiStrings =
@@ -185,7 +185,7 @@ public static class LedgerUnderLightPresentation
     };
 
     /// <summary>
-    /// WL#41 (x1C.5) sweep of strings created by the R3 commit (Accounts
+    /// New UI strings, swept for reader language (Accounts
     /// rooms, same-formula net-worth summary, holdings playbook placard).
     /// </summary>
     public static readonly string[] R3NewUiStrings =
@@ -202,7 +202,7 @@ public static class LedgerUnderLightPresentation
     };
 
     /// <summary>
-    /// WL#41 (x1C.5) sweep of strings created by the R4 commit (Business
+    /// New UI strings, swept for reader language (Business
     /// overview under-light box, money rail Business/Tax entry).
     /// </summary>
     public static readonly string[] R4NewUiStrings =
@@ -218,7 +218,7 @@ public static class LedgerUnderLightPresentation
     };
 
     /// <summary>
-    /// WL#41 (x1C.5) sweep of strings created by the R5 commit (Foundation
+    /// New UI strings, swept for reader language (Foundation
     /// rooms: signal names, slantwise Backup+Restore landing).
     /// </summary>
     public static readonly string[] R5NewUiStrings =
