@@ -112,7 +112,7 @@ public class SCorpModel : PageModel
                 "it compares FEDERAL payroll + income tax only — state income tax, state S-corp fees, and payroll admin cost are excluded and disclosed",
                 "the reasonable-wage determination stays with you and your CPA — this recommends none",
             });
-        // SALT-HOUSEHOLD-CONTEXT-001: the saved household answer (same filing status everywhere).
+        // The saved household answer (same filing status everywhere).
         var accountant = _data.LoadAccountantTaxContext();
         IsSingle = accountant.IsSingle;
         var filing = accountant.Filing;
@@ -120,7 +120,7 @@ public class SCorpModel : PageModel
         // those never touch workspace records.
         FilingNotice = FilingStatusNotice.For(accountant, showSaveOnDevice: !IsRequestScopedToPartner, Request, "results");
 
-        // SCORP-UX-1: pre-fill from the household's own book — the profit their business carries, saved
+        // Pre-fill from the household's own book — the profit their business carries, saved
         // filing status, other W-2 income already entered — so the only thing they're ever asked is the
         // wage, the one judgement nobody can make for them. A figure typed in the URL wins.
         bool nothingEntered = Profit is null && Wage is null && !IsSstb && OtherIncome == 0 && AdminCost == 0;
@@ -131,7 +131,7 @@ public class SCorpModel : PageModel
             ? Math.Max(0m, _data.GetScheduleCReport(preYear).NetProfit)
             : 0m;
 
-        // SCORP-CONFIRM-1: a `yes` the partner already gave on their Schedule C return starts out ticked
+        // A `yes` the partner already gave on their Schedule C return starts out ticked
         // here, unless the question was already answered on this visit; `unsure` pre-fills nothing. Either
         // way it stays a plain editable checkbox.
         var taxReadySstb = IsRequestScopedToPartner
@@ -154,7 +154,7 @@ public class SCorpModel : PageModel
         // A typed profit wins over the books; negatives clamp to zero.
         var profit = Math.Max(0m, Profit ?? (PrefilledFromBusiness ? scCProfit : IsExample ? 300000m : 0m));
 
-        // Don't re-enter income BrimeMex already has on record (US-CAL-INPUT-REUSE-001).
+        // Don't re-enter income BrimeMex already has on record.
         if (PrefilledFromBusiness && accountant.AnnualHouseholdIncome > profit)
         {
             OtherIncome = accountant.AnnualHouseholdIncome - profit;

@@ -92,7 +92,7 @@ public class SetAsideUnfinishedChangeModel(
             return Redirect("/RecoverAccounts#set-aside-exit");
         }
 
-        // LOCKED-RESTORE-WITNESS-SET-ASIDE-001: a locked restore witness has its own exit, reached only
+        // A locked restore witness has its own exit, reached only
         // through the same typed confirmation.
         if (locked) return SetAsideLockedRestoreWitness(withoutSnapshot, blockedBy, blockedByKind);
 
@@ -135,7 +135,7 @@ public class SetAsideUnfinishedChangeModel(
                 log?.LogError(snapshotBlocked, "Could not take the safety snapshot before setting aside the unfinished change");
                 SetAsideMessage =
                     UnfinishedChangeSetAside.SnapshotBlockedMessage(snapshotBlocked, lockedRestore: false);
-                // The kind beside the blocker names WHICH sentence the view renders (LOCKED-REMOVE-TOKEN-001).
+                // The kind beside the blocker names WHICH sentence the view renders.
                 SetAsideSnapshotBlockedBy = UnfinishedChangeSetAside.BlockedByForDisplay(snapshotBlocked.BlockingFile);
                 SetAsideSnapshotBlockedByKind = UnfinishedChangeSetAside.BlockedByKindOf(snapshotBlocked);
                 return Redirect("/RecoverAccounts#set-aside-exit");
@@ -169,7 +169,7 @@ public class SetAsideUnfinishedChangeModel(
                     + $"{result.MovedFiles.Count} of the unfinished change's files, then stopped: {failure.Message} "
                     + "The rest are still in place, so balances and totals stay on hold. Try again to set aside the rest."
                     + BackupService.LinksLeftOutSentence(result.SnapshotFileName, result.SnapshotLinksLeftOut);
-                // BLOCKEDBY-CARRY-FORWARD-001: when this retry took no snapshot either, keep the blocker the
+                // When this retry took no snapshot either, keep the blocker the
                 // page already named so it doesn't vanish on the reload.
                 if (result.SnapshotFileName is null)
                 {
