@@ -199,7 +199,7 @@ public partial class DataService
     }
 
     // ==================================================================
-    // LUNCH-136: edit an existing account's metadata/balance, matched by
+    // Edit an existing account's metadata/balance, matched by
     // (name, last4) or by account id.
     // ==================================================================
 
@@ -273,7 +273,7 @@ public partial class DataService
     }
 
     // ==================================================================
-    // LUNCH-117: mark an existing open account as a Business account,
+    // Mark an existing open account as a Business account,
     // keeping its existing transaction history. The subtype defaults to
     // "Checking" when none is set.
     // ==================================================================
@@ -485,7 +485,7 @@ public partial class DataService
     }
 
     // ==================================================================
-    // LUNCH-130: Inbox sub-account grouping.
+    // Inbox sub-account grouping.
     // ==================================================================
 
     /// <summary>

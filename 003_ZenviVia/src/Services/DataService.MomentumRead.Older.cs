@@ -10,7 +10,7 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
-    // ── Momentum (V3.5 — Progress that feels earned) ───────────────────────────
+    // ── Momentum (Progress that feels earned) ──────────────────────────────────
     // A forward-looking read of the picture: what's been moving the *right* way lately — what to keep
     // doing. Each signal is only emitted when there's something to say.
     public System.Collections.Generic.List<Models.MomentumSignal> ComputeMomentumSignals(DateTime? asOf = null, string? partnerShortName = null)

@@ -59,7 +59,7 @@ public class InvoicePdfService
                         {
                             // Decoded through the same guard the upload uses: an undecodable logo
                             // already on disk renders the invoice WITHOUT it rather than throwing
-                            // the whole document to /Error (audit 4 MONEY1-6).
+                            // the whole document to /Error.
                             if (logo != null)
                                 c.MaxWidth(180).MaxHeight(90).Image(logo).FitArea();
                         });
@@ -240,7 +240,7 @@ public class InvoicePdfService
         // lazily inside Generate; disposing earlier would hand the engine a released image.
         try
         {
-            // MONEY1-1: bounded at the engine thread, like the report pack — a render gated on a
+            // Bounded at the engine thread, like the report pack — a render gated on a
             // concurrent browser print is now refused rather than parking a request thread.
             return PdfRenderGate.Generate(Document.Create(Compose));
         }

@@ -68,7 +68,7 @@ public class LegacyMigrationRecoveryGateMiddleware
     /// DATA, and anonymous <c>/Error/*</c> accounts are pure ResourcesPath-static
     /// (they read NOTHING but the exception id), so the one holdable GET that
     /// confirms a fact to an anonymous process reads stale cache. A HELD-FOLDER
-    /// ERROR iteration on 2026-07-14 (cycle-002 Gemini pin) did exactly that:
+    /// ERROR iteration on 2026-07-14 did exactly that:
     /// revealing &lt;details&gt; confirms "we held an action on the folder you
     /// saved backups from". These two paths replace the hatch route with
     /// nothing-read HTML (no-store) and drop the details bodies. Named exact

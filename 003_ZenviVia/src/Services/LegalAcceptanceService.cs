@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace ZenviVia.Services;
 
 /// <summary>
-/// Task M-9 (App half). Owns the per-user record of which legal document
+/// Owns the per-user record of which legal document
 /// versions the User has accepted — Terms, Privacy, AI Disclosure, EULA.
 ///
 /// Local persistence is a JSON file at
