@@ -12,7 +12,7 @@ namespace ZenviVia.Core
         private readonly object _gate = new object();
         private T _value;
         private DateTime _stamp;      // last-write time the cached value reflects
-        private long _generation;     // bumped by Invalidate(); gates stale Publish() (#732)
+        private long _generation;     // bumped by Invalidate(); gates stale Publish()
 
         public bool TryGet(DateTime stamp, out T value)
         {
@@ -41,10 +41,10 @@ namespace ZenviVia.Core
         {
             // A MinValue stamp would match the stamp Invalidate() leaves behind, so it is never
             // stored.
-            if (stamp == DateTime.MinValue) return;  // guard: stat failed after a valid read; never cache at MinValue (#652)
+            if (stamp == DateTime.MinValue) return;  // guard: stat failed after a valid read; never cache at MinValue
             lock (_gate)
             {
-                if (_generation != token) return;  // stale: an Invalidate() happened during this load (#732)
+                if (_generation != token) return;  // stale: an Invalidate() happened during this load
                 _value = value;
                 _stamp = stamp;
             }

@@ -2,7 +2,7 @@ using System;
 
 namespace ZenviVia.Core
 {
-    /// <summary>Validation for the optional payment link printed on an invoice statement (#737).</summary>
+    /// <summary>Validation for the optional payment link printed on an invoice statement.</summary>
     public static class InvoicePaymentLink
     {
         public const int MaxLength = 2048;

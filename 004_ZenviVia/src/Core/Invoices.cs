@@ -48,7 +48,7 @@ namespace ZenviVia.Core
         public string CurrencySymbol { get; set; } = "$";
         public string LogoFileName { get; set; } = "";
 
-        // Personalization (#535-297)
+        // Personalization
         public string AccentColor { get; set; } = "#b85225";  // CSS hex
         /// <summary>
         /// NumberPrefix and NumberPadding default to no prefix and no padding, so older files keep
