@@ -58,7 +58,7 @@ public partial class DataService
             => int.TryParse(Raw(newKey, oldKey), NumberStyles.Any, CultureInfo.InvariantCulture, out var i) ? i : fb;
         // Raw monthly amount for a PIA column + the strict validation result. A 0 amount carrying the
         // legacy "SS monthly" note (one without "blank means unknown") counts as unknown; anything else
-        // keeps its validation result (MCA-039).
+        // keeps its validation result.
         SocialSecurityAmountParseResult Pia(string newKey, string oldKey)
         {
             var result = SocialSecurityInputValidation.ParseAmount(Raw(newKey, oldKey));
@@ -72,7 +72,7 @@ public partial class DataService
             return result;
         }
         // Parse + validate the PIA, the remaining-benefit figure (also a $-amount), the optional receiving
-        // flag, and the ages up front, so a bad value anywhere fails the whole import cleanly (MCA-039/040/041).
+        // flag, and the ages up front, so a bad value anywhere fails the whole import cleanly.
         var pia = Pia("Primary SS Monthly", "Elsavex SS Monthly");
         var spousePia = Pia("Spouse SS Monthly", "Lanveria SS Monthly");
         // Both key arguments are the same because these fields have no older key name.
@@ -87,7 +87,7 @@ public partial class DataService
         var spouseClaimAge = ParseSsClaimAge(Raw("Spouse SS Claim Age", "Lanveria SS Claim Age"));
         // Backbone figures: the canonical per-person birth dates win over the
         // retirement_inputs.csv overlay and the seeded defaults, so changing a
-        // spouse's birth date flows through everything (MCA-015).
+        // spouse's birth date flows through everything.
         var primaryBirthRaw = Raw("Primary Birth Date", "Elsavex Birth Date");
         // The tax context sees only keys and values; notes are dropped. Household type falls back
         // to "joint" unless a filing status was explicitly chosen.
@@ -175,7 +175,7 @@ public partial class DataService
 
                 if (isPrimary && name.Contains("401(k)", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Real imported balances (CSR-027): holdings wins over the legacy vested figure;
+                    // Real imported balances: holdings wins over the legacy vested figure;
                     // a loan comes straight off the statement line.
                     retIn.Primary401kBalance = fromHoldings ? balance : (vested > 0 ? vested : balance);
                     // A zero loan on the account leaves the flat-key "401k Loan Outstanding" value
@@ -184,7 +184,7 @@ public partial class DataService
                 }
                 else if (isPrimary && name.Contains("Pension", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (balance > 0) retIn.PrimaryPensionBalance = balance; // imported cash-balance statement value (CSR-027)
+                    if (balance > 0) retIn.PrimaryPensionBalance = balance; // imported cash-balance statement value
                 }
                 else if (isSpouse && (name.Contains("SEP-IRA", StringComparison.OrdinalIgnoreCase) || name.Contains("SEP IRA", StringComparison.OrdinalIgnoreCase)))
                 {
@@ -219,7 +219,7 @@ public partial class DataService
             }
             // Partner-block figures win over the loose *_* keys — they are what
             // the main app time machine edits, so a backbone age change must
-            // move the planning model too (MCA-015). 0 means "no figure in the
+            // move the planning model too. 0 means "no figure in the
             // block", so the legacy retirement_inputs.csv value keeps applying.
             if (primary.RetirementAge > 0) retIn.PrimaryRetirementAge = primary.RetirementAge;
             if (primary.DeathAge > 0) retIn.PrimaryDeathAge = primary.DeathAge;
@@ -264,7 +264,7 @@ public partial class DataService
             if (spouse.AnnualContributionKnown) retIn.SpouseAnnualContribution = spouse.AnnualContribution;
         }
 
-        // Raw SS figures the import left malformed (MCA-039/040/041) — every household stream carries.
+        // Raw SS figures the import left malformed — every household stream carries.
         retIn.HouseholdRecordIssues = (primary is null ? Array.Empty<SocialSecurityInputIssue>().AsEnumerable() : PlanRecordIssues(primary, "Primary"))
             .Concat(spouse is null ? Array.Empty<SocialSecurityInputIssue>().AsEnumerable() : PlanRecordIssues(spouse, "Spouse")).ToArray();
 
@@ -273,7 +273,7 @@ public partial class DataService
         // checks the two households' own ages, so a "role: spouse" label isn't
         // required). RetirementInputs.NormalizeForHouseholdType activates one
         // per the engagement's age tests, and only past a valid single-spouse
-        // PIA (MCA-100-G).
+        // PIA.
         if (spouse is null)
         {
             // When there is no spouse, the candidates are the primary alone if one resolved.
