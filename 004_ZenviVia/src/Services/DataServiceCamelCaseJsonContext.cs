@@ -7,13 +7,13 @@ namespace ZenviVia.Services;
 /// Source-generated <see cref="JsonSerializerContext"/> for the camelCase service-envelope
 /// types (<see cref="LedgerTransaction"/>, <see cref="TransactionAuditSnapshot"/>,
 /// <see cref="TransactionAuditFingerprint"/>, and the small value records they embed) used by
-/// the data service — #2384. The data service reads its request bodies and serializes its
+/// the data service. The data service reads its request bodies and serializes its
 /// response bodies with <c>JsonSerializer.Deserialize(body, type, DataServiceVersionMetadata.JsonOptions)</c>
 /// / <c>JsonSerializer.Serialize(value, type, JsonOptions)</c> at varying runtime types, which
 /// <c>IsCommandStartupBackupSupportedJsonShape</c> blocks when no generated context is
 /// supplied — pushing startup backup to the ship-everything path and triggering the
-/// dotnet/runtime#124235 reflection quarantine. Passing this context registers the metadata so
-/// the sync serializer wrappers take the generated path (MA-0197). Mirrors the startup-backup
+/// reflection quarantine. Passing this context registers the metadata so
+/// the sync serializer wrappers take the generated path. Mirrors the startup-backup
 /// <c>StartupMonthlyBackupJsonContext</c> pattern.
 /// </summary>
 /// <remarks>
@@ -22,10 +22,8 @@ namespace ZenviVia.Services;
 /// <c>IsCommandStartupBackupSupportedJsonShape</c> withholds the backup for those shapes (no
 /// metadata -&gt; unsupported -&gt; ship-everything), which backs
 /// <c>CommandCenterTests.EnvelopeCommandRequestsSkipStartupBackup_RequestShapes</c>. A follow-up
-/// adding balance metadata would flip those gates to backed and needs the re-entrancy review
-/// (MA-0188 Seam 2), so they stay deferred to MA-0197b.
-///
-/// DataServiceCamelCaseJsonContext, MA-0197.
+/// adding balance metadata would flip those gates to backed and needs the re-entrancy review,
+/// so they stay deferred.
 /// </remarks>
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
 [JsonSerializable(typeof(TransactionAuditSnapshot))]
