@@ -12,8 +12,6 @@ namespace ZenviVia.Services
 {
     public partial class DataService
     {
-        // PASS 11
-
         /// <summary>Add or update a lot, then sync holdings header. LotId 0 means new lot.</summary>
         public void SaveHoldingLot(HoldingLot lot, string fileName = "holding_lots.csv")
         {
@@ -27,7 +25,7 @@ namespace ZenviVia.Services
                 // new and gets renumbered rather than inserted under that id.
                 bool isNew = lot.LotId <= 0 || existing == null;
 
-                // Ledger 5.11: each lot owns a stable identity in its notes so its own basis
+                // Each lot owns a stable identity in its notes so its own basis
                 // markers (and per-lot CSV updates) are unambiguous when a holding has many
                 // lots of the same date. An existing lot keeps its identity across edits; a
                 // new lot gets a fresh one. The marker survives CSV round-trip via notes.
@@ -72,7 +70,7 @@ namespace ZenviVia.Services
             });
         }
 
-        /// <summary>Delete a lot by LotId. Recalculates parent holding totals. (PASS 11)</summary>
+        /// <summary>Delete a lot by LotId. Recalculates parent holding totals.</summary>
         public bool DeleteHoldingLot(int lotId, string fileName = "holding_lots.csv")
         {
             return WithDataWriteLock(() =>
@@ -92,7 +90,7 @@ namespace ZenviVia.Services
                     return false;
                 }
 
-                // Ledger 5.13: this must happen BEFORE the delete below, while `lots` still
+                // This must happen BEFORE the delete below, while `lots` still
                 // holds every lot of the holding.
                 MarkRemainingAllocationBasisUnconfirmed(lots, existing);
 
@@ -166,7 +164,7 @@ namespace ZenviVia.Services
 
         private void SyncHoldingTotalsFromLots(int holdingId)
         {
-            // Ledger 5.11: quantity and cost basis are summed per lot.
+            // Quantity and cost basis are summed per lot.
             List<HoldingLot> lots = LoadHoldingLotsFromFlatFile("holding_lots.csv").Where(l => l.HoldingId == holdingId).ToList();
             // A holding with no lots keeps its header totals unchanged rather than being zeroed.
             if (lots.Count == 0) return;
@@ -183,7 +181,7 @@ namespace ZenviVia.Services
                 });
         }
 
-        /// <summary>Attach all lots to holdings, migrating any legacy single-lot holdings. (PASS 11)</summary>
+        /// <summary>Attach all lots to holdings, migrating any legacy single-lot holdings.</summary>
         private void AttachLotsAndMigrate(List<Holding> holdings)
         {
             if (holdings.Count == 0) return;
@@ -285,7 +283,7 @@ namespace ZenviVia.Services
             return true;
         }
 
-        // PASS 13: prices.csv CRUD
+        // prices.csv CRUD
 
         public List<SecurityPrice> LoadPrices(string fileName = "prices.csv")
         {
