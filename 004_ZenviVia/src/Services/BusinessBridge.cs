@@ -16,11 +16,11 @@ namespace ZenviVia.Services;
 /// <param name="NextDeadline">Next federal estimated-tax payment date.</param>
 /// <param name="NextDeadlineLabel">Label for display (e.g. "2026-01-15 Q4 prior year").</param>
 /// <param name="CurrentRetirementContribution">Per-period retirement contribution amount the
-/// business is currently scheduling for this year (item 24). Zero when no active schedule.</param>
+/// business is currently scheduling for this year. Zero when no active schedule.</param>
 /// <param name="OwnerDrawsYtd">Owner draws debited to this business's equity account in this
-/// year, before any reversals (item 26). Zero when no activity.</param>
+/// year, before any reversals. Zero when no activity.</param>
 /// <param name="OwnerContributionsYtd">Owner contributions credited to this business's equity
-/// account in this year, before any reversals (item 26). Zero when no activity.</param>
+/// account in this year, before any reversals. Zero when no activity.</param>
 public record BusinessBridge
 {
     /// <summary>
@@ -60,7 +60,7 @@ public record BusinessBridge
     public decimal OwnerContributionsYtd { get; init; }
 
     /// <summary>True when any owner draw or contribution has been debited to this business's
-    /// equity account this calendar year (item 26). Gates the "so far this year" row so it
+    /// equity account this calendar year. Gates the "so far this year" row so it
     /// simply does not appear until something has happened.</summary>
     public bool HasOwnerActivity => OwnerDrawsYtd > 0 || OwnerContributionsYtd > 0;
 

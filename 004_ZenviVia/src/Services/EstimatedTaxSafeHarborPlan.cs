@@ -3,14 +3,13 @@ using ZenviVia.FinanceCore;
 namespace ZenviVia.Services;
 
 /// <summary>
-/// Data backing the estimated-tax safe-harbor section (item 10) on the Tax Telescope page.
+/// Data backing the estimated-tax safe-harbor section on the Tax Telescope page.
 ///
 /// This page stores one safe-harbor-plan input payload per tax year under a clearly named
 /// generic browser settings key. Paid/mark is deliberately not stored here: those site-wide
 /// checkbox facts live in <see cref="PaymentCalendarInstallmentState"/> under
 /// <c>PaymentCalendar</c>, so the existing Home Dashboard and Pay-ahead/Bills &amp; 401(k)
-/// checkbox paths can all read the same true value (Definition of Done -
-/// &ldquo;not duplicated storage for paid state... surface living in one place&rdquo;).
+/// checkbox paths can all read the same true value.
 /// </summary>
 public class EstimatedTaxSafeHarborPlan
 {
@@ -28,7 +27,7 @@ public class EstimatedTaxSafeHarborPlan
     /// year - a non-calendar taxYear (<see cref="FilingData.Clamp"/> 1900-2100) would otherwise
     /// leave <see cref="NextDeadline"/>/<see cref="NextDeadlineLabel"/> stale from whatever
     /// calendar year was last computed if the year-picker had never been advanced to cross a
-    /// Jan 1 boundary (item 10 correctness finding - the original code only checked the user's
+    /// Jan 1 boundary (the original code only checked the user's
     /// own in-session year switch, which cannot fire for a year set directly outside this page).</summary>
     public bool InputsStale { get; set; }
 
@@ -74,7 +73,7 @@ public class EstimatedTaxSafeHarborPlan
 
     /// <summary>Count of the plan's own quarters (1-4) whose estimated-tax due date has
     /// already passed relative to today - 0 means the first quarterly installment is still
-    /// upcoming, 4 means all four federal installments are now past due (item 10 &quot;for
+    /// upcoming, 4 means all four federal installments are now past due (&quot;for
     /// the rest of the year&quot; slicing target: the section lists the remaining upcoming
     /// quarters as (4 - <see cref="QuartersElapsed"/>) &times; <see cref="EstimatedTaxSafeHarborResult.QuarterlyInstallment"/>).
     /// Distinct from NextDeadline's own scheduling tolerance - this counts actually-past
@@ -94,7 +93,7 @@ public class EstimatedTaxSafeHarborPlan
     /// <summary>Whether the Option 10 legacy projection form has anything truthful to
     /// hydrate from - owner profit, half-SE, mortgage interest, or filing status - so a
     /// first checklist pass with nothing saved stays an empty input field rather than
-    /// &quot;$0 saved&quot;/&quot;Single saved&quot; (item 10 correctness finding - the
+    /// &quot;$0 saved&quot;/&quot;Single saved&quot; (the
     /// original code always hydrated these scalars unconditionally, so the projection
     /// form rendered the same way for a first run as for a plan that had actually been
     /// filled in).</summary>

@@ -5,7 +5,7 @@ namespace ZenviVia.Services;
 /// <summary>Result of <see cref="TaxTelescopeSimulator.BusinessProfitFederalMarginalCost"/> -
 /// the federal / FICA / Additional-Medicare / NIIT marginal-tax-rate estimate for one more
 /// dollar of net S Corp / Sole Proprietorship profit, anchored to a household's last-saved
-/// gross income (item 12). <see cref="ShouldRender"/> mirrors the existing
+/// gross income. <see cref="ShouldRender"/> mirrors the existing
 /// <c>retirement-guide.js</c> gating shape (positive net profit + income actually saved), so
 /// the panel is also gated on <see cref="IncomeKnown"/> on the page.</summary>
 /// <param name="Year">Tax year the estimate is for.</param>
@@ -20,11 +20,10 @@ namespace ZenviVia.Services;
 /// net profit, so the extra &ldquo;as if&rdquo; dollars push into real Social Security/Medicare
 /// exposure rather than just higher bracket math. The panel swaps the &ldquo;used it for&rdquo;
 /// line to say which side effect won't apply rather than blending it into the federal-rate
-/// number (item 5 AP audit, Probe 3b).</param>
-/// <param name="StateSet">True when a per-business state is on the S Corp / SP charter (item 12's
-/// built-in refinement).</param>
-/// <param name="W2OasdiWages">W-2 wages already earned by the owner before the business profit
-/// (item 12's refinement 2): the part of this year's Social Security wage base still empty once
+/// number.</param>
+/// <param name="StateSet">True when a per-business state is on the S Corp / SP charter.</param>
+/// <param name="W2OasdiWages">W-2 wages already earned by the owner before the business profit:
+/// the part of this year's Social Security wage base still empty once
 /// those wages are counted, so the extra profit's SS portion is taxed at the uncapped Medicare
 /// share if wages already cleared the cap.</param>
 /// <param name="W2WagesProvided">True when <see cref="W2OasdiWages"/> is a real saved number

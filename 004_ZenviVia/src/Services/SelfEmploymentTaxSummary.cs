@@ -4,8 +4,8 @@ namespace ZenviVia.Services;
 
 /// <summary>Year-to-date self-employment tax estimate for one S Corp or Sole Proprietorship
 /// business, used by the per-business business-bridge section at the top of the Business
-/// Bookkeeping tab (item 26). Pulled out of the page razor (same reasoning as
-/// item 4/9's summaries): the filing-status chooser, W-2 wage estimate, non-calendar-year
+/// Bookkeeping tab. Pulled out of the page razor (same reasoning as
+/// the sibling summaries): the filing-status chooser, W-2 wage estimate, non-calendar-year
 /// refusal, and honest unmapped/no-profit states are real branching logic worth unit-testing
 /// without a browser, and the page already had this exact computation inlined at its own
 /// scope (driving the per-column est.-tax compare) - this just exposes the same inputs the
@@ -26,7 +26,7 @@ namespace ZenviVia.Services;
 /// estimate fell back to "single" and the panel should say so plainly rather than silently
 /// assuming joint.</param>
 /// <param name="UsesW2Wages">True when a W-2 wage figure was supplied, so the SS wage base is
-/// capped rather than treating the whole net as unsheltered (item 12's refinement 2).</param>
+/// capped rather than treating the whole net as unsheltered.</param>
 /// <param name="W2SocialSecurityWages">Saved annual W-2 Social Security wages (e.g. the
 /// &ldquo;total Social Security box&rdquo; the owner already gets from their W-2/VA letter),
 /// or 0 when not provided.</param>

@@ -3,12 +3,12 @@ using ZenviVia.FinanceCore;
 namespace ZenviVia.Services;
 
 /// <summary>
-/// Data backing the quarterly estimated-tax jar section of the Tax Telescope page (item 15).
-/// Extracted from the razor at the end of item 15 so the progress math has focused tests
+/// Data backing the quarterly estimated-tax jar section of the Tax Telescope page.
+/// Extracted from the razor so the progress math has focused tests
 /// (mirrors existing result-summary helpers like <see cref="JobHuntMarginalComparison"/>).
 ///
 /// The <see cref="AheadBehindDelta"/> and &ldquo;even pace&rdquo; figures here assume a flat
-/// one-fourth-of-the-target pace through the year. That is this feature's own post-item-15
+/// one-fourth-of-the-target pace through the year. That is this feature's own
 /// arithmetic, not reused from the site-wide payment calendar &mdash; that calendar
 /// (<c>PaymentCalendar.InstallmentDefinitions</c>, <c>buildPaymentCalendarModuleModel</c>)
 /// deliberately does NOT do this kind of expected-vs-actual comparison, because a quarterly
@@ -26,7 +26,7 @@ public class EstimatedTaxJar
 
     /// <summary>True when no quarterly-estimated-tax category has been tagged at all for
     /// any account/entity &mdash; drives the plain-words &ldquo;nothing tagged yet&rdquo;
-    /// empty state instead of a $0-filled jar (item 15's Definition of Done requires this
+    /// empty state instead of a $0-filled jar (the feature requires this
     /// explicit state, mirroring the page's other finance-category-driven sections).</summary>
     public bool HasCategory { get; set; }
 
@@ -54,7 +54,7 @@ public class EstimatedTaxJar
     /// sub-total for this section and the &ldquo;still needed&rdquo; remainder are both
     /// derived from this field, <see cref="UnmatchedReversalDollars"/>, and
     /// <see cref="Target"/> so they always sum back to the section total against the same
-    /// input set (item 15 correctness finding: the original &ldquo;still needed from my
+    /// input set (the original &ldquo;still needed from my
     /// accounts&rdquo; label was independently miscomputed against the
     /// <c>PaymentCalendar</c>-only subset while the rest of the section's sub-totals were
     /// computed against all expenses &mdash; not the same number, but confidently
@@ -118,7 +118,7 @@ public class EstimatedTaxJar
     /// from <see cref="HasCategory"/> (a first-run page with a real computed target but no
     /// categories yet) so the razor can show a first-run-specific empty state instead of
     /// the existing no-category message while the envelope choice and category tagging
-    /// still need to happen first (item 15 correctness finding &mdash; the original code
+    /// still need to happen first (the original code
     /// conflated both cases into one &ldquo;nothing tagged yet&rdquo; state).</summary>
     public bool HasTarget => Target > 0m;
 
@@ -132,7 +132,7 @@ public class EstimatedTaxJar
         : 0m;
 
     /// <summary>One-quarter row of the jar's three-part due-to-date breakdown, with the
-    /// same due dates the item 10 safe-harbor payment schedule uses (Apr 15 / Jun 15 /
+    /// same due dates the safe-harbor payment schedule uses (Apr 15 / Jun 15 /
     /// Sep 15 / Jan 15) so the user sees the rhythm rather than just an annual total.
     /// <see cref="EstimatedTaxQuarter.Quarter"/> is &ldquo;Q1&rdquo; through &ldquo;Q4&rdquo; &mdash; the quarters
     /// whose due dates have already passed as of the jar's own &ldquo;as of&rdquo; date,
@@ -143,7 +143,7 @@ public class EstimatedTaxJar
     public List<EstimatedTaxQuarter> ByQuarter { get; set; } = new();
 }
 
-/// <summary>One quarter's due date and what the jar counts toward it (item 15: no Paid
+/// <summary>One quarter's due date and what the jar counts toward it (no Paid
 /// editing is needed here &mdash; the section takes <em>whatever</em> is tagged/paid before
 /// each quarter's due date, so what the user sees is simply
 /// <see cref="EstimatedTaxJar.PaidToDate"/>'s share of the year that was paid by then).</summary>
