@@ -1,7 +1,7 @@
 namespace ZenviVia.FinanceCore;
 
 /// <summary>
-/// A calculation value with the metadata needed to label it. Spec §scenario/result semantics.
+/// A calculation value with the metadata needed to label it.
 /// </summary>
 public sealed record CalcResult<T>(
     T Value,

@@ -1,7 +1,7 @@
 namespace ZenviVia.FinanceCore;
 
 /// <summary>
-/// Pure realized-gain matching for equity sales, per <i>PRD-equity-plan</i> §3 / §10.1: each
+/// Pure realized-gain matching for equity sales: each
 /// sale's shares are laid against the user's vested lots in acquisition-date order (FIFO), and
 /// each piece becomes a <see cref="RealizedLot"/> carrying its proceeds, cost basis (the lot's
 /// FMV at vest) and holding period (→ short- vs long-term). Pooled across the lifetime record,
@@ -12,7 +12,7 @@ public static class EquityRealizedGainMath
 {
 	/// <summary>A vest tranche as the gain math sees it (vest date + shares + FMV at vest).</summary>
 	/// <param name="BasisKnown">False when the recorded FMV-at-vest is absent, so the cost basis had to be
-	/// treated as $0 — overstating the gain. Surfaced as a plausibility warning (§10.1).</param>
+	/// treated as $0 — overstating the gain. Surfaced as a plausibility warning.</param>
 	public sealed record EquityTaxLot(DateTime VestDate, decimal Shares, decimal CostBasisPerShare, bool BasisKnown = true);
 
 	/// <summary>A recorded sale as the gain math sees it.</summary>
@@ -34,7 +34,7 @@ public static class EquityRealizedGainMath
 		/// <summary>Day count from vest to sale.</summary>
 		public int HoldingDays => Math.Max(0, (SaleDate.Date - VestDate.Date).Days);
 
-		/// <summary>Long-term only when held &gt;1 year from acquisition (vest) to sale (PRD §10.1).
+		/// <summary>Long-term only when held &gt;1 year from acquisition (vest) to sale.
 		/// Computed on the DATES, not <c>HoldingDays</c> (a fixed day count would misclassify leap years):
 		/// an anniversary-date sale is still short-term.</summary>
 		public bool IsLongTerm => SaleDate.Date > VestDate.Date.AddYears(1);
@@ -62,7 +62,7 @@ public static class EquityRealizedGainMath
 		public bool HasAny => Lots.Count > 0;
 
 		/// <summary>
-		/// Human-readable warnings for inconsistent inputs — the math is right but the DATA is off (PRD §10.1):
+		/// Human-readable warnings for inconsistent inputs — the math is right but the DATA is off:
 		/// unmatched shares (recorded sales exceed vested), unknown basis (missing FMV at vest
 		/// silently overstates the gain), and implausible sale prices. Empty when everything checks out.
 		/// </summary>
@@ -124,7 +124,7 @@ public static class EquityRealizedGainMath
 				// zero-share slice.
 				if (lot.Remaining <= 0m) { cursor++; continue; }
 				// FIFO: a tranche vesting AFTER this sale cannot cover it, and pool is vest-sorted — so the
-				// sale is over-sold past here. See PRD-equity-plan §10.1.
+				// sale is over-sold past here.
 				if (lot.Src.VestDate > sale.SaleDate) { break; }
 				// A sale can span several lots, e.g. selling 150 against lots of 100 and 80 gives
 				// slices of 100 and 50, leaving 30 in the second lot.

@@ -1,16 +1,16 @@
 namespace ZenviVia.FinanceCore;
 
 /// <summary>
-/// Pure calculators for the equity-comp tax surface per <i>PRD-equity-plan</i>. No I/O — the calling
+/// Pure calculators for the equity-comp tax surface. No I/O — the calling
 /// service loads plan data, passes inputs here, and persists results. Every method is a pure function
 /// that returns an immutable report object.
 ///
-/// Methodology (PRD §9):
-///   - Withholding (§9.3): 22% federal supplemental on the year's first $1M of supplemental wages and
+/// Methodology:
+///   - Withholding: 22% federal supplemental on the year's first $1M of supplemental wages and
 ///     37% above it; social security at 6.2% up to the year's taxable maximum; Medicare at 1.45% plus
 ///     0.9% above $200K; state at a flat rate.
-///   - Annual true-up gap (§9.3): (marginal − supplemental rate) × ordinary income.
-///   - Realized gains (§9.2): federal by overlay — short-term is the tax on (taxable income + short-term
+///   - Annual true-up gap: (marginal − supplemental rate) × ordinary income.
+///   - Realized gains: federal by overlay — short-term is the tax on (taxable income + short-term
 ///     gain) minus the tax on the income alone, long-term is the extra tax from stacking the long-term gain
 ///     on top at capital-gain rates; a net capital loss leaves nothing taxable. Without an income profile,
 ///     short-term = marginal rate and long-term = 15%. NIIT 3.8% on the smaller of net gains and MAGI excess.
@@ -21,7 +21,7 @@ namespace ZenviVia.FinanceCore;
 public static class EquityWithholdingMath
 {
 	/// <summary>
-	/// Projected RSU/ESPP-income withholding for one vest slice (PRD §9.3, §7.2): the year's
+	/// Projected RSU/ESPP-income withholding for one vest slice: the year's
 	/// $1M supplemental stack at 22% then 37% above it, social security for the remaining
 	/// taxable-SS base room (<c>SsTaxableMax</c> − YTD) at 6.2%, Medicare at 1.45% plus 0.9% above
 	/// $200K, and state at a flat rate. YTD figures are the same-year totals prior to this slice.
@@ -70,7 +70,7 @@ public static class EquityWithholdingMath
 	}
 
 	/// <summary>
-	/// Annual true-up (PRD §9.3): reports the year-end estimate of under-withholding on RSU/ESPP income:
+	/// Annual true-up: reports the year-end estimate of under-withholding on RSU/ESPP income:
 	/// gap rate = (marginal federal rate − supplemental rate) and est. federal gap = gap rate × ordinary
 	/// income. A negative gap rate is normal for a high earner (over-withholding) — surfaced, not treated
 	/// as an error.
@@ -88,7 +88,7 @@ public static class EquityWithholdingMath
 	}
 
 	/// <summary>
-	/// Realized-gain tax for equity sales (PRD §9.2). Short- and long-term gains are netted against each
+	/// Realized-gain tax for equity sales. Short- and long-term gains are netted against each
 	/// other first; a net capital loss leaves nothing taxable. With an income profile, federal tax is taken
 	/// by overlay on <see cref="FederalTaxMath"/>; without one, short-term uses the marginal rate and
 	/// long-term a flat 15%. NIIT 3.8% on the smaller of net gains and MAGI excess over $200K / $250K.
@@ -244,7 +244,7 @@ public static class EquityWithholdingMath
 		public bool HasIncome { get; init; }
 		public decimal HouseholdIncomeExGains { get; init; }
 		public bool Single { get; init; }
-		/// <summary>Which year's federal tax tables to compute against (PRD-multi-year-tax-tables).</summary>
+		/// <summary>Which year's federal tax tables to compute against.</summary>
 		public int TaxYear { get; init; }
 		public decimal StateRate { get; init; }
 	}
