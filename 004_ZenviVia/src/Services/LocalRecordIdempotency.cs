@@ -15,7 +15,7 @@ internal sealed record LocalRecordReceipt(Guid RequestId, string Fingerprint, Lo
 /// The household's idempotency journal — the server-local record of every request it has accepted,
 /// stored as its own file beside the revision-less pointer. Unlike the manifest (which the caller
 /// re-signs wholesale on every advance), this journal is mutated only under the store's advisory lock,
-/// so the §5.7 which-host-on-retry decision is atomic across same-host processes.
+/// so the which-host-on-retry decision is atomic across same-host processes.
 /// </summary>
 /// <param name="SchemaVersion">1.</param>
 /// <param name="HouseholdId">Binds the journal to its household; verified on load.</param>
@@ -27,7 +27,7 @@ internal sealed record LocalRecordReceipt(Guid RequestId, string Fingerprint, Lo
 /// </param>
 /// <param name="Receipts">Every accepted request with its fingerprint and assigned ID.</param>
 /// <param name="CompactedRequests">
-/// §5.9: how many keyed transaction requests have been compacted away — those receipts are gone, but
+/// How many keyed transaction requests have been compacted away — those receipts are gone, but
 /// each folded into its still-present id's marker, so its fingerprint still lives in
 /// <see cref="Services.LocalRecordTransaction.RequestFingerprint"/>. The counter is observability, not
 /// an enforcement step: faithfulness is carried by the markers and the live record's distinctness
@@ -35,21 +35,21 @@ internal sealed record LocalRecordReceipt(Guid RequestId, string Fingerprint, Lo
 /// reads it for enforcement; it just tells an operator how much has been compacted.
 /// </param>
 /// <param name="TransactionsSetAsideThrough">
-/// §5.9: the high-water mark of transaction-retention work the server has DURABLY CONFIRMED complete
+/// The high-water mark of transaction-retention work the server has DURABLY CONFIRMED complete
 /// — a local day id (<c>yyyymmdd</c>), compared as a string. <c>null</c> means no pass has ever been
 /// confirmed. The compaction pass (<see cref="LocalRecordSnapshotTransactions.SetAsideAged"/>) walks
 /// only what its anchored window could select that is <b>strictly after</b> this mark — so, because
 /// today's civil date is monotonic, the steady-state pass does O(newly aged), not O(whole journal).
 /// </param>
 /// <param name="TransactionIdFloor">
-/// §5.9: a durable mint floor — no transaction ID at or below this ordinal is ever issued again. The
+/// A durable mint floor — no transaction ID at or below this ordinal is ever issued again. The
 /// pass writes it (from its window-local counter) BEFORE it drops any receipt, in the SAME
 /// journal commit, so a dropped receipt's (id, fingerprint) is already covered by construction and
 /// the committed mark can never run ahead of the protection that lets it advance. The mint is
 /// <c>max(transaction ids, this floor)</c> + 1; 0 = no compaction has ever run.
 /// </param>
 /// <param name="BalanceIdFloor">
-/// §5.9: the balance-id twin of <see cref="TransactionIdFloor"/> — truncation removes the highest
+/// The balance-id twin of <see cref="TransactionIdFloor"/> — truncation removes the highest
 /// existing balance-id string from the manifest, and without this the server would mint that same id
 /// again with different values, mooting the "same value as before, only identity changes" guarantee.
 /// </param>
