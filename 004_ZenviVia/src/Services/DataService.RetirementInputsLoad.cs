@@ -6,7 +6,7 @@ namespace ZenviVia.Services;
 
 public partial class DataService
 {
-    // ---------------- Core retirement-planning data (Milestone 5) ----------------
+    // ---------------- Core retirement-planning data ----------------
 
     private RetirementInputs LoadRetirementInputs(bool normalizeForProjection)
     {
