@@ -1,12 +1,12 @@
 namespace ZenviVia.Services;
 
 /// <summary>
-/// File names, headers and keys the DataService pieces share, kept from the older 003
-/// DataService.cs: the 004 pieces use them and do not declare them.
+/// File names, headers and keys the DataService pieces share, kept from the older
+/// DataService.StaticReadonlyFields.Older.cs: the built pieces use them and do not declare them.
 /// </summary>
 public partial class DataService
 {
-    // From the 003 piece DataService.cs.
+    // From the older piece DataService.StaticReadonlyFields.Older.cs.
     private const string ActionItemsFile = "action-items.csv";
     private const int MatchWindowPaidDays = 21;
     public const string BusinessSqliteFileName = "business.sqlite";

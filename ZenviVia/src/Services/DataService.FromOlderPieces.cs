@@ -10,20 +10,20 @@ using ZenviVia.FinanceCore;
 namespace ZenviVia.Services;
 
 /// <summary>
-/// Members only the older 003 DataService pieces declare, which the 004 pieces and the pages
-/// call. The rest of those pieces repeats the 004 pieces and stays out of the build.
+/// Members only the older DataService pieces (*.Older.cs) declare, which the built pieces and the
+/// pages call. The rest of those pieces repeats the built pieces and stays out of the build.
 /// </summary>
 public partial class DataService
 {
-    // From the 003 piece DataService.cs.
+    // From the older piece DataService.StaticReadonlyFields.Older.cs.
     private static List<PayeeHeuristic> _heuristicsSorted;
     private static List<PayeeHeuristic> _extraHeuristics;
     private PersonalSqliteReadSnapshotCache _personalSqliteReadSnapshotCache;
 
-    // From the 003 piece DataService.BusinessSqlite.Older.cs.
+    // From the older piece DataService.BusinessSqlite.Older.cs.
     private BusinessSqliteReadSnapshotCache? _businessSqliteReadSnapshotCache;
 
-    // From the 003 piece DataService.CashFlowSummary.Older.cs.
+    // From the older piece DataService.CashFlowSummary.Older.cs.
     public string ReadMarkdownAsHtml(string fileName)
     {
         if (!DataFileExists(fileName)) return "<p><em>File not found.</em></p>";
@@ -34,7 +34,7 @@ public partial class DataService
         return Markdig.Markdown.ToHtml(md, pipeline);
     }
 
-    // From the 003 piece DataService.DemoDataLoad.Older.cs.
+    // From the older piece DataService.DemoDataLoad.Older.cs.
     /// <summary>
     /// Removes the example data (payload basenames, explore residue and the marker) from a folder that
     /// carries the example-data marker. Never-in-demo files are never touched.
@@ -187,7 +187,7 @@ public partial class DataService
         }
     }
 
-    // From the 003 piece DataService.RetirementAccountHistory.Older.cs.
+    // From the older piece DataService.RetirementAccountHistory.Older.cs.
     public VestedRsuLedger LoadVestedRsuLedger()
     {
         static string[] Split(string line)
@@ -420,7 +420,7 @@ public partial class DataService
         return file is null ? null : "imports/" + Path.GetFileName(file);
     }
 
-    // From the 003 piece DataService.BalanceTransferPlans.Older.cs.
+    // From the older piece DataService.BalanceTransferPlans.Older.cs.
     private static string NormalizeDescription(string? s)
     {
         if (string.IsNullOrWhiteSpace(s)) return "";
@@ -530,7 +530,7 @@ public partial class DataService
     }
     public static IReadOnlyList<string> MonthlyBudgetGroups => BudgetGroups;
 
-    // From the 003 piece DataService.EncMarkerModel.Older.cs.
+    // From the older piece DataService.EncMarkerModel.Older.cs.
     public record EquityImportResult(int GrantsAdded, int VestsAdded, int SalesAdded, int Skipped)
     {
         /// <summary>
@@ -557,7 +557,7 @@ public partial class DataService
         public decimal SharesWithheld { get; set; }
     }
 
-    // From the 003 piece DataService.Equity.cs.
+    // From the older piece DataService.Equity.cs.
     public Retirement401kActivity Load401kActivity(string? fileName = null)
     {
         // Quotes only toggle whether a comma splits the field and are never kept in the value, so
