@@ -135,7 +135,7 @@ public partial class DataService
             invoices.Profile.LogoFileName,
             invoices.Profile.AccentColor,
             invoices.Profile.NumberPrefix,
-            Math.Clamp(invoices.Profile.NumberPadding, 0, RetirementPlanLimit),
+            Math.Clamp(invoices.Profile.NumberPadding, 0, 12),
             invoices.Profile.PageSize,
             invoices.NextInvoiceNumber,
             invoices.NextEstimateNumber) };

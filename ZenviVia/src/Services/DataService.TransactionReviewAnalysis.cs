@@ -70,8 +70,8 @@ public partial class DataService
         // Each category-variation group costs 3 points, capped at 18, so six or more groups all
         // cost the same.
         score -= Math.Min(18m, report.CategoryVariations.Count * 3m);
-        // This penalty is 2 points per transfer-candidate group, capped at RetirementPlanLimit.
-        score -= Math.Min(RetirementPlanLimit, report.TransferCandidates.Count * 2m);
+        // This penalty is 2 points per transfer-candidate group, capped at 12.
+        score -= Math.Min(12, report.TransferCandidates.Count * 2m);
         // The rule-backed bonus is 8 times the share of rule-backed rows, capped at 6. It reaches
         // the cap at 75% rule-backed.
         if (report.RuleBackedTransactions > 0)

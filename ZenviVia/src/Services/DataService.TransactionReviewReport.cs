@@ -219,7 +219,7 @@ namespace ZenviVia.Services
                     Reason = ReasonForUncategorized(g.First())
                 })
                 .OrderByDescending(p => p.AbsTotal)
-                .Take(RetirementPlanLimit)
+                .Take(12)
                 .ToList();
 
             // Split, uncategorized and excluded rows are filtered out first, so a row listed as a
