@@ -359,7 +359,7 @@ public partial class DataService
     var file = new FileInfo(path);
     // A missing file gets a fixed marker, so creating or deleting a source file also changes the
     // key.
-    return file.Exists ? file.Length + ":" + file.LastWriteTimeUtc.Ticks : MarkerAbsentFingerprint;
+    return file.Exists ? file.Length + ":" + file.LastWriteTimeUtc.Ticks : "missing";
   }
 
   private BusinessSqliteSnapshot BuildBusinessSqliteSnapshotFromFlatFiles() =>

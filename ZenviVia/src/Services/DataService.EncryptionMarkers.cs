@@ -8,8 +8,8 @@ namespace ZenviVia.Services;
 
 public sealed partial class DataService
 {
-    /// <summary>The fingerprint of an absent encryption marker (also the "missing" token of
-    /// other records), so creating or deleting the marker changes the fingerprint.</summary>
+    /// <summary>The fingerprint of an absent encryption marker, so creating or deleting the marker
+    /// changes the fingerprint.</summary>
     private const string MarkerAbsentFingerprint = "missing";
 
     /// <summary>The fingerprint of a marker path that holds something that can't be read as a

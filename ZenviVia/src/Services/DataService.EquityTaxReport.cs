@@ -414,7 +414,7 @@ public partial class DataService
             // The count covers attached receipts only; the missing-file count is the part of those
             // whose stored file is gone.
             return new ExpenseReceiptCoverage(expense, rows.Length, rows.Count(receipt => !ExpenseReceiptFileExists(receipt)),
-                receipts.Any(receipt => receipt.TransactionId == expense.TransactionId && receipt.State == MarkerAbsentFingerprint));
+                receipts.Any(receipt => receipt.TransactionId == expense.TransactionId && receipt.State == "missing"));
         }).ToArray();
     }
 }

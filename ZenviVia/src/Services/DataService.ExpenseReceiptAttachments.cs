@@ -28,7 +28,7 @@ public partial class DataService
         // The "is" pattern binds before "&&", so this keeps receipts on an in-year expense that
         // are attached or declared missing; pending, retained, removing and removed entries are
         // left out of the pack.
-        var receipts = all.Where(r => expenses.ContainsKey(r.TransactionId) && r.State is "attached" or MarkerAbsentFingerprint)
+        var receipts = all.Where(r => expenses.ContainsKey(r.TransactionId) && r.State is "attached" or "missing")
             .OrderBy(r => r.TransactionId).ThenBy(r => r.Id, StringComparer.Ordinal).ToArray();
         if (receipts.Length == 0) return;
         var index = new StringWriter(CultureInfo.InvariantCulture);
@@ -36,7 +36,7 @@ public partial class DataService
         foreach (var receipt in receipts)
         {
             var expense = expenses[receipt.TransactionId];
-            var status = receipt.State == MarkerAbsentFingerprint ? "Owner declared missing" : "Attached; contents and deductibility not verified";
+            var status = receipt.State == "missing" ? "Owner declared missing" : "Attached; contents and deductibility not verified";
             var inPack = "";
             if (receipt.State == "attached")
                 try
@@ -167,7 +167,7 @@ public partial class DataService
         if (receipt.State == "removed") return;
         // A declared-missing marker has no file, so it is dropped from the register outright
         // instead of going through the removing and removed steps.
-        if (receipt.State == MarkerAbsentFingerprint) { RequireExpenseReceiptRevision(intent, store); store.Receipts.Remove(receipt); WriteExpenseReceiptStore(store); return; }
+        if (receipt.State == "missing") { RequireExpenseReceiptRevision(intent, store); store.Receipts.Remove(receipt); WriteExpenseReceiptStore(store); return; }
         // A retry after a crash between the two writes below finds the entry already "removing";
         // the revision check is skipped then because that earlier write already changed the list
         // the intent was made against.
@@ -195,9 +195,9 @@ public partial class DataService
         if (missing && store.Receipts.Any(r => r.Id == intent.RequestId.ToString("N"))) throw new InvalidOperationException("This form already started a receipt upload. Finish or remove that pending upload, then reload before recording a missing receipt.");
         // Any earlier missing marker for this transaction is removed first, so there is never more
         // than one, and calling with false simply clears it.
-        store.Receipts.RemoveAll(r => r.TransactionId == intent.TransactionId && r.State == MarkerAbsentFingerprint && ExpenseReceiptBelongsToCurrentLedger(r));
+        store.Receipts.RemoveAll(r => r.TransactionId == intent.TransactionId && r.State == "missing" && ExpenseReceiptBelongsToCurrentLedger(r));
         if (missing) AddExpenseReceiptBinding(intent);
-        if (missing) store.Receipts.Add(new ExpenseReceipt(intent.RequestId.ToString("N"), intent.TransactionId, "", "", 0, "", DateTimeOffset.UtcNow, MarkerAbsentFingerprint, "", intent.TransactionRevision, ""));
+        if (missing) store.Receipts.Add(new ExpenseReceipt(intent.RequestId.ToString("N"), intent.TransactionId, "", "", 0, "", DateTimeOffset.UtcNow, "missing", "", intent.TransactionRevision, ""));
         WriteExpenseReceiptStore(store);
     }
 
@@ -217,13 +217,13 @@ public partial class DataService
         // Record equality compares every field, so an entry that changed state, hash or revision
         // since the caller loaded it no longer matches and is refused, as are removed, removing
         // and declared-missing entries.
-        if (ReadExpenseReceiptStore().Receipts.SingleOrDefault(r => r.Id == receipt.Id) != receipt || receipt.State is "removed" or MarkerAbsentFingerprint or "removing")
+        if (ReadExpenseReceiptStore().Receipts.SingleOrDefault(r => r.Id == receipt.Id) != receipt || receipt.State is "removed" or "missing" or "removing")
             throw new InvalidOperationException("The receipt changed while the export was being prepared.");
         return ReadExpenseReceiptBytes(receipt);
     }
 
     public bool ExpenseReceiptFileExists(ExpenseReceipt receipt)
-        => receipt.State != MarkerAbsentFingerprint && DataFileExists(ExpenseReceiptBlobName(receipt));
+        => receipt.State != "missing" && DataFileExists(ExpenseReceiptBlobName(receipt));
 
     private byte[] ReadExpenseReceiptBytes(ExpenseReceipt receipt)
     {
@@ -334,12 +334,12 @@ public partial class DataService
                 id == Guid.Empty ||
                 r.Id != id.ToString("N") ||
                 r.TransactionId <= 0 ||
-                r.State is not ("pending" or "attached" or "retained" or "removing" or "removed" or MarkerAbsentFingerprint) ||
+                r.State is not ("pending" or "attached" or "retained" or "removing" or "removed" or "missing") ||
                 r.TransactionRevision?.Length != Sha256HexLength || r.TransactionRevision.Any(c => !Uri.IsHexDigit(c)) ||
                 r.Fingerprint is null || r.ReplacesId is null ||
                 r.OriginalFileName is null || r.ContentType is null || r.Sha256 is null ||
                 r.CreatedAtUtc == default ||
-                (r.State == MarkerAbsentFingerprint
+                (r.State == "missing"
                     ? (r.SizeBytes != 0 || r.OriginalFileName.Length != 0 || r.ContentType.Length != 0 || r.Sha256.Length != 0 || r.Fingerprint.Length != 0 || r.ReplacesId.Length != 0)
                     : (!ExpenseReceiptExtensions.ContainsKey(r.ContentType ?? "") || r.SizeBytes <= 0 || r.SizeBytes > 15 * 1024 * 1024 ||
                        r.Sha256?.Length != Sha256HexLength || r.Sha256.Any(c => !Uri.IsHexDigit(c)) || !ValidExpenseReceiptName(r.OriginalFileName) ||

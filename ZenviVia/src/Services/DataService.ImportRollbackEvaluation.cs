@@ -63,7 +63,7 @@ public partial class DataService
                 if (allowMissingAsRemoved) removableTransactionIds.Add(expected.TransactionId);
                 else
                     records.Add(RollbackRecord("transaction", expected.TransactionId,
-                        "Transaction", MarkerAbsentFingerprint,
+                        "Transaction", "missing",
                         includeChanged
                             ? "This transaction is no longer in your ledger, so there is nothing to remove."
                             : "The receipt-owned transaction is no longer present, so full undo cannot prove the reviewed state."));
@@ -204,7 +204,7 @@ public partial class DataService
                 if (allowMissingAsRemoved) removableBalanceIds.Add(expected.BalanceId);
                 else
                     records.Add(RollbackRecord("balance", expected.BalanceId,
-                        "Balance snapshot", MarkerAbsentFingerprint,
+                        "Balance snapshot", "missing",
                         "The receipt-written balance is no longer present."));
                 continue;
             }
@@ -252,7 +252,7 @@ public partial class DataService
                 if (allowMissingAsRemoved) removableBindingOperationIds.Add(expected.OperationId);
                 else
                     records.Add(RollbackRecord("binding", expected.OperationId,
-                        "OFX/QFX source binding", MarkerAbsentFingerprint,
+                        "OFX/QFX source binding", "missing",
                         "The receipt-created source binding is no longer present."));
                 continue;
             }
@@ -306,7 +306,7 @@ public partial class DataService
                 if (allowMissingAsRemoved) removableAccountIds.Add(expected.AccountId);
                 else
                     records.Add(RollbackRecord("account", expected.AccountId,
-                        "Created account", MarkerAbsentFingerprint,
+                        "Created account", "missing",
                         "The account created by this receipt is no longer present."));
                 continue;
             }

@@ -76,7 +76,7 @@ public partial class DataService
             return new System.Collections.Generic.HashSet<int>();
         return ReadExpenseReceiptStore().Receipts
             .Where(ExpenseReceiptBelongsToCurrentLedger)
-            .Where(r => r.State is "attached" or "pending" or MarkerAbsentFingerprint or "removing")
+            .Where(r => r.State is "attached" or "pending" or "missing" or "removing")
             .Select(r => r.TransactionId)
             .ToHashSet();
     }

@@ -49,7 +49,7 @@ namespace ZenviVia.Services
             Save("State", ClipTrimmed(organizer.State, 40));
             Save("PostalCode", ClipTrimmed(organizer.PostalCode, 20));
             Save("EinHandling", TaxOrganizerAnswer.Normalize(
-                organizer.EinHandling, "not-needed", "supplied-separately", MarkerAbsentFingerprint));
+                organizer.EinHandling, "not-needed", "supplied-separately", "missing"));
             Save("MaterialParticipation", TaxOrganizerAnswer.Normalize(
                 organizer.MaterialParticipation, "yes", "no", "unsure"));
             Save("Payments1099Required", TaxOrganizerAnswer.Normalize(

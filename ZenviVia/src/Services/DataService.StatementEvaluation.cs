@@ -331,7 +331,7 @@ public partial class DataService
     {
         // An absent file gives a marker and a read failure gives "unreadable", so neither can
         // equal a reviewed hash.
-        if (!DataFileExists(fileName)) return MarkerAbsentFingerprint;
+        if (!DataFileExists(fileName)) return "missing";
         try { return Convert.ToHexString(SHA256.HashData(ReadDataBytes(fileName))); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException)
         { return "unreadable"; }

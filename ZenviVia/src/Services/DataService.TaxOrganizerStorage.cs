@@ -263,7 +263,7 @@ public partial class DataService
             PriorCasualtyAndDepreciationCarryover = Amount(item.PriorCasualtyAndDepreciationCarryover),
             HomeBasisOrFmv = Amount(item.HomeBasisOrFmv),
             LandBasisOrFmv = Amount(item.LandBasisOrFmv),
-            DepreciationRecordsStatus = TaxOrganizerAnswer.Normalize(item.DepreciationRecordsStatus, "first-year", "prior-form-available", "preparer-will-calculate", MarkerAbsentFingerprint),
+            DepreciationRecordsStatus = TaxOrganizerAnswer.Normalize(item.DepreciationRecordsStatus, "first-year", "prior-form-available", "preparer-will-calculate", "missing"),
             ExpensesComplete = TaxOrganizerAnswer.Normalize(item.ExpensesComplete, "yes", "no", "unsure"),
             CarryoversReviewed = TaxOrganizerAnswer.Normalize(item.CarryoversReviewed, "yes", "no", "unsure"),
             SummaryTotalReconciled = TaxOrganizerAnswer.Normalize(item.SummaryTotalReconciled, "yes", "no", "unsure"),
@@ -302,7 +302,7 @@ public partial class DataService
             InventoryMethod = TaxOrganizerAnswer.Normalize(item.InventoryMethod, "inventory", "nonincidental-supplies", "financial-books", "other", "preparer-review"),
             ValuationMethod = TaxOrganizerAnswer.Normalize(item.ValuationMethod, "cost", "lower-cost-market", "other", "not-applicable", "preparer-review"),
             ChangedMethod = TaxOrganizerAnswer.Normalize(item.ChangedMethod, "yes", "no", "unsure"),
-            Form3115Status = TaxOrganizerAnswer.Normalize(item.Form3115Status, "filed", "will-file", "not-applicable", "preparer-review", MarkerAbsentFingerprint),
+            Form3115Status = TaxOrganizerAnswer.Normalize(item.Form3115Status, "filed", "will-file", "not-applicable", "preparer-review", "missing"),
             BeginningInventory = Amount(item.BeginningInventory),
             Purchases = Amount(item.Purchases),
             PersonalUseWithdrawals = Amount(item.PersonalUseWithdrawals),
@@ -323,7 +323,7 @@ public partial class DataService
         decimal Signed(decimal value) => Math.Round(value, 2);
         return new ScheduleCAccrualOrganizer
         {
-            ReconciliationStatus = TaxOrganizerAnswer.Normalize(item.ReconciliationStatus, "prepared", "secure-attachment", "preparer-will-complete", MarkerAbsentFingerprint),
+            ReconciliationStatus = TaxOrganizerAnswer.Normalize(item.ReconciliationStatus, "prepared", "secure-attachment", "preparer-will-complete", "missing"),
             ReceivablesAdjustment = Signed(item.ReceivablesAdjustment),
             PayablesAdjustment = Signed(item.PayablesAdjustment),
             InventoryAdjustment = Signed(item.InventoryAdjustment),
@@ -331,7 +331,7 @@ public partial class DataService
             OtherExpenseAdjustment = Signed(item.OtherExpenseAdjustment),
             Section481Adjustment = Signed(item.Section481Adjustment),
             MethodChange = TaxOrganizerAnswer.Normalize(item.MethodChange, "yes", "no", "unsure"),
-            Form3115Status = TaxOrganizerAnswer.Normalize(item.Form3115Status, "filed", "will-file", "not-applicable", "preparer-review", MarkerAbsentFingerprint),
+            Form3115Status = TaxOrganizerAnswer.Normalize(item.Form3115Status, "filed", "will-file", "not-applicable", "preparer-review", "missing"),
             Notes = CleanOrganizerText(item.Notes, 800)
         };
     }
@@ -356,14 +356,14 @@ public partial class DataService
             City = CleanOrganizerText(item.City, 80),
             State = CleanOrganizerText(item.State, 40),
             PostalCode = CleanOrganizerText(item.PostalCode, 20),
-            W9Status = TaxOrganizerAnswer.Normalize(item.W9Status, "on-file", "requested", MarkerAbsentFingerprint, "not-applicable"),
+            W9Status = TaxOrganizerAnswer.Normalize(item.W9Status, "on-file", "requested", "missing", "not-applicable"),
             TaxClassification = TaxOrganizerAnswer.Normalize(item.TaxClassification, "individual", "c-corp", "s-corp", "partnership", "llc-c", "llc-s", "llc-p", "trust-estate", "other", "unsure"),
             ExemptPayeeStatus = TaxOrganizerAnswer.Normalize(item.ExemptPayeeStatus, "exempt", "not-exempt", "unsure"),
-            TinHandling = TaxOrganizerAnswer.Normalize(item.TinHandling, "secure-w9", "supplied-separately", MarkerAbsentFingerprint, "not-applicable"),
+            TinHandling = TaxOrganizerAnswer.Normalize(item.TinHandling, "secure-w9", "supplied-separately", "missing", "not-applicable"),
             PaymentMethod = TaxOrganizerAnswer.Normalize(item.PaymentMethod, "cash-check-ach", "card", "third-party", "mixed", "other", "unsure"),
             BackupWithholdingAmount = Math.Round(Math.Max(0, item.BackupWithholdingAmount), 2),
             FilingRequirement = TaxOrganizerAnswer.Normalize(item.FilingRequirement, "required", "not-required", "preparer-review"),
-            FilingStatus = TaxOrganizerAnswer.Normalize(item.FilingStatus, "filed", "will-file", "not-required", MarkerAbsentFingerprint),
+            FilingStatus = TaxOrganizerAnswer.Normalize(item.FilingStatus, "filed", "will-file", "not-required", "missing"),
             Notes = CleanOrganizerText(item.Notes, 600)
         };
     }
