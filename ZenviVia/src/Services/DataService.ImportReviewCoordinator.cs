@@ -190,7 +190,7 @@ public partial class DataService
         var sourceCategory = staged.SourceCategory.Length == 0
             ? null
             : staged.SourceCategory;
-        var sourceResolution = SetAsideEncryptionInformationAbsent;
+        var sourceResolution = "absent";
         if (sourceCategory is not null)
         {
             sourceResolution = "unresolved";

@@ -170,7 +170,7 @@ public partial class DataService
         }
         else if (packageSchemaVersion >= 2)
         {
-            if (mutation.SourceCategoryResolution != SetAsideEncryptionInformationAbsent)
+            if (mutation.SourceCategoryResolution != "absent")
             {
                 throw new InvalidDataException(
                     "A schema-v2 reviewed transaction must explicitly record that its source category was absent.");

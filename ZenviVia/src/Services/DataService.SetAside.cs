@@ -49,8 +49,7 @@ public sealed partial class DataService
     /// "present" token of other records).</summary>
     private const string SetAsideEncryptionInformationPresent = "present";
 
-    /// <summary>Recorded value: the folder held no encryption information (also the
-    /// "absent" token of other records).</summary>
+    /// <summary>Recorded value: the folder held no encryption information.</summary>
     private const string SetAsideEncryptionInformationAbsent = "absent";
 
     /// <summary>The under-way record's finished state (also the "done" status of other records).</summary>
