@@ -238,7 +238,7 @@ public partial class DataService
         // The hash covers the household, whether the file exists and its exact text. An absent
         // file and an empty file therefore produce different revisions, and any byte change
         // invalidates older editors.
-        var revision = LocalRecordHash(JsonSerializer.Serialize(new[] { "phone-category-editor-v1", householdId.ToString("D"), columnsPresent ? SetAsideEncryptionInformationPresent : "absent", categoriesText }, LocalRecordStorageJsonContext.Default.StringArray));
+        var revision = LocalRecordHash(JsonSerializer.Serialize(new[] { "phone-category-editor-v1", householdId.ToString("D"), columnsPresent ? "present" : "absent", categoriesText }, LocalRecordStorageJsonContext.Default.StringArray));
         return new LocalCategoryEditorView(householdId, LocalRecordsClientRevision(householdId), revision, categories);
     }
 }

@@ -43,7 +43,7 @@ public partial class DataService
             // as each file is added.
             if (bytes > 2 * 1024 * 1024) throw PhoneCapacityFull(PhoneCapacityLimit.AccountantPack);
             lines.Add(file);
-            lines.Add(DataFileExists(file) ? SetAsideEncryptionInformationPresent : "absent");
+            lines.Add(DataFileExists(file) ? "present" : "absent");
             lines.Add(text);
         }
         var journal = ReadLocalRecordJournal(householdId);

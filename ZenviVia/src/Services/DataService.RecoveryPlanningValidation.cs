@@ -235,7 +235,7 @@ public partial class DataService
         // tag separates this hash from other record hashes.
         return LocalRecordHash(JsonSerializer.Serialize(new[] { "phone-recovery-planning-v3", recordRevision }
             .Concat(present.SelectMany((p, i) => new[] {
-                PhoneRecoveryPlanningNames[i], p ? SetAsideEncryptionInformationPresent : "absent", content[i] })).ToArray(),
+                PhoneRecoveryPlanningNames[i], p ? "present" : "absent", content[i] })).ToArray(),
             LocalRecordStorageJsonContext.Default.StringArray));
     }
 

@@ -45,8 +45,7 @@ public sealed partial class DataService
     /// beside it as ".set-aside-in-progress.&lt;why&gt;-&lt;stamp&gt;".</summary>
     private const string SetAsideJournalFileName = ".set-aside-in-progress";
 
-    /// <summary>Recorded value: the folder held its encryption information (also the
-    /// "present" token of other records).</summary>
+    /// <summary>Recorded value: the folder held its encryption information.</summary>
     private const string SetAsideEncryptionInformationPresent = "present";
 
     /// <summary>Recorded value: the folder held no encryption information.</summary>
