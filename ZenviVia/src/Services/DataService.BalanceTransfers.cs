@@ -104,7 +104,7 @@ public partial class DataService
 
             // expired is the peak: the promo cannot be un-ended.
             if (transfer.Status.Equals("paid-off", StringComparison.OrdinalIgnoreCase) || transfer.CurrentBalance <= 0)
-                transfer.UrgencyLevel = SetAsideUnderWayDone;
+                transfer.UrgencyLevel = "done";
             else if (transfer.DaysRemaining < 0)
                 transfer.UrgencyLevel = "expired";
             else if (transfer.DaysRemaining < 60 || transfer.OnTrackPercent < -15)
@@ -145,7 +145,7 @@ public partial class DataService
 
         // Finished transfers sort last; the rest run earliest promo end first.
         return rows
-            .OrderBy(b => b.UrgencyLevel == SetAsideUnderWayDone ? 1 : 0)
+            .OrderBy(b => b.UrgencyLevel == "done" ? 1 : 0)
             .ThenBy(b => b.PromoEndDate)
             .ToList();
     }

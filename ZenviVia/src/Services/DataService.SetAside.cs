@@ -51,7 +51,7 @@ public sealed partial class DataService
     /// <summary>Recorded value: the folder held no encryption information.</summary>
     private const string SetAsideEncryptionInformationAbsent = "absent";
 
-    /// <summary>The under-way record's finished state (also the "done" status of other records).</summary>
+    /// <summary>The under-way record's finished state.</summary>
     private const string SetAsideUnderWayDone = "done";
 
     /// <summary>What the user types to set aside the phone items this computer can't read, the

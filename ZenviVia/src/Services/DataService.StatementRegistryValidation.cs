@@ -442,7 +442,7 @@ public partial class DataService
             string status = r.GetValueOrDefault("Status", "open").Trim();
             // An unknown status falls back to "open" and an unknown severity to "review", so a bad
             // value shows the item rather than hiding it.
-            if (status != "open" && status != "snoozed" && status != SetAsideUnderWayDone &&
+            if (status != "open" && status != "snoozed" && status != "done" &&
                 status != "dismissed" && status != "auto-resolved")
                 status = "open";
             string severity = r.GetValueOrDefault("Severity", "review").Trim();
