@@ -44,7 +44,7 @@ public partial class DataService
     private const long ExtensionQuarantineMaxStoredBytes = ExtensionCaptureMaxStoredBytes;
 
     // Staged import review: at most this many source accounts per batch (the phone takes 100
-    // accounts too); account references and names share it as their character cap.
+    // accounts too).
     private const int MaxStagedImportSourceAccounts = 100;
 
     // Phone capture lists are paged 20 at a time; postal codes share the 20-character cap.

@@ -393,10 +393,10 @@ namespace ZenviVia.Services
         {
             RequireHex(sourceFingerprint, Sha256HexLength, "private import source fingerprint");
             // The account reference must be non-blank, no longer than
-            // MaxStagedImportSourceAccounts characters, and free of control characters. This keeps
+            // 100 characters, and free of control characters. This keeps
             // the NUL separators below unambiguous.
             if (string.IsNullOrWhiteSpace(sourceAccountRef)
-                || sourceAccountRef.Length > MaxStagedImportSourceAccounts
+                || sourceAccountRef.Length > 100
                 || sourceAccountRef.Any(ch => char.IsControl(ch)))
             {
                 throw new InvalidDataException("A private import source-account reference is invalid.");

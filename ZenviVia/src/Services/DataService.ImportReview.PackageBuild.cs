@@ -84,9 +84,9 @@ public partial class DataService
         foreach (var account in stagedSources)
         {
             ValidateCoordinatorText(account.SourceAccountRef, "source-account reference",
-                MaxStagedImportSourceAccounts, false);
+                100, false);
             ValidateCoordinatorText(account.DisplayName, "source-account display name",
-                MaxStagedImportSourceAccounts, false);
+                100, false);
             // Source refs are compared ordinally and must be unique; every later map is keyed by
             // them.
             if (!stagedByRef.TryAdd(account.SourceAccountRef, account))
@@ -126,7 +126,7 @@ public partial class DataService
         foreach (var choice in sourceAccountChoices)
         {
             ValidateCoordinatorText(choice.SourceAccountRef, "chosen source-account reference",
-                MaxStagedImportSourceAccounts, false);
+                100, false);
             if (!reviewBySource.TryAdd(choice.SourceAccountRef, choice))
             {
                 throw new InvalidDataException("The import review contains more than one choice for a source account.");

@@ -389,7 +389,7 @@ public partial class DataService
         foreach (var summary in receipt.AccountSummaries)
         {
             if (string.IsNullOrWhiteSpace(summary.SourceAccountRef)
-                || summary.SourceAccountRef.Length > MaxStagedImportSourceAccounts
+                || summary.SourceAccountRef.Length > 100
                 || summary.SourceAccountRef.Any(char.IsControl)
                 || !refs.Add(summary.SourceAccountRef)
                 || (summary.DestinationKey.Length > 0 && !destinationIds.ContainsKey(summary.DestinationKey))

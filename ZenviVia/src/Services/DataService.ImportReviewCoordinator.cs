@@ -427,7 +427,7 @@ public partial class DataService
     {
         ValidateCoordinatorText(
             sourceAccountRef, "transaction source-account reference",
-            MaxStagedImportSourceAccounts, false);
+            100, false);
         // A row referencing a source account that is not staged is rejected instead of being
         // imported without an owner.
         if (!sources.TryGetValue(sourceAccountRef, out var source))
@@ -472,7 +472,7 @@ public partial class DataService
         ValidateCoordinatorText(transaction.Payee, "transaction payee", 1024, true);
         ValidateCoordinatorText(
             transaction.SourceCategory, "transaction source category",
-            MaxStagedImportSourceAccounts, true);
+            100, true);
         // The source category must already be trimmed, because " Food" would miss the name lookup
         // and hash differently from "Food".
         if (!string.Equals(

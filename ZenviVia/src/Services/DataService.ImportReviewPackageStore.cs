@@ -13,9 +13,9 @@ public partial class DataService
 {
     private static void ValidateNewAccountChoice(ImportReviewNewAccountChoice account)
     {
-        // The length limit for the name reuses MaxStagedImportSourceAccounts as its character cap.
-        ValidateCoordinatorText(account.AccountName, "new-account name", MaxStagedImportSourceAccounts);
-        ValidateCoordinatorText(account.Institution, "new-account institution", MaxStagedImportSourceAccounts, allowBlank: true);
+        // The length limit for the name is 100 characters.
+        ValidateCoordinatorText(account.AccountName, "new-account name", 100);
+        ValidateCoordinatorText(account.Institution, "new-account institution", 100, allowBlank: true);
         ValidateCoordinatorText(account.AccountType, "new-account type", 128, allowBlank: true);
         ValidateCoordinatorText(account.AccountSubtype, "new-account subtype", 128, allowBlank: true);
         ValidateCoordinatorText(account.Owner, "new-account owner", 128, allowBlank: true);

@@ -316,7 +316,7 @@ public partial class DataService
         // Keys must be nonblank, unique ignoring case, and free of control characters. Rows must
         // have exactly one field per header.
         foreach (var row in table.Rows)
-        { var key = row.GetField("Key"); if (row.FieldCount != table.Headers.Count || string.IsNullOrWhiteSpace(key) || key.Length > MaxStagedImportSourceAccounts || key.Any(char.IsControl) || !keys.Add(key)) throw new InvalidDataException("Invalid or duplicate business setting identity."); }
+        { var key = row.GetField("Key"); if (row.FieldCount != table.Headers.Count || string.IsNullOrWhiteSpace(key) || key.Length > 100 || key.Any(char.IsControl) || !keys.Add(key)) throw new InvalidDataException("Invalid or duplicate business setting identity."); }
     }
     private string ComposePhoneBusinessSettings(Dictionary<string, string> changes)
     {

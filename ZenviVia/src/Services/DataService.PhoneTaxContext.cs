@@ -252,7 +252,7 @@ public partial class DataService
         // control characters that is unique ignoring case.
         foreach (var r in rows.Skip(1))
             if (r.Length != header.Length || string.IsNullOrWhiteSpace(r[key].Value) ||
-                r[key].Value.Length > MaxStagedImportSourceAccounts || r[key].Value.Any(char.IsControl) || !keys.Add(r[key].Value))
+                r[key].Value.Length > 100 || r[key].Value.Any(char.IsControl) || !keys.Add(r[key].Value))
                 throw new InvalidDataException("Tax context has incomplete or duplicate settings.");
         var sourceLines = text.TrimStart('\uFEFF').Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
         var index = 0;

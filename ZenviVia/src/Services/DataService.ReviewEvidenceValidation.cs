@@ -156,7 +156,7 @@ public partial class DataService
         if (mutation.SourceCategory is not null)
         {
             ValidateCoordinatorText(mutation.SourceCategory, "transaction source category",
-                MaxStagedImportSourceAccounts, false);
+                100, false);
             // A source category with leading or trailing whitespace is rejected instead of being
             // trimmed, so the text stays exactly as reviewed.
             if (!string.Equals(mutation.SourceCategory, mutation.SourceCategory.Trim(), StringComparison.Ordinal))
@@ -184,7 +184,7 @@ public partial class DataService
         if (mutation.ResolvedCategoryName is not null)
         {
             ValidateCoordinatorText(mutation.ResolvedCategoryName, "resolved transaction category name",
-                MaxStagedImportSourceAccounts, false);
+                100, false);
         }
         // The category id and the resolved name are a pair: both are present or both are absent.
         if (mutation.CategoryId.HasValue != (mutation.ResolvedCategoryName is not null))

@@ -136,7 +136,7 @@ public partial class DataService
             || !allowedTransactionIds.Contains(item.TransactionId)
             || item.ChangeKind is not ("labels" or "money") || string.IsNullOrWhiteSpace(item.DisplayName)
             || item.DisplayName.Length > 512 || string.IsNullOrWhiteSpace(item.ChangedFields)
-            || item.ChangedFields.Length > MaxStagedImportSourceAccounts)
+            || item.ChangedFields.Length > 100)
             || changed.Select(item => item.TransactionId).Distinct().Count() != changed.Count)
             throw new InvalidDataException("The scoped rollback's changed-row list is invalid.");
     }
