@@ -6,7 +6,7 @@ namespace ZenviVia.Services;
 public partial class DataService
 {
     // Balance-transfer promos: fewer days left than this put the card on the action queue; it is
-    // also the band between 90 and 180 in BtMilestoneBands. Short text fields share the same cap.
+    // also the band between 90 and 180 in BtMilestoneBands.
     private const int CardPromoAttentionDays = 120;
 
     // Listed property must be used over 50% for business (Section 179 and the vehicle rules test

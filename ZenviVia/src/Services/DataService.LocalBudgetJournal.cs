@@ -94,7 +94,7 @@ public partial class DataService
         {
             // The same rules budget-months.csv rows are held to on recovery.
             if (category == null || string.IsNullOrWhiteSpace(category.Category) ||
-                category.Category.Length > CardPromoAttentionDays || category.Category.Any(char.IsControl) ||
+                category.Category.Length > 120 || category.Category.Any(char.IsControl) ||
                 !seen.Add(NormalizeBudgetCategory(category.Category)) ||
                 category.Group is not ("Fixed" or "Flexible" or "Variable" or "Other") ||
                 category.Notes == null || category.Notes.Length > 240 || category.Notes.Any(char.IsControl))

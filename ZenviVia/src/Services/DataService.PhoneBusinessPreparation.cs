@@ -222,15 +222,15 @@ public partial class DataService
         if (startYear is { } year && (year < 1900 || year > DateTime.Today.Year + 1)) { error = $"Start year must be between 1900 and {DateTime.Today.Year + 1} (or left blank)."; return false; }
         // Name and description are truncated here, but ComposePhoneBusinessIdentity has already
         // rejected longer input before this call.
-        identity = new ScheduleCIdentity { BusinessName = name.Length > CardPromoAttentionDays ? name[..CardPromoAttentionDays] : name,
-            BusinessDescription = description.Length > CardPromoAttentionDays ? description[..CardPromoAttentionDays] : description,
+        identity = new ScheduleCIdentity { BusinessName = name.Length > 120 ? name[..120] : name,
+            BusinessDescription = description.Length > 120 ? description[..120] : description,
             PrincipalBusinessCode = code, AccountingMethod = method is "cash" or "accrual" ? method : "", StartYear = startYear };
         return true;
     }
 
     private static Dictionary<string, string> ComposePhoneBusinessIdentity(PhoneBusinessIdentityInput input)
     {
-        PhoneBusinessText(input.BusinessName, CardPromoAttentionDays); PhoneBusinessText(input.BusinessDescription, CardPromoAttentionDays);
+        PhoneBusinessText(input.BusinessName, 120); PhoneBusinessText(input.BusinessDescription, 120);
         PhoneBusinessText(input.PrincipalBusinessCode, CalendarUidSecretBytes); PhoneBusinessText(input.AccountingMethod, 16);
         if (!TryNormalizeScheduleCIdentity(input.BusinessName, input.BusinessDescription, input.PrincipalBusinessCode, input.AccountingMethod, input.StartYear, out var identity, out var error)) throw new ArgumentException(error);
         return new(StringComparer.OrdinalIgnoreCase) { ["BusinessName"] = identity.BusinessName, ["BusinessDescription"] = identity.BusinessDescription,

@@ -424,7 +424,7 @@ public partial class DataService
             // characters and unique after normalization, ignoring case.
             if (!int.TryParse(category.GetField("CategoryId"), NumberStyles.None,
                     CultureInfo.InvariantCulture, out int id) || id <= 0 || !ids.Add(id) ||
-                string.IsNullOrWhiteSpace(name) || name.Length > CardPromoAttentionDays ||
+                string.IsNullOrWhiteSpace(name) || name.Length > 120 ||
                 name.Any(char.IsControl) || !names.Add(NormalizeBudgetCategory(name)) ||
                 !bool.TryParse(category.GetField("IsIncome"), out _))
                 throw new InvalidDataException("Recovery category identity is invalid or ambiguous.");
@@ -454,7 +454,7 @@ public partial class DataService
             // Each month and category pair may appear only once, ignoring case. Targets run from 0
             // to 1,000,000,000 with at most two decimals.
             if (!seen.Add(BudgetMonthKey(month, category)) ||
-                string.IsNullOrWhiteSpace(category) || category.Length > CardPromoAttentionDays ||
+                string.IsNullOrWhiteSpace(category) || category.Length > 120 ||
                 category.Any(char.IsControl) || target < 0 ||
                 target > 1_000_000_000 || decimal.Round(target, 2) != target ||
                 budget.GetField("Group") is not ("Fixed" or "Flexible" or "Variable" or "Other") ||
