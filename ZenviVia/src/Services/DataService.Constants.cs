@@ -9,8 +9,7 @@ public partial class DataService
     // also the band between 90 and 180 in BtMilestoneBands.
     private const int CardPromoAttentionDays = 120;
 
-    // Listed property must be used over 50% for business (Section 179 and the vehicle rules test
-    // "at or below" this); recurring-charge detection keeps this many of the largest.
+    // Cross-source overlap matching keeps at most this many unmarked ledger rows per incoming row.
     private const int MaxCrossSourceMatchesPerCandidate = 50;
     // The phone response limit (128 KiB), as DataService.PhoneBusinessPreparation applies to the business preparation.
     private const int PhoneTaxContextLimit = 128 * 1024;

@@ -103,7 +103,7 @@ public partial class DataService
         {
             // Business use is clamped to 0–100 before the comparison, so stored values outside
             // that range are still classed consistently with BuildAssetLine.
-            var lowUseVehicle = NormalizeVehicleClass(l.Asset.VehicleClass) != "None" && Math.Clamp(l.Asset.BusinessUsePct, 0m, 100m) <= MaxCrossSourceMatchesPerCandidate;
+            var lowUseVehicle = NormalizeVehicleClass(l.Asset.VehicleClass) != "None" && Math.Clamp(l.Asset.BusinessUsePct, 0m, 100m) <= 50;
             l.ExplanationLine += lowUseVehicle
                 ? " · Not modelled: bonus depreciation is unavailable for this vehicle because straight-line ADS is required (IRS Pub. 946). This line is a half-year MACRS estimate; your preparer replaces it with the required ADS deduction."
                 : " · Not modelled: bonus depreciation (Section 168(k)) for eligible property, which applies by default unless you elect out, and the mid-quarter convention. This line uses the half-year convention; your preparer confirms eligibility and applies the applicable conventions.";
@@ -215,7 +215,7 @@ public partial class DataService
         // At 50% business use or less, Section 179 is unavailable (IRS Pub. 946); the asset should take
         // MACRS on its business-use basis instead.  The heavy-SUV and passenger-auto forks below are
         // therefore reached only above 50% business use.
-        if (bizPct <= MaxCrossSourceMatchesPerCandidate)
+        if (bizPct <= 50)
             return (0m, deprBasis, $"Section 179 needs more than 50% business use in the year placed in service (IRS Pub. 946); at {bizPct:0.#}% this asset takes none. Edit it to MACRS 5- or 7-year so its {deprBasis:C0} of business-use basis is depreciated instead.", Section179VehicleDeferral.None);
         // The heavy-SUV cap comes from the acquisition year's table, not from the report year. A
         // later year's line therefore repeats the same split.
@@ -257,7 +257,7 @@ public partial class DataService
         var deprBasis = Math.Round(asset.Cost * bizPct / 100m, 2);  // depreciation runs on business-use basis only
         // Routing uses the stored vehicle class only, with no keyword inference.
         var vehicleClass = NormalizeVehicleClass(asset.VehicleClass);
-        var vehicleLowUse = vehicleClass != "None" && bizPct <= MaxCrossSourceMatchesPerCandidate;
+        var vehicleLowUse = vehicleClass != "None" && bizPct <= 50;
 
         if (string.Equals(asset.Method, "Section179", StringComparison.OrdinalIgnoreCase))
         {

@@ -148,7 +148,7 @@ public partial class DataService
     ];
 
     private static readonly decimal ContinuityFlatFloor = 100m;
-    private static readonly decimal ContinuityFlowFloor = MaxCrossSourceMatchesPerCandidate;
+    private static readonly decimal ContinuityFlowFloor = 50m;
 
     /// <summary>
     /// The milestones are in ascending order, and consumers can rely on that order when finding the
@@ -170,7 +170,7 @@ public partial class DataService
         "wagoneer", "bronco", "rover", "f250", "f350"
     ];
 
-    private static readonly decimal Section179MinimumBusinessUsePct = MaxCrossSourceMatchesPerCandidate;
+    private static readonly decimal Section179MinimumBusinessUsePct = 50m;
 
     /// <summary>
     /// This is also unanchored. Any 64-character run found by AccountSourceMutationPlanHashRun also
@@ -287,7 +287,7 @@ public partial class DataService
     /// This has the same contents as MarkerlessFinancialSubtrees. Change both together.
     /// </summary>
     public static string[] MarkerSafetyTextSubtrees { get; } = [BusinessCorrectionHistoryFolder, "_staging", ImportReviewPackagesDirectory, ImportReviewCommitReceiptsDirectory, ImportReviewRollbackIntentsDirectory, AccountSourceMutationIntentsDirectory];
-    public static readonly decimal MobileIncomeDropFloor = MaxCrossSourceMatchesPerCandidate;
+    public static readonly decimal MobileIncomeDropFloor = 50m;
     public static readonly decimal MoverNoiseFloor = 25m;
 
     /// <summary>

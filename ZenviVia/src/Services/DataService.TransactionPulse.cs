@@ -147,7 +147,7 @@ public partial class DataService
         }
 
         // The largest typical amounts come first, and the list is capped.
-        return detected.OrderByDescending(d => d.TypicalAmount).Take(MaxCrossSourceMatchesPerCandidate).ToList();
+        return detected.OrderByDescending(d => d.TypicalAmount).Take(50).ToList();
     }
 
     private static bool IsHousingOrDebtPayment(string? category)
