@@ -29,7 +29,7 @@ public partial class DataService
                 Undone = g.All(e => undoneAfters.Contains((e.TransactionId, SnapshotFingerprint(e.After))))
             })
             .OrderByDescending(s => s.ChangedAtUtc)
-            .Take(Math.Clamp(limit, 1, LocalCapturePageSize))
+            .Take(Math.Clamp(limit, 1, 20))
             .ToList();
     }
 

@@ -46,7 +46,7 @@ public partial class DataService
     // accounts too).
     private const int MaxStagedImportSourceAccounts = 100;
 
-    // Phone capture lists are paged 20 at a time; postal codes share the 20-character cap.
+    // Phone capture lists are paged 20 at a time.
     private const int LocalCapturePageSize = 20;
 
     // account-statements.json: the same 8 MiB ceiling as the other record files.

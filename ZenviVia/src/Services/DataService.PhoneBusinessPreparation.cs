@@ -239,7 +239,7 @@ public partial class DataService
 
     private Dictionary<string, string> ComposePhoneBusinessOrganizer(int year, PhoneBusinessOrganizerInput input)
     {
-        PhoneBusinessText(input.AddressLine1, 160); PhoneBusinessText(input.City, 80); PhoneBusinessText(input.State, 40); PhoneBusinessText(input.PostalCode, LocalCapturePageSize);
+        PhoneBusinessText(input.AddressLine1, 160); PhoneBusinessText(input.City, 80); PhoneBusinessText(input.State, 40); PhoneBusinessText(input.PostalCode, 20);
         var organizer = new ScheduleCTaxOrganizer { Year = year, EntityTaxTreatment = input.EntityTaxTreatment, DistinctBusinessScope = input.DistinctBusinessScope,
             AddressLine1 = input.AddressLine1, City = input.City, State = input.State, PostalCode = input.PostalCode, EinHandling = input.EinHandling,
             MaterialParticipation = input.MaterialParticipation, Payments1099Required = input.Payments1099Required, Payments1099Filed = input.Payments1099Filed,

@@ -116,7 +116,7 @@ public partial class DataService
 
     /// <summary>
     /// Rows are grouped by mutation id, so a multi-row change is listed once, with its latest
-    /// timestamp and a count of rows. The limit is clamped to between 1 and LocalCapturePageSize.
+    /// timestamp and a count of rows. The limit is clamped to between 1 and 20.
     /// </summary>
     public IReadOnlyList<TransactionAuditSummary> LoadRecentTransactionAudit(int limit = 6) =>
         LoadTransactionAudit().GroupBy(e => e.MutationId, StringComparer.Ordinal)
@@ -128,7 +128,7 @@ public partial class DataService
                 AffectedCount = g.Count()
             })
             .OrderByDescending(s => s.ChangedAtUtc)
-            .Take(Math.Clamp(limit, 1, LocalCapturePageSize)).ToList();
+            .Take(Math.Clamp(limit, 1, 20)).ToList();
     private string? ValidateTransactionWorkbenchInput(TransactionWorkbenchInput input, bool creating)
     {
         if (input.Date == default) return "Enter a transaction date.";
