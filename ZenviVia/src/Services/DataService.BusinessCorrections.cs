@@ -26,7 +26,7 @@ public partial class DataService
             // Revision is the SHA-256 of the whole file as the editor last read it, in 64 hex
             // characters.
             if (change.Revision.Length != Sha256HexLength || change.RowIndex < 0) throw new InvalidDataException("The record reference is incomplete.");
-            ValidateCorrectionText(change.Reason, ContinuityInboxLimit);
+            ValidateCorrectionText(change.Reason, 500);
             // Each record kind has at most 8 editable fields, so more than 16 entries cannot be a
             // valid submission.
             if (change.Values.Count > 16) throw new InvalidDataException("Too many record fields.");

@@ -184,7 +184,7 @@ public partial class DataService
         if (command.Operation != "receipts.create") throw new ArgumentException("Invalid receipt command.");
         ValidateReceiptAttachment(bytes, contentType);
         Text(command.Vendor, 0, 120);
-        Text(command.Notes, 0, ContinuityInboxLimit);
+        Text(command.Notes, 0, 500);
         ParseLocalDate(command.Date);
         if (command.Amount.Length > 0) ParseLocalAmount(command.Amount);
         if (command.RequestId == Guid.Empty || command.HouseholdId == Guid.Empty || !IsLocalHash(command.ExpectedRevision)) throw new ArgumentException("Invalid command identity or revision.");
@@ -379,16 +379,16 @@ public partial class DataService
                 break;
             case "mileage.update":
                 if (command.MileageId <= 0) throw new ArgumentException("Invalid mileage trip ID.");
-                Text(command.StartLocation, 0, 120); Text(command.EndLocation, 0, 120); Text(command.Purpose, 0, 120); Text(command.Notes, 0, ContinuityInboxLimit);
+                Text(command.StartLocation, 0, 120); Text(command.EndLocation, 0, 120); Text(command.Purpose, 0, 120); Text(command.Notes, 0, 500);
                 RequireSupportedMileageYear(ParseLocalDate(command.Date)); ParseLocalMiles(command.Miles ?? "");
                 break;
             case "mileage.create":
-                Text(command.StartLocation, 0, 120); Text(command.EndLocation, 0, 120); Text(command.Purpose, 0, 120); Text(command.Notes, 0, ContinuityInboxLimit);
+                Text(command.StartLocation, 0, 120); Text(command.EndLocation, 0, 120); Text(command.Purpose, 0, 120); Text(command.Notes, 0, 500);
                 RequireSupportedMileageYear(ParseLocalDate(command.Date)); ParseLocalMiles(command.Miles ?? "");
                 break;
             case "receipts.update":
                 if (command.ReceiptId <= 0) throw new ArgumentException("Invalid receipt ID.");
-                Text(command.Vendor, 0, 120); Text(command.Notes, 0, ContinuityInboxLimit);
+                Text(command.Vendor, 0, 120); Text(command.Notes, 0, 500);
                 ParseLocalDate(command.Date);
                 if (command.Amount.Length > 0) ParseLocalAmount(command.Amount);
                 break;

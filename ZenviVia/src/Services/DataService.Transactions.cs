@@ -156,9 +156,9 @@ public partial class DataService
         foreach (var (label, value, maximum) in new[]
                  {
                      ("Payee", input.Payee, 240),
-                     ("Description", input.Description, ContinuityInboxLimit),
+                     ("Description", input.Description, 500),
                      ("Subcategory", input.Subcategory, 160),
-                     ("Tags", input.Tags, ContinuityInboxLimit),
+                     ("Tags", input.Tags, 500),
                      ("Notes", input.Notes, 2000)
                  })
         {
