@@ -30,8 +30,7 @@ public partial class DataService
     // Invoice deposit-link reasons; the Invoices page matches on "the deposit's amount changed".
     private const string DepositAmountChangedReasonPrefix = "the deposit's amount changed";
 
-    // Names "Copy of <name> (n)" are tried up to this n; unparsable line numbers also sort here
-    // ("unknown-last", 999).
+    // Names "Copy of <name> (n)" are tried up to this n.
     private const int MaxCopyNameAttempts = 999;
 
     // A captured statement "x.pdf" keeps its record beside it as "x.pdf.meta.json".

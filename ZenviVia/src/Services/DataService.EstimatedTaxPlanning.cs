@@ -258,11 +258,10 @@ public partial class DataService
     /// Strings with no leading digits sort to 999 (unknown-last).</summary>
     private static int ParseScheduleCLineOrder(string? line)
     {
-        // Returns MaxCopyNameAttempts as the "unknown" rank, so the sort position of unparsable
-        // lines depends on that constant's value.
-        if (string.IsNullOrEmpty(line)) return MaxCopyNameAttempts;
+        // Returns 999 as the "unknown" rank for unparsable lines.
+        if (string.IsNullOrEmpty(line)) return 999;
         var digits = new string(line.TakeWhile(char.IsDigit).ToArray());
-        if (!int.TryParse(digits, out int num)) return MaxCopyNameAttempts;
+        if (!int.TryParse(digits, out int num)) return 999;
         string rest = line.Substring(digits.Length).Trim().ToLowerInvariant();
         // The rank comes only from the first character after the digits. For example, "27b" gives
         // 2. A non-letter in that position yields a rank outside 1 to 26.
