@@ -181,8 +181,8 @@ public partial class DataService
 
         int nextDays = (int)(next.Due.Date - today).TotalDays;
         EstimatedTaxDeadlineState nextStatus = EstimatedTaxDeadlineStatus(next.Due, next.TaxYear, today);
-        // The upcoming deadline is only raised once it is within the MatchWindowPaidDays range.
-        if (nextDays <= MatchWindowPaidDays && !nextStatus.Satisfied)
+        // The upcoming deadline is only raised once it is within 21 days.
+        if (nextDays <= 21 && !nextStatus.Satisfied)
         {
             string when = nextDays == 0 ? "today" : nextDays == 1 ? "tomorrow" : $"in {nextDays} days";
             string reason = nextStatus.HasRecordedEvidence
