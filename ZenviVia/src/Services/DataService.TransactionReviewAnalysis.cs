@@ -395,9 +395,9 @@ public partial class DataService
         if (n.Contains("payment thank")) return true;
         if (n.Contains("credit card payment")) return true;
         if (n.Contains("online transfer") || n.Contains("transfer from") || n.Contains("transfer to")) return true;
-        // Zelle payments count only at or above CategoryRuleLargeApplyThreshold. Smaller ones stay
+        // Zelle payments count only at or above 250. Smaller ones stay
         // treated as ordinary spending.
-        if (n.Contains("zelle payment") && absAmount >= CategoryRuleLargeApplyThreshold) return true;
+        if (n.Contains("zelle payment") && absAmount >= 250) return true;
         // This matches payee text such as "acct #1234 on " after lowercasing, with optional spaces
         // and an optional '#'.
         if (System.Text.RegularExpressions.Regex.IsMatch(n, @"acct\s*#?\s*\d+\s+on\s+")) return true;
