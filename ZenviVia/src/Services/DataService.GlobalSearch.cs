@@ -60,7 +60,7 @@ namespace ZenviVia.Services
                 ("Trends",               "How your numbers move month over month",                             "/Trends",          "chart-line", new[] { "trends", "history", "over time", "month over month", "mom", "trend" }),
                 ("Cash flow",            "Recurring income vs expenses and the monthly gap",                   "/CashFlow",        "cash",       new[] { "cash flow", "cashflow", "recurring", "income vs expenses", "monthly gap", "whats left over" }),
                 ("Loans",                "Mortgage and loan balances, amortization, and payoff",               "/Loans",           "home",       new[] { "loan", "loans", "mortgage", "amortization", "auto loan", "student loan", "loan payoff" }),
-                ("Backup & restore",     "Safety snapshots and one-click restore — your undo button",         "/Backup",          "device-floppy", new[] { "backup", SetAsidePhaseRestore, "safety snapshot", "undo", "recover", "data backup" }),
+                ("Backup & restore",     "Safety snapshots and one-click restore — your undo button",         "/Backup",          "device-floppy", new[] { "backup", "restore", "safety snapshot", "undo", "recover", "data backup" }),
                 ("Data security",        "At-rest encryption and app lock",                                    "/DataSecurity",    "lock",       new[] { "encryption", "data security", "app lock", "password", "encrypt my data", "lock the app", "at rest" }),
                 ("Monthly close",        "A short monthly review with a clear stopping point",                 "/MonthlyClose",    "circle-check", new[] { "monthly close", "month end", "close the month", "monthly review", "done for the month" })
             };
