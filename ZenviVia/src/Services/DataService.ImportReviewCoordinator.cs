@@ -537,9 +537,9 @@ public partial class DataService
 
     private static void ValidateReasonCode(string reasonCode)
     {
-        // Reason codes must be 1 to Sha256HexLength characters long and use only lowercase ASCII
+        // Reason codes must be 1 to 64 characters long and use only lowercase ASCII
         // letters, digits or '-'.
-        if (reasonCode.Length is < 1 or > Sha256HexLength
+        if (reasonCode.Length is < 1 or > 64
             || reasonCode.Any(character =>
                 character is not ((>= 'a' and <= 'z') or (>= '0' and <= '9')
                     or '-')))

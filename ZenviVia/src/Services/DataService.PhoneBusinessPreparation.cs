@@ -253,12 +253,12 @@ public partial class DataService
             ("HasInventory", input.HasInventory), ("HasEmployees", input.HasEmployees), ("HasMultiStateActivity", input.HasMultiStateActivity), ("AtRiskStatus", input.AtRiskStatus),
             ("MealsDeductionMethod", input.MealsDeductionMethod) })
         {
-            PhoneBusinessText(pair.Item2, Sha256HexLength);
+            PhoneBusinessText(pair.Item2, 64);
             // A nonblank answer that composes to an empty setting was not recognized and is
             // rejected, not silently cleared.
             if (pair.Item2.Trim().Length > 0 && values[TaxOrganizerKey(year, pair.Item1)].Length == 0) throw new ArgumentException("Choose a recognized organizer answer.");
         }
-        PhoneBusinessText(input.MealsReviewAction, 16); PhoneBusinessText(input.MealsExpectedGrossAmount, Sha256HexLength); PhoneBusinessText(input.MealsExpectedSourceFingerprint, 128);
+        PhoneBusinessText(input.MealsReviewAction, 16); PhoneBusinessText(input.MealsExpectedGrossAmount, 64); PhoneBusinessText(input.MealsExpectedSourceFingerprint, 128);
         var method = ScheduleCMealsTreatment.Normalize(input.MealsDeductionMethod);
         // Each action has its own rule. "preserve" keeps the stored meals review, "clear" empties
         // it, and "confirm" records a new review against the current gross and source.

@@ -401,7 +401,7 @@ public partial class DataService
         OwnedCsvTable table = OwnedCsvReader.Parse(text, true);
         // Headers must be unique ignoring case, but required headers must match case exactly.
         // Every row must have exactly as many fields as there are headers.
-        if (table.Headers.Count is 0 or > Sha256HexLength || table.Rows.Count > 10_000 ||
+        if (table.Headers.Count is 0 or > 64 || table.Rows.Count > 10_000 ||
             table.Headers.Distinct(StringComparer.OrdinalIgnoreCase).Count() != table.Headers.Count ||
             required.Any(h => !table.Headers.Contains(h, StringComparer.Ordinal)) ||
             table.Rows.Any(r => r.FieldCount != table.Headers.Count))

@@ -167,7 +167,7 @@ public partial class DataService
             // must carry the "bank-adjustment" class.
             if (row.Date < period.PeriodStart || row.Date > period.PeriodEnd ||
                 row.Description.Length is < 1 or > 512 ||
-                row.RepairClass.Length > Sha256HexLength ||
+                row.RepairClass.Length > 64 ||
                 row.RepairEligible && row.RepairClass != "bank-adjustment")
             {
                 throw new InvalidDataException(
@@ -234,7 +234,7 @@ public partial class DataService
                               !AccountStatementVerificationStatuses.All.Contains(verdict.Status) ||
                               verdict.Status == "unverified" ||
                               verdict.VerificationValue.Length is < 1 or > 256 ||
-                              verdict.Reason.Length > Sha256HexLength ||
+                              verdict.Reason.Length > 64 ||
                               !IsHex(verdict.InputHash, Sha256HexLength) ||
                               !IsHex(verdict.OverlapFingerprint, Sha256HexLength) ||
                               !IsHex(verdict.VerdictHash, Sha256HexLength) ||
