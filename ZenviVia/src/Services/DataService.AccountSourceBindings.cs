@@ -61,7 +61,7 @@ public partial class DataService
             || (binding.ConnectionKey.Length > 0
                 && !IsLowerHex(binding.ConnectionKey, Sha256HexLength))
             || !IsLowerHex(binding.SourceAccountKey, Sha256HexLength)
-            || !IsBoundedDisplay(binding.Mask, CalendarUidSecretBytes)
+            || !IsBoundedDisplay(binding.Mask, 32)
             || !IsBoundedDisplay(binding.OfficialName, 256)
             || !IsBoundedToken(binding.AccountType, Sha256HexLength, allowBlank: true)
             || binding.FirstSeenUtc.Kind != DateTimeKind.Utc

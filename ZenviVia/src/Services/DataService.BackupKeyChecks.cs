@@ -340,7 +340,7 @@ public partial class DataService
                 return BackupDataKeyRefusal.Unreadable;
             }
             // An unwrapped key of any other length is treated as unreadable.
-            if (dek.Length != CalendarUidSecretBytes) return BackupDataKeyRefusal.Unreadable;
+            if (dek.Length != 32) return BackupDataKeyRefusal.Unreadable;
             key = new BackupDataKey(dek, EncMarker.IsMigrating(marker.MigrationState));
             // Ownership of the buffer moves to key, so nulling it here stops the finally block
             // from zeroing the bytes it now holds.

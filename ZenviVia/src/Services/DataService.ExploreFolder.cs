@@ -372,7 +372,7 @@ public partial class DataService
         // Past the depth limit the path is treated as unresolvable. A null result makes
         // LocationsOverlap report an overlap, so a link cycle can only block Explore and can never
         // open a path to the data folder.
-        if (depth > CalendarUidSecretBytes) return null; // a cycle never satisfies the safety pre-check
+        if (depth > 32) return null; // a cycle never satisfies the safety pre-check
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
         var root = Path.GetPathRoot(full);
         if (string.IsNullOrEmpty(root)) return null;

@@ -231,7 +231,7 @@ public partial class DataService
     private static Dictionary<string, string> ComposePhoneBusinessIdentity(PhoneBusinessIdentityInput input)
     {
         PhoneBusinessText(input.BusinessName, 120); PhoneBusinessText(input.BusinessDescription, 120);
-        PhoneBusinessText(input.PrincipalBusinessCode, CalendarUidSecretBytes); PhoneBusinessText(input.AccountingMethod, 16);
+        PhoneBusinessText(input.PrincipalBusinessCode, 32); PhoneBusinessText(input.AccountingMethod, 16);
         if (!TryNormalizeScheduleCIdentity(input.BusinessName, input.BusinessDescription, input.PrincipalBusinessCode, input.AccountingMethod, input.StartYear, out var identity, out var error)) throw new ArgumentException(error);
         return new(StringComparer.OrdinalIgnoreCase) { ["BusinessName"] = identity.BusinessName, ["BusinessDescription"] = identity.BusinessDescription,
             ["PrincipalBusinessCode"] = identity.PrincipalBusinessCode, ["AccountingMethod"] = identity.AccountingMethod, ["BusinessStartYear"] = identity.StartYear?.ToString(CultureInfo.InvariantCulture) ?? "" };

@@ -74,7 +74,7 @@ public partial class DataService
 
     // The byte length of one backup attachment frame: fixed framing, the UTF-8 file name and the content.
     private static long PhoneBackupAttachmentBytes(string fileName, long contentLength) =>
-        6 + Encoding.UTF8.GetByteCount(fileName) + 8 + CalendarUidSecretBytes + contentLength;
+        6 + Encoding.UTF8.GetByteCount(fileName) + 8 + 32 + contentLength;
 
     private long StoredPlaintextLength(string file)
     {

@@ -13,9 +13,8 @@ public partial class DataService
 
     public byte[] CreatePhoneRecoveryArchive(Guid householdId, ReadOnlySpan<byte> recoveryKey)
     {
-        // The key length is pinned to CalendarUidSecretBytes; the message states 32 bytes, so
-        // these must stay equal.
-        if (recoveryKey.Length != CalendarUidSecretBytes)
+        // The key length is 32 bytes, as the message states.
+        if (recoveryKey.Length != 32)
             throw new ArgumentException("Recovery key must contain 32 bytes.", nameof(recoveryKey));
         // The write lease and journal state machine are held for the whole capture, so no write
         // can land between the inspection and the file reads.
@@ -336,10 +335,10 @@ public partial class DataService
     // and the fixed ".tmp" ending make a collision with any other
     // legitimate filename negligible.
     static bool IsAtomicWriterResidueOf(string name, string target) =>
-        name.Length == target.Length + 1 + CalendarUidSecretBytes + ".tmp".Length
+        name.Length == target.Length + 1 + 32 + ".tmp".Length
         && name.StartsWith(target + ".", StringComparison.Ordinal)
         && name.EndsWith(".tmp", StringComparison.Ordinal)
-        && name.AsSpan(target.Length + 1, CalendarUidSecretBytes)
+        && name.AsSpan(target.Length + 1, 32)
             .IndexOfAnyExcept("0123456789abcdef".AsSpan()) < 0;
 
     // Filesystem metadata a user-visible folder can legitimately carry
@@ -385,11 +384,11 @@ public partial class DataService
             return true;
         // A name no longer than the residue suffix cannot hold a target name, so the slice below
         // needs at least one character left.
-        if (name.Length <= 1 + CalendarUidSecretBytes + ".tmp".Length)
+        if (name.Length <= 1 + 32 + ".tmp".Length)
             return false;
         // Example: with a 32-char secret, "a.jpg.<32 hex>.tmp" drops 37 characters and leaves
         // "a.jpg" as the target.
-        var target = name[..^(1 + CalendarUidSecretBytes + ".tmp".Length)];
+        var target = name[..^(1 + 32 + ".tmp".Length)];
         return IsAtomicWriterResidueOf(name, target)
             && IsSafeReceiptAttachmentFileName(ReceiptAttachmentFolder + "/" + target);
     }
