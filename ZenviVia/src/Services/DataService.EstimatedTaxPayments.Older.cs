@@ -188,12 +188,11 @@ public partial class DataService
     {
         var allCategories = ReadCsv("categories.csv");
         // When strictFederalEstimated is false, a category named "Taxes:Federal Tax" is also
-        // accepted. The first row in file order that matches either name wins, so a general
-        // federal tax category listed earlier takes precedence over the estimated-payment one.
-        // Name matching ignores case.
+        // accepted, but only when no estimated-payment category exists, wherever either stands in
+        // the file. Name matching ignores case.
         var federalCat = allCategories.FirstOrDefault(c =>
-            string.Equals(c.GetValueOrDefault("Name"), "Taxes:Federal Estimated Tax Payment", StringComparison.OrdinalIgnoreCase) ||
-            (!strictFederalEstimated && string.Equals(c.GetValueOrDefault("Name"), "Taxes:Federal Tax", StringComparison.OrdinalIgnoreCase)));
+            string.Equals(c.GetValueOrDefault("Name"), "Taxes:Federal Estimated Tax Payment", StringComparison.OrdinalIgnoreCase)) ??
+            allCategories.FirstOrDefault(c => (!strictFederalEstimated && string.Equals(c.GetValueOrDefault("Name"), "Taxes:Federal Tax", StringComparison.OrdinalIgnoreCase)));
         // A missing category yields an empty id, which callers treat as "not configured" rather
         // than as an error.
         var federalCatId = federalCat?.GetValueOrDefault("CategoryId") ?? "";

@@ -131,12 +131,11 @@ namespace ZenviVia.Services
         private (string FedId, string StateId) ResolveEstimatedTaxCategoryIds(bool strictFederalEstimated = false)
         {
             var categories = ReadCsv("categories.csv");
-            // The estimated-payment category and the general federal tax category are matched in a
-            // single pass. Whichever row comes first in categories.csv wins, not the more specific
-            // name.
+            // The estimated-payment category wins wherever it stands in categories.csv; the general
+            // federal tax category is only the fallback when it is missing.
             var fed = categories.FirstOrDefault(c =>
-                (c.GetValueOrDefault("Name", "").Equals("Taxes:Federal Estimated Tax Payment", System.StringComparison.OrdinalIgnoreCase))
-                || (!strictFederalEstimated && c.GetValueOrDefault("Name", "").Equals("Taxes:Federal Tax", System.StringComparison.OrdinalIgnoreCase)));
+                (c.GetValueOrDefault("Name", "").Equals("Taxes:Federal Estimated Tax Payment", System.StringComparison.OrdinalIgnoreCase)))
+                ?? categories.FirstOrDefault(c => (!strictFederalEstimated && c.GetValueOrDefault("Name", "").Equals("Taxes:Federal Tax", System.StringComparison.OrdinalIgnoreCase)));
             var fedId = fed?.GetValueOrDefault("CategoryId", "") ?? "";
             var state = categories.FirstOrDefault(c =>
                 c.GetValueOrDefault("Name", "").Equals("Taxes & Licenses:State Estimated Tax Payment", System.StringComparison.OrdinalIgnoreCase));

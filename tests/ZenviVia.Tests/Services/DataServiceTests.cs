@@ -74,4 +74,17 @@ public class DataServiceTests
         var summary = data.GetBusinessSummary();
         Assert.Equal((2500m, 0m), (summary.CashAssets, summary.Liabilities));
     }
+
+    [Fact]
+    public void AnEstimatedPaymentCountsEvenWhenTheGeneralFederalTaxCategoryIsListedFirst()
+    {
+        var data = Open(NewFolder());
+        File.WriteAllText(Path.Combine(data.DataFolder, "categories.csv"),
+            "CategoryId,Name,ParentCategoryId,IsIncome,Color,Icon,Notes\n1,Taxes:Federal Tax,,false,,,\n2,Taxes:Federal Estimated Tax Payment,,false,,,\n");
+        data.AppendLedgerTransactions([
+            new LedgerTransaction { Date = new DateTime(2026, 4, 15), AccountId = 1, Amount = -1000m, CategoryId = 2, Payee = "IRS 1040-ES" },
+            new LedgerTransaction { Date = new DateTime(2026, 4, 16), AccountId = 1, Amount = -300m, CategoryId = 1, Payee = "IRS balance due" }]);
+
+        Assert.Equal(1000m, data.GetEstimatedTaxJar(2026, 0m, false, new DateTime(2026, 12, 1)).PaidToDate);
+    }
 }
