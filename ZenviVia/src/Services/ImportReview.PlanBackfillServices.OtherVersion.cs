@@ -123,19 +123,19 @@ public sealed class ImportReviewBackfillService
             DateTimeOffset.UtcNow);
     }
 
-    public void Discard(ImportReviewPlan plan, DateTimeOffset now, TimeSpan ttl)
+    public ImportReviewPlan Discard(ImportReviewPlan plan, DateTimeOffset now, TimeSpan ttl)
     {
         // A plan with no ExpiresAt is rejected the same way as an expired one. Reaching the expiry
         // instant exactly already counts as expired.
         if (plan.ExpiresAt is not DateTimeOffset expires || expires <= now) throw new DbTransactionException("expired-import-review-plan");
-        _ = plan with { State = ImportReviewPlanState.Discarded };
+        return plan with { State = ImportReviewPlanState.Discarded };
     }
     public void ApplySourceMove(ImportReviewPlanService plans, string planId, string remappedPackage, string destinationScopeHash, string destinationDisplayName, long baseVersion)
     {
         if (plans.RemapIntents.FirstOrDefault(x => x.PlanId == planId && x.RemapAction == "source-move") is not { } intent) throw new DbTransactionException("missing-remap-intent");
         plans.AddRollbackIntent(new ImportReviewRollbackIntent($"{intent.IntentId}:destination", planId, "source-move", baseVersion, remappedPackage) { DestinationScope = destinationScopeHash, DestinationDisplayName = DisplayNamePolicy.Canonicalize(destinationDisplayName, nameof(destinationDisplayName)) });
     }
-    public void StageScopedRollback(ImportReviewPlan? plan, ImportReviewCommitReceipt receipt, string originProfileId, string realmId, long baseVersion, IReadOnlyList<ImportReviewRowDecision> currentRows)
+    public ImportReviewScopedRollbackIntent StageScopedRollback(ImportReviewPlan? plan, ImportReviewCommitReceipt receipt, string originProfileId, string realmId, long baseVersion, IReadOnlyList<ImportReviewRowDecision> currentRows)
     {
         // Every receipt field is compared before expiry is checked, so a mismatched receipt
         // reports wrong-import-review-receipt even when the plan has also expired.
@@ -149,7 +149,7 @@ public sealed class ImportReviewBackfillService
         // example "r1|Match|op7". A null operation id becomes an empty last field.
         var body = new ZenviVia.Import.PackageEnvelope("ScopedRollbackIntent/1", "scoped-rollback", scope, baseVersion.ToString(System.Globalization.CultureInfo.InvariantCulture), origin, new PayloadEncryptionEnvelope("", "", currentRows.Select(x => x switch { _ => System.Text.Encoding.UTF8.GetBytes(string.Join("|", x.SourceRowIdentity, x.Decision, x.TransactionOperationId ?? "")) }).ToArray()));
         var packageHash = CanonicalScopeHash(plan.PlanId + ":" + originProfileId + ":" + realmId + ":rollback");
-        _ = new ImportReviewScopedRollbackIntent("reviewrb_" + packageHash[7..], originProfileId, realmId, packageHash, IntentState.Pending, JsonSerializer.Serialize(body));
+        return new ImportReviewScopedRollbackIntent("reviewrb_" + packageHash[7..], originProfileId, realmId, packageHash, IntentState.Pending, JsonSerializer.Serialize(body));
     }
     /// <summary>
     /// Returns 64 lowercase hex characters with no "sha256:" prefix, unlike ContentHash. The input
