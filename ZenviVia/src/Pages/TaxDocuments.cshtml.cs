@@ -35,6 +35,23 @@ public sealed class TaxDocumentsModel : PageModel
     public async Task<IActionResult> OnGetAsync(int? year, int? editId, CancellationToken ct)
     {
         await LoadAsync(year, ct);
+        // An edit id that is not in this year's records leaves the blank add form.
+        if (Report.Records.FirstOrDefault(r => r.DocumentId == editId) is { } record)
+        {
+            EditingDocumentId = record.DocumentId;
+            Form = new TaxDocumentOrganizerForm
+            {
+                DocumentId = record.DocumentId,
+                TaxYear = record.TaxYear,
+                Name = record.Name,
+                Category = record.Category,
+                Status = record.Status,
+                Source = record.Source,
+                ReceivedDateText = record.ReceivedDate?.ToString("yyyy-MM-dd") ?? "",
+                DocumentLocation = record.DocumentLocation,
+                Notes = record.Notes
+            };
+        }
         return Page();
     }
 
